@@ -1,0 +1,530 @@
+using LantaNix.Core.Abstractions;
+using LantaNix.Playout.Infrastructure.Media;
+using LantaNix.Playout.Infrastructure.Render.MediaFoundation;
+using LantaNix.Playout.Application.Operations.Channels;
+using LantaNix.Playout.Application.Recovery;
+using LantaNix.Playout.Contracts.Host;
+using LantaNix.Playout.Domain.Channels;
+using LantaNix.Playout.Domain.Recovery;
+using LantaNix.Playout.Contracts.Diagnostics;
+using LantaNix.Playout.Domain.Rendering;
+using LantaNix.Playout.Domain.Installation;
+using LantaNix.Playout.Infrastructure.Database;
+using LantaNix.Playout.Infrastructure.Diagnostics;
+using LantaNix.Playout.Infrastructure.Persistence;
+using LantaNix.Playout.Infrastructure.Telemetry;
+using LantaNix.Playout.Infrastructure.Updates;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using static LantaNix.Playout.Host.PlayoutTransferTransport;
+
+namespace LantaNix.Playout.Host;
+
+internal sealed partial class PlayoutIpcServer
+{
+    /// <summary>
+    /// Runs one target-side transfer step (Prepare, Commit, Abort or Revert) for a remote peer, and
+    /// only after reading the source host's durable command decision.
+    /// </summary>
+    private async Task<IpcResponseEnvelope> ExecuteTransferTargetStepAsync(
+        IpcRequestEnvelope request,
+        ClientSession session,
+        CancellationToken token)
+    {
+        // Declared outside the try so the finally block can dispose a pending start that was
+        // registered partway through.
+        PendingChannelStart? pendingStart = null;
+        try
+        {
+            PlayoutTransferTargetStep payload = JsonSerializer.Deserialize<PlayoutTransferTargetStep>(
+                request.Payload,
+                PlayoutContractsJsonContext.Default.PlayoutTransferTargetStep)
+                ?? throw new JsonException("The operation and target step are required.");
+            PlayoutTransferExecutionProtocol.Validate(payload);
+            PlayoutOwnershipTransferRequest operation = payload.Operation;
+            string localHostId = VerifiedLocalHostId();
+            // Target steps come only from the paired peer over a remote session with a known peer
+            // identity; a local caller is refused.
+            if (!session.IsRemote)
+                throw BindingError("channel.ownership.binding_peer_only");
+            if (session.PeerHostId is null)
+                throw BindingError("redundancy.peer.identity_required");
+            ValidateTransferReadIdentity(operation, localHostId, enforceLocal: true, peerHostId: session.PeerHostId);
+            // This host must be the target named in the operation; running a step on any other
+            // host would claim the wrong side.
+            if (localHostId != operation.TargetHostId)
+                throw BindingError("redundancy.peer.identity_mismatch");
+            IpcResponseEnvelope? configurationRejection = RejectConfigurationIfUnavailable(request.RequestId);
+            if (configurationRejection is not null)
+                return configurationRejection;
+            OwnershipTransferRequest localRequest = LocalTransferRequest(operation);
+            ChannelRuntimeSupervisor runtime = RequireChannelRuntime();
+            DurableOutputReleaseJournal journal = Volatile.Read(ref _ownershipJournal);
+            // Only Prepare and Commit can start output, so only they register a pending start that
+            // Stop or host shutdown can cancel.
+            if (payload.Step is "Prepare" or "Commit")
+                pendingStart = runtime.RegisterIncomingTransferRequest(localRequest);
+            // Linking the pending start's host and stop tokens means an operator Stop cancels
+            // every awaited call below.
+            using var stepToken = pendingStart is null
+                ? CancellationTokenSource.CreateLinkedTokenSource(token)
+                : CancellationTokenSource.CreateLinkedTokenSource(
+                    token, pendingStart.HostToken, pendingStart.StopToken);
+            PlayoutRedundancySettings settings = await LoadRedundancyAsync(stepToken.Token);
+            await using PlayoutHostClient peerClient =
+                await ConnectToPeerAsync(settings, stepToken.Token, operation.SourceHostId);
+            PlayoutOwnershipTransferCommandStatus source =
+                await peerClient.GetChannelTransferCommandStatusAsync(operation, stepToken.Token);
+            PlayoutOwnershipTransferStatus sourceTransfer = await peerClient.GetChannelTransferStatusAsync(
+                operation, operation.SourceHostId, stepToken.Token);
+            // The source's durable command decides what may run here: it must be pending, and
+            // rollback steps must agree with its rollback flag.
+            if (source.State != "Pending")
+                throw new InvalidOperationException(
+                    "Only an accepted pending source command may execute target steps.");
+            bool rollbackStep = payload.Step is "Abort" or "Revert";
+            // Forward steps are refused once the source has requested rollback or revoked resume,
+            // and Abort or Revert are refused unless rollback was requested.
+            if (rollbackStep
+                ? !source.RollbackRequested
+                : source.RollbackRequested || source.ResumeRevoked)
+                throw new InvalidOperationException(
+                    "The target step contradicts the source's durable decision.");
+            // The channel's start gate is held for the rest of the step, so it cannot overlap a
+            // local start of the same channel.
+            OwnershipTransferPreparation? preparation = null;
+            using IDisposable channelOperation = await _commandGates.AcquireAsync(
+                IpcRequestKind.CommandStart,
+                JsonSerializer.SerializeToElement(
+                    new StartPlayoutChannelRequest(operation.ChannelId, false),
+                    PlayoutContractsJsonContext.Default.StartPlayoutChannelRequest),
+                stepToken.Token);
+            // Configuration availability is checked a second time because it may have changed
+            // while the gate was being awaited.
+            IpcResponseEnvelope? commitRejection =
+                RejectConfigurationIfUnavailable(request.RequestId);
+            if (commitRejection is not null)
+                return commitRejection;
+            PlayoutOwnershipTransferStatus current = journal.ReadTransferStatus(operation);
+            if (payload.Step == "Prepare")
+            {
+                // A fresh preparation is allowed only while the source still holds a reservation.
+                // Once the source has recorded a preparation, a target with no journal entry must
+                // not create a new one.
+                if (sourceTransfer.State != "Reserved"
+                    || source.TargetPreparationId is not null
+                    && current.State == "Unknown")
+                    throw new InvalidOperationException(
+                        "A new target preparation cannot be adopted after source release.");
+                // An empty local journal is reserved first, which makes a repeated Prepare
+                // idempotent against an existing reservation.
+                if (current.State == "Unknown")
+                    await runtime.ApplyOwnershipTransferStepAsync(
+                        localRequest,
+                        OwnershipTransferStep.Reserve,
+                        cancellationToken: stepToken.Token);
+                preparation = await runtime.PrepareOwnershipTransferTargetAsync(
+                    localRequest,
+                    session.Actor,
+                    request.RequestId,
+                    stepToken.Token);
+                // A re-prepare must reproduce the preparation identifier the source already
+                // accepted, or the step fails.
+                if (source.TargetPreparationId is not null
+                    && source.TargetPreparationId != preparation.PreparationId)
+                    throw new InvalidOperationException(
+                        "The source accepted a different target capability.");
+            }
+            else if (payload.Step == "Commit")
+            {
+                // Commit needs the source to have released, or already committed, this exact
+                // preparation.
+                if (sourceTransfer.State is not ("Released" or "Committed")
+                    || !source.ReleaseRequested
+                    || source.TargetPreparationId != payload.PreparationId)
+                    throw new InvalidOperationException(
+                        "The source has not released this exact prepared operation.");
+                // A Commit that is already recorded locally does nothing, so retries do not start
+                // output twice.
+                if (current.State != "Committed")
+                {
+                    // Only a Released source may authorize a new start; a Committed source with no
+                    // local commit would start output without a live handoff.
+                    if (sourceTransfer.State != "Released")
+                        throw new InvalidOperationException(
+                            "A previously committed source cannot authorize a new target start.");
+                    await RequireTransferStartLimitsAsync(stepToken.Token);
+                    OwnershipTransferPreparation retainedPreparation =
+                        runtime.RequireRetainedTransferPreparation(
+                            localRequest,
+                            payload.PreparationId);
+                    await runtime.CommitPreparedOwnershipTransferAndStartAsync(
+                        localRequest,
+                        new ChannelOwnershipTransfer(
+                            localRequest,
+                            OwnershipTransferState.Released,
+                            DateTimeOffset.UtcNow),
+                        retainedPreparation,
+                        session.Actor,
+                        request.RequestId,
+                        stepToken.Token);
+                }
+            }
+            else if (payload.Step == "Abort")
+            {
+                // A committed source cannot be aborted. Reserved, Released and already Aborted
+                // sources can, which keeps a repeated Abort accepted.
+                if (sourceTransfer.State
+                    is not ("Reserved" or "Released" or "Aborted"))
+                    throw new InvalidOperationException(
+                        "A committed source transfer cannot be aborted.");
+                // The journal must hold a reservation before Abort can be applied to it, so an
+                // empty journal is reserved first.
+                if (current.State == "Unknown")
+                    await runtime.ApplyOwnershipTransferStepAsync(
+                        localRequest,
+                        OwnershipTransferStep.Reserve,
+                        cancellationToken: stepToken.Token);
+                await runtime.ApplyOwnershipTransferStepAsync(
+                    localRequest,
+                    OwnershipTransferStep.Abort,
+                    cancellationToken: stepToken.Token);
+            }
+            else
+            {
+                await runtime.RevertOwnershipTransferTargetAsync(
+                    localRequest,
+                    session.Actor,
+                    request.RequestId,
+                    stepToken.Token);
+            }
+            // The result reports the journal and run state as they stand after the step, not as
+            // they were read before it.
+            PlayoutOwnershipTransferStatus status = journal.ReadTransferStatus(operation);
+            OwnershipTransferRunSnapshot targetRun = await runtime.GetOwnershipTransferRunAsync(
+                localRequest, stepToken.Token, PlayoutTransferRunPurpose.Observe);
+            PlayoutOwnershipTransferRunStatus targetRunStatus = new(
+                operation,
+                localHostId,
+                targetRun.RunId,
+                targetRun.State,
+                targetRun.FirstFrameObserved,
+                targetRun.OutputsStopped,
+                targetRun.FailureCode,
+                targetRun.CurrentOwnerHostId,
+                targetRun.CurrentEpoch,
+                "Target",
+                targetRun.OperatorStopRequested);
+            PlayoutTransferTargetResult result = new(
+                status, targetRunStatus, preparation?.PreparationId,
+                preparation?.Validation.CanStart);
+            // The result is checked against the requested step before it is returned.
+            PlayoutTransferExecutionProtocol.Validate(payload, result);
+            return Success(
+                request.RequestId,
+                "channel.transfer.target_step",
+                JsonSerializer.SerializeToElement(
+                    result,
+                    PlayoutContractsJsonContext.Default.PlayoutTransferTargetResult));
+        }
+        catch (OperationCanceledException)
+            when (pendingStart?.IsStopRequested == true)
+        {
+            return Failure(
+                request.RequestId,
+                "channel.start.cancelled",
+                "Channel transfer was cancelled by Stop.");
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            return BindingFailure(request.RequestId, exception);
+        }
+        finally
+        {
+            if (pendingStart is not null)
+                await pendingStart.DisposeAsync();
+        }
+    }
+}
+
+internal sealed partial class PlayoutIpcServer
+{
+    /// <summary>
+    /// Applies a source configuration edit in one store mutation, guarded by optimistic version and
+    /// state-version checks, and queues the health refreshes it causes.
+    /// </summary>
+    private async Task<IpcResponseEnvelope> UpdateSourceConfigurationAsync(
+        IpcRequestEnvelope request,
+        CancellationToken cancellationToken,
+        string actor)
+    {
+        UpdateSourceConfigurationRequest payload =
+            DeserializeRequestPayload<UpdateSourceConfigurationRequest>(request.Payload);
+        // Only schema version 2 with source and rendering state protocol version 1 is accepted;
+        // any other combination is rejected before authorization runs.
+        if (payload.SchemaVersion != 2 || payload.SourceStateProtocolVersion != 1
+            || payload.RenderingStateProtocolVersion != 1)
+            return Failure(
+                request.RequestId,
+                "source.configuration.protocol",
+                "The source configuration protocol is not supported.");
+        if (!_authorization.TryAuthorize(IpcRequestForRouting(request), out IpcResponseEnvelope? rejection))
+            return rejection;
+        // The rendering configuration and target health are captured once before the mutation, so
+        // the whole edit sees a single consistent snapshot.
+        RenderingConfiguration actorRendering = _runtimeRenderingConfiguration;
+        MediaDirectoryPolicy directoryPolicy =
+            _hostConfigurationStore?.ReadSnapshot().MediaDirectories
+            ?? throw new InvalidOperationException(
+                "Groq_Media_directory_policy_unavailable");
+        (HealthyTargetChannel[] actorTargetHealth, bool actorCanPublishHealth) =
+            CaptureCurrentTargetHealthClaim();
+        IChannelRuntimeSupervisor runtime = RequireChannelRuntime();
+        IpcResponseEnvelope result = await runtime.MutateSourceConfigurationAsync(
+            _applicationStore,
+            async (connection, token) =>
+            {
+                Sources.SourceConfigurationRepository repository = new(connection);
+                SourceConfigurationState? current = repository.TryGet(payload.ChannelId);
+                // A missing row counts as a conflict, just like a stale revision or state version.
+                if (current is null || current.Version != payload.ExpectedVersion
+                    || current.StateVersion != payload.ExpectedStateVersion)
+                    return new SourceConfigurationUpdateResult(
+                        Failure(
+                            request.RequestId,
+                            "source.configuration.conflict",
+                            "The source configuration revision or state version changed."),
+                        0);
+                SourceScheduleConfiguration schedule =
+                    JsonSerializer.Deserialize<SourceScheduleConfiguration>(
+                        payload.ScheduleJson,
+                        PlayoutContractsJsonContext.Default.SourceScheduleConfiguration)
+                    ?? throw new JsonException(
+                        "The source schedule configuration is required.");
+                string normalizedSchedule = schedule.Normalize(directoryPolicy);
+                string? scheduledVideoId = schedule.Intent
+                    switch
+                    {
+                        // For a playlist, the current index selects the video that must be
+                        // available; an index outside the item list throws.
+                        SourceIntent.ScheduledSingleVideo => schedule.SingleVideo,
+                        SourceIntent.ScheduledPlaylist =>
+                            schedule.PlaylistItems[schedule.CurrentPlaylistIndex],
+                        _ => null
+                    };
+                if (scheduledVideoId is not null)
+                {
+                    VideoAsset? scheduledAsset =
+                        new VideoAssetRepository(
+                            connection, configuration: directoryPolicy).TryGet(scheduledVideoId);
+                    // A scheduled video that is missing, or present in any state other than
+                    // Available, aborts the mutation.
+                    if (scheduledAsset?.State != VideoAssetState.Available)
+                        throw new InvalidOperationException(
+                            "Groq_Scheduled_video_is_not_an_available_Core_asset");
+                }
+                bool environmentChanged = SourceEnvironmentChanged(
+                    current, schedule.Intent);
+                string? editedRenderingJson =
+                    JsonSerializer.Serialize(actorRendering.State);
+                bool renderingChanged =
+                    current.RenderingStateJson != editedRenderingJson;
+                // The new revision is always current plus one. For example, a row at version 7 is
+                // written as version 8, and that 8 also tags the source instance.
+                long targetVersion = current.Version + 1;
+                long sourceStateVersion =
+                    current.SourceObservationStateVersion ?? 0;
+                long renderingStateVersion =
+                    current.RenderingObservationStateVersion ?? 0;
+                SourceObservationHealth? sourceHealth = schedule.Intent switch
+                {
+                    SourceIntent.DirectSource =>
+                        _directInputs.GetHealth(payload.ChannelId),
+                    SourceIntent.ScheduledSingleVideo or SourceIntent.ScheduledPlaylist =>
+                        _scheduledRenderers.GetObservation(payload.ChannelId)
+                            .ToHealth(_directionalContinuity.HistoryCapacityBytes),
+                    _ => null
+                };
+                SourceObservationHealth? renderingHealth = null;
+                if (renderingChanged)
+                {
+                    RenderingObservationHealth observation =
+                        schedule.Intent switch
+                        {
+                            SourceIntent.DirectSource =>
+                                _directInputs.GetRenderingObservation(payload.ChannelId),
+                            SourceIntent.ScheduledSingleVideo or SourceIntent.ScheduledPlaylist =>
+                                _scheduledRenderers.GetRenderingObservation(payload.ChannelId),
+                            _ => ActorTargetRenderingObservation(
+                                payload.ChannelId,
+                                actorTargetHealth,
+                                actorCanPublishHealth)
+                        };
+                    // A rendering observation that disagrees with the last recorded one, in state
+                    // version or in JSON, counts as an environment change.
+                    if (observation.Target.StateVersion
+                            !=
+                            (current.RenderingObservationStateVersion ?? 0)
+                        || observation.Target.RenderingStateJson
+                            != (current.RenderingObservationStateJson
+                                ?? current.RenderingStateJson))
+                        environmentChanged = true;
+                    // The && binds tighter than ||, so the group comparison on the first line
+                    // applies only to the scheduled-playlist intent, while the observed-group
+                    // comparison applies to every intent.
+                    if (schedule.Intent is SourceIntent.DirectSource
+                        or SourceIntent.ScheduledSingleVideo
+                        or SourceIntent.ScheduledPlaylist
+                        && observation.Target.GroupId != current.GroupId
+                        || observation.Target.GroupId
+                            != (current.RenderingObservationGroupId
+                                ?? current.GroupId))
+                        environmentChanged = true;
+                    // Indexing by channel throws when the observed group's expanded schedules
+                    // contain no entry for this channel.
+                    DeliverySchedule liveSchedule = (await repository.GetExpandedGroupSchedulesAsync(
+                        observation.Target.GroupId, token))[payload.ChannelId];
+                    DeliveryTime? currentTime = DeliveryCalendar.GetCurrentTime(
+                        liveSchedule, DateTimeOffset.UtcNow);
+                    // The rendering refresh carries the next rendering state version. For example,
+                    // a stored version of 3 produces a refresh at 4, and the local counter is
+                    // bumped to match.
+                    renderingHealth =
+                        SourceObservationHealth.RenderingConfigurationRefresh(
+                            payload.ChannelId,
+                            observation.Actual.GroupId,
+                            renderingStateVersion + 1,
+                            targetVersion,
+                            observation.Target,
+                            observation.Actual,
+                            observation.Target.RuntimeDeliveryStatus,
+                            observation.Target.RuntimeDeliveryMessage,
+                            currentTime?.Date ?? liveSchedule.StartsOn,
+                            currentTime);
+                    renderingStateVersion++;
+                }
+                // The source state version advances only on an environment change, but the
+                // instance version always takes the new revision.
+                sourceHealth = sourceHealth is null
+                    ? null
+                    : sourceHealth with
+                    {
+                        SourceStateVersion = environmentChanged
+                            ? sourceStateVersion + 1
+                            : sourceStateVersion,
+                        SourceInstanceVersion = targetVersion
+                    };
+                sourceStateVersion =
+                    sourceHealth?.SourceStateVersion ?? sourceStateVersion;
+                // With no source health, the refresh is built from the stored observation, so a
+                // rendering-only change still produces one entry.
+                SourceObservationHealth[]? healthRefresh = sourceHealth is null
+                    && renderingHealth is null
+                    ? null
+                    : [(sourceHealth ?? current.ToObservation())
+                            .WithRenderingHealth(renderingHealth)];
+                string updatedAtUtc = DateTimeOffset.UtcNow
+                    .ToUniversalTime()
+                    .ToString("O", System.Globalization.CultureInfo.InvariantCulture);
+                // Version and StateVersion both advance on every successful edit. The previous
+                // intent moves only when the environment changed.
+                repository.Update(current with
+                {
+                    CurrentIntent = schedule.Intent,
+                    PreviousIntent = environmentChanged
+                        ? current.CurrentIntent
+                        : current.PreviousIntent,
+                    ScheduleJson = normalizedSchedule,
+                    RenderingStateJson = environmentChanged || renderingChanged
+                        ? editedRenderingJson
+                        : current.RenderingStateJson,
+                    State = SourceConfigurationReducer.Reduce(
+                        payload.Event,
+                        current.State,
+                        payload.ChannelId),
+                    Version = targetVersion,
+                    StateVersion = current.StateVersion + 1,
+                    SourceObservationStateVersion = sourceHealth?.SourceStateVersion
+                        ?? current.SourceObservationStateVersion,
+                    RenderingObservationStateVersion = renderingHealth?.RenderingStateVersion
+                        ?? current.RenderingObservationStateVersion,
+                    UpdatedAtUtc = updatedAtUtc
+                });
+                string? commandScopes =
+                    PlayoutOperatorCommandProtocol.ScopeForHostRequest(request);
+                if (commandScopes is not null)
+                    new OperatorCommandRepository(connection).Insert(new(
+                        request.RequestId,
+                        HostedDeliveryProtocol.Version,
+                        actor,
+                        commandScopes,
+                        OperatorCommandState.Succeeded,
+                        updatedAtUtc,
+                        updatedAtUtc,
+                        updatedAtUtc));
+                // Rendering refresh effects are queued with the outer token, not the mutation
+                // token.
+                if (renderingHealth is not null)
+                    await QueueRenderingRefreshEffectsAsync(
+                        repository,
+                        payload.ChannelId,
+                        renderingHealth,
+                        cancellationToken);
+                SourceConfigurationHealthRefresh[]? sourceHealthRefresh =
+                    CreateSourceConfigurationHealthRefresh(
+                        healthRefresh,
+                        actorTargetHealth,
+                        actorCanPublishHealth);
+                if (sourceHealthRefresh is not null)
+                    await QueueSourceConfigurationHealthRefreshAsync(
+                        repository,
+                        sourceHealthRefresh,
+                        token);
+                return new SourceConfigurationUpdateResult(
+                    Success(
+                        request.RequestId,
+                        "source.configuration.updated",
+                        new()
+                        {
+                            ["SourceConfiguration"] =
+                                JsonSerializer.SerializeToElement(
+                                    repository.TryGetRuntime(payload.ChannelId),
+                                    PlayoutContractsJsonContext.Default
+                                        .SourceConfigurationRuntimeState)
+                        }),
+                    environmentChanged || renderingChanged
+                        ? targetVersion
+                        : null);
+            },
+            cancellationToken);
+        IReadOnlyList<SourceObservationHealth>? liveHealth =
+            result.LiveHealthRefresh;
+        // The live refresh is cleared from the result before it is returned, so it is not passed
+        // back to the caller.
+        result.LiveHealthRefresh = null;
+        if (result.RuntimeChannelVersion is not null)
+        {
+            PlayoutChannel channel = await LoadChannelByIdAsync(runtime, payload.ChannelId, cancellationToken);
+            // The runtime is bumped only if the channel still has the version the mutation saw; a
+            // concurrent edit skips this bump.
+            if (channel.Version == result.RuntimeChannelVersion.Value)
+                await runtime.UpdateChannelAsync(
+                    RuntimeUpdateRequest(
+                        channel,
+                        actor,
+                        TransmissionPublicationProgress.NotRecorded,
+                        channel.Version + 1),
+                    0,
+                    cancellationToken);
+        }
+        if (liveHealth is not null)
+            await ApplyQueuedSourceConfigurationHealthAsync(
+                result.AppliedSourceConfiguration,
+                actorTargetHealth,
+                actorCanPublishHealth,
+                cancellationToken);
+        return result;
+    }
+}

@@ -1,0 +1,38 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using AvaloniaEdit;
+using AvaloniaEdit.CodeCompletion;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Editing;
+using AvaloniaEdit.Search;
+using AvaloniaEdit.Rendering;
+using AvaloniaEdit.Highlighting;
+using AvaloniaEdit.Highlighting.Xshd;
+using Avalonia;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using LantaNix.Core.JsonAdapters;
+using LantaNix.Core.Serialization;
+using LantaNix.Modules.Models;
+using LantaNix.UI.Serialization;
+using LantaNix.UI.ViewModels.PropertyPages.Modules.Types;
+using Avalonia.Threading;
+using LantaNix.Core.IO;
+
+namespace LantaNix.UI.ViewModels;
+
+/// <summary>
+/// Which view the transcoder template dialog is showing; Confirm and Error are dialog states, not
+/// template actions.
+/// </summary>
+public enum TranscoderTemplateDialogMode
+{
+    Browse,
+    Save,
+    Manage,
+    Import,
+    Export,
+    Confirm,
+    Error
+}

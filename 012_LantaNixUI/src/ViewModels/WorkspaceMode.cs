@@ -1,0 +1,15 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using LantaNix.Core.Models.Config;
+
+namespace LantaNix.UI.ViewModels;
+
+/// <summary>
+/// Active mode of the workspace shell. It has the same members as WorkspaceKind but is a separate
+/// type.
+/// </summary>
+public enum WorkspaceMode
+{
+    Transcoder,
+    Playout
+}

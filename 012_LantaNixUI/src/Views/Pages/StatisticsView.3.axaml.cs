@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace LantaNix.UI.Views.Pages
+{
+    public partial class StatisticsView : UserControl
+    {
+    }
+}

@@ -1,0 +1,20 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using LantaNix.Core.Abstractions.Models;
+
+namespace LantaNix.Modules.BuiltIn.Transcoder.Templates;
+
+/// <summary>
+/// Whether a template stores form settings or a raw command.
+/// </summary>
+public enum TranscoderTemplateCaptureMode
+{
+    FormSettings,
+    RawCommand
+}
+
+public enum TranscoderTemplateImportMode
+{
+    CreateCopies,
+    UpdateMatchingIds
+}
