@@ -1,5 +1,6 @@
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Core.Abstractions.Events;
+using Grpc.Core;
 using Grpc.Net.Client;
 
 namespace LantaNix.Hub.Client;
