@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Platform;
 using LantaNix.Core.Abstractions.Services;

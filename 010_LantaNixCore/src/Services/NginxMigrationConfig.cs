@@ -147,7 +147,7 @@ internal static class NginxMigrationConfig
                     // Only the name before '=' is compared, so "VAR=value" and "VAR" are treated
                     // alike.
                     var variable = row.Arguments[0].Value.Split('=')[0];
-                    if (RtmpService.ManagedCryptoVariables(new(variable)).Contains(variable, StringComparer.OrdinalIgnoreCase))
+                    if (RtmpService.ManagedCryptoVariables([variable]).Contains(variable, StringComparer.OrdinalIgnoreCase))
                         throw new IOException("Explicit OpenSSL environment directives require manual migration.");
                 }
                 if (row.Name != "include") continue;

@@ -120,7 +120,7 @@ public sealed class StatisticsService : IStatisticsService, IDisposable
         _moduleSampleTimer?.Change(moduleIntervalMs, moduleIntervalMs);
     }
 
-    public void SetModuleSource(Func<IEnumerable<(string Id, ModuleMetrics Metrics)>>? source)
+    public void SetModuleSource(Func<IEnumerable<(string ModuleId, ModuleMetrics Metrics)>>? source)
     {
         _moduleSource = source;
     }
