@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Platform;
 using LantaNix.Core.Abstractions.Events;
 using LantaNix.Core.Abstractions.Models;
