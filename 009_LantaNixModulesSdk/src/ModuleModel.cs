@@ -711,6 +711,18 @@ public partial class ModuleModel : ObservableObject
 		return _extraConfig.TryGetValue(key, out var v) ? v : defaultValue;
 	}
 
+	/// <summary>
+	/// Typed read of an extra-config value: a missing key, or a value that does not convert to
+	/// <typeparamref name="T"/> (invariant culture), returns defaultValue.
+	/// </summary>
+	public T GetConfig<T>(string key, T defaultValue = default!)
+	{
+		if (!_extraConfig.TryGetValue(key, out var v)) return defaultValue;
+		if (v is T same) return same;
+		try { return (T)Convert.ChangeType(v, typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
+		catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException) { return defaultValue; }
+	}
+
 	public void SetConfig(string key, string value)
 	{
 		lock (ConfigurationSyncRoot)

@@ -105,8 +105,8 @@ public sealed class ControlledCustomProcessModule : ModuleBase
         if (_config.WebhookFrequency == 30 &&
             ConfigurationValueParser.TryInt(
                 model.GetConfig("WebhookFrequency", ""),
-                minValue: 1,
-                maxValue: 86_400,
+                min: 1,
+                max: 86_400,
                 out var webhookFrequency))
         {
             _config.WebhookFrequency = webhookFrequency;

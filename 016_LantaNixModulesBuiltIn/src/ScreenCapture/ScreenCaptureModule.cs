@@ -214,8 +214,8 @@ public sealed class ScreenCaptureModule : ModuleBase
         // frames that were kept or as frames from an upload filter.
         sb.Append(' ').Append(VideoCodecCatalog.BuildVideoArgs(
             videoCodec, VideoCodecCatalog.RateMode.Cbr,
-            cfg.VideoBitrate, bufSize: 0, includePreset: true,
-            hwFrames: (engine == EngineDdagrab && !applyDdaDownload) ||
+            cfg.VideoBitrate, qualityLevel: 0, zeroLatency: true,
+            hardwareFrames: (engine == EngineDdagrab && !applyDdaDownload) ||
                       HardwareVideoPipeline.HardwareUploadFilter(videoCodec, cfg.EncoderDevice).Length > 0));
 
         var outputDeviceArgs = HardwareVideoPipeline.BuildPerOutputDeviceArgs(videoCodec, cfg.EncoderDevice);

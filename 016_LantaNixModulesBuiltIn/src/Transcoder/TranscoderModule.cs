@@ -189,7 +189,7 @@ public sealed class TranscoderModule : ModuleBase
             var vArgs = VideoCodecCatalog.BuildVideoArgs(
                 p.VideoCodec, IsQualityMode(p.RateMode)
                     ? VideoCodecCatalog.RateMode.Quality
-                    : VideoCodecCatalog.RateMode.Bitrate,
+                    : VideoCodecCatalog.RateMode.Cbr,
                 p.VideoBitrate, p.QualityLevel, true, HardwareUploadFilter(p, cfg.EncoderDevice, hasVaapi).Length > 0);
             if (vArgs.Length > 0) sb.Append(' ').Append(vArgs);
             var outputDevice = HardwareVideoPipeline.BuildPerOutputDeviceArgs(

@@ -383,7 +383,7 @@ public sealed class WebTranscoderHDModule : ModuleBase
 
         if (_config.OutputStreamType == "mpegts udp" && !string.IsNullOrWhiteSpace(_config.OutputInterfaceAddress))
         {
-            return StreamUrlBuilder.AppendQuery(link, "localaddr=" + _config.OutputInterfaceAddress);
+            return StreamUrlBuilder.AppendQuery(link, ["localaddr=" + _config.OutputInterfaceAddress]);
         }
 
         return link;
