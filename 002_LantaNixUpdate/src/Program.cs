@@ -39,12 +39,12 @@ sealed class UpdateOperationJournal : IDisposable
     internal void Append(string state, Process? updater = null, Exception? failure = null)
     {
         var record = new {
-            version = 2, operationId = OperationId.ToString("N"), state, utc = DateTimeOffset.UtcNow,
-            updaterRoot = _root, applicationId = _request.ApplicationId, appVersion = _request.Version, channel = _request.Channel,
-            packageFileName = _request.PackageFileName, packageSize = _request.PackageSize, packageSha256 = _request.PackageSha256,
-            updaterSha256 = _request.UpdaterSha256, parentPid = _request.ParentProcessId, parentStartTicksUtc = _request.ParentStartTimeUtcTicks,
-            ownerPid = _ownerPid, ownerStartTicksUtc = _ownerStart, updaterPid = updater?.Id, updaterStartTicksUtc = updater?.StartTime.ToUniversalTime().Ticks,
-            failureType = failure?.GetType().Name
+            SchemaVersion = 2, OperationId = OperationId.ToString("N"), State = state, AtUtc = DateTimeOffset.UtcNow,
+            InstallationRoot = _root, _request.ApplicationId, _request.Version, _request.Channel,
+            _request.PackageFileName, _request.PackageSize, _request.PackageSha256,
+            _request.UpdaterSha256, _request.ParentProcessId, _request.ParentStartTimeUtcTicks,
+            OwnerProcessId = _ownerPid, OwnerStartTimeUtcTicks = _ownerStart, UpdaterProcessId = updater?.Id, UpdaterStartTimeUtcTicks = updater?.StartTime.ToUniversalTime().Ticks,
+            ErrorType = failure?.GetType().Name
         };
         var json = JsonSerializer.Serialize(record);
         // One JSON object per line; the trailing newline keeps the journal append-only JSONL.

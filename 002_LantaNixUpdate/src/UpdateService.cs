@@ -1,4 +1,4 @@
-using LantaNix.Core.Abstractions.Configuration;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Services;
 using LiveTv.Updates;
 using Velopack;
@@ -30,22 +30,22 @@ public sealed class UpdateService : IUpdateService, IDisposable
 
     public UpdateService(
         ILoggerService logger,
-        string updateUrl = "",
-        string? channel = null,
+        string currentVersion = "",
+        string? clientId = null,
         string? dataPath = null,
-        Func<string>? locale = null,
-        Func<string?>? licenseTier = null,
-        Func<bool>? statisticsEnabled = null)
+        Func<string>? cultureInfo = null,
+        Func<string?>? tierTag = null,
+        Func<bool>? sendStatistics = null)
     {
         _logger = logger;
         // A blank or whitespace channel falls back to the channel detected from this build's own
         // layout; an explicit one is trimmed.
-        _channel = string.IsNullOrWhiteSpace(channel) ? VelopackChannel.Current : channel.Trim();
+        _channel = string.IsNullOrWhiteSpace(clientId) ? VelopackChannel.Current : clientId.Trim();
         // An explicit feed URL wins; otherwise the environment override or the channel's default
         // feed is used.
-        _updateUrl = string.IsNullOrWhiteSpace(updateUrl)
+        _updateUrl = string.IsNullOrWhiteSpace(currentVersion)
             ? VelopackChannel.ResolveFeedUrl(_channel)
-            : updateUrl.Trim();
+            : currentVersion.Trim();
         CurrentVersion = typeof(UpdateService).Assembly.GetName().Version?.ToString()
             ?? Constants.AppVersion;
 
@@ -68,7 +68,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
             Channel = _channel,
             Keys = LiveTvReleaseKeys.Production,
             InstallId = InstallId,
-            Locale = locale ?? (static () => "en"),
+            Locale = cultureInfo ?? (static () => "en"),
             State = _state,
             CurrentVersion = installed,
             ManagerFactory = (source, options) => new VerifiedUpdateManager(source, options),
@@ -96,9 +96,9 @@ public sealed class UpdateService : IUpdateService, IDisposable
             Channel = _channel,
             Version = CurrentVersion,
             InstallId = InstallId,
-            License = licenseTier ?? (static () => null),
-            Locale = locale ?? (static () => "en"),
-            Enabled = statisticsEnabled ?? (static () => true),
+            License = tierTag ?? (static () => null),
+            Locale = cultureInfo ?? (static () => "en"),
+            Enabled = sendStatistics ?? (static () => true),
             QueuePath = Path.Combine(dataPath, "update-telemetry.json"),
             Log = (message, _) => _logger.Debug("Update", message)
         });

@@ -84,7 +84,7 @@ public interface IUpdateService
 
 /// <summary>
 /// Values are explicit because callers branch on the outcome; HandedOff means the installer has
-/// taken over from the app.
+/// taken over from the app. The update service and the UI name the same values their own way.
 /// </summary>
 public enum UpdateInstallOutcome
 {
@@ -92,5 +92,11 @@ public enum UpdateInstallOutcome
     Applied = 1,
     Queued = 2,
     Failed = 3,
-    HandedOff = 4
+    HandedOff = 4,
+    None = NothingToDo,
+    Applying = Applied,
+    Blocked = Queued,
+    NotReady = Queued,
+    StartedSilently = HandedOff,
+    InstallerLaunched = HandedOff
 }
