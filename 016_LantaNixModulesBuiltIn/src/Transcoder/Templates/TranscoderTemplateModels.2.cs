@@ -10,11 +10,15 @@ namespace LantaNix.Modules.BuiltIn.Transcoder.Templates;
 public enum TranscoderTemplateCaptureMode
 {
     FormSettings,
-    RawCommand
+    RawCommand,
+    Form = FormSettings,
+    Raw = RawCommand
 }
 
 public enum TranscoderTemplateImportMode
 {
     CreateCopies,
-    UpdateMatchingIds
+    UpdateMatchingIds,
+    Copies = CreateCopies,
+    UpdateById = UpdateMatchingIds
 }
