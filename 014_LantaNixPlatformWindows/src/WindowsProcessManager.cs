@@ -1,4 +1,4 @@
-using LantaNix.Core.Abstractions.Configuration;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Platform;
 using LantaNix.Platform.Windows.Interop;
 using System.Collections.Concurrent;

@@ -259,7 +259,7 @@ public sealed class WindowsSystemMonitor : ISystemMonitor, IDisposable
         return Task.FromResult(_cachedRam);
     }
 
-    public Task<(float RxMbps, float TxMbps)> GetNetworkThroughputAsync()
+    public Task<(float inMbps, float upMbps)> GetNetworkThroughputAsync()
     {
         if ((DateTime.UtcNow - _netCacheTime) < _cacheDuration)
             return Task.FromResult(_cachedNet);
@@ -320,7 +320,7 @@ public sealed class WindowsSystemMonitor : ISystemMonitor, IDisposable
     /// Physical disk read/write throughput in MB/s (bytes ÷ 1024²), taken from the
     /// PhysicalDisk "_Total" byte-rate counters.
     /// </summary>
-    public Task<(float ReadMBs, float WriteMBs)> GetDiskThroughputAsync()
+    public Task<(float readMBps, float writeMBps)> GetDiskThroughputAsync()
     {
         if ((DateTime.UtcNow - _diskIoCacheTime) < _cacheDuration)
             return Task.FromResult(_cachedDiskIo);
