@@ -1,6 +1,5 @@
 using LantaNix.Core.Abstractions.Models;
 using LantaNix.Core.Abstractions.Platform;
-using LantaNix.Platform.Windows.Interop;
 using System.Diagnostics;
 using System.Management;
 using System.Runtime.Versioning;
