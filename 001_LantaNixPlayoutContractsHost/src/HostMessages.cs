@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using LantaNix.Contracts.Abstractions.Playout;
 
 namespace LantaNix.Playout.Contracts.Host;
 

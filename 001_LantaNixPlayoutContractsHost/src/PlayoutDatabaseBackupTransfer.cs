@@ -1,5 +1,4 @@
 using System.Text.Json;
-using LantaNix.Playout.Contracts.Control;
 
 namespace LantaNix.Playout.Contracts.Host;
 

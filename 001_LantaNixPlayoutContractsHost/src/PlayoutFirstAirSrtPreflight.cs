@@ -1,5 +1,3 @@
-using LantaNix.Playout.Contracts.Control;
-
 namespace LantaNix.Playout.Contracts.Host;
 
 public sealed record PlayoutFirstAirSrtSettings(
