@@ -162,7 +162,7 @@ internal static class InterruptedUpdateRecovery
         }
     }
 
-    private static async Task<Record[]> ReadJournalAsync(FileStream stream, CancellationToken ct)
+    internal static async Task<Record[]> ReadJournalAsync(FileStream stream, CancellationToken ct)
     {
         // An empty journal or one larger than 256 KiB is refused, which also keeps the checked
         // cast to int in range.
@@ -211,7 +211,7 @@ internal static class InterruptedUpdateRecovery
         return records.ToArray();
     }
 
-    private static void ValidateRecords(Record[] records, Guid operationId, string physicalRoot)
+    internal static void ValidateRecords(Record[] records, Guid operationId, string physicalRoot)
     {
         var first = records[0];
         if (new[] { first.ApplicationId, first.Version, first.Channel, first.PackageFileName }
@@ -380,7 +380,7 @@ internal static class InterruptedUpdateRecovery
 
     internal sealed record Result(Guid OperationId, int FilesVerified, string ProofPath);
 
-    private sealed record Record(
+    internal sealed record Record(
         int SchemaVersion,
         string OperationId,
         string State,
