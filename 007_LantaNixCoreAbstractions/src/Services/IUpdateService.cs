@@ -92,5 +92,12 @@ public enum UpdateInstallOutcome
     Applied = 1,
     Queued = 2,
     Failed = 3,
-    HandedOff = 4
+    HandedOff = 4,
+    // The same outcomes under the names the update service and the UI use.
+    None = NothingToDo,
+    Applying = Applied,
+    Blocked = Queued,
+    NotReady = Queued,
+    StartedSilently = HandedOff,
+    InstallerLaunched = HandedOff
 }
