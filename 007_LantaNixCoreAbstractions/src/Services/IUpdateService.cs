@@ -84,7 +84,7 @@ public interface IUpdateService
 
 /// <summary>
 /// Values are explicit because callers branch on the outcome; HandedOff means the installer has
-/// taken over from the app.
+/// taken over from the app. The update service and the UI name the same values their own way.
 /// </summary>
 public enum UpdateInstallOutcome
 {
@@ -93,7 +93,6 @@ public enum UpdateInstallOutcome
     Queued = 2,
     Failed = 3,
     HandedOff = 4,
-    // The same outcomes under the names the update service and the UI use.
     None = NothingToDo,
     Applying = Applied,
     Blocked = Queued,
