@@ -163,11 +163,14 @@ internal static class ManagedNginxRuntime
 
     /// <summary>
     /// Throws when the path or any existing folder above it is a link (reparse point), so that
-    /// settings are never read or written through a redirection.
+    /// settings are never read or written through a redirection. Top-level folders (such as a
+    /// linked /home) belong to the system layout and are not checked.
     /// </summary>
     internal static void Plain(string path)
     {
-        for (var current = Path.GetFullPath(path); !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current))
+        for (var current = Path.GetFullPath(path);
+             Path.GetDirectoryName(current) is { } parent && Path.GetDirectoryName(parent) is not null;
+             current = parent)
         {
             if (!File.Exists(current) && !Directory.Exists(current)) continue;
             if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
