@@ -313,8 +313,9 @@ public static class BroadcastDayPlan
             end,
             FrameMath.TimestampAtFrame(day.StartsAt, start, frameRate),
             end == DayFrames(day, frameRate) ? day.EndsAt : FrameMath.TimestampAtFrame(day.StartsAt, end, frameRate),
-            LateStartFrame: 0,
+            SourceOffsetFrames: 0,
             Transition: EventTransitionKind.Cut,
-            Overrun: EventOverrunPolicy.Continue,
-            MissingSource: MissingSourcePolicy.StopAndSlate);
+            OverrunPolicy: EventOverrunPolicy.Continue,
+            MissingPolicy: MissingSourcePolicy.StopAndSlate,
+            EndBehavior: ExecutionActionEndBehavior.Normal);
 }

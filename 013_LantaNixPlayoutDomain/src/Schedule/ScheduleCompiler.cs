@@ -176,20 +176,20 @@ public static class ScheduleCompiler
         var planHash = ComputePlanHash(context, version, timeline.BroadcastDay, formatHash, actions, decisions);
         var graphicsLayers = CompileGraphicsLayers(version, timeline, context, decisions);
         return new ExecutionPlan(
-            Id: "plan-" + planHash[..32],
-            ChannelId: context.ChannelId,
-            RundownVersionId: version.Id,
-            RundownContentHash: version.ContentHash!,
-            BroadcastDate: context.BroadcastDate,
-            BroadcastDay: timeline.BroadcastDay,
-            ChannelFormatFingerprint: formatHash,
-            MinimumProtocolVersion: context.MinimumProtocolVersion,
-            Actions: actions,
-            Decisions: decisions.OrderBy(item => item.AtFrame).ThenBy(item => item.Code, StringComparer.Ordinal).ToArray(),
-            RequiredOutputReservations: context.RequiredOutputReservations,
-            PlanHash: planHash,
-            GraphicsLayers: graphicsLayers,
-            ArmedBreaks: [.. armedActions
+            id: "plan-" + planHash[..32],
+            channelId: context.ChannelId,
+            rundownVersionId: version.Id,
+            rundownContentHash: version.ContentHash!,
+            broadcastDate: context.BroadcastDate,
+            broadcastDay: timeline.BroadcastDay,
+            channelFormatHash: formatHash,
+            minimumProtocolVersion: context.MinimumProtocolVersion,
+            actions: actions,
+            decisions: decisions.OrderBy(item => item.AtFrame).ThenBy(item => item.Code, StringComparer.Ordinal).ToArray(),
+            requiredOutputReservations: context.RequiredOutputReservations,
+            integrityHash: planHash,
+            graphicsLayers: graphicsLayers,
+            armedBreaks: [.. armedActions
                 .Where(pair => pair.Value.Count > 0)
                 .Select(pair => new ExecutionPlanArmedBreak(pair.Key, armedBlocks[pair.Key].Name,
                     armedBlocks[pair.Key].TriggerName, pair.Value))

@@ -6,7 +6,8 @@ public enum RequiredSourceRole
 {
     Event,
     ChannelFallback,
-    FillerPolicy
+    FillerPolicy,
+    Implicit = Event
 }
 
 public sealed record ScheduleValidationCapabilities(

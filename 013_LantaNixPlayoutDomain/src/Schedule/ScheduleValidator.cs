@@ -196,7 +196,7 @@ public static class ScheduleValidator
             // A Hard Time start always cuts the current item, so a configured overrun
             // policy would be silently ignored. Armed blocks are left out.
             if (next.TriggerType == EventTriggerType.HardTime
-                && current.OverrunPolicy != OverrunPolicy.Stop)
+                && current.OverrunPolicy != EventOverrunPolicy.Stop)
                 issues.Add(new ScheduleIssue(
                     "event.overrun_policy.ignored_before_hard_time",
                     ScheduleIssueSeverity.Warning, "event", current.Id, next.Id));

@@ -1,0 +1,3 @@
+namespace LantaNix.Playout.Domain.Installation;
+
+public enum PlayoutHostRole { Primary, Standby }
