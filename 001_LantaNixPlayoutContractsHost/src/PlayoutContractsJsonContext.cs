@@ -3,6 +3,11 @@ using System.Text.Json.Serialization;
 
 namespace LantaNix.Playout.Contracts.Host;
 
+/// <summary>
+/// Source-generated JSON metadata for every contract that crosses the host pipe. Enums travel by
+/// name, and a number is still read, as the request kinds' comment allows.
+/// </summary>
+[JsonSourceGenerationOptions(UseStringEnumConverter = true)]
 [JsonSerializable(typeof(ApplyPlayoutScheduleTemplateRequest))]
 [JsonSerializable(typeof(ApplyPlayoutScheduleTemplateResponse))]
 [JsonSerializable(typeof(BindPlayoutChannelPairRequest))]
