@@ -11,7 +11,13 @@ public sealed class PublicIpService : IPublicIpService, IDisposable
 {
     private static readonly TimeSpan CacheTtl = TimeSpan.FromMinutes(10);
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(5);
-    private static readonly string[] Providers = ["https://api.ipify.org", "https://icanhazip.com", "https://ifconfig.me/ip"];
+    private static readonly string[] DefaultProviders = ["https://api.ipify.org", "https://icanhazip.com", "https://ifconfig.me/ip"];
+
+    /// <summary>Replaces the providers with one address, so runs and tests can point it at this machine.</summary>
+    public const string ProviderUrlVariable = "LANTANIX_PUBLIC_IP_URL";
+
+    private static string[] Providers =>
+        Environment.GetEnvironmentVariable(ProviderUrlVariable) is { Length: > 0 } url ? [url] : DefaultProviders;
 
     private readonly HttpClient _httpClient;
     private readonly ILoggerService? _logger;
