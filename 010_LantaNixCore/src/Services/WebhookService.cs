@@ -28,6 +28,12 @@ public sealed class WebhookService : IWebhookService, IDisposable
         _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
     }
 
+    /// <summary>Replaces the Telegram Bot API address, so runs and tests can point it at this machine.</summary>
+    public const string TelegramApiUrlVariable = "LANTANIX_TELEGRAM_API_URL";
+
+    private static string TelegramApiUrl =>
+        Environment.GetEnvironmentVariable(TelegramApiUrlVariable) is { Length: > 0 } url ? url.TrimEnd('/') : "https://api.telegram.org";
+
     public async Task SendNotificationAsync(
         string eventType,
         object? data,
@@ -134,7 +140,7 @@ public sealed class WebhookService : IWebhookService, IDisposable
         var token = settings.Notifications.TelegramBotToken;
         var chatId = settings.Notifications.TelegramChatId;
 
-        var url = $"https://api.telegram.org/bot{token}/sendMessage";
+        var url = $"{TelegramApiUrl}/bot{token}/sendMessage";
 
         var parameters = new Dictionary<string, string>
         {
@@ -198,7 +204,7 @@ public sealed class WebhookService : IWebhookService, IDisposable
             return false;
         try
         {
-            var url = $"https://api.telegram.org/bot{n.TelegramBotToken}/sendMessage";
+            var url = $"{TelegramApiUrl}/bot{n.TelegramBotToken}/sendMessage";
             var text = "✅ *" + serverName + "*\nLantaNix Transcoder — test message";
             var parameters = new Dictionary<string, string>
             {
