@@ -359,15 +359,18 @@ public sealed class JsonConfigurationStore : IConfigurationStore
     catch { }
   }
 
-  // "backup_2026-01-24_15-43-38" -> DateTime | "backup_20260124_154338" -> DateTime.
+  // "backup_2026-01-24_15-43-38[-fff][_<32 hex>]" -> DateTime | "backup_20260124_154338" -> DateTime.
   private static DateTime? ParseSnapshotTimestamp(string folderName)
   {
     if (!folderName.StartsWith("backup_", StringComparison.OrdinalIgnoreCase))
       return null;
     var raw = folderName.Substring("backup_".Length);
+    // BackupService's snapshots carry milliseconds and a 32-hex instance token after the time.
+    if (raw.Length > 33 && raw[^33] == '_' && Guid.TryParseExact(raw[^32..], "N", out _))
+      raw = raw[..^33];
     // The dashed and compact forms parse to the same DateTime, so folders of both styles sort
     // together. AssumeLocal only affects the ordering.
-    if (DateTime.TryParseExact(raw, "yyyy-MM-dd_HH-mm-ss",
+    if (DateTime.TryParseExact(raw, new[] { "yyyy-MM-dd_HH-mm-ss", "yyyy-MM-dd_HH-mm-ss-fff" },
           System.Globalization.CultureInfo.InvariantCulture,
           System.Globalization.DateTimeStyles.AssumeLocal, out var dashed))
       return dashed;
