@@ -78,7 +78,7 @@ public interface IMediaLibraryRepository
 		CancellationToken cancellationToken = default);
 
 	/// <summary>Gets one library entry, including all known revision locations.</summary>
-	Task<MediaLibraryEntry> GetMediaAsync(string assetId, CancellationToken cancellationToken = default);
+	Task<MediaLibraryEntry?> GetMediaAsync(string assetId, CancellationToken cancellationToken = default);
 
 	/// <summary>Creates one asset with its initial revision and location.</summary>
 	Task SaveMediaAssetAsync(
@@ -167,7 +167,7 @@ public interface IMediaLibraryRepository
 		CancellationToken cancellationToken = default);
 
 	/// <summary>Atomically claims the oldest queued QC job with bounded lease concurrency.</summary>
-	Task<MediaQcJob> ClaimNextMediaQcJobAsync(CancellationToken cancellationToken = default);
+	Task<MediaQcJob?> ClaimNextMediaQcJobAsync(CancellationToken cancellationToken = default);
 
 	/// <summary>Requeues running QC jobs abandoned by a prior service-host instance.</summary>
 	Task<int> RecoverInterruptedMediaQcJobsAsync(CancellationToken cancellationToken = default);
@@ -194,7 +194,7 @@ public interface IMediaLibraryRepository
 	///     Atomically claims the oldest queued ingest job when the configured bounded
 	///     worker concurrency permits another lease.
 	/// </summary>
-	Task<MediaIngestJob> ClaimNextIngestAsync(CancellationToken cancellationToken = default);
+	Task<MediaIngestJob?> ClaimNextIngestAsync(CancellationToken cancellationToken = default);
 
 	/// <summary>Requeues preparing jobs that were leased by a previous process instance.</summary>
 	Task<int> RecoverInterruptedIngestJobsAsync(CancellationToken cancellationToken = default);
