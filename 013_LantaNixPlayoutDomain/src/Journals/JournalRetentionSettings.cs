@@ -1,20 +1,5 @@
 namespace LantaNix.Playout.Domain.Journals;
 
-<<<<<<< HEAD
-/// <summary>How many days each journal keeps its rows before a sweep may delete them.</summary>
-public sealed record JournalRetentionSettings(
-    int AsRunDays,
-    int ResolvedAlertDays,
-    int AuditDays,
-    int OutageDays,
-    int AvailabilityObservationDays)
-{
-    public static JournalRetentionSettings Default { get; } = new(90, 30, 365, 90, 30);
-}
-
-/// <summary>What one sweep deleted, journal by journal.</summary>
-public sealed record JournalSweepReport(DateTimeOffset SweptAt, IReadOnlyDictionary<string, int> DeletedRows);
-=======
 /// <summary>
 /// Installation-wide age limits, in days, after which rows of each journal may be swept. A row is
 /// removed only when it is older than its limit and is not among the newest
@@ -61,4 +46,3 @@ public sealed record JournalRetentionSettings
             ? throw new ArgumentOutOfRangeException(name, $"Retention must be {MinimumDays} to {MaximumDays} days.")
             : days;
 }
->>>>>>> main
