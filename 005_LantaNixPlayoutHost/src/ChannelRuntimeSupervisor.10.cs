@@ -1,17 +1,11 @@
 using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Text.Json;
-using LantaNix.Playout.Application;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Schedule;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.Templates;
-using LantaNix.Playout.Infrastructure.Database;
-using LantaNix.Playout.Infrastructure.Database.Importing;
 using LantaNix.Playout.Infrastructure.Engine;
-using LantaNix.Playout.Infrastructure.Output;
-using LantaNix.Playout.Infrastructure.Repositories;
 using Serilog;
 
 namespace LantaNix.Playout.Host;

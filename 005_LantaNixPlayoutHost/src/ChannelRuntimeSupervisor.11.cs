@@ -1,10 +1,7 @@
 using System.Security.Cryptography;
-using LantaNix.Playout.Application.Serialization;
-using LantaNix.Playout.Application.Channels;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Infrastructure.Broadcast;
 using LantaNix.Playout.Infrastructure.Engine;
 using LantaNix.Playout.Infrastructure.Inputs;
 using LantaNix.Playout.Infrastructure.Outputs;

@@ -1,7 +1,4 @@
 using System.Collections.Concurrent;
-using LantaNix.Playout.Application.Channels;
-using LantaNix.Playout.Application.Commands;
-using LantaNix.Playout.Application.Preflight;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Infrastructure.Engine;

@@ -5,22 +5,16 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using LantaNix.Core.Abstractions;
 using LantaNix.Playout.Abstractions.Persistence;
-using LantaNix.Playout.Abstractions.Playlists;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Application.ExecutionPlan;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Channels;
-using LantaNix.Playout.Domain.DataSources;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Playlists;
-using LantaNix.Playout.Domain.Rundown;
 using LantaNix.Playout.Domain.Schedule;
 using LantaNix.Playout.Infrastructure.Engine;
 using LantaNix.Playout.Infrastructure.Inputs;
 using LantaNix.Playout.Infrastructure.Outputs;
 using LantaNix.Playout.Infrastructure.Persistence;
-using LantaNix.Playout.Infrastructure.Sources;
 
 namespace LantaNix.Playout.Host;
 

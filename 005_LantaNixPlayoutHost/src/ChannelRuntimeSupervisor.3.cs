@@ -1,12 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using LantaNix.Playout.Application.Engine;
-using LantaNix.Playout.Domain.Configuration;
 using LantaNix.Playout.Domain.Channels;
-using LantaNix.Playout.Domain.Engine;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Infrastructure.Assets;
-using LantaNix.Playout.Infrastructure.Delivery;
 using LantaNix.Playout.Infrastructure.Engine;
 using LantaNix.Playout.Infrastructure.Persistence;
 using Serilog;

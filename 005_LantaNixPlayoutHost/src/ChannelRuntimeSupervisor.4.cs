@@ -2,18 +2,13 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using LantaNix.Playout.Application.Outputs;
-using LantaNix.Playout.Domain.Assets;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Operations;
 using LantaNix.Playout.Domain.Outputs;
 using LantaNix.Playout.Domain.Schedule;
 using LantaNix.Playout.Infrastructure.Engine;
-using LantaNix.Playout.Infrastructure.Gpu;
-using LantaNix.Playout.Infrastructure.Ingest;
 using LantaNix.Playout.Infrastructure.Outputs;
 using LantaNix.Playout.Infrastructure.Persistence;
-using LantaNix.Playout.Contracts;
 using Serilog;
 
 namespace LantaNix.Playout.Host;

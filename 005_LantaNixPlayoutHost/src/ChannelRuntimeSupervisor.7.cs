@@ -4,7 +4,6 @@ using LantaNix.Playout.Domain.Schedule;
 using LantaNix.Playout.Infrastructure.Engine;
 using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Infrastructure.Persistence;
-using LantaNix.Playout.Infrastructure.Rewind;
 using Serilog;
 using System.Collections.Concurrent;
 

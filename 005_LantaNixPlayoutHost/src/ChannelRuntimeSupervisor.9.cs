@@ -1,17 +1,9 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using LantaNix.Playout.Application.Broadcasting;
-using LantaNix.Playout.Application.Scheduling;
-using LantaNix.Playout.Contracts.Common;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Channels;
-using LantaNix.Playout.Domain.Programming;
-using LantaNix.Playout.Domain.Secrets;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Domain.Timing;
-using LantaNix.Playout.Infrastructure.Broadcast;
-using LantaNix.Playout.Infrastructure.Broadcast.Resources;
 using LantaNix.Playout.Infrastructure.Engine;
 using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Infrastructure.Persistence;

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Domain.OwnershipTransfer;
 using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host;

@@ -4,10 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using LantaNix.Core.Timing;
-using LantaNix.Playout.Application.Commands;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Domain.ValueObjects;
 using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host;

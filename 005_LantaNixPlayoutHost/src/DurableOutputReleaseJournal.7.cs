@@ -3,9 +3,6 @@ using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LantaNix.Playout.Application;
-using LantaNix.Playout.Abstractions;
-using LantaNix.Playout.Domain;
 using LantaNix.Playout.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 

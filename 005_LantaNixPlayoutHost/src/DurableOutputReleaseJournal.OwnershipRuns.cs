@@ -1,4 +1,3 @@
-using LantaNix.Playout.Application.Operations;
 using LantaNix.Playout.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 using System.Data;

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text;
-using LantaNix.Playout.Application;
 using LantaNix.Playout.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 

@@ -77,7 +77,7 @@ internal sealed partial class PlayoutIpcServer
 
             // The audit entry and the saved record both use the trimmed name, so a name with
             // surrounding spaces is audited and stored the same way.
-            var saved = await aaf.SaveScheduleTemplateAsync(
+            var saved = await _database.SaveScheduleTemplateAsync(
                 record,
                 cancellationToken,
                 Audit(actor, "schedule.template.save", payload.Name.Trim(), request.RequestId));
@@ -117,7 +117,7 @@ internal sealed partial class PlayoutIpcServer
                     "Reload the target day before replacing it.");
 
             var date = ScheduleContractMapper.ParseDate(payload.BroadcastDate);
-            var template = await aaf.GetScheduleTemplateAsync(payload.TemplateId, cancellationToken);
+            var template = await _database.GetScheduleTemplateAsync(payload.TemplateId, cancellationToken);
             if (template is null)
                 return Failure(request.RequestId, "schedule.template.not_found", "That template no longer exists.");
 
@@ -204,7 +204,7 @@ internal sealed partial class PlayoutIpcServer
                 ?? throw new JsonException("Delete schedule template payload is required.");
             // The expected revision is handed to persistence, so a template changed since the
             // client loaded it is not deleted; that case reaches the schedule failure mapping.
-            await aaf.DeleteScheduleTemplateAsync(
+            await _database.DeleteScheduleTemplateAsync(
                 payload.Id,
                 payload.ExpectedRevision,
                 cancellationToken,
@@ -228,7 +228,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // The week view only needs the database and checks readiness directly rather than the full
         // configuration gate the other handlers use.
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
             return Failure(request.RequestId, "workspace.database.not_ready", "Schedule data is still loading.");
         try
         {
@@ -293,7 +293,7 @@ internal sealed partial class PlayoutIpcServer
                 request.Payload,
                 PlayoutContractsJsonContext.Default.CreatePlayoutChannelGroupRequest)
                 ?? throw new JsonException("Create group payload is required.");
-            var existingGroups = await aaf.ListGroupsAsync(cancellationToken);
+            var existingGroups = await _database.ListGroupsAsync(cancellationToken);
             // The first group gets sort order 0; each later group goes 10 past the current
             // highest, capped at 1,000,000. Example: highest 40 gives 50; highest 999,995 gives
             // 1,000,000, so groups at the cap share that value.
@@ -307,7 +307,7 @@ internal sealed partial class PlayoutIpcServer
                 payload.ColorHex,
                 sortOrder,
                 0);
-            await aaf.CreateGroupAsync(
+            await _database.CreateGroupAsync(
                 group,
                 cancellationToken,
                 Audit(actor, "group.create", group.Id, request.RequestId));
@@ -359,7 +359,7 @@ internal sealed partial class PlayoutIpcServer
             // A null group id means the channel has no group; only a non-null id is checked, and a
             // stale id is refused before any write.
             if (payload.GroupId is not null
-                && await aaf.GetGroupAsync(payload.GroupId, cancellationToken) is null)
+                && await _database.GetGroupAsync(payload.GroupId, cancellationToken) is null)
             {
                 return Failure(
                     request.RequestId,
@@ -421,7 +421,7 @@ internal sealed partial class PlayoutIpcServer
             // The licence limit is enforced inside the persistence call, so the count check and
             // insert happen together; going over raises PlayoutChannelLimitException, handled
             // below. The null-forgiving value relies on the configuration gate having passed.
-            await aaf.CreateAsync(
+            await _database.CreateAsync(
                 channel,
                 MaximumChannels!.Value,
                 cancellationToken,
@@ -464,7 +464,7 @@ internal sealed partial class PlayoutIpcServer
                 request.Payload,
                 PlayoutContractsJsonContext.Default.MovePlayoutChannelRequest)
                 ?? throw new JsonException("Move channel payload is required.");
-            var channel = await aaf.GetAsync(payload.ChannelId, cancellationToken);
+            var channel = await _database.GetAsync(payload.ChannelId, cancellationToken);
             if (channel is null)
             {
                 return Failure(
@@ -473,7 +473,7 @@ internal sealed partial class PlayoutIpcServer
                     "The channel no longer exists.");
             }
             if (payload.GroupId is not null
-                && await aaf.GetGroupAsync(payload.GroupId, cancellationToken) is null)
+                && await _database.GetGroupAsync(payload.GroupId, cancellationToken) is null)
             {
                 return Failure(
                     request.RequestId,
@@ -489,7 +489,7 @@ internal sealed partial class PlayoutIpcServer
             // The domain object checks the expected revision first and persistence checks it again
             // on save; both conflicts map to the same client reply.
             channel.MoveToGroup(payload.GroupId, sortOrder, payload.ExpectedRevision);
-            await aaf.SaveAsync(
+            await _database.SaveAsync(
                 channel,
                 payload.ExpectedRevision,
                 cancellationToken,

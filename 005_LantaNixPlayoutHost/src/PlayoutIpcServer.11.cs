@@ -4,18 +4,11 @@ using System.IO.Pipes;
 using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text.Json;
-using LantaNix.Playout.Abstractions.Channels;
-using LantaNix.Playout.Abstractions.Materials;
 using LantaNix.Playout.Abstractions.Persistence;
-using LantaNix.Playout.Application.Channels;
-using LantaNix.Playout.Application.Schedule;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Domain.Materials;
-using LantaNix.Playout.Infrastructure.Time;
 using LantaNix.Playout.Infrastructure.Persistence;
-using LantaNix.Playout.Infrastructure.Materials;
 using Microsoft.Data.Sqlite;
 using Serilog;
 
@@ -41,7 +34,7 @@ internal sealed partial class PlayoutIpcServer
                     request.Payload,
                     PlayoutContractsJsonContext.Default.DeletePlayoutScheduleDayRequest)
                 ?? throw new JsonException("Delete schedule day payload is required.");
-            PlayoutChannel? channel = await aaf.GetAsync(
+            PlayoutChannel? channel = await _database.GetAsync(
                 payload.ChannelId, cancellationToken);
             if (channel is null)
             {
@@ -53,7 +46,7 @@ internal sealed partial class PlayoutIpcServer
             // only that day. An empty string counts as no date.
             DateOnly[] dates = payload.BroadcastDate is { Length: > 0 } broadcastDate
                 ? [ScheduleContractMapper.ParseDate(broadcastDate)]
-                : [.. await aaf.ListRundownDatesAsync(channel.Id, cancellationToken)];
+                : [.. await _database.ListRundownDatesAsync(channel.Id, cancellationToken)];
             if (dates.Length == 0)
             {
                 return Failure(request.RequestId, "schedule.day.not_found",
@@ -81,7 +74,7 @@ internal sealed partial class PlayoutIpcServer
             {
                 // The published version id is read before deletion so the audit row can record it.
                 // It is null when there is no rundown, and the dictionary then holds a null value.
-                Rundown? before = await aaf.GetRundownAsync(
+                Rundown? before = await _database.GetRundownAsync(
                     channel.Id, date, cancellationToken);
                 OperatorAuditWrite audit = new OperatorAuditWrite(
                     actor, "schedule.day.deleted", channel.Id, request.RequestId,
@@ -92,7 +85,7 @@ internal sealed partial class PlayoutIpcServer
                             System.Globalization.CultureInfo.InvariantCulture),
                         ["publishedVersionId"] = before?.PublishedVersionId!,
                     }));
-                RundownDeletion? deleted = await aaf.DeleteRundownAsync(
+                RundownDeletion? deleted = await _database.DeleteRundownAsync(
                     channel.Id, date, cancellationToken, audit);
                 // A day that vanished between listing and deleting is skipped rather than failing
                 // the request.
@@ -266,7 +259,7 @@ internal sealed partial class PlayoutIpcServer
             {
                 // Refusals are logged but never journalled; only an accepted stop writes an audit
                 // row.
-                aah.Warning(
+                _logger.Warning(
                     "Refused a request from {Actor} to stop the host: {Code}",
                     actor, verdict.RefusalCode);
                 return verdict;
@@ -276,13 +269,13 @@ internal sealed partial class PlayoutIpcServer
             // still carried out: refusing it would leave the host running
             // on the strength of bookkeeping, which is the one thing it
             // must never do.
-            if (aae.Get().DatabaseReady)
+            if (_snapshots.Get().DatabaseReady)
             {
                 // Only SQLite and IO failures are swallowed here. Anything else escapes before
                 // Commit and the stop is not carried out.
                 try
                 {
-                    await aaf.AppendAuditAsync(
+                    await _database.AppendAuditAsync(
                         new OperatorAuditWrite(
                             actor,
                             "host.shutdown",
@@ -299,12 +292,12 @@ internal sealed partial class PlayoutIpcServer
                 catch (Exception exception) when (
                     exception is SqliteException or IOException)
                 {
-                    aah.Error(exception,
+                    _logger.Error(exception,
                         "The host shutdown could not be journalled; stopping regardless");
                 }
             }
 
-            aah.Information(
+            _logger.Information(
                 "{Actor} asked the host to stop (force={Force}); channels on air: {OnAir}",
                 actor, force, onAir.Count);
             // Commit comes last, after the journal attempt. A refusal, or any exception the audit
@@ -358,7 +351,7 @@ internal sealed partial class PlayoutIpcServer
             }
             catch (Exception exception)
             {
-                aah.Error(exception,
+                _logger.Error(exception,
                     "The host could not act on the stop request from its named event");
             }
         });
@@ -415,7 +408,7 @@ internal sealed partial class PlayoutIpcServer
             }
             catch (Exception exception)
             {
-                aah.Error(exception,
+                _logger.Error(exception,
                     "The host could not begin the shutdown {Actor} asked for", actor);
             }
         });
@@ -433,7 +426,7 @@ internal sealed partial class PlayoutIpcServer
                     request.Payload,
                     PlayoutContractsJsonContext.Default.DeletePlayoutChannelRequest)
                 ?? throw new JsonException("Delete channel payload is required.");
-            PlayoutChannel? channel = await aaf.GetAsync(payload.ChannelId, cancellationToken);
+            PlayoutChannel? channel = await _database.GetAsync(payload.ChannelId, cancellationToken);
             if (channel is null)
             {
                 return Failure(
@@ -444,7 +437,7 @@ internal sealed partial class PlayoutIpcServer
             // The domain refuses states that must not be deleted before the store is touched. The
             // store then repeats the revision check when it writes.
             channel.EnsureCanDelete(payload.ExpectedRevision);
-            await aaf.DeleteAsync(
+            await _database.DeleteAsync(
                 channel.Id,
                 payload.ExpectedRevision,
                 cancellationToken,
@@ -499,13 +492,13 @@ internal sealed partial class PlayoutIpcServer
                     request.Payload,
                     PlayoutContractsJsonContext.Default.UpdatePlayoutChannelGroupRequest)
                 ?? throw new JsonException("Update group payload is required.");
-            ChannelGroup? group = await aaf.GetGroupAsync(payload.GroupId, cancellationToken);
+            ChannelGroup? group = await _database.GetGroupAsync(payload.GroupId, cancellationToken);
             if (group is null)
             {
                 return Failure(request.RequestId, "group.not_found", "The group no longer exists.");
             }
             group.Update(payload.Name, payload.ColorHex, payload.SortOrder, payload.ExpectedRevision);
-            await aaf.SaveGroupAsync(
+            await _database.SaveGroupAsync(
                 group,
                 payload.ExpectedRevision,
                 cancellationToken,
@@ -551,11 +544,11 @@ internal sealed partial class PlayoutIpcServer
                 ?? throw new JsonException("Delete group payload is required.");
             // The existence check gives a clear not-found answer. The delete itself still enforces
             // ExpectedRevision and non-emptiness.
-            if (await aaf.GetGroupAsync(payload.GroupId, cancellationToken) is null)
+            if (await _database.GetGroupAsync(payload.GroupId, cancellationToken) is null)
             {
                 return Failure(request.RequestId, "group.not_found", "The group no longer exists.");
             }
-            await aaf.DeleteGroupAsync(
+            await _database.DeleteGroupAsync(
                 payload.GroupId,
                 payload.ExpectedRevision,
                 cancellationToken,
@@ -602,7 +595,7 @@ internal sealed partial class PlayoutIpcServer
                     request.Payload,
                     PlayoutContractsJsonContext.Default.ReorderPlayoutChannelRequest)
                 ?? throw new JsonException("Reorder channel payload is required.");
-            PlayoutChannel? channel = await aaf.GetAsync(payload.ChannelId, cancellationToken);
+            PlayoutChannel? channel = await _database.GetAsync(payload.ChannelId, cancellationToken);
             if (channel is null)
             {
                 return Failure(
@@ -622,7 +615,7 @@ internal sealed partial class PlayoutIpcServer
 
             // The sort order must match the documented ordering. Equal sort orders fall back to a
             // case-insensitive name, then to the ordinal id, so the order is total and repeatable.
-            PlayoutChannel[] ordered = (await aaf.ListAsync(cancellationToken))
+            PlayoutChannel[] ordered = (await _database.ListAsync(cancellationToken))
                 .Where(item => string.Equals(item.GroupId, channel.GroupId, StringComparison.Ordinal))
                 .OrderBy(item => item.SortOrder)
                 .ThenBy(item => item.Configuration.Name, StringComparer.OrdinalIgnoreCase)
@@ -640,7 +633,7 @@ internal sealed partial class PlayoutIpcServer
             if (index < 0 || target < 0 || target >= ordered.Length)
             {
                 // A no-op is still journalled, as NoChange, so operators see every request.
-                await aaf.AppendAuditAsync(
+                await _database.AppendAuditAsync(
                     Audit(actor, "channel.reorder", channel.Id, request.RequestId,
                         "NoChange", null),
                     cancellationToken);
@@ -664,7 +657,7 @@ internal sealed partial class PlayoutIpcServer
             neighbour.ChangeSortOrder(previousOrder, neighbourRevision);
             // Both channels are saved in one call with their own expected revisions, so the pair
             // changes together or not at all.
-            await aaf.SaveChannelOrderPairAsync(
+            await _database.SaveChannelOrderPairAsync(
                 channel,
                 payload.ExpectedRevision,
                 neighbour,

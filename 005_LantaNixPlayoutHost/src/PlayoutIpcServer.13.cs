@@ -8,7 +8,6 @@ using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.Runtime;
 using LantaNix.Playout.Infrastructure.Engine;
 using LantaNix.Playout.Infrastructure.Outputs;
 using LantaNix.Playout.Infrastructure.Persistence;
@@ -220,7 +219,7 @@ internal sealed partial class PlayoutIpcServer
             49,
             1,
             message,
-            aae.Get(),
+            _snapshots.Get(),
             true);
 
         return Success(
@@ -258,7 +257,7 @@ internal sealed partial class PlayoutIpcServer
         CancellationToken cancellationToken)
     {
         if (request.Kind is not (IpcRequestKind.SetLiveInputAuthentication or
-            IpcRequestKind.ClearLiveInputAuthentication) || !aae.Get().DatabaseReady)
+            IpcRequestKind.ClearLiveInputAuthentication) || !_snapshots.Get().DatabaseReady)
             return null;
 
         try
@@ -281,7 +280,7 @@ internal sealed partial class PlayoutIpcServer
         if (id is not { Length: > 0 and <= 128 } || id.Any(char.IsControl))
             return null;
 
-        return (await aaf.GetLiveInputAsync(id, cancellationToken))?.ChannelId;
+        return (await _database.GetLiveInputAsync(id, cancellationToken))?.ChannelId;
     }
 
     private async Task<IpcResponseEnvelope> HandleSetLiveInputAuthenticationAsync(
@@ -309,7 +308,7 @@ internal sealed partial class PlayoutIpcServer
                 command.Username,
                 command.ParameterName,
                 command.CookiePath);
-            var updated = await aaf.SetLiveInputAuthenticationAsync(
+            var updated = await _database.SetLiveInputAuthenticationAsync(
                 command.Id,
                 command.ExpectedRevision,
                 credentials,
@@ -343,7 +342,7 @@ internal sealed partial class PlayoutIpcServer
                 request.Payload,
                 PlayoutContractsJsonContext.Default.ClearPlayoutLiveInputAuthenticationRequest)
                 ?? throw new ArgumentException("Authentication fields are required.");
-            var updated = await aaf.ClearLiveInputAuthenticationAsync(
+            var updated = await _database.ClearLiveInputAuthenticationAsync(
                 command.Id,
                 command.ExpectedRevision,
                 AuthenticationAudit(
@@ -440,7 +439,7 @@ internal sealed partial class PlayoutIpcServer
     {
         if (request.Kind is not (IpcRequestKind.CreateLiveInputForm or IpcRequestKind.UpdateLiveInputForm))
             return null;
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
             return null;
         JsonElement target;
         try
@@ -458,7 +457,7 @@ internal sealed partial class PlayoutIpcServer
         var identity = LiveInputFormPayload.Identity(target, "id");
         return identity is null
             ? null
-            : (await aaf.GetLiveInputAsync(identity, token))?.ChannelId;
+            : (await _database.GetLiveInputAsync(identity, token))?.ChannelId;
     }
 
     private async Task<IpcResponseEnvelope> HandleCreateLiveInputFormAsync(
@@ -480,7 +479,7 @@ internal sealed partial class PlayoutIpcServer
 
             if (IsFreeEdition &&
                 FreeEditionPolicy.RefusesAnotherLiveInput(
-                    (await aaf.ListLiveInputsAsync(payload.Configuration.ChannelId, token)).Count))
+                    (await _database.ListLiveInputsAsync(payload.Configuration.ChannelId, token)).Count))
             {
                 return Failure(
                     request.RequestId,

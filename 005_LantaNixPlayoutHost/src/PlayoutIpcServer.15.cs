@@ -8,10 +8,8 @@ using System.Security.Principal;
 using System.Text.Json;
 using LantaNix.Core.Abstractions;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Application.DependencyInjection;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Installation;
-using LantaNix.Playout.Infrastructure.DependencyInjection;
 using LantaNix.Playout.Infrastructure.Persistence;
 using Serilog;
 
@@ -116,7 +114,7 @@ internal sealed partial class PlayoutIpcServer
             }
             catch (Exception exception) when (!token.IsCancellationRequested)
             {
-                aah.Warning("Restart transfer source repair deferred for {OperationId} ({FailureType}: {Message})", accepted.Request.OperationId, exception.GetType().Name, exception.Message);
+                _logger.Warning("Restart transfer source repair deferred for {OperationId} ({FailureType}: {Message})", accepted.Request.OperationId, exception.GetType().Name, exception.Message);
                 RequireChannelRuntime().ScheduleTransferDurableWorker(accepted.Request.ChannelId);
             }
             return;
@@ -143,8 +141,8 @@ internal sealed partial class PlayoutIpcServer
                 // A thrown attempt is classified and journaled, then control returns. A failure to
                 // record that is only logged, so the original error is not hidden.
                 try { accepted = await RequireChannelRuntime().MarkOwnershipTransferAttemptFailedAsync(accepted.Request, owner, TransferFailureCode(exception), token); }
-                catch (Exception recordException) when (!token.IsCancellationRequested) { aah.Error(recordException, "Transfer attempt classification could not be recorded for {OperationId}.", accepted.Request.OperationId); }
-                aah.Warning("Transfer attempt remains bounded for {OperationId} ({FailureType}: {Message})", accepted.Request.OperationId, exception.GetType().Name, exception.Message);
+                catch (Exception recordException) when (!token.IsCancellationRequested) { _logger.Error(recordException, "Transfer attempt classification could not be recorded for {OperationId}.", accepted.Request.OperationId); }
+                _logger.Warning("Transfer attempt remains bounded for {OperationId} ({FailureType}: {Message})", accepted.Request.OperationId, exception.GetType().Name, exception.Message);
                 return;
             }
             finally { RequestEntitlement.Value = null; }
@@ -157,15 +155,15 @@ internal sealed partial class PlayoutIpcServer
             // A grant is usable when it is Active, or in Grace with AllowStartInGrace set. Other
             // states keep pending transfers waiting.
             var grant = _liveTransferGrants.Values.FirstOrDefault(g => g.State.Equals("Active", StringComparison.OrdinalIgnoreCase) || (g.State.Equals("Grace", StringComparison.OrdinalIgnoreCase) && g.AllowStartInGrace));
-            if (aae.Get().DatabaseReady && Volatile.Read(ref _runtimeSupervisor) is not null && grant is not null)
+            if (_snapshots.Get().DatabaseReady && Volatile.Read(ref _runtimeSupervisor) is not null && grant is not null)
             {
                 // AsyncLocal values set here flow into the parallel workers below. The earlier
                 // entitlement and the background flag are restored afterwards.
                 var old = RequestEntitlement.Value; RequestEntitlement.Value = grant; TransferBackgroundAttempt.Value = true;
                 // At most 4 commands advance at once, each capped at 75 seconds. One failing
                 // command is logged and does not stop the others in the pass.
-                try { await Parallel.ForEachAsync((Volatile.Read(ref _ownershipJournal) ?? throw BindingError("host.ownership.unavailable")).ReadTransferCommands().Where(c => c.State == TransferCommandState.Pending), new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = token }, async (accepted, passToken) => { using var attempt = CancellationTokenSource.CreateLinkedTokenSource(passToken); attempt.CancelAfter(TimeSpan.FromSeconds(75)); try { await ContinueOwnershipTransferAsync(accepted, "accepted-transfer-worker", attempt.Token); } catch (Exception exception) when (!token.IsCancellationRequested) { aah.Warning("Transfer continuation deferred ({FailureType})", exception.GetType().Name); } }); }
-                catch (Exception exception) when (!token.IsCancellationRequested) { aah.Warning("Transfer journal continuation unavailable ({FailureType})", exception.GetType().Name); }
+                try { await Parallel.ForEachAsync((Volatile.Read(ref _ownershipJournal) ?? throw BindingError("host.ownership.unavailable")).ReadTransferCommands().Where(c => c.State == TransferCommandState.Pending), new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = token }, async (accepted, passToken) => { using var attempt = CancellationTokenSource.CreateLinkedTokenSource(passToken); attempt.CancelAfter(TimeSpan.FromSeconds(75)); try { await ContinueOwnershipTransferAsync(accepted, "accepted-transfer-worker", attempt.Token); } catch (Exception exception) when (!token.IsCancellationRequested) { _logger.Warning("Transfer continuation deferred ({FailureType})", exception.GetType().Name); } }); }
+                catch (Exception exception) when (!token.IsCancellationRequested) { _logger.Warning("Transfer journal continuation unavailable ({FailureType})", exception.GetType().Name); }
                 finally { RequestEntitlement.Value = old; TransferBackgroundAttempt.Value = false; }
             }
             // The journal is polled every 2 seconds. Cancelling the token ends the loop without an
@@ -204,12 +202,12 @@ internal sealed partial class PlayoutIpcServer
         // A wall that requires a token can only be enabled once a token is already stored.
         if (settings.Enabled && settings.RequiresToken)
         {
-            var present = await aaf.DescribeAsync("monitor:default:token", cancellationToken) is not null;
+            var present = await _database.DescribeAsync("monitor:default:token", cancellationToken) is not null;
             if (!present)
                 return Failure(request.RequestId, "monitor.token.required", "A wall reachable from the network needs a token. Set one, then enable it.");
         }
 
-        await aaf.SaveWebMonitorAsync(settings, Audit(actor, "monitor.update", "default", request.RequestId, "Succeeded", null), cancellationToken);
+        await _database.SaveWebMonitorAsync(settings, Audit(actor, "monitor.update", "default", request.RequestId, "Succeeded", null), cancellationToken);
         var requestId = request.RequestId;
         var snapshot = await BuildWebMonitorSnapshotAsync(cancellationToken);
         return Success(requestId, "monitor.saved", JsonSerializer.SerializeToElement(new SavePlayoutWebMonitorResponse(snapshot), PlayoutContractsJsonContext.Default.SavePlayoutWebMonitorResponse));
@@ -227,12 +225,12 @@ internal sealed partial class PlayoutIpcServer
         // while any 16-character value passes.
         if (token.Length < 16) return Failure(request.RequestId, "monitor.token.too_short", $"The token must be at least {16} characters.");
 
-        var result = await aaf.SetAsync("monitor:default:token", token, cancellationToken);
+        var result = await _database.SetAsync("monitor:default:token", token, cancellationToken);
         // Only ProtectionUnavailable is reported as a failure here. Other results go on to the
         // audit entry.
         if (result == PlayoutSecretFailure.ProtectionUnavailable)
             return Failure(request.RequestId, "secret.protection_unavailable", "This machine cannot store secrets, so it cannot hold a token.");
-        await aaf.AppendAuditAsync(Audit(actor, "monitor.token.set", "default", request.RequestId, "Succeeded", null), cancellationToken);
+        await _database.AppendAuditAsync(Audit(actor, "monitor.token.set", "default", request.RequestId, "Succeeded", null), cancellationToken);
         return Success(request.RequestId, "monitor.token.saved", EmptyPayload());
     }
 
@@ -241,13 +239,13 @@ internal sealed partial class PlayoutIpcServer
         var rejected = RejectConfigurationIfUnavailable(request.RequestId);
         if (rejected is not null) return rejected;
 
-        var current = await aaf.GetWebMonitorAsync(cancellationToken);
+        var current = await _database.GetWebMonitorAsync(cancellationToken);
         // This mirrors the save check: the token stays while an enabled wall still depends on it.
         if (current.Enabled && current.RequiresToken)
             return Failure(request.RequestId, "monitor.token.in_use", "Turn the wall off, or move it back to this machine, before removing its token.");
 
-        await aaf.DeleteAsync("monitor:default:token", cancellationToken);
-        await aaf.AppendAuditAsync(Audit(actor, "monitor.token.clear", "default", request.RequestId, "Succeeded", null), cancellationToken);
+        await _database.DeleteAsync("monitor:default:token", cancellationToken);
+        await _database.AppendAuditAsync(Audit(actor, "monitor.token.clear", "default", request.RequestId, "Succeeded", null), cancellationToken);
         return Success(request.RequestId, "monitor.token.cleared", EmptyPayload());
     }
 
@@ -255,14 +253,14 @@ internal sealed partial class PlayoutIpcServer
     internal async Task<PlayoutOperationsOverviewSnapshot?> ReadOverviewForMonitorAsync(CancellationToken cancellationToken)
     {
         // Null means "not ready", and a runtime request error reports the same thing.
-        if (!aae.Get().DatabaseReady || _runtimeSupervisor is null) return null;
+        if (!_snapshots.Get().DatabaseReady || _runtimeSupervisor is null) return null;
         try
         {
             var runtimes = await _runtimeSupervisor.GetAllSnapshotsAsync(cancellationToken);
             var snapshots = runtimes.ToArray();
             // Alerts for all channels are read concurrently, up to 100 per channel, and then
             // flattened into one list.
-            var alertSets = await Task.WhenAll(snapshots.Select(runtime => aaf.ListAlertsAsync(runtime.ChannelId, false, 100, cancellationToken)));
+            var alertSets = await Task.WhenAll(snapshots.Select(runtime => _database.ListAlertsAsync(runtime.ChannelId, false, 100, cancellationToken)));
             return new PlayoutOperationsOverviewSnapshot(
                 snapshots,
                 [.. alertSets.SelectMany(items => items).Select(ToDto)],
@@ -276,12 +274,12 @@ internal sealed partial class PlayoutIpcServer
 
     private async Task<PlayoutWebMonitorSnapshot> BuildWebMonitorSnapshotAsync(CancellationToken cancellationToken)
     {
-        var settings = await aaf.GetWebMonitorAsync(cancellationToken);
-        var token = await aaf.DescribeAsync("monitor:default:token", cancellationToken);
+        var settings = await _database.GetWebMonitorAsync(cancellationToken);
+        var token = await _database.DescribeAsync("monitor:default:token", cancellationToken);
         // The state is read once so Listening, Url and ErrorCode come from the same record.
         var state = _webMonitorState;
         return new PlayoutWebMonitorSnapshot(
-            settings.Enabled, settings.BindAddress, settings.Port, settings.RequiresToken, token is not null, aaf.IsAvailable,
+            settings.Enabled, settings.BindAddress, settings.Port, settings.RequiresToken, token is not null, _database.IsAvailable,
             state.Listening, state.Url, state.ErrorCode);
     }
     internal sealed record PlayoutWebMonitorState(bool Listening, string? Url, string? ErrorCode)

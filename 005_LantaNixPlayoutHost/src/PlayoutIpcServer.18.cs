@@ -1,7 +1,3 @@
-using LantaNix.Core.Abstractions.Data;
-using LantaNix.Playout.Abstractions.Devices;
-using LantaNix.Playout.Abstractions.Hardware;
-using LantaNix.Playout.Abstractions.Orchestration;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Application.Schedules;
 using LantaNix.Playout.Contracts.Host;

@@ -6,31 +6,9 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Application.Channels;
-using LantaNix.Playout.Application.Playout;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Domain.AudioMeter;
-using LantaNix.Playout.Domain.Capabilities;
-using LantaNix.Playout.Domain.Diagnostics;
-using LantaNix.Playout.Domain.DirectorBoard;
-using LantaNix.Playout.Domain.ExportQueue;
 using LantaNix.Playout.Domain.Installation;
-using LantaNix.Playout.Domain.Locking;
-using LantaNix.Playout.Domain.MultiViewer;
-using LantaNix.Playout.Domain.NotificationRules;
-using LantaNix.Playout.Domain.OperatorWorkflows;
-using LantaNix.Playout.Domain.OperatorWorkspaces;
-using LantaNix.Playout.Contracts.Applications;
-using LantaNix.Playout.Contracts.Billing;
-using LantaNix.Playout.Contracts.Diagnostics;
-using LantaNix.Playout.Contracts.Operations;
-using LantaNix.Playout.Contracts.Playout;
-using LantaNix.Playout.Contracts.Scheduling;
-using LantaNix.Playout.Infrastructure.Audio;
-using LantaNix.Playout.Infrastructure.Control;
 using LantaNix.Playout.Infrastructure.Persistence;
-using LantaNix.Playout.Infrastructure.Rendering;
-using LantaNix.Playout.Domain.Rights;
 
 namespace LantaNix.Playout.Host;
 
@@ -44,7 +22,7 @@ internal sealed partial class PlayoutIpcServer
             // instance is created for every connection, so several workstations can be attached at
             // once.
             var pipe = new NamedPipeServerStream(
-                aad,
+                _pipeName,
                 PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte,
@@ -107,7 +85,7 @@ internal sealed partial class PlayoutIpcServer
                         listener.Start();
                         bound = wanted;
                         _redundancyListenerError = null;
-                        aah.Information(
+                        _logger.Information(
                             "Redundancy listener open on {Address}:{Port}",
                             config.ListenerAddress, config.ListenerPort);
                     }
@@ -116,7 +94,7 @@ internal sealed partial class PlayoutIpcServer
                         listener?.Dispose();
                         listener = null;
                         _redundancyListenerError = "redundancy.listener.unavailable";
-                        aah.Warning(failure,
+                        _logger.Warning(failure,
                             "Redundancy listener could not open {Address}:{Port}",
                             config.ListenerAddress, config.ListenerPort);
                         // After a failed bind, the host waits 10 seconds before retrying, so a
@@ -162,7 +140,7 @@ internal sealed partial class PlayoutIpcServer
         {
             // The host holds one certificate; it is loaded once, and only when
             // a reserve actually connects.
-            _listenerCertificate ??= HostTlsCertificate.LoadOrCreate(aai);
+            _listenerCertificate ??= HostTlsCertificate.LoadOrCreate(_dataDirectory);
             // A local copy ensures the same certificate is used for the handshake, the challenge
             // thumbprint and the proofs.
             var certificate = _listenerCertificate;
@@ -199,7 +177,7 @@ internal sealed partial class PlayoutIpcServer
                 tls, PlayoutContractsJsonContext.Default.PlayoutTransportResponse, handshakeTimeout.Token);
 
             // The secret is read solely to verify the pair's identity.
-            var (presharedKey, keyFailure) = await aaf.ResolveAsync(
+            var (presharedKey, keyFailure) = await _database.ResolveAsync(
                 "redundancy:default:preshared-key", cancellationToken);
             PlayoutTransportVerdict verdict;
             // A null answer means the peer closed the stream before it replied. No verdict is
@@ -249,7 +227,7 @@ internal sealed partial class PlayoutIpcServer
                         TransportUsername: null,
                         Code: "redundancy.peer.unauthenticated",
                         Message: "The shared key did not match.");
-                    aah.Warning(
+                    _logger.Warning(
                         "Rejected a redundancy connection that could not prove the shared key");
                 }
                 else
@@ -293,7 +271,7 @@ internal sealed partial class PlayoutIpcServer
             or JsonException or InvalidDataException or ArgumentException
             or Microsoft.Data.Sqlite.SqliteException or UnauthorizedAccessException)
         {
-            aah.Warning(failure, "A redundancy connection ended before it was established");
+            _logger.Warning(failure, "A redundancy connection ended before it was established");
         }
         catch (OperationCanceledException)
         {
@@ -419,7 +397,7 @@ internal sealed partial class PlayoutIpcServer
                         if (first == readAhead
                             && (!readAhead.IsCompletedSuccessfully || readAhead.Result is null))
                         {
-                            aah.Information(
+                            _logger.Information(
                                 "IPC client {Actor} went away during {RequestKind}; the command is cancelled",
                                 session.Actor, request.Kind);
                             await requestCancellation.CancelAsync();
@@ -438,7 +416,7 @@ internal sealed partial class PlayoutIpcServer
                 }
                 catch (Exception failure) when (failure is not OperationCanceledException)
                 {
-                    aah.Error(failure, "Unhandled failure in {RequestKind}", request.Kind);
+                    _logger.Error(failure, "Unhandled failure in {RequestKind}", request.Kind);
                     response = Failure(
                         request.RequestId,
                         "host.command.failed",
@@ -452,10 +430,10 @@ internal sealed partial class PlayoutIpcServer
                     session.Actor = ComposeActor(session.AuthenticatedUser, request.Payload);
                 }
                 else if (IsConfigurationCommand(request.Kind) && !response.Succeeded &&
-                        aae.Get().DatabaseReady &&
+                        _snapshots.Get().DatabaseReady &&
                         _refusalAudit.ShouldRecord(session.Actor, request.Kind, response.Code, DateTimeOffset.UtcNow))
                 {
-                    await aaf.AppendAuditAsync(
+                    await _database.AppendAuditAsync(
                         Audit(session.Actor, request.Kind.ToString(), null, request.RequestId, "Rejected", response.Code),
                         hostCancellation);
                 }
@@ -474,7 +452,7 @@ internal sealed partial class PlayoutIpcServer
         }
         catch (Exception failure) when (failure is IOException or JsonException or InvalidDataException)
         {
-            aah.Warning(failure, "IPC client {Actor} disconnected after a malformed or broken exchange", session.Actor);
+            _logger.Warning(failure, "IPC client {Actor} disconnected after a malformed or broken exchange", session.Actor);
         }
         catch (OperationCanceledException) when (hostCancellation.IsCancellationRequested)
         {

@@ -3,20 +3,11 @@ using System.Runtime.CompilerServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
-using LantaNix.Core.Abstractions.Session;
-using LantaNix.Core.Abstractions.Storage;
-using LantaNix.Playout.Application.PlayoutCore;
 using LantaNix.Playout.Application.Schedules;
-using LantaNix.Playout.Contracts;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Domain.Assets;
-using LantaNix.Playout.Domain.Connectors;
-using LantaNix.Playout.Domain.Events;
 using LantaNix.Playout.Domain.Installation;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Monitoring;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Infrastructure.PlayoutCore;
 
 namespace LantaNix.Playout.Host;
 

@@ -19,7 +19,7 @@ internal sealed partial class PlayoutIpcServer
     private async Task<string> BuildSupportChannelsAsync(CancellationToken cancellationToken)
     {
         var channels = new JsonArray();
-        foreach (var channel in await aaf.ListAsync(cancellationToken))
+        foreach (var channel in await _database.ListAsync(cancellationToken))
         {
             // Enum values are sent as their names, so renaming an enum member changes this output.
             channels.Add(new JsonObject
@@ -55,14 +55,14 @@ internal sealed partial class PlayoutIpcServer
     {
         // Reading rules needs only the database to be ready. Saving and deleting go through the
         // wider configuration check instead.
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Schedule data is still loading.");
         }
 
         var payload = JsonSerializer.Deserialize(request.Payload, PlayoutContractsJsonContext.Default.GetPlayoutScheduleRulesRequest)
             ?? throw new JsonException("Rules request payload is required.");
-        var rules = await aaf.ListScheduleRulesAsync(payload.ChannelId, cancellationToken);
+        var rules = await _database.ListScheduleRulesAsync(payload.ChannelId, cancellationToken);
         return Success(
             request.RequestId,
             "schedule.rules.snapshot",
@@ -99,16 +99,16 @@ internal sealed partial class PlayoutIpcServer
             // caught below.
             if (payload.ExpectedRevision is { } expected)
             {
-                await aaf.SaveScheduleRuleAsync(rule, expected, audit, cancellationToken);
+                await _database.SaveScheduleRuleAsync(rule, expected, audit, cancellationToken);
             }
             else
             {
-                await aaf.CreateScheduleRuleAsync(rule, audit, cancellationToken);
+                await _database.CreateScheduleRuleAsync(rule, audit, cancellationToken);
             }
 
             // The rule is read back after saving so the reply carries the stored revision rather
             // than the one sent in.
-            var saved = await aaf.GetScheduleRuleAsync(rule.Id, cancellationToken);
+            var saved = await _database.GetScheduleRuleAsync(rule.Id, cancellationToken);
             // A rule that cannot be found right after saving is reported as a failure, not as a
             // success with no data.
             return saved is null
@@ -147,7 +147,7 @@ internal sealed partial class PlayoutIpcServer
                 ?? throw new JsonException("Rule payload is required.");
             // The expected revision is passed through so a delete of a rule changed by someone
             // else fails as a conflict.
-            await aaf.DeleteScheduleRuleAsync(
+            await _database.DeleteScheduleRuleAsync(
                 payload.Id,
                 payload.ExpectedRevision,
                 new OperatorAuditWrite(actor, "schedule.rule.delete", payload.Id, request.RequestId, "Succeeded", "{}"),
@@ -170,7 +170,7 @@ internal sealed partial class PlayoutIpcServer
         string actor,
         CancellationToken cancellationToken)
     {
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Schedule data is still loading.");
         }
@@ -180,7 +180,7 @@ internal sealed partial class PlayoutIpcServer
             var payload = JsonSerializer.Deserialize(request.Payload, PlayoutContractsJsonContext.Default.GeneratePlayoutScheduleRequest)
                 ?? throw new JsonException("Generation payload is required.");
             var date = ScheduleContractMapper.ParseDate(payload.BroadcastDate);
-            var channel = await aaf.GetAsync(payload.ChannelId, cancellationToken);
+            var channel = await _database.GetAsync(payload.ChannelId, cancellationToken);
             if (channel is null)
             {
                 return Failure(request.RequestId, "schedule.rules.channel_missing", "The channel no longer exists.");
@@ -194,7 +194,7 @@ internal sealed partial class PlayoutIpcServer
                 return Failure(request.RequestId, "schedule.rules.no_draft", "Rules fill a draft, and this day has none open.");
             }
 
-            var rules = await aaf.ListScheduleRulesAsync(payload.ChannelId, cancellationToken);
+            var rules = await _database.ListScheduleRulesAsync(payload.ChannelId, cancellationToken);
             // An empty rule list is reported as its own failure instead of returning an empty
             // preview.
             if (rules.Count == 0)
@@ -240,7 +240,7 @@ internal sealed partial class PlayoutIpcServer
                 // revision conflict, the cursors keep their old positions and the same items are
                 // picked next time.
                 await _scheduleService.SaveDraftAsync(draft, payload.ExpectedDraftRevision, actor, request.RequestId, cancellationToken);
-                await aaf.AdvanceScheduleRuleCursorsAsync(
+                await _database.AdvanceScheduleRuleCursorsAsync(
                     generated.NextCursors,
                     new OperatorAuditWrite(actor, "schedule.rules.apply", payload.ChannelId, request.RequestId, "Succeeded", JsonSerializer.Serialize(new { placements = generated.Placements.Count })),
                     cancellationToken);
@@ -284,7 +284,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // Reads at most 5000 entries with no search filter, so any media past that limit is never
         // offered to the rules.
-        var entries = await aaf.SearchMediaAsync(null, 5000, cancellationToken);
+        var entries = await _database.SearchMediaAsync(null, 5000, cancellationToken);
         // Rounds the channel rate to whole frames per second, with a floor of 1 so a zero result
         // cannot give zero-length items. 30000/1001 (29.97) becomes 30, so a 10 s clip counts as
         // 300 frames. Durations here are therefore approximate for fractional rates.

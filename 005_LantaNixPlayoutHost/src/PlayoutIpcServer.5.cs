@@ -1,10 +1,6 @@
 using System.Globalization;
 using System.Net.Sockets;
-using LantaNix.Playout.Application.Channels;
-using LantaNix.Playout.Application.Operations;
 using LantaNix.Playout.Application.Schedules;
-using LantaNix.Playout.Application.Transfers;
-using LantaNix.Playout.Contracts.Channels;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Application.Media;
 using Serilog;
@@ -29,9 +25,9 @@ internal sealed partial class PlayoutIpcServer
     {
         // Remembering categories is best effort: a failure is logged and the save goes on, but
         // cancellation still propagates.
-        try { await aaf.RememberMediaCategoriesAsync(categories, cancellationToken); }
+        try { await _database.RememberMediaCategoriesAsync(categories, cancellationToken); }
         catch (Exception error) when (error is not OperationCanceledException)
-        { aah.Warning(error, "Could not remember the category names of this save."); }
+        { _logger.Warning(error, "Could not remember the category names of this save."); }
     }
 
     private async Task<IpcResponseEnvelope> HandleRunMediaQualityControlAsync(
@@ -85,7 +81,7 @@ internal sealed partial class PlayoutIpcServer
             // exact text "Full" is accepted.
             if (!string.Equals(body.Mode, "Full", StringComparison.Ordinal))
                 throw new ArgumentException("Only full-file quality control uses the background queue.", nameof(body.Mode));
-            var job = await aaf.EnqueueMediaQcJobAsync(
+            var job = await _database.EnqueueMediaQcJobAsync(
                 body.AssetId, body.RevisionId, body.Mode, actor, request.RequestId, cancellationToken);
             return Success(request.RequestId, "media.qc.queued",
                 JsonSerializer.SerializeToElement(new EnqueuePlayoutMediaQualityControlResponse(ToMediaQcJobDto(job)),
@@ -199,7 +195,7 @@ internal sealed partial class PlayoutIpcServer
         {
             // The page holds at least 100 jobs and twice the requested count, so recent jobs from
             // other requests are less likely to push the awaited ones out of the listing.
-            var jobs = await aaf.ListIngestJobsAsync(Math.Max(100, jobIds.Count * 2), cancellationToken);
+            var jobs = await _database.ListIngestJobsAsync(Math.Max(100, jobIds.Count * 2), cancellationToken);
             foreach (var job in jobs.Where(job => jobIds.Contains(job.Id)))
             {
                 // A job counts as finished only once it is Ready and has a revision; a Ready job
@@ -239,7 +235,7 @@ internal sealed partial class PlayoutIpcServer
             var body = JsonSerializer.Deserialize(
                 request.Payload, PlayoutContractsJsonContext.Default.FillPlayoutChannelDemoContentRequest)
                 ?? throw new JsonException("Demo content payload is required.");
-            var channel = await aaf.GetAsync(body.ChannelId, cancellationToken);
+            var channel = await _database.GetAsync(body.ChannelId, cancellationToken);
             if (channel is null)
                 return Failure(request.RequestId, "channel.not_found", "The channel no longer exists.");
 
@@ -278,7 +274,7 @@ internal sealed partial class PlayoutIpcServer
 
             // Resolve each queued file to the library asset it became, and give every demo asset
             // a readable title, category and age rating.
-            var jobsNow = await aaf.ListIngestJobsAsync(Math.Max(100, jobs.Count * 2), cancellationToken);
+            var jobsNow = await _database.ListIngestJobsAsync(Math.Max(100, jobs.Count * 2), cancellationToken);
             // Listing may return the same job id more than once; the first occurrence is kept, so
             // a duplicate does not throw in ToDictionary.
             var settled = jobsNow.GroupBy(job => job.Id, StringComparer.Ordinal)
@@ -335,7 +331,7 @@ internal sealed partial class PlayoutIpcServer
             var configured = await ConfigureEmptyChannelMaterialAsync(
                 channel, media, actor, request.RequestId, cancellationToken);
 
-            var inputs = await aaf.ListLiveInputsAsync(channel.Id, cancellationToken);
+            var inputs = await _database.ListLiveInputsAsync(channel.Id, cancellationToken);
             var liveInput = inputs.FirstOrDefault(input => input.Enabled);
 
             var draft = await RequireDemoDraftAsync(channel.Id, date, actor, request.RequestId, cancellationToken);

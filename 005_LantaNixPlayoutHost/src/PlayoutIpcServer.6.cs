@@ -3,96 +3,15 @@ using System.Net.WebSockets;
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LantaNix.Playout.Application.Approvals;
-using LantaNix.Playout.Application.Audit;
-using LantaNix.Playout.Application.ClipCuts;
-using LantaNix.Playout.Application.Compliance;
 using LantaNix.Playout.Application.Demo;
 using LantaNix.Playout.Application.Media;
-using LantaNix.Playout.Application.Checkpoints;
 using LantaNix.Playout.Application.Inputs;
-using LantaNix.Playout.Application.Operational;
-using LantaNix.Playout.Application.Outcues;
-using LantaNix.Playout.Application.Projection;
 using LantaNix.Playout.Application.Schedules;
-using LantaNix.Playout.Application.Channels;
-using LantaNix.Playout.Application.Rights;
-using LantaNix.Playout.Application.Control;
-using LantaNix.Playout.Application.Metadata;
-using LantaNix.Playout.Application.Nodes;
-using LantaNix.Playout.Application.Loudness;
-using LantaNix.Playout.Application.System;
-using LantaNix.Playout.Application.Recording;
-using LantaNix.Playout.Application.Reports;
-using LantaNix.Playout.Application.Security;
-using LantaNix.Playout.Application.Streaming;
-using LantaNix.Playout.Application.Hardware;
-using LantaNix.Playout.Application.Rendering;
-using LantaNix.Playout.Application.Rendering.Productions;
-using LantaNix.Playout.Application.Secondary;
-using LantaNix.Playout.Application.Export;
-using LantaNix.Playout.Application.Macros;
-using LantaNix.Playout.Application.Timing;
-using LantaNix.Playout.Application.Health;
-using LantaNix.Playout.Application.Validation;
-using LantaNix.Playout.Application.DryRun;
-using LantaNix.Playout.Contracts.Asrun;
-using LantaNix.Playout.Contracts.ClipCuts;
-using LantaNix.Playout.Contracts.Compliance;
-using LantaNix.Playout.Contracts.Center;
-using LantaNix.Playout.Contracts.Checkpoints;
-using LantaNix.Playout.Contracts.Control;
-using LantaNix.Playout.Contracts.ForcedCommands;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Contracts.Outcues;
-using LantaNix.Playout.Contracts.Media;
-using LantaNix.Playout.Contracts.Nodes;
-using LantaNix.Playout.Contracts.Loudness;
-using LantaNix.Playout.Contracts.Playback;
-using LantaNix.Playout.Contracts.Preroll;
-using LantaNix.Playout.Contracts.Projection;
-using LantaNix.Playout.Contracts.Rendering;
-using LantaNix.Playout.Contracts.Rendering.Productions;
-using LantaNix.Playout.Contracts.Reports;
-using LantaNix.Playout.Contracts.Rights;
-using LantaNix.Playout.Contracts.Recording;
-using LantaNix.Playout.Contracts.Secondary;
-using LantaNix.Playout.Contracts.Export;
-using LantaNix.Playout.Contracts.Security;
-using LantaNix.Playout.Contracts.Streaming;
-using LantaNix.Playout.Contracts.Timing;
-using LantaNix.Playout.Domain.Approvals;
-using LantaNix.Playout.Domain.Audit;
-using LantaNix.Playout.Domain.ClipCuts;
-using LantaNix.Playout.Domain.Compliance;
-using LantaNix.Playout.Domain.Centers;
-using LantaNix.Playout.Domain.Checkpoints;
 using LantaNix.Playout.Domain.Channels;
-using LantaNix.Playout.Domain.Control;
-using LantaNix.Playout.Domain.ForcedCommands;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Metadata;
-using LantaNix.Playout.Domain.Nodes;
-using LantaNix.Playout.Domain.Outcues;
-using LantaNix.Playout.Domain.Playback;
-using LantaNix.Playout.Domain.Primitives;
-using LantaNix.Playout.Domain.Projection;
-using LantaNix.Playout.Domain.Rendering;
-using LantaNix.Playout.Domain.Rendering.Productions;
-using LantaNix.Playout.Domain.Recording;
-using LantaNix.Playout.Domain.Reports;
-using LantaNix.Playout.Domain.Rights;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Domain.Secondary;
-using LantaNix.Playout.Domain.Streaming;
-using LantaNix.Playout.Domain.Security;
-using LantaNix.Playout.Application.Relays;
-using LantaNix.Playout.Application.Resilience;
-using LantaNix.Playout.Contracts.Relays;
-using LantaNix.Playout.Contracts.Resilience;
-using LantaNix.Playout.Domain.Relays;
-using LantaNix.Playout.Domain.Resilience;
 using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host;
@@ -166,7 +85,7 @@ internal sealed partial class PlayoutIpcServer
         // the stale write instead of overwriting it.
         var expected = channel.Revision;
         channel.Reconfigure(updated, expected);
-        await aaf.SaveAsync(
+        await _database.SaveAsync(
             channel,
             expected,
             cancellationToken,
@@ -183,7 +102,7 @@ internal sealed partial class PlayoutIpcServer
         string commandId,
         CancellationToken cancellationToken)
     {
-        var existing = await aaf.GetMediaAsync(assetId, cancellationToken);
+        var existing = await _database.GetMediaAsync(assetId, cancellationToken);
         if (existing is null)
         {
             // Null tells the caller the demo asset is not registered, so it can skip that item.
@@ -222,7 +141,7 @@ internal sealed partial class PlayoutIpcServer
             ageRating);
         // The entry is read again so the caller sees the revision and fields after the update, not
         // the stale entry.
-        return await aaf.GetMediaAsync(assetId, cancellationToken);
+        return await _database.GetMediaAsync(assetId, cancellationToken);
     }
 
     private async Task<RundownVersion> RequireDemoDraftAsync(
@@ -331,7 +250,7 @@ internal sealed partial class PlayoutIpcServer
             await RememberCategoriesAsync([payload.Category], cancellationToken);
             // The stored entry is reloaded to build the response. If the item was removed in the
             // meantime, the KeyNotFoundException is turned into an error envelope.
-            var entry = await aaf.GetMediaAsync(asset.Id, cancellationToken)
+            var entry = await _database.GetMediaAsync(asset.Id, cancellationToken)
                 ?? throw new KeyNotFoundException($"Media item '{asset.Id}' no longer exists.");
             var response = new UpdatePlayoutMediaAssetResponse(ToMediaItemDto(entry));
             return Success(request.RequestId, "media.asset.updated", JsonSerializer.SerializeToElement(response, PlayoutContractsJsonContext.Default.UpdatePlayoutMediaAssetResponse));
@@ -536,7 +455,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // Listing checks only that the database is ready, not the full configuration check that
         // writes use, so inputs can be read earlier.
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Live-input data is still loading.");
         }
@@ -583,7 +502,7 @@ internal sealed partial class PlayoutIpcServer
             // concurrent creates could both pass this check, since it is not atomic with the save.
             if (IsFreeEdition &&
                 FreeEditionPolicy.RefusesAnotherLiveInput(
-                    (await aaf.ListLiveInputsAsync(payload.ChannelId, cancellationToken)).Count))
+                    (await _database.ListLiveInputsAsync(payload.ChannelId, cancellationToken)).Count))
             {
                 return Failure(request.RequestId, "entitlement.free.live_inputs",
                     "The free edition has one live input per channel.");

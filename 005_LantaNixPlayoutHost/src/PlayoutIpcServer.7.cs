@@ -6,30 +6,14 @@ using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text.Json;
 using LantaNix.Core.Abstractions;
-using LantaNix.Playout.Application.AuditLog;
-using LantaNix.Playout.Application.Export;
 using LantaNix.Playout.Application.Inputs;
 using LantaNix.Playout.Application.Outputs;
-using LantaNix.Playout.Application.Reconciliation;
-using LantaNix.Playout.Application.TestModes;
-using LantaNix.Playout.Abstractions.Execution;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Contracts.XmlTv;
-using LantaNix.Playout.Domain.AuditLog;
 using LantaNix.Playout.Domain.Channels;
-using LantaNix.Playout.Domain.Execution;
-using LantaNix.Playout.Domain.Graphics;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.Reconciliation;
-using LantaNix.Playout.Domain.Settings;
-using LantaNix.Playout.Domain.TestModes;
-using LantaNix.Playout.Domain.Scheduling;
-using LantaNix.Playout.Infrastructure.Execution;
-using LantaNix.Playout.Infrastructure.Logging;
 using LantaNix.Playout.Infrastructure.Media;
-using LantaNix.Playout.Infrastructure.Hardware;
 using LantaNix.Playout.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 
@@ -57,7 +41,7 @@ internal sealed partial class PlayoutIpcServer
                 ?? throw new JsonException("Update live input payload is required.");
             // Reads the stored input so its secret references can be carried forward; the payload
             // alone does not hold them.
-            var current = await aaf.GetLiveInputAsync(payload.Id, cancellationToken)
+            var current = await _database.GetLiveInputAsync(payload.Id, cancellationToken)
                 ?? throw new KeyNotFoundException($"Live input '{payload.Id}' no longer exists.");
 
             // Ordinary edits must not silently consume or alter a stored
@@ -92,7 +76,7 @@ internal sealed partial class PlayoutIpcServer
             if (!staysEncryptable
                 && !string.IsNullOrEmpty(current.PassphraseSecretReference))
             {
-                await aaf.DeleteAsync(current.PassphraseSecretReference, cancellationToken);
+                await _database.DeleteAsync(current.PassphraseSecretReference, cancellationToken);
             }
             var response = new UpdatePlayoutLiveInputResponse(await ToLiveInputDtoAsync(updated, cancellationToken));
             return Success(
@@ -213,7 +197,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // Listing only reads, so it checks readiness directly rather than through the
         // configuration guard used by the editing handlers.
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(
                 request.RequestId,
@@ -221,7 +205,7 @@ internal sealed partial class PlayoutIpcServer
                 "Channel data is still loading.");
         }
 
-        var presets = await aaf.ListGraphicsPresetsAsync(cancellationToken);
+        var presets = await _database.ListGraphicsPresetsAsync(cancellationToken);
         var response = new ListGraphicsPresetsResponse(
             presets.Select(ToPresetDto).ToArray());
         return Success(
@@ -266,7 +250,7 @@ internal sealed partial class PlayoutIpcServer
 
             // Layers are stored as the JSON of the request DTOs rather than domain objects, and
             // ToPresetDto reads them back in the same shape.
-            await aaf.SaveGraphicsPresetAsync(
+            await _database.SaveGraphicsPresetAsync(
                 payload.Name,
                 JsonSerializer.Serialize(
                     payload.Layers,
@@ -301,7 +285,7 @@ internal sealed partial class PlayoutIpcServer
                 request.Payload,
                 PlayoutContractsJsonContext.Default.DeleteGraphicsPresetRequest)
                 ?? throw new JsonException("Delete preset payload is required.");
-            await aaf.DeleteGraphicsPresetAsync(payload.Name, cancellationToken);
+            await _database.DeleteGraphicsPresetAsync(payload.Name, cancellationToken);
             // Also replies with the full list, which reflects the state after the delete.
             return await HandleListGraphicsPresetsAsync(request, cancellationToken);
         }
@@ -390,7 +374,7 @@ internal sealed partial class PlayoutIpcServer
                 ?? throw new JsonException("Set live input secret payload is required.");
             // Fails with KeyNotFoundException when the input was deleted since the console last
             // read it.
-            var current = await aaf.GetLiveInputAsync(payload.Id, cancellationToken)
+            var current = await _database.GetLiveInputAsync(payload.Id, cancellationToken)
                 ?? throw new KeyNotFoundException($"Live input '{payload.Id}' no longer exists.");
 
             // A password only ever belongs to an SRT caller. Other protocols
@@ -403,7 +387,7 @@ internal sealed partial class PlayoutIpcServer
                     "Only SRT inputs accept a passphrase.");
             }
 
-            if (!aaf.IsAvailable)
+            if (!_database.IsAvailable)
             {
                 // Check the protection facility before inspecting the value
                 // so the error names the real problem rather than claiming
@@ -453,7 +437,7 @@ internal sealed partial class PlayoutIpcServer
                 request.Payload,
                 PlayoutContractsJsonContext.Default.ClearPlayoutLiveInputSecretRequest)
                 ?? throw new JsonException("Clear live input secret payload is required.");
-            var current = await aaf.GetLiveInputAsync(payload.Id, cancellationToken)
+            var current = await _database.GetLiveInputAsync(payload.Id, cancellationToken)
                 ?? throw new KeyNotFoundException($"Live input '{payload.Id}' no longer exists.");
 
             // Passing null clears the passphrase. Unlike setting one, clearing needs neither an
@@ -571,7 +555,7 @@ internal sealed partial class PlayoutIpcServer
 
             // Looked up after the blank check, so a blank value is reported even for an unknown
             // destination.
-            var current = await aaf.GetOutputEndpointAsync(payload.Id, cancellationToken)
+            var current = await _database.GetOutputEndpointAsync(payload.Id, cancellationToken)
                 ?? throw new KeyNotFoundException($"Output destination '{payload.Id}' no longer exists.");
 
             // A passphrase only ever belongs to an SRT destination.
@@ -586,7 +570,7 @@ internal sealed partial class PlayoutIpcServer
             // Name the problem before the caller retries the whole request
             // for no reason: a blocked protection facility needs no value
             // from them, it needs the machine fixed.
-            if (!aaf.IsAvailable)
+            if (!_database.IsAvailable)
             {
                 return Failure(
                     request.RequestId,
@@ -631,7 +615,7 @@ internal sealed partial class PlayoutIpcServer
                 PlayoutContractsJsonContext.Default.ClearPlayoutOutputEndpointSecretRequest)
                 ?? throw new JsonException("Clear output endpoint secret payload is required.");
 
-            var current = await aaf.GetOutputEndpointAsync(payload.Id, cancellationToken)
+            var current = await _database.GetOutputEndpointAsync(payload.Id, cancellationToken)
                 ?? throw new KeyNotFoundException($"Output destination '{payload.Id}' no longer exists.");
 
             // A null value asks the output service to clear the passphrase; no protocol or
@@ -679,7 +663,7 @@ internal sealed partial class PlayoutIpcServer
 
             // The source is about to disappear; its stored bearer has no owner
             // anywhere else, and keeping it would strand it protected on disk.
-            await aaf.DeleteAsync(
+            await _database.DeleteAsync(
                 SecretReference("live-input", payload.Id),
                 cancellationToken);
 
@@ -702,7 +686,7 @@ internal sealed partial class PlayoutIpcServer
         CancellationToken cancellationToken)
     {
         // Same read-only readiness check as the preset list, with a message naming output data.
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Output data is still loading.");
         }

@@ -2,21 +2,11 @@ using System.IO;
 using System.Net.Sockets;
 using System.Text.Json;
 using LantaNix.Playout.Application.Outputs;
-using LantaNix.Playout.Application.Security;
-using LantaNix.Playout.Abstractions.Templates;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.Rundown;
-using LantaNix.Playout.Domain.Security;
-using LantaNix.Playout.Domain.Services;
-using LantaNix.Playout.Domain.Templates;
-using LantaNix.Playout.Infrastructure.Ndi;
 using LantaNix.Playout.Infrastructure.Outputs;
 using LantaNix.Playout.Infrastructure.Persistence;
-using LantaNix.Playout.Infrastructure.Source;
-using LantaNix.Playout.Infrastructure.Templates;
-using LantaNix.Playout.Infrastructure.Video;
 using Microsoft.Data.Sqlite;
 using SD = System.Drawing;
 
@@ -112,7 +102,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // The database check comes before the capability check, so a host that is still loading
         // reports the database first.
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(
                 request.RequestId,
@@ -147,7 +137,7 @@ internal sealed partial class PlayoutIpcServer
             (Dictionary<string, string> secretMap, HashSet<string> invalidReferences) =
                 await OutputSecretAvailability.ResolveAsync(
                         endpoints.Values.SelectMany(item => item),
-                        aaf,
+                        _database,
                         cancellationToken)
                     .ConfigureAwait(false);
             // Inspect only the exact path stored in an enabled endpoint. This avoids raising
@@ -166,8 +156,8 @@ internal sealed partial class PlayoutIpcServer
                         workspace.ChannelId,
                         workspace.Variants.Select(item => item.Variant).ToArray(),
                         endpoints,
-                        aaf,
-                        aaf,
+                        _database,
+                        _database,
                         cancellationToken)
                     .ConfigureAwait(false);
             // Start is allowed only when the validator allows it and there are no destination
@@ -297,7 +287,7 @@ internal sealed partial class PlayoutIpcServer
             // Endpoints are reloaded after the save so the reply shows the variant as stored,
             // together with its current endpoints.
             IReadOnlyList<OutputEndpoint> endpoints =
-                await aaf.ListOutputEndpointsAsync(saved.Id, cancellationToken).ConfigureAwait(false);
+                await _database.ListOutputEndpointsAsync(saved.Id, cancellationToken).ConfigureAwait(false);
             var response = new UpdatePlayoutOutputVariantResponse(ToOutputVariantDto(saved, endpoints));
             return Success(
                 request.RequestId,
@@ -382,7 +372,7 @@ internal sealed partial class PlayoutIpcServer
                 // If the target variant is not found, the endpoint limit is not checked here, and
                 // creation goes on to the service call.
                 OutputVariant? targetVariant =
-                    await aaf.GetOutputVariantAsync(payload.VariantId, cancellationToken).ConfigureAwait(false);
+                    await _database.GetOutputVariantAsync(payload.VariantId, cancellationToken).ConfigureAwait(false);
                 if (targetVariant is not null)
                 {
                     OutputProfileWorkspace channelWorkspace =
@@ -442,7 +432,7 @@ internal sealed partial class PlayoutIpcServer
                 throw new JsonException("Update output endpoint payload is required.");
             // The existing endpoint is loaded first. It is needed for the SCTE-35 rule and to keep
             // the stored passphrase reference.
-            OutputEndpoint existing = await aaf.GetOutputEndpointAsync(payload.Id, cancellationToken)
+            OutputEndpoint existing = await _database.GetOutputEndpointAsync(payload.Id, cancellationToken)
                 .ConfigureAwait(false) ?? throw new KeyNotFoundException(
                     $"Output endpoint '{payload.Id}' was not found.");
             // The free edition refuses only turning SCTE-35 on. An endpoint that already has it
@@ -512,7 +502,7 @@ internal sealed partial class PlayoutIpcServer
                 .ConfigureAwait(false);
             // The endpoint's secret is removed only after the endpoint delete succeeds. If that
             // delete throws, the secret stays in place.
-            await aaf.DeleteAsync(SecretReference("output-endpoint", payload.Id), cancellationToken)
+            await _database.DeleteAsync(SecretReference("output-endpoint", payload.Id), cancellationToken)
                 .ConfigureAwait(false);
             var response = new DeletePlayoutOutputEndpointResponse(payload.Id);
             return Success(
@@ -532,7 +522,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // Without a ready database the snapshot is refused instead of being returned empty, so a
         // client never mistakes loading for "no channels".
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(
                 request.RequestId,
@@ -541,10 +531,10 @@ internal sealed partial class PlayoutIpcServer
         }
 
         IReadOnlyList<LantaNix.Playout.Domain.Channels.ChannelGroup> groups =
-            await aaf.ListGroupsAsync(cancellationToken).ConfigureAwait(false);
+            await _database.ListGroupsAsync(cancellationToken).ConfigureAwait(false);
         var groupSummaries = groups.Select(group => new PlayoutChannelGroupSummary(
             group.Id, group.Name, group.ColorHex, group.SortOrder, group.Revision)).ToArray();
-        PlayoutChannelSummary[] channels = (await aaf.ListAsync(cancellationToken).ConfigureAwait(false))
+        PlayoutChannelSummary[] channels = (await _database.ListAsync(cancellationToken).ConfigureAwait(false))
             .Select(ToSummary)
             .ToArray();
         string[] boundChannelIds;
@@ -559,7 +549,7 @@ internal sealed partial class PlayoutIpcServer
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            aah.Warning(
+            _logger.Warning(
                 "Ownership history could not be read ({FailureType})",
                 exception.GetType().Name);
             return Failure(

@@ -1,18 +1,8 @@
 using LantaNix.Core.Abstractions;
 using LantaNix.Playout.Infrastructure.Media;
-using LantaNix.Playout.Infrastructure.Render.MediaFoundation;
-using LantaNix.Playout.Application.Operations.Channels;
-using LantaNix.Playout.Application.Recovery;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Channels;
-using LantaNix.Playout.Domain.Recovery;
-using LantaNix.Playout.Contracts.Diagnostics;
-using LantaNix.Playout.Domain.Rendering;
-using LantaNix.Playout.Infrastructure.Database;
-using LantaNix.Playout.Infrastructure.Diagnostics;
 using LantaNix.Playout.Infrastructure.Persistence;
-using LantaNix.Playout.Infrastructure.Telemetry;
-using LantaNix.Playout.Infrastructure.Updates;
 using System.Text.Json;
 
 namespace LantaNix.Playout.Host;

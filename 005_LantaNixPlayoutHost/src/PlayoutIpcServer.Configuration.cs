@@ -1,14 +1,11 @@
 using LantaNix.Playout.Abstractions.Persistence;
-using LantaNix.Playout.Application.Assets;
 using LantaNix.Playout.Application.Inputs;
 using LantaNix.Playout.Application.Outputs;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Domain.Assets;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Infrastructure.Assets;
 using System.Text;
 using System.Text.Json;
 
@@ -33,7 +30,7 @@ internal sealed partial class PlayoutIpcServer
                 request.Payload,
                 PlayoutContractsJsonContext.Default.ReorderPlayoutChannelGroupRequest)
                 ?? throw new JsonException("Reorder group payload is required.");
-            var group = await aaf.GetGroupAsync(payload.GroupId, cancellationToken);
+            var group = await _database.GetGroupAsync(payload.GroupId, cancellationToken);
             if (group is null)
             {
                 return Failure(request.RequestId, "group.not_found", "The group no longer exists.");
@@ -50,7 +47,7 @@ internal sealed partial class PlayoutIpcServer
             // The order is made total by breaking SortOrder ties by name, ignoring case, and then
             // by Id, so two groups that share a SortOrder still have a fixed neighbour. Without
             // the Id tie-break the chosen neighbour could change from call to call.
-            var groups = (await aaf.ListGroupsAsync(cancellationToken))
+            var groups = (await _database.ListGroupsAsync(cancellationToken))
                 .OrderBy(item => item.SortOrder)
                 .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(item => item.Id, StringComparer.Ordinal)
@@ -65,7 +62,7 @@ internal sealed partial class PlayoutIpcServer
             // success with no neighbour.
             if (index < 0 || targetIndex < 0 || targetIndex >= groups.Length)
             {
-                await aaf.AppendAuditAsync(
+                await _database.AppendAuditAsync(
                     Audit(actor, "group.reorder", group.Id, request.RequestId, "NoChange"), cancellationToken);
                 return Success(
                     request.RequestId,
@@ -89,7 +86,7 @@ internal sealed partial class PlayoutIpcServer
             neighbor.ChangeSortOrder(originalSortOrder, neighborRevision);
             // Both sort orders and the audit entry go through one call, so the swap is stored as a
             // pair. A conflict on either row comes back as PlayoutPersistenceConflictException.
-            await aaf.SaveGroupOrderPairAsync(
+            await _database.SaveGroupOrderPairAsync(
                 group,
                 payload.ExpectedRevision,
                 neighbor,
@@ -124,7 +121,7 @@ internal sealed partial class PlayoutIpcServer
     /// </summary>
     private IpcResponseEnvelope? RejectConfigurationIfUnavailable(string requestId)
     {
-        if (!aae.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(requestId, "workspace.database.not_ready", "Channel data is still loading.");
         }
@@ -431,7 +428,7 @@ internal sealed partial class PlayoutIpcServer
         string groupId,
         CancellationToken cancellationToken)
     {
-        var channels = await aaf.ListAsync(cancellationToken);
+        var channels = await _database.ListAsync(cancellationToken);
         // With no other channels in the group the maximum defaults to -10, so the first channel
         // gets 0. If the highest existing value is 30, the next channel gets 40.
         var maximum = channels
@@ -551,7 +548,7 @@ internal sealed partial class PlayoutIpcServer
         input.CertificateAuthorityFingerprint,
         input.CertificateAuthorityReference is null
             ? null
-            : await aaf.CountLiveInputCertificateAuthorityRetainersAsync(
+            : await _database.CountLiveInputCertificateAuthorityRetainersAsync(
                 input.CertificateAuthorityReference,
                 token),
         input.AuthorizationProofReference);

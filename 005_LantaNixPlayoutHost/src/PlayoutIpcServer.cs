@@ -19,7 +19,6 @@ using LantaNix.Playout.Application.Schedules;
 using LantaNix.Playout.Domain.Installation;
 using LantaNix.Playout.Application.Outputs;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Domain.Playout;
 using LantaNix.Playout.Infrastructure.Outputs;
 using LantaNix.Playout.Infrastructure.Persistence;
 using LantaNix.Playout.Infrastructure.Security;

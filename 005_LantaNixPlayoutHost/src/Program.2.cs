@@ -1,7 +1,5 @@
 using System.Runtime.InteropServices;
 using LantaNix.Core.Abstractions.Platform;
-using LantaNix.Playout.Application.Diagnostics;
-using LantaNix.Playout.Application.Host;
 using Serilog;
 
 namespace LantaNix.Playout.Host;

@@ -9,8 +9,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using LantaNix.Core.Abstractions;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.Domain.Multiview;
-using LantaNix.Playout.Infrastructure.Hardware;
 using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Infrastructure.Persistence;
 using Serilog;
