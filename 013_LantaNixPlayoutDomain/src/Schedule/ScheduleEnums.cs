@@ -35,8 +35,8 @@ public enum BlockStartTrigger { Scheduled, ExternalMark, Auto = Scheduled, Armed
 
 public enum BlockHardEndPolicy
 {
-    None, Fill, Slate, TrimLast, AllowOverrun,
-    Pad = Fill, CutAtBlockEnd = TrimLast, Overflow = AllowOverrun, VisibleOverflow = AllowOverrun
+    None, Fill, Slate, TrimLast, AllowOverrun, Overflow,
+    Pad = Fill, CutAtBlockEnd = TrimLast, VisibleOverflow = AllowOverrun
 }
 
 public enum ScheduleSourceKind
