@@ -11,7 +11,8 @@ public readonly record struct Rational(long Numerator, long Denominator)
     /// <summary>A ratio is usable when its denominator is positive and its numerator not negative.</summary>
     public bool IsValid => Denominator > 0 && Numerator >= 0;
 
-    public double AsDouble => Denominator == 0 ? double.NaN : (double)Numerator / Denominator;
+    /// <summary>The ratio as a number; 0 when the denominator is 0 (ffprobe reports unknown rates as 0/0).</summary>
+    public double AsDouble => Denominator == 0 ? 0 : (double)Numerator / Denominator;
 
     public override string ToString() =>
         Numerator.ToString(CultureInfo.InvariantCulture) + "/" + Denominator.ToString(CultureInfo.InvariantCulture);
