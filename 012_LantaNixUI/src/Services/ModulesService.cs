@@ -1,15 +1,6 @@
-using LantaNix.Core.Models.Config;
 using LantaNix.Core.Services;
-using LantaNix.Core.Services.Social;
-using LantaNix.Modules;
 using Microsoft.Extensions.Logging;
-using LantaNix.UI.Services.Social;
 using LantaNix.UI.ViewModels;
-using LantaNix.UI.Views.Windows;
-using LantaNix.UI.Services.RtmpIngest;
-using LantaNix.UI.Services.WebcamPreview;
-using LantaNix.UI.Services.WebRtcCamera;
-using LantaNix.UI.Services.AudioEngine;
 
 namespace LantaNix.UI.Services;
 

@@ -8,7 +8,6 @@ using LantaNix.Core.Abstractions.Models;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.UI.Services;
 using LantaNix.Core.Services;
-using LantaNix.UI.ViewModels.Mcx;
 using Avalonia.Threading;
 using LantaNix.Modules.Sdk;
 using LantaNix.Modules.BuiltIn.Transcoder.Templates;

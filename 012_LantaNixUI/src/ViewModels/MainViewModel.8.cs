@@ -6,15 +6,6 @@ namespace LantaNix.UI.ViewModels;
 public partial class MainViewModel : ObservableObject
 {
     /// <summary>
-    /// Snapshot of what an update had to stop: the modules, whether RTMP was running, and whether
-    /// the download failed.
-    /// </summary>
-    private sealed record UpdateStops(
-        IReadOnlyList<ModuleModel> Modules,
-        bool Rtmp,
-        bool DownloadFailed);
-
-    /// <summary>
     /// Holds the server reservation for the length of an update. Dispose is idempotent under the
     /// owner's admission gate.
     /// </summary>

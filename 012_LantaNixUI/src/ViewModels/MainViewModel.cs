@@ -215,12 +215,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool _isGroupNoticeVisible;
 
-    [ObservableProperty]
-    private string _groupNoticeActionText;
-
-    [ObservableProperty]
-    private bool _hasGroupNoticeAction;
-
     private GroupNoticeAction _groupNoticeAction;
     private ModuleModel? _groupNoticeGroup;
 

@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.Abstractions.Modules;
-using LantaNix.Core.Abstractions.Versioning;
 using LantaNix.UI.Services;
 
 namespace LantaNix.UI.ViewModels;

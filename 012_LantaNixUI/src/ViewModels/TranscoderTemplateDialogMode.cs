@@ -12,13 +12,7 @@ using AvaloniaEdit.Highlighting.Xshd;
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.JsonAdapters;
-using LantaNix.Core.Serialization;
-using LantaNix.Modules.Models;
-using LantaNix.UI.Serialization;
-using LantaNix.UI.ViewModels.PropertyPages.Modules.Types;
 using Avalonia.Threading;
-using LantaNix.Core.IO;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -1,8 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using LantaNix.UI.ViewModels.OperationalStatus;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.Models;
-using LantaNix.Modules.Definitions;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.Models.Config;
 
 namespace LantaNix.UI.ViewModels;
 

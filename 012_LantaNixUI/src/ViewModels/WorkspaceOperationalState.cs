@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using LantaNix.UI.ViewModels.OperationalStatus;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.UI.Resources;
 
 namespace LantaNix.UI.Views.Dialogs;
 

@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using LantaNix.UI.Behaviors;
-using LantaNix.UI.Localization;
 using LantaNix.UI.ViewModels;
 
 namespace LantaNix.UI.Views.Dialogs;

@@ -35,12 +35,6 @@ public partial class StatisticsView : UserControl
     private static readonly IBrush UnavailableBrush = new ImmutableSolidColorBrush(0xFFB05555);
     private static readonly IBrush CopiedBrush = new ImmutableSolidColorBrush(0xFF2ACA4E);
 
-    public StatisticsView()
-    {
-        // No XAML loading happens here; the full layout is assembled in code.
-        InitializeLayout();
-    }
-
     private void InitializeLayout()
     {
         AddStyles();

@@ -15,6 +15,8 @@ public partial class StatisticsView : UserControl
     public StatisticsView()
     {
         InitializeComponent();
+        // The markup holds the resources; the page itself is assembled in code.
+        InitializeLayout();
 
         var BtnExportCsv = this.FindControl<Button>("BtnExportCsv");
         if (BtnExportCsv != null)

@@ -13,17 +13,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.Components;
-using LantaNix.Core.Models.Sidecar;
-using LantaNix.Modules.Definitions;
-using LantaNix.UI.Serialization;
 using LantaNix.UI.Views.Dialogs;
-using LantaNix.UI.Views.Windows;
-using LantaNix.Modules.Status;
 using LantaNix.UI.ViewModels;
-using LantaNix.UI.ViewModels.PropertyPages.Modules.Types;
 using LantaNix.UI.Views.Components;
-using LantaNix.UI.Views.Components.Legacy;
 using Avalonia.Threading;
 
 namespace LantaNix.UI.Views.Components.Modules;

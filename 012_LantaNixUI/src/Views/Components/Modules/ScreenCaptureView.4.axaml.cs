@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using LantaNix.Core.Abstractions.Models;
-using LantaNix.Core.Runtime;
 using LantaNix.Playout.Contracts;
 using LantaNix.UI.Services;
 using LantaNix.UI.ViewModels;
@@ -21,7 +20,7 @@ public partial class ScreenCaptureView : UserControl
     /// Async void so the form can await codec and device probing; an exception here is not observed
     /// by any caller. Fields are only filled when Model is set, and _loaded marks the form ready.
     /// </summary>
-    protected override async void OnLoaded(RoutedEventArgs e)
+    private async void OnViewLoaded(object? sender, RoutedEventArgs e)
     {
         if (Model != null)
         {
@@ -67,6 +66,8 @@ public partial class ScreenCaptureView : UserControl
             _loaded = true;
         }
     }
+
+    private void PickRegionBtn_Click(object? sender, RoutedEventArgs e) => PickRegionFromScreen();
 
     private async void PickRegionFromScreen()
     {

@@ -18,15 +18,9 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.JsonAdapters;
-using LantaNix.Core.Serialization;
-using LantaNix.Modules.Models;
 using LantaNix.UI.Services;
-using LantaNix.UI.Serialization;
 using LantaNix.UI.Views.Dialogs;
-using LantaNix.Modules.Transcoding;
 using LantaNix.UI.ViewModels;
-using LantaNix.UI.ViewModels.PropertyPages.Modules.Types;
 using LantaNix.UI.Views.Components;
 
 namespace LantaNix.UI.Views.Components.Modules;
