@@ -69,7 +69,7 @@ internal static class HostLogging
                     options.InitializeSdk = true;
                     // The playout host is a production process and reports here.
                     options.Dsn = "https://SENTRY_DSN_KEY@o0.ingest.de.sentry.io/0";
-                    options.Release = "lantanix-transcoder@" + LantaNix.Core.Abstractions.Configuration.Constants.AppVersion;
+                    options.Release = "lantanix-transcoder@" + LantaNix.Core.Abstractions.Constants.AppVersion;
                     options.Environment = "production";
                     options.SendDefaultPii = false;
                     options.AutoSessionTracking = false;

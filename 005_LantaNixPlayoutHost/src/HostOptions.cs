@@ -6,7 +6,7 @@ namespace LantaNix.Playout.Host;
 internal sealed record HostOptions(
     string DataDirectory, string RuntimeDirectory, string PipeName,
     TimeSpan? RunFor, int? MaximumChannels,
-    int EncoderProbeSeconds = DefaultEncoderProbeSeconds,
+    int EncoderProbeSeconds = HostOptions.DefaultEncoderProbeSeconds,
     bool ServiceMode = false,
     string? Language = null)
 {
