@@ -45,7 +45,7 @@ internal sealed partial class PlayoutIpcServer
                 return Failure(request.RequestId, "epg.export.date_invalid", "Broadcast dates must be yyyy-MM-dd.");
             }
 
-            PlayoutChannel? channel = await _channelRepository.GetAsync(requestDto.ChannelId, cancellationToken).ConfigureAwait(false);
+            PlayoutChannel? channel = await _database.GetAsync(requestDto.ChannelId, cancellationToken).ConfigureAwait(false);
             if (channel is null)
             {
                 return Failure(request.RequestId, "epg.export.channel_missing", "The channel no longer exists.");

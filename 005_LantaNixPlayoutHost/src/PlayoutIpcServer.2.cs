@@ -165,7 +165,7 @@ internal sealed partial class PlayoutIpcServer
             var serverNonce = PlayoutTransportAuthentication.CreateNonce();
             var challenge = new PlayoutTransportChallenge(
                 ServerNonce: serverNonce,
-                TlsCertificateThumbprint: certificate.Thumbprint,
+                CertificateThumbprint: certificate.Thumbprint,
                 ProtocolVersion: 49,
                 HostId: localHostId,
                 AuthenticationVersion: 2);
@@ -190,11 +190,11 @@ internal sealed partial class PlayoutIpcServer
             {
                 verdict = new PlayoutTransportVerdict(
                     Accepted: false,
-                    TransportUsername: null,
+                    ServerProof: null,
                     Code: keyFailure == PlayoutSecretFailure.ProtectionUnavailable
                         ? "secret.protection_unavailable"
                         : "redundancy.key.missing",
-                    Message: "This installation has no shared key, so it cannot recognise a reserve.");
+                    Detail: "This installation has no shared key, so it cannot recognise a reserve.");
             }
             else if ((answer.AuthenticationVersion is not 1 and not 2) ||
                      (answer.AuthenticationVersion == 1 && answer.HostId is not null) ||
@@ -204,9 +204,9 @@ internal sealed partial class PlayoutIpcServer
             {
                 verdict = new PlayoutTransportVerdict(
                     Accepted: false,
-                    TransportUsername: null,
+                    ServerProof: null,
                     Code: "redundancy.peer.identity_mismatch",
-                    Message: "The remote identity or authentication version is invalid. No commands were accepted.");
+                    Detail: "The remote identity or authentication version is invalid. No commands were accepted.");
             }
             else
             {
@@ -224,9 +224,9 @@ internal sealed partial class PlayoutIpcServer
                 {
                     verdict = new PlayoutTransportVerdict(
                         Accepted: false,
-                        TransportUsername: null,
+                        ServerProof: null,
                         Code: "redundancy.peer.unauthenticated",
-                        Message: "The shared key did not match.");
+                        Detail: "The shared key did not match.");
                     _logger.Warning(
                         "Rejected a redundancy connection that could not prove the shared key");
                 }
@@ -234,7 +234,7 @@ internal sealed partial class PlayoutIpcServer
                 {
                     verdict = new PlayoutTransportVerdict(
                         Accepted: true,
-                        TransportUsername: answer.AuthenticationVersion == 2
+                        ServerProof: answer.AuthenticationVersion == 2
                             ? PlayoutTransportAuthentication.ProveIdentityBoundServer(
                                 presharedKey, serverNonce, answer.ClientNonce,
                                 certificate.Thumbprint, 49, localHostId,
@@ -242,7 +242,7 @@ internal sealed partial class PlayoutIpcServer
                             : PlayoutTransportAuthentication.ProveServer(
                                 presharedKey, answer.ClientNonce, certificate.Thumbprint),
                         Code: "redundancy.peer.accepted",
-                        Message: null);
+                        Detail: null);
                 }
             }
             await IpcFrameCodec.WriteAsync(

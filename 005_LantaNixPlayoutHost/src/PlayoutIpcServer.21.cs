@@ -39,7 +39,7 @@ internal sealed partial class PlayoutIpcServer
             // entitlement check runs before the existence check, so a free-edition client asking
             // for recording gets the entitlement failure even when the channel is gone.
             var existingFree = IsFreeEdition
-                ? await _channelRepository.GetAsync(update.ChannelId, cancellationToken)
+                ? await _database.GetAsync(update.ChannelId, cancellationToken)
                 : null;
             // In the free edition a recording folder the policy refuses is still accepted when it
             // equals the folder already saved (case-insensitive), so an existing setting can be
@@ -58,12 +58,12 @@ internal sealed partial class PlayoutIpcServer
                     "entitlement.free.recording",
                     "Control recording needs a paid licence."
                 );
-            var existing = await _channelRepository.GetAsync(update.ChannelId, cancellationToken);
+            var existing = await _database.GetAsync(update.ChannelId, cancellationToken);
             if (existing is null)
                 return Failure(request.RequestId, "channel.not_found", "The channel no longer exists.");
             if (
                 update.GroupId is not null
-                && await _channelRepository.GetGroupAsync(update.GroupId, cancellationToken) is null
+                && await _database.GetGroupAsync(update.GroupId, cancellationToken) is null
             )
                 return Failure(
                     request.RequestId,
@@ -137,7 +137,7 @@ internal sealed partial class PlayoutIpcServer
             // The expected revision goes to both the domain object and the repository; a mismatch
             // at either point surfaces as the revision conflict failure below.
             existing.ReconfigureAndMove(configuration, update.GroupId, sortOrder, update.ExpectedRevision);
-            await _channelRepository.SaveAsync(
+            await _database.SaveAsync(
                 existing,
                 update.ExpectedRevision,
                 cancellationToken,
@@ -146,7 +146,7 @@ internal sealed partial class PlayoutIpcServer
             // This audit is appended only after the save has succeeded, so a revision conflict
             // never records a cleared failure.
             if (staleFailureAudit is not null)
-                await _channelRepository.AppendAuditAsync(staleFailureAudit, cancellationToken);
+                await _database.AppendAuditAsync(staleFailureAudit, cancellationToken);
             var response = new UpdatePlayoutChannelResponse(ToSummary(existing));
             return Success(
                 request.RequestId,
@@ -215,7 +215,7 @@ internal sealed partial class PlayoutIpcServer
         // Inputs without an authority reference are returned without a count or status.
         if (input.CertificateAuthorityReference is not { } reference)
             return dto;
-        var (authorities, failure) = await _channelRepository.ResolveCertificateAuthoritiesAsync(
+        var (authorities, failure) = await _database.ResolveCertificateAuthoritiesAsync(
             input.Id,
             reference,
             input.CertificateAuthorityFingerprint,

@@ -517,42 +517,6 @@ internal sealed partial class PlayoutIpcServer
         input.CertificateAuthorityReference is not null,
         input.CertificateAuthorityFingerprint);
 
-    /// <summary>
-    /// Same as ToLiveInputDto, but it also counts how many items retain the certificate authority,
-    /// which needs a query. The count is null when no certificate authority is set.
-    /// </summary>
-    private async Task<PlayoutLiveInputDto> ToLiveInputDtoAsync(
-        LiveInput input,
-        CancellationToken token) => new(
-        input.Id,
-        input.ChannelId,
-        input.Name,
-        input.Enabled,
-        input.Protocol.ToString(),
-        input.SourceUri,
-        input.AudioMode.ToString(),
-        input.ConnectTimeoutMilliseconds,
-        input.LossTimeoutMilliseconds,
-        input.PrerollMilliseconds,
-        input.ReturnPolicy.ToString(),
-        input.SrtMode?.ToString(),
-        input.SrtLatencyMilliseconds,
-        input.SrtStreamId,
-        input.PassphraseSecretReference is not null,
-        input.RtspTransport?.ToString(),
-        input.Revision,
-        input.NormaliseLoudness,
-        input.AuthenticationMode.ToString(),
-        input.AuthenticationSecretReference is not null,
-        input.CertificateAuthorityReference is not null,
-        input.CertificateAuthorityFingerprint,
-        input.CertificateAuthorityReference is null
-            ? null
-            : await _database.CountLiveInputCertificateAuthorityRetainersAsync(
-                input.CertificateAuthorityReference,
-                token),
-        input.AuthorizationProofReference);
-
     private static PlayoutOutputWorkspaceSnapshot ToOutputWorkspaceDto(OutputProfileWorkspace workspace) => new(
         workspace.ChannelId,
         workspace.Variants.Select(item => ToOutputVariantDto(item.Variant, item.Endpoints)).ToArray(),
