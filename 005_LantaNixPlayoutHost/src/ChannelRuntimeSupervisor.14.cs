@@ -14,17 +14,17 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
     /// runtime is registered, so a stop requested before that point cancels the start instead of
     /// leaving an orphan run.
     /// </summary>
-    public async Task<PlayoutChannelRuntimeDto> StartAsync(
+    private async Task<PlayoutChannelRuntimeDto> StartRegisteredAsync(
         string channelId,
         string actor,
         string commandId,
         CancellationToken cancellationToken,
-        PendingChannelRun pending,
-        ChannelStartOptions? options = null,
+        PlayoutEngineCheckpoint? recoveryCheckpoint,
+        ChannelStartOptions? options,
+        ChannelRecoveryCandidate? recoveryCandidate,
+        PendingChannelStart pending,
         OwnershipTransferRun? transferRun = null,
-        ChannelRecoveryCommitCandidate? recoveryCandidate = null,
-        PlayoutCheckpointRecord? recoveryCheckpoint = null,
-        RecoveryRegistration? recoveryRegistration = null)
+        TransferRunRecoveryRegistration? recoveryRegistration = null)
     {
         var id = Required(channelId, nameof(channelId));
         var gate = Gate(id);
@@ -69,7 +69,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                     {
                         RecoveryClaim = new PlayoutCheckpointRecoveryClaim(parent.RunId, _ownershipTransferLifetime, parent.ConfigurationFingerprint),
                     };
-                    PlayoutCheckpointRecord claimedCheckpoint = recoveryCheckpoint with { Transfer = claimedTransfer };
+                    PlayoutEngineCheckpoint claimedCheckpoint = recoveryCheckpoint with { Transfer = claimedTransfer };
                     // The claim is written against the checkpoint as it was read. The in-memory
                     // copy with the claim is handed over only after the database accepts it.
                     if (!await _database.TryClaimEngineCheckpointAsync(

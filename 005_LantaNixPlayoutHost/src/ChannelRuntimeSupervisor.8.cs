@@ -390,8 +390,8 @@ sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                         actor,
                         commandId,
                         linked.Token,
-                        transferRun: attempt,
-                        pendingStart: pending);
+                        null, null, null, pending,
+                        transferRun: attempt);
                 }
                 catch (Exception error)
                 {
