@@ -47,13 +47,13 @@ public interface IMediaLibraryRepository
 
 	/// <summary>Searches the library by descriptive metadata and SHA-256 with a bounded page size.</summary>
 	Task<IReadOnlyList<MediaLibraryEntry>> SearchMediaAsync(
-		string query,
+		string? query,
 		int maximumCount,
 		CancellationToken cancellationToken = default);
 
 	/// <summary>Searches media with an explicit inclusive offset.</summary>
 	Task<IReadOnlyList<MediaLibraryEntry>> SearchMediaAsync(
-		string query,
+		string? query,
 		int maximumCount,
 		int skip,
 		CancellationToken cancellationToken = default);

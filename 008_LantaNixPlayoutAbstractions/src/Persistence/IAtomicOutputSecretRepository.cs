@@ -12,7 +12,7 @@ public interface IAtomicOutputSecretRepository
 	Task<OutputEndpoint> ChangeOutputEndpointPassphraseAsync(
 		string endpointId,
 		long expectedRevision,
-		string passphrase,
+		string? passphrase,
 		OperatorAuditWrite audit,
 		CancellationToken cancellationToken = default);
 }

@@ -68,20 +68,20 @@ public static class DemoDayComposer
                 events.Add(new PlayoutEvent(
                     id: LiveEventId,
                     blockId: blockId,
-                    order: eventKey,
+                    orderKey: eventKey,
                     kind: PlayoutEventKind.Live,
                     title: "Прямой источник",
                     source: new ScheduleSourceReference(ScheduleSourceKind.Live, liveInputId!),
-                    trigger: EventTriggerType.Soft,
-                    delayFrames: FramesOf(TimeSpan.FromMinutes(5), configuration),
-                    scheduledTime: null,
+                    triggerType: EventTriggerType.Soft,
+                    plannedDurationFrames: FramesOf(TimeSpan.FromMinutes(5), configuration),
+                    plannedStart: null,
                     trim: null,
                     overrunPolicy: EventOverrunPolicy.Abort,
-                    missingSourcePolicy: MissingSourcePolicy.SkipToNextException,
+                    missingPolicy: MissingSourcePolicy.SkipToNextException,
                     transition: EventTransitionKind.Cut,
-                    underrunPolicy: null,
-                    overrunPolicyHardTime: null,
-                    joinInProgress: null,
+                    hardTimeUnderrunPolicy: null,
+                    hardTimeOverrunPolicy: null,
+                    joinPolicy: null,
                     notes: "Демо: сюда врезается рекламный блок по метке."));
                 eventKey = ScheduleOrderKey.After(eventKey);
             }
@@ -112,20 +112,20 @@ public static class DemoDayComposer
                 events.Add(new PlayoutEvent(
                     id: EventIdPrefix + blockSpec.Slug + "-" + clipSlug,
                     blockId: blockId,
-                    order: eventKey,
+                    orderKey: eventKey,
                     kind: PlayoutEventKind.Clip,
                     title: clip.Title,
                     source: new ScheduleSourceReference(ScheduleSourceKind.MediaItem, item.RevisionId),
-                    trigger: anchored ? EventTriggerType.AnchoredTime : EventTriggerType.Soft,
-                    delayFrames: item.DurationFrames,
-                    scheduledTime: anchored ? new ScheduledLocalTime(to.Date, to.Time) : null,
+                    triggerType: anchored ? EventTriggerType.AnchoredTime : EventTriggerType.Soft,
+                    plannedDurationFrames: item.DurationFrames,
+                    plannedStart: anchored ? new ScheduledLocalTime(to.Date, to.Time) : null,
                     trim: null,
                     overrunPolicy: EventOverrunPolicy.Abort,
-                    missingSourcePolicy: MissingSourcePolicy.SkipToNextException,
+                    missingPolicy: MissingSourcePolicy.SkipToNextException,
                     transition: EventTransitionKind.Cut,
-                    underrunPolicy: anchored ? HardTimeUnderrunPolicy.Freeze : null,
-                    overrunPolicyHardTime: anchored ? HardTimeOverrunPolicy.Truncate : null,
-                    joinInProgress: null,
+                    hardTimeUnderrunPolicy: anchored ? HardTimeUnderrunPolicy.Freeze : null,
+                    hardTimeOverrunPolicy: anchored ? HardTimeOverrunPolicy.Truncate : null,
+                    joinPolicy: null,
                     notes: "Демо-материал."));
                 eventKey = ScheduleOrderKey.After(eventKey);
                 // Only clips are counted; the live event is excluded from EventCount.
@@ -143,16 +143,14 @@ public static class DemoDayComposer
             blocks.Add(new PlayoutBlock(
                 id: blockId,
                 name: blockSpec.Name,
-                order: blockKey,
+                orderKey: blockKey,
                 category: blockSpec.Category,
-                scheduledTime: null,
-                strictDurationFrames: null,
+                targetStart: null,
+                targetDurationFrames: null,
                 hardEndPolicy: BlockHardEndPolicy.CutAtBlockEnd,
-                notes: null,
-                paddingFrames: 0,
                 events: events,
                 startTrigger: armed ? BlockStartTrigger.ArmedManual : BlockStartTrigger.Auto,
-                startLabel: armed ? "demo" : null));
+                triggerName: armed ? "demo" : null));
             // Order keys advance only for emitted blocks, keeping the chain gapless from
             // firstBlockKey.
             blockKey = ScheduleOrderKey.After(blockKey);
@@ -178,65 +176,50 @@ public static class DemoDayComposer
         {
             layers.Add(new SecondaryEvent(
                 id: "layer-demo-logo",
-                blockId: null,
+                parentEventId: null,
                 data: new LogoLayerData(
-                    MediaRevisionId: logoRevisionId!,
-                    Corner: SecondaryAnchor.TopLeft,
-                    Width: 48,
-                    Height: 48,
-                    MarginFrames: 9,
+                    MediaAssetRevisionId: logoRevisionId!,
+                    Anchor: SecondaryAnchor.TopLeft,
+                    MarginX: 48,
+                    MarginY: 48,
                     OpacityPercent: 92),
-                offsetFrames: 0,
+                offsetFromStartFrames: 0,
                 durationFrames: null,
-                layerIndex: LogoLayer,
-                failurePolicy: SecondaryFailurePolicy.Warn,
-                persistsBetweenEvents: true,
-                carriedEpoch: 0,
-                scheduleOrder: 0,
-                repeat: 0));
+                layer: LogoLayer,
+                failurePolicy: SecondaryFailurePolicy.Warn));
         }
 
         layers.Add(new SecondaryEvent(
             id: "layer-demo-clock",
-            blockId: null,
+            parentEventId: null,
             data: new ClockLayerData(
                 Format: "HH:mm:ss",
-                Corner: SecondaryAnchor.TopRight,
-                Width: 48,
-                Height: 48,
-                FontSize: 4,
-                Color: "#FFFFFF",
-                BackgroundColor: "#80000000",
+                Anchor: SecondaryAnchor.TopRight,
+                MarginX: 48,
+                MarginY: 48,
+                FontSizePercent: 4,
+                ForegroundColour: "#FFFFFF",
+                BackgroundColour: "#80000000",
                 TimeZoneId: configuration.TimeZoneId),
-            offsetFrames: 0,
+            offsetFromStartFrames: 0,
             durationFrames: null,
-            layerIndex: ClockLayer,
-            failurePolicy: SecondaryFailurePolicy.Warn,
-            persistsBetweenEvents: true,
-            carriedEpoch: 0,
-            scheduleOrder: 0,
-            repeat: 0));
+            layer: ClockLayer,
+            failurePolicy: SecondaryFailurePolicy.Warn));
 
         layers.Add(new SecondaryEvent(
             id: "layer-demo-crawl",
-            blockId: null,
+            parentEventId: null,
             data: new CrawlLayerData(
                 Text: string.Join("   •   ", DemoContentCatalog.CrawlLines),
                 SpeedPixelsPerSecond: 140,
-                FontFamilyRef: 7,
-                FontSize: 4,
-                Color: "#FFFFFF",
-                BackgroundColor: "#B0000000",
-                Loop: true,
-                PauseOnEventDeltaUntil: 0),
-            offsetFrames: 0,
+                FontSizePercent: 4,
+                ForegroundColour: "#FFFFFF",
+                BackgroundColour: "#B0000000",
+                Repeats: 0),
+            offsetFromStartFrames: 0,
             durationFrames: null,
-            layerIndex: CrawlLayer,
-            failurePolicy: SecondaryFailurePolicy.Warn,
-            persistsBetweenEvents: true,
-            carriedEpoch: 0,
-            scheduleOrder: 12,
-            repeat: 12));
+            layer: CrawlLayer,
+            failurePolicy: SecondaryFailurePolicy.Warn));
 
         return layers;
     }

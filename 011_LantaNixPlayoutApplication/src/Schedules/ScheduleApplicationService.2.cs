@@ -4,8 +4,8 @@ namespace LantaNix.Playout.Application.Schedules;
 /// Carries the compile failure code and detail alongside the version so callers can report why
 /// publication failed; the message itself shows only the code.
 /// </summary>
-public sealed class SchedulePublicationCompileFailedException(string versionId, string code, string detail)
-    : InvalidOperationException("The schedule could not be compiled for publication (" + code + ").")
+public sealed class SchedulePublicationCompileFailedException(string versionId, string code, string detail, Exception? innerException = null)
+    : InvalidOperationException("The schedule could not be compiled for publication (" + code + ").", innerException)
 {
     public string VersionId { get; } = versionId;
     public string Code { get; } = code;
