@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using LantaNix.Core.Abstractions.Configuration;
+using LantaNix.Core.Abstractions;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -776,16 +776,16 @@ public partial class ItemsViewModel : ObservableObject
         // Case-insensitive lookup, so "InputStream" and "inputstream" both map to InputStreamLink.
         Dictionary<string, string> legacyKeyMap = new(StringComparer.OrdinalIgnoreCase)
         {
-            ["app"] = nameof(ModuleModel.ProcessingAppPath),
-            ["config"] = nameof(ModuleModel.ProcessingAppConfig),
-            ["inputStream"] = nameof(ModuleModel.InputStreamLink),
-            ["streamType"] = nameof(ModuleModel.InputStreamType),
-            ["interfaceAddress"] = nameof(ModuleModel.InputInterfaceAddress),
-            ["latency"] = nameof(ModuleModel.StreamLatency),
-            ["archiveDeepDays"] = nameof(ModuleModel.ArchiveDays),
-            ["outputStreamLink128k"] = nameof(ModuleModel.OutputStreamLink128),
-            ["outputStreamLink64k"] = nameof(ModuleModel.OutputStreamLink64),
-            ["outputStreamLink32k"] = nameof(ModuleModel.OutputStreamLink32)
+            ["app"] = "ProcessingAppPath",
+            ["config"] = "ProcessingAppConfig",
+            ["inputStream"] = "InputStreamLink",
+            ["streamType"] = "InputStreamType",
+            ["interfaceAddress"] = "InputInterfaceAddress",
+            ["latency"] = "StreamLatency",
+            ["archiveDeepDays"] = "ArchiveDays",
+            ["outputStreamLink128k"] = "OutputStreamLink128",
+            ["outputStreamLink64k"] = "OutputStreamLink64",
+            ["outputStreamLink32k"] = "OutputStreamLink32"
         };
 
         foreach (JsonProperty prop in dataEl.EnumerateObject())

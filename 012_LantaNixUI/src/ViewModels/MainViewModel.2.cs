@@ -57,7 +57,7 @@ public partial class MainViewModel : ObservableObject
         IsOutputHighlightEnabled = settings.Logs.EnableOutputHighlighting;
 
         // Merge defaults with custom patterns
-        var errors = new List<string>(Core.Abstractions.Configuration.Constants.DefaultErrorPatterns);
+        var errors = new List<string>(Core.Abstractions.Constants.DefaultErrorPatterns);
         // Custom patterns are added after the defaults, skipping blanks and case-insensitive
         // duplicates. A custom "ERROR" is dropped if "error" is already a default.
         foreach (var p in settings.ErrorPatterns)
@@ -65,7 +65,7 @@ public partial class MainViewModel : ObservableObject
                 errors.Add(p);
         MergedErrorPatterns = errors;
 
-        var warnings = new List<string>(Core.Abstractions.Configuration.Constants.DefaultWarningPatterns);
+        var warnings = new List<string>(Core.Abstractions.Constants.DefaultWarningPatterns);
         foreach (var p in settings.Logs.WarningPatterns)
             if (!string.IsNullOrWhiteSpace(p) && !warnings.Contains(p, StringComparer.OrdinalIgnoreCase))
                 warnings.Add(p);

@@ -62,7 +62,7 @@ public partial class ExceptionWindow : Window
         var clip = new System.Text.StringBuilder();
         clip.AppendLine("=== LantaNix Transcoder — Error Report ===");
         clip.AppendLine();
-        clip.AppendLine($"Version: {LantaNix.Core.Abstractions.Configuration.Constants.AppVersion}");
+        clip.AppendLine($"Version: {LantaNix.Core.Abstractions.Constants.AppVersion}");
         clip.AppendLine($"OS: {Environment.OSVersion} ({(Environment.Is64BitOperatingSystem ? "x64" : "x86")})");
         clip.AppendLine($"Runtime: .NET {Environment.Version}");
         clip.AppendLine($"Machine: {Environment.MachineName}");
@@ -79,7 +79,7 @@ public partial class ExceptionWindow : Window
         _clipboardText = clip.ToString();
 
         // Bottom version footer
-        VersionLabel.Text = $"v{LantaNix.Core.Abstractions.Configuration.Constants.AppVersion} — {Environment.OSVersion.Platform}";
+        VersionLabel.Text = $"v{LantaNix.Core.Abstractions.Constants.AppVersion} — {Environment.OSVersion.Platform}";
     }
 
     private async void CopyError_Click(object? sender, RoutedEventArgs e)
