@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
-using LantaNix.Core.Abstractions.Configuration;
+using LantaNix.Core.Abstractions;
 
 namespace LantaNix.UI.Views.Dialogs;
 
