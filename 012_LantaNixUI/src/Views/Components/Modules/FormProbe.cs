@@ -62,7 +62,7 @@ internal static class FormProbe
         }
     }
 
-    public static void Show(TextBlock status, string text, bool? ok)
+    public static void Show(TextBlock status, string text, bool? ok = null)
     {
         status.Text = text;
         status.IsVisible = !string.IsNullOrEmpty(text);

@@ -49,7 +49,7 @@ public partial class ScreenCaptureView : UserControl
             // box must be filled before probing.
             var ffmpeg = FormProbe.ResolveFfmpeg(SoftwarePathBox.Text, AppService);
             await VideoHardwareForm.PopulateCodecsAsync(
-                VideoCodecCombo, savedCodec, ffmpeg, EncoderProbe, probeOffUiThread: false);
+                VideoCodecCombo, savedCodec, ffmpeg, EncoderProbe, includeCopy: false);
             // Devices are populated after codecs and keyed on the saved codec, e.g. "H264
             // Veryfast" when nothing is stored.
             await VideoHardwareForm.PopulateDevicesAsync(

@@ -58,7 +58,7 @@ public partial class ScreenCaptureView : UserControl
 
         // Vendor hardware encoders are selected per codec by `VideoHardwareForm`,
         // not by widening this list.
-        foreach (string codec in VideoCodecCatalog.DisplayNamesForCurrentPlatform(withHardware: false))
+        foreach (string codec in VideoCodecCatalog.DisplayNamesForCurrentPlatform(false, false).Where(c => !VideoCodecCatalog.IsHardware(c)))
         {
             // Only the software codec names are listed here. The hardware choice for the selected
             // codec goes into the separate encoder-device picker.

@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using AvaloniaEdit;
+using LantaNix.Core.Crypto;
+using LantaNix.UI.Editor;
+
+namespace LantaNix.UI.Views.Dialogs;
+
+/// <summary>
+/// Editor for a process's config file (ffmpeg arguments): syntax colours, completion, tooltips,
+/// presets and the validator's verdict. Saved is true once the text was written to ConfigPath;
+/// .ffc files are written encrypted by ConfigDecryptor.
+/// </summary>
+public sealed class ConfigEditorWindow : Window
+{
+    private readonly TextEditor _editor;
+    private readonly TextBox _pathBox;
+    private readonly TextBlock _validation;
+    private readonly FfmpegCompletionProvider _completion;
+    private readonly FfmpegTooltipProvider _tooltips;
+
+    public bool Saved { get; private set; }
+
+    public string ConfigPath { get; private set; }
+
+    public string ProcessingApp { get; }
+
+    public ConfigEditorWindow(string configPath, string content, bool isNew, string processingApp)
+    {
+        ConfigPath = configPath;
+        ProcessingApp = processingApp;
+        Title = Localization.Get(isNew ? "configEditorNewTitle" : "configEditorTitle", isNew ? "New configuration" : "Edit configuration");
+        Width = 900;
+        Height = 600;
+        MinWidth = 600;
+        MinHeight = 400;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        _pathBox = new TextBox { Text = configPath };
+        _editor = new TextEditor
+        {
+            Text = content,
+            FontFamily = new FontFamily("Consolas,Courier New,monospace"),
+            FontSize = 13,
+            WordWrap = true,
+            ShowLineNumbers = true
+        };
+        _editor.TextArea.TextView.LineTransformers.Add(new FFmpegSyntaxColorizer());
+        _completion = new FfmpegCompletionProvider(_editor);
+        _tooltips = new FfmpegTooltipProvider(_editor);
+        _validation = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+        _editor.TextChanged += (_, _) => ShowValidation();
+
+        var presets = new ComboBox
+        {
+            ItemsSource = PresetManager.Instance.Presets.Select(PresetManager.DisplayName).ToList(),
+            PlaceholderText = Localization.Get("configEditorPresets", "Presets"),
+            MinWidth = 200
+        };
+        presets.SelectionChanged += (_, _) =>
+        {
+            if (presets.SelectedIndex >= 0)
+                _editor.Text = PresetManager.Instance.Presets[presets.SelectedIndex].Config;
+        };
+
+        var save = new Button { Content = Localization.Get("uiSave", "Save") };
+        save.Click += (_, _) => Save();
+        var cancel = new Button { Content = Localization.Get("uiCancel", "Cancel") };
+        cancel.Click += (_, _) => Close();
+
+        var top = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(presets, Dock.Right);
+        top.Children.Add(presets);
+        top.Children.Add(_pathBox);
+
+        var buttons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Spacing = 8,
+            Margin = new Thickness(0, 8, 0, 0),
+            Children = { cancel, save }
+        };
+
+        var root = new DockPanel { Margin = new Thickness(12) };
+        DockPanel.SetDock(top, Dock.Top);
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        DockPanel.SetDock(_validation, Dock.Bottom);
+        root.Children.Add(top);
+        root.Children.Add(buttons);
+        root.Children.Add(_validation);
+        root.Children.Add(_editor);
+        Content = root;
+
+        Closed += (_, _) =>
+        {
+            _completion.Detach();
+            _tooltips.Detach();
+        };
+        ShowValidation();
+    }
+
+    private void ShowValidation()
+    {
+        var result = FfmpegConfigValidator.Validate(_editor.Text ?? "");
+        _validation.Text = result.Issues.Count == 0
+            ? Localization.Get("configValidOk", "No problems found")
+            : string.Join(Environment.NewLine, result.Issues.Select(i => Localization.Get(i.MessageKey, i.Fallback)));
+        _validation.Foreground = result.HasErrors ? Brushes.IndianRed : result.HasWarnings ? Brushes.Orange : Brushes.SeaGreen;
+    }
+
+    private void Save()
+    {
+        var path = _pathBox.Text?.Trim() ?? "";
+        if (path.Length == 0) return;
+        try
+        {
+            var dir = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            ConfigDecryptor.WriteConfigFile(path, _editor.Text ?? "");
+            ConfigPath = path;
+            Saved = true;
+            Close();
+        }
+        catch (Exception ex)
+        {
+            _validation.Text = ex.Message;
+            _validation.Foreground = Brushes.IndianRed;
+        }
+    }
+}
