@@ -222,7 +222,7 @@ public partial class SrtGatewayView : UserControl
     {
         var err = SrtPassphraseValidation.Validate(PassphraseBox.Text) switch
         {
-            SrtPassphraseError.Range => Localization.Get(
+            SrtPassphraseError.Length => Localization.Get(
                 "validationSrtPassphrase",
                 "SRT password: 10–79 UTF-8 bytes. Latin letters count as 1 byte, Cyrillic as 2."),
             SrtPassphraseError.Characters => Localization.Get(
