@@ -1,6 +1,3 @@
-using LantaNix.Core.Data;
-using LantaNix.Core.IO;
-using LantaNix.UI.Localization;
 
 namespace LantaNix.UI.Desktop;
 
