@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using LantaNix.Playout.Abstractions;
 using LantaNix.Playout.Domain.Schedule;
 namespace LantaNix.Playout.Infrastructure.Engine;
 

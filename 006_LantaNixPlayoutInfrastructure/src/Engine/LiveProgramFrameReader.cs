@@ -1,5 +1,4 @@
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Infrastructure.Diagnostics;
 using LantaNix.Playout.Infrastructure.Inputs;
 using LantaNix.Playout.Infrastructure.Outputs;
 using System.Diagnostics;

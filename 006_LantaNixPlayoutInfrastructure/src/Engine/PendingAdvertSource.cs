@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Text.Json;
-using LantaNix.Playout.Abstractions;
 
 namespace LantaNix.Playout.Infrastructure.Engine;
 

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using LantaNix.Playout.Abstractions;
-using LantaNix.Playout.Domain;
 
 namespace LantaNix.Playout.Infrastructure.Outputs;
 

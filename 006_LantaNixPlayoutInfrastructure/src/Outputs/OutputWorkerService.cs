@@ -1,4 +1,3 @@
-using LantaNix.Playout.Abstractions.Outputs;
 using LantaNix.Playout.Domain.Outputs;
 
 namespace LantaNix.Playout.Infrastructure.Outputs;

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using LantaNix.Playout.Abstractions.Engine;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Outputs;
 using LantaNix.Playout.Infrastructure.Engine;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using LantaNix.Playout.Abstractions.Engine;
 using LantaNix.Playout.Domain.Outputs;
 using LantaNix.Playout.Infrastructure.Engine;
 

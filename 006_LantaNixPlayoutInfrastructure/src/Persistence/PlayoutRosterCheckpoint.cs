@@ -1,4 +1,3 @@
-using LantaNix.Playout.Application.State;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;
 

@@ -3,18 +3,13 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using LantaNix.Playout.Abstractions.Media;
-using LantaNix.Playout.Abstractions.Outputs;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.FailurePolicy;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Domain.OutputIntent;
-using LantaNix.Playout.Domain.Scte35;
-using LantaNix.Playout.Domain.Security;
 using LantaNix.Playout.Domain.Srt;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;

@@ -1,20 +1,12 @@
 using System.Data;
 using System.Text.Json;
-using LantaNix.Playout.Abstractions.Analysis;
-using LantaNix.Playout.Domain.Analysis;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Media;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
 using LantaNix.Playout.Domain.Channels;
-using LantaNix.Playout.Domain.Grouping;
-using LantaNix.Playout.Domain.Installations;
-using LantaNix.Playout.Domain.LiveInputs;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.Monitoring;
-using LantaNix.Playout.Domain.Scheduling;
-using LantaNix.Playout.Domain.Scheduling.Iso8601;
 using Microsoft.Data.Sqlite;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;

@@ -1,18 +1,13 @@
 using System.Data;
 using System.Security.Cryptography;
 using LantaNix.Playout.Abstractions.Persistence;
-using LantaNix.Playout.Abstractions.Channels;
 using LantaNix.Playout.Abstractions.Media;
-using LantaNix.Playout.Abstractions.Outputs;
 using LantaNix.Playout.Abstractions.Security;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.Operations;
-using LantaNix.Playout.Domain.Security;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Infrastructure.CriticalOutput;
 using LantaNix.Playout.Infrastructure.Security;
 using Microsoft.Data.Sqlite;
 

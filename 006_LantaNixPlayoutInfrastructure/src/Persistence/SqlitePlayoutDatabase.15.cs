@@ -6,10 +6,7 @@ using LantaNix.Playout.Abstractions.Media;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Domain.Channel;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Operations;
-using LantaNix.Playout.Domain.OutputBinding;
 using LantaNix.Playout.Domain.Schedule;
 using LantaNix.Playout.Infrastructure.Security;
 

@@ -14,8 +14,6 @@ using LantaNix.Playout.Abstractions.Media;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Domain;
-using LantaNix.Playout.Domain.LiveInput;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Schedule;
 using Microsoft.Data.Sqlite;
@@ -119,20 +117,4 @@ public sealed partial class SqlitePlayoutDatabase : IPlayoutDatabaseInitializer,
         int SupportedSchemaVersion,
         string Integrity,
         string? Error);
-
-    private sealed partial record VersionRow(
-        string Id,
-        string RundownId,
-        int VersionNumber,
-        string? BasedOnVersionId,
-        RundownVersionState State,
-        string CreatedBy,
-        DateTimeOffset CreatedAt,
-        string? PublishedBy,
-        DateTimeOffset? PublishedAt,
-        string? ValidationSummaryJson,
-        string ContentHash,
-        string? DraftContentHash,
-        long Revision,
-        int ContentHashVersion);
 }

@@ -6,7 +6,6 @@ using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Media;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Domain.Audit;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
 using LantaNix.Playout.Domain.Schedule;

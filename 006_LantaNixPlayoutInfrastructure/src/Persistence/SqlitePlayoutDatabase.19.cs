@@ -1,19 +1,11 @@
-using LantaNix.Playout.Abstractions.Audit;
-using LantaNix.Playout.Abstractions.Authentication;
 using LantaNix.Playout.Abstractions.Media;
-using LantaNix.Playout.Abstractions.Operations;
 using LantaNix.Playout.Abstractions.Persistence;
-using LantaNix.Playout.Abstractions.Registration;
-using LantaNix.Playout.Abstractions.Rundowns;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Abstractions.Security;
 using System.Text.Json;
-using LantaNix.Playout.Domain.Audit;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Registration;
-using LantaNix.Playout.Domain.Rundowns;
 using LantaNix.Playout.Domain.Schedule;
 using Microsoft.Data.Sqlite;
 
@@ -24,24 +16,6 @@ public sealed partial class SqlitePlayoutDatabase : IPlayoutDatabaseInitializer,
 {
     private static partial class PlanCodec
     {
-        private sealed partial record PlanDto
-        {
-            /// <summary>
-            /// Stored form of one execution plan. Every property round-trips through
-            /// System.Text.Json, so renaming any of them breaks reading plans that are already
-            /// persisted.
-            /// </summary>
-            public WindowDto BroadcastDay { get; init; }
-            public string ChannelFormatHash { get; init; }
-            public int MinimumProtocolVersion { get; init; }
-            public ActionDto[] Actions { get; init; }
-            public ExecutionPlanDecision[] Decisions { get; init; }
-            public string[] RequiredOutputReservations { get; init; }
-            public string IntegrityHash { get; init; }
-            public GraphicsLayerDto[] GraphicsLayers { get; init; }
-            public ArmedBreakDto[] ArmedBreaks { get; init; }
-        }
-
         /// <summary>
         /// Persisted shape of a resolved media source. The requested source reference is flattened
         /// into SourceKind and SourceReferenceId. Loudness, quick hash and age rating have defaults

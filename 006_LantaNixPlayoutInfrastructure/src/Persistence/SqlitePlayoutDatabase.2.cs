@@ -4,12 +4,10 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using LantaNix.Playout.Abstractions.Ingest;
 using LantaNix.Playout.Abstractions.Media;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Domain;
 using Microsoft.Data.Sqlite;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;

@@ -13,22 +13,6 @@ public sealed partial class SqlitePlayoutDatabase : IJournalRetentionRepository,
         private sealed partial record ActionDto
         {
             /// <summary>
-            /// Nullable, and copied unchanged in both directions, so an action without a hard-time
-            /// overrun policy round-trips as null.
-            /// </summary>
-            public HardTimeOverrunPolicy? HardTimeOverrun
-            {
-                get => jqy;
-                init => jqy = value;
-            }
-
-            public long? PlaybackEndFrameExclusive
-            {
-                get => jqz;
-                init => jqz = value;
-            }
-
-            /// <summary>
             /// Flattens the nested source into a positional record, so argument order must match
             /// the ActionDto constructor exactly; swapping two values of the same type, such as the
             /// two long frame bounds or the two loudness doubles, still compiles but corrupts
@@ -102,5 +86,5 @@ public sealed partial class SqlitePlayoutDatabase : IJournalRetentionRepository,
     /// The trailing parameters have defaults, so a row can be built without loudness, quick hash or
     /// rating; AgeRating then takes the enum's default value.
     /// </summary>
-    private sealed record MediaRevisionRow(string Id, string FullSha256, bool DoNotAir, DateTimeOffset? RightsStart, DateTimeOffset? RightsEnd, MediaTechnicalMetadata TechnicalMetadata, double? IntegratedLufs = null, double? TruePeakDbtp = null, string? QuickHash = null, MediaAgeRating AgeRating = default);
+    private sealed partial record MediaRevisionRow(string Id, string FullSha256, bool DoNotAir, DateTimeOffset? RightsStart, DateTimeOffset? RightsEnd, MediaTechnicalMetadata TechnicalMetadata, double? IntegratedLufs = null, double? TruePeakDbtp = null, string? QuickHash = null, MediaAgeRating AgeRating = default);
 }

@@ -4,27 +4,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Data;
 using System.Data.Common;
-using LantaNix.Playout.Abstractions.Audit;
 using LantaNix.Playout.Abstractions.Media;
-using LantaNix.Playout.Abstractions.Output;
 using LantaNix.Playout.Abstractions.Persistence;
-using LantaNix.Playout.Abstractions.Playback;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Abstractions.Ingest.LiveInput;
-using LantaNix.Playout.Abstractions.Ingest.MultiviewerSource;
-using LantaNix.Playout.Domain.Audit;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Output;
-using LantaNix.Playout.Domain.Playout;
-using LantaNix.Playout.Domain.Persistence;
 using LantaNix.Playout.Domain.Schedule;
-using LantaNix.Playout.Domain.Security;
-using LantaNix.Playout.Abstractions.Operations;
-using LantaNix.Playout.Abstractions.Ingest.SecureReliableTransport;
-using LantaNix.Playout.Domain.Ingest.SecureReliableTransport;
-using LantaNix.Playout.Domain.Ingest.LiveInput;
-using LantaNix.Playout.Domain.Ingest.MultiviewerSource;
 using Microsoft.Data.Sqlite;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;
@@ -54,8 +39,8 @@ public sealed partial class SqlitePlayoutDatabase :
     /// </summary>
     public async Task<ScheduleTemplateRecord> SaveScheduleTemplateAsync(
         ScheduleTemplateRecord template,
-        OperatorAuditWrite? audit,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default,
+        OperatorAuditWrite? audit = null)
     {
         ArgumentNullException.ThrowIfNull(template);
         await EnsureInitializedAsync(cancellationToken);

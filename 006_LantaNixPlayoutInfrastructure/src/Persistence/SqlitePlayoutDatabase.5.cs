@@ -3,16 +3,12 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using LantaNix.Playout.Abstractions.Ingest;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Media;
-using LantaNix.Playout.Abstractions.Outputs;
-using LantaNix.Playout.Domain.Rundown;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Output;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32.SafeHandles;
 

@@ -8,13 +8,7 @@ using LantaNix.Playout.Abstractions.Security;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Media;
-using LantaNix.Playout.Domain.Operations;
 using LantaNix.Playout.Domain.Outputs;
-using LantaNix.Playout.Domain.Networking;
-using LantaNix.Playout.Domain.Proxies;
-using LantaNix.Playout.Domain.Scheduling;
-using LantaNix.Playout.Domain.Security;
-using LantaNix.Playout.Domain.TransportStreams;
 using LantaNix.Playout.Infrastructure.Security;
 
 using Microsoft.Data.Sqlite;

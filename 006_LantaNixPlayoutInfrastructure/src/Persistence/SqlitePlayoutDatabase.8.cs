@@ -1,14 +1,11 @@
 using System.Data;
 using Microsoft.Data.Sqlite;
 using LantaNix.Playout.Abstractions.Persistence;
-using LantaNix.Playout.Abstractions.Connectivity;
 
 using LantaNix.Playout.Abstractions.Media;
-using LantaNix.Playout.Domain.LiveInputs;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Domain.Schedule;
 using LantaNix.Playout.Abstractions.Security;
-using LantaNix.Playout.Abstractions;
 using System.Text.Json.Serialization;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;

@@ -9,7 +9,6 @@ using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Abstractions.Schedule;
 using LantaNix.Playout.Abstractions.Security;
 using LantaNix.Playout.Abstractions.Media;
-using LantaNix.Playout.Domain;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;
 
