@@ -8,7 +8,6 @@ using Avalonia.VisualTree;
 using LantaNix.Modules.BuiltIn;
 using LantaNix.Modules.BuiltIn.Transcoder;
 using LantaNix.Modules.BuiltIn.Transcoder.Templates;
-using LantaNix.Modules.BuiltIn.Transcoder.Validation;
 using LantaNix.Core.Services;
 using System;
 using System.Linq;
