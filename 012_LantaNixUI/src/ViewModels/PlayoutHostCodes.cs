@@ -12,17 +12,11 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Backup;
-using LantaNix.Log;
 using LantaNix.Modules.BuiltIn;
 using LibVLCSharp.Shared;
 using LantaNix.Modules.Sdk;
-using LantaNix.Core.Abstractions.Modules;
 using LantaNix.Playout.Contracts;
-using LantaNix.Playout.Contracts.Views;
 using LantaNix.Playout.Domain;
-using LantaNix.Playout.Normalizer;
-using LantaNix.Schedule;
 
 namespace LantaNix.UI.ViewModels;
 

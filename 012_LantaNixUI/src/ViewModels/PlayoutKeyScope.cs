@@ -1,5 +1,4 @@
 using Avalonia.Input;
-using LantaNix.UI.ViewModels.OperationalStatus;
 
 namespace LantaNix.UI.ViewModels;
 

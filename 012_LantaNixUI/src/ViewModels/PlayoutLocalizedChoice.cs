@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.Scheduling;
 using LantaNix.Playout.Contracts;
 using LantaNix.Playout.Domain;
 using LibVLCSharp.Avalonia;

@@ -5,7 +5,6 @@ using LantaNix.Playout.Contracts;
 using LantaNix.Playout.Domain;
 using System.Collections.Concurrent;
 using LibVLCSharp.Shared;
-using PlayoutItem = LantaNix.Playout.Contracts.PlayoutItem;
 namespace LantaNix.UI.ViewModels;
 public sealed record PlayoutLiveInputViewModel(string Id,string Name,bool Enabled,string Protocol,string SourceUri,
 string AudioMode,int ConnectTimeoutMilliseconds,int LossTimeoutMilliseconds,int PrerollMilliseconds,

@@ -4,8 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LantaNix.Playout.Contracts;
 using LantaNix.Playout.Domain;
-using PlayoutPath = LantaNix.Playout.Domain.Support.PlayoutPath;
-using CoreMediaProbe = LantaNix.Core.IO.MediaProbe;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -10,7 +10,6 @@ using AvaloniaEdit.Rendering;
 using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.CodeCompletion;
 using LantaNix.Playout.Contracts;
-using LantaNix.Playout.Contracts.V2;
 using LantaNix.Playout.Domain;
 
 namespace LantaNix.UI.ViewModels;

@@ -1,13 +1,8 @@
-using LantaNix.Playout.Abstractions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.Licensing;
 using LantaNix.Playout.Contracts;
 using LantaNix.Playout.Domain;
-using LantaNix.Playout.Media;
 using System.Globalization;
-using LantaNix.Playout.Clocks;
-using LantaNix.Playout.Presentation;
 
 
 using LantaNix.Modules.Sdk;

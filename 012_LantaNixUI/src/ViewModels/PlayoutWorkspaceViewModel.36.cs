@@ -2,8 +2,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using LantaNix.Core;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.UI.Infrastructure;
-using LantaNix.UI.Resources;
 
 namespace LantaNix.UI.ViewModels;
 
@@ -301,9 +299,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         SetSetupError(Localization.Get("playoutProtectedEditChanged", "The schedule has changed. Review it and repeat the edit."));
     }
 
-    internal sealed partial record LiveInputCertificateSelection(
-        int Generation,
-        string ChannelId,
-        string InputId,
-        CancellationToken Token);
+    private record struct BrandingPreviewState(long generation, PlayoutHostClient? client, PlayoutChannelItemViewModel channel, PlayoutRundownVersionDto? draft);
+    private record struct ScheduleRequestState(PlayoutHostClient? client, PlayoutRundownVersionDto? draft, string? channelId, string date);
+    private record struct ProtectedEditState((string Channel, string Date, string Draft, long Revision)? context);
 }

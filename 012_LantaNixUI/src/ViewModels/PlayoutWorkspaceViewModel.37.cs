@@ -3,10 +3,8 @@ using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.UI.Bootstrapping;
 using LantaNix.UI.Services;
 using LantaNix.UI.Services.ScheduleImport;
-using LantaNix.UI.Services.Selection;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Core.Abstractions.Mvvm;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Playout;
 using LantaNix.Playout.Contracts.Host;

@@ -16,17 +16,10 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LantaNix.UI.Services;
-using ABPlayoutPlanItemStateDto = LantaNix.Playout.Contracts.Host.PlayoutPlanItemStateDto;
 using ABPlayoutChannelRuntimeDto = LantaNix.Playout.Contracts.Host.PlayoutChannelRuntimeDto;
-using ABPlayoutChannelCountdownDto = LantaNix.Playout.Contracts.Host.PlayoutChannelCountdownDto;
-using ABPreviewPreparationRequest = LantaNix.Playout.Contracts.Host.PreviewPreparationRequest;
-using ABPreviewPreparationResult = LantaNix.Playout.Contracts.Host.PreviewPreparationResult;
-using ABPreviewPlanChangeCodesDto = LantaNix.Playout.Contracts.Host.PreviewPlanChangeCodesDto;
 using ABPlayoutWorkspaceSnapshot = LantaNix.Playout.Contracts.Host.PlayoutWorkspaceSnapshot;
 using ABPlayoutChannelSummary = LantaNix.Playout.Contracts.Host.PlayoutChannelSummary;
-using ABPlayoutOperationalStateDto = LantaNix.Playout.Contracts.Host.PlayoutOperationalStateDto;
 using ABPlayoutHostClient = LantaNix.Playout.Contracts.Host.PlayoutHostClient;
-using ABHostControlActionName = LantaNix.Playout.Contracts.Host.HostControlActionName;
 
 namespace LantaNix.UI.ViewModels;
 
@@ -246,6 +239,12 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             NotifyReportingAvailability();
         });
     }
+
+    public ValueTask DisposeAsync() => new(StopMonitoringAsync());
+
+    public bool IsSetupGroupAvailable => SelectedGroupOption?.IsAvailable == true;
+
+    public bool IsPlacementGroupAvailable => SelectedPlacementGroupOption?.IsAvailable == true;
 
     [RelayCommand]
     private async Task Refresh()

@@ -11,10 +11,6 @@ using Avalonia.Automation;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LantaNix.Modules.Sdk;
-using LantaNix.UI.Automation;
-using LantaNix.UI.Diagnostics;
-using LantaNix.UI.Playout;
-using LantaNix.UI.Runtime;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LantaNix.Modules.BuiltIn.Schedule;
-using LantaNix.Modules.BuiltIn.Schedule.Local;
 using LantaNix.Modules.Sdk;
 using LantaNix.Playout.Contracts.Host;
 

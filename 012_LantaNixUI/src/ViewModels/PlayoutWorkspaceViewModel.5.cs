@@ -7,7 +7,6 @@ using LantaNix.Core.Abstractions.Services;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain;
 using LantaNix.UI.Services;
-using LantaNix.UI.Services.Playout;
 
 namespace LantaNix.UI.ViewModels;
 

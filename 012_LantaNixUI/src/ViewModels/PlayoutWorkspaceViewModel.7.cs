@@ -13,8 +13,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Playout.Contracts.Host;
-using LantaNix.Playout.ScheduleEditor;
-using LantaNix.UI.Themes;
 using LibVLCSharp.Shared;
 
 namespace LantaNix.UI.ViewModels;

@@ -8,11 +8,9 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using LantaNix.Core.Designers;
 using LantaNix.Playout.Contracts;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain;
-using LantaNix.UI.Models;
 using LantaNix.UI.Services;
 
 namespace LantaNix.UI.ViewModels;

@@ -17,7 +17,6 @@ using LantaNix.UI.Services;
 
 using LibVLCSharp.Shared;
 
-using static LantaNix.UI.ViewModels.PlayoutScheduleMutation;
 
 public sealed partial class PlayoutWorkspaceViewModel
 {

@@ -11,56 +11,6 @@ namespace LantaNix.UI.ViewModels;
 
 public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsyncDisposable
 {
-    [ObservableProperty]
-    private string _scheduleTemplateStatusTone = "Loaded";
-
-    [ObservableProperty]
-    private bool _isScheduleTemplateDeleteConfirmationOpen;
-
-    [ObservableProperty]
-    private string _scheduleTemplateDeleteMessage = LantaNix.Text.UserText.Delete;
-
-    [ObservableProperty]
-    private bool _isDiscardEditsConfirmationOpen;
-
-    [ObservableProperty]
-    private bool _webMonitorEnabled;
-
-    [ObservableProperty]
-    private string _webMonitorAddress = LantaNix.Text.UserText.LoadWebMonitorAddress();
-
-    [ObservableProperty]
-    private string _webMonitorPort = LantaNix.Text.UserText.LoadWebMonitorPort();
-
-    [ObservableProperty]
-    private string _webMonitorToken = LantaNix.Text.UserText.LoadWebMonitorToken();
-
-    [ObservableProperty]
-    private bool _webMonitorHasStoredToken =
-        !string.IsNullOrWhiteSpace(LantaNix.Text.UserText.LoadWebMonitorToken());
-
-    [ObservableProperty]
-    private bool _webMonitorRemoveToken;
-
-    [ObservableProperty]
-    private bool _webMonitorRequiresToken = LantaNix.Text.UserText.LoadWebMonitorRequiresToken();
-
-    [ObservableProperty]
-    private bool _isWebMonitorListening;
-
-    [ObservableProperty]
-    private string _webMonitorUrlText =
-        LantaNix.Text.UserText.Format(LantaNix.Text.WebMonitorUiText.DefaultUrl,
-            LantaNix.Text.WebMonitor.DefaultPort);
-
-    [ObservableProperty]
-    private string _webMonitorStatusText =
-        LantaNix.Text.UserText.Format(LantaNix.Text.WebMonitorUiText.Status,
-            LantaNix.Text.UserText.Off);
-
-    [ObservableProperty]
-    private bool _isWebMonitorStatusError;
-
     partial void OnIsChannelPairTransferConfirmationOpenChanged(bool value)
     {
         // A pending transfer attempt is dropped only when the dialog closes without sending; once

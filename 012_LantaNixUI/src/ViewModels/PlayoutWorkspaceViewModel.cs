@@ -9,9 +9,7 @@ using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.UI.Controls;
 using LantaNix.UI.Services;
-using LantaNix.UI.Services.Playout;
 using LantaNix.UI.Services.ScheduleImport;
-using LantaNix.UI.Services.Windows;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Media;
 using InputsDomain = LantaNix.Playout.Domain.Inputs;
@@ -1275,6 +1273,8 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasExportPreview))]
     private string? _exportSummaryText;
+
+    public bool HasExportPreview => !string.IsNullOrWhiteSpace(ExportSummaryText);
 
     [ObservableProperty]
     private bool _hasOperationsMetrics;

@@ -2,13 +2,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using LantaNix.UI.Controls;
-using LantaNix.UI.Views.Editing;
 using Avalonia;
 using Avalonia.Data;
 using Avalonia.Media;
 using Avalonia.Threading;
 using LantaNix.Core.Abstractions;
-using LantaNix.UI.Infrastructure;
 using LantaNix.UI.ViewModels;
 using System;
 

@@ -9,11 +9,6 @@ using LantaNix.UI.Controls;
 
 public partial class PlayoutWorkspaceView : UserControl
 {
-    public PlayoutWorkspaceView()
-    {
-        this.InitializeComponent();
-    }
-
     private static Control BuildStatusMessageRow()
     {
         // The star column gives the message a bounded width so it wraps; in an Auto column it

@@ -8,8 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using LantaNix.UI.Controls;
-using LantaNix.UI.ViewModels.Controls;
-using LantaNix.UI.ViewModels.Pages;
 
 namespace LantaNix.UI.Views.Pages;
 

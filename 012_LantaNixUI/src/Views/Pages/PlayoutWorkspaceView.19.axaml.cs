@@ -9,11 +9,6 @@ namespace LantaNix.UI.Views.Pages;
 
 public partial class PlayoutWorkspaceView : UserControl
 {
-    public PlayoutWorkspaceView()
-    {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds the heading row: title text bound to WindowText, then a StatusBadge bound to
     /// SummaryText and Tone. Bindings have no explicit source, so they resolve against the data

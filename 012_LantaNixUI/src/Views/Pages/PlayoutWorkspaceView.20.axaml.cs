@@ -11,18 +11,11 @@ using Avalonia.Media;
 using LantaNix.Core;
 using LantaNix.UI.Controls;
 using System;
-using LantaNix.UI.ViewModels.Pages;
-using LantaNix.UI.Views.Pages.PlayoutParts;
 
 namespace LantaNix.UI.Views.Pages;
 
 public partial class PlayoutWorkspaceView : UserControl
 {
-    public PlayoutWorkspaceView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Rows get their own name scope, so a plain ElementName lookup from inside a row would not
     /// find the workspace root; passing this view's scope explicitly lets row buttons reach the

@@ -8,7 +8,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using LantaNix.UI.ViewModels.Playout;
 
 namespace LantaNix.UI.Views.Pages;
 

@@ -117,14 +117,4 @@ public partial class PlayoutWorkspaceView : UserControl
 
         return border;
     }
-
-    /// <summary>
-    /// Shared template for items that only need their Name shown.
-    /// </summary>
-    private static Control BuildNameText()
-    {
-        var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("Name"));
-        return text;
-    }
 }

@@ -5,17 +5,11 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using LantaNix.UI.ViewModels.Playout;
 
 namespace LantaNix.UI.Views.Pages;
 
 public partial class PlayoutWorkspaceView : UserControl
 {
-    public PlayoutWorkspaceView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a decision row: "What" and "Value" stacked in a fixed 170-wide left column, "Why"
     /// filling the rest.
@@ -57,13 +51,6 @@ public partial class PlayoutWorkspaceView : UserControl
         row.Children.Add(why);
 
         return row;
-    }
-
-    private static Control BuildNameText()
-    {
-        var name = new TextBlock();
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
-        return name;
     }
 
     /// <summary>

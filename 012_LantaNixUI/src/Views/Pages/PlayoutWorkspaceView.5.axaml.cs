@@ -13,7 +13,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using LantaNix.Core.Persistence;
 using LantaNix.UI.Controls;
 using LantaNix.UI.Services;
 using LantaNix.UI.ViewModels;
@@ -25,13 +24,11 @@ namespace LantaNix.UI.Views.Pages;
 public partial class PlayoutWorkspaceView : UserControl
 {
     private const double OverviewStackedLayoutMaxWidth = 1180d;
-    private Avalonia.Point? _graphicsDragOrigin;
-    private string? _graphicsDragLayerId;
-    private PlayoutWorkspaceViewModel? _observedViewModel;
 
     public PlayoutWorkspaceView()
     {
         InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
     }
 
     private void OnDataContextChanged(object? sender, EventArgs e)

@@ -5,7 +5,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using LantaNix.UI.Controls;
-using LantaNix.UI.ViewModels.Shell;
 
 namespace LantaNix.UI.Views.Pages;
 

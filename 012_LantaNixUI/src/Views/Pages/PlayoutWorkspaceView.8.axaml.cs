@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using LantaNix.UI.Controls;
-using LantaNix.UI.ViewModels.Pages;
 
 namespace LantaNix.UI.Views.Pages;
 
