@@ -28,6 +28,9 @@ namespace LantaNix.UI.Desktop
         // Loaded once at startup and shared by the splash, the main window and the tray icon.
         private WindowIcon? _appIcon;
 
+        // The program's service provider, as the windows look it up.
+        public IServiceProvider? Services => Program.Services;
+
         public override void Initialize()
         {
             AvaloniaXamlLoader.Load(this);

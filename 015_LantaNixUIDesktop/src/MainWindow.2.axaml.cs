@@ -9,7 +9,6 @@ using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Modules.Sdk;
 using LantaNix.UI;
-using LantaNix.UI.DragDrop;
 using LantaNix.UI.ViewModels;
 using LantaNix.UI.Views;
 using LantaNix.UI.Views.Components;
@@ -342,7 +341,7 @@ public partial class MainWindow
         // A new handler is added with += each time the window opens, and the whole delegate is set
         // to null when it closes. This keeps paywall handlers from earlier settings windows from
         // adding up.
-        ViewModel.SettingsVm.PaywallRequested += title => ShowPaywall(title);
+        ViewModel.SettingsVm.PaywallRequested += OnPaywallRequested;
         settingsWindow.Closed += (_, _) => ViewModel.SettingsVm.PaywallRequested = null;
 
         settingsWindow.ShowDialog(this);

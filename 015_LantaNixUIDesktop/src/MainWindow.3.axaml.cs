@@ -551,86 +551,30 @@ namespace LantaNix.UI.Desktop
                 var rtmpService = services.GetService<LantaNix.Core.Services.RtmpService>();
 
                 _hubClient = new HubClient(eventBus, logger,
-                    () => BuildHeartbeatData(vm), settings.Hub.Url, settings.Hub.Secret, clientName, appService.Version, settings.Hub.Name, () => vm.LoggedInAccountName, settings.Hub.AllowInsecureTls);
+                    () => BuildHeartbeatData(vm), settings.Hub.Url, settings.Hub.Secret, clientName, appService.Version, settings.Hub.Name, null, settings.Hub.AllowInsecureTls);
 
+                var hub = _hubClient;
+                ModuleModel? FindModule(string id) => vm.Items.Modules.FirstOrDefault(m => m.Id == id && !m.IsGroup);
                 var commandHandler = HubCommandHandler.CreateDefault(logger,
-                    url => vm.PrepareAndCopyStreamUrl(url),
-                    () => vm.RestartAllCommand.Execute(null),
+                    ack => hub.SendAckAsync(ack),
+                    () => vm.StartAllCommand.Execute(null),
                     () => vm.StopAllCommand.Execute(null),
-                    codec =>
-                    {
-                        // Unknown or empty codec names fall back to H264. The match ignores case.
-                        var enumCodec = codec.ToLower() switch
-                        {
-                            "h265" or "hevc" => LantaNix.Core.Abstractions.Models.VideoCodec.H265,
-                            "av1" => LantaNix.Core.Abstractions.Models.VideoCodec.AV1,
-                            _ => LantaNix.Core.Abstractions.Models.VideoCodec.H264
-                        };
-                        if (vm.SelectedModule is StreamModuleModel sm)
-                            sm.VideoCodec = enumCodec;
-                    },
-                    priority =>
-                    {
-                        if (vm.SelectedModule is StreamModuleModel sm)
-                            sm.ThreadPriority = priority;
-                    },
-                    bitrate =>
-                    {
-                        // Parsing uses the current culture, so a decimal separator sent by the hub
-                        // must match the local one.
-                        if (vm.SelectedModule is StreamModuleModel sm &&
-                            double.TryParse(bitrate, out var kbps))
-                            sm.Bitrate = kbps;
-                    },
-                    fps =>
-                    {
-                        if (vm.SelectedModule is StreamModuleModel sm &&
-                            double.TryParse(fps, out var value))
-                            sm.Fps = value;
-                    },
-                    resolution =>
-                    {
-                        // Accepts only the "WIDTHxHEIGHT" form with exactly two integer parts, as
-                        // in "1920x1080"; anything else is ignored.
-                        if (vm.SelectedModule is StreamModuleModel sm && resolution.Contains('x'))
-                        {
-                            var parts = resolution.Split('x');
-                            if (parts.Length == 2 && int.TryParse(parts[0], out var w) && int.TryParse(parts[1], out var h))
-                            {
-                                sm.Width = w;
-                                sm.Height = h;
-                            }
-                        }
-                    },
-                    () => { },
-                    () => { },
-                    async value =>
-                    {
-                        if (vm.SelectedModule is StreamModuleModel sm &&
-                            int.TryParse(value, out var ms))
-                            sm.Broadcast.Timestamp = ms;
-                        await Task.CompletedTask;
-                    },
-                    async url =>
-                    {
-                        await Task.CompletedTask;
-                    },
-                    value =>
-                    {
-                        if (vm.SelectedModule is StreamModuleModel sm)
-                            sm.Broadcast.DisplayForward = value.ToLower() == "true" || value == "1";
-                    },
-                    value => vm.Playout.IsPlaying.ToString(),
-                    value => vm.Playout.ItemCount.ToString(),
-                    _ => Task.FromResult(false),
-                    gop =>
-                    {
-                        if (vm.SelectedModule is StreamModuleModel sm &&
-                            double.TryParse(gop, out var value))
-                            sm.Gop = value;
-                    },
-                    _ => { },
-                    () => Task.CompletedTask);
+                    id => { if (FindModule(id) is { } m) vm.StartModuleCommand.Execute(m); },
+                    id => { if (FindModule(id) is { } m) vm.StopModuleCommand.Execute(m); },
+                    vm.StartGroup,
+                    vm.StopGroup,
+                    vm.SetClientName,
+                    () => rtmpService?.Start(),
+                    () => rtmpService?.Stop(),
+                    json => { vm.SetModuleConfigFromHub(json); return Task.CompletedTask; },
+                    json => { vm.AddModuleFromHub(json); return Task.CompletedTask; },
+                    vm.RemoveModuleFromHub,
+                    vm.GetModuleConfigJson,
+                    vm.GetConfigFileJson,
+                    json => { vm.SetConfigFileFromHub(json); return Task.FromResult(true); },
+                    vm.MoveModuleToGroupFromHub,
+                    vm.MoveModuleToRootFromHub,
+                    () => hub.DisconnectAsync());
 
                 _hubClient.CommandReceived += (module, command) =>
                 {
@@ -644,7 +588,8 @@ namespace LantaNix.UI.Desktop
                     if (eventLogging)
                         _logger?.Debug("Hub.Command", $"Received command for {module}: {Path.GetFileName(command)}");
 
-                    commandHandler.HandleCommand(module, command);
+                    // Commands change the module list, so they run on the UI thread.
+                    Dispatcher.UIThread.Post(() => _ = commandHandler.HandleAsync(module, command));
 
                     sw.Stop();
                     if (commandResults)

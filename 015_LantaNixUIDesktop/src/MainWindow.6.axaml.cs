@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
@@ -17,6 +18,7 @@ using LantaNix.Modules.Sdk;
 using LantaNix.UI;
 using LantaNix.UI.Controls;
 using LantaNix.UI.ViewModels;
+using LantaNix.UI.Views.Components.Modules;
 using LantaNix.Update;
 using LibVLCSharp.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,14 +41,10 @@ public partial class MainWindow : Window
         if (vm != null)
         {
             DataContext = vm;
-            ApplyTheme(vm.Settings.Theme);
-            // Transparency is a percentage, and the opacity is kept between 0.6 and 1.0. For
-            // example, 25 gives 0.75, 0 gives 1.0, and anything from 40 up gives 0.6, so the
-            // window never drops below 60% opacity.
-            WindowOpacity = Math.Clamp((100 - vm.Settings.Transparency) / 100.0, 0.6, 1.0);
+            ApplyTheme(vm.SettingsVm.Settings.Theme);
 
             var appVersion = typeof(App).Assembly.GetName().Version?.ToString() ?? "";
-            Title = $"LantaNix{(string.IsNullOrEmpty(appVersion) ? "" : " " + appVersion)} - {Platform.OperatingSystem}";
+            Title = $"LantaNix{(string.IsNullOrEmpty(appVersion) ? "" : " " + appVersion)} - {System.Runtime.InteropServices.RuntimeInformation.OSDescription}";
 
             _logger = (Application.Current as App)?.Services?.GetService(typeof(ILoggerService)) as ILoggerService;
 
@@ -59,7 +57,7 @@ public partial class MainWindow : Window
                 {
                     foreach (ModuleModel add in e2.NewItems)
                     {
-                        if (add.Type == ModuleType.Screen) SetActiveScreenModule(add);
+                        if (add.Type == "screen capture") SetActiveScreenModule(add);
                     }
                 }
                 else if (e2.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove && e2.OldItems != null)
@@ -71,7 +69,7 @@ public partial class MainWindow : Window
                 }
             };
 
-            vm.Updates.UpdateAvailable += () =>
+            vm.UpdatePromptRequested += () =>
             {
                 // The update event can arrive off the UI thread, so the window is opened through
                 // the dispatcher.
@@ -80,7 +78,7 @@ public partial class MainWindow : Window
 
             // This covers an update found before this handler was attached. It is not offered when
             // a restart is already pending.
-            if (vm.Updates.UpdateInfo is not null && !vm.Updates.IsRestartRequired)
+            if (vm.IsUpdateAvailable)
             {
                 ShowUpdateWindow(vm);
             }
@@ -92,6 +90,20 @@ public partial class MainWindow : Window
                         UpdatePreviewButton(vm.PlayerVm.IsPlaying);
                 };
             }
+
+            Opened += OnFirstOpenedShowAuth;
+            vm.PaywallRequested += ShowModuleLimitPaywall;
+            vm.PropertyChanged += OnViewModelPropertyChanged;
+            vm.ConfirmRestore = ConfirmSnapshotRestoreAsync;
+            vm.ConfirmUpdateStop = ConfirmDeveloperUpdateAsync;
+            vm.ReplaceAddressesRequested += OpenReplaceAddressesDialog;
+            vm.Monitoring.CopyToClipboard = CopyToClipboard;
+            AddHandler(TranscoderView.TemplateRequestedEvent, OnTemplateRequested);
+            ModuleItemsControl.AddHandler(Avalonia.Input.DragDrop.DragOverEvent, ModuleList_DragOver);
+            ModuleItemsControl.AddHandler(Avalonia.Input.DragDrop.DropEvent, ModuleList_Drop);
+            WirePlayoutMovingPreview(vm);
+            InitPlayerVideoView(vm);
+            EnsureHubStarted();
         }
     }
 
@@ -117,8 +129,8 @@ public partial class MainWindow : Window
 
         // Left-clicking empty workspace only clears the module selection while the Items feature
         // is active.
-        if (DataContext is not MainViewModel vm || vm.ActiveFeature != FeatureId.Items) return;
-        if (e.GetCurrentPoint(workspace).Properties.IsLeftButtonPressed) vm.ClearModuleSelection();
+        if (DataContext is not MainViewModel vm || !vm.IsTranscoderWorkspace) return;
+        if (e.GetCurrentPoint(workspace).Properties.IsLeftButtonPressed) vm.SelectedModule = null;
     }
 
     private ILoggerService? _logger;
@@ -131,11 +143,12 @@ public partial class MainWindow : Window
 
         var vm = ViewModel;
         if (vm is null) return;
-
+        vm.ConnectHub();
+        if (Program.Services is { } services) ConnectHubClient(vm, services);
     }
     public void ApplyTheme(string theme)
     {
-        ((App?)Application.Current)?.ApplyTheme();
+        ((App?)Application.Current)?.ApplyTheme(theme);
     }
 
 }

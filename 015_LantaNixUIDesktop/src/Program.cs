@@ -508,6 +508,7 @@ static class Program
         services.AddSingleton<IFileDialogService>(_ => new FileDialogService(
             () => (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow));
         services.AddSingleton<IPlayoutHostLauncher>(_ => new DesktopPlayoutHostLauncher());
+        services.AddSingleton<LantaNix.UI.ViewModels.MainViewModel>();
 
         return services.BuildServiceProvider();
     }
