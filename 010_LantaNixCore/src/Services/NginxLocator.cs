@@ -129,8 +129,11 @@ public static class NginxLocator
             ? StringComparison.OrdinalIgnoreCase
             : StringComparison.Ordinal;
 
-        // Any runtime other than the bundled copy uses its own directory as prefix.
-        if (bundled is null || !string.Equals(executable, bundled, comparison))
+        // Any runtime other than the bundled copy uses its own directory as prefix, unless that
+        // directory has no conf/nginx.conf (Debian's /usr/sbin/nginx): it then runs the bundled
+        // templates like the bundled copy.
+        if (bundled is null || !string.Equals(executable, bundled, comparison)
+            && File.Exists(Path.Combine(Path.GetDirectoryName(executable)!, "conf", "nginx.conf")))
             return new NginxRuntimeLocation(executable, Path.GetDirectoryName(executable)!);
 
         var bundledDir = Path.GetDirectoryName(bundled)!;

@@ -183,7 +183,7 @@ public sealed class RtmpService : IDisposable
             var options = new ProcessStartOptions
             {
                 FileName = _nginxPath,
-                Arguments = PrefixArguments(_workingDirectory),
+                Arguments = PrefixArguments(_workingDirectory) + " -c conf/nginx.conf",
                 WorkingDirectory = _workingDirectory,
                 EnvironmentVariablesToRemove = EnvironmentRemovals()
             };
@@ -402,7 +402,7 @@ public sealed class RtmpService : IDisposable
     /// <summary>The ProcessStartInfo used for the nginx stop signal.</summary>
     internal System.Diagnostics.ProcessStartInfo CreateSignalStartInfo()
     {
-        var psi = new System.Diagnostics.ProcessStartInfo(_nginxPath, PrefixArguments(_workingDirectory) + " -s stop")
+        var psi = new System.Diagnostics.ProcessStartInfo(_nginxPath, PrefixArguments(_workingDirectory) + " -c conf/nginx.conf -s stop")
         {
             CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = _workingDirectory
         };
