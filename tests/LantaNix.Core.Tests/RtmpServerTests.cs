@@ -18,7 +18,7 @@ public class RtmpServerTests
         Assert.Equal(dir.File("nginx"), runtime.WorkingDirectory);
         // The shipped settings, moved from port 1935 to a free loopback port.
         var conf = Path.Combine(runtime.WorkingDirectory, "conf", "nginx.conf");
-        var port = FreePort();
+        var port = Loopback.FreePort();
         File.WriteAllText(conf, File.ReadAllText(conf).Replace("listen 127.0.0.1:1935;", $"listen 127.0.0.1:{port};"));
         using var logger = new LoggerService(new EventBus(), dir.File("logs"));
         using var rtmp = new RtmpService(runtime.ExecutablePath, new WindowsProcessManager(dir.Path), new WindowsJobManager(),
@@ -44,15 +44,6 @@ public class RtmpServerTests
         Assert.Equal("stopped", rtmp.Status);
         Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
         Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private static Process Run(string program, string arguments) =>
