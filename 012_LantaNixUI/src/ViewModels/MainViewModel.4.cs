@@ -28,7 +28,6 @@ using Avalonia.Media.Imaging;
 using global::Avalonia.Platform.Storage;
 using LantaNix.Playout.Contracts;
 using LantaNix.Playout.Domain;
-using LantaNix.UI.Playout;
 
 namespace LantaNix.UI.ViewModels;
 

@@ -27,6 +27,12 @@ public sealed record WorkspaceHealthSnapshot(
     /// </summary>
     public static readonly TimeSpan StaleAfter = TimeSpan.FromSeconds(30);
 
+    /// <summary>The status before anything has been reported.</summary>
+    public static WorkspaceHealthSnapshot Unknown(WorkspaceKind workspace = WorkspaceKind.Transcoder) => new(
+        workspace, WorkspaceHealthSeverity.Unknown, WorkspaceOperationalState.Unknown,
+        "workspaceStatusUnknown", "workspaceStatusUnknownDetail",
+        0, 0, 0, 0, 0, 0, 0, 0, 0, DateTimeOffset.UtcNow, null);
+
     public bool IsStaleAt(DateTimeOffset now) => now - UpdatedAt > StaleAfter;
 
     /// <summary>
