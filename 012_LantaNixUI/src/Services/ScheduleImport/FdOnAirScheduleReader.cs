@@ -73,7 +73,7 @@ public static class FdOnAirScheduleReader
             pendingStart = null;
         }
 
-        return new ImportedSheet(name, ["Start", "Title", "Duration", "File", "Id"], rows, FullControl: false);
+        return new ImportedSheet(name, ["Start", "Title", "Duration", "File", "Id"], rows, MatchMediaByTitle: false);
     }
 
     private static bool LooksLikeFile(string value)

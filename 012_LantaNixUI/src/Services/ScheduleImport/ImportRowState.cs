@@ -14,5 +14,10 @@ public enum ImportRowState
     Ignored,
     InvalidTime,
     InvalidOrder,
-    InvalidDuration
+    InvalidDuration,
+    // Names the importer's view model and row use for the same outcomes.
+    Ready = Matched,
+    InvalidStartTime = InvalidTime,
+    Reassigned,
+    Continuation
 }

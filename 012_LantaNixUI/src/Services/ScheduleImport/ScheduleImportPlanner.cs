@@ -1,3 +1,6 @@
+using System.Globalization;
+using LantaNix.Playout.Contracts.Host;
+
 namespace LantaNix.UI.Services.ScheduleImport;
 
 /// <summary>
@@ -172,6 +175,35 @@ public static class ScheduleImportPlanner
     /// </summary>
     public static DateOnly CalendarDate(DateOnly broadcastDate, TimeOnly start, TimeOnly dayStart)
         => start < dayStart ? broadcastDate.AddDays(1) : broadcastDate;
+
+    /// <summary>
+    /// One new block holding the imported rows in file order. A row whose media was not resolved
+    /// keeps its reference behind <see cref="UnresolvedSourcePrefix"/> and says why in its notes.
+    /// Hard start times are dated on the calendar day they air (see <see cref="CalendarDate"/>).
+    /// </summary>
+    public static PlayoutScheduleBlockDto BuildBlock(ScheduleImportResult result, ScheduleImportOptions options, DateOnly broadcastDate)
+    {
+        var blockId = $"block-{Guid.NewGuid():N}";
+        var events = new List<PlayoutScheduleEventDto>();
+        foreach (var row in result.Rows.Where(row => row.IsImported
+                     || (row.State is ImportRowState.MediaNotFound or ImportRowState.MediaAmbiguous && row.MediaReference is not null)))
+        {
+            var hard = options.StartTimesAreHardTimes && row.Start is not null;
+            var start = hard
+                ? new PlayoutScheduledLocalTimeDto(
+                    CalendarDate(broadcastDate, row.Start!.Value, options.BroadcastDayStart).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                    row.Start.Value.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
+                    "Earlier")
+                : null;
+            events.Add(new PlayoutScheduleEventDto(
+                $"event-{Guid.NewGuid():N}", blockId, $"{events.Count}/1", "File", row.Title, "MediaAssetRevision",
+                row.MediaRevisionId ?? UnresolvedSourcePrefix + row.MediaReference, hard ? "HardTime" : "Follow",
+                row.DurationFrames, start, null, "Continue", "Fallback", "Cut", null, null,
+                hard ? "Fill" : null, hard ? "TrimCurrent" : null, null, ImportNote(row), [], null, 1, 0));
+        }
+
+        return new PlayoutScheduleBlockDto(blockId, result.BlockName, "0/1", null, null, null, "None", null, 0, [.. events]);
+    }
 
     private static string ImportNote(ImportedScheduleRow row)
         => row.State switch

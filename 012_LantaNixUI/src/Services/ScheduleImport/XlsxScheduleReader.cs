@@ -48,7 +48,7 @@ public static class XlsxScheduleReader
         var allRows = ReadSheet(archive, sheetPath, sharedStrings);
 
         if (allRows.Count == 0) return new ImportedSheet(name, Array.Empty<String>(),
-            Array.Empty<IReadOnlyList<String>>(), hasHeader: false);
+            Array.Empty<IReadOnlyList<String>>(), MatchMediaByTitle: false);
 
         var first = allRows[0];
         // The first row counts as a header only if it holds some text and none of its cells parse
@@ -65,7 +65,7 @@ public static class XlsxScheduleReader
                    .Where(row => row.Any(cell => cell.Trim().Length > 0))
                    .Select(row => (IReadOnlyList<String>)row.Select(cell => cell.Trim()).ToArray())
                    .ToArray(),
-            hasHeader: false);
+            MatchMediaByTitle: false);
     }
 
     private static String? FindFirstSheetPath(ZipArchive archive)

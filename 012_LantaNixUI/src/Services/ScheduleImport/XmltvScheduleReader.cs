@@ -71,7 +71,7 @@ public static class XmltvScheduleReader
             ]);
         }
 
-        return new ImportedSheet(name, ["Start", "Title", "Duration", "File", "Channel"], rows, FullControl: true);
+        return new ImportedSheet(name, ["Start", "Title", "Duration", "File", "Channel"], rows, MatchMediaByTitle: true);
     }
 
     /// <summary>
