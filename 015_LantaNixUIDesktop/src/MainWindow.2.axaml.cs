@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Modules.Sdk;
@@ -139,7 +140,7 @@ public partial class MainWindow
             // The clone is added at root level (no parent). If adding fails, a notice is shown and
             // nothing is logged as duplicated.
             var error = ViewModel.TryAddBatch(new GroupTransfer.Batch(
-                Parent: null,
+                Group: null,
                 Modules: new[] { cloned }));
 
             if (error != null)

@@ -22,6 +22,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.ComponentModel;
 using LantaNix.Core.Abstractions.Services;
+using LantaNix.Hub;
 using LantaNix.Hub.Client;
 using LantaNix.Modules.BuiltIn.Group;
 using LantaNix.Modules.Sdk;
@@ -582,8 +583,11 @@ namespace LantaNix.UI.Desktop
 
                     // The logging flags are read from the settings loaded at connect time, so
                     // later changes take effect only after reconnecting.
-                    bool eventLogging = settings.Hub.LogEvents;
-                    bool commandResults = settings.Hub.LogCommandResults;
+                    // HubSettings declares no such flags; they are read from the hub section's other keys.
+                    bool HubFlag(string key) => settings.Hub.UnknownSettings?.TryGetValue(key, out var flag) == true
+                        && flag.ValueKind == System.Text.Json.JsonValueKind.True;
+                    bool eventLogging = HubFlag("logEvents");
+                    bool commandResults = HubFlag("logCommandResults");
 
                     if (eventLogging)
                         _logger?.Debug("Hub.Command", $"Received command for {module}: {Path.GetFileName(command)}");

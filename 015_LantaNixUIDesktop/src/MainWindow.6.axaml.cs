@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Models;
+using LantaNix.Core.Abstractions.Services;
 using LantaNix.Core.Configuration;
 using LantaNix.Core.Services;
 using LantaNix.Hub.Client;

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Events;
 using LantaNix.Core.Abstractions.Platform;
