@@ -102,6 +102,7 @@ public class RemoteBackupTests
     /// <summary>A folder the backup account may write to.</summary>
     private static string RemoteFolder(TempDir dir)
     {
+        Assert.True(File.ReadLines("/etc/passwd").Any(line => line.StartsWith(User + ":")), $"The account {User} is missing: .ci/run makes it.");
         var remote = Directory.CreateDirectory(dir.File("remote")).FullName;
         File.SetUnixFileMode(remote, (UnixFileMode)0b111_111_111);
         return remote;
