@@ -1,5 +1,8 @@
 using LantaNix.Playout.Contracts.Host;
+using LantaNix.Playout.Infrastructure;
+using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Infrastructure.Outputs;
+using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host;
 
@@ -90,6 +93,107 @@ internal sealed class HostCoordinator
     }
 
     /// <summary>
+    /// Starts the host and serves until shutdown: the single-instance lock on the data folder, the
+    /// IPC server (answering status at once), media runtime verification, database and ownership
+    /// journal initialisation, the encoder probe and channel recovery. A failure after the IPC server
+    /// is up leaves the host diagnosable (exit 21); a second host on the same data exits 23.
+    /// </summary>
+    public async Task<int> RunAsync(CancellationToken cancellationToken)
+    {
+        _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.AcquiringSingleInstance, HealthSeverity.Info,
+            "host.starting", "Acquiring the single-instance lock.");
+        using var instance = StartupSequence.TryAcquireSingleInstance(_options.DataDirectory);
+        if (instance is null)
+        {
+            _logger.Error("Another Playout host already uses {DataDirectory}", _options.DataDirectory);
+            return StartupSequence.DuplicateInstanceExitCode;
+        }
+
+        var database = new SqlitePlayoutDatabase(_options.DatabasePath);
+        var server = new PlayoutIpcServer(_options.PipeName, _snapshots, database, _options.MaximumChannels, _logger, _options.DataDirectory)
+        {
+            ServiceMode = _options.ServiceMode,
+        };
+        if (_requestShutdown is not null) server.AttachShutdown(_requestShutdown);
+        server.AttachRuntimeDirectory(_options.RuntimeDirectory);
+        _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.StartingIpc, HealthSeverity.Info,
+            "host.starting", "Opening the IPC pipe.");
+        var ipcTask = server.RunAsync(cancellationToken);
+        _logger.Information("Playout host serving pipe {PipeName} with data in {DataDirectory}", _options.PipeName, _options.DataDirectory);
+
+        _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.VerifyingMediaRuntime, HealthSeverity.Info,
+            "host.starting", "Verifying the media runtime.");
+        await _marker.WriteAsync(_snapshots.Get(), cancellationToken).ConfigureAwait(false);
+        var runtime = await MediaRuntimeVerifier.VerifyAsync(_options.RuntimeDirectory, StartupSequence.MediaRuntimeBudget, cancellationToken).ConfigureAwait(false);
+        if (!runtime.Verified)
+            return await RemainDiagnosableAsync(runtime.Code!, runtime.Detail ?? PlayoutCodeText.Catalog[runtime.Code!].Text, ipcTask, cancellationToken).ConfigureAwait(false);
+        _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.InitializingDatabase, HealthSeverity.Info,
+            "host.starting", "Opening the Playout database.", runtimeVerified: true, runtimeVersion: runtime.RuntimeVersion);
+        server.AttachMediaGeneration(runtime.FfmpegPath, _options.DataDirectory);
+
+        DurableOutputReleaseJournal journal;
+        try
+        {
+            await HostStartupTiming.MeasureAsync(_logger, HostStartupStage.DatabaseInitialization,
+                () => database.InitializeAsync(cancellationToken)).ConfigureAwait(false);
+            journal = DurableOutputReleaseJournal.Open(_options.DataDirectory);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            _logger.Error(error, "The Playout database or ownership journal could not be opened");
+            return await RemainDiagnosableAsync(error is InvalidDataException ? "host.ownership.unavailable" : "host.startup.failed",
+                "The Playout database could not be opened.", ipcTask, cancellationToken).ConfigureAwait(false);
+        }
+        server.AttachOwnershipJournal(journal);
+        var processIdentity = PlayoutProcessMarker.IdentityForHost(journal.HostId, PlayoutProcessMarker.IdentityFor(_options.DataDirectory));
+        var earlierProcessesGone = StartupSequence.NoMarkedProcessRuns(processIdentity);
+        PlayoutProcessMarker.Configure(processIdentity);
+        _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.InitializingDatabase, HealthSeverity.Info,
+            "host.encoders.checking", PlayoutCodeText.Catalog["host.encoders.checking"].Text,
+            databaseReady: true, databaseSchemaVersion: SqlitePlayoutDatabase.CurrentSchemaVersion);
+        var replicator = new StandbyReplicator(server, database,
+            Path.Combine(_options.DataDirectory, "replica", "playout.db"), _logger);
+        server.AttachStandbyReplicator(replicator);
+
+        var probe = new FfmpegOutputCapabilityProbe(runtime.FfmpegPath);
+        var capabilities = await HostStartupTiming.MeasureAsync(_logger, HostStartupStage.EncoderProbe,
+            () => probe.ProbeAsync(_options.EncoderProbeBudget, cancellationToken)).ConfigureAwait(false);
+        server.AttachOutputCapabilities(capabilities);
+
+        var scope = new TransferRecoveryScope(journal.HostId, processIdentity);
+        await using var supervisor = new ChannelRuntimeSupervisor(database, runtime.FfmpegPath, runtime.FfprobePath,
+            Path.Combine(_options.DataDirectory, "previews"), capabilities, _logger,
+            new OutputReleaseFailureFence(journal, _logger), scope);
+        scope.MarkVerified(earlierProcessesGone);
+        await server.AttachChannelRuntimeAsync(supervisor, cancellationToken).ConfigureAwait(false);
+        _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.InitializingDatabase, HealthSeverity.Info,
+            "host.channels.recovering", PlayoutCodeText.Catalog["host.channels.recovering"].Text);
+        try
+        {
+            await HostStartupTiming.MeasureAsync(_logger, HostStartupStage.ChannelRecovery,
+                () => supervisor.RecoverPersistedChannelsAsync(cancellationToken)).ConfigureAwait(false);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            _logger.Error(error, "Channel recovery failed; channels stay stopped");
+        }
+
+        var ready = StartupSequence.AfterEncoderProbe(capabilities, _options.EncoderProbeBudget);
+        _snapshots.Update(ready.State, ready.Phase, ready.Severity, ready.Code, ready.Message);
+        await _marker.WriteAsync(_snapshots.Get(), cancellationToken).ConfigureAwait(false);
+        var workers = new List<Task> { replicator.RunAsync(cancellationToken) };
+        if (capabilities.IsPartial) workers.Add(ReprobeEncodersAsync(probe, server, supervisor, cancellationToken));
+
+        try { await ipcTask.ConfigureAwait(false); }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
+        _snapshots.Update(HostOperationalState.ShuttingDown, HostStartupPhase.ShuttingDown, HealthSeverity.Info,
+            "host.shutdown", "Playout host is stopping.");
+        await Task.WhenAll(workers).ConfigureAwait(false);
+        _logger.Information("Playout host stopped");
+        return 0;
+    }
+
+    /// <summary>
     /// Re-measures output probing after a probe that did not complete, until a complete measurement
     /// arrives or the host stops. That measured pass replaces the capabilities in the IPC server and
     /// the channel supervisor, republishes the host status and writes the marker.
@@ -119,9 +223,7 @@ internal sealed class HostCoordinator
                 server.ReplaceOutputCapabilities(capabilities);
                 supervisor.UpdateOutputCapabilities(capabilities);
                 var outcome = StartupSequence.AfterEncoderProbe(capabilities, _options.EncoderProbeBudget);
-                // Null arguments leave the hardware inventory, package path and entitlement fields
-                // as they were, so only the startup outcome changes.
-                _snapshots.Update(outcome.State, outcome.Phase, outcome.Severity, outcome.Code, outcome.Message, hardwareInventoryComplete: null, diagnosticPackagePath: null, entitlementVerified: null);
+                _snapshots.Update(outcome.State, outcome.Phase, outcome.Severity, outcome.Code, outcome.Message);
                 await _marker.WriteAsync(_snapshots.Get(), cancellationToken).ConfigureAwait(false);
                 _logger.Information("The encoder probe completed on a later attempt; the host's status is back to ready");
             }
@@ -146,8 +248,7 @@ internal sealed class HostCoordinator
     {
         // The snapshot is updated before the marker is written, so the marker always carries the
         // degraded state.
-        _snapshots.Update(HostOperationalState.Degraded, HostStartupPhase.DiagnosticSafeState, HealthSeverity.Critical, code, message,
-            hardwareInventoryComplete: null, diagnosticPackagePath: null, entitlementVerified: null);
+        _snapshots.Update(HostOperationalState.Degraded, HostStartupPhase.DiagnosticSafeState, HealthSeverity.Critical, code, message);
         await _marker.WriteAsync(_snapshots.Get(), cancellationToken).ConfigureAwait(false);
         _logger.Error("Playout host entered diagnostic safe state: {Code}: {Message}", code, message);
         // Waiting on the IPC task keeps the named pipe answering status requests until it stops,

@@ -36,8 +36,11 @@ internal sealed class PendingChannelStart(
     public Task RequestStopAsync()
     {
         RequestStop();
-        return _released.Task;
+        return WaitForCompletionAsync();
     }
+
+    /// <summary>Completes when the start has released.</summary>
+    public Task WaitForCompletionAsync() => _released.Task;
 
     /// <summary>Commits the run; false when a stop came first.</summary>
     public bool TryCommitRun()

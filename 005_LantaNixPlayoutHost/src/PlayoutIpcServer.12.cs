@@ -17,7 +17,6 @@ using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Schedule;
 using SQLitePCL;
 using Microsoft.Data.Sqlite;
-using MediaSnapshots = LantaNix.Playout.Abstractions.Persistence.IMediaLibrarySnapshotRepository;
 using LantaNix.Playout.Infrastructure.Persistence;
 using IoPath = System.IO.Path;
 using Path = System.IO.Path;

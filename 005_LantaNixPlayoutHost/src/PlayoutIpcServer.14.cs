@@ -550,7 +550,7 @@ internal sealed partial class PlayoutIpcServer
         // A positive configured channel limit bypasses the grant checks entirely; without one, a
         // grant is needed with at least one channel, not in grace unless grace starts are allowed,
         // and for background attempts registered as live.
-        if (!(_maximumChannels is { } limit && limit > 0) &&
+        if (!(_developmentMaximumChannels is { } limit && limit > 0) &&
             (grant is null || grant.MaxChannels < 1 ||
             (TransferBackgroundAttempt.Value && !_liveTransferGrants.Values.Contains(grant)) ||
             grant.State.Equals("Grace", StringComparison.OrdinalIgnoreCase)

@@ -42,7 +42,7 @@ internal sealed partial class PlayoutIpcServer
             return refusal;
         }
 
-        var snapshot = _state.Get();
+        var snapshot = _snapshots.Get();
         // Out-of-range limits are clamped, not rejected: zero or negative becomes 1 and anything
         // above 5000 becomes 5000.
         var asRunLimit = Math.Clamp(payload.AsRunLimit, 1, 5000);
@@ -86,7 +86,7 @@ internal sealed partial class PlayoutIpcServer
 
         // The host log folder falls back to the default under the data root when the snapshot does
         // not name one.
-        AddLogFiles(files, skipped, snapshot.LogDirectory ?? HostLogging.LogDirectory(_dataRoot), "host-logs", "*.log", 7);
+        AddLogFiles(files, skipped, snapshot.LogDirectory ?? HostLogging.LogDirectory(_dataDirectory), "host-logs", "*.log", 7);
 
         if (string.IsNullOrWhiteSpace(payload.ClientLogDirectory))
         {
@@ -128,7 +128,7 @@ internal sealed partial class PlayoutIpcServer
                     cancellationToken);
             }
 
-            _log.Information("Support bundle written to {Path} ({Bytes} bytes, {Entries} entries, {Skipped} skipped)",
+            _logger.Information("Support bundle written to {Path} ({Bytes} bytes, {Entries} entries, {Skipped} skipped)",
                 result.Path, result.SizeBytes, result.Entries.Count, allSkipped.Length);
 
             var response = new CollectPlayoutSupportBundleResponse(
@@ -146,7 +146,7 @@ internal sealed partial class PlayoutIpcServer
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            _log.Error(exception, "The support bundle could not be written to {Path}", payload.DestinationPath);
+            _logger.Error(exception, "The support bundle could not be written to {Path}", payload.DestinationPath);
             return Failure(request.RequestId, "support_bundle.failed", exception.Message);
         }
     }

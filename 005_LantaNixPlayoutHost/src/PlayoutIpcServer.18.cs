@@ -22,7 +22,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // Exports are refused until the database is ready, so they are never built from partial
         // schedule data.
-        if (_snapshotStore.Get().DatabaseReady is false)
+        if (_snapshots.Get().DatabaseReady is false)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Schedule data is still loading.");
         }

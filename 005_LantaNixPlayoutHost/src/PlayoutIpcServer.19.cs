@@ -15,7 +15,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // Nothing is read until the database is ready, so the caller gets a retryable failure
         // instead of partial data.
-        if (!_state.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Operations data is still loading.");
         }
@@ -43,7 +43,7 @@ internal sealed partial class PlayoutIpcServer
                     "The end of the period precedes its start.");
             }
 
-            var channel = await _persistence.GetAsync(payload.ChannelId, cancellationToken);
+            var channel = await _database.GetAsync(payload.ChannelId, cancellationToken);
             if (channel is null)
             {
                 return Failure(request.RequestId, "operations.export.channel_missing", "The channel no longer exists.");
@@ -68,21 +68,21 @@ internal sealed partial class PlayoutIpcServer
 
             // The as-run query takes the broadcast dates as invariant yyyy-MM-dd text, so the
             // culture never changes the digits or separators.
-            var entries = await _persistence.ListAsRunAsync(
+            var entries = await _database.ListAsRunAsync(
                 payload.ChannelId,
                 5000,
                 cancellationToken,
                 from?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 to?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 
-            var outages = await _persistence.ListOutputOutagesAsync(
+            var outages = await _database.ListOutputOutagesAsync(
                 payload.ChannelId,
                 5000,
                 cancellationToken,
                 fromTime,
                 toTime);
 
-            var auditEntries = await _persistence.ListAuditAsync(
+            var auditEntries = await _database.ListAuditAsync(
                 5000,
                 cancellationToken,
                 fromTime,
@@ -103,9 +103,9 @@ internal sealed partial class PlayoutIpcServer
             // Labels are keyed by endpoint id, and a later variant overwrites an earlier one on a
             // duplicate id. Each label reads "variant · endpoint".
             var endpointLabels = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (var variant in await _persistence.ListOutputVariantsAsync(payload.ChannelId, cancellationToken))
+            foreach (var variant in await _database.ListOutputVariantsAsync(payload.ChannelId, cancellationToken))
             {
-                foreach (var endpoint in await _persistence.ListOutputEndpointsAsync(variant.Id, cancellationToken))
+                foreach (var endpoint in await _database.ListOutputEndpointsAsync(variant.Id, cancellationToken))
                 {
                     endpointLabels[endpoint.Id] = $"{variant.Name} · {endpoint.Name}";
                 }

@@ -439,7 +439,7 @@ internal sealed partial class PlayoutIpcServer
                 }
                 // An accepted shutdown gets its reply from a dedicated path, and the session then
                 // ends. The normal write below is skipped.
-                if (request.Kind == IpcRequestKind.Shutdown && response.Succeeded)
+                if (request.Kind is IpcRequestKind.Shutdown or IpcRequestKind.ShutdownHost && response.Succeeded)
                 {
                     await WriteAcceptedShutdownReplyAsync(transport, response, session.Actor, hostCancellation);
                     return;

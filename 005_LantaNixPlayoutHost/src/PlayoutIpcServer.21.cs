@@ -192,7 +192,7 @@ internal sealed partial class PlayoutIpcServer
         await _shutdownAdmissionGate.WaitAsync(cancellationToken);
         try
         {
-            var snapshot = _statusService.Get();
+            var snapshot = _snapshots.Get();
             // Every condition must hold; a missing runtime supervisor counts as not idle, so the
             // answer is not ready.
             var ready =

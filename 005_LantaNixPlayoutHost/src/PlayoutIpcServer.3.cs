@@ -138,7 +138,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // This read-only handler gates on database readiness instead of configuration
         // availability, unlike the mutating channel actions.
-        if (!_snapshotStore.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Channel data is still loading.");
         }
@@ -175,7 +175,7 @@ internal sealed partial class PlayoutIpcServer
         IpcRequestEnvelope request,
         CancellationToken cancellationToken)
     {
-        if (!_snapshotStore.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Operations data is still loading.");
         }
@@ -231,7 +231,7 @@ internal sealed partial class PlayoutIpcServer
         string actor,
         CancellationToken cancellationToken)
     {
-        if (!_snapshotStore.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "The database is still loading.");
         }
@@ -305,7 +305,7 @@ internal sealed partial class PlayoutIpcServer
         string actor,
         CancellationToken cancellationToken)
     {
-        if (!_snapshotStore.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "The database is still loading.");
         }

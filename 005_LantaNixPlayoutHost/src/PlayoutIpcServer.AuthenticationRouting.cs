@@ -126,7 +126,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // A readiness check comes before any database read, so a loading host answers with a
         // distinct code instead of an empty generation.
-        if (!_snapshotStore.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(
                 request.RequestId,
@@ -156,7 +156,7 @@ internal sealed partial class PlayoutIpcServer
         IpcRequestEnvelope request, CancellationToken token
     )
     {
-        if (!_snapshotStore.Get().DatabaseReady)
+        if (!_snapshots.Get().DatabaseReady)
         {
             return Failure(
                 request.RequestId,
