@@ -84,7 +84,7 @@ internal sealed class AsRunBacklog {
                 DropLocked(count);
     }
 
-    internal (int Count, long Dropped, long Reported, JournalWriteFailure? Failure) Read() {
+    internal (int Backlog, long Dropped, long Retained, JournalWriteFailure? OperationalFailure) Read() {
         lock (_gate)
             return (_entries.Count, _dropped, _reported, _failure);
     }

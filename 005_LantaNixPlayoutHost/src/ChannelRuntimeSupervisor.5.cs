@@ -200,7 +200,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         if (active is null)
         {
             var historyFailure = _historyBacklogs.TryGetValue(channel.Id, out var backlog)
-                ? backlog.Read().Failure
+                ? backlog.Read().OperationalFailure
                 : null;
 
             return new PlayoutChannelRuntimeDto(

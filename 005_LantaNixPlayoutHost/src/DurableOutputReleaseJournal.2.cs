@@ -476,7 +476,7 @@ internal sealed partial class DurableOutputReleaseJournal
             }
             // Only one accepted intent may control a channel. A prepare under any other id is
             // refused.
-            if (intents.Values.Any(item => item.ChannelId == channelId && item.State == BindingIntentState.Accepted &&
+            if (intents.Values.Any(item => item.ChannelId == channelId && item.State == BindingIntentState.Pending &&
                 item.OperationId != operationId))
                 throw new InvalidOperationException("A different accepted binding controls this channel.");
             if (ownership.Bindings.TryGetValue(operationId, out var existing))

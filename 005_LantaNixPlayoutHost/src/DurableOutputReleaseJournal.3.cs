@@ -63,8 +63,8 @@ internal sealed partial class DurableOutputReleaseJournal
                     == OwnershipTransferState.Committed))
                 throw new ChannelOwnershipBlockedException("channel.ownership.pending");
             if (ReadTransferRows(connection, transaction).Values.Any(transfer =>
-                transfer.ChannelId == channelId && transfer.State is OwnershipTransferState.Prepared
-                    or OwnershipTransferState.Fenced))
+                transfer.ChannelId == channelId && transfer.State is OwnershipTransferState.Reserved
+                    or OwnershipTransferState.Released))
                 throw new ChannelOwnershipBlockedException("channel.ownership.pending");
             if (ReadBindingIntentRows(connection, transaction, owners).Values.Any(intent =>
                 intent.ChannelId == channelId && intent.State == BindingIntentState.Pending))

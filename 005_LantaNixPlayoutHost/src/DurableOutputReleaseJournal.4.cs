@@ -87,7 +87,7 @@ internal sealed partial class DurableOutputReleaseJournal
                     // and no failure.
                     if(run?.Request!=current.Request || run.RunId!=next.OutcomeRunId ||
                         !run.FirstFrameObserved || run.Purpose==PlayoutTransferRunPurpose.Preroll ||
-                        run.Release!=TransferRunRelease.Unset || run.FailureCode!=null)
+                        run.Release!=TransferRunRelease.Pending || run.FailureCode!=null)
                         throw new InvalidOperationException(
                             "Restored requires this source's current successful frame-bearing run.");
                 }
@@ -198,7 +198,7 @@ internal sealed partial class DurableOutputReleaseJournal
                 transfer.State!=OwnershipTransferState.Committed ||
                 state is TransferCommandState.Stayed or TransferCommandState.Restored or
                 TransferCommandState.Stopped or TransferCommandState.Failed &&
-                transfer.State is not (OwnershipTransferState.Aborted or OwnershipTransferState.Failed) ||
+                transfer.State is not (OwnershipTransferState.Aborted or OwnershipTransferState.Reverted) ||
                 !commands.TryAdd(operation,command))
                 throw new InvalidDataException("The accepted command outcome contradicts its transfer history.");
         }
@@ -348,7 +348,7 @@ internal sealed partial class DurableOutputReleaseJournal
         foreach(TargetInboundRequest intake in ReadTargetInboundRows(connection,transaction).Values.Where(r=>
             r.Request.ChannelId==channel && !r.OperatorStopRequested &&
             (!transfers.TryGetValue(r.Request.OperationId,out ChannelOwnershipTransfer? transfer) ||
-            transfer.State is OwnershipTransferState.Prepared or OwnershipTransferState.Committed) &&
+            transfer.State is OwnershipTransferState.Reserved or OwnershipTransferState.Committed) &&
             (owner.OwnerHostId==r.Request.SourceHostId && owner.Epoch==r.Request.ExpectedEpoch ||
             owner.OwnerHostId==HostId && owner.Epoch==r.Request.ExpectedEpoch+1)))
         {

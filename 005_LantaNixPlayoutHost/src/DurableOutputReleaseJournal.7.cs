@@ -49,14 +49,14 @@ internal sealed partial class DurableOutputReleaseJournal
             // Checked before deciding, so an abort is refused unless the source host still owns
             // the channel at the expected epoch.
             DurableOutputReleaseJournal.RequireCurrentTransferOwner(request, owner, request.SourceHostId, request.ExpectedEpoch);
-            // The source host may abort only a Prepared or Fast transfer, and only once the peer's
+            // The source host may abort only a Reserved or Released transfer, and only once the peer's
             // proof already shows it Aborted; any other host may abort only while the transfer is
-            // still Prepared.
+            // still Reserved.
             var cannotAbort = journal.HostId == request.SourceHostId ?
-                    current.State is not (OwnershipTransferState.Prepared or
-                        OwnershipTransferState.Fast) ||
+                    current.State is not (OwnershipTransferState.Reserved or
+                        OwnershipTransferState.Released) ||
                         peerProof?.State != OwnershipTransferState.Aborted :
-                    current.State != OwnershipTransferState.Prepared;
+                    current.State != OwnershipTransferState.Reserved;
             if (cannotAbort)
             {
                 // The message stays generic so the caller learns only that the abort was refused.

@@ -163,7 +163,7 @@ internal sealed partial class DurableOutputReleaseJournal
         // channel at the next epoch.
         var transfers = ReadTransferRows(connection, transaction).Values
             .Where(t => t.ChannelId == channel && t.Request.TargetHostId == HostId &&
-                ((t.State == OwnershipTransferState.Prepare && owner.OwnerHostId == t.Request.SourceHostId && owner.Epoch == t.Request.ExpectedEpoch) ||
+                ((t.State == OwnershipTransferState.Reserved && owner.OwnerHostId == t.Request.SourceHostId && owner.Epoch == t.Request.ExpectedEpoch) ||
                  (t.State == OwnershipTransferState.Committed && owner.OwnerHostId == HostId && owner.Epoch == t.Request.ExpectedEpoch + 1)));
         var stops = ReadTargetOperatorStopRows(connection, transaction);
         foreach (var transfer in transfers)

@@ -343,4 +343,36 @@ internal sealed partial class PlayoutIpcServer
     private static PlayoutOutputOutageDto ToDto(PlayoutOutputOutage outage) => new(
         outage.Id, outage.ChannelId, outage.VariantId!, outage.EndpointId, Instant(outage.StartedAt)!, Instant(outage.EndedAt)!,
         outage.FailurePolicy, outage.Confidence, outage.ErrorCode, outage.CorrelationId!);
+
+    /// <summary>An absent date is an open bound; a present one must be yyyy-MM-dd.</summary>
+    private static bool TryParseBoundary(string? text, out DateOnly? value)
+    {
+        value = null;
+        if (string.IsNullOrEmpty(text)) return true;
+        if (!DateOnly.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)) return false;
+        value = date;
+        return true;
+    }
+
+    /// <summary>A yyyy-MM-dd broadcast date inside the inclusive bounds; either bound may be open.</summary>
+    internal static bool WithinRange(string broadcastDate, DateOnly? from, DateOnly? to)
+        => DateOnly.TryParseExact(broadcastDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+            && (from is null || date >= from) && (to is null || date <= to);
+
+    private static bool IsScheduleCommand(IpcRequestKind kind) => kind is IpcRequestKind.CreateSchedule
+        or IpcRequestKind.SaveScheduleDraft or IpcRequestKind.PublishSchedule or IpcRequestKind.CreateNextScheduleDraft
+        or IpcRequestKind.SaveScheduleRule or IpcRequestKind.DeleteScheduleRule or IpcRequestKind.GenerateSchedule
+        or IpcRequestKind.CopyScheduleDay or IpcRequestKind.SaveScheduleTemplate or IpcRequestKind.ApplyScheduleTemplate
+        or IpcRequestKind.DeleteScheduleTemplate or IpcRequestKind.DeleteScheduleDay or IpcRequestKind.UnlockProtectedScheduleEdit;
+
+    /// <summary>A peer's binding status must describe the very binding that was asked for.</summary>
+    internal static void ValidateBindingStatus(PlayoutChannelBindingRequest request, PlayoutChannelBindingStatus status)
+    {
+        if (status.OperationId != request.OperationId || status.ChannelId != request.ChannelId
+            || status.InitialOwnerHostId != request.InitialOwnerHostId || status.OtherHostId != request.OtherHostId
+            || !Enum.TryParse<InitialBindingState>(status.State, out _))
+            throw BindingError("channel.ownership.binding_agreement_unknown");
+    }
+
+    private static PlayoutEntitlementGrant? CloneEntitlement(PlayoutEntitlementGrant? grant) => grant is null ? null : grant with { };
 }

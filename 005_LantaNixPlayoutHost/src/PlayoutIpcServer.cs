@@ -200,7 +200,7 @@ internal sealed partial class PlayoutIpcServer
         // A continuation is accepted only for a Prepared intent whose operation, channel and both
         // hosts all match; any difference is treated as a conflict, never as a new binding.
         if (intent is null
-            || intent.State != InitialBindingState.Prepared
+            || intent.State != BindingIntentState.Pending
             || intent.OperationId != payload.OperationId
             || intent.ChannelId != payload.ChannelId
             || intent.InitialOwnerHostId != payload.InitialOwnerHostId
@@ -332,9 +332,9 @@ internal sealed partial class PlayoutIpcServer
     {
         // Host and operation ids must be canonical, the channel id must be non-blank with no outer
         // whitespace and at most 4096 UTF-8 bytes, and the two hosts must differ.
-        if (!IsCanonical(payload.OperationId)
-            || !IsCanonical(payload.InitialOwnerHostId)
-            || !IsCanonical(payload.OtherHostId)
+        if (!ValidUuid(payload.OperationId)
+            || !ValidUuid(payload.InitialOwnerHostId)
+            || !ValidUuid(payload.OtherHostId)
             || string.IsNullOrWhiteSpace(payload.ChannelId)
             || payload.ChannelId != payload.ChannelId.Trim()
             || System.Text.Encoding.UTF8.GetByteCount(payload.ChannelId) > 4096
@@ -346,7 +346,7 @@ internal sealed partial class PlayoutIpcServer
         // host and be exactly the opposite member of the pair.
         if ((localId != payload.InitialOwnerHostId && localId != payload.OtherHostId)
             || (peerId is not null
-                && (!IsCanonical(peerId) || peerId == localId
+                && (!ValidUuid(peerId) || peerId == localId
                     || peerId != (payload.InitialOwnerHostId == localId
                         ? payload.OtherHostId : payload.InitialOwnerHostId))))
         {
