@@ -80,7 +80,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             if (preparation.Validation.CanStart)
                 _transferPreparations[request.OperationId] = preparation;
             else
-                _transferPreparations.TryRemove(request.OperationId, out _);
+                _transferPreparations.TryRemove(request.OperationId, out var _);
             return preparation;
         }
         finally

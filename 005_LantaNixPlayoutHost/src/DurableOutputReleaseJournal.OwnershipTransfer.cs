@@ -15,7 +15,7 @@ internal sealed partial class DurableOutputReleaseJournal
         lock (_gate)
         {
             VerifyComponents();
-            using var connection = OpenConnection(createIfMissing: false);
+            using var connection = OpenConnection(create: false);
             using var transaction = connection.BeginTransaction(deferred: false);
             using var command = connection.CreateCommand();
             command.Transaction = transaction;
@@ -102,7 +102,7 @@ internal sealed partial class DurableOutputReleaseJournal
         lock (_gate)
         {
             VerifyComponents();
-            using var connection = OpenConnection(createIfMissing: false);
+            using var connection = OpenConnection(create: false);
             using var transaction = connection.BeginTransaction(deferred: true);
             VerifyDatabase(connection, SchemaVersion, transaction);
             return ReadTransferRunRows(connection, transaction).GetValueOrDefault(operationId);
@@ -116,7 +116,7 @@ internal sealed partial class DurableOutputReleaseJournal
         lock (_gate)
         {
             VerifyComponents();
-            using var connection = OpenConnection(createIfMissing: false);
+            using var connection = OpenConnection(create: false);
             using var transaction = connection.BeginTransaction(deferred: true);
             VerifyDatabase(connection, SchemaVersion, transaction);
             // A run is reported only while this host still owns the channel. Once ownership moves
@@ -384,7 +384,7 @@ internal sealed partial class DurableOutputReleaseJournal
         lock (_gate)
         {
             VerifyComponents();
-            using var connection = OpenConnection(createIfMissing: false);
+            using var connection = OpenConnection(create: false);
             using var transaction = connection.BeginTransaction(deferred: false);
             using var command = connection.CreateCommand();
             command.Transaction = transaction;
@@ -529,7 +529,7 @@ internal sealed partial class DurableOutputReleaseJournal
         lock (_gate)
         {
             VerifyComponents();
-            using var connection = OpenConnection(createIfMissing: false);
+            using var connection = OpenConnection(create: false);
             using var transaction = connection.BeginTransaction(deferred: true);
             VerifyDatabase(connection, SchemaVersion, transaction);
             var intent = ReadTransferRevertRows(connection, transaction)

@@ -448,7 +448,7 @@ internal sealed partial class PlayoutIpcServer
                     settings.PeerPort,
                     key,
                     "LantaNix.Playout.Standby",
-                    LantaNix.Core.Abstractions.Configuration.Constants.AppVersion,
+                    LantaNix.Core.Abstractions.Constants.AppVersion,
                     TimeSpan.FromSeconds(10),
                     RequestEntitlement.Value,
                     cancellationToken,

@@ -197,7 +197,7 @@ internal sealed partial class PlayoutIpcServer
             // answer is not ready.
             var ready =
                 !_shutdownAccepted
-                && snapshot.State == HostOperationalState.Running
+                && snapshot.State == HostOperationalState.Ready
                 && snapshot.DatabaseReady
                 && snapshot.MediaRuntimeVerified
                 && _runtimeSupervisor?.IsIdleForUpdate() == true;
@@ -227,7 +227,7 @@ internal sealed partial class PlayoutIpcServer
             CertificateAuthorityStatus = failure switch
             {
                 LiveInputCertificateAuthorityFailure.None => "Ready",
-                LiveInputCertificateAuthorityFailure.Missing => "Missing",
+                LiveInputCertificateAuthorityFailure.NotFound => "Missing",
                 _ => "Invalid",
             },
         };

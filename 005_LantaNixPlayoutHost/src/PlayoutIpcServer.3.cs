@@ -339,7 +339,7 @@ internal sealed partial class PlayoutIpcServer
         // and the audit, because nothing is changed.
         if (payload.Inspect)
         {
-            var inspection = await SqlitePlayoutDatabase.InspectBackupAsync(
+            var inspection = await _database.InspectBackupAsync(
                 payload.BackupPath,
                 cancellationToken);
             return Success(

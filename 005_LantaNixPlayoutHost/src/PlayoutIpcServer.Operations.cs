@@ -40,7 +40,7 @@ internal sealed partial class PlayoutIpcServer
                 throw BindingError("channel.ownership.binding_peer_only");
             if (session.PeerHostId is null)
                 throw BindingError("redundancy.peer.identity_required");
-            ValidateTransferReadIdentity(operation, localHostId, enforceLocal: true, peerHostId: session.PeerHostId);
+            ValidateTransferReadIdentity(operation, localHostId, remote: true, authenticatedPeerHostId: session.PeerHostId);
             // This host must be the target named in the operation; running a step on any other
             // host would claim the wrong side.
             if (localHostId != operation.TargetHostId)
@@ -113,7 +113,7 @@ internal sealed partial class PlayoutIpcServer
                     await runtime.ApplyOwnershipTransferStepAsync(
                         localRequest,
                         OwnershipTransferStep.Reserve,
-                        cancellationToken: stepToken.Token);
+                        token: stepToken.Token);
                 preparation = await runtime.PrepareOwnershipTransferTargetAsync(
                     localRequest,
                     session.Actor,
@@ -175,11 +175,11 @@ internal sealed partial class PlayoutIpcServer
                     await runtime.ApplyOwnershipTransferStepAsync(
                         localRequest,
                         OwnershipTransferStep.Reserve,
-                        cancellationToken: stepToken.Token);
+                        token: stepToken.Token);
                 await runtime.ApplyOwnershipTransferStepAsync(
                     localRequest,
                     OwnershipTransferStep.Abort,
-                    cancellationToken: stepToken.Token);
+                    token: stepToken.Token);
             }
             else
             {
