@@ -181,7 +181,7 @@ internal sealed class HostCoordinator
         var ready = StartupSequence.AfterEncoderProbe(capabilities, _options.EncoderProbeBudget);
         _snapshots.Update(ready.State, ready.Phase, ready.Severity, ready.Code, ready.Message);
         await _marker.WriteAsync(_snapshots.Get(), cancellationToken).ConfigureAwait(false);
-        var workers = new List<Task> { replicator.RunAsync(cancellationToken) };
+        var workers = new List<Task> { replicator.RunAsync(cancellationToken), new WebMonitorServer(server, database, _logger).RunAsync(cancellationToken) };
         if (capabilities.IsPartial) workers.Add(ReprobeEncodersAsync(probe, server, supervisor, cancellationToken));
 
         try { await ipcTask.ConfigureAwait(false); }
