@@ -303,7 +303,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                 var open = active.OpenOutages.Contains(endpoint.EndpointId);
                 // Closing needs a healthy state confirmed at port level or better, so a weaker
                 // observation does not end an outage.
-                var healthy = endpoint.State == OutputDeliveryState.Healthy && endpoint.Confidence >= OutputObservationConfidence.PortConfirmed;
+                var healthy = endpoint.State == OutputDeliveryState.Healthy && endpoint.Confidence >= OutputConfidenceLevel.Local;
                 var dedupKey = active.ChannelId + ":output:" + endpoint.EndpointId;
                 if (sustained && !open)
                 {

@@ -440,7 +440,7 @@ sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             status = journal.ReadTransferStatus(TransferIdentity(request));
             if (!(journal.HostId == request.SourceHostId &&
                 accepted?.Request == request &&
-                accepted.State == AcceptedTransferCommandState.Applied &&
+                accepted.State is TransferCommandState.Stayed or TransferCommandState.Restored &&
                 accepted.ResumeRevoked &&
                 accepted.RollbackRequested &&
                 status.State is "Aborted" or "Reverted" &&

@@ -1,6 +1,5 @@
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Infrastructure;
-using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Infrastructure.Outputs;
 using LantaNix.Playout.Infrastructure.Persistence;
 

@@ -3,6 +3,7 @@ using LantaNix.Playout.Application.Schedules;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Schedule;
+using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host;
 
@@ -213,7 +214,7 @@ internal static class ScheduleContractMapper
         null,
         layer.FailurePolicy.ToString(),
         layer.Enabled,
-        SecondaryEventContractJson.Serialise(layer.Data),
+        SecondaryEventJson.Serialise(layer.Data),
         layer.Revision,
         layer.FadeInFrames,
         layer.FadeOutFrames);
@@ -227,7 +228,7 @@ internal static class ScheduleContractMapper
         return new SecondaryEvent(
             dto.Id,
             dto.ParentEventId,
-            SecondaryEventContractJson.Deserialise(kind, dto.DataJson),
+            SecondaryEventJson.Deserialise(kind, dto.DataJson),
             dto.OffsetFrames,
             dto.DurationFrames,
             dto.Layer,
