@@ -98,7 +98,7 @@ public sealed record LiveInputExecutionDescriptor(
                 descriptor.InputId,
                 descriptor.ChannelId,
                 "Published live input",
-                isEnabled: true,
+                enabled: true,
                 descriptor.Protocol,
                 descriptor.SourceUri,
                 descriptor.AudioMode,

@@ -221,7 +221,7 @@ public sealed partial class SqlitePlayoutDatabase
 
     /// <summary>
     /// Secrets are encrypted before the database is touched. When machine protection is
-    /// unavailable, the method returns Unavailable without initializing the database or writing
+    /// unavailable, the method returns ProtectionUnavailable without initializing the database or writing
     /// anything.
     /// </summary>
     public async Task<PlayoutSecretFailure> SetAsync(string reference, string value, CancellationToken cancellationToken = default)
@@ -233,7 +233,7 @@ public sealed partial class SqlitePlayoutDatabase
         if (reference.Length > 200) throw new ArgumentOutOfRangeException(nameof(reference), "Secret reference is limited to 200 characters.");
         if (value.Length > 512) throw new ArgumentOutOfRangeException(nameof(value), "Secret value is limited to 512 characters.");
         var protectedValue = MachineSecretProtector.Protect(value);
-        if (protectedValue is null) return PlayoutSecretFailure.Unavailable;
+        if (protectedValue is null) return PlayoutSecretFailure.ProtectionUnavailable;
         await EnsureInitializedAsync(cancellationToken);
         await using var connection = await OpenConnectionAsync(cancellationToken);
         await using var command = connection.CreateCommand();
@@ -290,13 +290,13 @@ public sealed partial class SqlitePlayoutDatabase
         command.CommandText = "SELECT protected_value FROM playout_secret WHERE reference=$reference;";
         command.Parameters.AddWithValue("$reference", reference);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        // Missing and Unreadable are kept distinct. A row that exists but cannot be decrypted on
-        // this machine reports Unreadable, not Missing.
-        if (!await reader.ReadAsync(cancellationToken)) return (null, PlayoutSecretFailure.Missing);
+        // NotFound and Undecryptable are kept distinct. A row that exists but cannot be decrypted on
+        // this machine reports Undecryptable, not NotFound.
+        if (!await reader.ReadAsync(cancellationToken)) return (null, PlayoutSecretFailure.NotFound);
         // The protected value is read back as the byte array written by SetAsync and is
         // unprotected only on this read path.
         var value = MachineSecretProtector.Unprotect((byte[])reader.GetValue(0));
-        return value is null ? (null, PlayoutSecretFailure.Unreadable) : (value, PlayoutSecretFailure.None);
+        return value is null ? (null, PlayoutSecretFailure.Undecryptable) : (value, PlayoutSecretFailure.None);
     }
 
     private static async Task ApplyScheduleRepeatMigrationAsync(SqliteConnection connection, CancellationToken cancellationToken)

@@ -92,7 +92,7 @@ public sealed partial class SqlitePlayoutDatabase :
             {
                 // A non-null result is the text of the first broken relationship, reported as
                 // corruption; null means the schema passed.
-                if (await ValidateBackupSchemaAsync(connection, schemaVersion, cancellationToken) is { } relationship)
+                if (await ValidateBackupCandidateAsync(connection, schemaVersion, cancellationToken) is { } relationship)
                     return new(true, true, schemaVersion, channelCount, size, "backup.corrupt", relationship);
             }
             catch (SqliteException)

@@ -157,7 +157,7 @@ public sealed partial class SqlitePlayoutDatabase :
             expectedFingerprint.AsSpan().IndexOfAnyExcept(
                 "0123456789ABCDEF") >= 0)
             return (null,
-                LiveInputCertificateAuthorityFailure.InvalidConfiguration);
+                LiveInputCertificateAuthorityFailure.Invalid);
         await EnsureInitializedAsync(cancellationToken);
         await using var connection = await OpenConnectionAsync(cancellationToken);
         await using var command = connection.CreateCommand();
@@ -180,14 +180,14 @@ public sealed partial class SqlitePlayoutDatabase :
         command.Parameters.AddWithValue("$max", 131072);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         if (!await reader.ReadAsync(cancellationToken))
-            return (null, LiveInputCertificateAuthorityFailure.Missing);
+            return (null, LiveInputCertificateAuthorityFailure.NotFound);
         // Column 0 is 1 only when the row belongs to this input, and column 1 is 1 only when the
         // stored hash equals the expected fingerprint. Columns 2 and 3 come back NULL when the
         // count or PEM is out of range or has the wrong type. A row that reads but fails any of
         // these checks counts as misconfigured, not missing.
         if (reader.GetInt64(0) != 1L || reader.GetInt64(1) != 1L ||
             reader.IsDBNull(2) || reader.IsDBNull(3))
-            return (null, LiveInputCertificateAuthorityFailure.InvalidConfiguration);
+            return (null, LiveInputCertificateAuthorityFailure.Invalid);
         LiveInputCertificateAuthorities authorities;
         try
         {
@@ -199,7 +199,7 @@ public sealed partial class SqlitePlayoutDatabase :
         catch (ArgumentException)
         {
             return (null,
-                LiveInputCertificateAuthorityFailure.InvalidConfiguration);
+                LiveInputCertificateAuthorityFailure.Invalid);
         }
         // Recomputing the fingerprint and count from the parsed PEM catches a row whose stored
         // hash or count no longer agrees with its own PEM text.
@@ -207,7 +207,7 @@ public sealed partial class SqlitePlayoutDatabase :
         // SHA256/count equality detects relocated rows.
         if (authorities.Fingerprint != expectedFingerprint ||
             authorities.CertificateCount != reader.GetInt64(2))
-            return (null, LiveInputCertificateAuthorityFailure.InvalidConfiguration);
+            return (null, LiveInputCertificateAuthorityFailure.Invalid);
         return (authorities, LiveInputCertificateAuthorityFailure.None);
     }
 

@@ -56,8 +56,8 @@ public sealed partial class SqlitePlayoutDatabase
             var job = new MediaIngestJob(
                 $"ingest-{Guid.NewGuid():N}", path, actor.Trim(),
                 MediaIngestState.Pending, 0, "media.ingest.queued",
-                ErrorCode: null, ErrorMessage: null,
-                AssetId: null, RevisionId: null, now, now, 0);
+                AssetId: null, RevisionId: null,
+                ErrorCode: null, ErrorMessage: null, now, now, 0);
             await InsertIngestJobAsync(connection, transaction, job, cancellationToken);
             jobs.Add(job);
         }
@@ -386,7 +386,7 @@ public sealed partial class SqlitePlayoutDatabase
             State = MediaIngestState.Inspecting,
             ProgressPercent = 5,
             StageCode = "media.ingest.inspecting",
-            UpdatedAtUtc = DateTimeOffset.UtcNow,
+            UpdatedAt = DateTimeOffset.UtcNow,
             Revision = job.Revision + 1,
         };
     }
@@ -473,7 +473,7 @@ public sealed partial class SqlitePlayoutDatabase
         await using var connection = await OpenConnectionAsync(cancellationToken);
         await using var transaction = connection.BeginTransaction();
 
-        var identity = await ResolveMediaIdentityAsync(
+        var identity = await ResolveMediaCommitIdentityAsync(
             connection, transaction, commit, cancellationToken);
         // The media rows are written before the job update in the same transaction. If the job
         // update fails as a conflict, the media writes roll back too.
