@@ -1,0 +1,62 @@
+using System.Diagnostics;
+using LantaNix.Playout.Domain.Outputs;
+using LantaNix.Playout.Infrastructure.Outputs;
+
+namespace LantaNix.Playout.Infrastructure.Tests;
+
+public sealed class OutputCapabilityProbeTests
+{
+    private static string Ffmpeg => File.Exists("/usr/bin/ffmpeg") ? "/usr/bin/ffmpeg"
+        : throw new InvalidOperationException("ffmpeg is not installed (apt-get install ffmpeg).");
+
+    private static string Run(string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(Ffmpeg, arguments) { RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    [Fact]
+    public void Parses_the_encoder_and_protocol_lists_that_ffmpeg_prints()
+    {
+        var encoders = FfmpegOutputCapabilityProbe.ParseEncoderNames(Run("-hide_banner -encoders"));
+        Assert.Contains("libx264", encoders);
+        Assert.Contains("aac", encoders);
+        Assert.DoesNotContain("=", encoders);
+
+        var outputs = FfmpegOutputCapabilityProbe.ParseOutputProtocols(Run("-hide_banner -protocols"));
+        Assert.Contains("udp", outputs);
+        Assert.Contains("file", outputs);
+        // Input-only protocols are not output capabilities.
+        Assert.DoesNotContain("hls", outputs);
+        Assert.DoesNotContain("concat", outputs);
+    }
+
+    [Fact]
+    public async Task Probe_reports_what_this_machine_can_encode_and_send()
+    {
+        var snapshot = await new FfmpegOutputCapabilityProbe(Ffmpeg).ProbeAsync(TimeSpan.FromMinutes(2));
+
+        Assert.False(snapshot.IsPartial);
+        Assert.True(snapshot.IsEncoderAvailable(OutputEncoder.Software, OutputVideoCodec.H264));
+        Assert.True(snapshot.IsProtocolAvailable(OutputProtocol.Udp));
+        Assert.Contains(OutputAudioCodec.Aac, snapshot.AudioCodecs);
+        // NVENC is compiled in but this machine has no card for the test encode; SRT output needs
+        // the pinned native runtime beside ffmpeg.
+        Assert.Equal("output.encoder.probe_failed",
+            snapshot.Encoders.First(item => item.Encoder == OutputEncoder.Nvenc).StatusCode);
+        Assert.Equal("output.protocol.srt_runtime_unavailable",
+            snapshot.Protocols.Single(item => item.Protocol == OutputProtocol.Srt).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_probe_over_its_budget_is_partial_and_offers_nothing()
+    {
+        var snapshot = await new FfmpegOutputCapabilityProbe(Ffmpeg).ProbeAsync(TimeSpan.FromMilliseconds(1));
+
+        Assert.True(snapshot.IsPartial);
+        Assert.False(snapshot.IsEncoderAvailable(OutputEncoder.Software, OutputVideoCodec.H264));
+        Assert.All(snapshot.Encoders, item => Assert.Equal(OutputCapabilitySnapshot.ProbeTimeoutCode, item.StatusCode));
+    }
+}
