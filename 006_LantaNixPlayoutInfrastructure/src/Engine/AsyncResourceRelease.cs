@@ -158,7 +158,7 @@ internal static class AsyncResourceRelease
 
     internal static async ValueTask AfterFailureAsync(
         Exception originalFailure,
-        IEnumerable<Func<ValueTask>> releases)
+        params IEnumerable<Func<ValueTask>> releases)
     {
         try
         {
@@ -175,7 +175,7 @@ internal static class AsyncResourceRelease
     /// Every release is attempted even after one throws, so one stuck resource does not strand the
     /// rest.
     /// </summary>
-    internal static async ValueTask RunAsync(IEnumerable<Func<ValueTask>> releases)
+    internal static async ValueTask RunAsync(params IEnumerable<Func<ValueTask>> releases)
     {
         List<Exception>? failures = null;
         foreach (var release in releases)

@@ -21,7 +21,7 @@ internal sealed class OwnedSrtLiveInput : IAsyncDisposable
     internal OwnedSrtLiveInput(string ffmpegPath, LiveInputExecutionDescriptor descriptor, string? passphrase)
     {
         _package = SrtNativeRuntime.DirectoryFor(ffmpegPath);
-        _options = SrtOutputOptions.CreateInput(descriptor, passphrase, ownsLibrary: true);
+        _options = SrtOutputOptions.CreateInput(descriptor, passphrase, requireResolvedSecret: true);
     }
 
     internal void Start(Process decoder)
