@@ -14,6 +14,7 @@ public partial class SettingsView : UserControl
     /// hidden entirely.
     /// </summary>
     private readonly Dictionary<string, StackPanel> _tabPanels;
+    private readonly Dictionary<string, Button> _tabButtons;
     private bool _languageInitializing;
     private bool _themeInitializing;
 
@@ -47,6 +48,13 @@ public partial class SettingsView : UserControl
         _tabButtons["Logs"] = this.FindControl<Button>("BtnLogs")!;
         _tabButtons["ErrorPatterns"] = this.FindControl<Button>("BtnErrorPatterns")!;
         _tabButtons["Statistics"] = this.FindControl<Button>("BtnStatistics")!;
+
+        // The list rows are built in code.
+        this.FindControl<ItemsControl>("WebhooksList")!.ItemTemplate =
+            new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => (Control)XamlClosure_12.Build_1(null!));
+        this.FindControl<ItemsControl>("ErrorPatternsList")!.ItemTemplate = ErrorPatternTemplate;
+        this.FindControl<ItemsControl>("WarningPatternsList")!.ItemTemplate = WarningPatternTemplate;
+        this.FindControl<ListBox>("BackupsList")!.ItemTemplate = DisplayNameTemplate;
 
         // Runs after both dictionaries are filled so the initial tab is shown before any
         // SelectedTab change arrives.
