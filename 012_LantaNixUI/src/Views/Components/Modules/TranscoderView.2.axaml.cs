@@ -261,7 +261,7 @@ public partial class TranscoderView : AvaloniaUserControl
         root.Children.Add(outputsHeader);
 
         ProfilesList = Named(names, "ProfilesList", new ItemsControl());
-        ProfilesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildProfileItem());
+        ProfilesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildProfileTemplate());
         root.Children.Add(ProfilesList);
 
         NoProfilesHint = Named(names, "NoProfilesHint", new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11, IsVisible = false });

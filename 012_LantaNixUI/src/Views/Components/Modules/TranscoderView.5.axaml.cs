@@ -354,6 +354,13 @@ public sealed class TranscodeProfileRow : INotifyPropertyChanged
 /// </summary>
 public sealed class TranscoderTemplateRequestEventArgs : RoutedEventArgs
 {
+    public TranscoderTemplateRequestEventArgs(RoutedEvent routedEvent, TranscoderView editor, TranscoderTemplateAction action)
+        : base(routedEvent)
+    {
+        Editor = editor;
+        Action = action;
+    }
+
     public TranscoderView Editor { get; }
     public TranscoderTemplateAction Action { get; }
 }

@@ -24,7 +24,7 @@ public partial class TranscoderView : UserControl
     /// Starts with the unprobed platform list; RefreshProfileCodecsAsync may later narrow it to
     /// encoders that passed a probe.
     /// </summary>
-    private IReadOnlyList<string> _availableCodecs = VideoCodecCatalog.DisplayNamesForCurrentPlatform(includeHardware: true, includeAuto: true);
+    private IReadOnlyList<string> _availableCodecs = VideoCodecCatalog.DisplayNamesForCurrentPlatform(true, true);
     private bool _loaded = false;
     private bool _populatingDecoderDevices;
     private int _decoderDeviceRefreshId;
@@ -60,13 +60,7 @@ public partial class TranscoderView : UserControl
         BuildPresetMenu();
     }
 
-    private async void CheckInputBtn_Click(object? sender, RoutedEventArgs e)
-    {
-        var url = InputStreamBox.Text ?? "";
-
-        await FormProbe.RunAsync(CheckInputBtn, ProbeStatus, ct =>
-            StreamProbe.ProbeAsync(url, ReadGrab(), FormProbe.ResolveFfmpeg("", AppService), ct));
-    }
+    private void CheckInputBtn_Click(object? sender, RoutedEventArgs e) => OnCheckInputClick(sender, e);
 
     private ModuleModel? Model => DataContext as ModuleModel;
 
@@ -375,21 +369,7 @@ public partial class TranscoderView : UserControl
     /// Probes whether the selected FFmpeg build can open a minimal stream with the
     /// chosen hardware accelerator.
     /// </summary>
-    private async void CheckHwAccelBtn_Click(object? sender, RoutedEventArgs e)
-    {
-        var method = SelectedHardwareAcceleration();
-        var device = SelectedDecoderDevice();
-        // "none" has no decoder to probe, so the status is just cleared.
-        if (method == "none")
-        {
-            FormProbe.Show(HwAccelProbeStatus, "", null);
-            return;
-        }
-
-        await FormProbe.RunAsync(CheckHwAccelBtn, HwAccelProbeStatus, ct =>
-            DecoderProbe?.ProbeAsync(FormProbe.ResolveFfmpeg(SoftwarePathBox.Text, AppService), method, device, ct)
-            ?? Task.FromResult(new HardwareDecodeProbeResult(false, "hardware probe is unavailable", device)));
-    }
+    private void CheckHwAccelBtn_Click(object? sender, RoutedEventArgs e) => OnCheckHwAccelClick(sender, e);
 
     private void Write(string key, string value)
     {
