@@ -13,11 +13,6 @@ namespace LantaNix.UI.Views.Dialogs;
 
 public partial class TranscoderTemplatesDialogHost : UserControl
 {
-    public TranscoderTemplatesDialogHost()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole dialog in code. Every named control is registered in one NameScope, which
     /// is attached to this control and completed only after all controls exist, so lookups by name
