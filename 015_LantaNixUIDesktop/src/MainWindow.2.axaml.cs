@@ -5,11 +5,11 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Modules.Sdk;
 using LantaNix.UI;
-using LantaNix.UI.DragDrop;
 using LantaNix.UI.ViewModels;
 using LantaNix.UI.Views;
 using LantaNix.UI.Views.Components;
@@ -140,7 +140,7 @@ public partial class MainWindow
             // The clone is added at root level (no parent). If adding fails, a notice is shown and
             // nothing is logged as duplicated.
             var error = ViewModel.TryAddBatch(new GroupTransfer.Batch(
-                Parent: null,
+                Group: null,
                 Modules: new[] { cloned }));
 
             if (error != null)
@@ -342,7 +342,7 @@ public partial class MainWindow
         // A new handler is added with += each time the window opens, and the whole delegate is set
         // to null when it closes. This keeps paywall handlers from earlier settings windows from
         // adding up.
-        ViewModel.SettingsVm.PaywallRequested += title => ShowPaywall(title);
+        ViewModel.SettingsVm.PaywallRequested += OnPaywallRequested;
         settingsWindow.Closed += (_, _) => ViewModel.SettingsVm.PaywallRequested = null;
 
         settingsWindow.ShowDialog(this);

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Events;
 using LantaNix.Core.Abstractions.Platform;
@@ -508,6 +509,7 @@ static class Program
         services.AddSingleton<IFileDialogService>(_ => new FileDialogService(
             () => (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow));
         services.AddSingleton<IPlayoutHostLauncher>(_ => new DesktopPlayoutHostLauncher());
+        services.AddSingleton<LantaNix.UI.ViewModels.MainViewModel>();
 
         return services.BuildServiceProvider();
     }
