@@ -32,6 +32,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        KeyDown += OnKeyDown;
+        Closed += OnClosed;
 
         // The view model is looked up from the service container when XAML has not set one.
         // Without either source, the whole setup below is skipped, including the theme, title,
