@@ -53,9 +53,10 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
     /// </summary>
     private sealed record StartContextRequest(
         DateOnly? BroadcastDate = null,
-        long? StartingPlanFrame = null,
-        bool SlateWhenUnpublished = false,
+        long? FrameOverride = null,
+        bool IgnorePublishedPlan = false,
         IReadOnlyList<OutputVariantRoute>? ReuseRoutes = null,
         int? MovingPreviewPort = null,
-        bool IgnorePublishedPlan = false);
+        bool PreserveClockSynchronization = true,
+        bool SlateWhenUnpublished = false);
 }

@@ -559,7 +559,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                 cancellationToken,
                 new StartContextRequest(
                     recoveryBroadcastDate,
-                    DisableNativeTransportRetries: options.SlateUntilPublished));
+                    SlateWhenUnpublished: options.SlateUntilPublished));
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

@@ -228,9 +228,9 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             // A boundary needs a candidate; a next day that could not be prepared falls back to the slate.
             var failure = failed.Exception?.GetBaseException() ?? new InvalidOperationException("unknown");
             var decision = RolloverDecision.Decide(active.NextBroadcastDate, failure);
-            // Outcomes other than Slate leave the faulted day candidate in place and raise no
+            // Outcomes other than ContinueOnSlate leave the faulted day candidate in place and raise no
             // alert.
-            if (decision.Outcome is RolloverOutcome.Slate)
+            if (decision.Outcome is RolloverOutcome.ContinueOnSlate)
             {
                 // The day will cross the boundary on the slate, so name that, loudly.
                 TrackCandidateRelease(active, failed);
@@ -498,7 +498,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
     {
         try
         {
-            await PersistCheckpointAsync(active);
+            await PersistCheckpointAsync(active, false, CancellationToken.None);
             active.JournalHealth.Recover(JournalWriter.Checkpoint);
         }
         catch (Exception failure)

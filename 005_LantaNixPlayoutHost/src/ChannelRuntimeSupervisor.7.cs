@@ -567,8 +567,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(candidate);
         return StartCoreAsync(
             candidate.Checkpoint.ChannelId, "playout-host", "host-startup-recovery",
-            token, candidate.Checkpoint, retainCheckpointOnCleanStop: null,
-            retryClosingSlot: null, recovery: candidate);
+            token, candidate.Checkpoint, recoveryCandidate: candidate);
     }
 
     internal async Task RunStartupRecoveryAsync(ChannelRecoveryCandidate candidate, CancellationToken token)

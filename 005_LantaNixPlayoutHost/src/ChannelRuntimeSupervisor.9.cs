@@ -62,7 +62,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                 return retained;
             }
             var validation = await ValidateLockedAsync(
-                request.ChannelId, actor, commandId, linked.Token);
+                request.ChannelId, actor, commandId, linked.Token, ChannelStartOptions.Default);
             var channel = await RequireChannelAsync(
                 request.ChannelId, linked.Token);
             var preparation = new OwnershipTransferPreparation(
@@ -534,7 +534,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             string id, string actor, string commandId,
             CancellationToken token) =>
             _owner!.StartCoreAsync(
-                id, actor, commandId, token, admission: this);
+                id, actor, commandId, token, permit: this);
 
         internal void InvalidateRecoveryCandidates()
         {

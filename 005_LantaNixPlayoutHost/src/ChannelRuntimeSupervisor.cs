@@ -554,5 +554,5 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
 
     public Task<PlayoutChannelRuntimeDto> HoldAsync(string channelId, string actor, string commandId, CancellationToken cancellationToken) =>
         ApplyOperatorControlAsync(
-            channelId, actor, commandId, RuntimeOperatorControl.Hold, cancellationToken: cancellationToken);
+            channelId, actor, commandId, RuntimeOperatorControl.Hold, comment: null, cancellationToken: cancellationToken);
 }

@@ -113,7 +113,7 @@ internal sealed partial class PlayoutIpcServer
                     await runtime.ApplyOwnershipTransferStepAsync(
                         localRequest,
                         OwnershipTransferStep.Reserve,
-                        token: stepToken.Token);
+                        null, stepToken.Token);
                 preparation = await runtime.PrepareOwnershipTransferTargetAsync(
                     localRequest,
                     session.Actor,
@@ -175,11 +175,11 @@ internal sealed partial class PlayoutIpcServer
                     await runtime.ApplyOwnershipTransferStepAsync(
                         localRequest,
                         OwnershipTransferStep.Reserve,
-                        token: stepToken.Token);
+                        null, stepToken.Token);
                 await runtime.ApplyOwnershipTransferStepAsync(
                     localRequest,
                     OwnershipTransferStep.Abort,
-                    token: stepToken.Token);
+                    null, stepToken.Token);
             }
             else
             {
