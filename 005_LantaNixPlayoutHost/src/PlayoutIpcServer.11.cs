@@ -151,9 +151,7 @@ internal sealed partial class PlayoutIpcServer
     /// </summary>
     internal Task<PlayoutUpdateReadiness> ReadUpdateReadinessAsync(
         CancellationToken cancellationToken) =>
-        Task.FromResult(new PlayoutUpdateReadinessEvaluator().Evaluate(
-            new DirectoryInfo(AppContext.BaseDirectory),
-            new DiskPreflight()));
+        GetUpdateReadinessAsync(cancellationToken);
     async Task<IpcResponseEnvelope> HandleShutdownHostAsync(
         IpcRequestEnvelope request,
         ClientSession session,

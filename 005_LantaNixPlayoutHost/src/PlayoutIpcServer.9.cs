@@ -116,67 +116,6 @@ internal sealed partial class PlayoutIpcServer
             return ScheduleFailure(request.RequestId, exception);
         }
     }
-    private async Task<IpcResponseEnvelope> HandleSaveScheduleDraftAsync(
-        IpcRequestEnvelope request,
-        string actor,
-        CancellationToken cancellationToken)
-    {
-        var rejected = RejectConfigurationIfUnavailable(request.RequestId);
-        if (rejected is not null)
-        {
-            return rejected;
-        }
-
-        try
-        {
-            var payload = JsonSerializer.Deserialize(
-                request.Payload,
-                PlayoutContractsJsonContext.Default.SavePlayoutScheduleDraftRequest)
-                ?? throw new JsonException("Save schedule draft payload is required.");
-            var date = ScheduleContractMapper.ParseDate(payload.BroadcastDate);
-            var workspace = await _scheduleService.GetWorkspaceAsync(payload.ChannelId, date, cancellationToken);
-            // A save needs an existing draft. If the day has only published versions, or nothing
-            // at all, it is reported as not found under the id the client sent.
-            var stored = workspace.Draft
-                ?? throw new ScheduleVersionNotFoundException(payload.Draft.Id);
-            // The candidate is built from the client DTO on top of the stored draft. The checks
-            // below then compare the two.
-            var candidate = ScheduleContractMapper.FromDto(payload.Draft, stored);
-            // The revision and identity check runs before the protected-zone check. A stale or
-            // malformed save therefore fails without consuming an unlock token.
-            EnsureDraftEnvelopeIsCurrent(stored, candidate, payload.ExpectedRevision);
-            EnsureProtectedZoneAllowsEdit(
-                payload.ChannelId,
-                date,
-                stored,
-                candidate,
-                actor,
-                payload.ProtectedUnlockToken);
-            var saved = await _scheduleService.SaveDraftAsync(
-                payload.ChannelId,
-                date,
-                candidate,
-                actor,
-                request.RequestId,
-                DateTimeOffset.UtcNow,
-                cancellationToken);
-            var preflight = await _scheduleService.ValidateAsync(payload.ChannelId, date, saved, cancellationToken);
-            var timeline = await _scheduleService.BuildTimelineAsync(payload.ChannelId, date, saved, cancellationToken);
-            var response = ScheduleContractMapper.ToSnapshot(
-                saved,
-                preflight.Validation,
-                timeline,
-                capabilities: _scheduleService.Capabilities);
-            return Success(
-                request.RequestId,
-                "schedule.saved",
-                JsonSerializer.SerializeToElement(response, PlayoutContractsJsonContext.Default.PlayoutScheduleSnapshot));
-        }
-        catch (Exception exception) when (IsScheduleRequestError(exception))
-        {
-            return ScheduleFailure(request.RequestId, exception);
-        }
-    }
 
     private void EnsureProtectedZoneAllowsEdit(
         string channelId,

@@ -55,7 +55,7 @@ internal sealed partial class PlayoutIpcServer
             IpcRequestKind.ReorderGroup => await HandleReorderGroupAsync(request, actor, token),
             IpcRequestKind.GetSchedule => await HandleGetScheduleAsync(request, token),
             IpcRequestKind.CreateSchedule => await HandleCreateScheduleAsync(request, actor, token),
-            IpcRequestKind.SaveScheduleDraft => await HandleSaveScheduleDraftAsync(request, actor, token),
+            IpcRequestKind.SaveScheduleDraft => await SaveScheduleDraftAsync(request, token, actor),
             IpcRequestKind.ValidateSchedule => await HandleValidateScheduleAsync(request, token),
             IpcRequestKind.PublishSchedule => await HandlePublishScheduleAsync(request, actor, token),
             IpcRequestKind.CreateNextScheduleDraft => await HandleCreateNextScheduleDraftAsync(request, actor, token),
@@ -375,4 +375,9 @@ internal sealed partial class PlayoutIpcServer
     }
 
     private static PlayoutEntitlementGrant? CloneEntitlement(PlayoutEntitlementGrant? grant) => grant is null ? null : grant with { };
+
+    /// <summary>The roots host-mediated file operations may use: the data folder and, outside service mode, the user's profile.</summary>
+    private Task<HostPathPolicy> ResolvePathPolicyAsync(CancellationToken cancellationToken) =>
+        Task.FromResult(new HostPathPolicy(HostPathPolicy.ImplicitRoots(
+            _dataDirectory, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ServiceMode)));
 }

@@ -102,5 +102,7 @@ public sealed record ProtectedScheduleZone(
 /// </summary>
 public sealed class ProtectedScheduleZoneException : InvalidOperationException
 {
+    public ProtectedScheduleZoneException(string eventIds) : base(eventIds) => EventIds = eventIds;
+
     public string EventIds { get; }
 }
