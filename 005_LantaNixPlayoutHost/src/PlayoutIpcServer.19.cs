@@ -196,4 +196,42 @@ internal sealed partial class PlayoutIpcServer
             return Failure(request.RequestId, "operations.export.invalid", exception.Message);
         }
     }
+
+    /// <summary>
+    /// The title, block and tags of every event of the named execution plans, read from the rundown
+    /// version each plan was compiled from; a plan or version that no longer exists adds nothing.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<OperationsExportEventKey, OperationsExportEventFacts>> ResolveEventFactsAsync(
+        string channelId, IEnumerable<string?> executionPlanIds, CancellationToken cancellationToken)
+    {
+        var facts = new Dictionary<OperationsExportEventKey, OperationsExportEventFacts>();
+        foreach (var planId in executionPlanIds.OfType<string>())
+        {
+            if (await _database.GetExecutionPlanAsync(planId, cancellationToken) is not { } plan
+                || await _database.GetRundownVersionAsync(plan.RundownVersionId, cancellationToken) is not { } version)
+                continue;
+            foreach (var block in version.Blocks)
+                foreach (var item in block.Events)
+                    facts[new OperationsExportEventKey(channelId, planId, item.Id)] = new OperationsExportEventFacts(
+                        item.Title, block.Id, block.Name, block.Category, item.Tags,
+                        $"{item.Source.Kind}:{item.Source.ReferenceId}");
+        }
+        return facts;
+    }
+
+    /// <summary>One line per block in first-aired order: its as-run items, delivered and missed.</summary>
+    private static IEnumerable<PlayoutBlockSummaryDto> BuildBlockSummary(IReadOnlyList<OperationsExportRow> rows) =>
+        rows.Where(row => row.Kind == "AsRun" && row.Block.Length > 0)
+            .GroupBy(row => (row.Block, row.BlockCategory))
+            .Select(block =>
+            {
+                var summary = OperationsExportSummary.From([.. block]);
+                return new PlayoutBlockSummaryDto(block.Key.Block, block.Key.BlockCategory, block.First().IsAdvertising,
+                    summary.Total, summary.Delivered, summary.Missed,
+                    block.Select(row => row.StartedAt).Where(started => started.Length > 0).DefaultIfEmpty().Min());
+            });
+
+    private static PlayoutExportRowDto ToExportRowDto(OperationsExportRow row) => new(
+        row.BroadcastDate, row.Kind, row.PlannedAt, row.StartedAt.Length == 0 ? null : row.StartedAt, row.Duration,
+        row.Title, row.Block, row.Result, row.Layers, row.Source, row.Note.Length == 0 ? null : row.Note);
 }

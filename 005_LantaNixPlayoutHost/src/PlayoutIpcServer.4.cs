@@ -429,6 +429,24 @@ internal sealed partial class PlayoutIpcServer
             Events: events);
     }
 
+    /// <summary>The inverse of ToRuleDto; the domain constructor validates every field.</summary>
+    private static ScheduleRule FromRuleDto(PlayoutScheduleRuleDto dto) => new(
+        dto.Id,
+        dto.ChannelId,
+        dto.Name,
+        Enum.Parse<ScheduleRuleKind>(dto.Kind),
+        new ScheduleRuleSource(dto.RevisionIds ?? [], dto.Category, dto.Tag),
+        dto.Enabled,
+        (dto.Weekdays ?? []).Select(day => (DayOfWeek)day).ToArray(),
+        string.IsNullOrEmpty(dto.StartTime) ? null : TimeOnly.ParseExact(dto.StartTime, "HH:mm:ss", CultureInfo.InvariantCulture),
+        dto.StartTimeIsPromise,
+        dto.Cursor,
+        dto.RestartAtEnd,
+        dto.MinimumGapFrames,
+        dto.MaximumItemsPerGap,
+        dto.SortOrder,
+        dto.Revision);
+
     private static PlayoutScheduleRuleDto ToRuleDto(ScheduleRule rule) => new(
         rule.Id,
         rule.ChannelId,

@@ -243,7 +243,7 @@ internal sealed partial class PlayoutIpcServer
         // longer undo it.
         if (status.State == "Committed")
         {
-            if (kind == IpcRequestKind.AbortChannelBinding)
+            if (kind is IpcRequestKind.AbortChannelBinding or IpcRequestKind.PeerAbortChannelBinding)
             {
                 throw BindingError("channel.ownership.binding_conflict");
             }
@@ -253,17 +253,17 @@ internal sealed partial class PlayoutIpcServer
         // committed afterwards.
         if (status.State == "Revoked")
         {
-            if (kind == IpcRequestKind.CommitChannelBinding)
+            if (kind is IpcRequestKind.CommitChannelBinding or IpcRequestKind.PeerCommitChannelBinding)
             {
                 throw BindingError("channel.ownership.binding_conflict");
             }
             return status;
         }
-        // isLocalHost tells the runtime whether this host becomes the owner, so it can act on the
-        // local channel while the journal changes.
+        // allowCurrentAir tells the runtime whether this host becomes the owner, so it can act on
+        // the local channel while the journal changes.
         return await RequireChannelRuntime().MutateInitialBindingAsync(
             payload.ChannelId,
-            isLocalHost: payload.InitialOwnerHostId == journal.HostId,
+            allowCurrentAir: payload.InitialOwnerHostId == journal.HostId,
             () =>
             {
                 // Status is read again inside the runtime call because the state may have changed
@@ -271,12 +271,12 @@ internal sealed partial class PlayoutIpcServer
                 var current = ReadBindingStatus(payload);
                 switch (kind)
                 {
-                    case IpcRequestKind.ApplyChannelBinding:
+                    case IpcRequestKind.ApplyChannelBinding or IpcRequestKind.PrepareChannelBinding or IpcRequestKind.PeerPrepareChannelBinding:
                         journal.PrepareInitialBinding(
                             payload.OperationId, payload.ChannelId,
                             payload.InitialOwnerHostId, payload.OtherHostId);
                         break;
-                    case IpcRequestKind.CommitChannelBinding:
+                    case IpcRequestKind.CommitChannelBinding or IpcRequestKind.PeerCommitChannelBinding:
                         // Commit needs a prior prepare; an Unknown or Revoked binding has nothing
                         // that can be committed.
                         if (current.State is "Unknown" or "Revoked")
@@ -285,7 +285,7 @@ internal sealed partial class PlayoutIpcServer
                         }
                         journal.CommitInitialBinding(payload.OperationId);
                         break;
-                    case IpcRequestKind.AbortChannelBinding:
+                    case IpcRequestKind.AbortChannelBinding or IpcRequestKind.PeerAbortChannelBinding:
                         // Abort is refused for Unknown, since nothing was prepared, and for
                         // Committed, since ownership is already final.
                         if (current.State is "Unknown" or "Committed")
