@@ -471,7 +471,7 @@ internal sealed partial class PlayoutIpcServer
 
         try
         {
-            LiveInputFormPayload.Validate(request.Payload, editing: false);
+            LiveInputFormPayload.Validate(request.Payload, update: false);
             var payload = JsonSerializer.Deserialize<CreatePlayoutLiveInputFormRequest>(
                     request.Payload,
                     PlayoutContractsJsonContext.Default.CreatePlayoutLiveInputFormRequest)

@@ -201,12 +201,12 @@ internal sealed partial class PlayoutIpcServer
             settings.PeerPort,
             settings.ReplicationEnabled,
             settings.ReplicationIntervalSeconds,
-            HasSharedKey: key is not null,
-            DatabaseAvailable: _database.IsAvailable,
-            LastDatabaseAt: Instant(replication.LastDatabaseAt),
-            LastMediaAt: Instant(replication.LastMediaAt),
-            LastResult: _redundancyListenerError ?? replication.LastResultCode,
-            LastResultDetail: replication.LastResultDetail,
+            HasPreSharedKey: key is not null,
+            SecretStorageAvailable: _database.IsAvailable,
+            LastDatabaseReplicationAt: Instant(replication.LastDatabaseAt),
+            LastMediaReplicationAt: Instant(replication.LastMediaAt),
+            LastReplicationCode: _redundancyListenerError ?? replication.LastResultCode,
+            LastReplicationDetail: replication.LastResultDetail,
             PendingWalBytes: replication.PendingWalBytes,
             MediaFilesCopied: replication.MediaFilesCopied,
             MediaBytesCopied: replication.MediaBytesCopied,
@@ -216,12 +216,12 @@ internal sealed partial class PlayoutIpcServer
             PeerReachable: settings.Role == PlayoutHostRole.Standby
                 ? replica is not null && (replication.LastResultCode is null or "replication.completed")
                 : remotePeer.HasValue,
-            LastPeerSeen: Instant(settings.Role == PlayoutHostRole.Standby
+            PeerCheckedAt: Instant(settings.Role == PlayoutHostRole.Standby
                 ? replication.LastDatabaseAt
                 : remotePeer),
             ReplicaChannelCount: replica?.ChannelCount,
             ReplicaPublishedDayCount: replica?.PublishedDayCount,
-            ReplicaTakenAt: Instant(replica?.CapturedAt));
+            ReplicaCapturedAt: Instant(replica?.CapturedAt));
     }
 
     /// <summary>The replica as the local wall reads it - local database reads only.</summary>

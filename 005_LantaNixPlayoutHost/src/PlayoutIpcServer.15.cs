@@ -38,7 +38,7 @@ internal sealed partial class PlayoutIpcServer
             // Only the source host accepts the command. Any other host forwards it to the source
             // and returns that host's answer.
             if (!string.Equals(local, operation.SourceHostId, StringComparison.Ordinal))
-                return await ForwardTransferToSourceAsync(request, session, operation, authorizeSource: true, token);
+                return await ForwardTransferToSourceAsync(request, session, operation, mutation: true, token);
             var journal = Volatile.Read(ref _ownershipJournal)!;
             var transfer = LocalTransferRequest(operation);
             // OperationId makes the request idempotent. A repeat with an identical payload reuses

@@ -24,7 +24,7 @@ internal sealed partial class PlayoutIpcServer
             // The raw payload is checked before it is deserialized, so malformed access data is
             // rejected before any typed request exists. Its ArgumentException or JsonException
             // ends up as "live_input.invalid".
-            LiveInputFormPayload.Validate(request.Payload, save: true);
+            LiveInputFormPayload.Validate(request.Payload, update: true);
             UpdatePlayoutLiveInputFormRequest payload = JsonSerializer.Deserialize(
                 request.Payload,
                 PlayoutContractsJsonContext.Default.UpdatePlayoutLiveInputFormRequest
@@ -63,10 +63,10 @@ internal sealed partial class PlayoutIpcServer
                 CreateLiveInput(
                     payload.Configuration,
                     payload.Configuration.Id,
-                    channelId: null,
+                    passphraseSecretReference: null,
                     checked(payload.Configuration.ExpectedRevision + 1),
                     LiveInputAuthenticationMode.Off,
-                    authenticationCredentialReference: null
+                    authenticationSecretReference: null
                 ),
                 payload.Configuration.ExpectedRevision,
                 LiveInputFormPayload.ToDomain(payload.ProtectedEdits),
@@ -649,7 +649,7 @@ internal sealed partial class PlayoutIpcServer
                 throw BindingError("redundancy.peer.identity_mismatch");
             }
 
-            PlayoutChannelOwnershipRuntime runtime = RequireChannelRuntime();
+            ChannelRuntimeSupervisor runtime = RequireChannelRuntime();
             PlayoutOwnershipTransferRequest operation = payload.Operation;
             OwnershipTransferRunSnapshot read =
                 await runtime.GetOwnershipTransferRunAsync(
@@ -724,7 +724,7 @@ internal sealed partial class PlayoutIpcServer
                 throw BindingError("redundancy.peer.identity_mismatch");
             }
 
-            PlayoutChannelOwnershipRuntime runtime = RequireChannelRuntime();
+            ChannelRuntimeSupervisor runtime = RequireChannelRuntime();
             OwnershipTransferRunSnapshot read =
                 await runtime.GetOwnershipTransferRunAsync(
                     new OwnershipTransferRequest(
