@@ -132,7 +132,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                             CancellationToken.None);
                     }
 
-                    CompleteTransferRunReceipt(active.TransferRun, failure: null);
+                    CompleteTransferRunReceipt(active.TransferRun, releaseFailure: null);
                     // Removes the entry only if it still maps to this runtime, so a newer runtime
                     // registered under the same id stays in place.
                     _active.TryRemove(new KeyValuePair<string, ActiveChannelRuntime>(

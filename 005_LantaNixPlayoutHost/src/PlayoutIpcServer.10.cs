@@ -73,7 +73,8 @@ internal sealed partial class PlayoutIpcServer
                 JsonSerializer.Serialize(
                     content,
                     PlayoutContractsJsonContext.Default.PlayoutScheduleTemplateContentDto),
-                DateTimeOffset.UtcNow);
+                DateTimeOffset.UtcNow,
+                0);
 
             // The audit entry and the saved record both use the trimmed name, so a name with
             // surrounding spaces is audited and stored the same way.

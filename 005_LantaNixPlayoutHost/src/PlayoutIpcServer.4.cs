@@ -371,17 +371,17 @@ internal sealed partial class PlayoutIpcServer
                     new ScheduleSourceReference(ScheduleSourceKind.ApprovedMedia, placement.RevisionId),
                     EventTriggerType.HardFromBlockStart,
                     placement.DurationFrames,
-                    Start: null,
-                    Trim: null,
+                    plannedStart: null,
+                    trim: null,
                     EventOverrunPolicy.Warning,
                     MissingSourcePolicy.StopWithError,
-                    JoinPolicy: EventTransitionKind.Cut,
-                    ManualWaitPolicy: null,
-                    HardStart: null,
-                    HardUnderrunPolicy: null,
-                    HardOverrunPolicy: null,
-                    JoinInProgressPolicy: null,
-                    Note: $"Поставлено правилом {placement.RuleId}."));
+                    transition: EventTransitionKind.Cut,
+                    manualWaitPolicy: null,
+                    manualDeadline: null,
+                    hardTimeUnderrunPolicy: null,
+                    hardTimeOverrunPolicy: null,
+                    joinPolicy: null,
+                    notes: $"Поставлено правилом {placement.RuleId}."));
             }
             else
             {
@@ -396,17 +396,17 @@ internal sealed partial class PlayoutIpcServer
                     new ScheduleSourceReference(ScheduleSourceKind.ApprovedMedia, placement.RevisionId),
                     EventTriggerType.AfterPrevious,
                     placement.DurationFrames,
-                    Start: start,
-                    Trim: null,
+                    plannedStart: start,
+                    trim: null,
                     EventOverrunPolicy.Warning,
                     MissingSourcePolicy.StopWithError,
-                    JoinPolicy: EventTransitionKind.Cut,
-                    ManualWaitPolicy: null,
-                    HardStart: null,
-                    HardUnderrunPolicy: HardTimeUnderrunPolicy.HoldLastFrame,
-                    HardOverrunPolicy: HardTimeOverrunPolicy.ContinueAndReflowSubsequent,
-                    JoinInProgressPolicy: null,
-                    Note: $"Поставлено правилом {placement.RuleId}."));
+                    transition: EventTransitionKind.Cut,
+                    manualWaitPolicy: null,
+                    manualDeadline: null,
+                    hardTimeUnderrunPolicy: HardTimeUnderrunPolicy.HoldLastFrame,
+                    hardTimeOverrunPolicy: HardTimeOverrunPolicy.ContinueAndReflowSubsequent,
+                    joinPolicy: null,
+                    notes: $"Поставлено правилом {placement.RuleId}."));
             }
 
             orderKey = ScheduleOrderKey.After(orderKey);
@@ -420,13 +420,13 @@ internal sealed partial class PlayoutIpcServer
             ScheduleOrderKey.After(draft.Blocks.Count == 0
                 ? ScheduleOrderKey.First
                 : draft.Blocks.Max(block => block.OrderKey)),
-            Iso8601Duration: null,
-            StartAnchor: promiseAnchor,
-            DeclaredDurationFrames: null,
+            category: null,
+            targetStart: promiseAnchor,
+            targetDurationFrames: null,
             BlockHardEndPolicy.VisibleOverflow,
-            RequiredFill: null,
-            FillMinimumBeforeRequiredEndFrames: 0,
-            Events: events);
+            fillerPolicyOverride: null,
+            revision: 0,
+            events: events);
     }
 
     /// <summary>The inverse of ToRuleDto; the domain constructor validates every field.</summary>

@@ -364,7 +364,7 @@ internal sealed partial class PlayoutIpcServer
             }
 
             var response = new FillPlayoutChannelDemoContentResponse(
-                Date: date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                BroadcastDate: date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 ClipCount: media.Count,
                 LogoCount: logoRevisions.Count,
                 BlockCount: composition.Blocks.Count,
@@ -375,7 +375,7 @@ internal sealed partial class PlayoutIpcServer
                 BlockingIssueCount: preflight.Validation.BlockingCount,
                 WarningIssueCount: preflight.Validation.WarningCount,
                 Issues: ScheduleContractMapper.ToDto(preflight.Validation).Issues,
-                MediaConfigured: configured);
+                ConfiguredChannelFields: configured);
             return Success(request.RequestId, "channel.demo.filled",
                 JsonSerializer.SerializeToElement(response,
                     PlayoutContractsJsonContext.Default.FillPlayoutChannelDemoContentResponse));

@@ -495,12 +495,12 @@ internal sealed partial class PlayoutIpcServer
         // value is passed with PassphraseTouched false. Authentication and certificate authorities
         // are left untouched either way.
         var edits = new LiveInputProtectedEdits(
-            Authentication: null,
-            AuthenticationTouched: false,
-            Passphrase: passphrase,
-            PassphraseTouched: passphrase is null,
-            CertificateAuthorities: null,
-            CertificateAuthoritiesTouched: false);
+            authentication: null,
+            clearAuthentication: false,
+            srtPassphrase: passphrase,
+            clearSrtPassphrase: passphrase is null,
+            certificateAuthorities: null,
+            clearCertificateAuthorities: false);
         // Rebuilds the input field by field from the stored copy so a passphrase change cannot
         // carry other edits. The passphrase reference is passed as null and authentication as None
         // here; only the protected edits decide the stored secret.
