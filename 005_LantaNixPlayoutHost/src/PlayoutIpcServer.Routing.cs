@@ -2,7 +2,9 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LantaNix.Playout.Contracts.Host;
+using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Installation;
+using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host;
@@ -380,4 +382,52 @@ internal sealed partial class PlayoutIpcServer
     private Task<HostPathPolicy> ResolvePathPolicyAsync(CancellationToken cancellationToken) =>
         Task.FromResult(new HostPathPolicy(HostPathPolicy.ImplicitRoots(
             _dataDirectory, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ServiceMode)));
+
+    /// <summary>
+    /// Renders the channel's own slate (a clip in its picture format and a still of it), brings
+    /// both into the library and makes the clip the channel's slate, and its fallback when it has
+    /// none.
+    /// </summary>
+    private async Task<IpcResponseEnvelope> HandleGenerateChannelSlateAsync(IpcRequestEnvelope request, string actor, CancellationToken token)
+    {
+        if (RejectConfigurationIfUnavailable(request.RequestId) is { } unavailable)
+            return unavailable;
+        if (_slateFfmpegPath is not { } ffmpeg || _slateDirectory is not { } directory)
+            return Failure(request.RequestId, "media.slate.runtime_not_ready", "The media runtime is still starting.");
+        try
+        {
+            var payload = JsonSerializer.Deserialize(request.Payload, PlayoutContractsJsonContext.Default.GeneratePlayoutChannelSlateRequest)
+                ?? throw new JsonException("Slate payload is required.");
+            if (await _database.GetAsync(payload.ChannelId, token) is not { } channel)
+                return Failure(request.RequestId, "channel.not_found", "The channel no longer exists.");
+            var format = channel.Configuration.Format;
+            var framesPerSecond = Math.Max(1, (int)Math.Round(format.FrameRate.Numerator / (double)format.FrameRate.Denominator));
+            var (still, clip) = await new FfmpegDemoContentGenerator(ffmpeg).GenerateSlateAsync(
+                channel.Configuration.Name, directory, format.Width, format.Height, framesPerSecond, token);
+            var jobs = await _mediaService.EnqueueAsync([still, clip], actor, request.RequestId, token);
+            if (jobs.Count != 2)
+                return Failure(request.RequestId, "media.failed", "The slate files could not be queued.");
+            var revisions = await WaitForIngestAsync([jobs[0].Id, jobs[1].Id], token);
+            if (revisions.Count < 2)
+                return Failure(request.RequestId, "media.failed", "The slate did not reach the library in time.");
+            var current = channel.Configuration;
+            var clipRevision = revisions[jobs[1].Id];
+            var expected = channel.Revision;
+            channel.Reconfigure(new PlayoutChannelConfiguration(
+                current.Name, current.TimeZoneId, current.BroadcastDayStart, current.Format,
+                clipRevision,
+                current.HasFallback ? current.FallbackAssetRevisionId : clipRevision,
+                current.FillerPolicyId, current.PreparationWindow, current.RecoveryPolicy, current.AutoStartPolicy,
+                current.AudioNormalisation, current.MovingPreview, current.RequireAgeRating, current.ControlRecording), expected);
+            await _database.SaveAsync(channel, expected, token,
+                Audit(actor, "channel.slate.generate", channel.Id, request.RequestId));
+            return Success(request.RequestId, "channel.slate.generated", JsonSerializer.SerializeToElement(
+                new GeneratePlayoutChannelSlateResponse(revisions[jobs[0].Id], clipRevision, ToSummary(channel)),
+                PlayoutContractsJsonContext.Default.GeneratePlayoutChannelSlateResponse));
+        }
+        catch (Exception failure) when (failure is JsonException or IOException or InvalidOperationException or ArgumentException)
+        {
+            return MediaFailure(request.RequestId, failure);
+        }
+    }
 }
