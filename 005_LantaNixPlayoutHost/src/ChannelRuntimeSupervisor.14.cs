@@ -125,7 +125,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                     liveInputAuthentication: setup.LiveInputAuthentication,
                     liveInputCertificateAuthorities: setup.LiveInputCertificateAuthorities);
                 cancellationToken.ThrowIfCancellationRequested();
-                await AttachGraphicsAsync(session, channel, setup, cancellationToken);
+                await StartAsync(channel, setup, session, cancellationToken);
                 // Background errors are fire-and-forget, so they must not await this gate, which
                 // is still held during startup.
                 session.OnBackgroundError = error => _ = StopAndPersistBackgroundFailureAsync(id, error);
@@ -133,8 +133,14 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                 // outputs.
                 session.KeepOutputsOpenAtPlanEnd = true;
                 var runtime = new ActiveChannelRuntime(
-                    id, setup, session, channel.Configuration.PreparationWindow, channel.Configuration.Format.FrameRate,
-                        channel.Configuration.AudioNormalisation, null, DateTimeOffset.UtcNow);
+                    id, setup.BroadcastDate, setup.Plan, setup.EventTitles, setup.AdvertisingBlocks,
+                    new HashSet<string>(StringComparer.Ordinal), setup.Routes, session, session.Handoff,
+                    setup.WaitsForPublishedPlan, Guid.NewGuid().ToString("N"), channel.Configuration.PreparationWindow,
+                    channel.Configuration.AudioNormalisation, setup.MovingPreviewPort, DateTimeOffset.UtcNow,
+                    channel.Configuration.Format.FrameRate,
+                    setup.Routes.SelectMany(route => route.Endpoints.Select(endpoint => new ActiveEndpointPolicy(route.Variant.Id, endpoint)))
+                        .ToDictionary(policy => policy.Endpoint.Id, StringComparer.Ordinal),
+                    new ChannelJournalHealth());
                 runtime.TransferRun = transferRun;
                 if (transferRun is not null) { runtime.OutputRelease = transferRun.OutputRelease; }
                 // Reads at most 5000 outage records. Only outages with no end time on endpoints
