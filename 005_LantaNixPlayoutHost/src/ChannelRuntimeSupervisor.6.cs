@@ -321,7 +321,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             {
                 foreach (var active in _active.Values.ToArray())
                 {
-                    active.Cancellation.Cancel();
+                    active.Session.RequestStop();
                 }
                 return ValueTask.CompletedTask;
             },
@@ -329,7 +329,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             {
                 // The active runs are read here, after cancellation, so the list includes runtimes
                 // registered while pending starts were being stopped.
-                runs = [.. _active.Values.Select(static active => active.Run)];
+                runs = [.. _active.Values.Select(static active => active.RunTask)];
                 return ValueTask.CompletedTask;
             }
         };

@@ -1,0 +1,55 @@
+using LantaNix.Playout.Infrastructure.Engine;
+using LantaNix.Playout.Infrastructure.Inputs;
+
+namespace LantaNix.Playout.Host;
+
+internal sealed partial class ChannelRuntimeSupervisor
+{
+    /// <summary>Stops one channel for the host itself, for example at shutdown.</summary>
+    private async ValueTask StopRuntimeAsync(string channelId, string reason, CancellationToken token)
+    {
+        HostLogging.ForChannel(_logger, channelId).Information("Stopping the channel: {Reason}", reason);
+        await StopAsync(channelId, "playout-host", $"host-stop-{Guid.NewGuid():N}", token);
+    }
+
+    /// <summary>Stops listening for ad marks of an ended run.</summary>
+    private static ValueTask AbortMarkMonitorAsync(ActiveChannelRuntime ended, AdMarkMonitor monitor) => monitor.DisposeAsync();
+
+    /// <summary>Releases an ended run's session once its outputs were handed on or closed.</summary>
+    private static ValueTask FinishSessionRecordingAsync(FfmpegChannelProgramSession session) => session.DisposeAsync();
+
+    /// <summary>
+    /// Releases everything a runtime holds, once: its mark monitor, the continuation candidates it
+    /// prepared and its session.
+    /// </summary>
+    private async Task ReleaseRuntimeResourcesCoreAsync(ActiveChannelRuntime active)
+    {
+        var release = new List<Func<ValueTask>>();
+        if (active.MarkMonitor is { } monitor)
+        {
+            active.MarkMonitor = null;
+            release.Add(() => AbortMarkMonitorAsync(active, monitor));
+        }
+        release.Add(() => new ValueTask(Task.WhenAll(active.PendingReleases)));
+        release.Add(() => active.Session.DisposeAsync());
+        await AsyncResourceRelease.RunAsync(release);
+    }
+
+    /// <summary>
+    /// A new root run of a channel may begin only once the channel's previous local run has
+    /// confirmed its output release: a pending run of this lifetime is awaited, any other is
+    /// judged as a start would be.
+    /// </summary>
+    private async Task ConfirmPreviousLocalRunBeforeNewRootAsync(string channelId, CancellationToken token)
+    {
+        var previous = _outputReleaseFailures.OwnershipJournalOrNull?.ReadLatestLocalTransferRun(channelId);
+        if (previous is { Release: TransferRunRelease.Pending } && previous.LifetimeId == _ownershipTransferLifetime
+            && _ownershipTransferRuns.TryGetValue(previous.Request.OperationId, out var run) && run.RunId == previous.RunId)
+        {
+            if (await run.OutputRelease.Task.WaitAsync(token) is { } failure)
+                throw new OutputReleaseUnconfirmedException(failure);
+            return;
+        }
+        await RequirePreviousTransferReleaseForStartAsync(channelId, token);
+    }
+}
