@@ -52,4 +52,31 @@ internal sealed partial class ChannelRuntimeSupervisor
         }
         await RequirePreviousTransferReleaseForStartAsync(channelId, token);
     }
+
+    /// <summary>
+    /// Prepares the session that takes over at a boundary (the next day, the slate or a join into
+    /// a plan published mid-day). It reuses the running outputs, so air never drops, and is wired
+    /// like a first start; a blocked preparation throws the rollover failure of its day.
+    /// </summary>
+    private async Task<ContinuationCandidate?> PrepareContinuationAsync(ActiveChannelRuntime active, StartContextRequest request)
+    {
+        var token = _lifetime.Token;
+        var channel = await RequireChannelAsync(active.ChannelId, token);
+        var issues = new List<RuntimeIssue>();
+        var context = await BuildStartContextAsync(channel, issues, token, request);
+        if (context is null)
+        {
+            var issue = issues.FirstOrDefault(item => item.Severity == "Blocking") ?? issues.FirstOrDefault();
+            throw new ChannelRolloverException(request.BroadcastDate ?? active.NextBroadcastDate,
+                issue?.Code ?? "channel.preflight.blocked", issue?.Detail ?? "The continuation could not be prepared.");
+        }
+        var session = await FfmpegChannelProgramSession.PrepareAsync(
+            _ffmpegPath, _ffprobePath, context.Plan, channel.Configuration.Format, context.Routes, _capabilities,
+            context.Fallback, PreparationBudget(channel.Configuration), token, context.StartingPlanFrame, context.Slate,
+            PreviewPath(active.ChannelId), context.LiveInputSecrets, channel.Configuration.AudioNormalisation,
+            active.Session.Outputs, channel.Configuration.PreparationWindow,
+            context.LiveInputAuthentication, context.LiveInputCertificateAuthorities);
+        await StartAsync(channel, context, session, token);
+        return new ContinuationCandidate(context, session);
+    }
 }
