@@ -12,14 +12,19 @@ internal static class OwnedProcessShutdown
 
     /// <summary>
     /// Waits for the task to finish. Its cancellation is a normal end; any other failure is
-    /// rethrown only when observeFailure or requireCancellation asks for it.
+    /// rethrown only when observeFailure or requireCancellation asks for it. With
+    /// confirmClaimedProcess false, a task still running at the timeout is left to finish alone.
     /// </summary>
-    internal static async ValueTask DrainAsync(Task task, bool observeFailure = false, bool requireCancellation = false)
+    internal static async ValueTask DrainAsync(Task task, bool observeFailure = false, bool requireCancellation = false,
+        bool confirmClaimedProcess = true)
     {
         ArgumentNullException.ThrowIfNull(task);
         try
         {
             await task.WaitAsync(Timeout).ConfigureAwait(false);
+        }
+        catch (TimeoutException) when (!task.IsCompleted && !confirmClaimedProcess)
+        {
         }
         catch (TimeoutException timedOut) when (!task.IsCompleted)
         {
