@@ -36,7 +36,7 @@ public static class MovingPreviewRoute
         var variant = new OutputVariant($"moving-preview-variant-{channel.Id}", channel.Id, "Moving preview", true, Width, Height, format.FrameRate, VideoScanMode.Progressive, OutputVideoCodec.H264, OutputEncoder.Software, OutputRateControl.Cbr, VideoBitRateKbps, VideoBitRateKbps, (int)Math.Max(1, Math.Round(format.FrameRate.Numerator / (double)format.FrameRate.Denominator)), OutputAudioCodec.Aac, AudioBitRateKbps, format.AudioSampleRate, "stereo");
         // The 1316-byte payload holds seven 188-byte MPEG-TS packets; Drop discards output on
         // failure instead of stalling.
-        var endpoint = new OutputEndpoint($"moving-preview-endpoint-{channel.Id}", variant.Id, "Moving preview", Enabled: true, AutoConnect: false, OutputProtocol.Udp, string.Create(CultureInfo.InvariantCulture, $"udp://127.0.0.1:{port}"), 500, 10000, OutputFailurePolicy.Drop, null, null, null, null, 1316, channel.Configuration.Name, "LantaNix", 1);
+        var endpoint = new OutputEndpoint($"moving-preview-endpoint-{channel.Id}", variant.Id, "Moving preview", enabled: true, required: false, OutputProtocol.Udp, string.Create(CultureInfo.InvariantCulture, $"udp://127.0.0.1:{port}"), 500, 10000, OutputFailurePolicy.Drop, null, null, null, null, 1316, channel.Configuration.Name, "LantaNix", 1);
         return new OutputVariantRoute(variant, [endpoint]);
     }
     /// <summary>Reserve an ephemeral loopback UDP port for runtime transmission.</summary>

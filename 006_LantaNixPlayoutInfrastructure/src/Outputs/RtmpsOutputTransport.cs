@@ -280,10 +280,7 @@ internal sealed class RtmpsOutputTransport : IAsyncDisposable
                 EnabledSslProtocols = _remoteProtocols,
                 CertificateRevocationCheckMode =
                     X509RevocationMode.NoCheck,
-                RemoteCertificateValidationCallback = (_, certificate, _, _) =>
-                    certificate is not null
-                    && LiveInputCertificateTrust.Trusts(
-                        new X509Certificate2(certificate), _authorities)
+                RemoteCertificateValidationCallback = Inputs.LiveInputTlsPolicy.CreateValidator(_authorities)
             }, _lifetime.Token).WaitAsync(
                 _budget, _lifetime.Token);
             // Counted only after the upstream certificate has been accepted.
