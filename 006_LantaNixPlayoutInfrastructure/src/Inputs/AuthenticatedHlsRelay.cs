@@ -109,7 +109,7 @@ internal sealed partial class AuthenticatedHlsRelay : IAsyncDisposable
             // loss timeouts together.
             TimeSpan.FromMilliseconds(Math.Max(
                 30_000, input.ConnectTimeoutMilliseconds + input.LossTimeoutMilliseconds)),
-            maximumRoutes: maximumRoutes);
+            maximum: maximumRoutes);
         _acceptClient = acceptClient ?? (token => _listener.AcceptTcpClientAsync(token));
         _serving = ServeAsync();
     }
