@@ -192,12 +192,12 @@ internal sealed partial class PlayoutIpcServer
         await _shutdownAdmissionGate.WaitAsync(cancellationToken);
         try
         {
-            var snapshot = _statusService.Get();
+            var snapshot = _snapshots.Get();
             // Every condition must hold; a missing runtime supervisor counts as not idle, so the
             // answer is not ready.
             var ready =
                 !_shutdownAccepted
-                && snapshot.State == HostOperationalState.Running
+                && snapshot.State == HostOperationalState.Ready
                 && snapshot.DatabaseReady
                 && snapshot.MediaRuntimeVerified
                 && _runtimeSupervisor?.IsIdleForUpdate() == true;
@@ -227,7 +227,7 @@ internal sealed partial class PlayoutIpcServer
             CertificateAuthorityStatus = failure switch
             {
                 LiveInputCertificateAuthorityFailure.None => "Ready",
-                LiveInputCertificateAuthorityFailure.Missing => "Missing",
+                LiveInputCertificateAuthorityFailure.NotFound => "Missing",
                 _ => "Invalid",
             },
         };
