@@ -17,6 +17,22 @@ internal sealed class HlsSegmentCatalog
     private static StringComparer Names => OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
     private HlsSegmentCatalog(HlsFolderLease lease, int window, string namespaceId) { _lease = lease; _window = window; _path = Path.Combine(lease.Folder, FileName); NamespaceId = namespaceId; }
     internal string NamespaceId { get; }
+
+    /// <summary>
+    /// Reuses the folder's recorded namespace, so leftovers of an earlier run stay recognisable;
+    /// a folder without a record gets a new namespace, recorded before any segment is written.
+    /// </summary>
+    internal static HlsSegmentCatalog Open(HlsFolderLease lease, int window)
+    {
+        ArgumentNullException.ThrowIfNull(lease);
+        ArgumentOutOfRangeException.ThrowIfLessThan(window, 1);
+        lease.AssertHeld();
+        var path = Path.Combine(lease.Folder, FileName);
+        if (File.Exists(path)) return new HlsSegmentCatalog(lease, window, ReadRecord(path).NamespaceId);
+        var catalog = new HlsSegmentCatalog(lease, window, Guid.NewGuid().ToString("N"));
+        catalog.Save(new Record(1, catalog.NamespaceId, new Dictionary<string, DateTimeOffset>(Names), new Dictionary<string, long>(Names)), overwrite: false);
+        return catalog;
+    }
     internal int Cleanup(DateTimeOffset now)
     {
         _lease.AssertNoLiveWriter();

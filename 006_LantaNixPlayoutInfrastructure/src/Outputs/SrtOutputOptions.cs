@@ -83,7 +83,7 @@ internal sealed class SrtOutputOptions : IDisposable
         return result;
     }
 
-    internal static SrtOutputOptions Create(LantaNix.Playout.Domain.Outputs.OutputEndpoint endpoint, string? resolvedPassphrase = null, bool requireResolvedSecret = true)
+    internal static SrtOutputOptions Create(LantaNix.Playout.Domain.Outputs.OutputEndpoint endpoint, string? resolvedPassphrase = null, bool requireResolvedSecret = true, bool validateOutboundLocalAddress = false)
     {
         ArgumentNullException.ThrowIfNull(endpoint);
         if (endpoint.Protocol != LantaNix.Playout.Domain.Outputs.OutputProtocol.Srt) throw new ArgumentException("This transport only accepts SRT endpoints.");
@@ -165,6 +165,9 @@ internal sealed class SrtOutputOptions : IDisposable
             if (query.TryGetValue("localaddr", out var local))
             {
                 if (string.IsNullOrWhiteSpace(local) || local.Any(char.IsControl)) throw Invalid("localaddr");
+                // A socket can only bind an address this machine holds.
+                if (validateOutboundLocalAddress && (!System.Net.IPAddress.TryParse(local, out var bind) || !System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                    .SelectMany(item => item.GetIPProperties().UnicastAddresses).Any(item => item.Address.Equals(bind)))) throw Invalid("localaddr");
                 result.LocalAddress = local;
             }
             if (query.TryGetValue("localport", out var localPort))

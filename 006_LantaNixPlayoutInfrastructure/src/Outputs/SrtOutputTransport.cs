@@ -60,14 +60,19 @@ internal sealed class SrtOutputTransport : IDisposable
             {
                 options.Apply(socket, post: false, attemptToken);
                 var remote = new IPEndPoint(addresses[index], options.Port);
+                var local = new IPEndPoint(options.LocalAddress is { } bind ? IPAddress.Parse(bind)
+                    : remote.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any,
+                    options.LocalPort ?? (options.Mode == SrtConnectionMode.Rendezvous ? options.Port : 0));
                 await BlockingAsync(socket, () =>
                 {
                     if (options.Mode == SrtConnectionMode.Rendezvous)
-                        socket.Rendezvous(new IPEndPoint(options.LocalAddress is { } bind ? IPAddress.Parse(bind)
-                            : remote.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any,
-                            options.LocalPort ?? options.Port), remote);
-                    else
-                        socket.Connect(remote);
+                    {
+                        socket.Rendezvous(local, remote);
+                        return socket;
+                    }
+                    // A caller binds only when the address asks for a local address or port.
+                    if (options.LocalAddress is not null || options.LocalPort is not null) socket.Bind(local);
+                    socket.Connect(remote);
                     return socket;
                 }, attemptToken).ConfigureAwait(false);
                 return Connected(socket, null, options, attemptToken);
