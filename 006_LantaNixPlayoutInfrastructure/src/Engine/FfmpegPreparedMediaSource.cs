@@ -204,7 +204,7 @@ public sealed class FfmpegPreparedMediaSource : IPreparedProgramSource, IAsyncDi
     internal static int CalculateAudioBlockBytes(FfmpegRawInputFormat format, long frameIndex) => FrameAudioCadence.BlockBytes(format.AudioSampleRate, format.FrameRate, AudioChannelCount(format.AudioLayout), frameIndex);
     private static int CalculateMaximumAudioBlockBytes(FfmpegRawInputFormat format) => FrameAudioCadence.MaximumBlockBytes(format.AudioSampleRate, format.FrameRate, AudioChannelCount(format.AudioLayout));
     private static double FramesToSeconds(long frames, Rational rate) => frames * (double)rate.Denominator / rate.Numerator;
-    private static int AudioChannelCount(string layout) => layout.Trim().ToLowerInvariant() switch { "mono" => 1, "stereo" => 2, "5.1" => 6, "7.1" => 8,
+    internal static int AudioChannelCount(string layout) => layout.Trim().ToLowerInvariant() switch { "mono" => 1, "stereo" => 2, "5.1" => 6, "7.1" => 8,
         _ => throw new ArgumentException("Unsupported channel master audio layout '" + layout + "'.", nameof(layout)) };
     private static string Invariant(long value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     private async Task<string> CollectDiagnosticsAfterFailureAsync()
