@@ -48,6 +48,14 @@ namespace LantaNix.UI.Controls
 
         private const int VisiblePoints = 60;
 
+        public LineChart()
+        {
+            InitializeComponent();
+            PointerMoved += OnPointerMoved;
+            PointerExited += OnPointerExited;
+            PointerWheelChanged += OnPointerWheel;
+        }
+
         public ObservableCollection<ChartPoint>? Points
         {
             get => GetValue(PointsProperty);

@@ -1,0 +1,135 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Markup.Xaml.Styling;
+using LantaNix.Core.Configuration;
+using LantaNix.Modules.Sdk;
+using LantaNix.UI.ViewModels;
+using LantaNix.UI.Views.Components.Modules;
+using LantaNix.UI.Views.Pages;
+
+namespace LantaNix.UI.Tests;
+
+public class ViewTests : IDisposable
+{
+    private readonly string _dataPath = Path.Combine(Path.GetTempPath(), "lantanix-ui-tests-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_dataPath)) Directory.Delete(_dataPath, true);
+    }
+
+    private static Window Show(Control content)
+    {
+        var window = new Window { Content = content, Width = 900, Height = 700 };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    [AvaloniaFact]
+    public void Base_strings_load_and_a_language_overlay_keeps_them()
+    {
+        Assert.Equal("Save", Localization.Get("uiSave", "?"));
+        Assert.Equal("Enter a port from 1 to 65535.", Localization.Get("validationPort", "?"));
+
+        var app = Avalonia.Application.Current!;
+        app.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://LantaNix.UI"))
+        {
+            Source = new Uri("avares://LantaNix.UI/Resources/Localization/lang.uk-UA.axaml")
+        });
+        Localization.RefreshSnapshot();
+
+        Assert.Equal("Save", Localization.Get("uiSave", "?"));
+    }
+
+    [AvaloniaFact]
+    public void Settings_view_shows_only_the_selected_tab_and_asks_for_the_licence_for_statistics()
+    {
+        var vm = new SettingsViewModel(new JsonConfigurationStore(_dataPath), new NoBackups(), new NoWebhooks(), new UnlicensedAuth(), new QuietLogger());
+        string? paywall = null;
+        vm.PaywallRequested = title => paywall = title;
+        var view = new SettingsView { DataContext = vm };
+        Show(view);
+
+        Assert.True(view.FindControl<StackPanel>("TabMain")!.IsVisible);
+        Assert.False(view.FindControl<StackPanel>("TabLogs")!.IsVisible);
+        Assert.Contains("active", view.FindControl<Button>("BtnMain")!.Classes);
+
+        vm.SelectTabCommand.Execute("Logs");
+
+        Assert.True(view.FindControl<StackPanel>("TabLogs")!.IsVisible);
+        Assert.False(view.FindControl<StackPanel>("TabMain")!.IsVisible);
+        Assert.Contains("active", view.FindControl<Button>("BtnLogs")!.Classes);
+        Assert.DoesNotContain("active", view.FindControl<Button>("BtnMain")!.Classes);
+
+        vm.SelectTabCommand.Execute("Statistics");
+
+        Assert.NotNull(paywall);
+        Assert.Equal("Logs", vm.SelectedTab);
+    }
+
+    [AvaloniaFact]
+    public void Settings_view_language_choice_is_kept_in_the_settings_but_not_rewritten_on_open()
+    {
+        var store = new JsonConfigurationStore(_dataPath);
+        var settings = store.LoadSettings();
+        settings.Language = "uk-UA";
+        store.SaveSettings(settings);
+        var vm = new SettingsViewModel(store, new NoBackups(), new NoWebhooks(), new UnlicensedAuth(), new QuietLogger());
+        var view = new SettingsView { DataContext = vm };
+        Show(view);
+        var combo = view.FindControl<ComboBox>("LanguageCombo")!;
+
+        Assert.Equal("uk-UA", (combo.SelectedItem as ComboBoxItem)?.Tag);
+
+        combo.SelectedIndex = 0;
+
+        Assert.Equal("en", vm.Settings.Language);
+    }
+
+    [AvaloniaFact]
+    public void Auth_view_activates_on_enter_and_shows_the_refusal()
+    {
+        var auth = new UnlicensedAuth();
+        var vm = new AuthViewModel(auth) { Password = "ABCD-EFGH" };
+        var view = new AuthView { DataContext = vm };
+        var window = Show(view);
+        Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(view).OfType<TextBox>().First().Focus();
+
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+
+        Assert.Equal(1, auth.Attempts);
+        Assert.True(vm.IsError);
+        Assert.False(vm.IsAuthenticated);
+        Assert.NotEqual("", vm.ErrorText);
+    }
+
+    [AvaloniaFact]
+    public void Relay_view_imports_pasted_urls_once_and_stores_them_for_the_module()
+    {
+        var module = new ModuleModel { Type = "relay", Name = "Relay" };
+        module.SetConfig("Outputs", "[{\"url\":\"rtmp://a.example/live/key1\",\"enabled\":true,\"format\":\"flv\"}]");
+        var view = new RelayView { DataContext = module };
+        Show(view);
+
+        view.ImportBox.Text = "/osc/ignored 1\nrtmp://a.example/live/key1\nsrt://b.example:9000\nsrt://b.example:9000\nnot a url";
+        view.ImportOutputs();
+
+        Assert.Equal(["rtmp://a.example/live/key1", "srt://b.example:9000"], view.Outputs.Select(o => o.Url));
+        var stored = module.GetConfig("Outputs", "");
+        Assert.Contains("\"url\":\"srt://b.example:9000\"", stored);
+        Assert.Contains("\"enabled\":true", stored);
+    }
+
+    [AvaloniaFact]
+    public void Statistics_view_builds_its_page_with_the_markup_templates()
+    {
+        var view = new StatisticsView { DataContext = new StatisticsViewModel() };
+        Show(view);
+
+        Assert.NotNull(view.FindControl<ItemsControl>("ModuleStatsControl"));
+        Assert.NotNull(view.FindControl<StackPanel>("StatsContent"));
+    }
+}
