@@ -133,3 +133,28 @@ public class ViewTests : IDisposable
         Assert.NotNull(view.FindControl<StackPanel>("StatsContent"));
     }
 }
+
+public class ModuleFormTests
+{
+    [AvaloniaFact]
+    public void Web_transcoder_form_reads_and_writes_the_control_set_its_inline_class_picks()
+    {
+        var module = new ModuleModel { Type = "web transcoder hd", Name = "HD" };
+        module.SetConfig("InputStreamLink", "udp://127.0.0.1:5000");
+        module.SetConfig("OutputStreamType", "SRT caller");
+        var view = new WebTranscoderHDView { DataContext = module };
+        view.Classes.Add("inline");
+        var window = new Window { Content = view };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("udp://127.0.0.1:5000", view.InlineInputStreamBox.Text);
+        Assert.True(string.IsNullOrEmpty(view.InputStreamBox.Text));
+        Assert.Equal("SRT caller", OptionLabels.Value(view.InlineOutputStreamTypeCombo.SelectedItem));
+
+        view.InlineInputStreamBox.Text = "udp://127.0.0.1:6000";
+        window.Content = null;
+
+        Assert.Equal("udp://127.0.0.1:6000", module.GetConfig("InputStreamLink", ""));
+    }
+}

@@ -43,14 +43,14 @@ public partial class WebTranscoderHDView : UserControl
         // the first item.
         var codec = FormOptions.Codecs.Contains(rawVideoCodec)
             ? rawVideoCodec
-            : OptionLabels.RawText("uiCodec" + rawVideoCodec, rawVideoCodec);
+            : Localization.Get("uiCodec" + rawVideoCodec, rawVideoCodec);
         // The view carries two sets of controls, and the "inline" style class picks which set is
         // read and written. Every load, save and handler must use the same check, or values go to
         // controls that are not shown.
         var codecCombo = Classes.Contains("inline") ? InlineVideoCodecCombo : VideoCodecCombo;
         SelectComboItem(codecCombo, codec);
 
-        FormFieldValidation.AttachAll(this);
+        FormFieldValidation.AttachKnownFields(this);
         // Awaited so the device list exists before _loaded is set. The saved EncoderDevice tag is
         // passed in so the current choice can be restored.
         await VideoHardwareForm.PopulateDevicesAsync(
