@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -21,6 +22,11 @@ public sealed class ViewLocator : IDataTemplate
         // Type.GetType without an assembly name only searches the calling assembly and core
         // library, so views must live in this assembly.
         var type = Type.GetType(name);
+        // The views live in sub-namespaces of Views (Pages, Components, Components.Modules, Dialogs).
+        type ??= typeof(ViewLocator).Assembly.GetTypes().FirstOrDefault(t =>
+            t.Name == name[(name.LastIndexOf('.') + 1)..]
+            && t.Namespace?.StartsWith("LantaNix.UI.Views", StringComparison.Ordinal) == true
+            && typeof(Control).IsAssignableFrom(t));
 
         if (type != null)
         {

@@ -124,6 +124,17 @@ public class ViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void View_locator_finds_views_in_their_sub_namespaces()
+    {
+        var locator = new ViewLocator();
+
+        Assert.IsType<HelpView>(locator.Build(new HelpViewModel()));
+        Assert.IsType<LantaNix.UI.Views.Components.PlayerView>(locator.Build(new PlayerViewModel()));
+        var missing = Assert.IsType<TextBlock>(locator.Build(new LantaNix.UI.Widget.WidgetViewModel([])));
+        Assert.Contains("WidgetView", missing.Text);
+    }
+
+    [AvaloniaFact]
     public void Statistics_view_builds_its_page_with_the_markup_templates()
     {
         var view = new StatisticsView { DataContext = new StatisticsViewModel() };
