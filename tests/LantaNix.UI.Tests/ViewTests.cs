@@ -169,3 +169,38 @@ public class ModuleFormTests
         Assert.Equal("udp://127.0.0.1:6000", module.GetConfig("InputStreamLink", ""));
     }
 }
+
+public class TranscoderFormTests
+{
+    [AvaloniaFact]
+    public async Task Transcoder_form_loads_the_module_keeps_its_profiles_and_asks_for_templates()
+    {
+        var module = new ModuleModel { Type = "transcoder", Name = "T" };
+        module.SetConfig("InputStreamLink", "udp://127.0.0.1:1234");
+        module.SetConfig("Profiles", "[{\"id\":\"p1\",\"name\":\"HD\",\"url\":\"udp://127.0.0.1:5000\",\"videoCodec\":\"H264 Veryfast\"}]");
+        var view = new TranscoderView { DataContext = module };
+        var window = new Window { Content = view };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        await view.Initialization;
+
+        Assert.Equal("udp://127.0.0.1:1234", view.FindControl<TextBox>("InputStreamBox")!.Text);
+        Assert.Equal(1, view.FindControl<ItemsControl>("ProfilesList")!.ItemCount);
+        Assert.False(view.FindControl<TextBlock>("NoProfilesHint")!.IsVisible);
+
+        view.FindControl<Button>("AddProfileBtn")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        var stored = System.Text.Json.JsonDocument.Parse(module.GetConfig("Profiles", "")).RootElement;
+        Assert.Equal(2, stored.GetArrayLength());
+        Assert.Equal("udp://127.0.0.1:5000", stored[0].GetProperty("url").GetString());
+
+        TranscoderTemplateRequestEventArgs? request = null;
+        view.TemplateRequested += (_, e) => request = e;
+        view.SetTemplateUndoAvailable(true);
+        view.FindControl<Button>("UndoTemplateBtn")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Same(view, request?.Editor);
+        Assert.Equal(TranscoderTemplateAction.Undo, request?.Action);
+        Assert.Same(module, view.TemplateModule);
+    }
+}
