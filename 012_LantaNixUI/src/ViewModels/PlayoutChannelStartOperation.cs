@@ -125,7 +125,7 @@ internal sealed class PlayoutChannelStartOperation : IAsyncDisposable
             .ConfigureAwait(false);
         await using var ownedControl = control;
         var response = await control.StopChannelAsync(
-            new StopPlayoutChannelRequest(_request.ChannelId, Force: true),
+            new StopPlayoutChannelRequest(_request.ChannelId, WaitForOutputs: true),
             deadline.Token).ConfigureAwait(false);
         // While start is still pending the host may move the channel back into an active state, so
         // each such state gets another forced stop, polled every 25 ms.
@@ -136,7 +136,7 @@ internal sealed class PlayoutChannelStartOperation : IAsyncDisposable
                 deadline.Token).ConfigureAwait(false);
             if (runtime.Runtime.State is "Validating" or "Arming" or "Recovering" or "OnAir" or "Degraded")
                 response = await control.StopChannelAsync(
-                    new StopPlayoutChannelRequest(_request.ChannelId, Force: true),
+                    new StopPlayoutChannelRequest(_request.ChannelId, WaitForOutputs: true),
                     deadline.Token).ConfigureAwait(false);
             await Task.Delay(25, deadline.Token).ConfigureAwait(false);
         }
@@ -154,7 +154,7 @@ internal sealed class PlayoutChannelStartOperation : IAsyncDisposable
         // A final stop after start settles; only outputs stopped and state Idle counts as
         // confirmed.
         response = await control.StopChannelAsync(
-            new StopPlayoutChannelRequest(_request.ChannelId, Force: true),
+            new StopPlayoutChannelRequest(_request.ChannelId, WaitForOutputs: true),
             deadline.Token).ConfigureAwait(false);
         if (response is not { OutputsStopped: true, Runtime.State: "Idle" })
             throw new InvalidOperationException("The host has not confirmed that the channel stopped.");

@@ -22,7 +22,7 @@ public sealed record PlayoutHostPresentation(
         // A problem is either a Failed state or an Error or Critical severity, so a host can
         // report a problem while its state is something other than Failed.
         var hasProblem = snapshot.State == LantaNix.Playout.Contracts.Host.HostOperationalState.Failed
-                         || snapshot.Severity is LantaNix.Playout.Contracts.Host.HealthSeverity.Error or LantaNix.Playout.Contracts.Host.HealthSeverity.Critical;
+                         || snapshot.Severity is LantaNix.Playout.Contracts.Host.HealthSeverity.Critical;
 
         // Readiness wins over a problem, so the text reads Configure whenever isReady holds, even
         // if the severity is Error.
@@ -38,9 +38,9 @@ public sealed record PlayoutHostPresentation(
         {
             LantaNix.Playout.Contracts.Host.HostOperationalState.Ready => Localization.Get("playoutStatusReady", "Ready"),
             LantaNix.Playout.Contracts.Host.HostOperationalState.Starting => Localization.Get("playoutStatusPreparing", "Preparing"),
-            LantaNix.Playout.Contracts.Host.HostOperationalState.SafeMode => Localization.Get("playoutStatusSafe", "Safe mode"),
+            LantaNix.Playout.Contracts.Host.HostOperationalState.Safe => Localization.Get("playoutStatusSafe", "Safe mode"),
             LantaNix.Playout.Contracts.Host.HostOperationalState.Failed => Localization.Get("playoutStatusFailed", "Error"),
-            LantaNix.Playout.Contracts.Host.HostOperationalState.Stopping => Localization.Get("playoutStatusStopping", "Stopping"),
+            LantaNix.Playout.Contracts.Host.HostOperationalState.ShuttingDown => Localization.Get("playoutStatusStopping", "Stopping"),
             _ => Localization.Get("playoutStatusUnavailable", "No connection")
         };
 

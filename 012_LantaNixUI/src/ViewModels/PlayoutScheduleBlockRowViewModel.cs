@@ -9,7 +9,7 @@ namespace LantaNix.UI.ViewModels;
 public sealed record PlayoutScheduleBlockRowViewModel : PlayoutScheduleRowViewModel
 {
     public PlayoutScheduleBlockRowViewModel(PlayoutScheduleBlockItemViewModel block)
-        : base(block.Id)
+        : base(block.Source.Id)
         => Block=block;
 
     public PlayoutScheduleBlockItemViewModel Block { get; init; }

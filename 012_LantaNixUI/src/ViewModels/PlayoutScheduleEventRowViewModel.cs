@@ -22,7 +22,7 @@ public sealed record PlayoutScheduleEventRowViewModel(
     bool HasGapBefore,
     bool HasOverlapBefore,
     string BoundaryNoteText,
-    PlayoutScheduleRowState RowState) : PlayoutScheduleRowViewModel
+    PlayoutScheduleRowState RowState) : PlayoutScheduleRowViewModel(Event.Source.Id)
 {
     public bool IsOnAir => RowState == PlayoutScheduleRowState.OnAir;
 
@@ -76,7 +76,7 @@ public sealed record PlayoutScheduleEventRowViewModel(
     public string CategoryColorHex => PlayoutScheduleCategoryColors.HexFor(BlockCategory);
 
     /// <summary>Block category driving <see cref="CategoryColorHex"/>.</summary>
-    public string BlockCategory { get; init; } = LantaNix.Core.Rundown.RundownBlockCategory.Editorial.ToString();
+    public string BlockCategory { get; init; } = "Editorial";
 
     public bool IsEditingTitle { get; init; }
 

@@ -136,13 +136,11 @@ public sealed partial class PlayoutWorkspaceViewModel
 
         try
         {
-            var key = PlayoutOperationsPeriodLogic.Key(SelectedOperationsPeriod);
             var export = await _client!.ExportOperationsAsync(new ExportPlayoutOperationsRequest(
-                _activeChannelItem?.Id,
-                HistoryIncludesPlanned,
+                ActiveChannel!.Id,
                 NormalizeDate(ExportFromDate),
                 NormalizeDate(ExportToDate),
-                key == PlayoutOperationsPeriodLogic.Custom ? null : key));
+                PlayoutExportFormat.Csv));
             // The preview is filled before the save dialog, so it stays on screen even when the
             // operator cancels the save.
             ApplyExportPreview(export);
@@ -150,7 +148,7 @@ public sealed partial class PlayoutWorkspaceViewModel
             // Suggested names keep the CSV extension; a capped report adds its row cap to the
             // name.
             var suggested = "playout-operations.csv";
-            if (export.ResultTruncated)
+            if (export.Truncated)
             {
                 // A capped report names itself, so a filled file cannot pass for the whole period.
                 suggested = "playout-operations-first-5000.csv";
@@ -167,7 +165,7 @@ public sealed partial class PlayoutWorkspaceViewModel
             // The CSV is written with a byte order mark. Any change here should be tested with the
             // reading tool.
             await File.WriteAllTextAsync(path, export.Content, new UTF8Encoding(true));
-            SetExportStatus(ExportSavedText(export.RowCount, Path.GetFileName(path), export.ResultTruncated), isError: false);
+            SetExportStatus(ExportSavedText(export.RowCount, Path.GetFileName(path), export.Truncated), isError: false);
         }
         catch (Exception exception)
         {

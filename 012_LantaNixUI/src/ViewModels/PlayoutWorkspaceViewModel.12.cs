@@ -596,31 +596,12 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         _pendingProtectedEditAccepted = accepted;
         _pendingProtectedEditRecord = record;
         _pendingProtectedContext = (ActiveChannel.Id, ScheduleDateText, before.Id, expectedRevision);
-        await RunScheduleCommandAsync(async () =>
-        {
-            var response = await _client!.SaveDraftAsync(new(
-                ActiveChannel.Id, ScheduleDateText, before.Id, expectedRevision, updated with
-                { Id = before.Id, Revision = expectedRevision }, unlockToken));
-            // A slow save must never edit, or replace the artifact state for, a day the
-            // operator has moved to while the host was still working.
-            if (ActiveChannel?.Id != saveContext.Item1 || ScheduleDateText != saveContext.Item2)
-                return;
-            var saved = response.Draft;
-            // The host's returned draft replaces the local one, which keeps the next save's
-            // expected revision in step with the host.
-            ApplyScheduleSnapshot(_scheduleSnapshot! with { Draft = saved });
-            // Undo and redo pass record: false so that replaying history does not push itself back
-            // onto the stack.
-            if (record)
-            {
-                _scheduleHistory.Record(before, saved);
-                UpdateHistoryAvailability();
-            }
-            // accepted runs only after the response is applied and only for the day that sent it,
-            // so the undo cursor commits against the version now shown.
-            accepted?.Invoke(saved);
-            confirmed?.Invoke();
-        });
+        await RunScheduleCommandAsync(() => SaveScheduleDraftAsync(
+            (saveContext.Item1, saveContext.Item2), expectedRevision,
+            updated with { Id = before.Id, Revision = expectedRevision }, unlockToken, record, before, confirmed, accepted,
+            // A slow save must never edit a day the operator has moved to while the host was still working.
+            () => ActiveChannel?.Id == saveContext.Item1 && ScheduleDateText == saveContext.Item2 && CurrentScheduleDraft?.Id == saveContext.Item3,
+            ClearPendingProtectedEdit));
     }
 
     private string DescribeProtectedEvents(string message)

@@ -44,7 +44,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             IsBusy = true;
             ClearSetupError();
             var unlock = await client.UnlockProtectedScheduleEditAsync(
-                new UnlockProtectedScheduleEditRequest(context!.Value.ChannelId, context.Value.RundownId),
+                new UnlockProtectedScheduleEditRequest(context!.Value.ChannelId, context.Value.LocalDate),
                 default);
             // Consume the unlock only for the exact pending edit captured above.
             if (!ReferenceEquals(_pendingProtectedEdit, pending)) return;

@@ -122,7 +122,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             ? Localization.Get("playoutScheduleImportBlockFallback", "Imported day")
             : ScheduleImportBlockName.Trim();
         // A missing default duration becomes 0 frames.
-        var frames = ScheduleImportValues.ToFrames(ScheduleImportDefaultDurationSeconds ?? 0d, fps);
+        var frames = ScheduleImportValues.ToFrames((double)(ScheduleImportDefaultDurationSeconds ?? 0m), fps);
         return new ScheduleImportOptions(
             ActiveFramesPerSecond(),
             name,
@@ -137,7 +137,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         ColumnIndex(SelectedImportTitleColumn),
         ColumnIndex(SelectedImportMediaColumn),
         ColumnIndex(SelectedImportDurationColumn),
-        ExternalIdColumnIndex: ColumnIndex(SelectedImportExternalIdColumn));
+        ExternalId: ColumnIndex(SelectedImportExternalIdColumn));
 
     private IReadOnlyList<ImportMediaCandidate> MediaCandidates()
     {
@@ -436,7 +436,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             await SaveDraftMutationAsync(
                 candidate,
                 true,
-                onSaved: _ =>
+                accepted: _ =>
                 {
                     saved = true;
                     // GetValueOrDefault compares against the submitted generation unless the
@@ -453,7 +453,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
                         CancelScheduleInlineEdit();
                     }
                 },
-                onRejected: () => saved = true);
+                confirmed: () => saved = true);
         }
         finally
         {
@@ -660,7 +660,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         if (_scheduleEventInsertAfterId is { } after)
         {
             candidate = PlayoutScheduleDraftEditing.MoveEventTo(
-                candidate, added.Id, blockId, after, copyOnCrossBlock: false);
+                candidate, added.Id, blockId, after);
         }
         await SaveDraftMutationAsync(candidate);
         // SaveDraftMutationAsync reports failure through the setup error, so this check decides

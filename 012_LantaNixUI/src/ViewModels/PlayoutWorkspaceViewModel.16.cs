@@ -307,7 +307,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
 		{
 			IsBusy = true;
 			ClearSetupError();
-			await _client.SaveScheduleRuleAsync(new SavePlayoutScheduleRuleRequest(fill));
+			await _client.SaveScheduleRuleAsync(new SavePlayoutScheduleRuleRequest(fill, null));
 			await RefreshScheduleRulesAsync(CancellationToken.None);
 		}
 		catch (PlayoutHostCommandException exception)

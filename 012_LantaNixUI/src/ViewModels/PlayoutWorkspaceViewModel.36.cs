@@ -19,7 +19,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     // its reader; `InlineDialogFlags` are the inline confirmations (not modal
     // dialogs); `NestedConfirmationParents` maps a nested confirmation to the
     // dialog that holds it. `PanelOpenPropertyNames` lists the panel open flags.
-    private static readonly (string Flag, Func<PlayoutWorkspaceViewModel, bool> IsOpen)[] DialogFlags =
+    private static readonly (string Name, Func<PlayoutWorkspaceViewModel, bool> IsOpen)[] DialogFlags =
     [
         (nameof(IsChannelSetupOpen), static vm => vm.IsChannelSetupOpen),
         (nameof(IsGroupSetupOpen), static vm => vm.IsGroupSetupOpen),
@@ -117,14 +117,14 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     /// from DialogFlags, so adding a dialog there is enough.
     /// </summary>
     private static readonly HashSet<string> DialogFlagNames = new(
-        DialogFlags.Select(static flag => flag.Flag),
+        DialogFlags.Select(static flag => flag.Name),
         StringComparer.Ordinal);
     /// <summary>
     /// Keeps the declaration order of DialogFlags, so anything iterating this list sees dialogs in
     /// that order.
     /// </summary>
     internal static IReadOnlyList<string> DialogOpenPropertyNames { get; } =
-        DialogFlags.Select(static flag => flag.Flag).ToArray();
+        DialogFlags.Select(static flag => flag.Name).ToArray();
     /// <summary>
     /// Panels are kept apart from dialogs: these open flags are not in DialogFlags, so they are not
     /// counted as open dialogs.

@@ -176,7 +176,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, System
                 ActiveChannel?.Id,
                 200,
                 SafeClientLogDirectory(),
-                LantaNix.Core.Abstractions.Configuration.Constants.AppVersion));
+                LantaNix.Core.Abstractions.Constants.AppVersion));
             var status = string.Format(
                 CultureInfo.CurrentCulture,
                 Localization.Get("playoutSupportBundleReady", "Package saved: {0} ({1}), {2} file(s), {3} as-run row(s)."),

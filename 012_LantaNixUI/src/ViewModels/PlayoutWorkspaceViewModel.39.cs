@@ -190,13 +190,13 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         // by one.
         var edited = existing is null
             ? new PlayoutSecondaryEventDto(
-                EventId: $"graphics-{Guid.NewGuid():N}",
+                Id: $"graphics-{Guid.NewGuid():N}",
                 ParentEventId: SelectedGraphicsTarget?.Id,
                 Kind: kindId,
                 Layer: (int)Math.Clamp(GraphicsLayerNumber ?? 1m, 0m, 16m),
                 OffsetFrames: frames,
                 DurationFrames: window,
-                MediaRevisionId: null,
+                TemplateId: null,
                 FailurePolicy: GraphicsFailParent ? "FailParentEvent" : "ContinueWithoutLayer",
                 Enabled: GraphicsEnabled,
                 DataJson: layerData,
@@ -329,8 +329,8 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         // for a new event and their stored values for an existing one.
         var edited = (SelectedScheduleEvent?.Source ?? new PlayoutScheduleEventDto(
                 Id: $"event-{Guid.NewGuid():N}",
-                ParentBlockId: ScheduleEventParentBlockId,
-                Path: "0/1",
+                BlockId: ScheduleEventParentBlockId,
+                OrderKey: "0/1",
                 Kind: kindId,
                 Title: ScheduleEventTitle,
                 SourceKind: sourceKind,
@@ -341,12 +341,15 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
                 Trim: null,
                 OverrunPolicy: "Continue",
                 MissingPolicy: "Fallback",
-                AudioMode: "Cut",
-                CaptionPolicy: null,
-                FallbackEventId: null,
+                Transition: "Cut",
+                ManualWaitPolicy: null,
+                ManualDeadline: null,
+                HardTimeUnderrunPolicy: null,
+                HardTimeOverrunPolicy: null,
+                JoinPolicy: null,
                 Notes: null,
                 Tags: [],
-                Color: null,
+                ExternalId: null,
                 RepeatCount: 1,
                 Revision: 0)) with
         {
@@ -391,7 +394,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             // right after that command's anchor instead of at the end of
             // the block.
             updated = PlayoutScheduleDraftEditing.MoveEventTo(
-                updated, edited.Id, ScheduleEventParentBlockId, _scheduleEventInsertAfterId, before: false);
+                updated, edited.Id, ScheduleEventParentBlockId, _scheduleEventInsertAfterId, atStart: false);
         }
         await SaveDraftMutationAsync(updated);
         if (!HasSetupError)

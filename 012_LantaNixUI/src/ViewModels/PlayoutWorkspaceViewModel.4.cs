@@ -726,7 +726,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
                 StopPlayoutChannelResponse stopped =
                     await _client.StopChannelAsync(new StopPlayoutChannelRequest(
                         SelectedChannel.Id,
-                        ForceControlCommands: false));
+                        WaitForOutputs: true));
                 DeletedChannelStopState = stopped.Runtime.State;
                 ABPlayoutWorkspaceSnapshot afterStop =
                     await _client.GetWorkspaceAsync(CancellationToken.None);

@@ -329,6 +329,11 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         // The setup error generation is captured so that a result arriving late never clears or
         // overwrites an error raised in the meantime by some other action.
         var errorGeneration = _setupErrorGeneration;
+        bool IsCurrent(long current)
+        {
+            var state = new BrandingPreviewState(current, client, channel, draft);
+            return IsBrandingPreviewCurrent(ref state);
+        }
         IsBusy = true;
         try
         {

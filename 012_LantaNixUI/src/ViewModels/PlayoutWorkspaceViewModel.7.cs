@@ -217,7 +217,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         if (!IsCurrentScheduleContext(draft, channelId, date) || !CanEditSchedule) return;
         await SaveDraftMutationAsync(
             PlayoutScheduleDraftEditing.InsertEvents(draft, blockId, afterEventId, added, NewScheduleEventId, atStart),
-            clearSelectedMedia: true);
+            accepted: _ => UpdateMediaSelection([]));
         await RefreshMediaLibraryAsync(CancellationToken.None);
     }
     public ObservableCollection<PlayoutAlertItemViewModel> OperationsAlerts { get; } = [];
@@ -274,7 +274,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         finally { IsBusy = false; }
     }
 
-    internal async Task RefreshOperationsAsync(CancellationToken cancellationToken)
+    internal async Task RefreshOperationsAsync(CancellationToken cancellationToken = default)
     {
         if (_client is not { IsConnected: true } || ActiveChannel is null) return;
         try

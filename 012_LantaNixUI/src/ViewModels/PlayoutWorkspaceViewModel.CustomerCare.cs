@@ -328,11 +328,11 @@ public sealed partial class PlayoutWorkspaceViewModel
     ];
     public IReadOnlyList<PlayoutNamedOption> MediaAgeRatingOptions { get; } =
     [
-        new(PlayoutMediaAgeRating.Unspecified, "playoutMediaAgeUnspecified", "not specified"),
-        new(PlayoutMediaAgeRating.General, "playoutMediaAgeGeneral", "G"),
-        new(PlayoutMediaAgeRating.Teen, "playoutMediaAgeTeen", "PG"),
-        new(PlayoutMediaAgeRating.Mature, "playoutMediaAgeMature", "M"),
-        new(PlayoutMediaAgeRating.Restricted, "playoutMediaAgeRestricted", "R18+")
+        new(PlayoutMediaAgeRating.Unspecified, "not specified", "playoutMediaAgeUnspecified"),
+        new(PlayoutMediaAgeRating.General, "G", "playoutMediaAgeGeneral"),
+        new(PlayoutMediaAgeRating.Teen, "PG", "playoutMediaAgeTeen"),
+        new(PlayoutMediaAgeRating.Mature, "M", "playoutMediaAgeMature"),
+        new(PlayoutMediaAgeRating.Restricted, "R18+", "playoutMediaAgeRestricted")
     ];
     public bool IsMediaLibraryEmpty => IsHostReady && !HasMediaItems && !IsMediaLibraryLoading &&
         string.IsNullOrWhiteSpace(MediaSearchText);

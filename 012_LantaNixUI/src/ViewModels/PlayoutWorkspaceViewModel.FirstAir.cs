@@ -300,11 +300,9 @@ public sealed partial class PlayoutWorkspaceViewModel
                     liveInputRequest,
                     new PlayoutLiveInputProtectedEditsRequest(
                         Authentication: null,
-                        PreservePassphrase: false,
-                        PassphrasePlaintext: sourcePassphrase,
-                        ClearPassphrase: false,
-                        ExpectedPassphraseGeneration: null,
-                        CreateRequired: false),
+                        ClearAuthentication: false,
+                        SrtPassphrase: sourcePassphrase,
+                        ClearSrtPassphrase: false),
                     null));
             // The reply only carries HasPassphrase, so a missing marker is the only sign the
             // password was not stored; setup stops before the schedule is published.

@@ -268,32 +268,8 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             return;
         }
 
-        // The chosen family is captured so the background probe tests the face that was selected
-        // at this moment, not whatever is selected later.
-        string typeface = value;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                PlayoutGraphicsFontProbeResponse response =
-                    await _client.ProbeGraphicsFontAsync(typeface).ConfigureAwait(false);
-                // The warning is applied only if the selection still names the probed face; a
-                // slower probe for an earlier choice must not overwrite the current notice.
-                if (response.ResultCode == PlayoutProtocol.ResultOk
-                    && string.Equals(SelectedGraphicsFontFamily, typeface, StringComparison.Ordinal))
-                {
-                    // Supported faces clear the notice; unsupported ones show the no-Cyrillic
-                    // warning. A non-OK result leaves the notice empty from the reset above.
-                    GraphicsFontCyrillicText = response.Supported
-                        ? string.Empty
-                        : LantaNix.Text.UserText.GraphicsFontNoCyrillicWarning;
-                }
-            }
-            catch (Exception exception) when (exception is not OperationCanceledException)
-            {
-                _logger?.Error("Playout", LantaNix.Text.UiText.GraphicsFontProbeFailed, exception);
-            }
-        });
+        // The check answers for the face selected now; a late answer for an earlier face is dropped.
+        _ = CheckGraphicsFontCyrillicAsync(value);
     }
 
     partial void OnGraphicsFontCyrillicTextChanged(string? value) => OnPropertyChanged(nameof(HasGraphicsFontWarning));

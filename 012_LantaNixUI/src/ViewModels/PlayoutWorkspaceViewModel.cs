@@ -302,7 +302,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     /// arrives.
     /// </summary>
     [ObservableProperty]
-    private WorkspaceHealthSnapshot _destinationHealth = WorkspaceHealthSnapshot.Ok(ServiceResult.Ok());
+    private WorkspaceHealthSnapshot _destinationHealth = IdleDestinationHealth();
 
     /// <summary>Control-panel failure scope for the near-<c>PageToolbar</c> setup banner.</summary>
     public const string PageErrorScope = "page";
@@ -609,11 +609,10 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     private bool _isReadingLiveInputCertificateAuthorities;
 
     /// <summary>
-    /// The certificate draft starts as LeaveUnchanged, so an editor that never touches certificates
-    /// does not ask for a change to them.
+    /// The certificate draft starts as null (leave unchanged), so an editor that never touches
+    /// certificates does not ask for a change to them.
     /// </summary>
-    private InputsDomain.LiveInputCertificateAuthorities _liveInputCertificateDraft =
-        InputsDomain.LiveInputCertificateAuthorities.LeaveUnchanged;
+    private InputsDomain.LiveInputCertificateAuthorities? _liveInputCertificateDraft;
 
     private bool _removeLiveInputCertificateAuthorities;
     private CancellationTokenSource? _liveInputCertificateSelectionCancellation;
@@ -1005,7 +1004,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     /// The starting position base is taken at construction time, with no second value. It stays as
     /// it is until something replaces it.
     /// </summary>
-    private PlayoutPositionBase _operationsPosition = new(DateTimeOffset.UtcNow, null);
+    private PlayoutPositionBase _operationsPosition = new(0, DateTimeOffset.UtcNow, 0, 0, 25, false);
 
     [ObservableProperty]
     private bool _hasOutputVariants;
@@ -1434,7 +1433,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     private bool _isKeyboardMapOpen;
 
     [ObservableProperty]
-    private PlayoutOperatorLayout _operatorLayout = PlayoutOperatorLayout.Switcher;
+    private PlayoutOperatorLayout _operatorLayout = PlayoutOperatorLayout.OnAir;
 
     [ObservableProperty]
     private IReadOnlyList<PlayoutKeyMapEntry> _keyboardMapEntries = [];
@@ -1823,12 +1822,12 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
 
     private bool _inlineEditIsDuration;
     private long _inlineEditGeneration;
-    private (long Generation, string ChannelId)? _pendingInlineSave;
+    private (long Generation, string Text)? _pendingInlineSave;
     /// <summary>
     /// This tuple is a value type that is never assigned here, so its three strings start as null
     /// even though they are declared non-nullable. Check them before use.
     /// </summary>
-    private (string ChannelId, string LocalDate, string BlankId) _inlineEditContext;
+    private (string ChannelId, string BroadcastDate, string BlankId) _inlineEditContext;
     private string? _inlineEditRecoveryContext;
     private bool _isRebuildingScheduleRows;
 

@@ -247,59 +247,6 @@ public partial class PlayoutWorkspaceView : UserControl
             : new GridLength(0, GridUnitType.Auto);
     }
 
-    private void OnStartupButton_PointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (DataContext is not PlayoutWorkspaceViewModel vm || sender is not Control { DataContext: StartupSequenceItemViewModel item } control)
-        {
-            return;
-        }
-
-        if (e.GetCurrentPoint(control).Properties.IsLeftButtonPressed && e.ClickCount == 2)
-        {
-            vm.EditStartupEntryCommand.Execute(item.Id);
-        }
-    }
-
-    private void OnSchedulePresetButton_PointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (DataContext is not PlayoutWorkspaceViewModel vm || sender is not Control { DataContext: PlayoutScheduleRowViewModel row } control)
-        {
-            return;
-        }
-
-        if (e.GetCurrentPoint(control).Properties.IsLeftButtonPressed && e.ClickCount == 2)
-        {
-            vm.EditScheduleRowCommand.Execute(row.Id);
-        }
-    }
-
-    private void OnLibaryFileCardPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (DataContext is not PlayoutWorkspaceViewModel vm
-            || sender is not Control { DataContext: PlayoutMediaItemViewModel item } control)
-            return;
-        // Graphics and texture layers are dragged by backing id in the texture workspace and by
-        // path elsewhere; a drag origin is recorded only for the draggable kinds.
-        if (item.Kind is PlayoutSourceKind.Graphics or PlayoutSourceKind.TextureOverlay)
-        {
-            // In technical layer selection mode the press must not change the selected graphics
-            // layer, but dragging still works.
-            if (!vm.IsLibraryTechnicalLayerSelectionMode)
-                vm.SelectGraphicsLayerCommand.Execute(item.Path);
-            _graphicsDragOrigin = e.GetPosition(this);
-            _graphicsDragLayerId = vm.IsTextureWorkspace ? item.BackingId : item.Path;
-        }
-        else if (item.Kind is PlayoutSourceKind.MultiWindow or PlayoutSourceKind.Graphic)
-        {
-            vm.SelectMultiWindowCommand.Execute(item);
-            _graphicsDragOrigin = e.GetPosition(this);
-            _graphicsDragLayerId = item.SourceSelection;
-        }
-        // A double click opens the item for every kind, including ones that cannot be dragged.
-        if (e.GetCurrentPoint(control).Properties.IsLeftButtonPressed && e.ClickCount == 2)
-            vm.OpenLibraryItemCommand.Execute(item);
-    }
-
     private async void OnLibaryFileCardPointerMoved(object? sender, PointerEventArgs e)
     {
         var origin = _graphicsDragOrigin;
