@@ -700,13 +700,13 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         !IsBusy &&
         !IsMonitorMode;
 
-    public ObservableCollection<PlayoutScheduleBlockItemViewModel> ScheduleBlocks { get; }
+    public ObservableCollection<PlayoutScheduleBlockItemViewModel> ScheduleBlocks { get; } = [];
 
-    public ObservableCollection<PlayoutScheduleRowViewModel> ScheduleRows { get; }
+    public ObservableCollection<PlayoutScheduleRowViewModel> ScheduleRows { get; } = [];
 
-    public ObservableCollection<PlayoutScheduleHorizonViewModel> ScheduleHorizons { get; }
+    public ObservableCollection<PlayoutScheduleHorizonViewModel> ScheduleHorizons { get; } = [];
 
-    public ObservableCollection<PlayoutScheduleIssueItemViewModel> ScheduleIssues { get; }
+    public ObservableCollection<PlayoutScheduleIssueItemViewModel> ScheduleIssues { get; } = [];
 
     public bool IsEditingScheduleBlock => SelectedScheduleBlock is not null;
 
@@ -774,9 +774,11 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         _scheduleEventDurationEdited = false;
     }
 
-    public IReadOnlyList<ScheduleOption> BlockHardEndPolicies { get; }
+    public IReadOnlyList<ScheduleOption> BlockHardEndPolicies { get; } =
+        [Option("None", "playoutHardEndNone", "Nothing"), Option("Fill", "playoutHardEndFill", "Fill"), Option("Slate", "playoutHardEndSlate", "Slate"), Option("TrimLast", "playoutHardEndTrim", "Cut the last item"), Option("AllowOverrun", "playoutHardEndOverrun", "Let it overrun")];
 
-    public IReadOnlyList<ScheduleOption> EventKinds { get; }
+    public IReadOnlyList<ScheduleOption> EventKinds { get; } =
+        [Option("File", "playoutEventKindFile", "Media file"), Option("Live", "playoutEventKindLive", "Live input"), Option("Still", "playoutEventKindStill", "Still"), Option("Slate", "playoutEventKindSlate", "Slate"), Option("Filler", "playoutEventKindFiller", "Filler")];
 
     /// <summary>
     /// A day that the running engine is airing cannot be deleted, even with configure rights.

@@ -13,7 +13,8 @@ using LantaNix.UI.Services.ScheduleImport;
 public sealed partial class PlayoutWorkspaceViewModel
 {
     public ObservableCollection<PlayoutScheduleCopyNoteViewModel> ScheduleCopyNotes { get; } = [];
-    public IReadOnlyList<PlayoutNamedOption> ScheduleCopySources { get; }
+    public IReadOnlyList<PlayoutNamedOption> ScheduleCopySources { get; } =
+        [new("Yesterday", "Yesterday", "playoutCopyYesterday"), new("SameWeekdayLastWeek", "Same day last week", "playoutCopyLastWeek"), new("LastMonday", "Last Monday", "playoutCopyLastMonday"), new("PickADate", "A date I choose", "playoutCopyPickDate")];
     /// <summary>
     /// Only the pick-a-date source shows the date picker; the other sources work out their date
     /// from the viewed day.
@@ -242,7 +243,8 @@ public sealed partial class PlayoutWorkspaceViewModel
         ShowImportPreviewPage();
     }
 
-    public IReadOnlyList<PlayoutNamedOption> ImportFrameRates { get; }
+    public IReadOnlyList<PlayoutNamedOption> ImportFrameRates { get; } =
+        [new("", "The channel's frame rate", "playoutImportFrameRateChannel"), new("25", "25 fps", "playoutImportFrameRate25"), new("24", "24 fps", "playoutImportFrameRate24"), new("30", "30 fps", "playoutImportFrameRate30"), new("50", "50 fps", "playoutImportFrameRate50"), new("60", "60 fps", "playoutImportFrameRate60")];
     public bool HasScheduleImportError => ScheduleImportErrorText.Length > 0;
     public ObservableCollection<PlayoutNamedOption> ScheduleImportColumns { get; } = [];
     public ObservableCollection<PlayoutScheduleImportRowViewModel> ScheduleImportPreview { get; } = [];

@@ -195,11 +195,16 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             "Update the playout server to select extra certificates."));
     }
     public ObservableCollection<PlayoutLiveInputViewModel> LiveInputs { get; } = new();
-    public IReadOnlyList<PlayoutNamedOption> LiveInputProtocolOptions { get; }
-    public IReadOnlyList<PlayoutNamedOption> LiveInputAudioModeOptions { get; }
-    public IReadOnlyList<PlayoutNamedOption> LiveInputReturnPolicyOptions { get; }
-    public IReadOnlyList<PlayoutNamedOption> LiveInputSrtModeOptions { get; }
-    public IReadOnlyList<PlayoutNamedOption> LiveInputRtspTransportOptions { get; }
+    public IReadOnlyList<PlayoutNamedOption> LiveInputProtocolOptions { get; } =
+        [new("Srt", "SRT", "playoutLiveProtocolSrt"), new("Rtmp", "RTMP", "playoutLiveProtocolRtmp"), new("Rtsp", "RTSP", "playoutLiveProtocolRtsp"), new("Udp", "UDP", "playoutLiveProtocolUdp"), new("Hls", "HLS", "playoutLiveProtocolHls")];
+    public IReadOnlyList<PlayoutNamedOption> LiveInputAudioModeOptions { get; } =
+        [new("Source", "Source audio", "playoutLiveAudioSource"), new("Silence", "Silence", "playoutLiveAudioSilence")];
+    public IReadOnlyList<PlayoutNamedOption> LiveInputReturnPolicyOptions { get; } =
+        [new("Automatic", "Automatically", "playoutLiveReturnAutomatic"), new("Manual", "By the operator", "playoutLiveReturnManual")];
+    public IReadOnlyList<PlayoutNamedOption> LiveInputSrtModeOptions { get; } =
+        [new("Caller", "Caller", "playoutSrtCaller"), new("Listener", "Listener", "playoutSrtListener"), new("Rendezvous", "Rendezvous", "playoutSrtRendezvous")];
+    public IReadOnlyList<PlayoutNamedOption> LiveInputRtspTransportOptions { get; } =
+        [new("Tcp", "TCP", "playoutRtspTcp"), new("Udp", "UDP", "playoutRtspUdp")];
     public bool IsLiveInputWorkspaceEmpty => IsHostReady && ActiveChannel is not null && !HasLiveInputs;
     public bool IsLiveInputSelectionEmpty => IsEventLiveSource && !HasLiveInputs;
     public bool IsEditingLiveInput => SelectedLiveInput is not null;

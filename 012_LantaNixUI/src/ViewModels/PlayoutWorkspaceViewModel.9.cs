@@ -397,7 +397,8 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     /// </summary>
     private static PlayoutOutputOption OutputOption(string id, string key, string fallback) => new(id, fallback, key);
 
-    public IReadOnlyList<PlayoutOverviewModeOption> OverviewModeOptions { get; }
+    public IReadOnlyList<PlayoutOverviewModeOption> OverviewModeOptions { get; } =
+        [new("List", "List", "playoutOverviewList"), new("Tiles", "Tiles", "playoutOverviewTiles")];
 
     /// <summary>
     /// A mode counts as tiles only if it is one of the offered options.
@@ -408,7 +409,8 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     public bool CanUseOverviewTransport =>
         IsHostReady && CanConfigure && !IsBusy && !IsMonitorMode;
 
-    public IReadOnlyList<PlayoutNamedOption> RedundancyRoleOptions { get; }
+    public IReadOnlyList<PlayoutNamedOption> RedundancyRoleOptions { get; } =
+        [new("Primary", "Primary", "playoutRedundancyPrimary"), new("Standby", "Standby", "playoutRedundancyStandby")];
 
     public bool IsStandbyRole => SelectedRedundancyRole?.Id == "Standby";
     public bool IsPrimaryRole => !IsStandbyRole;

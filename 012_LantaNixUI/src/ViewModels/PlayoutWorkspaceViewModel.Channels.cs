@@ -620,14 +620,21 @@ public sealed partial class PlayoutWorkspaceViewModel
         return true;
     }
 
-    public ObservableCollection<ScheduleOption> EventTriggers { get; }
-    public IReadOnlyList<ScheduleOption> EventOccurrences { get; }
-    public IReadOnlyList<ScheduleOption> EventOverrunPolicies { get; }
-    public IReadOnlyList<ScheduleOption> EventMissingPolicies { get; }
-    public IReadOnlyList<ScheduleOption> EventManualWaitPolicies { get; }
-    public IReadOnlyList<ScheduleOption> EventHardUnderrunPolicies { get; }
-    public IReadOnlyList<ScheduleOption> EventHardOverrunPolicies { get; }
-    public IReadOnlyList<ScheduleOption> EventJoinPolicies { get; }
+    public ObservableCollection<ScheduleOption> EventTriggers { get; } = new(AllEventTriggers);
+    public IReadOnlyList<ScheduleOption> EventOccurrences { get; } =
+        [Option("Earlier", "playoutOccurrenceEarlier", "The earlier one"), Option("Later", "playoutOccurrenceLater", "The later one")];
+    public IReadOnlyList<ScheduleOption> EventOverrunPolicies { get; } =
+        [Option("Continue", "playoutOverrunContinue", "Keep playing"), Option("Trim", "playoutOverrunTrim", "Cut it"), Option("Skip", "playoutOverrunSkip", "Skip it"), Option("TakeNext", "playoutOverrunTakeNext", "Take the next item"), Option("Slate", "playoutOverrunSlate", "Show the slate")];
+    public IReadOnlyList<ScheduleOption> EventMissingPolicies { get; } =
+        [Option("Fallback", "playoutMissingFallback", "Play the fallback"), Option("Skip", "playoutMissingSkip", "Skip it"), Option("StopAndSlate", "playoutMissingSlate", "Stop on the slate")];
+    public IReadOnlyList<ScheduleOption> EventManualWaitPolicies { get; } =
+        [Option("HoldCurrent", "playoutManualHold", "Hold the current item"), Option("LoopSlate", "playoutManualSlate", "Loop the slate"), Option("ContinueSchedule", "playoutManualContinue", "Carry on with the schedule")];
+    public IReadOnlyList<ScheduleOption> EventHardUnderrunPolicies { get; } =
+        [Option("Fill", "playoutUnderrunFill", "Fill"), Option("Slate", "playoutUnderrunSlate", "Slate"), Option("HoldCurrent", "playoutUnderrunHold", "Hold the last frame")];
+    public IReadOnlyList<ScheduleOption> EventHardOverrunPolicies { get; } =
+        [Option("TrimCurrent", "playoutHardOverrunTrim", "Cut the current item"), Option("TakeNext", "playoutHardOverrunTakeNext", "Take the next item"), Option("AllowDelay", "playoutHardOverrunDelay", "Allow the delay")];
+    public IReadOnlyList<ScheduleOption> EventJoinPolicies { get; } =
+        [Option("SeekToScheduleOffset", "playoutJoinSeek", "Join where the schedule is"), Option("StartFromBeginning", "playoutJoinStart", "Start from the beginning")];
     public bool IsEventTimed =>
         SelectedEventTrigger?.Id is "HardTime" or "JoinInProgress";
     public bool IsEventManual =>

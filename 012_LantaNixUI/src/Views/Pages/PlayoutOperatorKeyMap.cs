@@ -8,8 +8,8 @@ namespace LantaNix.UI.Views.Pages;
 internal static class PlayoutOperatorKeyMap
 {
     /// <summary>
-    /// Always passes bare keys allowed and editing mode on; returns the registry result's command.
+    /// Always treats the workspace as active and the schedule table as focused; returns the registry result's command.
     /// </summary>
     public static ICommand? Resolve(ViewModels.PlayoutWorkspaceViewModel viewModel, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
-        LantaNix.UI.ViewModels.PlayoutKeyRegistry.Resolve(viewModel, key, modifiers, allowBareKeys: true, isEditing: true).Command;
+        LantaNix.UI.ViewModels.PlayoutKeyRegistry.Resolve(viewModel, key, modifiers, focusInScheduleTable: true, workspaceActive: true).Command;
 }

@@ -537,11 +537,11 @@ public partial class PlayoutWorkspaceView : UserControl
         }
         catch (Exception)
         {
-            viewModel.FinishLiveInputCertificateSelection(selection, serviceFailure: true);
+            viewModel.FinishLiveInputCertificateSelection(selection, failed: true);
         }
         finally
         {
-            viewModel.FinishLiveInputCertificateSelection(selection, serviceFailure: false);
+            viewModel.FinishLiveInputCertificateSelection(selection, failed: false);
             // Each picked file is disposed separately, and a failure on one does not stop the
             // others from being released.
             foreach (IStorageFile file in files)

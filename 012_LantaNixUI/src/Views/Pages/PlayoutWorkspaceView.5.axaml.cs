@@ -29,6 +29,8 @@ public partial class PlayoutWorkspaceView : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        _airClock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _airClock.Tick += OnAirClockTick;
     }
 
     private void OnDataContextChanged(object? sender, EventArgs e)

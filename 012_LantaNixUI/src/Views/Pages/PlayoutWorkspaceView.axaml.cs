@@ -46,7 +46,7 @@ private bool _restoringScheduleSelection;
 /// <summary>
 /// Last applied panel layout, kept so an unchanged layout is not reapplied.
 /// </summary>
-private (bool HorizonVisible, double RailWidth, bool CompactRail, bool CompactWorkspace)? _schedulePanelLayout;
+private (bool Stacked, double Width, bool LibraryVisible, bool PreviewVisible)? _schedulePanelLayout;
 // Keeps the roster fully readable at 1008 logical px in Win11 200% DPI.
 internal const double MinimumScheduleCenterViewport = 600;
 }
