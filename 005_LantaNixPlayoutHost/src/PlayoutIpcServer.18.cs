@@ -22,7 +22,7 @@ internal sealed partial class PlayoutIpcServer
     {
         // Exports are refused until the database is ready, so they are never built from partial
         // schedule data.
-        if (_snapshotStore.Get().DatabaseReady is false)
+        if (_snapshots.Get().DatabaseReady is false)
         {
             return Failure(request.RequestId, "workspace.database.not_ready", "Schedule data is still loading.");
         }
@@ -45,7 +45,7 @@ internal sealed partial class PlayoutIpcServer
                 return Failure(request.RequestId, "epg.export.date_invalid", "Broadcast dates must be yyyy-MM-dd.");
             }
 
-            PlayoutChannel? channel = await _channelRepository.GetAsync(requestDto.ChannelId, cancellationToken).ConfigureAwait(false);
+            PlayoutChannel? channel = await _database.GetAsync(requestDto.ChannelId, cancellationToken).ConfigureAwait(false);
             if (channel is null)
             {
                 return Failure(request.RequestId, "epg.export.channel_missing", "The channel no longer exists.");
