@@ -443,7 +443,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                 _ffmpegPath,
                 descriptor,
                 rawFormat,
-                ordinal: 1,
+                frameCount: 1,
                 budget,
                 passphrase,
                 cancellationToken,

@@ -551,11 +551,17 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             new(
                 $"recovery-slate:{recoveryStart}",
                 ExecutionActionKind.Slate,
-                Asset: slate,
+                EventId: null,
+                Source: slate,
                 StartFrame: recoveryStart,
                 EndFrameExclusive: recoveryEnd,
                 StartsAt: recoveryStartsAt,
-                EndsAt: context.Plan.BroadcastDay.EndsAt)
+                EndsAt: context.Plan.BroadcastDay.EndsAt,
+                SourceOffsetFrames: 0,
+                Transition: EventTransitionKind.Cut,
+                OverrunPolicy: EventOverrunPolicy.Continue,
+                MissingPolicy: MissingSourcePolicy.StopAndSlate,
+                EndBehavior: ExecutionActionEndBehavior.Normal)
         ];
         var plan = new ExecutionPlan(
             "recovery-" + recoveryActionId[..32],

@@ -506,7 +506,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
 
             var backlog = History(ended);
             var airings = ended.Session.ArmedAirings.Read();
-            foreach (var airing in airings.Airings)
+            foreach (var airing in airings.Records)
             {
                 backlog.Enqueue(ArmedEntry(ended, airing));
                 // Each airing is acknowledged only after it is queued, so a row leaves the session

@@ -79,4 +79,17 @@ internal sealed partial class ChannelRuntimeSupervisor
         await StartAsync(channel, context, session, token);
         return new ContinuationCandidate(context, session);
     }
+
+    /// <summary>
+    /// A session's background task failed: the failure is logged and kept as the channel's
+    /// programme alert, and the channel is stopped (waiting for the channel gate, so this never runs
+    /// inside a start that still holds it).
+    /// </summary>
+    private async Task StopAndPersistBackgroundFailureAsync(string channelId, Exception error)
+    {
+        HostLogging.ForChannel(_logger, channelId).Error(error, "A channel background task failed; the channel stops");
+        if (_active.TryGetValue(channelId, out var active)) active.ProgramAlertCode ??= FailureCode(error);
+        try { await StopRuntimeAsync(channelId, "background failure", CancellationToken.None); }
+        catch (Exception stopFailure) { _outputReleaseFailures.Record(channelId, stopFailure); }
+    }
 }

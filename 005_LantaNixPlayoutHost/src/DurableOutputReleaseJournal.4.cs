@@ -9,6 +9,7 @@ using System.Security.Principal;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using LantaNix.Playout.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32.SafeHandles;
 

@@ -537,8 +537,8 @@ internal sealed partial class PlayoutIpcServer
                     channel.Configuration.TimeZoneId,
                     channel.Configuration.BroadcastDayStart)
                     .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                eventKeys: null,
-                getDeviceMonotonicNs: null));
+                eventFacts: null,
+                framesToDuration: null));
         }
 
         return (OperationsExport.ToCsv(rows), rows.Count);
