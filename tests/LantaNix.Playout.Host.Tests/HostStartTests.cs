@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Text.Json;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Host;
 
@@ -8,34 +5,13 @@ namespace LantaNix.Playout.Host.Tests;
 
 public class HostStartTests
 {
-    /// <summary>The Debian ffmpeg and ffprobe laid out as --runtime expects: the tools and their manifest.</summary>
-    private static string CreateRuntime(string directory)
-    {
-        Directory.CreateDirectory(directory);
-        var files = new List<object>();
-        foreach (var tool in new[] { "ffmpeg", "ffprobe" })
-        {
-            var path = Path.Combine(directory, tool);
-            File.CreateSymbolicLink(path, Path.Combine("/usr/bin", tool));
-            using var version = Process.Start(new ProcessStartInfo(path, "-version") { RedirectStandardOutput = true })!;
-            var line = version.StandardOutput.ReadLine()!;
-            version.WaitForExit();
-            files.Add(new { Tool = tool, Path = tool, Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))), Version = line });
-        }
-        File.WriteAllText(Path.Combine(directory, "runtime-manifest.json"), JsonSerializer.Serialize(new
-        {
-            SchemaVersion = 1, RuntimeVersion = "debian", SourceUrl = "apt:ffmpeg", ArchiveSha256 = "", Files = files,
-        }));
-        return directory;
-    }
-
     [Fact]
     public async Task The_host_starts_on_a_new_data_folder_serves_its_pipe_and_stops()
     {
         var root = Directory.CreateTempSubdirectory("lantanix-host-").FullName;
         var pipe = "lantanix-test-" + Guid.NewGuid().ToString("N")[..8];
         var options = HostOptions.Parse(["--data", Path.Combine(root, "data"), "--pipe", pipe,
-            "--runtime", CreateRuntime(Path.Combine(root, "runtime")), "--encoder-probe-seconds", "30"]);
+            "--runtime", MediaRuntimeTests.CreateRuntime(Path.Combine(root, "runtime")), "--encoder-probe-seconds", "30"]);
         using var shutdown = new CancellationTokenSource(TimeSpan.FromMinutes(3));
         var snapshots = new HostSnapshotStore("test-host", HostLogging.LogDirectory(options.DataDirectory));
         var coordinator = new HostCoordinator(options, snapshots, new DiagnosticMarkerWriter(options.DiagnosticMarkerPath),
