@@ -123,11 +123,11 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                             "A different runtime owns this channel. It was not stopped.");
                     var channel = await RequireChannelAsync(
                         attempt.Request.ChannelId, token);
-                    // suppressCurrentOutputStop leaves output shutdown to the session's stop, so
-                    // release is reported once, through attempt.OutputRelease.
+                    // The transition only records Stopping; output shutdown is left to the session's
+                    // stop, so release is reported once, through attempt.OutputRelease.
                     if (channel.State != PlayoutChannelState.Stopping)
                         await TransitionAsync(channel, PlayoutChannelState.Stopping, actor,
-                            commandId, token, suppressCurrentOutputStop: true);
+                            commandId, token);
                     active.Session.RequestStop();
                 }
             }
@@ -316,14 +316,14 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             else
             {
                 // The receipt still names the parent run, so it is re-registered under the
-                // checkpoint's run id. triggerOutputRelease is set so the parent's outputs are
-                // released.
+                // checkpoint's run id. previousOutputsVerified is set because the recovery scope
+                // above verified the parent's outputs are gone.
                 if (targetReceipt.RunId != claim.ParentRunId
                     || targetReceipt.Request.ChannelId != checkpoint.ChannelId)
                     throw SupersededRecovery();
                 targetReceipt = journal.RegisterRecoveredTransferRun(
                     targetReceipt, reference.RunId, claim.LifetimeId,
-                    triggerOutputRelease: true);
+                    previousOutputsVerified: true);
             }
         }
         if (targetReceipt is null || targetReceipt.Request.ChannelId != checkpoint.ChannelId
@@ -394,7 +394,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         var journal = _outputReleaseFailures.RequireOwnershipJournal();
         _transferRecoveryScope.Require(this, journal.HostId, requirePermit: parent.Release == TransferRunRelease.Pending);
         journal.RegisterRecoveredTransferRun(parent, attempt.RunId, _ownershipTransferLifetime,
-            triggerOutputRelease: true);
+            previousOutputsVerified: true);
         // The journal entry is written before the in-memory add. A concurrent registration
         // therefore throws with the journal already updated.
         if (!_ownershipTransferRuns.TryAdd(parent.Request.OperationId, attempt))
@@ -450,7 +450,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                 throw new InvalidOperationException("The transfer operation has a different immutable payload.");
             // Repeating a step whose outcome the journal already holds is treated as a read-only
             // retry. It skips the release checks, and for Release and Revert it also skips the
-            // confirmed-release deadline. Reserve on an existing entry is always a retry.
+            // outputs-stopped confirmation. Reserve on an existing entry is always a retry.
             var readOnlyRetry = existing is not null && step switch
             {
                 OwnershipTransferStep.Reserve => true,
@@ -487,13 +487,13 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
             {
                 OwnershipTransferStep.Reserve => journal.ReserveTransfer(request),
                 OwnershipTransferStep.Release => journal.ReleaseTransfer(
-                    request, requireConfirmedReleaseDeadline: !readOnlyRetry),
+                    request, outputsStopped: !readOnlyRetry),
                 OwnershipTransferStep.Commit => journal.CommitTransfer(
                     request, peerProof ?? throw new InvalidOperationException(
                         "A verified peer transfer status is required.")),
                 OwnershipTransferStep.Abort => journal.AbortTransfer(request, peerProof),
                 OwnershipTransferStep.Revert => journal.RevertTransfer(
-                    request, requireConfirmedReleaseDeadline: !readOnlyRetry, peerProof),
+                    request, outputsStopped: !readOnlyRetry, peerProof),
                 _ => throw new ArgumentOutOfRangeException(nameof(step))
             };
             // Preparation state is dropped only in terminal states. Reserved and Released keep it.
