@@ -430,4 +430,12 @@ internal sealed partial class PlayoutIpcServer
             return MediaFailure(request.RequestId, failure);
         }
     }
+
+    /// <summary>The code a failed transfer attempt is journaled with: a refusal keeps its own code.</summary>
+    private static string TransferFailureCode(Exception exception) => exception switch
+    {
+        PlayoutHostCommandException refused => refused.Code,
+        ChannelOwnershipBlockedException blocked => blocked.Code,
+        _ => ChannelRuntimeSupervisor.FailureCode(exception),
+    };
 }
