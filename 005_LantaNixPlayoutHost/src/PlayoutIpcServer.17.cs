@@ -117,7 +117,7 @@ internal sealed partial class PlayoutIpcServer
         {
             // Writer skips are appended after the host's own skips, so the response lists
             // collection problems first.
-            var result = await Task.Run(() => SupportBundleWriter.Write(payload.DestinationPath, texts, files), cancellationToken);
+            var result = await Task.Run(() => SupportBundle.Write(payload.DestinationPath, texts, files), cancellationToken);
             string[] allSkipped = [.. skipped, .. result.Skipped];
             // The audit row is only written while the database is ready; an unready database still
             // yields a bundle without an audit entry.

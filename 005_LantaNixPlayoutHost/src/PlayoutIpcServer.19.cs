@@ -126,11 +126,11 @@ internal sealed partial class PlayoutIpcServer
                     audit,
                     new Dictionary<string, string>(StringComparer.Ordinal),
                     endpointLabels,
-                    utc => BroadcastClock.Across(utc, channel.Configuration.TimeZoneId,
-                        channel.Configuration.BroadcastDayStart).Day,
+                    utc => BroadcastClock.GetBroadcastDate(utc, channel.Configuration.TimeZoneId,
+                        channel.Configuration.BroadcastDayStart).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                     eventKeys,
-                    unit => OperationsExportTimecode.Frames(unit, frameRate))
-                .Where(row => row.Action != "transfer.queue_pulled_without_record")
+                    unit => FrameMath.Duration(unit, frameRate))
+                .Where(row => row.Title != "transfer.queue_pulled_without_record")
                 .ToArray();
             if (payload.AdvertisingOnly)
             {
