@@ -34,3 +34,19 @@ public class HostOptionsTests
         Assert.ThrowsAny<Exception>(() => HostOptions.Parse(args));
     }
 }
+
+public class StartupSequenceTests
+{
+    [Fact]
+    public void Only_one_host_holds_a_data_folder_at_a_time()
+    {
+        var data = Directory.CreateTempSubdirectory("lantanix-lock-").FullName;
+        using (var first = StartupSequence.TryAcquireSingleInstance(data))
+        {
+            Assert.NotNull(first);
+            Assert.Null(StartupSequence.TryAcquireSingleInstance(data));
+        }
+        using var again = StartupSequence.TryAcquireSingleInstance(data);
+        Assert.NotNull(again);
+    }
+}
