@@ -379,7 +379,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         AsyncResourceRelease.OnceAsync(
             _disposeGate,
             ref _sharedDisposal,
-            () => AsyncResourceRelease.RunAsync([
+            () => AsyncResourceRelease.RunAsync((Func<ValueTask>[])[
                 () =>
                 {
                     _crawlText.Dispose();

@@ -455,7 +455,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
     }
 
     private Task ReleaseLifetimeResourcesAsync() =>
-        AsyncResourceRelease.RunAsync(
+        AsyncResourceRelease.RunAsync((Func<ValueTask>[])
         [
             () =>
             {
