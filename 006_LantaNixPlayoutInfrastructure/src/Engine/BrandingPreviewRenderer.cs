@@ -54,11 +54,11 @@ public sealed class BrandingPreviewRenderer
             .Where(layer => layer.Enabled)
             .Select(layer => new ExecutionPlanGraphicsLayer(
                 layer.Id,
-                Source: null,
+                EventId: null!,
                 layer.Kind,
                 layer.Layer,
-                ActivationMarker: 0,
-                DeactivationMarker: long.MaxValue,
+                StartFrame: 0,
+                EndFrameExclusive: long.MaxValue,
                 layer.Data,
                 layer.FailurePolicy,
                 layer.Data switch
