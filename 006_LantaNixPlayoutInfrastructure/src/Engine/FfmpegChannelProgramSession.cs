@@ -774,7 +774,7 @@ public sealed class FfmpegChannelProgramSession : IAsyncDisposable
             ArmedOnAirFrame,
             DateTimeOffset.UtcNow,
             SourceFailureCode(error, "source.missing"),
-            notOnAir: false);
+            failed: false);
     }
 
     private void EnsureAdvertLookahead(ExecutionPlanArmedBreak armed, int current, CancellationToken token)

@@ -16,4 +16,7 @@ public interface IPreparedProgramSource : IAsyncDisposable
     Task<PreparedProgramFrame> ReadFrameAsync(CancellationToken cancellationToken = default);
 
     PreparedMediaSourceSnapshot GetSnapshot();
+
+    /// <summary>Confirms a source read to its last frame ended cleanly.</summary>
+    Task CompleteAsync(CancellationToken cancellationToken = default);
 }
