@@ -17,5 +17,7 @@ public enum PlayoutTransferRunPurpose
     ChannelMigration,
     ColdReconstruction,
     Activation,
-    Deactivation
+    Deactivation,
+    SourceAfterAbort,
+    SourceAfterRevert
 }
