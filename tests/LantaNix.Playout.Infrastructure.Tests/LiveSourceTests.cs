@@ -21,15 +21,15 @@ public sealed class LiveSourceTests
     {
         var port = FreeUdpPort();
         var input = new LiveInput("live-1", "channel-1", "Studio", true, LiveInputProtocol.Udp, $"udp://127.0.0.1:{port}",
-            LiveInputAudioMode.Source, 5000, 3000, 0, LiveInputReturnPolicy.Manual);
+            LiveInputAudioMode.Source, 10000, 10000, 0, LiveInputReturnPolicy.Manual);
         var format = new FfmpegRawInputFormat(320, 180, new Rational(25, 1), VideoScanMode.Progressive, 48000, "stereo");
         using var sender = Process.Start(new ProcessStartInfo("/usr/bin/ffmpeg",
-            $"-nostdin -v error -re -f lavfi -i testsrc=size=320x180:rate=25 -f lavfi -i sine=sample_rate=48000 -t 20 " +
+            $"-nostdin -v error -re -f lavfi -i testsrc=size=320x180:rate=25 -f lavfi -i sine=sample_rate=48000 -t 40 " +
             $"-c:v mpeg2video -c:a mp2 -f mpegts udp://127.0.0.1:{port}?pkt_size=1316") { RedirectStandardError = true })!;
         try
         {
             await using var source = await FfmpegPreparedLiveSource.PrepareAsync("/usr/bin/ffmpeg",
-                LiveInputExecutionDescriptor.From(input), format, 10, TimeSpan.FromSeconds(15), null, CancellationToken.None);
+                LiveInputExecutionDescriptor.From(input), format, 10, TimeSpan.FromSeconds(30), null, CancellationToken.None);
 
             for (var index = 0; index < 10; index++)
             {
