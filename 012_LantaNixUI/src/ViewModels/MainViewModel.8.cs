@@ -54,6 +54,7 @@ public partial class MainViewModel : ObservableObject
     {
         None,
         ReplaceAddresses,
-        UndoReplacement
+        UndoReplacement,
+        DuplicatedToRoot
     }
 }

@@ -161,4 +161,12 @@ public partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     private void MoveGroup(GroupMove move) => MoveGroupModules(move.Group, move.Target);
+
+    private RelayCommand<ModuleModel>? _duplicateGroupCommand;
+
+    /// <summary>Duplicates a group with copies of its modules (the notice tells the outcome).</summary>
+    public IRelayCommand<ModuleModel> DuplicateGroupCommand => _duplicateGroupCommand ??= new RelayCommand<ModuleModel>(group =>
+    {
+        if (group != null) DuplicateGroup(group);
+    });
 }
