@@ -204,3 +204,28 @@ public class TranscoderFormTests
         Assert.Same(module, view.TemplateModule);
     }
 }
+
+public class ScreenCaptureFormTests
+{
+    [AvaloniaFact]
+    public void Screen_capture_form_shows_the_target_fields_and_writes_the_region()
+    {
+        var module = new ModuleModel { Type = "screen capture", Name = "S" };
+        module.SetConfig("CaptureTarget", "region");
+        module.SetConfig("RegionX", "10");
+        var view = new ScreenCaptureView { DataContext = module };
+        var window = new Window { Content = view };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        Assert.True(view.RegionPanel.IsVisible);
+        Assert.False(view.WindowPanel.IsVisible);
+        Assert.Equal("10", view.RegionXBox.Text);
+
+        view.RegionXBox.Text = "64";
+        view.RegionXBox.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(InputElement.LostFocusEvent));
+
+        Assert.Equal("64", module.GetConfig("RegionX", ""));
+        Assert.Equal("1280", module.GetConfig("RegionWidth", ""));
+    }
+}
