@@ -67,7 +67,7 @@ public partial class MainViewModel : ObservableObject
         _allDetailOutput = new List<ProcessOutputLine>();
         _desiredStates = new ModuleDesiredStateTracker();
         _phantomSweeper = new PhantomProcessSweeper(loggerService);
-        _requiresPlayoutUpdateReadiness = IsPlayoutPlatform;
+        _requiresPlayoutUpdateReadiness = IsPlayoutPlatform && authService.GetPlayoutAccess().IsAllowed;
 
         _version = appService.Version;
         _hubStatus = Localization.Get("hubStatusDisconnected", "Disconnected");
