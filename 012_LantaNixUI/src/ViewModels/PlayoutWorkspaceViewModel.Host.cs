@@ -112,7 +112,6 @@ public sealed partial class PlayoutWorkspaceViewModel
         DatabaseSchemaText = snapshot.DatabaseReady ? FormatSchemaVersion(snapshot.DatabaseSchemaVersion) : "—";
         HostLogDirectoryText = snapshot.LogDirectory;
         LastUpdatedText = FormatLocalTimestamp(snapshot.UpdatedAt);
-        IsBusy = false;
         NotifyReportingAvailability();
     }
 
