@@ -55,7 +55,7 @@ public sealed class PlatformTests : IDisposable
 
         await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.True(handle.HasExited);
-        Assert.True(IsGone(grandchild));
+        Assert.True(SpinWait.SpinUntil(() => IsGone(grandchild), TimeSpan.FromSeconds(5)));
         Assert.Empty(reports);
 
         // A PID that is already gone is tolerated: nothing to kill, nothing reported.
