@@ -29,12 +29,15 @@ public sealed class LiveSourceTests
         try
         {
             await using var source = await FfmpegPreparedLiveSource.PrepareAsync("/usr/bin/ffmpeg",
-                LiveInputExecutionDescriptor.From(input), format, 10, TimeSpan.FromSeconds(30), null, CancellationToken.None);
+                LiveInputExecutionDescriptor.From(input), format, 10, TimeSpan.FromSeconds(30), null, CancellationToken.None,
+                captureCueAudio: true, captureScte: true);
 
             for (var index = 0; index < 10; index++)
             {
                 var frame = await source.ReadFrameAsync();
                 Assert.Equal((index, source.VideoFrameBytes, 48000 / 25 * 2 * 2), ((int)frame.SourceFrameIndex, frame.Video.Length, frame.Audio.Length));
+                // The cue copy of the audio and the SCTE-35 reader ride along without marks in this origin.
+                Assert.Equal((frame.Audio.Length, 0), (frame.CueAudio.Length, frame.CueScte.Count));
             }
             Assert.Equal(PreparedMediaSourceState.Reading, source.GetSnapshot().State);
             await Assert.ThrowsAsync<InvalidOperationException>(() => source.ReadFrameAsync());
