@@ -185,3 +185,34 @@ public class FormValidationTests
         Assert.Equal(FormFieldRule.None, FormFieldValidation.KnownRuleFor(null));
     }
 }
+
+public class MainViewModelRuleTests
+{
+    [Fact]
+    public void Update_is_refused_while_modules_run_and_allowed_when_none_do()
+    {
+        var playout = new PlayoutWorkspaceViewModel();
+
+        var running = MainViewModel.EvaluateKnownMaintenanceState(playout, 2);
+        var idle = MainViewModel.EvaluateKnownMaintenanceState(playout, 0);
+
+        Assert.False(running.CanApply);
+        Assert.Equal("update.modules_running", running.BlockingCode);
+        Assert.True(idle.CanApply);
+    }
+
+    [Fact]
+    public void Notices_follow_the_terms_version_the_licence_and_the_reminder_list()
+    {
+        Assert.True(MainViewModel.ShouldShowTermsNotice(null));
+        Assert.True(MainViewModel.ShouldShowTermsNotice("2025-01-01"));
+        Assert.False(MainViewModel.ShouldShowTermsNotice("2026-11-01"));
+
+        Assert.True(MainViewModel.ShouldShowBanner(true, false));
+        Assert.False(MainViewModel.ShouldShowBanner(true, true));
+
+        Assert.Equal("", MainViewModel.FormatAutostartReminder([]));
+        Assert.Contains("\"A\"", MainViewModel.FormatAutostartReminder(["A"]));
+        Assert.Contains("A, B", MainViewModel.FormatAutostartReminder(["A", "B"]));
+    }
+}
