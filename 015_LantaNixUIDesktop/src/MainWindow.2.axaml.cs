@@ -13,6 +13,7 @@ using LantaNix.UI;
 using LantaNix.UI.ViewModels;
 using LantaNix.UI.Views;
 using LantaNix.UI.Views.Components;
+using LantaNix.UI.Views.Dialogs;
 using LantaNix.UI.Views.Pages;
 using VlcPlayerView = LantaNix.UI.Views.Components.PlayerView;
 using Microsoft.Extensions.DependencyInjection;
