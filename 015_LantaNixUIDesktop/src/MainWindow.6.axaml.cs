@@ -79,8 +79,7 @@ public partial class MainWindow : Window
                 Dispatcher.UIThread.Post(() => ShowUpdateWindow(vm));
             };
 
-            // This covers an update found before this handler was attached. It is not offered when
-            // a restart is already pending.
+            // This covers an update found before this handler was attached.
             if (vm.IsUpdateAvailable)
             {
                 ShowUpdateWindow(vm);
@@ -130,8 +129,8 @@ public partial class MainWindow : Window
         if (workspace is null || window is null) return;
         if (ZoomableSurfaceBehavior.IsPointerOverZoomableSurface(workspace, e)) FocusPreview(window);
 
-        // Left-clicking empty workspace only clears the module selection while the Items feature
-        // is active.
+        // Left-clicking empty workspace only clears the module selection while the transcoder
+        // workspace is shown.
         if (DataContext is not MainViewModel vm || !vm.IsTranscoderWorkspace) return;
         if (e.GetCurrentPoint(workspace).Properties.IsLeftButtonPressed) vm.SelectedModule = null;
     }
