@@ -43,7 +43,7 @@ public class DesktopStartTests
         var services = ProgramServices.Value;
 
         Assert.NotNull(services.GetRequiredService<MainViewModel>());
-        Assert.Same(services.GetRequiredService<IAuthService>(), services.GetRequiredService<IAuthService>());
+        Assert.Same(services.GetRequiredService<LantaNix.Core.Services.AuthService>(), services.GetRequiredService<IAuthService>());
         Assert.NotNull(services.GetRequiredService<IProcessManager>());
         Assert.NotNull(services.GetRequiredService<IUpdateService>());
         Assert.IsType<Services.FileDialogService>(services.GetRequiredService<IFileDialogService>());
