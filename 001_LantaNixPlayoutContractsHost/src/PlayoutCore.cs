@@ -6,7 +6,7 @@ namespace LantaNix.Playout.Contracts.Host;
 /// Phases of host startup and shutdown; Failed and ShuttingDown can follow any earlier phase, so no
 /// ordering beyond declaration should be assumed from the numeric values.
 /// </summary>
-public enum HostStartupPhase { ProcessStarted, AcquiringSingleInstance, StartingIpc, VerifyingMediaRuntime, InitializingDatabase, Ready, Failed, ShuttingDown }
+public enum HostStartupPhase { ProcessStarted, AcquiringSingleInstance, StartingIpc, VerifyingMediaRuntime, InitializingDatabase, Ready, Failed, ShuttingDown, DiagnosticSafeState }
 /// <summary>Product edition names: Full is the complete product; Free is the
 /// reduced edition.</summary>
 public static class PlayoutEditions
@@ -18,7 +18,7 @@ public static class PlayoutEditions
     public const string Full = "Full";
     public const string Free = "Free";
 }
-public enum HostOperationalState { Starting, Ready, Safe, Failed, ShuttingDown }
+public enum HostOperationalState { Starting, Ready, Safe, Failed, ShuttingDown, Degraded }
 public enum HealthSeverity { Normal, Info, Warning, Critical, Unknown }
 /// <summary>
 /// Request kinds are carried by name or number across the pipe; new kinds are appended at the end

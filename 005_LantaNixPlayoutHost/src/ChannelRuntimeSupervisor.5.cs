@@ -466,12 +466,13 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         string commandId,
         CancellationToken cancellationToken,
         string? failureCode = null,
-        bool audit = true)
+        bool audit = true,
+        bool force = false)
     {
         // The revision is read before TransitionTo, so the save is checked against the revision
         // the caller loaded; the audit entry is written only when audit is true.
         var expectedRevision = channel.Revision;
-        channel.TransitionTo(state, expectedRevision, failureCode);
+        channel.TransitionTo(state, expectedRevision, failureCode, force);
         await _database.SaveAsync(channel, expectedRevision, cancellationToken,
             audit ? new OperatorAuditWrite(Required(actor, "actor"),
                 "channel.runtime.transition", channel.Id, Required(commandId, "commandId"),

@@ -11,6 +11,12 @@ namespace LantaNix.Playout.Host;
 
 internal sealed partial class DurableOutputReleaseJournal
 {
+    /// <summary>The role, phase and state this host last presented for a settled transfer step.</summary>
+    internal (LantaNixPlayoutRole Role, PlayoutTransferPhase Phase, string State)? LocalPresentation { get; private set; }
+
+    private void ApplyLocalRolePresentation(LantaNixPlayoutRole role, PlayoutTransferPhase phase, string state) =>
+        LocalPresentation = (role, phase, state);
+
     private ChannelOwnershipTransfer CommitTransferCore(
         OwnershipTransferRequest request,
         ChannelOwnershipTransfer peerProof,

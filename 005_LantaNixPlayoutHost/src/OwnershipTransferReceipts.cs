@@ -1,3 +1,4 @@
+using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host;
@@ -28,7 +29,11 @@ internal sealed record AcceptedTransferCommand(
     TransferCommandState State,
     string? OutcomeRunId,
     string? FailureCode,
-    DateTimeOffset CreatedAt);
+    DateTimeOffset CreatedAt)
+{
+    /// <summary>The entitlement the target's start runs under; set by the request that drives the command.</summary>
+    public PlayoutEntitlementGrant? TargetGrant { get; init; }
+}
 
 /// <summary>
 /// Receipt emitted by the active inbound target/source child.

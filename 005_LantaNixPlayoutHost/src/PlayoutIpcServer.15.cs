@@ -73,7 +73,7 @@ internal sealed partial class PlayoutIpcServer
             }
             // Only a Pending command is pushed forward. A completed or failed command just has its
             // status reported.
-            if (accepted.State == TransferCommandState.Pending) await ContinueOwnershipTransferAsync(accepted, session.Actor, token);
+            if (accepted.State == TransferCommandState.Pending) await ContinueOwnershipTransferAsync(accepted with { TargetGrant = RequestEntitlement.Value }, session.Actor, token);
             return HandleGetChannelTransferCommandStatus(request, session);
         }
         catch (Exception exception) when (exception is not OperationCanceledException) { return BindingFailure(request.RequestId, exception); }
@@ -162,7 +162,7 @@ internal sealed partial class PlayoutIpcServer
                 var old = RequestEntitlement.Value; RequestEntitlement.Value = grant; TransferBackgroundAttempt.Value = true;
                 // At most 4 commands advance at once, each capped at 75 seconds. One failing
                 // command is logged and does not stop the others in the pass.
-                try { await Parallel.ForEachAsync((Volatile.Read(ref _ownershipJournal) ?? throw BindingError("host.ownership.unavailable")).ReadTransferCommands().Where(c => c.State == TransferCommandState.Pending), new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = token }, async (accepted, passToken) => { using var attempt = CancellationTokenSource.CreateLinkedTokenSource(passToken); attempt.CancelAfter(TimeSpan.FromSeconds(75)); try { await ContinueOwnershipTransferAsync(accepted, "accepted-transfer-worker", attempt.Token); } catch (Exception exception) when (!token.IsCancellationRequested) { _logger.Warning("Transfer continuation deferred ({FailureType})", exception.GetType().Name); } }); }
+                try { await Parallel.ForEachAsync((Volatile.Read(ref _ownershipJournal) ?? throw BindingError("host.ownership.unavailable")).ReadTransferCommands().Where(c => c.State == TransferCommandState.Pending), new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = token }, async (accepted, passToken) => { using var attempt = CancellationTokenSource.CreateLinkedTokenSource(passToken); attempt.CancelAfter(TimeSpan.FromSeconds(75)); try { await ContinueOwnershipTransferAsync(accepted with { TargetGrant = grant }, "accepted-transfer-worker", attempt.Token); } catch (Exception exception) when (!token.IsCancellationRequested) { _logger.Warning("Transfer continuation deferred ({FailureType})", exception.GetType().Name); } }); }
                 catch (Exception exception) when (!token.IsCancellationRequested) { _logger.Warning("Transfer journal continuation unavailable ({FailureType})", exception.GetType().Name); }
                 finally { RequestEntitlement.Value = old; TransferBackgroundAttempt.Value = false; }
             }

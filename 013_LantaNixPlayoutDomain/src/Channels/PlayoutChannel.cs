@@ -39,14 +39,23 @@ public sealed class PlayoutChannel
 
     /// <summary>
     /// Moves to another state when <see cref="PlayoutChannelStateMachine"/> allows it; the failure
-    /// code given is kept, and a transition without one clears the old code.
+    /// code given is kept, and a transition without one clears the old code. A forced move (start-up
+    /// recovery) skips the state machine.
     /// </summary>
-    public void TransitionTo(PlayoutChannelState state, long expectedRevision, string? failureCode = null)
+    public void TransitionTo(PlayoutChannelState state, long expectedRevision, string? failureCode = null, bool force = false)
     {
         EnsureRevision(expectedRevision);
-        if (!PlayoutChannelStateMachine.CanTransition(State, state))
+        if (!force && !PlayoutChannelStateMachine.CanTransition(State, state))
             throw new InvalidOperationException($"Channel '{Id}' cannot move from {State} to {state}.");
         State = state;
+        FailureCode = Optional(failureCode);
+        Revision++;
+    }
+
+    /// <summary>Replaces the failure code of a channel that stays in its state.</summary>
+    public void UpdateFailureCode(string? failureCode, long expectedRevision)
+    {
+        EnsureRevision(expectedRevision);
         FailureCode = Optional(failureCode);
         Revision++;
     }
