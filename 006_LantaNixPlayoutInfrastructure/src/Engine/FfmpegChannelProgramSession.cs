@@ -13,7 +13,7 @@ using LantaNix.Playout.Infrastructure.Outputs;
 
 namespace LantaNix.Playout.Infrastructure.Engine;
 
-public sealed class FfmpegChannelProgramSession : IAsyncDisposable
+public sealed partial class FfmpegChannelProgramSession : IAsyncDisposable
 {
     private ProgramDeliveryTail _lastProgramDelivery;
     private bool _lastFrameWasProgramme;

@@ -296,6 +296,31 @@ public sealed class FfmpegOutputVariantSession : IAsyncDisposable, IScte35Sink
         return new OutputEndpointPolicySnapshot(endpoint.Id, endpoint.IsRequired, endpoint.FailurePolicy, endpoint.ReconnectMaximumMilliseconds, snapshot);
     }).ToArray();
 
+    /// <summary>
+    /// Queues one raw program frame for the encoder. A dead encoder is restarted within its budget;
+    /// a variant that has failed for good, or whose restart failed, drops the frame and returns false.
+    /// </summary>
+    public async Task<bool> WriteFrameAsync(ReadOnlyMemory<byte> video, ReadOnlyMemory<byte> audio, CancellationToken cancellationToken = default)
+    {
+        await _writeLock.WaitAsync(cancellationToken);
+        try
+        {
+            if (_completed != 0 || _disposed != 0 || _permanentlyFailed) return false;
+            if (EncoderIsDown() && !await RestartEncoderAsync(cancellationToken)) return false;
+            ThrowIfInputWriterFailed();
+            await _videoFrames.Writer.WriteAsync(video.ToArray(), cancellationToken);
+            await _audioFrames.Writer.WriteAsync(audio.ToArray(), cancellationToken);
+            Interlocked.Increment(ref _framesAccepted);
+            return true;
+        }
+        catch (Exception failure) when (failure is IOException or ChannelClosedException)
+        {
+            // The pump already published the failure; the next frame restarts the encoder.
+            return false;
+        }
+        finally { _writeLock.Release(); }
+    }
+
     /// <summary>Completes raw inputs, waits for FFmpeg EOF, then completes every destination.</summary>
     public Task CompleteAsync(CancellationToken cancellationToken = default, bool allowEmptyStop = false)
     {
