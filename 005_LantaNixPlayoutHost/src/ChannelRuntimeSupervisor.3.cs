@@ -180,7 +180,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
 
     private async Task MaintainContinuationAsync(ActiveChannelRuntime active, ChannelProgramRuntimeSnapshot snapshot, DateTimeOffset now)
     {
-        if (snapshot.State is not (ChannelProgramRuntimeState.Running or ChannelProgramRuntimeState.Paused))
+        if (snapshot.State is not (ChannelProgramRuntimeState.Running or ChannelProgramRuntimeState.Playing or ChannelProgramRuntimeState.Paused))
         {
             return;
         }

@@ -21,7 +21,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         var snapshot = active.Session.GetSnapshot();
         await _database.SaveEngineCheckpointAsync(new PlayoutEngineCheckpoint(
             active.ChannelId,
-            snapshot.State is ChannelProgramRuntimeState.Running
+            snapshot.State is ChannelProgramRuntimeState.Running or ChannelProgramRuntimeState.Playing
                 or ChannelProgramRuntimeState.Loading
                 or ChannelProgramRuntimeState.Opening
                 or ChannelProgramRuntimeState.Primed,

@@ -553,7 +553,7 @@ sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         long frames) =>
         frames > 0 && state is
             ChannelProgramRuntimeState.Standby or
-            ChannelProgramRuntimeState.Running;
+            ChannelProgramRuntimeState.Running or ChannelProgramRuntimeState.Playing;
 
     internal async Task<AcceptedTransferCommand> AcceptOwnershipTransferCommandAsync(
         OwnershipTransferRequest request,
