@@ -1,5 +1,7 @@
+using LantaNix.Playout.Abstractions.Media;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Infrastructure;
+using LantaNix.Playout.Infrastructure.Media;
 using LantaNix.Playout.Infrastructure.Outputs;
 using LantaNix.Playout.Infrastructure.Persistence;
 
@@ -123,12 +125,21 @@ internal sealed class HostCoordinator
         _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.VerifyingMediaRuntime, HealthSeverity.Info,
             "host.starting", "Verifying the media runtime.");
         await _marker.WriteAsync(_snapshots.Get(), cancellationToken).ConfigureAwait(false);
-        var runtime = await MediaRuntimeVerifier.VerifyAsync(_options.RuntimeDirectory, StartupSequence.MediaRuntimeBudget, cancellationToken).ConfigureAwait(false);
-        if (!runtime.Verified)
-            return await RemainDiagnosableAsync(runtime.Code!, runtime.Detail ?? PlayoutCodeText.Catalog[runtime.Code!].Text, ipcTask, cancellationToken).ConfigureAwait(false);
+        MediaRuntimeVerificationResult verification;
+        using (var budget = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+        {
+            budget.CancelAfter(StartupSequence.MediaRuntimeBudget);
+            try { verification = await new BundledMediaRuntimeVerifier(_options.RuntimeDirectory).VerifyAsync(budget.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                verification = MediaRuntimeVerificationResult.Failure(MediaRuntimeFailureKind.ToolUnavailable, "runtime.verify.timeout", null!);
+            }
+        }
+        if (verification.Runtime is not { } runtime)
+            return await RemainDiagnosableAsync(verification.ErrorCode!, verification.ErrorMessage ?? PlayoutCodeText.Catalog[verification.ErrorCode!].Text, ipcTask, cancellationToken).ConfigureAwait(false);
         _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.InitializingDatabase, HealthSeverity.Info,
             "host.starting", "Opening the Playout database.", runtimeVerified: true, runtimeVersion: runtime.RuntimeVersion);
-        server.AttachMediaGeneration(runtime.FfmpegPath, _options.DataDirectory);
+        server.AttachMediaGeneration(runtime.Ffmpeg.ExecutablePath, _options.DataDirectory);
 
         DurableOutputReleaseJournal journal;
         try
@@ -154,13 +165,13 @@ internal sealed class HostCoordinator
             Path.Combine(_options.DataDirectory, "replica", "playout.db"), _logger);
         server.AttachStandbyReplicator(replicator);
 
-        var probe = new FfmpegOutputCapabilityProbe(runtime.FfmpegPath);
+        var probe = new FfmpegOutputCapabilityProbe(runtime.Ffmpeg.ExecutablePath);
         var capabilities = await HostStartupTiming.MeasureAsync(_logger, HostStartupStage.EncoderProbe,
             () => probe.ProbeAsync(_options.EncoderProbeBudget, cancellationToken)).ConfigureAwait(false);
         server.AttachOutputCapabilities(capabilities);
 
         var scope = new TransferRecoveryScope(journal.HostId, processIdentity);
-        await using var supervisor = new ChannelRuntimeSupervisor(database, runtime.FfmpegPath, runtime.FfprobePath,
+        await using var supervisor = new ChannelRuntimeSupervisor(database, runtime.Ffmpeg.ExecutablePath, runtime.Ffprobe.ExecutablePath,
             Path.Combine(_options.DataDirectory, "previews"), capabilities, _logger,
             new OutputReleaseFailureFence(journal, _logger), scope);
         scope.MarkVerified(earlierProcessesGone);

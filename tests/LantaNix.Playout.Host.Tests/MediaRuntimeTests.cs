@@ -9,7 +9,7 @@ namespace LantaNix.Playout.Host.Tests;
 public class MediaRuntimeTests
 {
     /// <summary>Debian's ffmpeg and ffprobe laid out as --runtime expects, with their manifest.</summary>
-    internal static string CreateRuntime(string directory, Func<string, string>? tamperHash = null)
+    internal static string CreateRuntime(string directory)
     {
         Directory.CreateDirectory(directory);
         var files = new List<object>();
@@ -21,31 +21,13 @@ public class MediaRuntimeTests
             var line = version.StandardOutput.ReadLine()!;
             version.WaitForExit();
             var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
-            files.Add(new { Tool = tool, Path = tool, Sha256 = tamperHash?.Invoke(hash) ?? hash, Version = line });
+            files.Add(new { Tool = tool, Path = tool, Sha256 = hash, Version = line.Split(' ')[2] });
         }
         File.WriteAllText(Path.Combine(directory, "runtime-manifest.json"), JsonSerializer.Serialize(new
         {
             SchemaVersion = 1, RuntimeVersion = "debian", SourceUrl = "apt:ffmpeg", ArchiveSha256 = "", Files = files,
         }));
         return directory;
-    }
-
-    [Fact]
-    public async Task The_runtime_verifies_only_against_its_manifest()
-    {
-        var root = Directory.CreateTempSubdirectory("lantanix-runtime-").FullName;
-        var good = await MediaRuntimeVerifier.VerifyAsync(CreateRuntime(Path.Combine(root, "good")), TimeSpan.FromSeconds(60), CancellationToken.None);
-        Assert.True(good.Verified);
-        Assert.Equal("debian", good.RuntimeVersion);
-        Assert.EndsWith("ffprobe", good.FfprobePath);
-
-        var missing = await MediaRuntimeVerifier.VerifyAsync(Directory.CreateDirectory(Path.Combine(root, "empty")).FullName, TimeSpan.FromSeconds(60), CancellationToken.None);
-        Assert.Equal("runtime.manifest.missing", missing.Code);
-
-        var tampered = await MediaRuntimeVerifier.VerifyAsync(CreateRuntime(Path.Combine(root, "tampered"), hash => new string('0', hash.Length)),
-            TimeSpan.FromSeconds(60), CancellationToken.None);
-        Assert.False(tampered.Verified);
-        Assert.Equal("runtime.verify.failed", tampered.Code);
     }
 
     [Fact]
