@@ -101,6 +101,17 @@ internal sealed class HostCoordinator
     /// </summary>
     public async Task<int> RunAsync(CancellationToken cancellationToken)
     {
+        // A stop that arrives during start-up ends the host as cleanly as one while it serves.
+        try { return await StartAndServeAsync(cancellationToken).ConfigureAwait(false); }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            _logger.Information("Playout host stopped during start-up");
+            return 0;
+        }
+    }
+
+    private async Task<int> StartAndServeAsync(CancellationToken cancellationToken)
+    {
         _snapshots.Update(HostOperationalState.Starting, HostStartupPhase.AcquiringSingleInstance, HealthSeverity.Info,
             "host.starting", "Acquiring the single-instance lock.");
         using var instance = StartupSequence.TryAcquireSingleInstance(_options.DataDirectory);
