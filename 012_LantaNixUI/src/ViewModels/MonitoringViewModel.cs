@@ -1,18 +1,57 @@
 using System;
+using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using LantaNix.Core.Abstractions.Platform;
 using LantaNix.Core.Abstractions.Services;
 
 namespace LantaNix.UI.ViewModels;
 
 /// <summary>
 /// View-model for the Monitoring dashboard page.
-/// Exposes the server's current public IP address.
+/// Exposes the server's current public IP address and its CPU, GPU, RAM and network use.
 /// </summary>
 public partial class MonitoringViewModel : ObservableObject
 {
     private readonly IPublicIpService? _publicIpService;
+    private ISystemMonitor? _systemMonitor;
+    private DispatcherTimer? _usageTimer;
+
+    /// <summary>One bar of the CPU history; 100 % is 60 px high.</summary>
+    public sealed record UsageBar(double Height);
+
+    [ObservableProperty] private byte _cpuUsage;
+    [ObservableProperty] private byte _gpuUsage;
+    [ObservableProperty] private byte _ramUsage;
+    [ObservableProperty] private string _networkDown = "";
+    [ObservableProperty] private string _networkUp = "";
+
+    /// <summary>The last 60 CPU readings, oldest first.</summary>
+    public ObservableCollection<UsageBar> CpuHistory { get; } = [];
+
+    /// <summary>
+    /// The platform's resource sampler. While one is set, the usage is read at once and then every
+    /// two seconds on the UI thread.
+    /// </summary>
+    public ISystemMonitor? SystemMonitor
+    {
+        get => _systemMonitor;
+        set
+        {
+            _usageTimer?.Stop();
+            _usageTimer = null;
+            _systemMonitor = value;
+            if (value is null)
+                return;
+            _ = RefreshUsageAsync();
+            _usageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            _usageTimer.Tick += (_, _) => _ = RefreshUsageAsync();
+            _usageTimer.Start();
+        }
+    }
 
     /// <summary>
     /// Delegate for copying text to the system clipboard.
@@ -60,9 +99,11 @@ public partial class MonitoringViewModel : ObservableObject
     /// Initializes a new instance of <see cref="MonitoringViewModel"/>.
     /// </summary>
     /// <param name="publicIpService">Optional: public IP retrieval service.</param>
-    public MonitoringViewModel(IPublicIpService? publicIpService = null)
+    /// <param name="systemMonitor">Optional: the platform's resource sampler (see <see cref="SystemMonitor"/>).</param>
+    public MonitoringViewModel(IPublicIpService? publicIpService = null, ISystemMonitor? systemMonitor = null)
     {
         _publicIpService = publicIpService;
+        SystemMonitor = systemMonitor;
 
         // Load the public IP at construction
         if (_publicIpService is not null)
@@ -71,6 +112,23 @@ public partial class MonitoringViewModel : ObservableObject
             // lookup is left on the discarded task and never surfaces here.
             _ = RefreshPublicIpAsync(forceRefresh: false);
         }
+    }
+
+    /// <summary>Reads the current CPU, GPU, RAM and network use from the system monitor.</summary>
+    public async Task RefreshUsageAsync()
+    {
+        if (_systemMonitor is not { } monitor)
+            return;
+        CpuUsage = await monitor.GetCpuUsageAsync();
+        GpuUsage = await monitor.GetGpuUsageAsync();
+        RamUsage = await monitor.GetRamUsageAsync();
+        var (down, up) = await monitor.GetNetworkThroughputAsync();
+        var unit = Localization.Get("uiMegabits", "Mbps");
+        NetworkDown = string.Format(CultureInfo.CurrentCulture, "{0:F1} {1}", down, unit);
+        NetworkUp = string.Format(CultureInfo.CurrentCulture, "{0:F1} {1}", up, unit);
+        CpuHistory.Add(new UsageBar(Math.Min((int)CpuUsage, 100) * 0.6));
+        while (CpuHistory.Count > 60)
+            CpuHistory.RemoveAt(0);
     }
 
     /// <summary>

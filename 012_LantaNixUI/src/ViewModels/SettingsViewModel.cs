@@ -88,6 +88,8 @@ public partial class SettingsViewModel : ObservableObject
         {
             Settings.Logs.WarningPatterns = WarningPatterns.ToList();
             _configStore.SaveSettings(Settings);
+            // The logger reads its level and folder from the saved settings.
+            _logger.Reconfigure();
             SaveStatus = Localization.Get("settingsStatusSaved", "Settings saved");
         }
         catch (Exception ex)
