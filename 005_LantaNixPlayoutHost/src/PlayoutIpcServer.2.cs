@@ -290,7 +290,7 @@ internal sealed partial class PlayoutIpcServer
     /// Returning null lets the request through. Only the listed kinds may arrive across the
     /// redundancy link, and every other kind, including any added later, is refused by default.
     /// </summary>
-    private static IpcResponseEnvelope? RefuseRemoteCommand(IpcRequestEnvelope request) => request.Kind switch
+    internal static IpcResponseEnvelope? RefuseRemoteCommand(IpcRequestEnvelope request) => request.Kind switch
     {
         IpcRequestKind.Authenticate
             or IpcRequestKind.GetHostStatus

@@ -26,10 +26,11 @@ internal sealed partial class PlayoutIpcServer
             && request.ProtocolVersion is < PlayoutProtocol.MinimumReadableVersion or > PlayoutProtocol.CurrentVersion)
             return Failure(request.RequestId, "ipc.request.unsupported",
                 $"Request protocol {request.ProtocolVersion} is not supported by host protocol {PlayoutProtocol.CurrentVersion}.");
-        if (session.IsRemote && RefuseRemoteCommand(request) is { } remoteRefusal)
-            return remoteRefusal;
         if (request.Kind == IpcRequestKind.Handshake)
             return HandleHandshake(request, session);
+        // The peer host's own binding and transfer steps pass; their handlers check its identity.
+        if (session.IsRemote && !IsPeerStep(request.Kind) && RefuseRemoteCommand(request) is { } remoteRefusal)
+            return remoteRefusal;
         RequestEntitlement.Value = session.Entitlement;
         if (IsFreeEdition && FreeEditionPolicy.RefusedCommand(request.Kind) is { } freeRefusal)
             return Failure(request.RequestId, freeRefusal, "This command needs a paid licence.");
@@ -360,6 +361,13 @@ internal sealed partial class PlayoutIpcServer
     internal static bool WithinRange(string broadcastDate, DateOnly? from, DateOnly? to)
         => DateOnly.TryParseExact(broadcastDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
             && (from is null || date >= from) && (to is null || date <= to);
+
+    internal static bool IsPeerStep(IpcRequestKind kind) => kind is IpcRequestKind.GetChannelPairContext
+        or IpcRequestKind.PeerPrepareChannelBinding or IpcRequestKind.PeerCommitChannelBinding or IpcRequestKind.PeerAbortChannelBinding
+        or IpcRequestKind.GetChannelBindingStatus or IpcRequestKind.GetChannelOwnershipContext or IpcRequestKind.GetPlayoutChannelOwnershipContext
+        or IpcRequestKind.GetChannelTransferStatus or IpcRequestKind.GetChannelTransferRunStatus or IpcRequestKind.GetChannelTransferSourceRunStatus
+        or IpcRequestKind.GetChannelTransferCommandStatus or IpcRequestKind.RequestChannelOwnershipTransfer
+        or IpcRequestKind.ExecuteChannelTransferTargetStep or IpcRequestKind.GetChannelTransferTargetAdmission;
 
     private static bool IsScheduleCommand(IpcRequestKind kind) => kind is IpcRequestKind.CreateSchedule
         or IpcRequestKind.SaveScheduleDraft or IpcRequestKind.PublishSchedule or IpcRequestKind.CreateNextScheduleDraft

@@ -1,3 +1,5 @@
+using System.IO.Pipes;
+using System.Text.Json;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Host;
 
@@ -33,6 +35,26 @@ public class HostStartTests
             var workspace = await client.GetWorkspaceAsync();
             Assert.Empty(workspace.Channels);
             Assert.True(File.Exists(options.DatabasePath));
+        }
+
+        // A raw second connection: a request of another protocol version is refused, and a free
+        // edition is refused the redundancy commands before they run.
+        await using (var raw = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            await raw.ConnectAsync(30_000);
+            var json = PlayoutContractsJsonContext.Default;
+            async Task<IpcResponseEnvelope> SendAsync(IpcRequestKind kind, int version, JsonElement payload)
+            {
+                await IpcFrameCodec.WriteAsync(raw, new IpcRequestEnvelope(Guid.NewGuid().ToString("N"), version, kind, payload), json.IpcRequestEnvelope, CancellationToken.None);
+                return (await IpcFrameCodec.ReadAsync(raw, json.IpcResponseEnvelope, CancellationToken.None))!;
+            }
+            var free = new HostHandshakeRequest("host-test", "1", PlayoutProtocol.CurrentVersion, PlayoutProtocol.CurrentVersion,
+                new PlayoutEntitlementGrant("Active", 1, false, "Free"));
+            Assert.True((await SendAsync(IpcRequestKind.Handshake, PlayoutProtocol.CurrentVersion, JsonSerializer.SerializeToElement(free, json.HostHandshakeRequest))).Succeeded);
+            var empty = JsonDocument.Parse("{}").RootElement;
+            Assert.Equal("ipc.request.unsupported", (await SendAsync(IpcRequestKind.GetWorkspace, PlayoutProtocol.CurrentVersion + 1, empty)).Code);
+            Assert.Equal(FreeEditionPolicy.Redundancy, (await SendAsync(IpcRequestKind.switchToStandby, PlayoutProtocol.CurrentVersion, empty)).Code);
+            Assert.True((await SendAsync(IpcRequestKind.GetWorkspace, PlayoutProtocol.CurrentVersion, empty)).Succeeded);
         }
 
         shutdown.Cancel();
