@@ -12,6 +12,7 @@ public class HostStartTests
         var pipe = "lantanix-test-" + Guid.NewGuid().ToString("N")[..8];
         var options = HostOptions.Parse(["--data", Path.Combine(root, "data"), "--pipe", pipe,
             "--runtime", MediaRuntimeTests.CreateRuntime(Path.Combine(root, "runtime")), "--encoder-probe-seconds", "30"]);
+        Directory.CreateDirectory(options.DataDirectory); // as Program does before the coordinator runs
         using var shutdown = new CancellationTokenSource(TimeSpan.FromMinutes(3));
         var snapshots = new HostSnapshotStore("test-host", HostLogging.LogDirectory(options.DataDirectory));
         var coordinator = new HostCoordinator(options, snapshots, new DiagnosticMarkerWriter(options.DiagnosticMarkerPath),
@@ -23,7 +24,7 @@ public class HostStartTests
             await client.ConnectAsync("host-test", "1", TimeSpan.FromSeconds(30));
             Assert.True(client.Handshake!.CommandsAccepted);
             var snapshot = await client.GetSnapshotAsync();
-            for (var attempt = 0; attempt < 600 && !snapshot.DatabaseReady; attempt++)
+            for (var attempt = 0; attempt < 600 && snapshot.State != HostOperationalState.Ready; attempt++)
             {
                 await Task.Delay(100);
                 snapshot = await client.GetSnapshotAsync();
