@@ -14,7 +14,7 @@ public class HostStartTests
         var pipe = "lantanix-test-" + Guid.NewGuid().ToString("N")[..8];
         var options = HostOptions.Parse(["--data", Path.Combine(root, "data"), "--pipe", pipe,
             "--runtime", MediaRuntimeTests.CreateRuntime(Path.Combine(root, "runtime")), "--encoder-probe-seconds", "30"]);
-        Directory.CreateDirectory(options.DataDirectory);
+        Directory.CreateDirectory(options.DataDirectory); // as Program does before the coordinator runs
         using var shutdown = new CancellationTokenSource(TimeSpan.FromMinutes(3));
         var snapshots = new HostSnapshotStore("test-host", HostLogging.LogDirectory(options.DataDirectory));
         var coordinator = new HostCoordinator(options, snapshots, new DiagnosticMarkerWriter(options.DiagnosticMarkerPath),
