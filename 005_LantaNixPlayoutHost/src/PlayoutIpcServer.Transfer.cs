@@ -9,18 +9,30 @@ internal sealed partial class PlayoutIpcServer
     /// Source side of one accepted command: the target prepares, this host releases its outputs,
     /// the target commits and starts, and this host commits and closes the command as Transferred.
     /// Every step is idempotent on both hosts, so a retried attempt picks up where the last stopped.
-    /// A command that is no longer pending returns at once.
+    /// A command that is no longer pending returns at once; a target that refused before release
+    /// turns the command to rollback.
     /// </summary>
     private async Task ExecuteOwnershipTransferAsync(AcceptedTransferCommand accepted, string owner, string actor, CancellationToken token)
     {
         var journal = RequireTransferAuthority();
         var command = journal.ReadTransferCommands().Single(c => c.Request.OperationId == accepted.Request.OperationId);
-        if (command.State != TransferCommandState.Pending || command.RollbackRequested || owner != command.Request.SourceHostId) return;
+        if (command.State != TransferCommandState.Pending) return;
+        // A forward attempt never returns with the command still pending: what it cannot do is
+        // thrown, and the caller journals the attempt.
+        if (owner != command.Request.SourceHostId || command.RollbackRequested)
+            throw new InvalidOperationException("Only the source drives its accepted command forward, and only until a rollback is requested.");
         var request = command.Request;
         var operation = TransferWire(request);
         var runtime = RequireChannelRuntime();
         var redundancy = await LoadRedundancyAsync(token);
         await using var target = await ConnectToPeerAsync(redundancy, token, request.TargetHostId);
+        var targetScope = new TransferTargetScope
+        {
+            journal = journal, target = target,
+            transfer = new TransferScope { server = this, token = token, request = request, operation = operation }
+        };
+        if (!command.ReleaseRequested && await targetScope.HandleTargetRefusalAsync())
+            throw new InvalidOperationException("The target withdrew its admission or its operator stopped the transfer.");
         var preparationId = command.TargetPreparationId;
         if (preparationId is null)
         {
