@@ -34,6 +34,7 @@ public sealed partial class FfmpegChannelProgramSession
         try
         {
             var rolledOver = false;
+            EnsureArmedHeadHorizon(stop);
             for (var index = _firstActionIndex; index < _plan.Actions.Count && !rolledOver; index++)
             {
                 action = _plan.Actions[index];
