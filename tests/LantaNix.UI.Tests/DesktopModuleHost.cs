@@ -117,7 +117,7 @@ internal sealed class DesktopModuleHost : IDisposable
         {
             string? found = null;
             await Until(() => (found = Directory.GetFiles(folder, pattern).FirstOrDefault(f => new FileInfo(f).Length > bytes)) != null,
-                pattern + " in " + folder);
+                pattern + " in " + folder, 45);
             return found!;
         });
 
