@@ -1,6 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using LantaNix.Modules.Sdk;
 using LantaNix.UI.ViewModels;
+using LantaNix.UI.Views.Components.Modules;
 using static LantaNix.UI.Tests.DesktopModuleHost;
 
 namespace LantaNix.UI.Tests;
@@ -53,8 +55,19 @@ public class ModuleJobTests
         Assert.Null(vm.GetRunningModule(transcoder.Id));
         Assert.Equal(0, vm.ActiveModuleCount);
 
-        var recorder = host.Add("stream recorder", ("InputStreamLink", $"udp://127.0.0.1:{port}"),
-            ("RecordFolder", host.PathOf("rec")), ("SegmentTime", "600"));
+        // The recorder is set up in its own form, as the card shows it.
+        var recorder = host.Add("stream recorder");
+        var form = new StreamRecorderView { DataContext = recorder };
+        var window = new Window { Content = form };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        form.InputStreamBox.Text = $"udp://127.0.0.1:{port}";
+        form.RecordFolderBox.Text = host.PathOf("rec");
+        form.SegmentTimeBox.Text = "600";
+        window.Content = null;
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        window.Close();
+        Assert.Equal(host.PathOf("rec"), recorder.GetConfig("RecordFolder", ""));
         await vm.StartModuleCommand.ExecuteAsync(recorder);
         Assert.Equal("active", recorder.Status);
         var recording = await FileGrows(host.PathOf("rec"), "*.ts");
