@@ -68,6 +68,26 @@ public sealed class ConfigEditorWindow : Window
                 _editor.Text = PresetManager.Instance.Presets[presets.SelectedIndex].Config;
         };
 
+        // The editor keeps the user's own presets: the current text is saved under a name, and a
+        // selected user preset can be deleted (built-ins stay).
+        var presetName = new TextBox { Watermark = Localization.Get("configEditorPresetName", "Preset name"), MinWidth = 200 };
+        var savePreset = new Button { Content = Localization.Get("configEditorSavePreset", "Save preset") };
+        savePreset.Click += (_, _) =>
+        {
+            var name = presetName.Text?.Trim() ?? "";
+            if (name.Length == 0 || string.IsNullOrWhiteSpace(_editor.Text)) return;
+            PresetManager.Instance.Save(PresetManager.Instance.CreatePreset(name, "custom", _editor.Text));
+            presets.ItemsSource = PresetManager.Instance.Presets.Select(PresetManager.DisplayName).ToList();
+            presetName.Text = "";
+        };
+        var deletePreset = new Button { Content = Localization.Get("configEditorDeletePreset", "Delete preset") };
+        deletePreset.Click += (_, _) =>
+        {
+            if (presets.SelectedIndex < 0) return;
+            PresetManager.Instance.Delete(PresetManager.Instance.Presets[presets.SelectedIndex].Id);
+            presets.ItemsSource = PresetManager.Instance.Presets.Select(PresetManager.DisplayName).ToList();
+        };
+
         var save = new Button { Content = Localization.Get("uiSave", "Save") };
         save.Click += (_, _) => Save();
         var cancel = new Button { Content = Localization.Get("uiCancel", "Cancel") };
@@ -78,14 +98,18 @@ public sealed class ConfigEditorWindow : Window
         top.Children.Add(presets);
         top.Children.Add(_pathBox);
 
-        var buttons = new StackPanel
+        var presetActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { presetName, savePreset, deletePreset } };
+        var buttons = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
+        var closeActions = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
             Spacing = 8,
-            Margin = new Thickness(0, 8, 0, 0),
             Children = { cancel, save }
         };
+        DockPanel.SetDock(presetActions, Dock.Left);
+        buttons.Children.Add(presetActions);
+        buttons.Children.Add(closeActions);
 
         var root = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(top, Dock.Top);
