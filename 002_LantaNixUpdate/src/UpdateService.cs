@@ -91,7 +91,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
             return;
         _telemetry = new TelemetryClient(new TelemetryOptions
         {
-            Endpoint = new Uri("https://telemetry.example/v1/events"),
+            Endpoint = new Uri(Environment.GetEnvironmentVariable("LANTANIX_TELEMETRY_URL") is { Length: > 0 } telemetryUrl ? telemetryUrl : "https://telemetry.example/v1/events"),
             Product = Product,
             Channel = _channel,
             Version = CurrentVersion,

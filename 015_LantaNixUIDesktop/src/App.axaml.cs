@@ -255,6 +255,7 @@ namespace LantaNix.UI.Desktop
                             // because there is no real ShutdownRequested event here.
                             updSvc.RequestExitForUpdate = () => Dispatcher.UIThread.Post(() =>
                                 shutdownBarrier.Request(new ShutdownRequestedEventArgs()));
+                            updSvc.StartPeriodicChecks();
                         }
                     },
                     ReportStartupError);
