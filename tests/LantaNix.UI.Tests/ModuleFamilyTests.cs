@@ -106,6 +106,32 @@ public class ModuleFamilyTests
         webhook.Stop();
     }
 
+    /// <summary>Screen capture grabs the X display the program runs on (here an Xvfb of the test's own).</summary>
+    [AvaloniaFact]
+    public async Task Screen_capture_grabs_the_display()
+    {
+        int display = Enumerable.Range(140, 60).First(n => !File.Exists($"/tmp/.X{n}-lock") && !File.Exists($"/tmp/.X11-unix/X{n}"));
+        using var xvfb = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/Xvfb", $":{display} -screen 0 320x240x24 -nolisten tcp")
+            { RedirectStandardError = true })!;
+        var previous = Environment.GetEnvironmentVariable("DISPLAY");
+        try
+        {
+            await Until(() => File.Exists($"/tmp/.X11-unix/X{display}"), "Xvfb");
+            Environment.SetEnvironmentVariable("DISPLAY", $":{display}");
+            using var host = new DesktopModuleHost();
+            var capture = host.Add("screen capture", ("OutputUrl", host.PathOf("screen.ts")), ("Framerate", "25"));
+            await host.Vm.StartModuleCommand.ExecuteAsync(capture);
+            await Until(() => capture.CurrentFps > 0, "the frame rate on the card");
+            await host.Vm.StopModuleCommand.ExecuteAsync(capture);
+            Assert.Equal("video", Probe(host.PathOf("screen.ts")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DISPLAY", previous);
+            xvfb.Kill();
+        }
+    }
+
     private static int FreeTcpPort()
     {
         var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
