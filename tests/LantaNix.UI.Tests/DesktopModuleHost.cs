@@ -24,7 +24,7 @@ namespace LantaNix.UI.Tests;
 /// playout host launcher, which live in the desktop program. App's start-up orphan sweep
 /// (AppService.InitializeAsync) is not run: it would kill other tests' ffmpeg processes.
 /// </summary>
-internal sealed class DesktopModuleHost : IDisposable
+internal sealed class DesktopModuleHost : IAsyncDisposable
 {
     private readonly List<Process> _sources = [];
     public string DataPath { get; } = Directory.CreateTempSubdirectory("lantanix-desktop-").FullName;
@@ -89,11 +89,11 @@ internal sealed class DesktopModuleHost : IDisposable
         return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
     }
 
-    /// <summary>Starts an ffmpeg of this test's own that sends a test picture and tone to the url (60 s at most).</summary>
+    /// <summary>Starts an ffmpeg of this test's own that sends a test picture and tone to the url (120 s at most).</summary>
     public void StartSource(string url, string format = "mpegts")
     {
         var process = Process.Start(new ProcessStartInfo("/usr/bin/ffmpeg",
-            "-hide_banner -v error -re -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=frequency=440 -t 60 " +
+            "-hide_banner -v error -re -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=frequency=440 -t 120 " +
             $"-c:v libx264 -preset ultrafast -tune zerolatency -g 25 -c:a aac -f {format} \"{url}\"")
         { RedirectStandardInput = true, RedirectStandardError = true })!;
         process.ErrorDataReceived += (_, _) => { };
@@ -131,14 +131,15 @@ internal sealed class DesktopModuleHost : IDisposable
         return string.Join(",", output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct());
     }
 
-    public void Dispose()
+    public async ValueTask DisposeAsync()
     {
-        try { Vm.StopAllAndWaitAsync(5000).Wait(10000); } catch { }
+        // Awaited, not waited on: the tests share the headless UI thread.
+        try { await Vm.StopAllAndWaitAsync(5000); } catch { }
         foreach (var source in _sources)
         {
             try { if (!source.HasExited) source.Kill(); source.Dispose(); } catch { }
         }
-        Services.Dispose();
+        await Services.DisposeAsync();
         try { Directory.Delete(DataPath, true); } catch { }
     }
 

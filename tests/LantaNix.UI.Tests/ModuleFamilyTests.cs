@@ -14,7 +14,7 @@ public class ModuleFamilyTests
     [AvaloniaFact]
     public async Task Encoders_radio_and_snapshots_read_the_network_input()
     {
-        using var host = new DesktopModuleHost();
+        await using var host = new DesktopModuleHost();
         var vm = host.Vm;
         var ports = new[] { FreeUdpPort(), FreeUdpPort(), FreeUdpPort() };
         foreach (var port in ports) host.StartSource($"udp://127.0.0.1:{port}?pkt_size=1316");
@@ -49,7 +49,7 @@ public class ModuleFamilyTests
     [AvaloniaFact]
     public async Task Srt_gateway_hands_the_stream_on_with_srt_live_transmit()
     {
-        using var host = new DesktopModuleHost();
+        await using var host = new DesktopModuleHost();
         var vm = host.Vm;
         int srtPort = FreeUdpPort(), udpPort = FreeUdpPort();
         var gateway = host.Add("srt gateway", ("Engine", "srt-live-transmit"), ("InputUrl", $"srt://:{srtPort}"),
@@ -69,7 +69,7 @@ public class ModuleFamilyTests
     [AvaloniaFact]
     public async Task Custom_processes_run_their_command_and_a_controlled_one_follows_its_webhook()
     {
-        using var host = new DesktopModuleHost();
+        await using var host = new DesktopModuleHost();
         var vm = host.Vm;
         using var webhook = new HttpListener();
         int httpPort = FreeTcpPort();
@@ -86,7 +86,7 @@ public class ModuleFamilyTests
                 context.Response.Close();
             }
         });
-        string Encode(string file) => $"-hide_banner -re -f lavfi -i testsrc=size=320x240:rate=25 -t 60 -c:v libx264 -preset ultrafast -f mpegts \"{host.PathOf(file)}\"";
+        string Encode(string file) => $"-hide_banner -re -f lavfi -i testsrc=size=320x240:rate=25 -t 120 -c:v libx264 -preset ultrafast -f mpegts \"{host.PathOf(file)}\"";
 
         var custom = host.Add("custom process", ("ProcessingAppPath", "/usr/bin/ffmpeg"), ("ProcessingAppConfig", Encode("custom.ts")));
         var controlled = host.Add("controlled custom process", ("ProcessingAppPath", "/usr/bin/ffmpeg"), ("ProcessingAppConfig", Encode("controlled.ts")),
@@ -118,7 +118,7 @@ public class ModuleFamilyTests
         {
             await Until(() => File.Exists($"/tmp/.X11-unix/X{display}"), "Xvfb");
             Environment.SetEnvironmentVariable("DISPLAY", $":{display}");
-            using var host = new DesktopModuleHost();
+            await using var host = new DesktopModuleHost();
             var capture = host.Add("screen capture", ("OutputUrl", host.PathOf("screen.ts")), ("Framerate", "25"));
             await host.Vm.StartModuleCommand.ExecuteAsync(capture);
             await Until(() => capture.CurrentFps > 0, "the frame rate on the card");

@@ -9,19 +9,19 @@ namespace LantaNix.UI.Tests;
 /// <summary>Groups through the main view model: behind the licence, then with a licence the test hands in.</summary>
 public class ModuleGroupTests
 {
-    private const string Encode = "-hide_banner -re -f lavfi -i testsrc=size=160x120:rate=10 -t 60 -f null -";
+    private const string Encode = "-hide_banner -re -f lavfi -i testsrc=size=160x120:rate=10 -t 120 -f null -";
 
     [AvaloniaFact]
     public async Task Groups_are_gated_then_gather_start_stop_export_and_import_their_modules()
     {
-        using (var free = new DesktopModuleHost())
+        await using (var free = new DesktopModuleHost())
         {
             Assert.Null(free.Vm.Items.AddGroup());
             Assert.Equal("Groups are available with an activated licence.",
                 free.Vm.TryAddBatch(new GroupTransfer.Batch(new ModuleModel { Type = "group", Name = "G" }, [])));
         }
 
-        using var host = new DesktopModuleHost(new ActivatedAuth());
+        await using var host = new DesktopModuleHost(new ActivatedAuth());
         var vm = host.Vm;
         var group = vm.Items.AddGroup()!;
         var a = host.Add("custom process", ("ProcessingAppPath", "/usr/bin/ffmpeg"), ("ProcessingAppConfig", Encode),

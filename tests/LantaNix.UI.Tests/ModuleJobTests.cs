@@ -17,7 +17,7 @@ public class ModuleJobTests
     [AvaloniaFact]
     public async Task Transcoder_and_recorder_run_from_the_main_window_and_a_fourth_module_is_refused()
     {
-        using var host = new DesktopModuleHost();
+        await using var host = new DesktopModuleHost();
         var vm = host.Vm;
         int port = FreeUdpPort();
         host.StartSource($"udp://127.0.0.1:{port}?pkt_size=1316");
