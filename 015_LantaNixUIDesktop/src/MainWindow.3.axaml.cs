@@ -552,7 +552,7 @@ namespace LantaNix.UI.Desktop
                 var rtmpService = services.GetService<LantaNix.Core.Services.RtmpService>();
 
                 _hubClient = new HubClient(eventBus, logger,
-                    () => BuildHeartbeatData(vm), settings.Hub.Url, settings.Hub.Secret, clientName, appService.Version, settings.Hub.Name, null, settings.Hub.AllowInsecureTls);
+                    () => BuildHeartbeatData(vm), settings.Hub.Url, settings.Hub.Secret, clientName, appService.Version, settings.Hub.Name, () => HubHeartbeatBuilder.BuildStatusString(rtmpService?.Status == "active", settings.Hub.Name), settings.Hub.AllowInsecureTls);
 
                 var hub = _hubClient;
                 ModuleModel? FindModule(string id) => vm.Items.Modules.FirstOrDefault(m => m.Id == id && !m.IsGroup);
@@ -565,8 +565,8 @@ namespace LantaNix.UI.Desktop
                     vm.StartGroup,
                     vm.StopGroup,
                     vm.SetClientName,
-                    () => rtmpService?.Start(),
-                    () => rtmpService?.Stop(),
+                    () => vm.RtmpVm.StartCommand.Execute(null),
+                    () => vm.RtmpVm.StopCommand.Execute(null),
                     json => { vm.SetModuleConfigFromHub(json); return Task.CompletedTask; },
                     json => { vm.AddModuleFromHub(json); return Task.CompletedTask; },
                     vm.RemoveModuleFromHub,

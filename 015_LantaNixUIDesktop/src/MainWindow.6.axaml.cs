@@ -145,7 +145,6 @@ public partial class MainWindow : Window
 
         var vm = ViewModel;
         if (vm is null) return;
-        vm.ConnectHub();
         if (Program.Services is { } services) ConnectHubClient(vm, services);
     }
     public void ApplyTheme(string theme)
