@@ -35,7 +35,7 @@ public sealed class ConfigEditorWindow : Window
         ConfigPath = configPath;
         ProcessingApp = processingApp;
         Title = Localization.Get(isNew ? "configEditorNewTitle" : "configEditorTitle", isNew ? "New configuration" : "Edit configuration");
-        Width = 900;
+        Width = 1280;
         Height = 600;
         MinWidth = 600;
         MinHeight = 400;
@@ -54,7 +54,17 @@ public sealed class ConfigEditorWindow : Window
         _completion = new FfmpegCompletionProvider(_editor);
         _tooltips = new FfmpegTooltipProvider(_editor);
         _validation = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
-        _editor.TextChanged += (_, _) => ShowValidation();
+        // The block builder beside the text reads the command line in and writes its own back;
+        // the flag keeps a generated text from being read back into the builder.
+        var builder = new VisualBlockBuilder();
+        var fromBuilder = false;
+        builder.ConfigGenerated += args => { fromBuilder = true; _editor.Text = args; fromBuilder = false; };
+        builder.SyncFromText(content);
+        _editor.TextChanged += (_, _) =>
+        {
+            ShowValidation();
+            if (!fromBuilder) builder.SyncFromText(_editor.Text ?? "");
+        };
 
         var presets = new ComboBox
         {
@@ -118,6 +128,9 @@ public sealed class ConfigEditorWindow : Window
         root.Children.Add(top);
         root.Children.Add(buttons);
         root.Children.Add(_validation);
+        var side = new ScrollViewer { Content = builder, Width = 430, Margin = new Thickness(8, 0, 0, 0) };
+        DockPanel.SetDock(side, Dock.Right);
+        root.Children.Add(side);
         root.Children.Add(_editor);
         Content = root;
 
