@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using LantaNix.Modules.BuiltIn.Transcoder.Templates;
@@ -131,7 +132,7 @@ public class PreviewMeterTests : IDisposable
     }
 }
 
-public class PresetTests : IDisposable
+public class ConfigEditorWindowTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("lantanix-ui-presets-").FullName;
 
@@ -151,5 +152,32 @@ public class PresetTests : IDisposable
         Assert.Equal(PresetManager.BuiltIn.Count + 2, reloaded.Presets.Count);
         reloaded.Delete(first.Id);
         Assert.Equal("second", Assert.Single(new PresetManager(_root).UserPresets).Name);
+    }
+
+    [AvaloniaFact]
+    public void The_editor_window_shows_the_verdict_follows_the_block_builder_and_saves_the_file()
+    {
+        var path = Path.Combine(_root, "job.ffc");
+        const string command = "-i udp://127.0.0.1:1 -c copy -vf yadif -f mpegts udp://127.0.0.1:2";
+        var issue = FfmpegConfigValidator.Validate(command).Issues.Single(i => i.MessageKey == "configValidCopyFilterConflict");
+        var conflict = Localization.Get(issue.MessageKey, issue.Fallback);
+        var window = new ConfigEditorWindow(path, command, true, "ffmpeg");
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var texts = window.GetLogicalDescendants().OfType<TextBlock>().ToList();
+        var editor = window.GetLogicalDescendants().OfType<AvaloniaEdit.TextEditor>().Single();
+        Assert.Contains(texts, t => t.Text == conflict);
+
+        // A change in the block builder is written back into the text.
+        var copy = window.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Name == "CopyMode");
+        copy.IsChecked = false;
+        copy.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains("-c:v libx264", editor.Text);
+        Assert.DoesNotContain(texts, t => t.Text == conflict);
+
+        window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, Localization.Get("uiSave", "Save")))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.True(window.Saved);
+        Assert.Equal(editor.Text, LantaNix.Core.Crypto.ConfigDecryptor.ReadConfigFile(path));
     }
 }
