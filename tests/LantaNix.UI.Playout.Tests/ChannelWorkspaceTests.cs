@@ -1,0 +1,42 @@
+using Avalonia.Headless.XUnit;
+using LantaNix.UI.ViewModels;
+
+namespace LantaNix.UI.Playout.Tests;
+
+/// <summary>Channels and groups through the workspace view model, the real client and the host.</summary>
+public class ChannelWorkspaceTests
+{
+    private static PlayoutChannelItemViewModel[] Channels(PlayoutWorkspaceViewModel workspace) =>
+        workspace.ChannelGroups.SelectMany(group => group.Channels).ToArray();
+
+    [AvaloniaFact]
+    public async Task ChannelAndGroupLifeCycleHoldsTheFreeTiersOneChannel()
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        try
+        {
+            workspace.BeginGroupSetupCommand.Execute(null);
+            workspace.NewGroupName = "News";
+            await workspace.SaveGroupCommand.ExecuteAsync(null);
+            Assert.Contains(workspace.GroupOptions, option => option.Name == "News");
+
+            workspace.BeginChannelSetupCommand.Execute(null);
+            workspace.NewChannelName = "One";
+            await workspace.SaveChannelCommand.ExecuteAsync(null);
+            Assert.Null(workspace.SetupErrorText);
+            var channel = Assert.Single(Channels(workspace));
+            Assert.Equal("One", channel.Name);
+
+            // The Free tier keeps one playout channel: the host refuses a second.
+            workspace.BeginChannelSetupCommand.Execute(null);
+            workspace.NewChannelName = "Two";
+            await workspace.SaveChannelCommand.ExecuteAsync(null);
+            Assert.NotNull(workspace.SetupErrorText);
+            Assert.Single(Channels(workspace));
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
+}
