@@ -1,4 +1,5 @@
 using LantaNix.Playout.Abstractions.Media;
+using LantaNix.Playout.Application.Media;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Infrastructure;
 using LantaNix.Playout.Infrastructure.Media;
@@ -166,6 +167,11 @@ internal sealed class HostCoordinator
                 "The Playout database could not be opened.", ipcTask, cancellationToken).ConfigureAwait(false);
         }
         server.AttachOwnershipJournal(journal);
+        var decoder = new FfmpegMediaDecoder(runtime.Ffmpeg.ExecutablePath);
+        var qcService = new MediaQualityControlApplicationService(database, decoder, decoder, runtime.ManifestSha256);
+        await using var qcQueue = new MediaQualityControlQueueWorker(database, qcService);
+        await qcQueue.StartAsync(cancellationToken).ConfigureAwait(false);
+        server.AttachMediaQualityControl(qcService, qcQueue);
         var processIdentity = PlayoutProcessMarker.IdentityForHost(journal.HostId, PlayoutProcessMarker.IdentityFor(_options.DataDirectory));
         var earlierProcessesGone = StartupSequence.NoMarkedProcessRuns(processIdentity);
         PlayoutProcessMarker.Configure(processIdentity);
@@ -202,7 +208,8 @@ internal sealed class HostCoordinator
         var ready = StartupSequence.AfterEncoderProbe(capabilities, _options.EncoderProbeBudget);
         _snapshots.Update(ready.State, ready.Phase, ready.Severity, ready.Code, ready.Message);
         await _marker.WriteAsync(_snapshots.Get(), cancellationToken).ConfigureAwait(false);
-        var workers = new List<Task> { replicator.RunAsync(cancellationToken), new WebMonitorServer(server, database, _logger).RunAsync(cancellationToken) };
+        var workers = new List<Task> { replicator.RunAsync(cancellationToken), new WebMonitorServer(server, database, _logger).RunAsync(cancellationToken),
+            new MediaIngestWorker(database, new FfprobeMediaProbe(runtime.Ffprobe.ExecutablePath), decoder, runtime.ManifestSha256).RunAsync(cancellationToken) };
         if (capabilities.IsPartial) workers.Add(ReprobeEncodersAsync(probe, server, supervisor, cancellationToken));
 
         try { await ipcTask.ConfigureAwait(false); }

@@ -38,9 +38,8 @@ public sealed partial class SqlitePlayoutDatabase : IPlayoutDatabaseInitializer,
             VALUES($location,$status,$now,$size,$modified,$error);
             """;
         observation.Parameters.AddWithValue("$location", locationId);
-        // The state is stored by enum name, and the readers parse it back by name; renaming a
-        // member breaks existing rows.
-        observation.Parameters.AddWithValue("$status", state.ToString());
+        // The state is stored under the schema's status names, and the readers map them back.
+        observation.Parameters.AddWithValue("$status", AvailabilityStatus(state));
         observation.Parameters.AddWithValue("$now", FormatInstant(observedAt));
         observation.Parameters.AddWithValue("$size", Db(observedSize));
         // An unknown modification time is stored as NULL rather than as a formatted default value.
@@ -100,7 +99,7 @@ public sealed partial class SqlitePlayoutDatabase : IPlayoutDatabaseInitializer,
             OptionalInstant(reader, "superseded_at_utc"),
             reader.IsDBNull(reader.GetOrdinal("availability_status"))
                 ? MediaAvailabilityState.Available
-                : Enum.Parse<MediaAvailabilityState>(reader.GetString(reader.GetOrdinal("availability_status"))),
+                : ParseAvailabilityStatus(reader.GetString(reader.GetOrdinal("availability_status"))),
             reader.IsDBNull(reader.GetOrdinal("availability_observed_at"))
                 ? DateTimeOffset.MinValue
                 : ParseInstant(reader.GetString(reader.GetOrdinal("availability_observed_at"))),

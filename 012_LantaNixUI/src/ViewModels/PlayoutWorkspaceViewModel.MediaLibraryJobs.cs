@@ -1,0 +1,71 @@
+using CommunityToolkit.Mvvm.Input;
+using LantaNix.Playout.Contracts.Host;
+
+namespace LantaNix.UI.ViewModels;
+
+/// <summary>The watch-folder editor's save, the relink confirmation and a quality-control run of the selected item.</summary>
+public partial class PlayoutWorkspaceViewModel
+{
+    [RelayCommand]
+    private async Task SaveMediaWatchFolder()
+    {
+        if (_client is not { IsConnected: true } || !CanConfigure) return;
+        var stability = (long)((MediaWatchFolderStabilitySeconds ?? 10m) * 1000m);
+        try
+        {
+            IsBusy = true;
+            ClearSetupError();
+            // A folder being edited keeps its id and revision; otherwise the editor adds a new one.
+            if (SelectedMediaWatchFolder is { } folder)
+                await _client.UpdateMediaWatchFolderAsync(new UpdatePlayoutMediaWatchFolderRequest(folder.Id, MediaWatchFolderName,
+                    MediaWatchFolderPath, MediaWatchFolderIncludeSubfolders, stability, MediaWatchFolderEnabled, folder.Revision));
+            else
+                await _client.CreateMediaWatchFolderAsync(new CreatePlayoutMediaWatchFolderRequest(MediaWatchFolderName,
+                    MediaWatchFolderPath, MediaWatchFolderIncludeSubfolders, stability));
+            IsMediaWatchFolderEditorOpen = false;
+            await RefreshMediaLibraryAsync(CancellationToken.None);
+        }
+        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
+        catch (Exception exception) { SetSetupError(exception.Message); }
+        finally { IsBusy = false; }
+    }
+
+    [RelayCommand]
+    private async Task ConfirmMediaRelink()
+    {
+        if (_client is not { IsConnected: true } || SelectedMediaAsset is not { } asset || string.IsNullOrWhiteSpace(MediaRelinkPath)) return;
+        try
+        {
+            IsBusy = true;
+            ClearSetupError();
+            var response = await _client.RelinkMediaAsync(new RelinkPlayoutMediaRequest(asset.AssetId, MediaRelinkPath, asset.Revision));
+            SelectedMediaAsset = PlayoutMediaItemViewModel.FromDto(response.Item);
+            IsMediaRelinkConfirmationOpen = false;
+            await RefreshMediaLibraryAsync(CancellationToken.None);
+        }
+        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
+        catch (Exception exception) { SetSetupError(exception.Message); }
+        finally { IsBusy = false; }
+    }
+
+    /// <summary>"Sampled" checks the selected item at once; "Full" queues a check of every frame.</summary>
+    [RelayCommand]
+    private async Task RunMediaQualityControl(string? mode)
+    {
+        if (_client is not { IsConnected: true } || SelectedMediaAsset is not { } asset) return;
+        try
+        {
+            IsBusy = true;
+            ClearSetupError();
+            if (string.Equals(mode, "Full", StringComparison.Ordinal))
+                await _client.EnqueueMediaQualityControlAsync(new EnqueuePlayoutMediaQualityControlRequest(asset.AssetId, asset.RevisionId ?? string.Empty, "Full"));
+            else
+                SelectedMediaAsset = PlayoutMediaItemViewModel.FromDto(
+                    (await _client.RunMediaQualityControlAsync(new RunPlayoutMediaQualityControlRequest(asset.AssetId, "Sampled"))).Item);
+            await RefreshMediaLibraryAsync(CancellationToken.None);
+        }
+        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
+        catch (Exception exception) { SetSetupError(exception.Message); }
+        finally { IsBusy = false; }
+    }
+}
