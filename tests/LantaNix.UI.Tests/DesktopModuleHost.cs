@@ -31,12 +31,15 @@ internal sealed class DesktopModuleHost : IAsyncDisposable
     public ServiceProvider Services { get; }
     public MainViewModel Vm { get; }
 
-    public DesktopModuleHost(IAuthService? auth = null)
+    /// <param name="savedModules">Modules already in the configuration when the program starts.</param>
+    public DesktopModuleHost(IAuthService? auth = null, IEnumerable<ModuleModel>? savedModules = null)
     {
         var dataPath = DataPath;
+        var store = new JsonConfigurationStore(dataPath);
+        if (savedModules != null) store.SaveModules(savedModules.Select(ItemsViewModel.SerializeModule).ToList());
         var services = new ServiceCollection();
         services.AddSingleton<IEventBus>(new EventBus());
-        services.AddSingleton<IConfigurationStore>(new JsonConfigurationStore(dataPath));
+        services.AddSingleton<IConfigurationStore>(store);
         services.AddSingleton<ILoggerService>(sp => new LoggerService(sp.GetRequiredService<IEventBus>(),
             Path.Combine(dataPath, "logs"), sp.GetRequiredService<IConfigurationStore>()));
         services.AddSingleton<ILocalizer, AvaloniaLocalizer>();

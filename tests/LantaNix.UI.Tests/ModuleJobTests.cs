@@ -84,4 +84,23 @@ public class ModuleJobTests
         Assert.Equal("Not added: it needs 1 places in the module list and your licence has 0 free of 3.",
             vm.TryAddBatch(new GroupTransfer.Batch(null, [new ModuleModel { Type = "relay", Name = "R" }])));
     }
+
+    [AvaloniaFact]
+    public async Task Modules_saved_past_the_free_limit_load_blocked_and_a_start_asks_for_the_paywall()
+    {
+        var saved = Enumerable.Range(1, 4).Select(i => new ModuleModel { Type = "custom process", Name = "P" + i });
+        await using var host = new DesktopModuleHost(savedModules: saved);
+        var vm = host.Vm;
+        string? paywall = null;
+        vm.PaywallRequested += feature => paywall = feature;
+
+        Assert.Equal([false, false, false, true], vm.Items.Modules.Select(m => m.IsLicenseBlocked));
+        await vm.StartModuleCommand.ExecuteAsync(vm.Items.Modules[3]);
+        await Until(() => paywall != null, "the paywall request");
+
+        Assert.Equal("module_limit", paywall);
+        Assert.Equal("stopped", vm.Items.Modules[3].Status);
+        Assert.Null(vm.GetRunningModule(vm.Items.Modules[3].Id));
+        Assert.Null(vm.Items.AddModule("relay"));
+    }
 }
