@@ -187,8 +187,10 @@ public class PageTests : IDisposable
             Assert.Equal("203.0.113.9", vm.PublicIpDisplay);
             Assert.Equal((37, 12, 64), ((int)vm.CpuUsage, (int)vm.GpuUsage, (int)vm.RamUsage));
             Assert.Equal(37 * 0.6, Assert.Single(vm.CpuHistory).Height, 3);
-            var texts = Texts(new MonitoringView { DataContext = vm });
+            var view = new MonitoringView { DataContext = vm };
+            var texts = Texts(view);
             Assert.Contains("37%", texts);
+            Assert.Contains(view.GetVisualDescendants().OfType<Border>(), b => b.Width == 4 && Math.Abs(b.Height - 37 * 0.6) < 0.01 && b.Bounds.Height > 20);
             Assert.Contains("64%", texts);
             Assert.Contains(texts, t => t?.StartsWith("↓ 8") == true);
             vm.SystemMonitor = null;
