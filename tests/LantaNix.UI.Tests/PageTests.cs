@@ -262,3 +262,35 @@ public class PageTests : IDisposable
         Assert.Contains(Constants.AppVersion, Texts(new HelpView()));
     }
 }
+
+public class WidgetRuleTests
+{
+    [Fact]
+    public void Widget_snaps_to_a_near_edge_stays_on_screen_and_is_rehomed_when_lost()
+    {
+        var area = new Avalonia.PixelRect(0, 0, 1920, 1040);
+
+        Assert.Equal((new Avalonia.PixelPoint(1620, 100), WidgetGeometry.EdgeRight),
+            WidgetGeometry.SnapToEdge(new Avalonia.PixelRect(1600, 100, 300, 80), area));
+        Assert.Equal((new Avalonia.PixelPoint(500, 960), WidgetGeometry.EdgeNone),
+            WidgetGeometry.SnapToEdge(new Avalonia.PixelRect(500, 1000, 300, 80), area));
+        Assert.Equal(new Avalonia.PixelPoint(1620, 48),
+            WidgetGeometry.EnsureVisible(new Avalonia.PixelRect(5000, 100, 300, 80), [area]));
+        Assert.Equal(new Avalonia.PixelPoint(1800, 100),
+            WidgetGeometry.EnsureVisible(new Avalonia.PixelRect(1800, 100, 300, 80), [area]));
+    }
+
+    [Fact]
+    public void Minimize_goes_to_the_widget_or_tray_only_outside_playout_and_closing_asks_once()
+    {
+        Assert.Equal(MinimizeAction.CompactView, MainWindowStatePolicy.DecideMinimize(true, false, true));
+        Assert.Equal(MinimizeAction.HideToTray, MainWindowStatePolicy.DecideMinimize(true, false, false));
+        Assert.Equal(MinimizeAction.Normal, MainWindowStatePolicy.DecideMinimize(true, true, true));
+        Assert.Equal(MinimizeAction.Normal, MainWindowStatePolicy.DecideMinimize(false, false, true));
+
+        Assert.Equal(ClosingDecision.CloseNow, MainWindowStatePolicy.DecideClosing(false, true, true));
+        Assert.Equal(ClosingDecision.Ask, MainWindowStatePolicy.DecideClosing(true, false, true));
+        Assert.Equal(ClosingDecision.ShowThenAsk, MainWindowStatePolicy.DecideClosing(false, false, true));
+        Assert.Equal(ClosingDecision.CloseWithoutAsking, MainWindowStatePolicy.DecideClosing(false, false, false));
+    }
+}
