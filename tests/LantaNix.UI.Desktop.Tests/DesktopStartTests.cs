@@ -28,6 +28,7 @@ public class DesktopStartTests
         var home = Path.Combine(Path.GetTempPath(), "lantanix-desktop-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable(LantaNix.Core.Services.PublicIpService.ProviderUrlVariable, "http://127.0.0.1:9/");
         var program = typeof(App).Assembly.GetType("LantaNix.UI.Desktop.Program")!;
         var services = (IServiceProvider)program.GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
         program.GetProperty("Services")!.SetValue(null, services);
