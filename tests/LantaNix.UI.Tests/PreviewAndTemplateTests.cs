@@ -76,11 +76,12 @@ public class PreviewMeterTests : IDisposable
     [AvaloniaFact]
     public async Task The_player_meters_a_stream_from_ffmpeg_ebur128_output()
     {
-        // A 1 kHz sine at lavfi's default amplitude: about -21 LUFS momentary and an -18 dBFS peak.
-        var stream = Path.Combine(_root, "sine.ts");
-        using (var make = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "sine=frequency=1000:sample_rate=48000:duration=4",
-                   "-c:a", "mp2", "-f", "mpegts", stream])!)
-            await make.WaitForExitAsync();
+        // A live stream: ffmpeg plays a 1 kHz sine (lavfi's default amplitude: about -21 LUFS momentary,
+        // an -18 dBFS peak) in real time into an HLS playlist.
+        var stream = Path.Combine(_root, "live.m3u8");
+        using var writer = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-re", "-f", "lavfi", "-i", "sine=frequency=1000:sample_rate=48000:duration=30",
+            "-c:a", "mp2", "-f", "hls", "-hls_time", "1", "-hls_list_size", "5", stream])!;
+        for (var i = 0; i < 100 && !File.Exists(stream); i++) await Task.Delay(100);
 
         var player = new PlayerViewModel { FfmpegPath = "ffmpeg" };
         try
@@ -88,7 +89,9 @@ public class PreviewMeterTests : IDisposable
             player.PlayUrl(new Uri(stream).AbsoluteUri, "sine");
             Assert.True(player.IsPlaying, "LibVLC did not load");
             var until = DateTime.UtcNow.AddSeconds(20);
-            while (DateTime.UtcNow < until && !(player.AudioLevel > 60 && player.AudioPeak > 60))
+            // Once the meter moves, a second more lets the 400 ms momentary window fill.
+            while (DateTime.UtcNow < until && !(player.AudioLevel > 0 && player.AudioPeak > 0)) { await Task.Delay(100); Dispatcher.UIThread.RunJobs(); }
+            for (var i = 0; i < 15; i++)
             {
                 await Task.Delay(100);
                 Dispatcher.UIThread.RunJobs();
@@ -104,6 +107,8 @@ public class PreviewMeterTests : IDisposable
         finally
         {
             player.Dispose();
+            writer.Kill();
+            writer.WaitForExit();
         }
     }
 
