@@ -33,6 +33,20 @@ public class ChannelWorkspaceTests
             await workspace.SaveChannelCommand.ExecuteAsync(null);
             Assert.NotNull(workspace.SetupErrorText);
             Assert.Single(Channels(workspace));
+
+            // Renaming or placing the channel is a reconfiguration: it needs the channel's on-air media first.
+            workspace.OpenChannelCommand.Execute(channel);
+            workspace.EditedChannelName = "One renamed";
+            workspace.SelectedPlacementGroupOption = workspace.GroupOptions.Single(option => option.Name == "News");
+            await workspace.SaveChannelPlacementCommand.ExecuteAsync(null);
+            Assert.NotNull(workspace.SetupErrorText);
+            Assert.Equal("One", Assert.Single(Channels(workspace)).Name);
+            workspace.CancelSetupCommand.Execute(null);
+
+            workspace.OpenChannelCommand.Execute(channel);
+            workspace.BeginDeleteChannelCommand.Execute(null);
+            await workspace.ConfirmDeleteChannelCommand.ExecuteAsync(null);
+            Assert.Empty(Channels(workspace));
         }
         finally
         {
