@@ -84,4 +84,58 @@ public class ScheduleWorkspaceTests
             await PlayoutHostFixture.StopHostAsync(reopened);
         }
     }
+
+    private static string[] BlockNames(PlayoutWorkspaceViewModel workspace) =>
+        workspace.ScheduleBlocks.Select(block => block.Source.Name).ToArray();
+
+    [AvaloniaFact]
+    public async Task TemplateAndCopiedDayLayOutNewDaysThatTheWeekViewShows()
+    {
+        var workspace = await OpenWithChannelAsync();
+        try
+        {
+            var sourceDate = workspace.ScheduleDateText;
+            await workspace.CreateScheduleCommand.ExecuteAsync(null);
+            await AddBlockAsync(workspace, "Magazine", "00:45:00:00");
+
+            await workspace.OpenScheduleTemplatesCommand.ExecuteAsync(null);
+            workspace.ScheduleTemplateName = "Weekday";
+            await workspace.SaveScheduleTemplateCommand.ExecuteAsync(null);
+            var template = Assert.Single(workspace.ScheduleTemplates);
+
+            // The template lays out the next day.
+            await workspace.NextScheduleDayCommand.ExecuteAsync(null);
+            Assert.Empty(workspace.ScheduleBlocks);
+            workspace.SelectedScheduleTemplate = template;
+            await workspace.ApplyScheduleTemplateCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Magazine"], BlockNames(workspace));
+
+            // The day after is copied from the first day.
+            await workspace.NextScheduleDayCommand.ExecuteAsync(null);
+            workspace.BeginCopyScheduleDayCommand.Execute(null);
+            workspace.SelectedScheduleCopySource = workspace.ScheduleCopySources.Single(option => option.Id == "PickADate");
+            workspace.ScheduleCopyPickedDate = DateTime.Parse(sourceDate, System.Globalization.CultureInfo.InvariantCulture);
+            await workspace.ConfirmCopyScheduleDayCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Magazine"], BlockNames(workspace));
+
+            workspace.ShowScheduleWeekViewCommand.Execute(null);
+            await workspace.RefreshScheduleWeekAsync(CancellationToken.None);
+            var openDay = Assert.Single(workspace.ScheduleWeekDays, day => day.IsOpenDay);
+            Assert.True(openDay.IsDraft && openDay.BlockCount == 1, openDay.State);
+            Assert.Equal(7, workspace.ScheduleWeekDays.Count);
+
+            workspace.BeginDeleteScheduleTemplateCommand.Execute(template);
+            await workspace.ConfirmDeleteScheduleTemplateCommand.ExecuteAsync(null);
+            Assert.Empty(workspace.ScheduleTemplates);
+        }
+        finally
+        {
+            workspace.OpenChannelCommand.Execute(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            workspace.BeginDeleteChannelCommand.Execute(null);
+            await workspace.ConfirmDeleteChannelWithDaysCommand.ExecuteAsync(null);
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
 }
