@@ -144,6 +144,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, System
         }
     }
 
+    [RelayCommand]
     private async Task CollectSupportBundleAsync()
     {
         // Returning while busy prevents a second bundle run from starting before the first
@@ -215,6 +216,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, System
         }
     }
 
+    [RelayCommand]
     private async Task CreateDatabaseBackupAsync()
     {
         if (_client is not { IsConnected: true } || _fileDialog is null || IsMaintenanceBusy) return;
@@ -256,6 +258,32 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, System
         {
             IsMaintenanceBusy = false;
             NotifyMaintenanceChanged();
+        }
+    }
+
+    /// <summary>Replaces the host's database with the chosen copy; a refused copy is answered as a sentence.</summary>
+    [RelayCommand]
+    private async Task RestoreDatabaseBackupAsync()
+    {
+        if (_client is not { IsConnected: true } || !CanActOnSelectedBackup) return;
+        IsMaintenanceBusy = true;
+        try
+        {
+            var response = await _client.RestoreDatabaseBackupAsync(new RestorePlayoutBackupRequest(SelectedBackupPath!));
+            SetMaintenanceStatus(response.Restored
+                ? string.Format(CultureInfo.CurrentCulture, Localization.Get("playoutBackupRestored", "Restored: {0} channel(s)"), response.ChannelCount)
+                : string.Format(CultureInfo.CurrentCulture, Localization.Get("playoutMaintenanceFailed", "Not done: {0}"), RejectionText(response.RejectionCode ?? string.Empty)),
+                !response.Restored);
+            await RefreshWorkspaceAfterRuntimeMutationAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger?.Error("Playout", "Restoring a database backup failed", ex);
+            SetMaintenanceStatus(MaintenanceFailure(ex), true);
+        }
+        finally
+        {
+            IsMaintenanceBusy = false;
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
+using LantaNix.Playout.Contracts.Host;
 
 namespace LantaNix.UI.ViewModels;
 
@@ -19,6 +21,43 @@ public sealed partial class PlayoutWorkspaceViewModel
         HasDemoContentResult = true;
         IsBusy = false;
         MarkPollingResumed(DateTimeOffset.UtcNow);
+    }
+
+    [RelayCommand]
+    private void BeginFillWithDemoContent()
+    {
+        if (ActiveChannel is not null && CanConfigure && !IsDemoContentGenerating) IsDemoContentConfirmationOpen = true;
+    }
+
+    [RelayCommand]
+    private void CancelFillWithDemoContent() => IsDemoContentConfirmationOpen = false;
+
+    /// <summary>
+    /// Has the host make demo clips and logos with ffmpeg, fill the broadcast day and publish it.
+    /// </summary>
+    [RelayCommand]
+    private async Task ConfirmFillWithDemoContent()
+    {
+        IsDemoContentConfirmationOpen = false;
+        if (_client is not { IsConnected: true } client || ActiveChannel is not { } channel || IsBusy) return;
+        IsBusy = true;
+        IsDemoContentGenerating = true;
+        HasDemoContentResult = false;
+        try
+        {
+            var response = await client.FillChannelWithDemoContentAsync(new FillPlayoutChannelDemoContentRequest(channel.Id));
+            await RefreshWorkspaceAfterRuntimeMutationAsync();
+            EndDemoContentGeneration(string.Format(CultureInfo.CurrentCulture,
+                Localization.Get("playoutDemoContentDone", "{0}: {1} clip(s), {2} event(s), {3} blocking issue(s)."),
+                response.BroadcastDate, response.ClipCount, response.EventCount, response.BlockingIssueCount),
+                response.BlockingIssueCount > 0);
+        }
+        catch (Exception exception)
+        {
+            _logger?.Error("Playout", "Filling the channel with demo content failed", exception);
+            EndDemoContentGeneration(exception is PlayoutHostCommandException command
+                ? LocalizeCommandError(command) : exception.Message, true);
+        }
     }
 
     // Closes the result and opens the schedule checks of the channel.

@@ -1,0 +1,66 @@
+using System.IO.Compression;
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using LantaNix.Core.Abstractions.Services;
+using LantaNix.UI.ViewModels;
+
+namespace LantaNix.UI.Playout.Tests;
+
+/// <summary>
+/// Playout control, operations, reports, backup and demo content through the workspace view model,
+/// the real client and the host: one channel filled with the host's demo content from Debian's ffmpeg.
+/// </summary>
+public class PlayoutControlTests
+{
+    /// <summary>The save and open dialogs answer with a file in a scratch folder.</summary>
+    private sealed class ScratchDialog : IFileDialogService
+    {
+        public string Folder { get; } = Directory.CreateTempSubdirectory("lantanix-playout-files-").FullName;
+        public Task<string?> SaveFileAsync(string title, string suggestedFileName, string filterName, string filterPattern) =>
+            Task.FromResult<string?>(Path.Combine(Folder, suggestedFileName));
+        public Task<string?> OpenFileAsync(string title, string filterName, string filterPattern) => Task.FromResult<string?>(null);
+        public Task<string?> OpenFolderAsync(string title) => Task.FromResult<string?>(Folder);
+    }
+
+    private static async Task RunWithDemoChannelAsync(Func<PlayoutWorkspaceViewModel, ScratchDialog, Task> job)
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        var dialog = new ScratchDialog();
+        typeof(PlayoutWorkspaceViewModel).GetField("_fileDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(workspace, dialog);
+        try
+        {
+            workspace.BeginChannelSetupCommand.Execute(null);
+            workspace.NewChannelName = "Demo";
+            await workspace.SaveChannelCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            await workspace.EnterChannelCommand.ExecuteAsync(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+
+            workspace.BeginFillWithDemoContentCommand.Execute(null);
+            Assert.True(workspace.IsDemoContentConfirmationOpen);
+            await workspace.ConfirmFillWithDemoContentCommand.ExecuteAsync(null);
+            Assert.True(workspace.HasDemoContentResult);
+            Assert.False(workspace.IsDemoContentResultError, workspace.DemoContentResultText);
+            await job(workspace, dialog);
+        }
+        finally
+        {
+            foreach (var channel in workspace.ChannelGroups.SelectMany(group => group.Channels).ToArray())
+            {
+                workspace.OpenChannelCommand.Execute(channel);
+                workspace.BeginDeleteChannelCommand.Execute(null);
+                await workspace.ConfirmDeleteChannelCommand.ExecuteAsync(null);
+            }
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
+
+    [AvaloniaFact]
+    public Task DemoChannelValidatesAndItsStartEndsInTheWindowsPipeRefusal() => RunWithDemoChannelAsync(async (workspace, _) =>
+    {
+        await workspace.BeginChannelStartCommand.ExecuteAsync(null);
+        Assert.True(workspace.ChannelPreflightCanStart, string.Join("; ", workspace.ChannelPreflightIssues.Select(issue => issue.Code)));
+        await workspace.ConfirmChannelStartCommand.ExecuteAsync(null);
+        Assert.Contains("pipe", workspace.SetupErrorText ?? "", StringComparison.OrdinalIgnoreCase);
+        Assert.False(workspace.CanHoldChannel);
+    });
+}
