@@ -1,0 +1,141 @@
+using Avalonia.Headless.XUnit;
+using LantaNix.UI.ViewModels;
+
+namespace LantaNix.UI.Playout.Tests;
+
+/// <summary>A channel's schedule through the workspace view model, the real client and the host.</summary>
+public class ScheduleWorkspaceTests
+{
+    private static async Task<PlayoutWorkspaceViewModel> OpenWithChannelAsync()
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        try
+        {
+            if (!workspace.ChannelGroups.SelectMany(group => group.Channels).Any())
+            {
+                workspace.BeginChannelSetupCommand.Execute(null);
+                workspace.NewChannelName = "Main";
+                await workspace.SaveChannelCommand.ExecuteAsync(null);
+            }
+            await workspace.EnterChannelCommand.ExecuteAsync(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            return workspace;
+        }
+        catch
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+            throw;
+        }
+    }
+
+    private static async Task AddBlockAsync(PlayoutWorkspaceViewModel workspace, string name, string duration)
+    {
+        workspace.BeginAddScheduleBlockCommand.Execute(null);
+        workspace.ScheduleBlockName = name;
+        workspace.ScheduleBlockTargetDuration = duration;
+        await workspace.SaveScheduleBlockCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+    }
+
+    [AvaloniaFact]
+    public async Task DraftSavesUndoesAndValidatesAndAFreshHostReadsItBack()
+    {
+        var workspace = await OpenWithChannelAsync();
+        try
+        {
+            await workspace.CreateScheduleCommand.ExecuteAsync(null);
+            Assert.True(workspace.HasScheduleDraft);
+            await AddBlockAsync(workspace, "Morning", "00:30:00:00");
+            await AddBlockAsync(workspace, "Noon", "01:00:00:00");
+            Assert.Equal(["Morning", "Noon"], workspace.ScheduleBlocks.Select(block => block.Source.Name));
+
+            await workspace.UndoScheduleEditCommand.ExecuteAsync(null);
+            Assert.Equal(["Morning"], workspace.ScheduleBlocks.Select(block => block.Source.Name));
+            await workspace.RedoScheduleEditCommand.ExecuteAsync(null);
+            Assert.Equal(2, workspace.ScheduleBlocks.Count);
+
+            await workspace.ValidateScheduleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            // The issues are listed; a channel without its emergency fallback media cannot publish.
+            Assert.Contains(workspace.ScheduleIssues, issue => issue.Code == "block.underrun" && issue.IsWarning);
+            Assert.Contains(workspace.ScheduleIssues, issue => issue.Code == "channel.fallback.not_set" && issue.IsBlocking);
+            Assert.False(workspace.CanPublishSchedule);
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+
+        // A fresh host on the same playout.db holds the channel and the saved draft.
+        var reopened = await OpenWithChannelAsync();
+        try
+        {
+            Assert.True(reopened.HasScheduleDraft);
+            Assert.Equal(["Morning", "Noon"], reopened.ScheduleBlocks.Select(block => block.Source.Name));
+        }
+        finally
+        {
+            // A channel with schedule days is deleted only together with them.
+            reopened.OpenChannelCommand.Execute(reopened.ChannelGroups.SelectMany(group => group.Channels).Single());
+            reopened.BeginDeleteChannelCommand.Execute(null);
+            await reopened.ConfirmDeleteChannelCommand.ExecuteAsync(null);
+            Assert.True(reopened.CanDeleteChannelWithDays);
+            await reopened.ConfirmDeleteChannelWithDaysCommand.ExecuteAsync(null);
+            Assert.Empty(reopened.ChannelGroups.SelectMany(group => group.Channels));
+            await PlayoutHostFixture.StopHostAsync(reopened);
+        }
+    }
+
+    private static string[] BlockNames(PlayoutWorkspaceViewModel workspace) =>
+        workspace.ScheduleBlocks.Select(block => block.Source.Name).ToArray();
+
+    [AvaloniaFact]
+    public async Task TemplateAndCopiedDayLayOutNewDaysThatTheWeekViewShows()
+    {
+        var workspace = await OpenWithChannelAsync();
+        try
+        {
+            var sourceDate = workspace.ScheduleDateText;
+            await workspace.CreateScheduleCommand.ExecuteAsync(null);
+            await AddBlockAsync(workspace, "Magazine", "00:45:00:00");
+
+            await workspace.OpenScheduleTemplatesCommand.ExecuteAsync(null);
+            workspace.ScheduleTemplateName = "Weekday";
+            await workspace.SaveScheduleTemplateCommand.ExecuteAsync(null);
+            var template = Assert.Single(workspace.ScheduleTemplates);
+
+            // The template lays out the next day.
+            await workspace.NextScheduleDayCommand.ExecuteAsync(null);
+            Assert.Empty(workspace.ScheduleBlocks);
+            workspace.SelectedScheduleTemplate = template;
+            await workspace.ApplyScheduleTemplateCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Magazine"], BlockNames(workspace));
+
+            // The day after is copied from the first day.
+            await workspace.NextScheduleDayCommand.ExecuteAsync(null);
+            workspace.BeginCopyScheduleDayCommand.Execute(null);
+            workspace.SelectedScheduleCopySource = workspace.ScheduleCopySources.Single(option => option.Id == "PickADate");
+            workspace.ScheduleCopyPickedDate = DateTime.Parse(sourceDate, System.Globalization.CultureInfo.InvariantCulture);
+            await workspace.ConfirmCopyScheduleDayCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Magazine"], BlockNames(workspace));
+
+            workspace.ShowScheduleWeekViewCommand.Execute(null);
+            await workspace.RefreshScheduleWeekAsync(CancellationToken.None);
+            var openDay = Assert.Single(workspace.ScheduleWeekDays, day => day.IsOpenDay);
+            Assert.True(openDay.IsDraft && openDay.BlockCount == 1, openDay.State);
+            Assert.Equal(7, workspace.ScheduleWeekDays.Count);
+
+            workspace.BeginDeleteScheduleTemplateCommand.Execute(template);
+            await workspace.ConfirmDeleteScheduleTemplateCommand.ExecuteAsync(null);
+            Assert.Empty(workspace.ScheduleTemplates);
+        }
+        finally
+        {
+            workspace.OpenChannelCommand.Execute(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            workspace.BeginDeleteChannelCommand.Execute(null);
+            await workspace.ConfirmDeleteChannelWithDaysCommand.ExecuteAsync(null);
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
+}
