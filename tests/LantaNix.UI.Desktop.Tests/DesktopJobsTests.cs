@@ -92,7 +92,7 @@ public class DesktopJobsTests
         module.ProcessStartDelay = 0;
         module.NetworkTimeout = 0;
         module.SetConfig("ProcessingAppPath", "/bin/sleep");
-        module.SetConfig("ProcessingAppConfig", "30");
+        module.SetConfig("ProcessingAppConfig", "31.7");
         var window = new MainWindow();
         try
         {
@@ -105,7 +105,11 @@ public class DesktopJobsTests
             Assert.Equal(1, await hub.SendAsync("StartModule", module.Id));
             Assert.True(await Eventually(() => Printed().Contains($"  {module.Id}  {module.Name}  [custom process]  active")));
             Assert.Contains($"ack from desk@{Environment.MachineName}: StartModule", Printed());
-            Assert.Contains(Process.GetProcessesByName("sleep"), p => p.StartTime >= DateTime.Now.AddMinutes(-1));
+            Assert.Contains(Process.GetProcessesByName("sleep"), p =>
+            {
+                try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains("31.7"); }
+                catch (IOException) { return false; } // another test's sleep that has ended
+            });
 
             await hub.SendAsync("StartRTMP", "");
             Assert.True(await Eventually(() => vm.RtmpVm.Status == "active"));
