@@ -35,8 +35,10 @@ internal sealed partial class PlayoutIpcServer
         if (IsFreeEdition && FreeEditionPolicy.RefusedCommand(request.Kind) is { } freeRefusal)
             return Failure(request.RequestId, freeRefusal, "This command needs a paid licence.");
 
-        using var gate = await _commandGates.AcquireAsync(request.Kind, request.Payload, token,
-            await ResolveAuthenticationCommandChannelAsync(request, token));
+        // A live-input form carries its channel inside the configuration (or behind the input's id).
+        var resolvedChannelId = await ResolveAuthenticationCommandChannelAsync(request, token)
+            ?? await ResolveLiveInputFormCommandChannelAsync(request, token);
+        using var gate = await _commandGates.AcquireAsync(request.Kind, request.Payload, token, resolvedChannelId);
         var actor = session.Actor;
         return request.Kind switch
         {
@@ -149,7 +151,7 @@ internal sealed partial class PlayoutIpcServer
             IpcRequestKind.SetLiveInputAuthentication => await HandleSetLiveInputAuthenticationAsync(request, actor, token),
             IpcRequestKind.ClearLiveInputAuthentication => await HandleClearLiveInputAuthenticationAsync(request, actor, token),
             IpcRequestKind.CreateLiveInputForm => await HandleCreateLiveInputFormAsync(request, actor, token),
-            IpcRequestKind.UpdateLiveInputForm => await HandleUpdateLiveInputFormAsync(request, actor, IpcCommandGates.ChannelIdOf(request.Payload), token),
+            IpcRequestKind.UpdateLiveInputForm => await HandleUpdateLiveInputFormAsync(request, actor, resolvedChannelId, token),
             IpcRequestKind.GetFirstAirSrtPreflight => await HandleGetFirstAirSrtPreflightAsync(request, token),
             IpcRequestKind.GetChannelTransferStatus => HandleGetChannelTransferStatus(request, session),
             IpcRequestKind.GetUpdateReadiness => Success(request.RequestId, "host.update_readiness",
