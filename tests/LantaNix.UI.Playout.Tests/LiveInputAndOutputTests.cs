@@ -88,4 +88,56 @@ public class LiveInputAndOutputTests
         await workspace.ConfirmDeleteLiveInputCommand.ExecuteAsync(null);
         Assert.Empty(workspace.LiveInputs);
     });
+
+    [AvaloniaFact]
+    public Task OutputVariantAndEndpointAreEditedAndPreflightReportsTheirIssues() => RunWithChannelAsync(async workspace =>
+    {
+        // Capabilities come from the host's encoder probe of Debian's ffmpeg.
+        await workspace.ShowOutputsSectionCommand.ExecuteAsync(null);
+        Assert.NotEmpty(workspace.OutputVideoCodecOptions);
+        Assert.NotEmpty(workspace.OutputEncoderOptions);
+
+        workspace.BeginAddOutputVariantCommand.Execute(null);
+        workspace.OutputVariantName = "Main";
+        await workspace.SaveOutputVariantCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        var variant = Assert.Single(workspace.OutputVariants);
+
+        // A variant with nowhere to send reports it in preflight.
+        await workspace.RunOutputPreflightCommand.ExecuteAsync(null);
+        var withoutEndpoint = workspace.OutputPreflightIssues.Select(issue => issue.Message).ToArray();
+        Assert.NotEmpty(withoutEndpoint);
+
+        workspace.BeginAddOutputEndpointCommand.Execute(variant);
+        workspace.OutputEndpointName = "Loopback";
+        workspace.SelectedOutputProtocol = workspace.OutputProtocolOptions.Single(option => option.Id == "Udp");
+        workspace.OutputDestination = $"udp://127.0.0.1:{FreeUdpPort()}";
+        await workspace.SaveOutputEndpointCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        var endpoint = Assert.Single(Assert.Single(workspace.OutputVariants).Endpoints);
+
+        workspace.EditOutputEndpointCommand.Execute(endpoint);
+        workspace.OutputEndpointName = "Loopback two";
+        await workspace.SaveOutputEndpointCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        Assert.Equal("Loopback two", Assert.Single(workspace.OutputVariants.Single().Endpoints).Name);
+
+        workspace.EditOutputVariantCommand.Execute(workspace.OutputVariants.Single());
+        workspace.OutputVariantName = "Main HD";
+        await workspace.SaveOutputVariantCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        Assert.Equal("Main HD", workspace.OutputVariants.Single().Name);
+
+        await workspace.RunOutputPreflightCommand.ExecuteAsync(null);
+        Assert.NotEqual(withoutEndpoint, workspace.OutputPreflightIssues.Select(issue => issue.Message).ToArray());
+
+        workspace.EditOutputEndpointCommand.Execute(workspace.OutputVariants.Single().Endpoints.Single());
+        workspace.BeginDeleteOutputEndpointCommand.Execute(null);
+        await workspace.ConfirmDeleteOutputEndpointCommand.ExecuteAsync(null);
+        Assert.Empty(workspace.OutputVariants.Single().Endpoints);
+        workspace.EditOutputVariantCommand.Execute(workspace.OutputVariants.Single());
+        workspace.BeginDeleteOutputVariantCommand.Execute(null);
+        await workspace.ConfirmDeleteOutputVariantCommand.ExecuteAsync(null);
+        Assert.Empty(workspace.OutputVariants);
+    });
 }

@@ -203,7 +203,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     public ObservableCollection<PlayoutOutputOption> OutputVideoCodecOptions { get; } = [];
     public ObservableCollection<PlayoutOutputOption> OutputEncoderOptions { get; } = [];
     public ObservableCollection<PlayoutOutputOption> OutputEncoderDeviceOptions { get; } = [];
-    public IReadOnlyList<PlayoutOutputOption> OutputRateControlOptions { get; } = [];
+    public IReadOnlyList<PlayoutOutputOption> OutputRateControlOptions { get; } = [new("Cbr", "CBR"), new("Vbr", "VBR")];
     public ObservableCollection<PlayoutOutputOption> OutputAudioCodecOptions { get; } = [];
     public IReadOnlyList<PlayoutOutputOption> OutputAudioRateOptions { get; } = OutputSampleRates;
     public IReadOnlyList<PlayoutOutputOption> OutputAudioLayoutOptions { get; } = OutputAudioLayouts;
