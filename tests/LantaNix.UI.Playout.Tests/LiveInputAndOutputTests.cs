@@ -76,12 +76,17 @@ public class LiveInputAndOutputTests
         Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
         Assert.Equal("Feed two", Assert.Single(workspace.LiveInputs).Name);
 
-        // An SRT passphrase needs the machine's secret store, which exists only on Windows.
+        // The Free tier keeps one live input per channel.
         workspace.BeginAddLiveInputCommand.Execute(null);
-        workspace.LiveInputPassphrase = "a-long-passphrase";
-        await SaveLiveInputAsync(workspace, "Contribution", "Srt", "srt://127.0.0.1:9000");
+        await SaveLiveInputAsync(workspace, "Second", "Udp", $"udp://127.0.0.1:{port}");
         Assert.NotNull(workspace.SetupErrorText);
         Assert.Single(workspace.LiveInputs);
+
+        // An SRT passphrase needs the machine's secret store, which exists only on Windows.
+        workspace.EditLiveInputCommand.Execute(workspace.LiveInputs.Single());
+        workspace.LiveInputPassphrase = "a-long-passphrase";
+        await SaveLiveInputAsync(workspace, "Contribution", "Srt", "srt://127.0.0.1:9000");
+        Assert.Equal(PlayoutHostCodes.Describe("live_input.authentication.protection_unavailable", null), workspace.SetupErrorText);
 
         workspace.EditLiveInputCommand.Execute(workspace.LiveInputs.Single());
         workspace.BeginDeleteLiveInputCommand.Execute(null);

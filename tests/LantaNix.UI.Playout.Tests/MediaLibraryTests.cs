@@ -65,6 +65,15 @@ public class MediaLibraryTests
             await workspace.RunMediaQualityControlCommand.ExecuteAsync("Sampled");
             Assert.Null(workspace.SetupErrorText);
             Assert.Contains(workspace.SelectedMediaAsset!.QcTone, new[] { "Healthy", "Warning" });
+            // A full check of every frame goes through the host's QC queue.
+            await workspace.RunMediaQualityControlCommand.ExecuteAsync("Full");
+            Assert.Null(workspace.SetupErrorText);
+            for (var i = 0; i < 60 && !workspace.MediaQcJobs.Any(job => job.Tone != "Info"); i++)
+            {
+                await Task.Delay(500);
+                await workspace.ShowMediaSectionCommand.ExecuteAsync(null);
+            }
+            Assert.Equal("Healthy", Assert.Single(workspace.MediaQcJobs).Tone);
 
             // The file moves away: the refresh finds it missing, and a relink to the moved copy brings it back.
             var moved = Path.Combine(Path.GetDirectoryName(clip)!, "moved.mp4");
