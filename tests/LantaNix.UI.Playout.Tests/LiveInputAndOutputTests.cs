@@ -145,4 +145,27 @@ public class LiveInputAndOutputTests
         await workspace.ConfirmDeleteOutputVariantCommand.ExecuteAsync(null);
         Assert.Empty(workspace.OutputVariants);
     });
+
+    [AvaloniaFact]
+    public async Task FirstAirSrtPreflightStopsSetupBeforeAnyChannelExists()
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        try
+        {
+            workspace.BeginFirstAirCommand.Execute(null);
+            workspace.FirstAirChannelName = "First";
+            workspace.FirstAirSourceUrl = "srt://127.0.0.1:9000";
+            workspace.FirstAirDestinationUrl = "srt://127.0.0.1:9001";
+            await workspace.RunFirstAirCommand.ExecuteAsync(null);
+
+            // The pinned native SRT runtime the host checks is not laid out beside Debian's ffmpeg.
+            Assert.True(workspace.IsFirstAirStatusError);
+            Assert.Contains(PlayoutHostCodes.Describe("first_air.srt_runtime_unavailable", null), workspace.FirstAirStatusText);
+            Assert.Empty(workspace.ChannelGroups.SelectMany(group => group.Channels));
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
 }

@@ -408,7 +408,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     [NotifyPropertyChangedFor(nameof(CanRunFirstAir))]
     [NotifyPropertyChangedFor(nameof(CanOpenFirstAirCreatedChannel))]
     [NotifyPropertyChangedFor(nameof(CanEditFirstAirDraft))]
-    private string? _firstAirCreatedChannelId;
+    private string? _firstAirCreatedChannelId = string.Empty;
 
     /// <summary>
     /// Also feeds HasFirstAirCreationAttempt, CanRunFirstAir and CanEditFirstAirDraft, so all three
