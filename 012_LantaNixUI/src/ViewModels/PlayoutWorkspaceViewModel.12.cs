@@ -598,7 +598,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         _pendingProtectedContext = (ActiveChannel.Id, ScheduleDateText, before.Id, expectedRevision);
         await RunScheduleCommandAsync(() => SaveScheduleDraftAsync(
             (saveContext.Item1, saveContext.Item2), expectedRevision,
-            updated with { Id = before.Id, Revision = expectedRevision }, unlockToken, record, before, confirmed, accepted,
+            updated with { Id = before.Id, Revision = expectedRevision + 1 }, unlockToken, record, before, confirmed, accepted,
             // A slow save must never edit a day the operator has moved to while the host was still working.
             () => ActiveChannel?.Id == saveContext.Item1 && ScheduleDateText == saveContext.Item2 && CurrentScheduleDraft?.Id == saveContext.Item3,
             ClearPendingProtectedEdit));

@@ -1645,7 +1645,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     [ObservableProperty]
     private bool _canRedoScheduleEdit;
 
-    private readonly PlayoutScheduleUndoStack _scheduleHistory;
+    private readonly PlayoutScheduleUndoStack _scheduleHistory = new();
     private readonly List<string> _selectedScheduleEventIds = [];
     private PlayoutRundownVersionDto? _pendingProtectedEdit;
     private Action<PlayoutRundownVersionDto>? _pendingProtectedEditAccepted;
