@@ -100,7 +100,7 @@ public partial class MainWindow : Window
             vm.ConfirmUpdateStop = ConfirmDeveloperUpdateAsync;
             vm.ReplaceAddressesRequested += OpenReplaceAddressesDialog;
             vm.Monitoring.CopyToClipboard = CopyToClipboard;
-            vm.Monitoring.SystemMonitor = Program.Services?.GetService<ISystemMonitor>();
+            vm.Monitoring.SystemMonitor = Program.Services?.GetService<LantaNix.Core.Abstractions.Platform.ISystemMonitor>();
             AddHandler(TranscoderView.TemplateRequestedEvent, OnTemplateRequested);
             ModuleItemsControl.AddHandler(Avalonia.Input.DragDrop.DragOverEvent, ModuleList_DragOver);
             ModuleItemsControl.AddHandler(Avalonia.Input.DragDrop.DropEvent, ModuleList_Drop);
