@@ -81,6 +81,15 @@ public class RedundancyPairTests
             }
             Assert.Contains(refused?.Code, new[] { "secret.protection_unavailable", "redundancy.key.missing" });
 
+            // Pairing a channel and an ownership transfer both begin by asking the peer over that link.
+            string HostId(string folder) => File.ReadAllLines(Path.Combine(root, folder, "data", "playout-host.identity"))[1];
+            var pair = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => primary.Client.GetChannelPairContextAsync());
+            var transfer = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => primary.Client.RequestChannelOwnershipTransferAsync(
+                new PlayoutOwnershipTransferRequest(Guid.NewGuid().ToString("D"), "channel-1", HostId("a"), HostId("b"), 1)));
+            // No key could be stored on this machine, so neither reaches the peer.
+            Assert.Equal("redundancy.key.missing", pair.Code);
+            Assert.Equal("redundancy.key.missing", transfer.Code);
+
             // The web monitor on a loopback port: the wall page and the overview, no token needed.
             var monitorPort = FreePort();
             await primary.Client.SaveWebMonitorAsync(new SavePlayoutWebMonitorRequest(true, "127.0.0.1", monitorPort));
