@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Text;
-using System.Text.Json;
-using LantaNix.Playout.Contracts.Host;
 using Avalonia.Headless.XUnit;
 using LantaNix.UI.Services.ScheduleImport;
 using LantaNix.UI.ViewModels;
@@ -16,14 +14,23 @@ public class ScheduleImportWorkspaceTests
     {
         var workspace = await PlayoutHostFixture.OpenAsync();
         // The host takes media only under its allowed roots: the user's home is one.
-        var folder = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "import")).FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "schedule-import")).FullName;
         try
         {
             var channel = await OpenDayAsync(workspace);
-            // The host's ingest worker is another job (its queue stays Pending here), so the library page
-            // the workspace matches against is the one the host would send for news.mp4 once ingested.
-            var item = JsonSerializer.Deserialize<PlayoutMediaItemDto>($$"""{"AssetId":"asset-news","Title":"news","ExternalId":"","Kind":"Video","Category":"","Tags":[],"Description":"","RevisionId":"rev-news","DurationMilliseconds":2000,"CanonicalPath":"{{folder}}/news.mp4"}""")!;
-            workspace.AppendMediaPage(new PlayoutMediaLibrarySnapshot([item], [], [], DateTimeOffset.UtcNow));
+            // One clip ingested by the host, for the rows to match.
+            var clip = MediaLibraryTests.MakeClip(folder, "news.mp4", "2");
+            workspace.BeginMediaImportCommand.Execute(null);
+            workspace.AddPendingMediaFiles([clip]);
+            await workspace.ConfirmMediaImportCommand.ExecuteAsync(null);
+            PlayoutMediaItemViewModel? news = null;
+            for (var i = 0; i < 60 && news is null; i++)
+            {
+                await workspace.ShowMediaSectionCommand.ExecuteAsync(null);
+                news = workspace.MediaItems.FirstOrDefault(item => item.Title == "news" && item.RevisionId is not null);
+                if (news is null) await Task.Delay(500);
+            }
+            Assert.NotNull(news);
 
             var files = new (string Name, string Block, Action<string> Write)[]
             {
@@ -71,7 +78,7 @@ public class ScheduleImportWorkspaceTests
                 await reader.EnterChannelCommand.ExecuteAsync(reader.ChannelGroups.SelectMany(group => group.Channels).Single(item => item.Id == channel.Id));
                 await reader.SelectScheduleDateAsync(Day.ToDateTime(TimeOnly.MinValue));
                 Assert.Equal(["Csv", "Tsv", "FdOnAir", "Xlsx", "Xmltv"], reader.ScheduleBlocks.Select(item => item.Source.Name));
-                Assert.All(reader.ScheduleBlocks, block => Assert.Equal("rev-news", block.Source.Events[0].SourceReferenceId));
+                Assert.All(reader.ScheduleBlocks, block => Assert.Equal(news.RevisionId, block.Source.Events[0].SourceReferenceId));
                 // The CSV's second row names no library file: it is kept, unresolved, for the operator.
                 Assert.Equal(ScheduleImportPlanner.UnresolvedSourcePrefix + "weather.mp4", reader.ScheduleBlocks[0].Source.Events[1].SourceReferenceId);
                 Assert.Equal(["20:00:00", "20:00:02"], reader.ScheduleBlocks[0].Source.Events.Select(item => item.PlannedStart.Time[..8]));
