@@ -26,6 +26,8 @@ public sealed class PlayoutHostFixture
         var home = Path.Combine(Path.GetTempPath(), "lantanix-playout-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
+        // The pipe's Unix socket lies in the temp folder: the run's own keeps another run's host apart.
+        Environment.SetEnvironmentVariable("TMPDIR", home);
         LayOutRuntime(Path.Combine(AppContext.BaseDirectory, "playout-runtime", "ffmpeg-8.0.1"));
         var program = typeof(LantaNix.UI.Desktop.App).Assembly.GetType("LantaNix.UI.Desktop.Program")!;
         return (IServiceProvider)program.GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
