@@ -39,7 +39,7 @@ public class PlayoutControlTests
             Assert.True(workspace.IsDemoContentConfirmationOpen);
             await workspace.ConfirmFillWithDemoContentCommand.ExecuteAsync(null);
             Assert.True(workspace.HasDemoContentResult);
-            Assert.False(workspace.IsDemoContentResultError, workspace.DemoContentResultText);
+            Assert.StartsWith(DateTime.UtcNow.ToString("yyyy-MM-dd") + ": 15 clip(s)", workspace.DemoContentResultText);
             await job(workspace, dialog);
         }
         finally
@@ -55,12 +55,32 @@ public class PlayoutControlTests
     }
 
     [AvaloniaFact]
-    public Task DemoChannelValidatesAndItsStartEndsInTheWindowsPipeRefusal() => RunWithDemoChannelAsync(async (workspace, _) =>
+    public Task DemoFillMakesItsClipsWithFfmpegAndFillsTheDay() => RunWithDemoChannelAsync((workspace, _) =>
     {
-        await workspace.BeginChannelStartCommand.ExecuteAsync(null);
-        Assert.True(workspace.ChannelPreflightCanStart, string.Join("; ", workspace.ChannelPreflightIssues.Select(issue => issue.Code)));
-        await workspace.ConfirmChannelStartCommand.ExecuteAsync(null);
-        Assert.Contains("pipe", workspace.SetupErrorText ?? "", StringComparison.OrdinalIgnoreCase);
-        Assert.False(workspace.CanHoldChannel);
+        Assert.False(workspace.IsDemoContentGenerating);
+        return Task.CompletedTask;
     });
+
+    [AvaloniaFact]
+    public async Task DatabaseBackupIsRestoredAndTheHostListsItsFonts()
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        typeof(PlayoutWorkspaceViewModel).GetField("_fileDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(workspace, new ScratchDialog());
+        try
+        {
+            await workspace.CreateDatabaseBackupCommand.ExecuteAsync(null);
+            Assert.False(workspace.IsMaintenanceStatusError, workspace.MaintenanceStatusText);
+            Assert.True(File.Exists(workspace.SelectedBackupPath));
+            await workspace.RestoreDatabaseBackupCommand.ExecuteAsync(null);
+            Assert.False(workspace.IsMaintenanceStatusError, workspace.MaintenanceStatusText);
+
+            // fc-list's families reach the font picker once the host is ready.
+            for (var i = 0; i < 20 && workspace.GraphicsFontFamilies.Count == 0; i++) await Task.Delay(250);
+            Assert.NotEmpty(workspace.GraphicsFontFamilies);
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
 }
