@@ -23,7 +23,7 @@ public sealed class PlayoutHostFixture
 {
     private static readonly Lazy<IServiceProvider> Services = new(() =>
     {
-        var home = Path.Combine(Path.GetTempPath(), "lantanix-playout-tests-" + Guid.NewGuid().ToString("N"));
+        var home = Path.Combine(Path.GetTempPath(), "lantanix-playout-tests-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         // The pipe's Unix socket lies in the temp folder: the run's own keeps another run's host apart.
