@@ -40,11 +40,16 @@ public sealed class PlayoutHostFixture
 
     private static int? _hostProcessId;
 
-    /// <summary>A workspace as MainViewModel builds it, connected to the host the launcher started.</summary>
-    public static async Task<PlayoutWorkspaceViewModel> OpenAsync()
+    /// <summary>
+    /// A workspace as MainViewModel builds it, connected to the host the launcher started; a fresh one
+    /// starts on an empty data folder, so each test owns the Free tier's one channel.
+    /// </summary>
+    public static async Task<PlayoutWorkspaceViewModel> OpenAsync(bool fresh = true)
     {
-        var launcher = new DesktopPlayoutHostLauncher();
         var auth = Services.Value.GetRequiredService<IAuthService>();
+        if (fresh && _hostProcessId is { } left) await EndAsync(left);
+        if (fresh && Directory.Exists(DataDirectory)) Directory.Delete(DataDirectory, true);
+        var launcher = new DesktopPlayoutHostLauncher();
         var launch = await launcher.EnsureStartedAsync();
         Assert.True(launch.Succeeded, launch.ErrorMessage);
         _hostProcessId ??= launch.ProcessId;
@@ -64,7 +69,11 @@ public sealed class PlayoutHostFixture
     public static async Task StopHostAsync(PlayoutWorkspaceViewModel workspace)
     {
         await workspace.DisposeAsync();
-        if (_hostProcessId is not { } id) return;
+        if (_hostProcessId is { } id) await EndAsync(id);
+    }
+
+    private static async Task EndAsync(int id)
+    {
         _hostProcessId = null;
         using var host = Process.GetProcessById(id);
         Process.Start("kill", ["-TERM", id.ToString()])!.WaitForExit();

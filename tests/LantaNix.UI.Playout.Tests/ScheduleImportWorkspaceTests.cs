@@ -72,7 +72,7 @@ public class ScheduleImportWorkspaceTests
             workspace.CancelScheduleImportCommand.Execute(null);
 
             // The host saved the draft: a second workspace reads the same day back.
-            var reader = await PlayoutHostFixture.OpenAsync();
+            var reader = await PlayoutHostFixture.OpenAsync(fresh: false);
             try
             {
                 await reader.EnterChannelCommand.ExecuteAsync(reader.ChannelGroups.SelectMany(group => group.Channels).Single(item => item.Id == channel.Id));

@@ -6,9 +6,9 @@ namespace LantaNix.UI.Playout.Tests;
 /// <summary>A channel's schedule through the workspace view model, the real client and the host.</summary>
 public class ScheduleWorkspaceTests
 {
-    private static async Task<PlayoutWorkspaceViewModel> OpenWithChannelAsync()
+    private static async Task<PlayoutWorkspaceViewModel> OpenWithChannelAsync(bool fresh = true)
     {
-        var workspace = await PlayoutHostFixture.OpenAsync();
+        var workspace = await PlayoutHostFixture.OpenAsync(fresh);
         try
         {
             if (!workspace.ChannelGroups.SelectMany(group => group.Channels).Any())
@@ -66,7 +66,7 @@ public class ScheduleWorkspaceTests
         }
 
         // A fresh host on the same playout.db holds the channel and the saved draft.
-        var reopened = await OpenWithChannelAsync();
+        var reopened = await OpenWithChannelAsync(fresh: false);
         try
         {
             Assert.True(reopened.HasScheduleDraft);
