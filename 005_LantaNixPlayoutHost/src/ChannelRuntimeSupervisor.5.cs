@@ -205,7 +205,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
 
             return new PlayoutChannelRuntimeDto(
                 channel.Id,
-                channel.State.ToString(),
+                channel.State.StoredName(),
                 null,
                 null,
                 null,
@@ -274,7 +274,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         var journalFailure = active.ReadJournalFailure();
         return new PlayoutChannelRuntimeDto(
             channel.Id,
-            channel.State.ToString(),
+            channel.State.StoredName(),
             active.OnAirSince.ToString("O"),
             active.BroadcastDate.ToString("yyyy-MM-dd"),
             active.ExecutionPlanId,

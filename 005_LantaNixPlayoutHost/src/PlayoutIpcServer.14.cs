@@ -280,7 +280,7 @@ internal sealed partial class PlayoutIpcServer
 
         var wanted = Normalise(payload.ChannelIds);
         var onAir = (await _database.ListAsync(cancellationToken).ConfigureAwait(false))
-            .Where(channel => IsOnAirState(channel.State.ToString()))
+            .Where(channel => IsOnAirState(channel.State.StoredName()))
             .Select(channel => channel.Id)
             .ToArray();
         // An empty or absent selection hands back every on-air channel; otherwise only requested

@@ -8,6 +8,7 @@ using System.Security.Principal;
 using LantaNix.Playout.Abstractions.Persistence;
 using LantaNix.Playout.Application.Schedules;
 using LantaNix.Playout.Contracts.Host;
+using LantaNix.Playout.Domain.Channels;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Schedule;
 using LantaNix.Playout.Infrastructure.Persistence;
@@ -26,7 +27,7 @@ internal sealed partial class PlayoutIpcServer
             {
                 ["id"] = channel.Id,
                 ["name"] = channel.Configuration.Name,
-                ["state"] = channel.State.ToString(),
+                ["state"] = channel.State.StoredName(),
                 ["timeZoneId"] = channel.Configuration.TimeZoneId,
                 ["broadcastDayStart"] = channel.Configuration.BroadcastDayStart.ToString(),
                 ["format"] = channel.Configuration.Format.ToString(),

@@ -471,7 +471,7 @@ internal sealed partial class PlayoutIpcServer
         channel.GroupId,
         channel.SortOrder,
         channel.Configuration.Name,
-        channel.State.ToString(),
+        channel.State.StoredName(),
         channel.FailureCode,
         channel.Revision,
         channel.Configuration.TimeZoneId,

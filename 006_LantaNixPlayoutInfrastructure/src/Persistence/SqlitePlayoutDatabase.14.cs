@@ -70,7 +70,7 @@ public sealed partial class SqlitePlayoutDatabase : IJournalRetentionRepository,
             (object?)configuration.ControlRecording?.Folder ?? DBNull.Value);
         command.Parameters.AddWithValue("$controlRecordingRetentionDays",
             (object?)configuration.ControlRecording?.RetentionDays ?? DBNull.Value);
-        command.Parameters.AddWithValue("$state", channel.State.ToString());
+        command.Parameters.AddWithValue("$state", channel.State.StoredName());
         command.Parameters.AddWithValue("$failure", (object?)channel.FailureCode ?? DBNull.Value);
         command.Parameters.AddWithValue("$revision", channel.Revision);
     }

@@ -20,7 +20,8 @@ public enum MovingPreviewPolicy { Off, LowBitrate, EverythingAtOnce }
 public enum PlayoutChannelState
 {
     Idle, Validating, Ready, Arming, OnAir, Degraded, Recovering, Stopping, Failed,
-    Configured, ValidationFailed, Committed, Starting, Preparing, PlayingProgram, PlayingSlate, PlaylistProgramme,
+    Committed, Starting, PlayingProgram, PlayingSlate, PlaylistProgramme,
     BlackSecurity, Guarded, Holding, Paused, RecoveryContinued, Stopped, Interrupted, Suspended,
-    Added = Idle, Running = OnAir, Recovery = Recovering, Faulted = Failed
+    Added = Idle, Running = OnAir, Recovery = Recovering, Faulted = Failed,
+    Configured = Idle, ValidationFailed = Idle, Preparing = Arming
 }
