@@ -11,7 +11,7 @@ public class ChannelStateTests
         PlayoutChannelState[] path =
         [
             PlayoutChannelState.Validating, PlayoutChannelState.Ready, PlayoutChannelState.Arming,
-            PlayoutChannelState.OnAir, PlayoutChannelState.Stopping, PlayoutChannelState.Stopped, PlayoutChannelState.Idle
+            PlayoutChannelState.OnAir, PlayoutChannelState.Stopping, PlayoutChannelState.Stopped
         ];
         foreach (var state in path) channel.TransitionTo(state, channel.Revision);
         Assert.Equal(PlayoutChannelState.Idle, channel.State);

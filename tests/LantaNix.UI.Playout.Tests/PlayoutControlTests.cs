@@ -62,6 +62,53 @@ public class PlayoutControlTests
     });
 
     [AvaloniaFact]
+    public Task StartRunsUpToTheWindowsPipeAndTheControlsSayWhatTheHostAnswers() => RunWithDemoChannelAsync(async (workspace, _) =>
+    {
+        // The user's step before a start: an output profile with a loopback UDP endpoint.
+        await workspace.ShowOutputsSectionCommand.ExecuteAsync(null);
+        workspace.BeginAddOutputVariantCommand.Execute(null);
+        workspace.OutputVariantName = "Main";
+        await workspace.SaveOutputVariantCommand.ExecuteAsync(null);
+        workspace.BeginAddOutputEndpointCommand.Execute(workspace.OutputVariants.Single());
+        workspace.OutputEndpointName = "Loopback";
+        workspace.SelectedOutputProtocol = workspace.OutputProtocolOptions.Single(option => option.Id == "Udp");
+        using (var port = new System.Net.Sockets.UdpClient(0))
+            workspace.OutputDestination = $"udp://127.0.0.1:{((System.Net.IPEndPoint)port.Client.LocalEndPoint!).Port}";
+        await workspace.SaveOutputEndpointCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+
+        await workspace.BeginChannelStartCommand.ExecuteAsync(null);
+        Assert.True(workspace.IsChannelStartConfirmationOpen, workspace.SetupErrorText);
+        Assert.True(workspace.ChannelPreflightCanStart, string.Join("; ", workspace.ChannelPreflightIssues.Select(issue => issue.Code + " " + issue.Message)));
+        await workspace.ConfirmChannelStartCommand.ExecuteAsync(null);
+        // Validation, the day's execution plan and the preflight ran; the output's own refusal ends the start.
+        Assert.Equal("host.command.failed", workspace.SetupErrorCode);
+        Assert.EndsWith("The current raw named-pipe Playout output adapter is Windows-only.", workspace.SetupErrorDetails);
+        Assert.False(workspace.ChannelPreflightCanStart);
+        // The runtime poll waits while the confirmation is open; closed, the refresh reads the host's state.
+        workspace.CloseDialogCommand.Execute(null);
+        await workspace.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal("Failed", workspace.ChannelRuntime?.State);
+        Assert.True(workspace.CanBeginChannelStart);
+
+        // The transport acts only on air: each control leaves the refused channel as it is.
+        Assert.False(workspace.CanHoldChannel || workspace.CanResumeChannel || workspace.CanBeginTakeNext
+            || workspace.CanBeginSkipNext || workspace.CanReturnToLive || workspace.CanBeginChannelStop);
+        await workspace.HoldChannelCommand.ExecuteAsync(null);
+        await workspace.ResumeChannelCommand.ExecuteAsync(null);
+        await workspace.TakeNextNowCommand.ExecuteAsync(null);
+        workspace.BeginSkipNextCommand.Execute(null);
+        await workspace.ConfirmSkipNextCommand.ExecuteAsync(null);
+        await workspace.ReturnToLiveCommand.ExecuteAsync(null);
+        workspace.BeginChannelStopCommand.Execute(null);
+        Assert.False(workspace.IsSkipConfirmationOpen || workspace.IsChannelStopConfirmationOpen);
+        await workspace.ConfirmChannelStopCommand.ExecuteAsync(null);
+        // A stop (the confirmation's own command) clears the failed channel back to Idle.
+        Assert.True(workspace.SetupErrorCode is null, workspace.SetupErrorDetails);
+        Assert.Equal("Idle", workspace.ChannelRuntime?.State);
+    });
+
+    [AvaloniaFact]
     public async Task DatabaseBackupIsRestoredAndTheHostListsItsFonts()
     {
         var workspace = await PlayoutHostFixture.OpenAsync();

@@ -3,7 +3,8 @@ namespace LantaNix.Playout.Domain.Channels;
 /// <summary>
 /// Which channel state may follow which. States fall into four phases: at rest, starting, on air
 /// and stopping. A channel reaches air only through a starting state, and fails only while it is
-/// doing something; every at-rest state other than Failed can be entered from anywhere.
+/// doing something; every at-rest state other than Failed can be entered from anywhere, and a failed channel
+/// is stopped through Stopping.
 /// </summary>
 public static class PlayoutChannelStateMachine
 {
@@ -13,7 +14,7 @@ public static class PlayoutChannelStateMachine
         return to switch
         {
             PlayoutChannelState.Failed => !IsAtRest(from) || from is PlayoutChannelState.Interrupted or PlayoutChannelState.Suspended,
-            PlayoutChannelState.Stopping => IsStarting(from) || IsOnAir(from),
+            PlayoutChannelState.Stopping => IsStarting(from) || IsOnAir(from) || from == PlayoutChannelState.Failed,
             _ when IsAtRest(to) => true,
             _ when IsStarting(to) => IsAtRest(from) || IsStarting(from),
             _ => IsStarting(from) || IsOnAir(from)
