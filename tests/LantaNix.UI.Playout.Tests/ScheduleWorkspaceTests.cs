@@ -36,8 +36,33 @@ public class ScheduleWorkspaceTests
         Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
     }
 
+    /// <summary>Imports a short clip and opens the channel's settings with it picked as slate, fallback and filler.</summary>
+    internal static async Task OpenSettingsWithOnAirMediaAsync(PlayoutWorkspaceViewModel workspace, PlayoutChannelItemViewModel channel)
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "slate-" + Guid.NewGuid().ToString("N")[..6]);
+        workspace.BeginMediaImportCommand.Execute(null);
+        workspace.AddPendingMediaFiles([MediaLibraryTests.MakeClip(folder, "slate.mp4")]);
+        await workspace.ConfirmMediaImportCommand.ExecuteAsync(null);
+        PlayoutMediaItemViewModel? clip = null;
+        for (var i = 0; i < 60 && clip is null; i++)
+        {
+            await workspace.ShowMediaSectionCommand.ExecuteAsync(null);
+            clip = workspace.MediaItems.FirstOrDefault(item => item.Title == "slate" && item.IsApprovedForAir);
+            if (clip is null) await Task.Delay(500);
+        }
+        Assert.NotNull(clip);
+        workspace.OpenChannelCommand.Execute(channel);
+        foreach (var pick in new[] { workspace.PickDefaultSlateCommand, workspace.PickFallbackCommand, workspace.PickFillerCommand })
+        {
+            await pick.ExecuteAsync(null);
+            Assert.True(workspace.IsMediaPickerOpen);
+            workspace.SelectEventMediaCommand.Execute(clip);
+        }
+        Assert.Equal("slate", workspace.EditedFallbackDisplay);
+    }
+
     [AvaloniaFact]
-    public async Task DraftSavesUndoesAndValidatesAndAFreshHostReadsItBack()
+    public async Task DraftSavesUndoesValidatesPublishesAndAFreshHostReadsItBack()
     {
         var workspace = await OpenWithChannelAsync();
         try
@@ -59,28 +84,43 @@ public class ScheduleWorkspaceTests
             Assert.Contains(workspace.ScheduleIssues, issue => issue.Code == "block.underrun" && issue.IsWarning);
             Assert.Contains(workspace.ScheduleIssues, issue => issue.Code == "channel.fallback.not_set" && issue.IsBlocking);
             Assert.False(workspace.CanPublishSchedule);
+
+            // With its slate, fallback and filler set in the channel settings, the day validates and publishes.
+            await OpenSettingsWithOnAirMediaAsync(workspace, workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            await workspace.SaveChannelPlacementCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            await workspace.EnterChannelCommand.ExecuteAsync(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            await workspace.ValidateScheduleCommand.ExecuteAsync(null);
+            Assert.True(workspace.CanPublishSchedule, string.Join("; ", workspace.ScheduleIssues.Where(issue => issue.IsBlocking).Select(issue => issue.Code)));
+            workspace.BeginPublishScheduleCommand.Execute(null);
+            await workspace.ConfirmPublishScheduleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.True(workspace.HasPublishedSchedule);
         }
         finally
         {
             await PlayoutHostFixture.StopHostAsync(workspace);
         }
 
-        // A fresh host on the same playout.db holds the channel and the saved draft.
+        // A fresh host on the same playout.db holds the channel and the published day.
         var reopened = await OpenWithChannelAsync(fresh: false);
         try
         {
-            Assert.True(reopened.HasScheduleDraft);
-            Assert.Equal(["Morning", "Noon"], reopened.ScheduleBlocks.Select(block => block.Source.Name));
-        }
-        finally
-        {
-            // A channel with schedule days is deleted only together with them.
+            Assert.True(reopened.HasPublishedSchedule);
+            Assert.False(reopened.HasScheduleDraft);
+            Assert.Equal(["Morning", "Noon"], reopened.CurrentPublishedSchedule!.Blocks.Select(block => block.Name));
+
+            // A published day stays as evidence of what aired (archived, its plan kept): the channel is not deleted with it.
             reopened.OpenChannelCommand.Execute(reopened.ChannelGroups.SelectMany(group => group.Channels).Single());
             reopened.BeginDeleteChannelCommand.Execute(null);
             await reopened.ConfirmDeleteChannelCommand.ExecuteAsync(null);
             Assert.True(reopened.CanDeleteChannelWithDays);
             await reopened.ConfirmDeleteChannelWithDaysCommand.ExecuteAsync(null);
-            Assert.Empty(reopened.ChannelGroups.SelectMany(group => group.Channels));
+            Assert.NotNull(reopened.SetupErrorText);
+            Assert.Single(reopened.ChannelGroups.SelectMany(group => group.Channels));
+        }
+        finally
+        {
             await PlayoutHostFixture.StopHostAsync(reopened);
         }
     }
@@ -129,12 +169,17 @@ public class ScheduleWorkspaceTests
             workspace.BeginDeleteScheduleTemplateCommand.Execute(template);
             await workspace.ConfirmDeleteScheduleTemplateCommand.ExecuteAsync(null);
             Assert.Empty(workspace.ScheduleTemplates);
-        }
-        finally
-        {
+
+            // Days never published are deleted together with their channel.
             workspace.OpenChannelCommand.Execute(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
             workspace.BeginDeleteChannelCommand.Execute(null);
             await workspace.ConfirmDeleteChannelWithDaysCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(3, workspace.DeletedScheduleDayCount);
+            Assert.Empty(workspace.ChannelGroups.SelectMany(group => group.Channels));
+        }
+        finally
+        {
             await PlayoutHostFixture.StopHostAsync(workspace);
         }
     }

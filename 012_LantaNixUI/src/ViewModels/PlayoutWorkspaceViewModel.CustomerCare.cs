@@ -393,6 +393,16 @@ public sealed partial class PlayoutWorkspaceViewModel
     public string EditedFillerDisplay =>
         ResolveMediaRevisionDisplay(EditedFillerRevisionId);
 
+    // The channel settings' Select buttons open the library picker for the slate, fallback and filler.
+    [RelayCommand]
+    private Task PickDefaultSlate() => BeginMediaSelectionAsync(PlayoutMediaPickerTarget.DefaultSlate, EditedDefaultSlateRevisionId);
+
+    [RelayCommand]
+    private Task PickFallback() => BeginMediaSelectionAsync(PlayoutMediaPickerTarget.Fallback, EditedFallbackRevisionId);
+
+    [RelayCommand]
+    private Task PickFiller() => BeginMediaSelectionAsync(PlayoutMediaPickerTarget.Filler, EditedFillerRevisionId);
+
     public string ScheduleBlockFillerDisplay =>
         ResolveMediaRevisionDisplay(ScheduleBlockFillerPolicy);
 
