@@ -43,6 +43,29 @@ public class ChannelWorkspaceTests
             Assert.Equal("One", Assert.Single(Channels(workspace)).Name);
             workspace.CancelSetupCommand.Execute(null);
 
+            // With its slate, fallback and filler picked from the library, the rename and placement go through.
+            await ScheduleWorkspaceTests.OpenSettingsWithOnAirMediaAsync(workspace, channel);
+            workspace.EditedChannelName = "One renamed";
+            workspace.SelectedPlacementGroupOption = workspace.GroupOptions.Single(option => option.Name == "News");
+            await workspace.SaveChannelPlacementCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            channel = Assert.Single(Channels(workspace));
+            Assert.Equal(("One renamed", "News"), (channel.Name, workspace.ChannelGroups.Single(group => group.Channels.Contains(channel)).Name));
+
+            // Groups are renamed and change places in the list.
+            workspace.BeginGroupSetupCommand.Execute(null);
+            workspace.NewGroupName = "Sport";
+            await workspace.SaveGroupCommand.ExecuteAsync(null);
+            workspace.OpenGroupCommand.Execute(workspace.ChannelGroups.Single(group => group.Name == "News"));
+            workspace.EditedGroupName = "Headlines";
+            await workspace.SaveGroupChangesCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Headlines", "Sport"], workspace.ChannelGroups.Select(group => group.Name));
+            await workspace.MoveGroupEarlierCommand.ExecuteAsync(workspace.ChannelGroups.Single(group => group.Name == "Sport"));
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Sport", "Headlines"], workspace.ChannelGroups.Select(group => group.Name));
+            channel = Assert.Single(Channels(workspace));
+
             workspace.OpenChannelCommand.Execute(channel);
             workspace.BeginDeleteChannelCommand.Execute(null);
             await workspace.ConfirmDeleteChannelCommand.ExecuteAsync(null);
