@@ -282,9 +282,9 @@ internal sealed partial class PlayoutIpcServer
         Domain.Channels.PlayoutChannel channel,
         CancellationToken cancellationToken)
     {
-        // Reads at most 5000 entries with no search filter, so any media past that limit is never
-        // offered to the rules.
-        var entries = await _database.SearchMediaAsync(null, 5000, cancellationToken);
+        // Reads at most 1000 entries (the database's largest page) with no search filter, so any
+        // media past that limit is never offered to the rules.
+        var entries = await _database.SearchMediaAsync(null, 1000, cancellationToken);
         // Rounds the channel rate to whole frames per second, with a floor of 1 so a zero result
         // cannot give zero-length items. 30000/1001 (29.97) becomes 30, so a 10 s clip counts as
         // 300 frames. Durations here are therefore approximate for fractional rates.

@@ -36,21 +36,27 @@ public class ScheduleWorkspaceTests
         Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
     }
 
-    /// <summary>Imports a short clip and opens the channel's settings with it picked as slate, fallback and filler.</summary>
-    internal static async Task OpenSettingsWithOnAirMediaAsync(PlayoutWorkspaceViewModel workspace, PlayoutChannelItemViewModel channel)
+    /// <summary>Imports a short lavfi clip through the media library and waits until it may air.</summary>
+    private static async Task<PlayoutMediaItemViewModel> ImportClipAsync(PlayoutWorkspaceViewModel workspace, string title)
     {
-        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "slate-" + Guid.NewGuid().ToString("N")[..6]);
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, title + "-" + Guid.NewGuid().ToString("N")[..6]);
         workspace.BeginMediaImportCommand.Execute(null);
-        workspace.AddPendingMediaFiles([MediaLibraryTests.MakeClip(folder, "slate.mp4")]);
+        workspace.AddPendingMediaFiles([MediaLibraryTests.MakeClip(folder, title + ".mp4")]);
         await workspace.ConfirmMediaImportCommand.ExecuteAsync(null);
         PlayoutMediaItemViewModel? clip = null;
         for (var i = 0; i < 60 && clip is null; i++)
         {
             await workspace.ShowMediaSectionCommand.ExecuteAsync(null);
-            clip = workspace.MediaItems.FirstOrDefault(item => item.Title == "slate" && item.IsApprovedForAir);
+            clip = workspace.MediaItems.FirstOrDefault(item => item.Title == title && item.IsApprovedForAir);
             if (clip is null) await Task.Delay(500);
         }
-        Assert.NotNull(clip);
+        return clip ?? throw new Xunit.Sdk.XunitException($"'{title}' never reached the library");
+    }
+
+    /// <summary>Imports a short clip and opens the channel's settings with it picked as slate, fallback and filler.</summary>
+    internal static async Task OpenSettingsWithOnAirMediaAsync(PlayoutWorkspaceViewModel workspace, PlayoutChannelItemViewModel channel)
+    {
+        var clip = await ImportClipAsync(workspace, "slate");
         workspace.OpenChannelCommand.Execute(channel);
         foreach (var pick in new[] { workspace.PickDefaultSlateCommand, workspace.PickFallbackCommand, workspace.PickFillerCommand })
         {
@@ -177,6 +183,57 @@ public class ScheduleWorkspaceTests
             Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
             Assert.Equal(3, workspace.DeletedScheduleDayCount);
             Assert.Empty(workspace.ChannelGroups.SelectMany(group => group.Channels));
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task RulesAreOrderedTogglesAndLayOutTheDraftFromTheLibrary()
+    {
+        var workspace = await OpenWithChannelAsync();
+        try
+        {
+            var clip = await ImportClipAsync(workspace, "promo");
+            workspace.EditMediaAssetCommand.Execute(clip);
+            workspace.MediaAssetCategory = "Promos";
+            await workspace.SaveMediaAssetCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            await workspace.EnterChannelCommand.ExecuteAsync(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            await workspace.CreateScheduleCommand.ExecuteAsync(null);
+
+            // A slot rule through the editor, then the default fill rule after it.
+            workspace.BeginAddScheduleRuleCommand.Execute(null);
+            workspace.ScheduleRuleName = "Evening promos";
+            workspace.ScheduleRuleCategory = "Promos";
+            (workspace.ScheduleRuleMonday, workspace.ScheduleRuleTuesday, workspace.ScheduleRuleWednesday, workspace.ScheduleRuleThursday,
+                workspace.ScheduleRuleFriday, workspace.ScheduleRuleSaturday, workspace.ScheduleRuleSunday) = (true, true, true, true, true, true, true);
+            await workspace.SaveScheduleRuleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            await workspace.CreateDefaultFillRuleCommand.ExecuteAsync(null);
+            Assert.Equal(2, workspace.ScheduleRules.Count);
+            var fill = workspace.ScheduleRules[1];
+            await workspace.MoveScheduleRuleEarlierCommand.ExecuteAsync(fill);
+            Assert.Equal(fill.Id, workspace.ScheduleRules[0].Id);
+            await workspace.ToggleScheduleRuleCommand.ExecuteAsync(workspace.ScheduleRules[0]);
+            Assert.False(workspace.ScheduleRules[0].Enabled);
+
+            // The enabled slot rule places the promo at 19:00; applying it adds a block to the draft.
+            await workspace.PreviewScheduleRulesCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            var placement = Assert.Single(workspace.ScheduleRulePreview);
+            Assert.Equal("promo", placement.Title);
+            await workspace.ApplyScheduleRulesCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            var block = Assert.Single(workspace.ScheduleBlocks);
+            Assert.Equal(clip.RevisionId, Assert.Single(block.Source.Events).SourceReferenceId);
+
+            workspace.BeginDeleteScheduleRuleCommand.Execute(workspace.ScheduleRules.Single(rule => rule.Id == fill.Id));
+            await workspace.ConfirmDeleteScheduleRuleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Evening promos"], workspace.ScheduleRules.Select(rule => rule.Name));
         }
         finally
         {
