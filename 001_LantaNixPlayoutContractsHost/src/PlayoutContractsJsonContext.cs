@@ -154,6 +154,8 @@ namespace LantaNix.Playout.Contracts.Host;
 [JsonSerializable(typeof(SaveGraphicsPresetRequest))]
 [JsonSerializable(typeof(SavePlayoutRedundancyRequest))]
 [JsonSerializable(typeof(SavePlayoutRedundancyResponse))]
+[JsonSerializable(typeof(SwitchPlayoutToStandbyRequest))]
+[JsonSerializable(typeof(SwitchPlayoutToStandbyResponse))]
 [JsonSerializable(typeof(SavePlayoutScheduleDraftRequest))]
 [JsonSerializable(typeof(SavePlayoutScheduleDraftResponse))]
 [JsonSerializable(typeof(SavePlayoutScheduleRuleRequest))]

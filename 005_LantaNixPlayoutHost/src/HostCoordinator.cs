@@ -40,8 +40,8 @@ internal static class FreeEditionPolicy
     /// </summary>
     public static string? RefusedCommand(IpcRequestKind kind) => kind switch
     {
-        IpcRequestKind.switchToStandby or IpcRequestKind.takeOver
-            or IpcRequestKind.stabilizeOnStandby or IpcRequestKind.returnToPrimary => Redundancy,
+        IpcRequestKind.SwitchToStandby or IpcRequestKind.takeOver
+            or IpcRequestKind.stabilizeOnStandby or IpcRequestKind.ReturnToPrimary => Redundancy,
         IpcRequestKind.extractReport or IpcRequestKind.extractHoldoverDisclosures => Reports,
         IpcRequestKind.convertPlaylist or IpcRequestKind.convertPlaylistFile
             or IpcRequestKind.startAutomation or IpcRequestKind.stopAutomation => Automation,

@@ -84,11 +84,23 @@ public class RedundancyPairTests
             // Pairing a channel and an ownership transfer both begin by asking the peer over that link.
             string HostId(string folder) => File.ReadAllLines(Path.Combine(root, folder, "data", "playout-host.identity"))[1];
             var pair = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => primary.Client.GetChannelPairContextAsync());
-            var transfer = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => primary.Client.RequestChannelOwnershipTransferAsync(
-                new PlayoutOwnershipTransferRequest(Guid.NewGuid().ToString("D"), "channel-1", HostId("a"), HostId("b"), 1)));
+            var operation = new PlayoutOwnershipTransferRequest(Guid.NewGuid().ToString("D"), "channel-1", HostId("a"), HostId("b"), 1);
+            var transfer = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => primary.Client.RequestChannelOwnershipTransferAsync(operation));
             // No key could be stored on this machine, so neither reaches the peer.
             Assert.Equal("redundancy.key.missing", pair.Code);
             Assert.Equal("redundancy.key.missing", transfer.Code);
+            // The target hands a request, or a read of the source's command, on to the source only for a
+            // channel its journal pairs with that source; this channel never got paired.
+            var forwarded = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => reserve.Client.RequestChannelOwnershipTransferAsync(operation));
+            var forwardedRead = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => reserve.Client.GetChannelTransferCommandStatusAsync(operation));
+            Assert.Equal(("redundancy.peer.identity_mismatch", "redundancy.peer.identity_mismatch"), (forwarded.Code, forwardedRead.Code));
+            // Each host follows the transfer from its own journal: the refused request left no command and no step.
+            Assert.Equal("Unknown", (await primary.Client.GetChannelTransferCommandStatusAsync(operation)).State);
+            Assert.Equal("Unknown", (await primary.Client.GetChannelTransferStatusAsync(operation, HostId("a"))).State);
+            Assert.Equal("Unknown", (await reserve.Client.GetChannelTransferStatusAsync(operation, HostId("b"))).State);
+            // A host that is neither side of the operation is refused.
+            var stranger = operation with { SourceHostId = Guid.NewGuid().ToString("D") };
+            Assert.Equal("redundancy.peer.identity_mismatch", (await Assert.ThrowsAsync<PlayoutHostCommandException>(() => primary.Client.GetChannelTransferStatusAsync(stranger, HostId("a")))).Code);
 
             // The web monitor on a loopback port: the wall page and the overview, no token needed.
             var monitorPort = FreePort();
@@ -114,6 +126,30 @@ public class RedundancyPairTests
             var open = await Assert.ThrowsAsync<PlayoutHostCommandException>(() =>
                 primary.Client.SaveWebMonitorAsync(new SavePlayoutWebMonitorRequest(true, "0.0.0.0", monitorPort)));
             Assert.Equal("monitor.token.required", open.Code);
+        }
+        finally
+        {
+            await StopAsync(reserve);
+            await StopAsync(primary);
+        }
+    }
+    [Fact]
+    public async Task Switching_to_the_standby_and_back_to_the_primary_needs_a_paid_licence()
+    {
+        var root = Directory.CreateTempSubdirectory("lantanix-pair-").FullName;
+        int portA = FreePort(), portB = FreePort();
+        var primary = await StartAsync(Path.Combine(root, "a"), PlayoutHostRole.Primary, portA, portB);
+        var reserve = await StartAsync(Path.Combine(root, "b"), PlayoutHostRole.Standby, portB, portA);
+        try
+        {
+            // Both hosts run on the unactivated program's Free grant: the 1+1 switch is refused on
+            // either side before it reaches the peer, and no channel leaves its host.
+            foreach (var host in new[] { reserve, primary })
+            {
+                var over = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => host.Client.SwitchToStandbyAsync(new SwitchPlayoutToStandbyRequest([], RequirePeer: false)));
+                var back = await Assert.ThrowsAsync<PlayoutHostCommandException>(() => host.Client.ReturnToPrimaryAsync(new ReturnPlayoutToPrimaryRequest([])));
+                Assert.Equal(("entitlement.free.redundancy", "entitlement.free.redundancy"), (over.Code, back.Code));
+            }
         }
         finally
         {
