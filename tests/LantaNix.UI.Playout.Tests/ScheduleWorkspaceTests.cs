@@ -96,6 +96,13 @@ public class ScheduleWorkspaceTests
             await workspace.SaveChannelPlacementCommand.ExecuteAsync(null);
             Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
             await workspace.EnterChannelCommand.ExecuteAsync(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            // The morning block gets the clip as its event, picked from the library.
+            workspace.BeginQuickAddScheduleEventCommand.Execute(workspace.ScheduleBlocks[0]);
+            workspace.SelectedScheduleQuickAddItem = workspace.ScheduleQuickAddResults.Single(item => item.Title == "slate");
+            await workspace.ConfirmScheduleQuickAddCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            workspace.CancelScheduleQuickAddCommand.Execute(null);
+            Assert.Equal("slate", Assert.Single(workspace.ScheduleBlocks[0].Source.Events).Title);
             await workspace.ValidateScheduleCommand.ExecuteAsync(null);
             Assert.True(workspace.CanPublishSchedule, string.Join("; ", workspace.ScheduleIssues.Where(issue => issue.IsBlocking).Select(issue => issue.Code)));
             workspace.BeginPublishScheduleCommand.Execute(null);
@@ -115,6 +122,7 @@ public class ScheduleWorkspaceTests
             Assert.True(reopened.HasPublishedSchedule);
             Assert.False(reopened.HasScheduleDraft);
             Assert.Equal(["Morning", "Noon"], reopened.CurrentPublishedSchedule!.Blocks.Select(block => block.Name));
+            Assert.Equal("slate", Assert.Single(reopened.CurrentPublishedSchedule.Blocks[0].Events).Title);
 
             // A published day stays as evidence of what aired (archived, its plan kept): the channel is not deleted with it.
             reopened.OpenChannelCommand.Execute(reopened.ChannelGroups.SelectMany(group => group.Channels).Single());
