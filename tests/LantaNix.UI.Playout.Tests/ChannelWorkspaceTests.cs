@@ -66,6 +66,17 @@ public class ChannelWorkspaceTests
             Assert.Equal(["Sport", "Headlines"], workspace.ChannelGroups.Select(group => group.Name));
             channel = Assert.Single(Channels(workspace));
 
+            // A group that holds a channel stays; an empty one is deleted.
+            workspace.OpenGroupCommand.Execute(workspace.ChannelGroups.Single(group => group.Name == "Headlines"));
+            workspace.BeginDeleteGroupCommand.Execute(null);
+            await workspace.ConfirmDeleteGroupCommand.ExecuteAsync(null);
+            Assert.NotNull(workspace.SetupErrorText);
+            workspace.OpenGroupCommand.Execute(workspace.ChannelGroups.Single(group => group.Name == "Sport"));
+            workspace.BeginDeleteGroupCommand.Execute(null);
+            await workspace.ConfirmDeleteGroupCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.DoesNotContain(workspace.GroupOptions, option => option.Name == "Sport");
+
             workspace.OpenChannelCommand.Execute(channel);
             workspace.BeginDeleteChannelCommand.Execute(null);
             await workspace.ConfirmDeleteChannelCommand.ExecuteAsync(null);
