@@ -82,6 +82,14 @@ public class LiveInputAndOutputTests
         Assert.NotNull(workspace.SetupErrorText);
         Assert.Single(workspace.LiveInputs);
 
+        // SRT is received by the pinned native SRT runtime (a Windows srt.dll), not laid out here: the probe says so.
+        workspace.EditLiveInputCommand.Execute(workspace.LiveInputs.Single());
+        workspace.LiveInputConnectTimeoutMilliseconds = 250;
+        await SaveLiveInputAsync(workspace, "Contribution", "Srt", "srt://127.0.0.1:9000");
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        await workspace.ProbeLiveInputCommand.ExecuteAsync(workspace.LiveInputs.Single());
+        Assert.StartsWith("The SRT source failed during connection", workspace.LastLiveInputProbe!.Detail);
+
         // An SRT passphrase needs the machine's secret store, which exists only on Windows.
         workspace.EditLiveInputCommand.Execute(workspace.LiveInputs.Single());
         workspace.LiveInputPassphrase = "a-long-passphrase";
