@@ -129,5 +129,6 @@ public class ScheduleImportTests
         var bad = ScheduleImportPlanner.Plan(outOfOrder, ScheduleImportMappingGuess.From(outOfOrder), options, Library);
         Assert.Equal([ImportRowState.MediaNotFound, ImportRowState.InvalidOrder, ImportRowState.InvalidTime], bad.Rows.Select(row => row.State));
         Assert.True(bad.HasErrors);
+        Assert.False(bad.HasAnythingToImport);
     }
 }

@@ -15,9 +15,9 @@ public enum ImportRowState
     InvalidTime,
     InvalidOrder,
     InvalidDuration,
+    Reassigned,
+    Continuation,
     // Names the importer's view model and row use for the same outcomes.
     Ready = Matched,
-    InvalidStartTime = InvalidTime,
-    Reassigned,
-    Continuation
+    InvalidStartTime = InvalidTime
 }
