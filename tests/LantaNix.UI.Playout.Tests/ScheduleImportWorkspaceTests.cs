@@ -51,6 +51,8 @@ public class ScheduleImportWorkspaceTests
                 Assert.NotEqual("", workspace.SelectedImportStartColumn?.Id);
                 Assert.NotEqual("", workspace.SelectedImportTitleColumn?.Id);
                 Assert.Equal("Healthy", workspace.ScheduleImportPreview[0].StatusTone);
+                // A row naming no library file is kept, and the preview warns of it.
+                if (name == "day.csv") Assert.Equal("Warning", workspace.ScheduleImportPreview[1].StatusTone);
                 Assert.True(workspace.CanConfirmScheduleImport, name + ": " + workspace.ScheduleImportErrorText);
                 workspace.ScheduleImportBlockName = block;
                 await workspace.ConfirmScheduleImportCommand.ExecuteAsync(null);
