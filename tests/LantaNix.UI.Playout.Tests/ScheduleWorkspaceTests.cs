@@ -36,8 +36,39 @@ public class ScheduleWorkspaceTests
         Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
     }
 
+    /// <summary>Imports a short lavfi clip through the media library and waits until it may air.</summary>
+    private static async Task<PlayoutMediaItemViewModel> ImportClipAsync(PlayoutWorkspaceViewModel workspace, string title)
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, title + "-" + Guid.NewGuid().ToString("N")[..6]);
+        workspace.BeginMediaImportCommand.Execute(null);
+        workspace.AddPendingMediaFiles([MediaLibraryTests.MakeClip(folder, title + ".mp4")]);
+        await workspace.ConfirmMediaImportCommand.ExecuteAsync(null);
+        PlayoutMediaItemViewModel? clip = null;
+        for (var i = 0; i < 60 && clip is null; i++)
+        {
+            await workspace.ShowMediaSectionCommand.ExecuteAsync(null);
+            clip = workspace.MediaItems.FirstOrDefault(item => item.Title == title && item.IsApprovedForAir);
+            if (clip is null) await Task.Delay(500);
+        }
+        return clip ?? throw new Xunit.Sdk.XunitException($"'{title}' never reached the library");
+    }
+
+    /// <summary>Imports a short clip and opens the channel's settings with it picked as slate, fallback and filler.</summary>
+    internal static async Task OpenSettingsWithOnAirMediaAsync(PlayoutWorkspaceViewModel workspace, PlayoutChannelItemViewModel channel)
+    {
+        var clip = await ImportClipAsync(workspace, "slate");
+        workspace.OpenChannelCommand.Execute(channel);
+        foreach (var pick in new[] { workspace.PickDefaultSlateCommand, workspace.PickFallbackCommand, workspace.PickFillerCommand })
+        {
+            await pick.ExecuteAsync(null);
+            Assert.True(workspace.IsMediaPickerOpen);
+            workspace.SelectEventMediaCommand.Execute(clip);
+        }
+        Assert.Equal("slate", workspace.EditedFallbackDisplay);
+    }
+
     [AvaloniaFact]
-    public async Task DraftSavesUndoesAndValidatesAndAFreshHostReadsItBack()
+    public async Task DraftSavesUndoesValidatesPublishesAndAFreshHostReadsItBack()
     {
         var workspace = await OpenWithChannelAsync();
         try
@@ -59,28 +90,51 @@ public class ScheduleWorkspaceTests
             Assert.Contains(workspace.ScheduleIssues, issue => issue.Code == "block.underrun" && issue.IsWarning);
             Assert.Contains(workspace.ScheduleIssues, issue => issue.Code == "channel.fallback.not_set" && issue.IsBlocking);
             Assert.False(workspace.CanPublishSchedule);
+
+            // With its slate, fallback and filler set in the channel settings, the day validates and publishes.
+            await OpenSettingsWithOnAirMediaAsync(workspace, workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            await workspace.SaveChannelPlacementCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            await workspace.EnterChannelCommand.ExecuteAsync(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            // The morning block gets the clip as its event, picked from the library.
+            workspace.BeginQuickAddScheduleEventCommand.Execute(workspace.ScheduleBlocks[0]);
+            workspace.SelectedScheduleQuickAddItem = workspace.ScheduleQuickAddResults.Single(item => item.Title == "slate");
+            await workspace.ConfirmScheduleQuickAddCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            workspace.CancelScheduleQuickAddCommand.Execute(null);
+            Assert.Equal("slate", Assert.Single(workspace.ScheduleBlocks[0].Source.Events).Title);
+            await workspace.ValidateScheduleCommand.ExecuteAsync(null);
+            Assert.True(workspace.CanPublishSchedule, string.Join("; ", workspace.ScheduleIssues.Where(issue => issue.IsBlocking).Select(issue => issue.Code)));
+            workspace.BeginPublishScheduleCommand.Execute(null);
+            await workspace.ConfirmPublishScheduleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.True(workspace.HasPublishedSchedule);
         }
         finally
         {
             await PlayoutHostFixture.StopHostAsync(workspace);
         }
 
-        // A fresh host on the same playout.db holds the channel and the saved draft.
+        // A fresh host on the same playout.db holds the channel and the published day.
         var reopened = await OpenWithChannelAsync(fresh: false);
         try
         {
-            Assert.True(reopened.HasScheduleDraft);
-            Assert.Equal(["Morning", "Noon"], reopened.ScheduleBlocks.Select(block => block.Source.Name));
-        }
-        finally
-        {
-            // A channel with schedule days is deleted only together with them.
+            Assert.True(reopened.HasPublishedSchedule);
+            Assert.False(reopened.HasScheduleDraft);
+            Assert.Equal(["Morning", "Noon"], reopened.CurrentPublishedSchedule!.Blocks.Select(block => block.Name));
+            Assert.Equal("slate", Assert.Single(reopened.CurrentPublishedSchedule.Blocks[0].Events).Title);
+
+            // A published day stays as evidence of what aired (archived, its plan kept): the channel is not deleted with it.
             reopened.OpenChannelCommand.Execute(reopened.ChannelGroups.SelectMany(group => group.Channels).Single());
             reopened.BeginDeleteChannelCommand.Execute(null);
             await reopened.ConfirmDeleteChannelCommand.ExecuteAsync(null);
             Assert.True(reopened.CanDeleteChannelWithDays);
             await reopened.ConfirmDeleteChannelWithDaysCommand.ExecuteAsync(null);
-            Assert.Empty(reopened.ChannelGroups.SelectMany(group => group.Channels));
+            Assert.NotNull(reopened.SetupErrorText);
+            Assert.Single(reopened.ChannelGroups.SelectMany(group => group.Channels));
+        }
+        finally
+        {
             await PlayoutHostFixture.StopHostAsync(reopened);
         }
     }
@@ -129,12 +183,68 @@ public class ScheduleWorkspaceTests
             workspace.BeginDeleteScheduleTemplateCommand.Execute(template);
             await workspace.ConfirmDeleteScheduleTemplateCommand.ExecuteAsync(null);
             Assert.Empty(workspace.ScheduleTemplates);
-        }
-        finally
-        {
+
+            // Days never published are deleted together with their channel.
             workspace.OpenChannelCommand.Execute(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
             workspace.BeginDeleteChannelCommand.Execute(null);
             await workspace.ConfirmDeleteChannelWithDaysCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(3, workspace.DeletedScheduleDayCount);
+            Assert.Empty(workspace.ChannelGroups.SelectMany(group => group.Channels));
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task RulesAreOrderedTogglesAndLayOutTheDraftFromTheLibrary()
+    {
+        var workspace = await OpenWithChannelAsync();
+        try
+        {
+            var clip = await ImportClipAsync(workspace, "promo");
+            workspace.EditMediaAssetCommand.Execute(clip);
+            workspace.MediaAssetCategory = "Promos";
+            await workspace.SaveMediaAssetCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            await workspace.EnterChannelCommand.ExecuteAsync(workspace.ChannelGroups.SelectMany(group => group.Channels).Single());
+            await workspace.CreateScheduleCommand.ExecuteAsync(null);
+
+            // A slot rule through the editor, then the default fill rule after it.
+            workspace.BeginAddScheduleRuleCommand.Execute(null);
+            workspace.ScheduleRuleName = "Evening promos";
+            workspace.ScheduleRuleCategory = "Promos";
+            (workspace.ScheduleRuleMonday, workspace.ScheduleRuleTuesday, workspace.ScheduleRuleWednesday, workspace.ScheduleRuleThursday,
+                workspace.ScheduleRuleFriday, workspace.ScheduleRuleSaturday, workspace.ScheduleRuleSunday) = (true, true, true, true, true, true, true);
+            await workspace.SaveScheduleRuleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            await workspace.CreateDefaultFillRuleCommand.ExecuteAsync(null);
+            Assert.Equal(2, workspace.ScheduleRules.Count);
+            var fill = workspace.ScheduleRules[1];
+            await workspace.MoveScheduleRuleEarlierCommand.ExecuteAsync(fill);
+            Assert.Equal(fill.Id, workspace.ScheduleRules[0].Id);
+            await workspace.ToggleScheduleRuleCommand.ExecuteAsync(workspace.ScheduleRules[0]);
+            Assert.False(workspace.ScheduleRules[0].Enabled);
+
+            // The enabled slot rule places the promo at 19:00; applying it adds a block to the draft.
+            await workspace.PreviewScheduleRulesCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            var placement = Assert.Single(workspace.ScheduleRulePreview);
+            Assert.Equal("promo", placement.Title);
+            await workspace.ApplyScheduleRulesCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            var block = Assert.Single(workspace.ScheduleBlocks);
+            Assert.Equal(clip.RevisionId, Assert.Single(block.Source.Events).SourceReferenceId);
+
+            workspace.BeginDeleteScheduleRuleCommand.Execute(workspace.ScheduleRules.Single(rule => rule.Id == fill.Id));
+            await workspace.ConfirmDeleteScheduleRuleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Evening promos"], workspace.ScheduleRules.Select(rule => rule.Name));
+        }
+        finally
+        {
             await PlayoutHostFixture.StopHostAsync(workspace);
         }
     }
