@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Reflection;
 using Avalonia.Headless.XUnit;
 using LantaNix.Core.Abstractions.Services;
+using LantaNix.Playout.Infrastructure.Persistence;
 using LantaNix.UI.ViewModels;
 
 namespace LantaNix.UI.Playout.Tests;
@@ -106,6 +107,47 @@ public class PlayoutControlTests
         // A stop (the confirmation's own command) clears the failed channel back to Idle.
         Assert.True(workspace.SetupErrorCode is null, workspace.SetupErrorDetails);
         Assert.Equal("Idle", workspace.ChannelRuntime?.State);
+    });
+
+    [AvaloniaFact]
+    public Task OperationsViewExportsTheGuideAndTheReportAndCollectsASupportBundle() => RunWithDemoChannelAsync(async (workspace, dialog) =>
+    {
+        // As-run rows and alerts come from an on-air run, which stops at the Windows pipe here:
+        // the host's own database writer puts one of each in place, as a run would.
+        var channelId = workspace.ActiveChannel!.Id;
+        var at = DateTimeOffset.UtcNow;
+        var database = new SqlitePlayoutDatabase(Path.Combine(PlayoutHostFixture.DataDirectory, "playout.db"));
+        await database.AppendAsRunAsync(new PlayoutAsRunEntry("as-run-1", channelId, at.ToString("yyyy-MM-dd"), "plan-1",
+            "action-1", null!, 0, 250, at.AddSeconds(-10), at, 0, 250, "Completed", null, "run-1", at));
+        await database.RaiseAlertAsync(channelId + ":test", channelId, "Warning", "output.outage", "playoutAlertOutputOutage",
+            "Loopback", "run-1", at, CancellationToken.None);
+
+        await workspace.RefreshOperationsCommand.ExecuteAsync(null);
+        Assert.Equal("Active alerts: 1", workspace.OperationsAlertCountText);
+        workspace.BeginAcknowledgeAlertCommand.Execute(workspace.OperationsAlerts.Single());
+        workspace.AlertAcknowledgementComment = "Seen";
+        await workspace.ConfirmAcknowledgeAlertCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        Assert.Equal("Acknowledged", workspace.OperationsAlerts.Single().State);
+        workspace.BeginAsRunNoteCommand.Execute(workspace.OperationsAsRun.Single());
+        workspace.AsRunNoteComment = "Checked";
+        await workspace.ConfirmAsRunNoteCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        Assert.Equal("Checked", workspace.OperationsAsRun.Single().Note);
+
+        // The XMLTV guide of the demo day, the operations report and the support bundle, saved through the dialog.
+        await workspace.ExportEpgCommand.ExecuteAsync(null);
+        Assert.False(workspace.IsExportStatusError, workspace.ExportStatusText);
+        Assert.Contains("<programme ", File.ReadAllText(Directory.GetFiles(dialog.Folder, "epg-*.xml").Single()));
+        await workspace.ExportOperationsCommand.ExecuteAsync(null);
+        Assert.False(workspace.IsExportStatusError, workspace.ExportStatusText);
+        Assert.Contains("Checked", File.ReadAllText(Path.Combine(dialog.Folder, "playout-operations.csv")));
+        await workspace.CollectSupportBundleCommand.ExecuteAsync(null);
+        Assert.False(workspace.IsSupportBundleStatusError, workspace.SupportBundleStatusText);
+        using var bundle = ZipFile.OpenRead(Directory.GetFiles(dialog.Folder, "lantanix-playout-support-*.zip").Single());
+        Assert.Superset(new HashSet<string> { "bundle-manifest.json", "database-check.json", "as-run.csv", "open-alerts.json", "channel-list.json", "runtime-manifest.json" },
+            bundle.Entries.Select(entry => entry.FullName).ToHashSet());
+        Assert.Contains(bundle.Entries, entry => entry.FullName.StartsWith("host-logs/"));
     });
 
     [AvaloniaFact]
