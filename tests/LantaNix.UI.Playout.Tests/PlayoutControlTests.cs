@@ -151,6 +151,39 @@ public class PlayoutControlTests
     });
 
     [AvaloniaFact]
+    public Task GraphicsPresetIsSavedAppliedAndDeletedAndTheBrandingPreviewIsRendered() => RunWithDemoChannelAsync(async (workspace, _) =>
+    {
+        // The demo day is published with its logo, clock and crawl; the graphics section opens a draft of it.
+        await workspace.ShowGraphicsSectionCommand.ExecuteAsync(null);
+        await workspace.CreateNextScheduleDraftCommand.ExecuteAsync(null);
+        Assert.True(workspace.CurrentScheduleDraft?.SecondaryEvents?.Length > 1, workspace.SetupErrorText);
+
+        workspace.NewBrandingPresetName = "Demo look";
+        await workspace.SaveBrandingPresetCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        Assert.Equal("Demo look", Assert.Single(workspace.BrandingPresets).Name);
+
+        // The host renders the day's layers over a frame of the channel.
+        await workspace.RenderBrandingPreviewCommand.ExecuteAsync(null);
+        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        Assert.True(File.Exists(workspace.BrandingPrecisePreviewPath));
+
+        // The preset (F9) on a new day: the Free tier's one layer a day refuses its three layers.
+        workspace.ScheduleDateText = DateOnly.Parse(workspace.ScheduleDateText).AddDays(1).ToString("yyyy-MM-dd");
+        await workspace.ShowGraphicsSectionCommand.ExecuteAsync(null);
+        await workspace.CreateScheduleCommand.ExecuteAsync(null);
+        Assert.Empty(workspace.CurrentScheduleDraft!.SecondaryEvents ?? []);
+        await workspace.InsertBrandingPresetAtCommand.ExecuteAsync(0);
+        Assert.Equal("entitlement.free.graphics", workspace.SetupErrorCode);
+        Assert.Empty(workspace.CurrentScheduleDraft!.SecondaryEvents ?? []);
+
+        workspace.BeginDeleteBrandingPresetCommand.Execute(null);
+        Assert.True(workspace.IsBrandingPresetDeleteConfirmationOpen);
+        await workspace.ConfirmDeleteBrandingPresetCommand.ExecuteAsync(null);
+        Assert.Empty(workspace.BrandingPresets);
+    });
+
+    [AvaloniaFact]
     public async Task DatabaseBackupIsRestoredAndTheHostListsItsFonts()
     {
         var workspace = await PlayoutHostFixture.OpenAsync();

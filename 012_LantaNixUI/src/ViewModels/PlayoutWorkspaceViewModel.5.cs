@@ -504,6 +504,30 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         }
     }
 
+    [RelayCommand]
+    private void BeginDeleteBrandingPreset() => IsBrandingPresetDeleteConfirmationOpen = SelectedBrandingPreset is not null;
+
+    [RelayCommand]
+    private async Task ConfirmDeleteBrandingPreset()
+    {
+        if (SelectedBrandingPreset is not { } preset || _client is not { IsConnected: true } client)
+        {
+            return;
+        }
+
+        try
+        {
+            // The host answers with the list as it stands after the delete.
+            ApplyBrandingPresets(await client.DeleteGraphicsPresetAsync(new DeleteGraphicsPresetRequest(preset.Name)));
+            IsBrandingPresetDeleteConfirmationOpen = false;
+            ClearSetupError();
+        }
+        catch (PlayoutHostCommandException exception)
+        {
+            SetHostError(exception);
+        }
+    }
+
     // Names the event a layer is pinned to and its block, or the channel for a channel-wide layer.
     private (string Target, string MountPoint) DescribePresetTarget(string? eventId)
     {
