@@ -111,7 +111,7 @@ public class PlayoutControlTests
         var channelId = workspace.ActiveChannel!.Id;
         var at = DateTimeOffset.UtcNow;
         var database = new SqlitePlayoutDatabase(Path.Combine(PlayoutHostFixture.DataDirectory, "playout.db"));
-        await database.AppendAsRunAsync(new PlayoutAsRunEntry("as-run-1", channelId, at.ToString("yyyy-MM-dd"), "plan-1",
+        await database.AppendAsRunAsync(new PlayoutAsRunEntry("as-run-1", channelId, workspace.ScheduleDateText, "plan-1",
             "action-1", null!, 0, 250, at.AddSeconds(-10), at, 0, 250, "Completed", null, "run-1", at));
         await database.RaiseAlertAsync(channelId + ":test", channelId, "Warning", "output.outage", "playoutAlertOutputOutage",
             "Loopback", "run-1", at, CancellationToken.None);
