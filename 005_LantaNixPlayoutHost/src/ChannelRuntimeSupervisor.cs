@@ -494,11 +494,9 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                     break;
                 // These states must pass through Stopping before Stopped; a direct jump is
                 // presumably not an allowed transition.
+                // Interrupted is stored as Failed, so an interrupted channel takes this way too.
                 case PlayoutChannelState.Starting or PlayoutChannelState.Holding or PlayoutChannelState.Faulted:
                     await TransitionAsync(channel_, PlayoutChannelState.Stopping, actor, commandId, cancellationToken);
-                    await TransitionAsync(channel_, PlayoutChannelState.Stopped, actor, commandId, cancellationToken);
-                    break;
-                case PlayoutChannelState.Interrupted:
                     await TransitionAsync(channel_, PlayoutChannelState.Stopped, actor, commandId, cancellationToken);
                     break;
             }

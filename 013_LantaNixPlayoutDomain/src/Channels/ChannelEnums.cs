@@ -21,7 +21,7 @@ public enum PlayoutChannelState
 {
     Idle, Validating, Ready, Arming, OnAir, Degraded, Recovering, Stopping, Failed,
     Committed, Starting, PlayingProgram, PlayingSlate, PlaylistProgramme,
-    BlackSecurity, Guarded, Holding, Paused, RecoveryContinued, Interrupted, Suspended,
+    BlackSecurity, Guarded, Holding, Paused, RecoveryContinued, Suspended,
     Added = Idle, Running = OnAir, Recovery = Recovering, Faulted = Failed,
-    Configured = Idle, ValidationFailed = Idle, Stopped = Idle, Preparing = Arming
+    Configured = Idle, ValidationFailed = Idle, Stopped = Idle, Preparing = Arming, Interrupted = Failed
 }
