@@ -275,7 +275,7 @@ internal sealed partial class PlayoutIpcServer
     {
         if (RejectConfigurationIfUnavailable(request.RequestId) is { } refusal)
             return refusal;
-        var payload = JsonSerializer.Deserialize<SwitchPlayoutToStandbyRequest>(request.Payload, UnlistedContractJson)
+        var payload = JsonSerializer.Deserialize(request.Payload, PlayoutContractsJsonContext.Default.SwitchPlayoutToStandbyRequest)
             ?? throw new JsonException("Switch payload is required.");
         var settings = await LoadRedundancyAsync(token).ConfigureAwait(false);
         if (settings.Role != PlayoutHostRole.Standby)
@@ -332,7 +332,7 @@ internal sealed partial class PlayoutIpcServer
         return Success(request.RequestId, "redundancy.switched", JsonSerializer.SerializeToElement(
             new SwitchPlayoutToStandbyResponse([.. started], [.. stoppedOnPeer], peerAnswered, stopwatch.Elapsed.TotalSeconds,
                 [.. failed.Distinct(StringComparer.Ordinal)], replica is null ? "redundancy.replica.missing" : null),
-            UnlistedContractJson));
+            PlayoutContractsJsonContext.Default.SwitchPlayoutToStandbyResponse));
     }
 
     private static PlayoutAlertDto ToDto(PlayoutAlertRecord alert) => new(

@@ -37,7 +37,7 @@ public sealed class LoopbackFeedTests : IDisposable
         // Program.cs runs VelopackApp first; the test's locator stands for an installed 1.0.0.
         VelopackApp.Build().SetLocator(new TestVelopackLocator("LantaNix", "1.0.0", _packages, null)).SetAutoApplyOnStartup(false).Run();
         Environment.SetEnvironmentVariable("LANTANIX_TELEMETRY_URL", feed + "telemetry");
-        using var service = new UpdateService(new Logger(), currentVersion: feed, clientId: "win-x64", dataPath: _data);
+        using var service = new UpdateService(new UpdateServiceTests.Logger(), currentVersion: feed, clientId: "win-x64", dataPath: _data);
         var checkedOnce = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         service.Checked += (_, _) => checkedOnce.TrySetResult();
 
@@ -82,18 +82,5 @@ public sealed class LoopbackFeedTests : IDisposable
         Environment.SetEnvironmentVariable("LANTANIX_TELEMETRY_URL", null);
         Directory.Delete(_data, recursive: true);
         Directory.Delete(_packages, recursive: true);
-    }
-
-    private sealed class Logger : ILoggerService
-    {
-        public void Log(string source, int logLevel, string message, Exception? exception = null) { }
-        public void Trace(string source, string message) { }
-        public void Debug(string source, string message) { }
-        public void Info(string source, string message) { }
-        public void Warning(string source, string message) { }
-        public void Error(string source, string message, Exception? exception = null) { }
-        public void Fatal(string source, string message, Exception? exception = null) { }
-        public void Error(string source, string message, Exception exception, object context) { }
-        public void Reconfigure() { }
     }
 }

@@ -72,7 +72,7 @@ public sealed class UpdateServiceTests : IDisposable
         Directory.Delete(_packages, recursive: true);
     }
 
-    private sealed class Logger : ILoggerService
+    internal sealed class Logger : ILoggerService
     {
         public void Log(string source, int logLevel, string message, Exception? exception = null) { }
         public void Trace(string source, string message) { }
