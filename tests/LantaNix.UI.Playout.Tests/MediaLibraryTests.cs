@@ -20,10 +20,10 @@ public class MediaLibraryTests
         return path;
     }
 
-    private static string ClipFolder(string name) =>
+    internal static string ClipFolder(string name) =>
         Path.Combine(Environment.GetEnvironmentVariable("HOME")!, name + "-" + Guid.NewGuid().ToString("N")[..6]);
 
-    private static async Task<PlayoutMediaItemViewModel> WaitForItemAsync(PlayoutWorkspaceViewModel workspace, string title)
+    internal static async Task<PlayoutMediaItemViewModel> WaitForItemAsync(PlayoutWorkspaceViewModel workspace, string title)
     {
         for (var i = 0; i < 60; i++)
         {

@@ -36,21 +36,13 @@ public class ScheduleWorkspaceTests
         Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
     }
 
-    /// <summary>Imports a short lavfi clip through the media library and waits until it may air.</summary>
+    /// <summary>Imports a short lavfi clip through the media library and waits until it stands there.</summary>
     private static async Task<PlayoutMediaItemViewModel> ImportClipAsync(PlayoutWorkspaceViewModel workspace, string title)
     {
-        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, title + "-" + Guid.NewGuid().ToString("N")[..6]);
         workspace.BeginMediaImportCommand.Execute(null);
-        workspace.AddPendingMediaFiles([MediaLibraryTests.MakeClip(folder, title + ".mp4")]);
+        workspace.AddPendingMediaFiles([MediaLibraryTests.MakeClip(MediaLibraryTests.ClipFolder(title), title + ".mp4")]);
         await workspace.ConfirmMediaImportCommand.ExecuteAsync(null);
-        PlayoutMediaItemViewModel? clip = null;
-        for (var i = 0; i < 60 && clip is null; i++)
-        {
-            await workspace.ShowMediaSectionCommand.ExecuteAsync(null);
-            clip = workspace.MediaItems.FirstOrDefault(item => item.Title == title && item.IsApprovedForAir);
-            if (clip is null) await Task.Delay(500);
-        }
-        return clip ?? throw new Xunit.Sdk.XunitException($"'{title}' never reached the library");
+        return await MediaLibraryTests.WaitForItemAsync(workspace, title);
     }
 
     /// <summary>Imports a short clip and opens the channel's settings with it picked as slate, fallback and filler.</summary>
