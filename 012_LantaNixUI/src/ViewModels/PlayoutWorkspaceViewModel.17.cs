@@ -708,6 +708,47 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         }
     }
 
+    [RelayCommand]
+    private async Task SaveRedundancyAsync()
+    {
+        if (_client is not { IsConnected: true } client)
+        {
+            return;
+        }
+        if (!int.TryParse(RedundancyListenerPort, out var listenerPort) || !int.TryParse(RedundancyPeerPort, out var peerPort)
+            || !int.TryParse(RedundancyIntervalSeconds, out var interval))
+        {
+            SetRedundancyStatus(Localization.Get("validationInteger", "Enter a whole number."), isError: true);
+            return;
+        }
+        try
+        {
+            IsBusy = true;
+            // As with the web monitor: removing the key wins over a typed one and a blank key box
+            // leaves the stored key; the key goes first, then the settings, and the host's state
+            // comes back into the form.
+            if (RedundancyRemoveKey)
+            {
+                await client.ClearRedundancyKeyAsync();
+            }
+            else if (!string.IsNullOrWhiteSpace(RedundancyKey))
+            {
+                await client.SetRedundancyKeyAsync(RedundancyKey);
+            }
+            var saved = await client.SaveRedundancyAsync(new SavePlayoutRedundancyRequest(SelectedRedundancyRole.Id, RedundancyListenerEnabled,
+                RedundancyListenerAddress, listenerPort, RedundancyPeerAddress, peerPort, RedundancyReplicationEnabled, interval));
+            ApplyRedundancy(saved.Redundancy);
+        }
+        catch (PlayoutHostCommandException ex)
+        {
+            SetRedundancyStatus(PlayoutHostCodes.Describe(ex.Code, ex.HostMessage), isError: true);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     private async Task ApplyWebMonitorTokenAsync(PlayoutHostClient client)
     {
         // Removing the token wins over any token typed in; a blank token box leaves the stored
