@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Domain.Installation;
-using LantaNix.Playout.Infrastructure.Persistence;
 
 namespace LantaNix.Playout.Host.Tests;
 
@@ -26,9 +25,6 @@ public class RedundancyPairTests
         var options = HostOptions.Parse(["--data", Path.Combine(root, "data"), "--pipe", pipe,
             "--runtime", MediaRuntimeTests.CreateRuntime(Path.Combine(root, "runtime"))]);
         Directory.CreateDirectory(options.DataDirectory);
-        // The pair's addresses and ports as the redundancy form saves them.
-        await new SqlitePlayoutDatabase(options.DatabasePath).SaveRedundancyAsync(
-            new PlayoutRedundancySettings(role, true, "127.0.0.1", listenerPort, "127.0.0.1", peerPort, false, 900));
         var shutdown = new CancellationTokenSource(TimeSpan.FromMinutes(3));
         var coordinator = new HostCoordinator(options, new HostSnapshotStore(pipe, HostLogging.LogDirectory(options.DataDirectory)),
             new DiagnosticMarkerWriter(options.DiagnosticMarkerPath), HostLogging.CreateBootstrap(), shutdown.Cancel);
@@ -37,6 +33,8 @@ public class RedundancyPairTests
         // The grant the desktop sends for an unactivated program (the Free tier's one channel).
         await client.ConnectAsync("pair-test", "1", TimeSpan.FromSeconds(30), new PlayoutEntitlementGrant("Active", 1, true, "Free"));
         for (var i = 0; i < 600 && (await client.GetSnapshotAsync()).State != HostOperationalState.Ready; i++) await Task.Delay(100);
+        // The pair's addresses and ports as the redundancy form saves them.
+        await client.SaveRedundancyAsync(new SavePlayoutRedundancyRequest(role.ToString(), true, "127.0.0.1", listenerPort, "127.0.0.1", peerPort, false, 900));
         return new RunningHost(client, listenerPort, shutdown, run);
     }
 
@@ -56,11 +54,12 @@ public class RedundancyPairTests
         var reserve = await StartAsync(Path.Combine(root, "b"), PlayoutHostRole.Standby, portB, portA);
         try
         {
+            // Each host reads back the pair settings its client saved.
             var a = await primary.Client.GetRedundancyAsync();
             var b = await reserve.Client.GetRedundancyAsync();
             Assert.Equal((portA, portB), (a.ListenerPort, a.PeerPort));
             Assert.Equal((portB, portA), (b.ListenerPort, b.PeerPort));
-            Assert.NotEqual(a.Role, b.Role);
+            Assert.Equal(("Primary", "Standby"), (a.Role, b.Role));
             // The shared key is kept only by Windows' machine protection: here the host says so and stores none.
             Assert.False(a.SecretStorageAvailable);
             Assert.False(a.HasPreSharedKey);
