@@ -11,7 +11,7 @@ namespace LantaNix.UI.Playout.Tests;
 /// Playout control, operations, reports, backup and demo content through the workspace view model,
 /// the real client and the host: one channel filled with the host's demo content from Debian's ffmpeg.
 /// </summary>
-public class PlayoutControlTests
+public partial class PlayoutControlTests
 {
     /// <summary>The save and open dialogs answer with a file in a scratch folder.</summary>
     private sealed class ScratchDialog : IFileDialogService
