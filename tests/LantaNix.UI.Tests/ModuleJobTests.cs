@@ -61,6 +61,7 @@ public class ModuleJobTests
         var window = new Window { Content = form };
         window.Show();
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(form).OfType<TextBlock>(), label => label.Text?.Contains("{0}") == true);
         form.InputStreamBox.Text = $"udp://127.0.0.1:{port}";
         form.RecordFolderBox.Text = host.PathOf("rec");
         form.SegmentTimeBox.Text = "600";

@@ -40,6 +40,7 @@ public class TemplateDialogTests : IDisposable
         saving.Name = "HD relay";
         await saving.SaveCommand.ExecuteAsync(null);
         Assert.False(saving.IsOpen);
+        Assert.Equal("Template \"HD relay\" is saved.", source.FindControl<TextBlock>("TemplateStatusLine")!.Text);
 
         // A fresh dialog and store read the library back from disk and apply it to another transcoder.
         var target = await Editor("udp://127.0.0.1:6000", """[{"id":"b","name":"SD","url":"udp://127.0.0.1:7000","resolution":"720x576"}]""");
@@ -60,7 +61,7 @@ public class TemplateDialogTests : IDisposable
 
         await dialog.OpenAsync(target, TranscoderTemplateAction.Manage, new TranscoderTemplateStore(_root));
         dialog.DeleteCommand.Execute(null);
-        Assert.True(dialog.IsConfirm);
+        Assert.Equal((true, "Delete the template \"HD relay\"?"), (dialog.IsConfirm, dialog.Confirmation));
         await dialog.ConfirmCommand.ExecuteAsync(null);
         Assert.Empty(new TranscoderTemplateStore(_root).Read().File.Templates);
         Assert.False(dialog.HasEntries);
