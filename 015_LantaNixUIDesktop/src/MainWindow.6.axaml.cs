@@ -104,6 +104,9 @@ public partial class MainWindow : Window
             AddHandler(TranscoderView.TemplateRequestedEvent, OnTemplateRequested);
             ModuleItemsControl.AddHandler(Avalonia.Input.DragDrop.DragOverEvent, ModuleList_DragOver);
             ModuleItemsControl.AddHandler(Avalonia.Input.DragDrop.DropEvent, ModuleList_Drop);
+            ProcessOutputList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildProcessOutputLine());
+            vm.ProcessOutput.EntryAdded += ScrollProcessOutputToEnd;
+            ScheduledRestartUnitBox.ItemTemplate = CreateTimeUnitTemplate();
             WirePlayoutMovingPreview(vm);
             InitPlayerVideoView(vm);
             EnsureHubStarted();
