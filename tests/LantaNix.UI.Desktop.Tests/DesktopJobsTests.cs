@@ -2,8 +2,13 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using LantaNix.Core.Abstractions.Configuration;
 using LantaNix.Core.Abstractions.Models;
 using LantaNix.Core.Abstractions.Platform;
@@ -12,6 +17,8 @@ using LantaNix.Core.Services;
 using LantaNix.Hub.Stub;
 using LantaNix.Modules.Sdk;
 using LantaNix.UI.ViewModels;
+using LantaNix.UI.Views.Pages;
+using LibVLCSharp.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
 
 // The tests set HOME and Program.Services, which the whole process shares.
@@ -22,7 +29,8 @@ namespace LantaNix.UI.Desktop.Tests;
 /// <summary>
 /// Jobs of the running desktop through its own services (Program.ConfigureServices under a scratch home):
 /// the main window's hub join against the hub stand-in (stubs/Hub), RTMP from the hub and the RTMP view model,
-/// and the webhook notices of the program's start and stop behind the "webhooks" gate.
+/// the webhook notices of the program's start and stop behind the "webhooks" gate, and the main window's matrix
+/// view, a module's scheduled restart and its preview address set in the detail panel's form.
 /// </summary>
 public class DesktopJobsTests
 {
@@ -55,6 +63,113 @@ public class DesktopJobsTests
         probe.Stop();
         return port;
     }
+
+    /// <summary>The main window on the program's services in a new home, with the module types registered.</summary>
+    private static async Task WithMainWindow(Func<MainViewModel, MainWindow, Task> job)
+    {
+        var services = ProgramServicesInNewHome();
+        var registry = services.GetRequiredService<IModuleRegistry>();
+        foreach (var registrar in services.GetServices<Action<IModuleRegistry>>())
+            registrar(registry);
+        var before = ServicesProperty.GetValue(null);
+        ServicesProperty.SetValue(null, services);
+        var vm = services.GetRequiredService<MainViewModel>();
+        var window = new MainWindow();
+        try
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            await job(vm, window);
+        }
+        finally
+        {
+            await vm.StopAllAndWaitAsync(5000);
+            window.Close();
+            ServicesProperty.SetValue(null, before);
+        }
+    }
+
+    /// <summary>A left click in the middle of the control, as the pointer gives it.</summary>
+    private static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>A custom process running /bin/sleep, which reports active at once.</summary>
+    private static ModuleModel AddSleeper(MainViewModel vm)
+    {
+        var module = vm.Items.AddModule("custom process")!;
+        module.ProcessStartDelay = 0;
+        module.NetworkTimeout = 0;
+        module.SetConfig("ProcessingAppPath", "/bin/sleep");
+        module.SetConfig("ProcessingAppConfig", "60");
+        return module;
+    }
+
+    [AvaloniaFact]
+    public Task The_tool_bar_opens_the_matrix_view_with_a_card_for_each_module() => WithMainWindow((vm, window) =>
+    {
+        var module = vm.Items.AddModule("relay")!;
+        Click(window, window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.ToggleMatrixPanelCommand && b.IsEffectivelyVisible));
+
+        var matrix = window.FindControl<MatrixView>("MatrixPanel")!;
+        Assert.True(vm.IsMatrixMode);
+        Assert.True(matrix.IsEffectivelyVisible);
+        Assert.Contains(matrix.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == module.Name);
+        return Task.CompletedTask;
+    });
+
+    [AvaloniaFact]
+    public Task A_scheduled_restart_set_in_the_module_form_restarts_the_running_module() => WithMainWindow(async (vm, window) =>
+    {
+        var module = AddSleeper(vm);
+        await vm.StartModuleCommand.ExecuteAsync(module);
+        vm.SelectModuleCommand.Execute(module);
+        Dispatcher.UIThread.RunJobs();
+        window.FindControl<CheckBox>("ScheduledRestartBox")!.IsChecked = true;
+        window.FindControl<TextBox>("ScheduledRestartEveryBox")!.Text = "2";
+        window.FindControl<ComboBox>("ScheduledRestartUnitBox")!.SelectedItem = "seconds";
+        Assert.Equal((true, 2, "seconds"), (module.ScheduledRestartEnabled, module.ScheduledRestartEveryValue, module.ScheduledRestartEveryUnit));
+        var pid = vm.GetRunningModule(module.Id)!.ProcessId;
+
+        // The metrics timer runs this check once a minute; its first pass only marks the start of the interval.
+        var check = typeof(MainViewModel).GetMethod("CheckScheduledRestarts", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        check.Invoke(vm, null);
+        await Task.Delay(2100);
+        check.Invoke(vm, null);
+
+        Assert.True(await Eventually(() => module.Status == "active" && vm.GetRunningModule(module.Id)?.ProcessId is { } now && now != 0 && now != pid));
+        Assert.False(Process.GetProcesses().Any(p => p.Id == pid && !p.HasExited && p.ProcessName == "sleep"));
+    });
+
+    [AvaloniaFact]
+    public Task A_preview_address_set_in_the_module_form_plays_in_the_player_panel() => WithMainWindow(async (vm, window) =>
+    {
+        // Sound only: without a display LibVLC's video output would end the headless test host.
+        var clip = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "clip.ts");
+        using (var ffmpeg = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "sine", "-t", "20", "-c:a", "mp2", clip])!)
+            await ffmpeg.WaitForExitAsync();
+        var module = vm.Items.AddModule("relay")!;
+        vm.SelectModuleCommand.Execute(module);
+        Dispatcher.UIThread.RunJobs();
+        window.FindControl<TextBox>("PreviewUrlBox")!.Text = new Uri(clip).AbsoluteUri;
+        Assert.Equal(new Uri(clip).AbsoluteUri, module.PreviewUrl);
+
+        // The card's preview button (its output icon) plays the module's preview address.
+        var icon = window.FindResource("IconOutput");
+        var card = window.FindControl<ItemsControl>("ModuleItemsControl")!;
+        card.GetVisualDescendants().OfType<Button>().Single(b => b.Content is PathIcon p && p.Data == icon)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        Assert.True(await Eventually(() => vm.PlayerVm.MediaPlayer?.IsPlaying == true && !vm.PlayerVm.IsLoading));
+        Assert.Equal(new Uri(clip).AbsoluteUri, vm.PlayerVm.CurrentStreamUrl);
+        Assert.True(vm.PlayerVm.IsPanelExpanded);
+        Assert.Same(vm.PlayerVm.MediaPlayer, Assert.IsType<VideoView>(window.FindControl<Border>("PlayerVideoHost")!.Child).MediaPlayer);
+        vm.PlayerVm.StopCommand.Execute(null);
+    });
 
     [AvaloniaFact]
     public async Task The_main_window_joins_the_hub_shows_connected_and_obeys_StartModule_and_the_RTMP_commands()
