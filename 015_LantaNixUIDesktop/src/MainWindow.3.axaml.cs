@@ -671,16 +671,21 @@ namespace LantaNix.UI.Desktop
         private void GroupMenuButton_Click(object? sender, RoutedEventArgs e)
         {
             if (sender is not Button button) return;
-            // Opens the context menu of the nearest ancestor Border that has one.
+            // Opens the context menu of the nearest ancestor Border that has one, as a right click on
+            // that Border does: a context menu opens only on its own control, and only such a request
+            // raises its Opening, which fills the group menu.
             var contentBorder = button.GetVisualAncestors().OfType<Border>()
-                .Select(b => b.ContextMenu).FirstOrDefault(m => m != null);
-            contentBorder?.Open(button);
+                .FirstOrDefault(b => b.ContextMenu != null);
+            contentBorder?.RaiseEvent(new ContextRequestedEventArgs());
         }
 
         private void GroupContextMenu_Opening(object? sender, System.ComponentModel.CancelEventArgs e)
         {
+            // While it opens, the menu has no DataContext yet: the group is that of the card whose
+            // Border holds the menu.
             if (sender is not ContextMenu menu ||
-                menu.DataContext is not ModuleModel group ||
+                ModuleItemsControl.GetVisualDescendants().OfType<Border>()
+                    .FirstOrDefault(b => b.ContextMenu == menu)?.DataContext is not ModuleModel group ||
                 !group.IsGroup) return;
 
             var vm = ViewModel;

@@ -123,6 +123,28 @@ public class DesktopJobsTests
     });
 
     [AvaloniaFact]
+    public Task The_group_card_lists_its_modules_and_its_menu_button_opens_the_group_menu() => WithMainWindow((vm, window) =>
+    {
+        // A group as the configuration loads it (adding one by hand needs an activated licence).
+        var group = new ModuleModel { Type = "group", Name = "Studio" };
+        vm.Items.Modules.Add(group);
+        var member = vm.Items.AddModule("relay")!;
+        vm.Items.MoveToGroup(member, group);
+        group.IsGroupExpanded = true;
+        Dispatcher.UIThread.RunJobs();
+        var list = window.FindControl<ItemsControl>("ModuleItemsControl")!;
+        Assert.Contains(list.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == member.Name && t.IsEffectivelyVisible);
+
+        var menuButton = list.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "GroupMenuButton" && b.IsEffectivelyVisible);
+        Click(window, menuButton);
+        var menu = menuButton.GetVisualAncestors().OfType<Border>().First(b => b.ContextMenu != null).ContextMenu!;
+        Assert.True(menu.IsOpen);
+        Assert.Contains(menu.Items.OfType<MenuItem>(), i => (string?)i.Tag == "groupMenuRestart");
+        menu.Close();
+        return Task.CompletedTask;
+    });
+
+    [AvaloniaFact]
     public Task A_scheduled_restart_set_in_the_module_form_restarts_the_running_module() => WithMainWindow(async (vm, window) =>
     {
         var module = AddSleeper(vm);
@@ -142,7 +164,7 @@ public class DesktopJobsTests
         check.Invoke(vm, null);
 
         Assert.True(await Eventually(() => module.Status == "active" && vm.GetRunningModule(module.Id)?.ProcessId is { } now && now != 0 && now != pid));
-        Assert.False(Process.GetProcesses().Any(p => p.Id == pid && !p.HasExited && p.ProcessName == "sleep"));
+        Assert.DoesNotContain(Process.GetProcesses(), p => p.Id == pid && !p.HasExited && p.ProcessName == "sleep");
     });
 
     [AvaloniaFact]
