@@ -1,9 +1,12 @@
 using System.IO.Compression;
 using System.Reflection;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using CommunityToolkit.Mvvm.Input;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Playout.Infrastructure.Persistence;
 using LantaNix.UI.ViewModels;
+using LantaNix.UI.Views.Pages;
 
 namespace LantaNix.UI.Playout.Tests;
 
@@ -11,7 +14,7 @@ namespace LantaNix.UI.Playout.Tests;
 /// Playout control, operations, reports, backup and demo content through the workspace view model,
 /// the real client and the host: one channel filled with the host's demo content from Debian's ffmpeg.
 /// </summary>
-public partial class PlayoutControlTests
+public class PlayoutControlTests
 {
     /// <summary>The save and open dialogs answer with a file in a scratch folder.</summary>
     private sealed class ScratchDialog : IFileDialogService
@@ -72,13 +75,20 @@ public partial class PlayoutControlTests
         await workspace.SaveOutputEndpointCommand.ExecuteAsync(null);
         Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
 
-        await workspace.BeginChannelStartCommand.ExecuteAsync(null);
-        Assert.True(workspace.IsChannelStartConfirmationOpen, workspace.SetupErrorText);
+        // Start and its confirmation through the workspace view's own buttons.
+        var view = new PlayoutWorkspaceView { DataContext = workspace };
+        new Window { Content = view }.Show();
+        await ((IAsyncRelayCommand)view.FindControl<Button>("StartChannelButton")!.Command!).ExecuteAsync(null);
+        var confirm = view.FindControl<Button>("ConfirmChannelStartButton")!;
+        Assert.True(confirm.IsEffectivelyVisible, workspace.SetupErrorText);
         Assert.True(workspace.ChannelPreflightCanStart, string.Join("; ", workspace.ChannelPreflightIssues.Select(issue => issue.Code + " " + issue.Message)));
-        await workspace.ConfirmChannelStartCommand.ExecuteAsync(null);
+        await ((IAsyncRelayCommand)confirm.Command!).ExecuteAsync(null);
         // Validation, the day's execution plan and the preflight ran; the output's own refusal ends the start.
         Assert.Equal("host.command.failed", workspace.SetupErrorCode);
         Assert.EndsWith("The current raw named-pipe Playout output adapter is Windows-only.", workspace.SetupErrorDetails);
+        var error = view.FindControl<TextBlock>("SetupErrorTextBlock")!;
+        Assert.True(error.IsEffectivelyVisible);
+        Assert.Contains("Windows-only", error.Text);
         Assert.False(workspace.ChannelPreflightCanStart);
         // The runtime poll waits while the confirmation is open; closed, the refresh reads the host's state.
         workspace.CloseDialogCommand.Execute(null);
