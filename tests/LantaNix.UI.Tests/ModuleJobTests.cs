@@ -62,6 +62,8 @@ public class ModuleJobTests
         window.Show();
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.DoesNotContain(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(form).OfType<TextBlock>(), label => label.Text?.Contains("{0}") == true);
+        // The form shows the format the recorder writes when none is set: its files below are .ts.
+        Assert.Equal("ts", (form.OutputFormatCombo.SelectedItem as ComboBoxItem)?.Content);
         form.InputStreamBox.Text = $"udp://127.0.0.1:{port}";
         form.RecordFolderBox.Text = host.PathOf("rec");
         form.SegmentTimeBox.Text = "600";

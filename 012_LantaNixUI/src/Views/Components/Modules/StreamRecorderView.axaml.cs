@@ -48,7 +48,7 @@ public partial class StreamRecorderView : UserControl
             InlineArchiveDaysBox.Text = Model.GetConfig("ArchiveDays", "7");
             InlineSegmentTimeBox.Text = Model.GetConfig("SegmentTime", "3600");
             SelectComboItem(InlineInputStreamTypeCombo, Model.GetConfig("InputStreamType", "Auto"));
-            SelectComboItem(InlineOutputFormatCombo, Model.GetConfig("OutputFormat", "mp4"));
+            SelectComboItem(InlineOutputFormatCombo, Model.GetConfig("OutputFormat", "ts"));
         }
         else
         {
@@ -59,7 +59,7 @@ public partial class StreamRecorderView : UserControl
             InputInterfaceBox.Text = Model.GetConfig("InputInterfaceAddress");
             StreamLatencyBox.Text = Model.GetConfig("StreamLatency", "1000");
             SelectComboItem(InputStreamTypeCombo, Model.GetConfig("InputStreamType", "Auto"));
-            SelectComboItem(OutputFormatCombo, Model.GetConfig("OutputFormat", "mp4"));
+            SelectComboItem(OutputFormatCombo, Model.GetConfig("OutputFormat", "ts"));
         }
         // Set last, after every field and combo has been filled, so the change handlers ignore the
         // events raised by loading.
