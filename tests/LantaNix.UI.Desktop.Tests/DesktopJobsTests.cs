@@ -98,14 +98,14 @@ public class DesktopJobsTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>A custom process running /bin/sleep, which reports active at once.</summary>
-    private static ModuleModel AddSleeper(MainViewModel vm)
+    /// <summary>A custom process running /bin/sleep for the given seconds, which reports active at once.</summary>
+    private static ModuleModel AddSleeper(MainViewModel vm, string seconds = "60")
     {
         var module = vm.Items.AddModule("custom process")!;
         module.ProcessStartDelay = 0;
         module.NetworkTimeout = 0;
         module.SetConfig("ProcessingAppPath", "/bin/sleep");
-        module.SetConfig("ProcessingAppConfig", "60");
+        module.SetConfig("ProcessingAppConfig", seconds);
         return module;
     }
 
@@ -225,11 +225,7 @@ public class DesktopJobsTests
         ServicesProperty.SetValue(null, services);
         var vm = services.GetRequiredService<MainViewModel>();
         vm.RtmpVm = new RTMPViewModel(rtmp);
-        var module = vm.Items.AddModule("custom process")!;
-        module.ProcessStartDelay = 0;
-        module.NetworkTimeout = 0;
-        module.SetConfig("ProcessingAppPath", "/bin/sleep");
-        module.SetConfig("ProcessingAppConfig", "31.7");
+        var module = AddSleeper(vm, "31.7");
         var window = new MainWindow();
         try
         {
