@@ -134,4 +134,43 @@ public class MediaLibraryTests
             await PlayoutHostFixture.StopHostAsync(workspace);
         }
     }
+
+    [AvaloniaFact]
+    public async Task WatchFolderIsAddedEditedAndDeleted()
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        try
+        {
+            var folder = ClipFolder("watched");
+            Directory.CreateDirectory(folder);
+            workspace.OpenMediaWatchFolderManagerCommand.Execute(null);
+            workspace.BeginAddMediaWatchFolderCommand.Execute(null);
+            workspace.MediaWatchFolderName = "Incoming";
+            workspace.SetMediaWatchFolderPath(folder);
+            await workspace.SaveMediaWatchFolderCommand.ExecuteAsync(null);
+            Assert.Null(workspace.SetupErrorText);
+            // Each save and the delete read the host's list back.
+            var added = Assert.Single(workspace.MediaWatchFolders);
+            Assert.Equal(("Incoming", true), (added.Name, added.Enabled));
+
+            workspace.EditMediaWatchFolderCommand.Execute(added);
+            workspace.MediaWatchFolderName = "Arrivals";
+            workspace.MediaWatchFolderEnabled = false;
+            await workspace.SaveMediaWatchFolderCommand.ExecuteAsync(null);
+            Assert.Null(workspace.SetupErrorText);
+            var edited = Assert.Single(workspace.MediaWatchFolders);
+            Assert.Equal((added.Id, "Arrivals", false), (edited.Id, edited.Name, edited.Enabled));
+
+            workspace.EditMediaWatchFolderCommand.Execute(edited);
+            workspace.BeginDeleteMediaWatchFolderCommand.Execute(null);
+            Assert.True(workspace.IsMediaWatchFolderDeleteConfirmationOpen);
+            await workspace.ConfirmDeleteMediaWatchFolderCommand.ExecuteAsync(null);
+            Assert.Null(workspace.SetupErrorText);
+            Assert.Empty(workspace.MediaWatchFolders);
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
 }

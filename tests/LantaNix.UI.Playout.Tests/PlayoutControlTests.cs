@@ -188,6 +188,34 @@ public class PlayoutControlTests
     });
 
     [AvaloniaFact]
+    public async Task HostShutdownIsConfirmedAndTheHostStops()
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        try
+        {
+            var shown = new List<string>();
+            workspace.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(workspace.HostShutdownStatusText)) shown.Add(workspace.HostShutdownStatusText);
+            };
+            workspace.ShowDiagnosticsCommand.Execute(null);
+            workspace.BeginHostShutdownCommand.Execute(null);
+            Assert.True(workspace.IsHostShutdownConfirmationOpen);
+            // Nothing is on air, so the host accepts and stops.
+            await workspace.ConfirmHostShutdownCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.Equal(["Shutting down the playout host…", ""], shown);
+            Assert.False(workspace.IsHostShutdownConfirmationOpen);
+            Assert.Equal(("Unavailable", "The playout host is not running."), (workspace.HostStatusText, workspace.HostStatusDetails));
+            await PlayoutHostFixture.WaitForHostExitAsync();
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task DatabaseBackupIsRestoredAndTheHostListsItsFonts()
     {
         var workspace = await PlayoutHostFixture.OpenAsync();

@@ -72,6 +72,21 @@ public sealed class PlayoutHostFixture
         if (_hostProcessId is { } id) await EndAsync(id);
     }
 
+    /// <summary>Waits for the host to end by itself (a shutdown it accepted); the next OpenAsync starts another.</summary>
+    public static async Task WaitForHostExitAsync()
+    {
+        try
+        {
+            using var host = Process.GetProcessById(_hostProcessId!.Value);
+            await host.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
+        }
+        catch (ArgumentException)
+        {
+            // Already ended and reaped.
+        }
+        _hostProcessId = null;
+    }
+
     private static async Task EndAsync(int id)
     {
         _hostProcessId = null;

@@ -33,4 +33,32 @@ public class RedundancyWorkspaceTests
             await PlayoutHostFixture.StopHostAsync(workspace);
         }
     }
+
+    [AvaloniaFact]
+    public async Task SwitchoverAndReturnToPrimaryShowTheFreeTiersRefusal()
+    {
+        var workspace = await PlayoutHostFixture.OpenAsync();
+        try
+        {
+            await workspace.OpenRedundancyCommand.ExecuteAsync(null);
+            workspace.BeginSwitchoverCommand.Execute(null);
+            Assert.True(workspace.IsSwitchoverConfirmationOpen);
+            await workspace.ConfirmSwitchoverCommand.ExecuteAsync(null);
+            Assert.Equal("entitlement.free.redundancy", workspace.SetupErrorCode);
+            Assert.Equal("A standby server (1+1 redundancy) comes with a paid licence. Activate one to set it up.", workspace.SetupErrorText);
+            workspace.CancelSwitchoverCommand.Execute(null);
+
+            workspace.BeginReturnToPrimaryCommand.Execute(null);
+            Assert.True(workspace.IsReturnToPrimaryConfirmationOpen);
+            await workspace.ConfirmReturnToPrimaryCommand.ExecuteAsync(null);
+            // The confirmation clears the last refusal before it asks; the host refuses again.
+            Assert.Equal("entitlement.free.redundancy", workspace.SetupErrorCode);
+            workspace.CancelReturnToPrimaryCommand.Execute(null);
+            Assert.False(workspace.IsSwitchoverConfirmationOpen || workspace.IsReturnToPrimaryConfirmationOpen);
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
 }

@@ -471,7 +471,35 @@ public sealed partial class PlayoutWorkspaceViewModel
     }
 
     [RelayCommand]
-    private void CloseDiagnostics() => IsDiagnosticsOpen = false;
+    private void CloseDiagnostics() => IsDiagnosticsOpen = IsHostShutdownConfirmationOpen = false;
+
+    [RelayCommand]
+    private void BeginHostShutdown() => IsHostShutdownConfirmationOpen = true;
+
+    [RelayCommand]
+    private void CancelHostShutdown() => IsHostShutdownConfirmationOpen = false;
+
+    /// <summary>
+    /// The host answers before it stops; the monitor is stopped too, so that it does not start the
+    /// host again. A refusal (channels on air) leaves the host running.
+    /// </summary>
+    [RelayCommand]
+    private async Task ConfirmHostShutdown()
+    {
+        if (_client is not { IsConnected: true } client) return;
+        try
+        {
+            ClearSetupError();
+            HostShutdownStatusText = Localization.Get("playoutHostShutdownRunning", "Shutting down the playout host…");
+            await client.ShutdownHostAsync(new ShutdownPlayoutHostRequest());
+            IsHostShutdownConfirmationOpen = false;
+            await StopMonitoringAsync();
+            ShowHostUnavailable(null, null);
+        }
+        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
+        catch (Exception exception) { SetSetupError(exception.Message); }
+        finally { HostShutdownStatusText = string.Empty; }
+    }
 
     [RelayCommand]
     private async Task ConfirmChannelRestart()

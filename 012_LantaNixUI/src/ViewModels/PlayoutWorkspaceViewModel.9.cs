@@ -441,6 +441,54 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         WebMonitorRemoveToken = false;
     }
 
+    [RelayCommand]
+    private void BeginSwitchover() => IsSwitchoverConfirmationOpen = true;
+
+    [RelayCommand]
+    private void CancelSwitchover() => IsSwitchoverConfirmationOpen = false;
+
+    /// <summary>Puts every channel on air on this standby; the primary stops each one first.</summary>
+    [RelayCommand]
+    private async Task ConfirmSwitchover()
+    {
+        if (_client is not { IsConnected: true } client) return;
+        try
+        {
+            IsBusy = true;
+            ClearSetupError();
+            await client.SwitchToStandbyAsync(new SwitchPlayoutToStandbyRequest([]));
+            IsSwitchoverConfirmationOpen = false;
+            await RefreshWorkspaceAfterRuntimeMutationAsync();
+        }
+        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
+        catch (Exception exception) { SetSetupError(exception.Message); }
+        finally { IsBusy = false; }
+    }
+
+    [RelayCommand]
+    private void BeginReturnToPrimary() => IsReturnToPrimaryConfirmationOpen = true;
+
+    [RelayCommand]
+    private void CancelReturnToPrimary() => IsReturnToPrimaryConfirmationOpen = false;
+
+    /// <summary>Hands every channel on air here back to the primary.</summary>
+    [RelayCommand]
+    private async Task ConfirmReturnToPrimary()
+    {
+        if (_client is not { IsConnected: true } client) return;
+        try
+        {
+            IsBusy = true;
+            ClearSetupError();
+            await client.ReturnToPrimaryAsync(new ReturnPlayoutToPrimaryRequest([]));
+            IsReturnToPrimaryConfirmationOpen = false;
+            await RefreshWorkspaceAfterRuntimeMutationAsync();
+        }
+        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
+        catch (Exception exception) { SetSetupError(exception.Message); }
+        finally { IsBusy = false; }
+    }
+
     /// <summary>
     /// Only host command errors are shown as status; other exceptions propagate to the caller.
     /// </summary>

@@ -3,9 +3,66 @@ using LantaNix.Playout.Contracts.Host;
 
 namespace LantaNix.UI.ViewModels;
 
-/// <summary>The watch-folder editor's save, the relink confirmation and a quality-control run of the selected item.</summary>
+/// <summary>The watch folders (manager, editor, save and delete), the relink confirmation and a quality-control run of the selected item.</summary>
 public partial class PlayoutWorkspaceViewModel
 {
+    [RelayCommand]
+    private void OpenMediaWatchFolderManager() => IsMediaWatchFolderManagerOpen = true;
+
+    [RelayCommand]
+    private void BeginAddMediaWatchFolder()
+    {
+        if (!CanConfigure) return;
+        SelectedMediaWatchFolder = null;
+        MediaWatchFolderName = MediaWatchFolderPath = string.Empty;
+        MediaWatchFolderIncludeSubfolders = false;
+        MediaWatchFolderStabilitySeconds = null;
+        MediaWatchFolderEnabled = true;
+        IsMediaWatchFolderDeleteConfirmationOpen = false;
+        ClearSetupError();
+        IsMediaWatchFolderEditorOpen = true;
+    }
+
+    /// <summary>The row's Edit button passes its folder.</summary>
+    [RelayCommand]
+    private void EditMediaWatchFolder(PlayoutMediaWatchFolderViewModel? folder)
+    {
+        if (!CanConfigure || folder is null) return;
+        SelectedMediaWatchFolder = folder;
+        MediaWatchFolderName = folder.Name;
+        MediaWatchFolderPath = folder.CanonicalPath;
+        MediaWatchFolderIncludeSubfolders = folder.IncludeSubfolders;
+        MediaWatchFolderStabilitySeconds = folder.StabilityWindowMilliseconds / 1000m;
+        MediaWatchFolderEnabled = folder.Enabled;
+        IsMediaWatchFolderDeleteConfirmationOpen = false;
+        ClearSetupError();
+        IsMediaWatchFolderEditorOpen = true;
+    }
+
+    [RelayCommand]
+    private void BeginDeleteMediaWatchFolder()
+    {
+        if (SelectedMediaWatchFolder is not null) IsMediaWatchFolderDeleteConfirmationOpen = true;
+    }
+
+    [RelayCommand]
+    private async Task ConfirmDeleteMediaWatchFolder()
+    {
+        if (_client is not { IsConnected: true } || SelectedMediaWatchFolder is not { } folder) return;
+        try
+        {
+            IsBusy = true;
+            await _client.DeleteMediaWatchFolderAsync(new DeletePlayoutMediaWatchFolderRequest(folder.Id, folder.Revision));
+            IsMediaWatchFolderEditorOpen = false;
+            IsMediaWatchFolderDeleteConfirmationOpen = false;
+            SelectedMediaWatchFolder = null;
+            await RefreshMediaLibraryAsync(CancellationToken.None);
+        }
+        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
+        catch (Exception exception) { SetSetupError(exception.Message); }
+        finally { IsBusy = false; }
+    }
+
     [RelayCommand]
     private async Task SaveMediaWatchFolder()
     {

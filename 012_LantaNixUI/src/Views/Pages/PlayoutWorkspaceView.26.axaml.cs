@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Media;
 using LantaNix.UI.Controls;
@@ -62,6 +63,10 @@ public partial class PlayoutWorkspaceView : UserControl
 
         return border;
     }
+
+    /// <summary>The watch-folder manager's rows, set on its list when the view is built.</summary>
+    private IDataTemplate CreateWatchFolderItemTemplate() =>
+        new FuncDataTemplate<object>((_, _) => BuildWatchFolderRow());
 
     private Control BuildWatchFolderRow()
     {
