@@ -564,7 +564,8 @@ namespace LantaNix.UI.Desktop
                     id => { if (FindModule(id) is { } m) vm.StopModuleCommand.Execute(m); },
                     vm.StartGroup,
                     vm.StopGroup,
-                    vm.SetClientName,
+                    // The settings form's copy takes the name too, so its save does not put the old one back.
+                    name => { vm.SetClientName(name); vm.SettingsVm.Settings.Hub.Name = name; },
                     () => vm.RtmpVm.StartCommand.Execute(null),
                     () => vm.RtmpVm.StopCommand.Execute(null),
                     json => { vm.SetModuleConfigFromHub(json); return Task.CompletedTask; },

@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using MenuItem = Avalonia.Controls.MenuItem;
 using LantaNix.UI.ViewModels;
 using LantaNix.Modules.Sdk;
+using LantaNix.Core.Abstractions.Services;
 
 namespace LantaNix.UI.Desktop;
 
@@ -70,9 +71,20 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnClosed(object? sender, EventArgs e)
     {
-        // Final save on exit
+        // Final save on exit: the modules as the auto-save saves them (that also stores the card
+        // expansions), then the settings form over what other paths stored since start by loading,
+        // changing and saving afresh, which the form's copy, loaded at start, does not have.
         if (ViewModel != null)
+        {
             ViewModel.SettingsVm.PaywallRequested -= OnPaywallRequested;
+            ViewModel.Items.SaveToConfig();
+            if (Program.Services?.GetService(typeof(IConfigurationStore)) is IConfigurationStore store)
+            {
+                var (form, stored) = (ViewModel.SettingsVm.Settings, store.LoadSettings());
+                (form.TermsAcknowledgedVersion, form.TermsAcknowledgedAtUtc, form.WindowState, form.PlayerLinks, form.Widget) =
+                    (stored.TermsAcknowledgedVersion, stored.TermsAcknowledgedAtUtc, stored.WindowState, stored.PlayerLinks, stored.Widget);
+            }
+        }
         ViewModel?.SettingsVm.SaveCommand.Execute(null);
 
         if (Application.Current is App app && ViewModel != null)

@@ -30,7 +30,8 @@ namespace LantaNix.UI.Desktop.Tests;
 /// Jobs of the running desktop through its own services (Program.ConfigureServices under a scratch home):
 /// the main window's hub join against the hub stand-in (stubs/Hub), RTMP from the hub and the RTMP view model,
 /// the webhook notices of the program's start and stop behind the "webhooks" gate, and the main window's matrix
-/// view, a module's scheduled restart and its preview address set in the detail panel's form.
+/// view, a module's scheduled restart, its preview address set in the detail panel's form, and the final save on
+/// closing the window.
 /// </summary>
 public class DesktopJobsTests
 {
@@ -191,6 +192,19 @@ public class DesktopJobsTests
         Assert.True(vm.PlayerVm.IsPanelExpanded);
         Assert.Same(vm.PlayerVm.MediaPlayer, Assert.IsType<VideoView>(window.FindControl<Border>("PlayerVideoHost")!.Child).MediaPlayer);
         vm.PlayerVm.StopCommand.Execute(null);
+    });
+
+    [AvaloniaFact]
+    public Task Closing_the_window_keeps_the_terms_acknowledgement_and_saves_a_module_added_just_before() => WithMainWindow((vm, window) =>
+    {
+        vm.AcknowledgeTermsCommand.Execute(null);
+        var module = vm.Items.AddModule("transcoder")!;
+        window.Close();
+
+        var store = ((IServiceProvider)ServicesProperty.GetValue(null)!).GetRequiredService<IConfigurationStore>();
+        Assert.Equal("2026-11-01", store.LoadSettings().TermsAcknowledgedVersion);
+        Assert.Contains(store.LoadModules(), m => m.Id == module.Id);
+        return Task.CompletedTask;
     });
 
     [AvaloniaFact]
