@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Markup.Xaml.Styling;
 using CommunityToolkit.Mvvm.Input;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Playout.Infrastructure.Persistence;
@@ -26,9 +27,9 @@ public class PlayoutControlTests
         public Task<string?> OpenFolderAsync(string title) => Task.FromResult<string?>(Folder);
     }
 
-    private static async Task RunWithDemoChannelAsync(Func<PlayoutWorkspaceViewModel, ScratchDialog, Task> job)
+    private static async Task RunWithDemoChannelAsync(Func<PlayoutWorkspaceViewModel, ScratchDialog, Task> job, PlayoutWorkspaceViewModel? fresh = null)
     {
-        var workspace = await PlayoutHostFixture.OpenAsync();
+        var workspace = fresh ?? await PlayoutHostFixture.OpenAsync();
         var dialog = new ScratchDialog();
         typeof(PlayoutWorkspaceViewModel).GetField("_fileDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(workspace, dialog);
         try
@@ -60,58 +61,74 @@ public class PlayoutControlTests
     }
 
     [AvaloniaFact]
-    public Task StartRunsUpToTheWindowsPipeAndTheControlsSayWhatTheHostAnswers() => RunWithDemoChannelAsync(async (workspace, _) =>
+    public async Task StartRunsUpToTheWindowsPipeAndTheControlsSayWhatTheHostAnswers()
     {
-        // The user's step before a start: an output profile with a loopback UDP endpoint.
-        await workspace.ShowOutputsSectionCommand.ExecuteAsync(null);
-        workspace.BeginAddOutputVariantCommand.Execute(null);
-        workspace.OutputVariantName = "Main";
-        await workspace.SaveOutputVariantCommand.ExecuteAsync(null);
-        workspace.BeginAddOutputEndpointCommand.Execute(workspace.OutputVariants.Single());
-        workspace.OutputEndpointName = "Loopback";
-        workspace.SelectedOutputProtocol = workspace.OutputProtocolOptions.Single(option => option.Id == "Udp");
-        using (var port = new System.Net.Sockets.UdpClient(0))
-            workspace.OutputDestination = $"udp://127.0.0.1:{((System.Net.IPEndPoint)port.Client.LocalEndPoint!).Port}";
-        await workspace.SaveOutputEndpointCommand.ExecuteAsync(null);
-        Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+        // The workspace view on a fresh workspace, before any step, shows no setup error (the closed copy-day dialog reads no date).
+        var fresh = await PlayoutHostFixture.OpenAsync();
+        var view = new PlayoutWorkspaceView { DataContext = fresh };
+        var window = new Window { Content = view };
+        window.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://LantaNix.UI")) { Source = new Uri("avares://LantaNix.UI/Resources/Theme.axaml") });
+        window.Show();
+        Assert.True(fresh.SetupErrorText is null, fresh.SetupErrorText);
+        await RunWithDemoChannelAsync(async (workspace, _) =>
+        {
+            // The user's step before a start: an output profile with a loopback UDP endpoint.
+            await workspace.ShowOutputsSectionCommand.ExecuteAsync(null);
+            workspace.BeginAddOutputVariantCommand.Execute(null);
+            workspace.OutputVariantName = "Main";
+            await workspace.SaveOutputVariantCommand.ExecuteAsync(null);
+            workspace.BeginAddOutputEndpointCommand.Execute(workspace.OutputVariants.Single());
+            workspace.OutputEndpointName = "Loopback";
+            workspace.SelectedOutputProtocol = workspace.OutputProtocolOptions.Single(option => option.Id == "Udp");
+            using (var port = new System.Net.Sockets.UdpClient(0))
+                workspace.OutputDestination = $"udp://127.0.0.1:{((System.Net.IPEndPoint)port.Client.LocalEndPoint!).Port}";
+            await workspace.SaveOutputEndpointCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
 
-        // Start and its confirmation through the workspace view's own buttons.
-        var view = new PlayoutWorkspaceView { DataContext = workspace };
-        new Window { Content = view }.Show();
-        await ((IAsyncRelayCommand)view.FindControl<Button>("StartChannelButton")!.Command!).ExecuteAsync(null);
-        var confirm = view.FindControl<Button>("ConfirmChannelStartButton")!;
-        Assert.True(confirm.IsEffectivelyVisible, workspace.SetupErrorText);
-        Assert.True(workspace.ChannelPreflightCanStart, string.Join("; ", workspace.ChannelPreflightIssues.Select(issue => issue.Code + " " + issue.Message)));
-        await ((IAsyncRelayCommand)confirm.Command!).ExecuteAsync(null);
-        // Validation, the day's execution plan and the preflight ran; the output's own refusal ends the start.
-        Assert.Equal("host.command.failed", workspace.SetupErrorCode);
-        Assert.EndsWith("The current raw named-pipe Playout output adapter is Windows-only.", workspace.SetupErrorDetails);
-        var error = view.FindControl<TextBlock>("SetupErrorTextBlock")!;
-        Assert.True(error.IsEffectivelyVisible);
-        Assert.Contains("Windows-only", error.Text);
-        Assert.False(workspace.ChannelPreflightCanStart);
-        // The runtime poll waits while the confirmation is open; closed, the refresh reads the host's state.
-        workspace.CloseDialogCommand.Execute(null);
-        await workspace.RefreshCommand.ExecuteAsync(null);
-        Assert.Equal("Failed", workspace.ChannelRuntime?.State);
-        Assert.True(workspace.CanBeginChannelStart);
+            // Start and its confirmation through the workspace view's own buttons.
+            await ((IAsyncRelayCommand)view.FindControl<Button>("StartChannelButton")!.Command!).ExecuteAsync(null);
+            var confirm = view.FindControl<Button>("ConfirmChannelStartButton")!;
+            Assert.True(confirm.IsEffectivelyVisible, workspace.SetupErrorText);
+            Assert.True(workspace.ChannelPreflightCanStart, string.Join("; ", workspace.ChannelPreflightIssues.Select(issue => issue.Code + " " + issue.Message)));
+            await ((IAsyncRelayCommand)confirm.Command!).ExecuteAsync(null);
+            // Validation, the day's execution plan and the preflight ran; the output's own refusal ends the start.
+            Assert.Equal("host.command.failed", workspace.SetupErrorCode);
+            Assert.EndsWith("The current raw named-pipe Playout output adapter is Windows-only.", workspace.SetupErrorDetails);
+            var error = view.FindControl<TextBlock>("SetupErrorTextBlock")!;
+            Assert.True(error.IsEffectivelyVisible);
+            Assert.Contains("Windows-only", error.Text);
+            Assert.False(workspace.ChannelPreflightCanStart);
+            // The runtime poll waits while the confirmation is open; closed, the refresh reads the host's state.
+            workspace.CloseDialogCommand.Execute(null);
+            await workspace.RefreshCommand.ExecuteAsync(null);
+            Assert.Equal("Failed", workspace.ChannelRuntime?.State);
+            Assert.True(workspace.CanBeginChannelStart);
 
-        // The transport acts only on air: each control leaves the refused channel as it is.
-        Assert.False(workspace.CanHoldChannel || workspace.CanResumeChannel || workspace.CanBeginTakeNext
-            || workspace.CanBeginSkipNext || workspace.CanReturnToLive || workspace.CanBeginChannelStop);
-        await workspace.HoldChannelCommand.ExecuteAsync(null);
-        await workspace.ResumeChannelCommand.ExecuteAsync(null);
-        await workspace.TakeNextNowCommand.ExecuteAsync(null);
-        workspace.BeginSkipNextCommand.Execute(null);
-        await workspace.ConfirmSkipNextCommand.ExecuteAsync(null);
-        await workspace.ReturnToLiveCommand.ExecuteAsync(null);
-        workspace.BeginChannelStopCommand.Execute(null);
-        Assert.False(workspace.IsSkipConfirmationOpen || workspace.IsChannelStopConfirmationOpen);
-        await workspace.ConfirmChannelStopCommand.ExecuteAsync(null);
-        // A stop (the confirmation's own command) clears the failed channel back to Idle.
-        Assert.True(workspace.SetupErrorCode is null, workspace.SetupErrorDetails);
-        Assert.Equal("Idle", workspace.ChannelRuntime?.State);
-    });
+            // The transport acts only on air: each control leaves the refused channel as it is.
+            Assert.False(workspace.CanHoldChannel || workspace.CanResumeChannel || workspace.CanBeginTakeNext
+                || workspace.CanBeginSkipNext || workspace.CanReturnToLive || workspace.CanBeginChannelStop);
+            await workspace.HoldChannelCommand.ExecuteAsync(null);
+            await workspace.ResumeChannelCommand.ExecuteAsync(null);
+            await workspace.TakeNextNowCommand.ExecuteAsync(null);
+            workspace.BeginSkipNextCommand.Execute(null);
+            await workspace.ConfirmSkipNextCommand.ExecuteAsync(null);
+            await workspace.ReturnToLiveCommand.ExecuteAsync(null);
+            workspace.BeginChannelStopCommand.Execute(null);
+            Assert.False(workspace.IsSkipConfirmationOpen || workspace.IsChannelStopConfirmationOpen);
+            await workspace.ConfirmChannelStopCommand.ExecuteAsync(null);
+            // A stop (the confirmation's own command) clears the failed channel back to Idle.
+            Assert.True(workspace.SetupErrorCode is null, workspace.SetupErrorDetails);
+            Assert.Equal("Idle", workspace.ChannelRuntime?.State);
+
+            // A refused redundancy save (a key off Windows) shows in the view's error colour.
+            await workspace.OpenRedundancyCommand.ExecuteAsync(null);
+            workspace.RedundancyKey = "a-pair-key-of-some-length";
+            await workspace.SaveRedundancyCommand.ExecuteAsync(null);
+            var status = view.FindControl<TextBlock>("RedundancyStatusErrorTextBlock")!;
+            Assert.True(status.IsEffectivelyVisible, workspace.RedundancyStatusText);
+            Assert.Same(view.FindResource("LogErrorBrush"), status.Foreground);
+        }, fresh);
+    }
 
     [AvaloniaFact]
     public Task OperationsViewExportsTheGuideAndTheReportAndCollectsASupportBundle() => RunWithDemoChannelAsync(async (workspace, dialog) =>
