@@ -1,6 +1,10 @@
 using System.Diagnostics;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using LantaNix.UI.ViewModels;
+using LantaNix.UI.Views.Pages;
 
 namespace LantaNix.UI.Playout.Tests;
 
@@ -153,7 +157,14 @@ public class MediaLibraryTests
             var added = Assert.Single(workspace.MediaWatchFolders);
             Assert.Equal(("Incoming", true), (added.Name, added.Enabled));
 
-            workspace.EditMediaWatchFolderCommand.Execute(added);
+            // The manager's row (BuildWatchFolderRow; the theme gives its list a template) hands its folder
+            // to EditMediaWatchFolderCommand.
+            var view = new PlayoutWorkspaceView { DataContext = workspace };
+            new Window { Styles = { new Avalonia.Themes.Fluent.FluentTheme() }, Content = view }.Show();
+            Dispatcher.UIThread.RunJobs();
+            var edit = view.FindControl<ItemsControl>("MediaWatchFolderList")!.GetVisualDescendants().OfType<Button>().Single();
+            edit.Command!.Execute(edit.CommandParameter);
+            Assert.Equal(("Incoming", true), (workspace.MediaWatchFolderName, workspace.IsMediaWatchFolderEditorOpen));
             workspace.MediaWatchFolderName = "Arrivals";
             workspace.MediaWatchFolderEnabled = false;
             await workspace.SaveMediaWatchFolderCommand.ExecuteAsync(null);

@@ -28,6 +28,7 @@ public partial class PlayoutWorkspaceView : UserControl
     public PlayoutWorkspaceView()
     {
         InitializeComponent();
+        this.FindControl<ItemsControl>("MediaWatchFolderList")!.ItemTemplate = CreateWatchFolderItemTemplate();
         DataContextChanged += OnDataContextChanged;
         _airClock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _airClock.Tick += OnAirClockTick;
