@@ -16,30 +16,35 @@ internal sealed partial class PlayoutIpcServer
 {
     private async Task AcceptPipeClientsAsync(HashSet<Task> clients, CancellationToken cancellationToken)
     {
-        while (!cancellationToken.IsCancellationRequested)
+        // CurrentUserOnly limits workstation clients to the account the host runs under. A new
+        // instance is created for every connection, so several workstations can be attached at
+        // once.
+        NamedPipeServerStream CreatePipe() => new(
+            _pipeName,
+            PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte,
+            PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+        var pipe = CreatePipe();
+        // The waiting pipe has no owner yet and is disposed here. Once connected, HandleClientAsync
+        // owns it and disposes it.
+        try
         {
-            // CurrentUserOnly limits workstation clients to the account the host runs under. A new
-            // instance is created for every connection, so several workstations can be attached at
-            // once.
-            var pipe = new NamedPipeServerStream(
-                _pipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-            // If waiting fails or is cancelled, the pipe has no owner yet and is disposed here.
-            // Once connected, HandleClientAsync owns it and disposes it.
-            try
+            while (!cancellationToken.IsCancellationRequested)
             {
                 await pipe.WaitForConnectionAsync(cancellationToken);
+                // The next instance waits before the connected one is handed over: on Unix the
+                // listening socket lives only while an instance does, so a client that leaves at
+                // once would otherwise close it and reset the connections queued behind it.
+                var connected = pipe;
+                pipe = CreatePipe();
+                Track(clients, HandleClientAsync(
+                    connected, ReadAuthenticatedUser(connected), isRemote: false, cancellationToken));
             }
-            catch
-            {
-                await pipe.DisposeAsync();
-                throw;
-            }
-            Track(clients, HandleClientAsync(
-                pipe, ReadAuthenticatedUser(pipe), isRemote: false, cancellationToken));
+        }
+        finally
+        {
+            await pipe.DisposeAsync();
         }
     }
 
