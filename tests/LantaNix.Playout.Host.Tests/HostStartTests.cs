@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using LantaNix.Playout.Contracts.Host;
 using LantaNix.Playout.Host;
 
@@ -32,6 +33,16 @@ public class HostStartTests
             var workspace = await client.GetWorkspaceAsync();
             Assert.Empty(workspace.Channels);
             Assert.True(File.Exists(options.DatabasePath));
+        }
+
+        // With no client attached, one that connects and leaves at once (the desktop launcher's probe) leaves the
+        // pipe serving the client right behind it.
+        for (var attempt = 0; attempt < 20; attempt++)
+        {
+            using (var probe = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous))
+                await probe.ConnectAsync(5000);
+            await using var next = new PlayoutHostClient(pipe);
+            await next.ConnectAsync("host-test", "1", TimeSpan.FromSeconds(30));
         }
 
         shutdown.Cancel();
