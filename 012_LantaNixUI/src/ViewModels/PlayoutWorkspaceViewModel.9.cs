@@ -449,21 +449,8 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
 
     /// <summary>Puts every channel on air on this standby; the primary stops each one first.</summary>
     [RelayCommand]
-    private async Task ConfirmSwitchover()
-    {
-        if (_client is not { IsConnected: true } client) return;
-        try
-        {
-            IsBusy = true;
-            ClearSetupError();
-            await client.SwitchToStandbyAsync(new SwitchPlayoutToStandbyRequest([]));
-            IsSwitchoverConfirmationOpen = false;
-            await RefreshWorkspaceAfterRuntimeMutationAsync();
-        }
-        catch (PlayoutHostCommandException exception) { SetHostError(exception); }
-        catch (Exception exception) { SetSetupError(exception.Message); }
-        finally { IsBusy = false; }
-    }
+    private Task ConfirmSwitchover() => RunHandoverAsync(
+        client => client.SwitchToStandbyAsync(new SwitchPlayoutToStandbyRequest([])), () => IsSwitchoverConfirmationOpen = false);
 
     [RelayCommand]
     private void BeginReturnToPrimary() => IsReturnToPrimaryConfirmationOpen = true;
@@ -473,15 +460,19 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
 
     /// <summary>Hands every channel on air here back to the primary.</summary>
     [RelayCommand]
-    private async Task ConfirmReturnToPrimary()
+    private Task ConfirmReturnToPrimary() => RunHandoverAsync(
+        client => client.ReturnToPrimaryAsync(new ReturnPlayoutToPrimaryRequest([])), () => IsReturnToPrimaryConfirmationOpen = false);
+
+    /// <summary>A switchover or a return: the host's request, its confirmation closed, then the workspace read again.</summary>
+    private async Task RunHandoverAsync(Func<PlayoutHostClient, Task> send, Action closeConfirmation)
     {
         if (_client is not { IsConnected: true } client) return;
         try
         {
             IsBusy = true;
             ClearSetupError();
-            await client.ReturnToPrimaryAsync(new ReturnPlayoutToPrimaryRequest([]));
-            IsReturnToPrimaryConfirmationOpen = false;
+            await send(client);
+            closeConfirmation();
             await RefreshWorkspaceAfterRuntimeMutationAsync();
         }
         catch (PlayoutHostCommandException exception) { SetHostError(exception); }

@@ -12,28 +12,25 @@ public partial class PlayoutWorkspaceViewModel
     [RelayCommand]
     private void BeginAddMediaWatchFolder()
     {
-        if (!CanConfigure) return;
-        SelectedMediaWatchFolder = null;
-        MediaWatchFolderName = MediaWatchFolderPath = string.Empty;
-        MediaWatchFolderIncludeSubfolders = false;
-        MediaWatchFolderStabilitySeconds = null;
-        MediaWatchFolderEnabled = true;
-        IsMediaWatchFolderDeleteConfirmationOpen = false;
-        ClearSetupError();
-        IsMediaWatchFolderEditorOpen = true;
+        if (CanConfigure) OpenMediaWatchFolderEditor(null);
     }
 
     /// <summary>The row's Edit button passes its folder.</summary>
     [RelayCommand]
     private void EditMediaWatchFolder(PlayoutMediaWatchFolderViewModel? folder)
     {
-        if (!CanConfigure || folder is null) return;
+        if (CanConfigure && folder is not null) OpenMediaWatchFolderEditor(folder);
+    }
+
+    /// <summary>The editor with the folder's fields, or empty ones for a new folder.</summary>
+    private void OpenMediaWatchFolderEditor(PlayoutMediaWatchFolderViewModel? folder)
+    {
         SelectedMediaWatchFolder = folder;
-        MediaWatchFolderName = folder.Name;
-        MediaWatchFolderPath = folder.CanonicalPath;
-        MediaWatchFolderIncludeSubfolders = folder.IncludeSubfolders;
-        MediaWatchFolderStabilitySeconds = folder.StabilityWindowMilliseconds / 1000m;
-        MediaWatchFolderEnabled = folder.Enabled;
+        MediaWatchFolderName = folder?.Name ?? string.Empty;
+        MediaWatchFolderPath = folder?.CanonicalPath ?? string.Empty;
+        MediaWatchFolderIncludeSubfolders = folder?.IncludeSubfolders ?? false;
+        MediaWatchFolderStabilitySeconds = folder?.StabilityWindowMilliseconds / 1000m;
+        MediaWatchFolderEnabled = folder?.Enabled ?? true;
         IsMediaWatchFolderDeleteConfirmationOpen = false;
         ClearSetupError();
         IsMediaWatchFolderEditorOpen = true;
