@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using MenuItem = Avalonia.Controls.MenuItem;
 using LantaNix.UI.ViewModels;
 using LantaNix.Modules.Sdk;
-using LantaNix.Core.Abstractions.Services;
 
 namespace LantaNix.UI.Desktop;
 
@@ -72,18 +71,11 @@ public partial class MainWindow : Window
     private void OnClosed(object? sender, EventArgs e)
     {
         // Final save on exit: the modules as the auto-save saves them (that also stores the card
-        // expansions), then the settings form over what other paths stored since start by loading,
-        // changing and saving afresh, which the form's copy, loaded at start, does not have.
+        // expansions), then the settings form, whose save keeps what other paths stored since start.
         if (ViewModel != null)
         {
             ViewModel.SettingsVm.PaywallRequested -= OnPaywallRequested;
             ViewModel.Items.SaveToConfig();
-            if (Program.Services?.GetService(typeof(IConfigurationStore)) is IConfigurationStore store)
-            {
-                var (form, stored) = (ViewModel.SettingsVm.Settings, store.LoadSettings());
-                (form.TermsAcknowledgedVersion, form.TermsAcknowledgedAtUtc, form.WindowState, form.PlayerLinks, form.Widget) =
-                    (stored.TermsAcknowledgedVersion, stored.TermsAcknowledgedAtUtc, stored.WindowState, stored.PlayerLinks, stored.Widget);
-            }
         }
         ViewModel?.SettingsVm.SaveCommand.Execute(null);
 

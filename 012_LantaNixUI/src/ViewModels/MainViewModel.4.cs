@@ -265,7 +265,10 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var settings = JsonSerializer.Deserialize<AppSettings>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            if (settings != null) _configStore.SaveSettings(settings);
+            if (settings == null) return;
+            _configStore.SaveSettings(settings);
+            // The settings form reloads from the store, as after a restore, so its save keeps the hub's values.
+            Dispatcher.UIThread.Post(SettingsVm.LoadSettings);
         }
         catch (Exception ex)
         {

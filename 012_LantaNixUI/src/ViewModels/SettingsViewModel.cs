@@ -87,6 +87,10 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             Settings.Logs.WarningPatterns = WarningPatterns.ToList();
+            // Other paths load, change and save on their own since the form's copy was loaded: keep theirs.
+            var stored = _configStore.LoadSettings();
+            (Settings.TermsAcknowledgedVersion, Settings.TermsAcknowledgedAtUtc, Settings.WindowState, Settings.PlayerLinks, Settings.Widget) =
+                (stored.TermsAcknowledgedVersion, stored.TermsAcknowledgedAtUtc, stored.WindowState, stored.PlayerLinks, stored.Widget);
             _configStore.SaveSettings(Settings);
             // The logger reads its level and folder from the saved settings.
             _logger.Reconfigure();
