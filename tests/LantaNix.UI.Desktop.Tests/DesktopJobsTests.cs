@@ -30,8 +30,8 @@ namespace LantaNix.UI.Desktop.Tests;
 /// Jobs of the running desktop through its own services (Program.ConfigureServices under a scratch home):
 /// the main window's hub join against the hub stand-in (stubs/Hub), RTMP from the hub and the RTMP view model,
 /// the webhook notices of the program's start and stop behind the "webhooks" gate, and the main window's matrix
-/// view, a module's scheduled restart, its preview address set in the detail panel's form, and the final save on
-/// closing the window.
+/// view, a module's scheduled restart, its preview address set in the detail panel's form, and the settings
+/// form's save and the final save on closing the window.
 /// </summary>
 public class DesktopJobsTests
 {
@@ -195,13 +195,15 @@ public class DesktopJobsTests
     });
 
     [AvaloniaFact]
-    public Task Closing_the_window_keeps_the_terms_acknowledgement_and_saves_a_module_added_just_before() => WithMainWindow((vm, window) =>
+    public Task The_settings_Save_and_closing_the_window_keep_the_terms_acknowledgement_and_the_closing_saves_a_module_added_just_before() => WithMainWindow((vm, window) =>
     {
+        var store = ((IServiceProvider)ServicesProperty.GetValue(null)!).GetRequiredService<IConfigurationStore>();
         vm.AcknowledgeTermsCommand.Execute(null);
+        vm.SettingsVm.SaveCommand.Execute(null);
+        Assert.Equal("2026-11-01", store.LoadSettings().TermsAcknowledgedVersion);
         var module = vm.Items.AddModule("transcoder")!;
         window.Close();
 
-        var store = ((IServiceProvider)ServicesProperty.GetValue(null)!).GetRequiredService<IConfigurationStore>();
         Assert.Equal("2026-11-01", store.LoadSettings().TermsAcknowledgedVersion);
         Assert.Contains(store.LoadModules(), m => m.Id == module.Id);
         return Task.CompletedTask;
@@ -263,6 +265,14 @@ public class DesktopJobsTests
             vm.RtmpVm.StopCommand.Execute(null);
             Assert.Equal("stopped", vm.RtmpVm.Status);
             Assert.False(rtmp.IsEnabled);
+
+            // The hub's settings file outlives the final save on closing the window.
+            var fromHub = store.LoadSettings();
+            fromHub.ServerName = "set-by-hub";
+            await hub.SendAsync("SetConfigFile", System.Text.Json.JsonSerializer.Serialize(new { id = "c1", content = System.Text.Json.JsonSerializer.Serialize(fromHub) }));
+            Assert.True(await Eventually(() => vm.SettingsVm.Settings.ServerName == "set-by-hub"));
+            window.Close();
+            Assert.Equal("set-by-hub", store.LoadSettings().ServerName);
         }
         finally
         {
