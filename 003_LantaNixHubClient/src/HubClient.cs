@@ -345,6 +345,8 @@ public sealed class HubClient : IHubClient, IDisposable
                 break;
             }
 
+            if (_manualDisconnect) break;
+
             try
             {
                 await ConnectAsync();
