@@ -92,7 +92,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
                 // the next-day plan is visible only after the continuation has finished
                 // successfully, and stays null while it is pending, faulted or cancelled.
                 return continuation is { IsCompletedSuccessfully: true }
-                    ? continuation.Result!.Context.Plan
+                    ? continuation.Result?.Context.Plan
                     : null;
             }
         }
