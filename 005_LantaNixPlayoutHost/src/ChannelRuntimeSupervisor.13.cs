@@ -149,11 +149,11 @@ internal sealed partial class ChannelRuntimeSupervisor(
             IReadOnlyList<OutputRuntimeClassification> startedClassifications;
             using (IDisposable interactiveTraffic = InteractiveEngineTrafficScope.Enter())
             {
-                // A runtime is keyed by channel id and created at most once. StopAsync and
-                // MoveTargetAsync can also create it, and then it has no resolvers or staged
-                // credentials.
-                if (!_channels.TryGetValue(channel.Id, out ChannelRuntime runtime))
+                // A runtime is keyed by channel id. StopAsync and MoveTargetAsync can also create
+                // it, and then it has no resolvers or staged credentials, so it is replaced here.
+                if (!_channels.TryGetValue(channel.Id, out ChannelRuntime runtime) || runtime.MediaResolver is null)
                 {
+                    if (runtime is not null) await runtime.DisposeAsync().ConfigureAwait(false);
                     runtime = new ChannelRuntime(
                         channel,
                         processManager,
@@ -298,8 +298,9 @@ internal sealed partial class ChannelRuntimeSupervisor(
             IReadOnlyList<OutputRuntimeClassification> classifications;
             using (InteractiveEngineTrafficScope.Enter())
             {
-                if (!_channels.TryGetValue(channel.Id, out ChannelRuntime runtime))
+                if (!_channels.TryGetValue(channel.Id, out ChannelRuntime runtime) || runtime.MediaResolver is null)
                 {
+                    if (runtime is not null) await runtime.DisposeAsync().ConfigureAwait(false);
                     runtime = new ChannelRuntime(
                         channel,
                         processManager,
@@ -365,9 +366,9 @@ internal sealed partial class ChannelRuntimeSupervisor(
         ChannelControlRequest? request,
         CancellationToken cancellationToken)
     {
-        // Throws unless the runtimes in memory hold exactly one channel, the same singleton rule
-        // that preparation applies.
-        EnsureSingleton();
+        // Once runtimes exist in memory, throws unless they hold exactly one channel, the same
+        // singleton rule that preparation applies.
+        if (_channels.Count > 0) EnsureSingleton();
 
         PlayoutChannel? configured = await _database.FindChannelAsync(request?.ChannelId, cancellationToken).ConfigureAwait(false);
         if (configured is null)
@@ -389,6 +390,7 @@ internal sealed partial class ChannelRuntimeSupervisor(
             null,
             null,
             "channel_has_not_been_started",
+            null,
             null,
             null,
             null,
