@@ -93,7 +93,7 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         return new StartContextRequest(
             active.NextBroadcastDate,
             FrameOverride: 0,
-            IgnorePublishedPlan: true,
+            IgnorePublishedPlan: false,
             active.Routes,
             active.MovingPreviewPort,
             PreserveClockSynchronization: false);
