@@ -122,12 +122,12 @@ internal static class ChannelStartPreflight
     public static bool IsBlocked(IEnumerable<PreflightIssue> issues) => issues.Any(issue => issue.IsBlocking);
 
     /// <summary>
-    /// A source with no resolved source, or whose readiness is Duplicate, Invalid,
-    /// ResidentOfflineCapable or Offline, is unusable; any other readiness counts as usable.
+    /// A source with no resolved source, or whose readiness is Duplicate, Invalid
+    /// or Offline, is unusable; any other readiness counts as usable.
     /// </summary>
     private static bool IsUsable(ScheduleSourceInspection inspection) => inspection.ResolvedSource is not null
         && inspection.Status.Readiness is not (ScheduleSourceReadiness.Duplicate or ScheduleSourceReadiness.Invalid
-            or ScheduleSourceReadiness.ResidentOfflineCapable or ScheduleSourceReadiness.Offline);
+            or ScheduleSourceReadiness.Offline);
 
     private static IEnumerable<PreflightIssue> CheckSource(string channelId, ResolvedScheduleSource source, Func<string, bool> fileExists)
     {
