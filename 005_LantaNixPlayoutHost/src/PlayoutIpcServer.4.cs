@@ -286,12 +286,12 @@ internal sealed partial class PlayoutIpcServer
         // Reads at most 1000 entries (the database's largest page) with no search filter, so any
         // media past that limit is never offered to the rules.
         var entries = await _database.SearchMediaAsync(null, 1000, cancellationToken);
-        // Rounds the channel rate to whole frames per second, with a floor of 1 so a zero result
-        // cannot give zero-length items. 30000/1001 (29.97) becomes 30, so a 10 s clip counts as
-        // 300 frames. Durations here are therefore approximate for fractional rates.
+        // Uses the exact channel rate, with a floor of 1 so a zero result cannot give zero-length
+        // items. 30000/1001 (29.97) stays fractional, so a 10 s clip counts as 299.7 frames,
+        // rounded to 300. Durations here match the timeline's frame units.
         var framesPerSecond = Math.Max(
-            1,
-            (int)Math.Round(channel.Configuration.Format.FrameRate.Numerator / (double)channel.Configuration.Format.FrameRate.Denominator));
+            1d,
+            channel.Configuration.Format.FrameRate.Numerator / (double)channel.Configuration.Format.FrameRate.Denominator);
         var items = new List<ScheduleRuleMediaItem>(entries.Count);
         foreach (var entry in entries)
         {
