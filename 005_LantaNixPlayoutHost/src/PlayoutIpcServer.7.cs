@@ -61,7 +61,7 @@ internal sealed partial class PlayoutIpcServer
             var edited = CreateLiveInput(
                 payload,
                 payload.Id,
-                staysEncryptable ? payload.PassphraseSecretReference ?? current.PassphraseSecretReference : null,
+                staysEncryptable ? current.PassphraseSecretReference : null,
                 checked(payload.ExpectedRevision + 1L),
                 staysAuthenticatable ? current.AuthenticationMode : LiveInputAuthenticationMode.None,
                 staysAuthenticatable ? current.AuthenticationSecretReference : null);
