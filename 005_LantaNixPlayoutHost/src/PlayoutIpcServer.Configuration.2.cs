@@ -97,7 +97,7 @@ internal sealed partial class PlayoutIpcServer
         {
             return Failure(request.RequestId, "channel.version.invalid", "The expected version is not positive.");
         }
-        CaptureSourceForChannelAsync(channel, cancellationToken).ThrowIfCancellationRequested();
+        await CaptureSourceForChannelAsync(channel, cancellationToken);
         // Admission is taken here and the gate is told not to take it again, so one admission
         // spans the whole update and the finally block always releases it.
         await _commandGates.AcquireShutdownAdmissionAsync(cancellationToken);
@@ -191,9 +191,10 @@ internal sealed partial class PlayoutIpcServer
         {
             return Failure(request.RequestId, "group.version.invalid", "The expected group version is not positive.");
         }
-        // The capture starts before admission is acquired and is awaited only after admission is
-        // released, so it overlaps the update.
+        // The capture completes before admission is acquired, so it records the pre-update state
+        // and a fault in it prevents the update from running.
         Task snapshotCapture = CaptureGroupSourcesAsync(group.Id, cancellationToken);
+        await snapshotCapture.WaitAsync(cancellationToken);
         await _commandGates.AcquireShutdownAdmissionAsync(cancellationToken);
         try
         {
@@ -208,9 +209,6 @@ internal sealed partial class PlayoutIpcServer
         {
             _commandGates.ReleaseShutdownAdmission();
         }
-        // A fault in the source capture surfaces here, after the update has already been
-        // committed, and prevents a success response.
-        await snapshotCapture.WaitAsync(cancellationToken);
         var response = Success(
             request.RequestId,
             "group.updated",
