@@ -152,10 +152,13 @@ internal sealed partial class PlayoutIpcServer
                     PlayoutContractCatalog.ChannelTransferTargetStepResponse)
                 && remote.PowerShell?.Contracts.Contains("ChannelTransferTargetStep") == true
                 && remote.MediaTargetPolicyMarshalBytes == remoteMediaTargetData.Length;
-            // The claim check's result is discarded, so it does not change the response.
-            _ = transferProtocolVerified
+            // The preflight is forwarded only when the contracts match and the claim is allowed.
+            bool claimAllowed = transferProtocolVerified
                 ? remote.PowerShell!.MediaTargetPolicyAllowsClaim(remoteMediaTargetData)
                 : false;
+            if (!claimAllowed)
+                return Failure(request.RequestId, "channel.transfer.protocol_untrusted",
+                    "The peer transfer preflight is not trusted.");
             return Success(
                 request.RequestId,
                 "channel.transfer.preflight",
@@ -209,7 +212,7 @@ internal sealed partial class PlayoutIpcServer
             localRun.FailureCode,
             localRun.CurrentOwnerHostId,
             localRun.CurrentEpoch,
-            "Source",
+            localHostId == operation.SourceHostId ? "Source" : "Target",
             localRun.OperatorStopRequested);
         try
         {
@@ -335,8 +338,8 @@ internal sealed partial class PlayoutIpcServer
                 peerTransfer.PreparedRevision,
                 peerTransfer.PreparedAtUtc,
                 peerTransfer.CapabilitiesDigest,
-                sourceRunStatus: localRunStatus,
-                targetRunStatus: remoteRunStatus);
+                sourceRunStatus: localHostId == operation.SourceHostId ? localRunStatus : peerRunStatus,
+                targetRunStatus: localHostId == operation.SourceHostId ? remoteRunStatus : localRunStatus);
             return Success(
                 request.RequestId,
                 "channel.transfer.status",
