@@ -42,7 +42,6 @@ internal sealed partial class PlayoutIpcServer
                 "The operator wire-log batch was already received for a different frame.");
         }
         authority.RecordAcceptedWireLogs(batch.FirstSequence, batch.Entries.Length);
-        authority.CanPublishCachedState = true;
         return Success(request.RequestId, "diagnostics.wire_log_recorded");
     }
 }
