@@ -237,9 +237,9 @@ public sealed class FfmpegPreparedMediaSource : IPreparedProgramSource, IAsyncDi
             // The limit counts UTF-8 bytes, not characters, so multibyte output reaches the 262144
             // limit sooner than a character count would.
             bytes += Encoding.UTF8.GetByteCount(buffer.AsSpan(0, length));
-            // Exceeding the limit faults the diagnostic task rather than cutting the text short;
-            // Observe then turns that fault into an empty string.
-            if (bytes > MaximumDiagnosticBytes) throw new InvalidDataException("FFmpeg diagnostic output exceeded the bounded limit.");
+            // Past the limit the reader keeps draining stderr so the decoder never blocks on a
+            // full pipe, but the extra text is discarded.
+            if (bytes > MaximumDiagnosticBytes) { bytes = MaximumDiagnosticBytes + 1; continue; }
             text.Append(buffer, 0, length);
         }
         return text.ToString();
