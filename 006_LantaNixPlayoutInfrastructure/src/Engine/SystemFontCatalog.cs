@@ -144,6 +144,7 @@ public sealed class SystemFontCatalog
 			foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
 			using var process = Process.Start(startInfo);
 			if (process is null) return null;
+			process.BeginErrorReadLine();
 			// Output is read to the end before waiting, so a full pipe cannot stall the child.
 			var output = process.StandardOutput.ReadToEnd();
 			if (!process.WaitForExit((int)ProcessTimeout.TotalMilliseconds))
