@@ -433,6 +433,7 @@ internal sealed class AuthenticatedRtspRelay : IAsyncDisposable
 			finally
 			{
 				_responses.Writer.TryComplete(failure);
+				_requests.Writer.TryComplete(failure);
 			}
 		}
 
