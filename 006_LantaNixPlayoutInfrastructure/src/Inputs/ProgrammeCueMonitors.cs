@@ -405,7 +405,7 @@ internal sealed class ProgrammeScteMonitor : IAsyncDisposable
             throw new ArgumentOutOfRangeException(nameof(sourceFrame));
         }
         var sameSource = source == _source;
-        if (!sameSource || sourceFrame != _frame + 1)
+        if (!sameSource || (sourceFrame != _frame + 1 && sourceFrame != _frame))
         {
             Reset();
         }
