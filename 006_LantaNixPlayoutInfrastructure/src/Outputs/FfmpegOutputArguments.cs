@@ -372,9 +372,9 @@ public static class FfmpegOutputArguments
                 // are not misread.
                 case '\\': result.Append(@"\\"); break;
                 case ':': result.Append(@"\:"); break;
-                // A quote closes the single-quoted text value, so it is escaped for both the
-                // option layer and the graph layer.
-                case '\'': result.Append(@"\\\'"); break;
+                // A quote would close the single-quoted text value, so the quoting is closed, the
+                // quote is escaped for both the graph layer and the option layer, and it reopens.
+                case '\'': result.Append(@"'\\\''"); break;
                 // These would start expansion in drawtext, so they are blanked rather than
                 // escaped.
                 case '%' or '{' or '}': result.Append(' '); break;
