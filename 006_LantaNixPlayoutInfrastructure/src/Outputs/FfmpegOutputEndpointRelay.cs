@@ -289,9 +289,9 @@ public sealed class FfmpegOutputEndpointRelay : IAsyncDisposable, IScte35Sink
             await RunSrtSessionAsync(cancellationToken);
             return;
         }
-        // With SCTE-35 enabled and the protocol not SRT, packets are sent over direct UDP so the
+        // With SCTE-35 enabled and the protocol UDP, packets are sent over direct UDP so the
         // injector can rewrite the stream before it leaves the process.
-        if (_scte35 is not null)
+        if (_scte35 is not null && _endpoint.Protocol == OutputProtocol.Udp)
         {
             await RunDirectUdpSessionAsync(cancellationToken);
             return;
