@@ -375,9 +375,13 @@ public sealed partial class SqlitePlayoutDatabase
         update.Parameters.AddWithValue("$now", FormatInstant(DateTimeOffset.UtcNow));
         update.Parameters.AddWithValue("$id", job.Id);
         update.Parameters.AddWithValue("$expected", job.Revision);
-        // The affected row count is not checked. If another claimer moved the job first, the
-        // update matches nothing and this method still returns the job as Inspecting.
-        await update.ExecuteNonQueryAsync(cancellationToken);
+        // If another claimer moved the job first, the update matches nothing and this method
+        // returns null instead of the job.
+        if (await update.ExecuteNonQueryAsync(cancellationToken) != 1)
+        {
+            await transaction.CommitAsync(cancellationToken);
+            return null;
+        }
         await transaction.CommitAsync(cancellationToken);
         // The returned copy mirrors the row that was just written, but UpdatedAtUtc is taken from
         // a fresh clock read. It can therefore differ slightly from the stored updated_at_utc.
