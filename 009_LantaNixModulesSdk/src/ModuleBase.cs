@@ -262,6 +262,7 @@ public abstract class ModuleBase : IModule, IDisposable
             }
             catch (OperationCanceledException)
             {
+                SetStatus("stopped");
                 return; // Stop requested during delay
             }
         }
