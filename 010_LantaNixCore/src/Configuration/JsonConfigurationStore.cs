@@ -300,8 +300,12 @@ public sealed class JsonConfigurationStore : IConfigurationStore
         var modules = TryLoadModulesFromFile(candidate);
         if (modules != null && modules.Count > 0)
         {
-          // A failed copy is ignored, and the modules are still returned.
-          CopyFileToConfig(candidate);
+          // A failed write is ignored, and the modules are still returned. A readable config
+          // keeps its settings and only its modules are replaced.
+          if (IsParseableJsonObject(_configPath))
+            SaveModules(modules);
+          else
+            CopyFileToConfig(candidate);
           return modules;
         }
       }
@@ -324,7 +328,10 @@ public sealed class JsonConfigurationStore : IConfigurationStore
         var modules = TryLoadModulesFromFile(file.FullName);
         if (modules != null && modules.Count > 0)
         {
-          CopyFileToConfig(file.FullName);
+          if (IsParseableJsonObject(_configPath))
+            SaveModules(modules);
+          else
+            CopyFileToConfig(file.FullName);
           return modules;
         }
       }
