@@ -16,6 +16,7 @@ namespace LantaNix.Core.Parsing
         {
             public int? LastContinuity { get; set; }
             public List<byte> Buffer { get; } = new();
+            public bool CarriesSections { get; set; }
         }
 
         private readonly Dictionary<int, PidState> _pids = new();
@@ -104,6 +105,13 @@ namespace LantaNix.Core.Parsing
                     state.Buffer.Clear();
             }
             state.LastContinuity = continuity;
+
+            // A unit starting with the PES start code prefix is media, not a section
+            if (pusi)
+                state.CarriesSections = !(payloadOffset + 2 < PacketSize &&
+                    packet[payloadOffset] == 0x00 && packet[payloadOffset + 1] == 0x00 && packet[payloadOffset + 2] == 0x01);
+            if (!state.CarriesSections)
+                return;
 
             if (pusi)
             {
