@@ -27,7 +27,8 @@ namespace LantaNix.Core.Parsing
                 {
                     if (buffer[i] == Scte35TableId)
                     {
-                        return ParseSection(buffer, i, (offset + length) - i);
+                        var ev = ParseSection(buffer, i, (offset + length) - i);
+                        if (ev != null) return ev;
                     }
                 }
                 return null;
