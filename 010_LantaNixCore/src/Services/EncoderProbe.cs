@@ -65,6 +65,10 @@ public sealed class EncoderProbe
         // If the version cannot be read it comes back as "", and all such unreadable binaries
         // share one cache entry.
         var version = await ReadVersionAsync(ffmpegPath, ct);
+        if (ct.IsCancellationRequested)
+        {
+            return new Dictionary<string, bool>();
+        }
 
         List<string> todo;
         lock (_sync)
@@ -90,6 +94,10 @@ public sealed class EncoderProbe
                 break;
             }
             var usable = await TryEncodeAsync(ffmpegPath, encoder, ct);
+            if (ct.IsCancellationRequested)
+            {
+                break;
+            }
             lock (_sync)
             {
                 _cache.Results[encoder] = usable;
@@ -157,7 +165,7 @@ public sealed class EncoderProbe
             }
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The 15-second limit covers only the wait for exit; a caller cancel and a timeout
-            // both kill the process and count the encoder as not usable.
+            // both kill the process and return false.
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
             try
             {
