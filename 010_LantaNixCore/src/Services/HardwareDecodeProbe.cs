@@ -108,6 +108,8 @@ public sealed class HardwareDecodeProbe
             HardwareDecodeProbeResult result = sampleResult.Ok
                 ? await TryDecodeAsync(ffmpegPath, sample, method, device, ct)
                 : new HardwareDecodeProbeResult(method, false, sampleResult.Error);
+            if (ct.IsCancellationRequested)
+                return result;
 
             // The lock guards only the in-memory update; Save takes its own snapshot under the
             // lock so file I/O happens outside it.
