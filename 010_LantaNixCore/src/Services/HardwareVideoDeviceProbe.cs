@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -20,6 +21,8 @@ public sealed partial class HardwareVideoDeviceProbe
     private bool _loaded;
     private readonly object _sync = new();
     private CacheFile _cache = new() { Schema = CacheSchema };
+    // Set per discovery call so probes can report a timeout back to the caller's flow.
+    private static readonly AsyncLocal<StrongBox<bool>?> ProbeTimedOut = new();
 
     private const string CacheSchema = "devices-v2";
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -67,6 +70,8 @@ public sealed partial class HardwareVideoDeviceProbe
                 return cached.ToArray();
         }
 
+        var timedOut = new StrongBox<bool>();
+        ProbeTimedOut.Value = timedOut;
         // A backend not supported on the current OS yields an empty list, which is still cached
         // and saved like a real result.
         IReadOnlyList<HardwareVideoDevice> found = key switch
@@ -80,6 +85,8 @@ public sealed partial class HardwareVideoDeviceProbe
             _ => Array.Empty<HardwareVideoDevice>()
         };
 
+        // A cancelled or timed-out discovery may be incomplete, so it is returned but not cached.
+        if (ct.IsCancellationRequested || timedOut.Value) return found;
         // Stored as a fresh list so later filtering by callers cannot alter the cache.
         lock (_sync) _cache.Results[key] = found.ToList();
         Save();
@@ -258,6 +265,7 @@ public sealed partial class HardwareVideoDeviceProbe
             catch (OperationCanceledException)
             {
                 try { process.Kill(entireProcessTree: true); } catch { /* already gone */ }
+                if (ProbeTimedOut.Value is { } flag) flag.Value = true;
                 return new ProcessResult(-1, "", "Probe timed out");
             }
             var exit = process.ExitCode;
