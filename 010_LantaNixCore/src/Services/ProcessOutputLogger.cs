@@ -112,7 +112,7 @@ public sealed class ProcessOutputLogger : IProcessOutputLogger, IDisposable
         });
 
         var timeStr = evt.TimestampUtc.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture);
-        writer.WriteLine($"[{timeStr}] {evt.Line}");
+        lock (writer) writer.WriteLine($"[{timeStr}] {evt.Line}");
 
         // Module names are recorded here and persisted later by FlushAll, keeping file I/O for
         // modules.json out of the hot path.
@@ -130,7 +130,7 @@ public sealed class ProcessOutputLogger : IProcessOutputLogger, IDisposable
     {
         foreach (var kv in _writers)
         {
-            try { kv.Value.Flush(); } catch { }
+            try { lock (kv.Value) kv.Value.Flush(); } catch { }
         }
 
         // Writers whose key does not end with today's UTC date are closed, e.g. at 00:00:02 UTC
@@ -140,7 +140,7 @@ public sealed class ProcessOutputLogger : IProcessOutputLogger, IDisposable
         {
             if (!kv.Key.EndsWith(todayUtc) && _writers.TryRemove(kv.Key, out var w))
             {
-                try { w.Flush(); w.Dispose(); } catch { }
+                try { lock (w) { w.Flush(); w.Dispose(); } } catch { }
             }
         }
 
@@ -224,7 +224,7 @@ public sealed class ProcessOutputLogger : IProcessOutputLogger, IDisposable
                 if (lastUnderscore < 0) continue;
                 var dateStr = name[(lastUnderscore + 1)..];
                 if (!DateTime.TryParseExact(dateStr, "yyyy-MM-dd", CultureInfo.InvariantCulture,
-                        DateTimeStyles.AssumeUniversal, out var fileDate))
+                        DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var fileDate))
                     continue;
                 // Whole files outside the date range are skipped before reading any line.
                 if (fileDate.Date < dateFrom.Date || fileDate.Date > dateTo.Date) continue;
@@ -314,7 +314,7 @@ public sealed class ProcessOutputLogger : IProcessOutputLogger, IDisposable
         FlushAll();
         foreach (var kv in _writers)
         {
-            try { kv.Value.Dispose(); } catch { }
+            try { lock (kv.Value) kv.Value.Dispose(); } catch { }
         }
         _writers.Clear();
         try { _cts?.Dispose(); } catch { }
