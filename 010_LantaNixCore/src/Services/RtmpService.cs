@@ -312,10 +312,7 @@ public sealed class RtmpService : IDisposable
                 $"Nginx exited {_crashCount} times within 60s — disabling auto-restart. " +
                 $"Check nginx config at {Path.Combine(_workingDirectory, "conf", "nginx.conf")} " +
                 $"or start it manually.");
-            IsEnabled = false;
-            Status = "stopped";
-            _healthTimer?.Dispose();
-            _healthTimer = null;
+            StopCore();
             return;
         }
 
