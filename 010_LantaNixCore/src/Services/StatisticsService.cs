@@ -73,7 +73,11 @@ public sealed class StatisticsService : IStatisticsService, IDisposable
         if (!Directory.Exists(_statsDir)) Directory.CreateDirectory(_statsDir);
 
         _sampleTimer = new Timer(_ => SampleTick(), null, 1000, 1000);
-        _dumpTimer = new Timer(async _ => await DumpToDiskAsync(), null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+        _dumpTimer = new Timer(async _ =>
+        {
+            try { await DumpToDiskAsync(); }
+            catch (ObjectDisposedException) { }
+        }, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
         _moduleSampleTimer = new Timer(_ => ModuleSampleTick(), null, 5000, 5000);
 
         _eventBus.Subscribe<ProcessStoppedEvent>(OnProcessStopped);
@@ -372,7 +376,7 @@ public sealed class StatisticsService : IStatisticsService, IDisposable
             var loaded = new Dictionary<DateTime, ModuleMetricsSample>();
             // The module id is inserted into the search pattern as it stands.
             var pattern = $"module_{moduleId}_*.json";
-            foreach (var file in Directory.GetFiles(_statsDir, pattern).OrderBy(f => f))
+            foreach (var file in Directory.GetFiles(_statsDir, pattern).Where(f => IsFileOfModule(f, moduleId)).OrderBy(f => f))
             {
                 // 整日都在保留期外的文件直接跳过；
                 // 截止线内同一时刻的样本只保留一份。
@@ -533,7 +537,17 @@ public sealed class StatisticsService : IStatisticsService, IDisposable
             {
                 var file = $"module_{moduleId}_{dateKey}.json";
                 var path = Path.Combine(_statsDir, file);
-                var json = JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = false });
+                // Samples already in today's file, e.g. from before a restart, are kept, and memory
+                // wins on a shared timestamp. A file that does not parse is replaced.
+                var onDisk = new List<ModuleMetricsSample>();
+                try
+                {
+                    if (File.Exists(path))
+                        onDisk = JsonSerializer.Deserialize<List<ModuleMetricsSample>>(await File.ReadAllTextAsync(path, ct).ConfigureAwait(false)) ?? onDisk;
+                }
+                catch (JsonException ex) { _logger.Warning("Statistics", $"Failed to read module stats {file}: {ex.Message}"); }
+                var merged = onDisk.Concat(list).GroupBy(s => s.Timestamp).Select(g => g.Last()).OrderBy(s => s.Timestamp).ToList();
+                var json = JsonSerializer.Serialize(merged, new JsonSerializerOptions { WriteIndented = false });
                 // 原子写 + 重试（与系统资源统计一致）
                 await WriteWithRetryAsync(path, json, ct).ConfigureAwait(false);
             }
@@ -542,6 +556,13 @@ public sealed class StatisticsService : IStatisticsService, IDisposable
                 _logger.Warning("Statistics", $"Failed to dump module stats for {moduleId}: {ex.Message}");
             }
         }
+    }
+
+    private static bool IsFileOfModule(string file, string moduleId)
+    {
+        var name = Path.GetFileNameWithoutExtension(file);
+        var last = name.LastIndexOf('_');
+        return last >= 0 && string.Equals(name[..last], $"module_{moduleId}", StringComparison.Ordinal);
     }
 
     private void CleanupOldResourceFiles(DateTime cutoff)
