@@ -209,11 +209,14 @@ namespace LantaNix.UI.Controls
             else if (change.Property == ChartGroupProperty)
             {
                 // The chart must be removed from the old group, but at this point ChartGroup
-                // already holds the new name. This call therefore looks up the new group, not the
-                // old one.
+                // already holds the new name. The old group is therefore looked up by its name.
                 var oldGroup = change.OldValue as string;
-                if (oldGroup != null && !string.IsNullOrEmpty(oldGroup))
-                    UnregisterFromGroup();
+                if (!string.IsNullOrEmpty(oldGroup) && _groups.TryGetValue(oldGroup, out var oldList))
+                {
+                    oldList.RemoveAll(wr => !wr.TryGetTarget(out var lc) || lc == this);
+                    if (oldList.Count == 0)
+                        _groups.Remove(oldGroup);
+                }
                 RegisterInGroup();
             }
         }
