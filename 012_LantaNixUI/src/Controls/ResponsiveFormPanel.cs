@@ -21,6 +21,12 @@ public sealed class ResponsiveFormPanel : Panel
     public static readonly AttachedProperty<bool> IsWideProperty =
         AvaloniaProperty.RegisterAttached<ResponsiveFormPanel, Control, bool>("IsWide");
 
+    static ResponsiveFormPanel()
+    {
+        AffectsMeasure<ResponsiveFormPanel>(BreakpointProperty, ColumnGapProperty, RowGapProperty);
+        AffectsParentMeasure<ResponsiveFormPanel>(IsWideProperty);
+    }
+
     public double Breakpoint { get => GetValue(BreakpointProperty); set => SetValue(BreakpointProperty, value); }
     public double ColumnGap { get => GetValue(ColumnGapProperty); set => SetValue(ColumnGapProperty, value); }
     public double RowGap { get => GetValue(RowGapProperty); set => SetValue(RowGapProperty, value); }
