@@ -80,6 +80,15 @@ public sealed class PresetManager {
             }
             catch {
                 _presets = new PresetList();
+                // Keep a copy of the unreadable file so the next save does not discard its contents.
+                try {
+                    if (File.Exists(_presetsPath)) {
+                        File.Copy(_presetsPath, _presetsPath + ".bak", true);
+                    }
+                }
+                catch {
+                    // The original stays in place if the copy cannot be made
+                }
             }
         }
 
