@@ -143,11 +143,10 @@ public partial class VisualBlockBuilder : UserControl
         {
             var vc = OptionLabels.Value(VideoCodec.SelectedItem) ?? "libx264";
             var vp = OptionLabels.Value(VideoPreset.SelectedItem) ?? "fast";
-            // The default applies only when Text is null. An empty box gives an empty value after
-            // "-b:v".
-            var vb = VideoBitrate.Text?.Trim() ?? "2500k";
+            // The default applies when the box is null, empty or only whitespace.
+            var vb = string.IsNullOrWhiteSpace(VideoBitrate.Text) ? "2500k" : VideoBitrate.Text.Trim();
             var ac = OptionLabels.Value(AudioCodec.SelectedItem) ?? "aac";
-            var ab = AudioBitrate.Text?.Trim() ?? "128k";
+            var ab = string.IsNullOrWhiteSpace(AudioBitrate.Text) ? "128k" : AudioBitrate.Text.Trim();
             sb.Append($"-c:v {vc} -preset {vp} -b:v {vb} ");
             sb.Append($"-c:a {ac} -b:a {ab} ");
         }
@@ -211,9 +210,10 @@ public partial class VisualBlockBuilder : UserControl
                 SetComboByContent(AudioCodec, ExtractValue(args, "-c:a"));
                 AudioBitrate.Text = ExtractValue(args, "-b:a") ?? "128k";
             }
-            // ExtractValue returns the first "-f " in the string, so a lavfi input's "-f lavfi"
-            // comes before the output format. If no item matches, the current selection stays.
-            SetComboByContent(OutputFormat, ExtractValue(args, "-f"));
+            // ExtractValue returns the first "-f " in the string, so the search starts after a
+            // lavfi input's "-f lavfi". If no item matches, the current selection stays.
+            var lavfiIdx = args.IndexOf("-f lavfi ", StringComparison.Ordinal);
+            SetComboByContent(OutputFormat, ExtractValue(lavfiIdx >= 0 ? args[(lavfiIdx + 9)..] : args, "-f"));
 
             // Output URL is the last arg that differs from input
             var parts = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
