@@ -55,7 +55,7 @@ public static class FdOnAirScheduleReader
             // A play row carries the media file and its duration as written ("HH:MM:SS.FF"). Any other field
             // that is not a clock time is the operator's free-text label; failing that the entry is named after
             // the file it plays, which is what the playlist will call it.
-            var file = args.FirstOrDefault(LooksLikeFile) ?? string.Empty;
+            var file = args.FirstOrDefault(field => LooksLikeFile(field) && !LooksLikeClock(field)) ?? string.Empty;
             // A duration is a clock shape that has a fractional part, such as 00:30:00.00, which
             // sets it apart from a bare start time such as 20:00:00.
             var duration = args.FirstOrDefault(LooksLikeDuration) ?? string.Empty;
