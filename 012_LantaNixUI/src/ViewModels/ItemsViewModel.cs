@@ -370,15 +370,9 @@ public partial class ItemsViewModel : ObservableObject
 
     public void SaveToConfig()
     {
-        try
-        {
-            var snapshots = Modules.Select(SerializeModule).ToList();
-            _configStore.SaveModules(snapshots);
-            SaveCardExpansionPreferences();
-        }
-        catch (Exception)
-        {
-        }
+        var snapshots = Modules.Select(SerializeModule).ToList();
+        _configStore.SaveModules(snapshots);
+        SaveCardExpansionPreferences();
     }
 
     /// <summary>
@@ -408,8 +402,8 @@ public partial class ItemsViewModel : ObservableObject
         if (settings?.WindowState == null)
             return;
 
-        // ToDictionary throws on duplicate ids. SaveToConfig's catch then stops the save after the
-        // modules were written.
+        // ToDictionary throws on duplicate ids. The exception then reaches SaveToConfig's caller
+        // after the modules were written.
         var map = Modules.ToDictionary(
             module => module.Id,
             module => new ModuleCardExpansionState(
