@@ -168,8 +168,7 @@ public partial class MainViewModel : ObservableObject
             {
                 if (IsCommonField(prop.Name)) continue;
                 var key = char.ToUpperInvariant(prop.Name[0]) + prop.Name[1..];
-                if (module.ExtraConfig.ContainsKey(key)) continue;
-                if (module.ExtraConfig.ContainsKey(prop.Name)) continue;
+                if (!module.ExtraConfig.ContainsKey(key) && module.ExtraConfig.ContainsKey(prop.Name)) key = prop.Name;
                 var val = prop.Value.ValueKind switch
                 {
                     JsonValueKind.String => prop.Value.GetString() ?? "",
