@@ -56,6 +56,7 @@ public partial class ModuleChartsViewModel : ObservableObject, IDisposable
         }
 
         IsLoading = true;
+        ClearCharts();
         try
         {
             _allSamples = await _statisticsService.LoadModuleHistoryAsync(moduleId);
