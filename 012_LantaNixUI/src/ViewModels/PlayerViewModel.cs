@@ -228,7 +228,7 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
             try { _playCts?.Cancel(); } catch { }
         }
 
-        if (MediaPlayer?.IsPlaying == true)
+        if (MediaPlayer != null)
         {
             var mp = MediaPlayer;
             Task.Run(() =>
