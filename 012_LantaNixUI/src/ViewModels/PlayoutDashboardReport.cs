@@ -50,7 +50,7 @@ public sealed record PlayoutOutageItemViewModel(string EndpointName, string Star
         var duration = (hasEnd ? end : DateTimeOffset.UtcNow) - start;
         return new PlayoutOutageItemViewModel(endpointName, PlayoutReportText.LocalTime(item.StartedAt),
             hasStart && duration >= TimeSpan.Zero
-                ? duration.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture)
+                ? string.Format(CultureInfo.InvariantCulture, @"{0:00}:{1:mm\:ss}", (int)duration.TotalHours, duration)
                 : "—",
             hasEnd ? Localization.Get("playoutOutageResolved", "Restored") : Localization.Get("playoutOutageActive", "Ongoing"),
             item.Confidence, hasEnd ? "Muted" : "Critical");
