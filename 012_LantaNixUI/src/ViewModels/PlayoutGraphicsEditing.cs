@@ -358,9 +358,14 @@ static class PlayoutGraphicsEditing
             Set("marginY", marginY);
             if (sizePercent is { } size)
             {
-                // A Logo's size is stored as heightPercent. Every other non-crawl kind receives
-                // the size as fontSizePercent.
-                Set(layer.Kind == "Logo" ? "heightPercent" : "fontSizePercent", size);
+                // A Logo's or AgeRating's size is stored as heightPercent and a Squeeze's as
+                // sizePercent. Every other non-crawl kind receives the size as fontSizePercent.
+                Set(layer.Kind switch
+                {
+                    "Logo" or "AgeRating" => "heightPercent",
+                    "Squeeze" => "sizePercent",
+                    _ => "fontSizePercent"
+                }, size);
             }
         }
 
