@@ -521,7 +521,7 @@ public sealed partial class PlayoutWorkspaceViewModel
             var stopped = await _client.StopChannelAsync(new StopPlayoutChannelRequest(channelId));
             ApplyRuntime(stopped.Runtime);
 
-            var validated = await _client.ValidateChannelAsync(new ValidatePlayoutChannelRequest(channelId));
+            var validated = await _client.ValidateChannelAsync(new ValidatePlayoutChannelRequest(channelId, StartWithSlateUntilPublished));
             ApplyRuntime(validated.Runtime);
             // The start is refused here: the restart dialog gives way to the start confirmation,
             // which lists the blocking issues.
@@ -544,7 +544,7 @@ public sealed partial class PlayoutWorkspaceViewModel
                 return;
             }
 
-            var started = await _client.StartChannelAsync(new StartPlayoutChannelRequest(channelId));
+            var started = await _client.StartChannelAsync(new StartPlayoutChannelRequest(channelId, StartWithSlateUntilPublished));
             ApplyRuntime(started.Runtime);
             IsChannelRestartConfirmationOpen = false;
             await RefreshWorkspaceAfterRuntimeMutationAsync();
