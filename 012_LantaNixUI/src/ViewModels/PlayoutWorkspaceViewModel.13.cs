@@ -448,9 +448,10 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
         SupportsExternalTriggers = supportsExternalTriggers;
         foreach (var option in AllEventTriggers)
         {
-            // External is kept in the list only while it is selected, so an existing event does
-            // not lose its trigger when the host lacks support.
+            // External is kept in the list while the host supports it or while it is selected, so
+            // an existing event does not lose its trigger when the host lacks support.
             var keep = option.Id != "External"
+                || supportsExternalTriggers
                 || SelectedEventTrigger?.Id == "External";
             var currentIndex = IndexOfTrigger(option.Id);
             if (keep && currentIndex < 0)
