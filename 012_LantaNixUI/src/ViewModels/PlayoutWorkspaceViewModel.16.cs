@@ -384,9 +384,10 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
 			RenderScheduleRulePreview(preview);
 			IsScheduleRulePreviewOpen = true;
 		}
-		catch (PlayoutHostCommandException exception) when (!TryShowScheduleRulesEmptyState(exception))
+		catch (PlayoutHostCommandException exception)
 		{
-			SetHostError(exception);
+			if (!TryShowScheduleRulesEmptyState(exception))
+				SetHostError(exception);
 		}
 		catch (Exception exception)
 		{
