@@ -16,7 +16,7 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
     private void ResetGraphicsEditor()
     {
         const int defaultLayerSize = 10;
-        var defaultOpacity = MediaPageSize;
+        const int defaultOpacity = 100;
         const int defaultLayerOpacity = 120;
 
         SelectedGraphicsKind = GraphicsKinds[0];
