@@ -101,7 +101,7 @@ public sealed partial class PlayoutWorkspaceViewModel
                 ChannelId = SelectedChannel.Id,
                 TargetChannelId = ChannelPairTransferTargetId,
                 ExpectedRowVersion = SelectedChannel.RowVersion,
-            }, default).ConfigureAwait(false);
+            }, default).ConfigureAwait(true);
         // The source id is captured before Refresh, because Refresh rebuilds Channels and replaces
         // the selected item instance.
         var sourceChannelId = SelectedChannel.Id;
@@ -113,7 +113,10 @@ public sealed partial class PlayoutWorkspaceViewModel
         {
             // Each group is offered the refreshed channel; ToArray takes a snapshot first, so
             // SelectChannel runs over a fixed list of groups.
-            ChannelGroups.ToArray().Select(g => g.SelectChannel(refreshed)).LastOrDefault();
+            foreach (var g in ChannelGroups.ToArray())
+            {
+                g.SelectChannel(refreshed);
+            }
             SelectedChannel = refreshed;
         }
     }, null, "Could not transfer ingest authorization.");
@@ -313,7 +316,7 @@ public sealed partial class PlayoutWorkspaceViewModel
             };
 
             var preflight = await client.ValidateChannelUpsertAsync(EnsureWorkspaceContext(),
-                request, default).ConfigureAwait(false);
+                request, default).ConfigureAwait(true);
             // The first caution on a mutable field rejects that value on the server and stops the
             // save; the channel itself is never saved.
             var caution = preflight.Cautions?.FirstOrDefault(entry => mutableFields.ContainsKey(entry.Field));
@@ -334,12 +337,12 @@ public sealed partial class PlayoutWorkspaceViewModel
                 return;
             }
 
-            // The save comes first, then the placement screen is loaded by NewChannelId, then the
+            // The save comes first, then the placement screen is loaded by the saved channel's id, then the
             // list is refreshed and the saved channel is reselected by the id the server returned.
             var channel = await client.SaveChannelAsync(EnsureWorkspaceContext(),
-                request, default).ConfigureAwait(false);
+                request, default).ConfigureAwait(true);
             var screen = await client.GetPlacementScreenAsync(EnsureWorkspaceContext(),
-                NewChannelId, default).ConfigureAwait(false);
+                channel.Id, default).ConfigureAwait(true);
             MapScreenViewModel = new MapScreenViewModel(screen);
             IsSetupOpen = false;
             await Refresh();
@@ -367,13 +370,13 @@ public sealed partial class PlayoutWorkspaceViewModel
             NewGroupTitle.Trim(), SelectedNavigationSource?.Value ?? "COM",
             BuildDefaultModeComboItem(SelectedSetupDefaultMode), "Legacy");
         var preflight = await client.ValidateGroupUpsertAsync(EnsureWorkspaceContext(), request,
-            default).ConfigureAwait(false);
-        if (await RejectRiskyGroupChangesAsync(client, request, preflight).ConfigureAwait(false))
+            default).ConfigureAwait(true);
+        if (await RejectRiskyGroupChangesAsync(client, request, preflight).ConfigureAwait(true))
         {
             return;
         }
 
-        var group = await client.SaveChannelGroupAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(false);
+        var group = await client.SaveChannelGroupAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(true);
         setupGroupCreationSession = null;
         IsSetupOpen = false;
         await Refresh();
@@ -412,13 +415,13 @@ public sealed partial class PlayoutWorkspaceViewModel
 
         var request = BuildChannelPlacementRequest(SelectedChannel.Id, SelectedChannel.RowVersion);
         var preflight = await client.ValidateChannelUpsertAsync(EnsureWorkspaceContext(),
-            request, default).ConfigureAwait(false);
-        if (await RejectRiskyChannelChangesAsync(client, request, preflight).ConfigureAwait(false))
+            request, default).ConfigureAwait(true);
+        if (await RejectRiskyChannelChangesAsync(client, request, preflight).ConfigureAwait(true))
         {
             return;
         }
 
-        var channel = await client.SaveChannelAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(false);
+        var channel = await client.SaveChannelAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(true);
         IsPlacementOpen = false;
         await Refresh();
         SelectedChannel = Channels.FirstOrDefault(entry => string.Equals(entry.Id, channel.Id, StringComparison.Ordinal));
@@ -450,12 +453,12 @@ public sealed partial class PlayoutWorkspaceViewModel
         }
 
         var request = BuildDeleteChannelRequest(SelectedChannel);
-        await client.DeleteChannelAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(false);
+        await client.DeleteChannelAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(true);
         // Demo content is released only after a successful delete; a failed delete throws before
         // reaching this point.
         if (IsDemoChannel(SelectedChannel))
         {
-            await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(false);
+            await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(true);
         }
 
         IsDeleteChannelOpen = false;
@@ -475,10 +478,10 @@ public sealed partial class PlayoutWorkspaceViewModel
         var request = BuildDeleteChannelRequest(SelectedChannel);
         try
         {
-            await client.DeleteChannelAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(false);
+            await client.DeleteChannelAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(true);
             if (IsDemoChannel(SelectedChannel))
             {
-                await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(false);
+                await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(true);
             }
 
             IsDeleteChannelOpen = false;
@@ -506,10 +509,10 @@ public sealed partial class PlayoutWorkspaceViewModel
 
         // An empty preservedDayIds list keeps no days, so every day of the channel is removed.
         var dayRequest = BuildDeleteChannelRequest(SelectedChannel, preservedDayIds: []);
-        await client.DeleteChannelAsync(EnsureWorkspaceContext(), dayRequest, default).ConfigureAwait(false);
+        await client.DeleteChannelAsync(EnsureWorkspaceContext(), dayRequest, default).ConfigureAwait(true);
         if (IsDemoChannel(SelectedChannel))
         {
-            await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(false);
+            await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(true);
         }
 
         IsDeleteChannelOpen = false;
@@ -554,13 +557,13 @@ public sealed partial class PlayoutWorkspaceViewModel
 
         var request = BuildUpdateGroupRequest();
         var preflight =
-            await client.ValidateGroupUpsertAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(false);
-        if (await RejectRiskyGroupChangesAsync(client, request, preflight).ConfigureAwait(false))
+            await client.ValidateGroupUpsertAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(true);
+        if (await RejectRiskyGroupChangesAsync(client, request, preflight).ConfigureAwait(true))
         {
             return;
         }
 
-        var group = await client.SaveChannelGroupAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(false);
+        var group = await client.SaveChannelGroupAsync(EnsureWorkspaceContext(), request, default).ConfigureAwait(true);
         IsSetupOpen = false;
         await Refresh();
         SelectedGroup = SetupGroups.FirstOrDefault(entry => string.Equals(entry.Id, group.Id, StringComparison.Ordinal));
@@ -593,12 +596,12 @@ public sealed partial class PlayoutWorkspaceViewModel
             {
                 GroupId = SelectedGroup.Id, ExpectedRowVersion = SelectedGroup.RowVersion,
                 Callsign = UserContext.Callsign, PlayerToken = UserContext.PlayerToken,
-            }).ConfigureAwait(false);
+            }).ConfigureAwait(true);
         // This check runs after the delete, using a channel list loaded before the delete, since
         // Refresh has not run yet.
         if (SelectedGroupContainsDemoChannel())
         {
-            await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(false);
+            await ReleaseDemoContentForLiveUseAsync(client).ConfigureAwait(true);
         }
 
         IsDeleteGroupOpen = false;
