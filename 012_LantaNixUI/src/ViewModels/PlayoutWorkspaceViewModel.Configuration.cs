@@ -201,6 +201,9 @@ public sealed partial class PlayoutWorkspaceViewModel
         {
             // No UI thread to marshal onto (constructed off the UI thread).
             _ = PersistWorkspaceLayoutAsync();
+            _ = Reload().ContinueWith(
+                t => Status = $"Could not reload channels: {t.Exception?.GetBaseException().Message}",
+                TaskContinuationOptions.OnlyOnFaulted);
             return;
         }
 
