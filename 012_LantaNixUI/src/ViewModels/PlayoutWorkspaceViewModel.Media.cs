@@ -8,9 +8,11 @@ using LantaNix.UI.Services;
 
 public sealed partial class PlayoutWorkspaceViewModel
 {
+    private PlayoutNamedOption[] sourceTypePool = [];
+
     private async Task RefreshNavigationAsync(IPlayoutApiClient client)
     {
-        var routeRules = await client.GetRoutingRulesAsync(EnsureWorkspaceContext(), default).ConfigureAwait(false);
+        var routeRules = await client.GetRoutingRulesAsync(EnsureWorkspaceContext(), default).ConfigureAwait(true);
         // The options are rebuilt with an empty second input, and each target collection is
         // cleared and refilled in place.
         var options = WorkspaceOptions.FromNavigation(sources, [], routeRules);
@@ -34,6 +36,7 @@ public sealed partial class PlayoutWorkspaceViewModel
         // Type is authored by the inventory admin; selecting source mode only filters legal
         // source types (see ApplySourceModeChange), it never authors Type.
         options.SourceTypes.ToList().ForEach(SourceTypeOptions.Add);
+        sourceTypePool = options.SourceTypes.ToArray();
         LoadSelectedMediaEditor();
     }
 
@@ -55,7 +58,7 @@ public sealed partial class PlayoutWorkspaceViewModel
         // can be picked.
         SourceTypeOptions.Clear();
         SourceModeOptions.ToList().ForEach(SetupModeOptions.Add);
-        legal.ToList().ForEach(SourceTypeOptions.Add);
+        sourceTypePool.Where(entry => legal.Contains(entry.Value)).ToList().ForEach(SourceTypeOptions.Add);
 
         var selected = SourceTypeOptions.FirstOrDefault(entry => entry.IsSelected);
         // A missing, empty or now-illegal type falls back to the first legal chip; when there is
@@ -94,13 +97,12 @@ public sealed partial class PlayoutWorkspaceViewModel
             SelectedNavigationSource = PickFallbackSource(SelectedNavigationFiles.FirstOrDefault());
             SelectedNavigationImportTarget = PickFallbackSource(SelectedNavigationFiles.FirstOrDefault());
             SourceTypeOptions.Clear();
-            // The projection inside this loop is discarded, so SourceTypeOptions stays empty after
-            // the Clear above.
+            // This loop refills SourceTypeOptions with the legal chips from the source-type pool
+            // after the Clear above.
             foreach (var option in NavigationInventory.ResolveLegalSourceTypes(
                          NavigationInventory.ResolveEditorMode("COM")))
             {
-                var snapshot = SourceTypeOptions;
-                snapshot.Select(item => item.Value == option ? item : item with { IsSelected = false }).ToArray();
+                sourceTypePool.Where(item => item.Value == option).ToList().ForEach(SourceTypeOptions.Add);
             }
 
             var defaultType = SourceTypeOptions.FirstOrDefault(item => item.IsSelected)
@@ -152,8 +154,7 @@ public sealed partial class PlayoutWorkspaceViewModel
         SourceTypeOptions.Clear();
         foreach (var option in NavigationInventory.ResolveLegalSourceTypes(mode))
         {
-            var snapshot = SourceTypeOptions;
-            snapshot.Select(item => item.Value == option ? item : item with { IsSelected = false }).ToArray();
+            sourceTypePool.Where(item => item.Value == option).ToList().ForEach(SourceTypeOptions.Add);
         }
 
         var row = SelectedMediaItem?.Item;
