@@ -248,7 +248,7 @@ public partial class ProcessOutputViewModel : ObservableObject
                 ModuleId = SelectedModuleId,
                 SearchText = string.IsNullOrEmpty(SearchText) ? null : SearchText,
                 From = DateFrom?.UtcDateTime,
-                To = DateTo?.UtcDateTime.Date.AddDays(1).AddTicks(-1),
+                To = DateTo?.Subtract(DateTo.Value.TimeOfDay).AddDays(1).AddTicks(-1).UtcDateTime,
                 MaxLines = 5000
             };
 
