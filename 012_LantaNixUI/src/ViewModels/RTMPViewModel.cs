@@ -31,7 +31,7 @@ public partial class RTMPViewModel : ObservableObject
         _rtmpService = rtmpService;
         // The constructor writes the backing fields directly, so no change notifications fire
         // before a view is bound.
-        _status = rtmpService.Status;
+        _status = rtmpService.RequiresRestart ? "restart-required" : rtmpService.Status;
         _isEnabled = rtmpService.IsEnabled;
         _isAvailable = rtmpService.IsAvailable;
     }
