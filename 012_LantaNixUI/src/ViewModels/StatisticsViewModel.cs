@@ -166,8 +166,8 @@ public partial class StatisticsViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Calling Start again creates another timer while the earlier one keeps ticking, and Dispose
-    /// stops only the newest.
+    /// Calling Start again stops the earlier timer before creating another, so Dispose stops the
+    /// only one left.
     /// </summary>
     public void Start(ObservableCollection<ModuleModel>? modules = null)
     {
@@ -176,6 +176,7 @@ public partial class StatisticsViewModel : ObservableObject, IDisposable
         RefreshModuleStats();
         // Both refreshes run once at once so the screen is filled before the first two-second
         // tick.
+        _refreshTimer?.Stop();
         _refreshTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(2),
