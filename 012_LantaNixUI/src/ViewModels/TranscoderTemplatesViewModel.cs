@@ -690,6 +690,7 @@ public sealed partial class TranscoderTemplatesViewModel : ObservableObject
         OnPropertyChanged(nameof(HasSelection)); OnPropertyChanged(nameof(CanEditSelected));
         OnPropertyChanged(nameof(ShowApplySettings)); OnPropertyChanged(nameof(HasReadiness));
         OnPropertyChanged(nameof(SelectedHasAddresses)); OnPropertyChanged(nameof(SelectedHasRaw));
+        OnPropertyChanged(nameof(ShowMappings)); OnPropertyChanged(nameof(ShowDevices));
         // A template without addresses can't provide any, so current addresses are always kept for
         // it.
         if (value?.Value.IncludesAddresses != true) KeepCurrentAddresses = true;
