@@ -113,7 +113,8 @@ public partial class InputDeviceCaptureView : UserControl
         Model.SetConfig("ProcessingAppPath", SoftwarePathBox.Text ?? "");
         // Read from whichever encoder-device combo the layout shows, so the last hardware pick is
         // saved even if its handler was skipped.
-        Model.SetConfig("EncoderDevice", inline ? VideoHardwareForm.SelectedTag(InlineEncoderDeviceCombo) : VideoHardwareForm.SelectedTag(EncoderDeviceCombo));
+        var encoderCombo = inline ? InlineEncoderDeviceCombo : EncoderDeviceCombo;
+        if (encoderCombo.SelectedItem != null) Model.SetConfig("EncoderDevice", VideoHardwareForm.SelectedTag(encoderCombo));
         if (inline)
         {
             Model.SetConfig("InputBuffer", InlineInputBufferBox.Text ?? "1000");
