@@ -93,7 +93,7 @@ public partial class WebTranscoderHDView : UserControl
     /// </summary>
     private void OnViewUnloaded(object? sender, RoutedEventArgs e)
     {
-        if (Model == null) return;
+        if (!_loaded || Model == null) return;
         var isInline = Classes.Contains("inline");
         Model.SetConfig("ProcessingAppPath", SoftwarePathBox.Text ?? "");
         Model.SetConfig("EncoderDevice", VideoHardwareForm.SelectedTag(isInline ? InlineEncoderDeviceCombo : EncoderDeviceCombo));
