@@ -43,6 +43,7 @@ public partial class WebcamTranscoderView : UserControl
 
     private async void OnViewLoaded(object? sender, RoutedEventArgs e)
     {
+        _loaded = false;
         if (Model == null) return;
 
         // The "inline" class picks the compact form. Both panels exist in the view, but only the
@@ -107,7 +108,8 @@ public partial class WebcamTranscoderView : UserControl
         Model.SetConfig("ProcessingAppPath", SoftwarePathBox.Text ?? "");
         // The encoder device is saved here for both layouts because its combo is picked by mode,
         // unlike the text boxes, which are split by branch below.
-        Model.SetConfig("EncoderDevice", VideoHardwareForm.SelectedTag(isInline ? InlineEncoderDeviceCombo : EncoderDeviceCombo));
+        if (_loaded)
+            Model.SetConfig("EncoderDevice", VideoHardwareForm.SelectedTag(isInline ? InlineEncoderDeviceCombo : EncoderDeviceCombo));
         if (isInline)
         {
             Model.SetConfig("CameraRtspLink", InlineCameraRtspBox.Text ?? "");
