@@ -72,11 +72,11 @@ public partial class PlayoutWorkspaceView : UserControl
 
         actions.Children.Add(CreateMediaQualityControlButton(
             "playoutMediaQcCancel",
-            "#PlayoutWorkspaceRoot.DataContext.CancelMediaQualityControlCommand",
+            "DataContext.CancelMediaQualityControlCommand",
             "CanCancel"));
         actions.Children.Add(CreateMediaQualityControlButton(
             "playoutMediaQcRetry",
-            "#PlayoutWorkspaceRoot.DataContext.RetryMediaQualityControlCommand",
+            "DataContext.RetryMediaQualityControlCommand",
             "CanRetry"));
 
         return grid;
@@ -86,7 +86,10 @@ public partial class PlayoutWorkspaceView : UserControl
     {
         var button = new Button();
         button.Bind(ContentControl.ContentProperty, new DynamicResourceExtension(contentResourceKey));
-        button.Bind(Button.CommandProperty, new Binding(commandPath));
+        button.Bind(Button.CommandProperty, new Binding(commandPath)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PlayoutWorkspaceView) }
+        });
         // An empty binding passes the row's own job item as the parameter, so the shared command
         // knows which job to act on.
         button.Bind(Button.CommandParameterProperty, new Binding());
