@@ -76,7 +76,7 @@ public partial class PlayoutWorkspaceView : UserControl
                     {
                         [Grid.ColumnProperty] = 2,
                         Classes = { "rule-move-earlier" },
-                        [!Button.CommandProperty] = new Binding("#PlayoutWorkspaceRoot.DataContext.MoveScheduleRuleEarlierCommand"),
+                        [!Button.CommandProperty] = new Binding("DataContext.MoveScheduleRuleEarlierCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PlayoutWorkspaceView) } },
                         [!Button.CommandParameterProperty] = new Binding(),
                         [!IsEnabledProperty] = new Binding("CanMoveEarlier"),
                         [!ToolTip.TipProperty] = new DynamicResourceExtension("playoutMoveEarlier"),
@@ -93,7 +93,7 @@ public partial class PlayoutWorkspaceView : UserControl
                     {
                         [Grid.ColumnProperty] = 3,
                         Classes = { "rule-move-later" },
-                        [!Button.CommandProperty] = new Binding("#PlayoutWorkspaceRoot.DataContext.MoveScheduleRuleLaterCommand"),
+                        [!Button.CommandProperty] = new Binding("DataContext.MoveScheduleRuleLaterCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PlayoutWorkspaceView) } },
                         [!Button.CommandParameterProperty] = new Binding(),
                         [!IsEnabledProperty] = new Binding("CanMoveLater"),
                         [!ToolTip.TipProperty] = new DynamicResourceExtension("playoutMoveLater"),
@@ -111,14 +111,14 @@ public partial class PlayoutWorkspaceView : UserControl
                         [Grid.ColumnProperty] = 4,
                         Classes = { "rule-toggle", "operator-secondary" },
                         [!ContentControl.ContentProperty] = new DynamicResourceExtension("playoutRuleToggle"),
-                        [!Button.CommandProperty] = new Binding("#PlayoutWorkspaceRoot.DataContext.ToggleScheduleRuleCommand"),
+                        [!Button.CommandProperty] = new Binding("DataContext.ToggleScheduleRuleCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PlayoutWorkspaceView) } },
                         [!Button.CommandParameterProperty] = new Binding()
                     },
 
                     new Button
                     {
                         [Grid.ColumnProperty] = 5,
-                        [!Button.CommandProperty] = new Binding("#PlayoutWorkspaceRoot.DataContext.EditScheduleRuleCommand"),
+                        [!Button.CommandProperty] = new Binding("DataContext.EditScheduleRuleCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PlayoutWorkspaceView) } },
                         [!Button.CommandParameterProperty] = new Binding(),
                         [!ToolTip.TipProperty] = new DynamicResourceExtension("playoutEdit"),
                         Padding = new Thickness(7, 2),
