@@ -1,9 +1,11 @@
 #pragma warning disable AVLN3001
 
+using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 
 namespace LantaNix.UI.Views.Pages
 {
@@ -130,7 +132,20 @@ namespace LantaNix.UI.Views.Pages
                 // The binding path starts at the named element PlayoutWorkspaceRoot, so the
                 // command is taken from the workspace's DataContext rather than from the row's
                 // file item, which carries no such command.
-                removeButton.Bind(Button.CommandProperty, new Binding("#PlayoutWorkspaceRoot.DataContext.RemovePendingMediaFileCommand"));
+                removeButton.AttachedToVisualTree += (_, _) =>
+                {
+                    var view = removeButton.FindAncestorOfType<PlayoutWorkspaceView>();
+                    var scope = view is null ? null : NameScope.GetNameScope(view);
+                    if (scope is null)
+                    {
+                        return;
+                    }
+
+                    removeButton.Bind(Button.CommandProperty, new Binding("#PlayoutWorkspaceRoot.DataContext.RemovePendingMediaFileCommand")
+                    {
+                        NameScope = new WeakReference<INameScope?>(scope)
+                    });
+                };
                 // An empty Binding passes the row's own DataContext, so the command receives the
                 // pending file item that this row displays.
                 removeButton.Bind(Button.CommandParameterProperty, new Binding());
