@@ -217,7 +217,7 @@ public partial class PlayoutWorkspaceView : UserControl
         // A zero width means the panel has not been measured yet and counts as no room, so the
         // stacked layout is the starting state.
         var hasRoomForSideBySide = LeftFormPanel.Bounds.Width > 0 &&
-            LeftFormPanel.Bounds.Width <= OverviewStackedLayoutMaxWidth;
+            LeftFormPanel.Bounds.Width > OverviewStackedLayoutMaxWidth;
         // Column 1 of the top grid is collapsed to zero pixels while stacked and sized to content
         // when side by side.
         topGrid.ColumnDefinitions[1].Width = hasRoomForSideBySide
