@@ -39,6 +39,7 @@ public static class MediaAgeRatings
             "16" => MediaAgeRating.Sixteen,
             "18" => MediaAgeRating.Eighteen,
             _ when Enum.TryParse<MediaAgeRating>(compact, true, out var rating)
+                && string.Equals(Enum.GetName(rating), compact, StringComparison.OrdinalIgnoreCase)
                 => rating,
             _ => MediaAgeRating.Unrated
         };
