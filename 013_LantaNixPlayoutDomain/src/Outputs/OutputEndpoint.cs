@@ -90,8 +90,9 @@ public sealed record OutputEndpoint
 
         if (protocol == OutputProtocol.Udp)
         {
-            // A null size passes here, since null fails both the pattern and the modulo test; a
-            // given size must be a whole number of 188-byte packets, e.g. 1316 = 7 x 188.
+            // A null size is refused as well, since its lifted modulo is null, which differs from
+            // zero; the store requires a size for every UDP endpoint. A given size must be a whole
+            // number of 188-byte packets, e.g. 1316 = 7 x 188.
             if (udpPacketSize is < 188 or > 65_024 || udpPacketSize % 188 != 0)
             {
                 throw new ArgumentOutOfRangeException(
