@@ -301,12 +301,13 @@ public sealed class RundownVersion
         // id leaves the version untouched.
         var replacement = new List<PlayoutBlock>(_blocks) { [index] = block.DeepCopy() };
         EnsureUniqueBlockAndEventIds(replacement);
+        EnsureSecondaryEventsAreValid(_secondaryEvents, replacement);
         _blocks[index] = replacement[index];
         Revision++;
     }
 
     /// <summary>
-    /// Layers whose parent event lived in the removed block are not rechecked here.
+    /// Layers whose parent event lived in the removed block cause the removal to be rejected.
     /// </summary>
     public void RemoveBlock(string blockId, long expectedBlockRevision, long expectedRevision)
     {
@@ -317,6 +318,9 @@ public sealed class RundownVersion
         if (_blocks[index].Revision != expectedBlockRevision)
             throw new ScheduleConcurrencyException(blockId, expectedBlockRevision, _blocks[index].Revision);
 
+        var remaining = new List<PlayoutBlock>(_blocks);
+        remaining.RemoveAt(index);
+        EnsureSecondaryEventsAreValid(_secondaryEvents, remaining);
         _blocks.RemoveAt(index);
         Revision++;
     }
