@@ -114,7 +114,8 @@ public static class ScheduleValidator
         if (sourceLength is null || sourceLength <= TimeSpan.Zero) return;
         // Highest valid exclusive out point at the trim's own rate. A 4 s source at 25/1 fps
         // allows out points up to frame 100.
-        var limit = (long)Math.Floor(sourceLength.Value.TotalSeconds * trimRate.Numerator / trimRate.Denominator);
+        var limit = (long)decimal.Floor((decimal)sourceLength.Value.Ticks
+            * trimRate.Numerator / TimeSpan.TicksPerSecond / trimRate.Denominator);
         if (item.Trim.OutPointExclusive.Frame <= limit) return;
         issues.Add(new ScheduleIssue("event.trim.out_of_range", ScheduleIssueSeverity.Blocking, "event", item.Id,
             $"{item.Trim.OutPointExclusive.Frame}>{limit}"));
