@@ -84,8 +84,8 @@ public sealed class WindowsSystemMonitor : ISystemMonitor, IDisposable
     private void InitGpuCounters()
     {
         if (_gpuCountersInitialized) return;
-        // The flag is set before the work begins, so a failed enumeration is never retried and
-        // leaves an empty list, which reports 0 %.
+        // The flag is set before the work begins, so a failed enumeration leaves an empty list,
+        // which reports 0 % until later polls add instances.
         _gpuCountersInitialized = true;
 
         try
@@ -116,10 +116,31 @@ public sealed class WindowsSystemMonitor : ISystemMonitor, IDisposable
         }
     }
 
+    private void AddNewGpuCounters()
+    {
+        try
+        {
+            var known = new HashSet<string>(_gpuCounters!.Select(c => c.InstanceName));
+            foreach (var instance in new PerformanceCounterCategory("GPU Engine").GetInstanceNames())
+            {
+                if (known.Contains(instance)) continue;
+                if (instance.IndexOf("engtype_3D", StringComparison.OrdinalIgnoreCase) < 0
+                    && instance.IndexOf("engtype_Graphics", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                var counter = new PerformanceCounter("GPU Engine", "Utilization Percentage", instance);
+                counter.NextValue();
+                _gpuCounters.Add(counter);
+            }
+        }
+        catch { }
+    }
+
     public Task<byte> GetGpuUsageAsync()
     {
         if ((DateTime.UtcNow - _gpuCacheTime) < _cacheDuration)
             return Task.FromResult(_cachedGpu);
+
+        if (_gpuCounters != null)
+            AddNewGpuCounters();
 
         // Until the background init assigns _gpuCounters, this reads null and reports 0 without
         // caching a real value.
@@ -188,10 +209,14 @@ public sealed class WindowsSystemMonitor : ISystemMonitor, IDisposable
             {
                 // Read stdout BEFORE waiting for exit — the reverse order deadlocks as
                 // soon as nvidia-smi's output exceeds the pipe buffer.
-                var output = proc.StandardOutput.ReadLine() ?? "";
-                // The exit wait is bounded at 2 s, so a hung nvidia-smi cannot block the caller
-                // indefinitely.
-                proc.WaitForExit(2000);
+                var readTask = proc.StandardOutput.ReadLineAsync();
+                var output = readTask.Wait(2000) ? (readTask.Result ?? "") : "";
+                // The read and the exit wait are each bounded at 2 s, and a hung nvidia-smi is
+                // killed, so it cannot block the caller indefinitely.
+                if (!proc.WaitForExit(2000))
+                {
+                    try { proc.Kill(); } catch { }
+                }
                 // Only the first line is read, so on hosts with several GPUs this reports the
                 // first GPU.
                 if (short.TryParse(output.Trim(), out var temp) && temp > 0)
