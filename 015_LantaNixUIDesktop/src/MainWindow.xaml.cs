@@ -124,7 +124,9 @@ public partial class MainWindow : Window
         else
         {
             _scanCountdownTimer.Stop();
-            _scanCountdownTimer = null;
+            _scanCountdownSeconds = 3;
+            UpdatePendingScanHeader();
+            _scanCountdownTimer.Start();
         }
     }
 
