@@ -18,7 +18,11 @@ public sealed class CustomProcessModule : ModuleBase
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
 
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<CustomProcessModel>(data.Value.GetRawText()) ?? new CustomProcessModel()
+            ? JsonSerializer.Deserialize<CustomProcessModel>(data.Value.GetRawText(), new JsonSerializerOptions
+            {
+                PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+                PropertyNameCaseInsensitive = true
+            }) ?? new CustomProcessModel()
             : new CustomProcessModel();
 
         // Fill order: deserialized properties, then legacy "app"/"config" keys, then model config,
