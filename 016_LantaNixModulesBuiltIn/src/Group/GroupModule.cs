@@ -23,7 +23,10 @@ public sealed class GroupModule : IModule
         _registry = (IModuleRegistry?)services.GetService(typeof(IModuleRegistry));
 
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<GroupModel>(data.Value.GetRawText()) ?? new GroupModel()
+            ? JsonSerializer.Deserialize<GroupModel>(data.Value.GetRawText(), new JsonSerializerOptions
+            {
+                PropertyNameCaseInsensitive = true
+            }) ?? new GroupModel()
             : new GroupModel();
 
         // The colour is drawn only when the stored data lacks one. Serialize then saves it, so it
