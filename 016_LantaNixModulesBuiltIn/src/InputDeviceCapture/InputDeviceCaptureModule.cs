@@ -43,7 +43,8 @@ public sealed class InputDeviceCaptureModule : ModuleBase
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
         _deviceEnumerator = services.GetService(typeof(IDeviceEnumerator)) as IDeviceEnumerator;
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<InputDeviceCaptureModel>(data.Value.GetRawText()) ?? new()
+            ? JsonSerializer.Deserialize<InputDeviceCaptureModel>(data.Value.GetRawText(),
+                  new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new()
             : new();
         // Runs after deserialization so legacy keys never overwrite values already present in the
         // current shape.
@@ -620,7 +621,7 @@ public sealed class InputDeviceCaptureModule : ModuleBase
 
     public override JsonElement Serialize()
     {
-        // Written camelCase, so the saved property names differ in case from the C# names.
+        // Written camelCase; the constructor reads the names back ignoring case.
         return JsonSerializer.SerializeToElement(_config, new JsonSerializerOptions
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase
