@@ -64,7 +64,7 @@ public sealed class RelayModule : ModuleBase
     {
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
         _config = data is JsonElement json
-            ? JsonSerializer.Deserialize<RelayModel>(json.GetRawText()) ?? new RelayModel()
+            ? JsonSerializer.Deserialize<RelayModel>(json.GetRawText(), OutputsJsonOptions) ?? new RelayModel()
             : new RelayModel();
 
         ApplyExtraConfig();
