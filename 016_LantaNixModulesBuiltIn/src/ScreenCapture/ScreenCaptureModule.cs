@@ -44,7 +44,8 @@ public sealed class ScreenCaptureModule : ModuleBase
     {
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
         _config = data is JsonElement json
-            ? JsonSerializer.Deserialize<ScreenCaptureModel>(json.GetRawText())
+            ? JsonSerializer.Deserialize<ScreenCaptureModel>(json.GetRawText(),
+                  new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
               ?? new ScreenCaptureModel()
             : new ScreenCaptureModel();
 
