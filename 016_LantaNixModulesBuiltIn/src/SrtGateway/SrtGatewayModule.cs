@@ -65,7 +65,8 @@ public sealed class SrtGatewayModule : ModuleBase
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
 
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<SrtGatewayModel>(data.Value.GetRawText()) ?? new SrtGatewayModel()
+            ? JsonSerializer.Deserialize<SrtGatewayModel>(data.Value.GetRawText(),
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new SrtGatewayModel()
             : new SrtGatewayModel();
 
         ApplyExtraConfig();
