@@ -42,7 +42,8 @@ public sealed class StreamRecorderModule : ModuleBase
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
 
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<StreamRecorderModel>(data.Value.GetRawText()) ?? new StreamRecorderModel()
+            ? JsonSerializer.Deserialize<StreamRecorderModel>(data.Value.GetRawText(),
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new StreamRecorderModel()
             : new StreamRecorderModel();
 
         // Legacy keys fill only fields still at their defaults, so values from current data names
@@ -118,11 +119,12 @@ public sealed class StreamRecorderModule : ModuleBase
 
         // New stream fields
         num = model.GetConfig("InputStreamType", "");
-        if (!string.IsNullOrEmpty(num)) _config.InputStreamType = num;
+        if (_config.InputStreamType == "Auto" && !string.IsNullOrEmpty(num)) _config.InputStreamType = num;
         num = model.GetConfig("InputInterfaceAddress", "");
-        if (!string.IsNullOrEmpty(num)) _config.InputInterfaceAddress = num;
+        if (string.IsNullOrEmpty(_config.InputInterfaceAddress) && !string.IsNullOrEmpty(num)) _config.InputInterfaceAddress = num;
         num = model.GetConfig("StreamLatency", "");
-        if (ConfigurationValueParser.TryFiniteDouble(num, 0, 3_600_000, out double latency))
+        if (_config.StreamLatency == 1000
+            && ConfigurationValueParser.TryFiniteDouble(num, 0, 3_600_000, out double latency))
             _config.StreamLatency = latency;
 
         if (string.IsNullOrEmpty(_config.CustomArgs))
