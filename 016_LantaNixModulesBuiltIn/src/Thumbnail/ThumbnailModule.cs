@@ -30,7 +30,7 @@ public sealed class ThumbnailModule : ModuleBase
         // A null deserialization result (JSON literal null) falls back to defaults, so _config is
         // never null.
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<ThumbnailModel>(data.Value.GetRawText()) ?? new ThumbnailModel()
+            ? JsonSerializer.Deserialize<ThumbnailModel>(data.Value.GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new ThumbnailModel()
             : new ThumbnailModel();
 
         // Module config values override the stored data, but only when non-empty and, for numbers,
