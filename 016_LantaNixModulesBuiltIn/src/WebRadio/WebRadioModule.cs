@@ -22,7 +22,7 @@ public sealed class WebRadioModule : ModuleBase
         : base(model, services)
     {
         _appService = services.GetService<IAppService>()!;
-        _config = data.HasValue ? JsonSerializer.Deserialize<WebRadioModel>(data.Value.GetRawText()) ?? new WebRadioModel() : new WebRadioModel();
+        _config = data.HasValue ? JsonSerializer.Deserialize<WebRadioModel>(data.Value.GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new WebRadioModel() : new WebRadioModel();
         
         if (data.HasValue)
         {
