@@ -18,7 +18,7 @@ public sealed class WebcamTranscoderModule : ModuleBase
     {
         _appService = services.GetService<IAppService>();
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<WebcamTranscoderModel>(data.Value.GetRawText()) ?? new()
+            ? JsonSerializer.Deserialize<WebcamTranscoderModel>(data.Value.GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new()
             : new();
         // Legacy keys run before extra config, so a value found under an old key wins over the
         // model's extra config for path, links, overlay and audio source.
