@@ -98,7 +98,7 @@ public sealed class WebcamTranscoderModule : ModuleBase
             return _config.CustomArgs;
         }
         
-        string acodec = _config.AudioCodec.ToLowerInvariant() == "aac" ? "-c:a aac" : "-c:a " + _config.AudioCodec.ToLowerInvariant();
+        string acodec = _config.AudioCodec.ToLowerInvariant() == "aac" ? "aac" : _config.AudioCodec.ToLowerInvariant();
         const int g = 25;
         const int keyintMin = 25;
         string standartArgs = "-g " + g + " -keyint_min " + keyintMin;
@@ -139,8 +139,8 @@ public sealed class WebcamTranscoderModule : ModuleBase
                 ? "-c:v " + _config.VideoCodec + " -c:a " + acodec + " -b:a 128k -b:v " + bv + "k"
                 : "-filter:v \"" + hwFilter + "\" -c:v " + _config.VideoCodec + " -c:a " + acodec + " -b:a 128k -b:v " + bv + "k"
             : hwFilter.Length == 0
-                ? "-filter_complex \"[0:v]scale=" + resoutx + ":" + resouty + "[outv];movie=" + overlayPathTrim + "[overleft];[outv][overleft]overlay=" + overlayPos + "[final];[0:a]copy\" -c:v " + _config.VideoCodec + " -c:a " + acodec + " -b:a 128k -b:v " + bv + "k"
-                : "-filter_complex \"[0:v]scale=" + resoutx + ":" + resouty + "[outv];movie=" + overlayPathTrim + "[overleft];[outv][overleft]overlay=" + overlayPos + "[overlaid];[overlaid]" + hwFilter + "[final];[0:a]copy\" -c:v " + _config.VideoCodec + " -c:a " + acodec + " -b:a 128k -b:v " + bv + "k";
+                ? "-filter_complex \"[0:v]scale=" + resoutx + ":" + resouty + "[outv];movie=" + overlayPathTrim + "[overleft];[outv][overleft]overlay=" + overlayPos + ";[0:a]acopy\" -c:v " + _config.VideoCodec + " -c:a " + acodec + " -b:a 128k -b:v " + bv + "k"
+                : "-filter_complex \"[0:v]scale=" + resoutx + ":" + resouty + "[outv];movie=" + overlayPathTrim + "[overleft];[outv][overleft]overlay=" + overlayPos + "[overlaid];[overlaid]" + hwFilter + ";[0:a]acopy\" -c:v " + _config.VideoCodec + " -c:a " + acodec + " -b:a 128k -b:v " + bv + "k";
 
         // The container is taken from the output link.
         var format = OutputFormatHelper.Detect(_config.OutputStreamLink);
@@ -148,7 +148,7 @@ public sealed class WebcamTranscoderModule : ModuleBase
         string outUrl = _config.OutputStreamLink;
 
         return
-            $"-i \"{url}\" {hasExtAudio}{videoArgs} {standartArgs} {acodec} {fmtFlag} \"{outUrl}\"";
+            $"-i \"{url}\" {hasExtAudio}{videoArgs} {standartArgs} -c:a {acodec} {fmtFlag} \"{outUrl}\"";
     }
 
     public override System.Text.Json.JsonElement Serialize()
