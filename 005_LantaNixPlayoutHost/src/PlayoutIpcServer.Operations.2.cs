@@ -192,7 +192,7 @@ internal sealed partial class PlayoutIpcServer
         WindowsOutputTargetPolicy policy =
             await RequireMediaTargetOrRejectAsync(request.RequestId, token);
         PlayoutChannel localChannel = await LoadChannelByIdAsync(runtime, payload.ChannelId, token);
-        CaptureSourceForChannelAsync(localChannel, token).ThrowIfCancellationRequested();
+        await CaptureSourceForChannelAsync(localChannel, token);
         PlayoutOwnershipTransferRequest operation = TransferRequestFromLocalChannel(localChannel, payload);
         string localHostId = VerifiedLocalHostId();
         ValidateTransferReadIdentity(
