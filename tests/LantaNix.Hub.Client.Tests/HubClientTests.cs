@@ -113,6 +113,26 @@ public sealed class HubClientTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_disconnect_while_a_reconnect_waits_out_its_delay_stays_disconnected()
+    {
+        var log = new RecordingLogger();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var client = new HubClient(new RecordingEventBus(), log, () => [], $"http://127.0.0.1:{closedPort}", "s3cret", "inst-1", "1.0");
+        await client.ConnectAsync();
+        Assert.True(await Eventually(() => log.Has("Info", "Reconnecting in 2s (attempt 1)")));
+
+        await client.DisconnectAsync();
+        await Task.Delay(3000);
+
+        Assert.Single(log.Entries, e => e.Level == "Warning" && e.Message.Contains("Connection failed"));
+        Assert.False(log.Has("Info", "(attempt 2)"));
+        Assert.False(client.IsConnected);
+    }
+
+    [Fact]
     public void Any_certificate_is_accepted_only_for_https_with_the_insecure_setting()
     {
         Assert.True(HubClient.ShouldAcceptAnyCertificate("https://hub.local:5001", true));
