@@ -315,7 +315,7 @@ internal sealed partial class PlayoutIpcServer
                             var duration = entry.Revision.TechnicalMetadata?.Duration ?? TimeSpan.FromSeconds(spec.Seconds);
                             media[spec.Slug] = new DemoMediaItem(
                                 spec.Slug, revisionId,
-                                Math.Max(1L, (long)Math.Round(duration.TotalSeconds * framesPerSecond)));
+                                Math.Max(1L, (long)Math.Round(duration.TotalSeconds * format.FrameRate.Numerator / format.FrameRate.Denominator)));
                         }
                         else logoRevisions.Add(revisionId);
                     }
