@@ -1,4 +1,5 @@
 using LantaNix.Playout.Domain.Channels;
+using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Schedule;
 
 namespace LantaNix.Playout.Domain.Tests;
@@ -104,5 +105,30 @@ public class ScheduleCompilerTests
 
         var error = Assert.Throws<ScheduleCompilationException>(() => Compile(tampered, channel, validation));
         Assert.Equal("rundown.integrity_mismatch", error.Code);
+    }
+
+    [Fact]
+    public void A_trim_ending_on_the_last_frame_of_its_source_is_in_range()
+    {
+        var channel = Fixtures.Configuration();
+        var rate = new Rational(25, 1);
+        // 1.16 s at 25 fps is exactly 29 frames, so frame 29 is the last valid exclusive out point.
+        var validation = new ScheduleValidationContext(channel, Date, [KeyValuePair.Create(Media("clip-a"),
+            new ScheduleSourceStatus(ScheduleSourceReadiness.Ready, SourceDuration: TimeSpan.FromMilliseconds(1160)))]);
+        RundownVersion Trimmed(long outPoint)
+        {
+            var version = new RundownVersion("version-1", "rundown-1", 1, "tester", Now);
+            version.AddBlock(new PlayoutBlock("block-1", "Morning", ScheduleOrderKey.First, events:
+            [
+                new PlayoutEvent("event-a", "block-1", ScheduleOrderKey.First, PlayoutEventKind.File, "event-a", Media("clip-a"),
+                    EventTriggerType.Follow, outPoint, trim: new MediaTrim(new MediaPosition(0, rate), new MediaPosition(outPoint, rate)))
+            ]), 0);
+            return version;
+        }
+
+        Assert.DoesNotContain(ScheduleValidator.Validate(Trimmed(29), validation).Issues,
+            issue => issue.Code == "event.trim.out_of_range");
+        Assert.Contains(ScheduleValidator.Validate(Trimmed(30), validation).Issues,
+            issue => issue is { Code: "event.trim.out_of_range", Severity: ScheduleIssueSeverity.Blocking });
     }
 }
