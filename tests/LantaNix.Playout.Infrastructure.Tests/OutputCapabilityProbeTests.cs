@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
 using LantaNix.Playout.Infrastructure.Outputs;
 
@@ -58,5 +59,25 @@ public sealed class OutputCapabilityProbeTests
         Assert.True(snapshot.IsPartial);
         Assert.False(snapshot.IsEncoderAvailable(OutputEncoder.Software, OutputVideoCodec.H264));
         Assert.All(snapshot.Encoders, item => Assert.Equal(OutputCapabilitySnapshot.ProbeTimeoutCode, item.StatusCode));
+    }
+
+    [Fact]
+    public void A_burn_in_naming_a_channel_with_an_apostrophe_is_a_filter_graph_ffmpeg_runs()
+    {
+        var variant = new OutputVariant("main", "channel", "main", true, 320, 180, new Rational(25, 1), VideoScanMode.Progressive,
+            OutputVideoCodec.H264, OutputEncoder.Software, OutputRateControl.Cbr, 1000, 1000, 50, OutputAudioCodec.Aac, 128, 48000, "stereo");
+        var command = FfmpegOutputArguments.BuildVariantEncoder(variant,
+            new FfmpegRawInputFormat(320, 180, new Rational(25, 1), VideoScanMode.Progressive, 48000, "stereo"),
+            "video.pipe", "audio.pipe", new FfmpegBurnIn("Rock 'n' Roll TV", ""));
+        var filters = command.Arguments[command.Arguments.ToList().IndexOf("-vf") + 1];
+
+        var start = new ProcessStartInfo(Ffmpeg) { RedirectStandardError = true };
+        foreach (var argument in new[] { "-nostdin", "-v", "error", "-f", "lavfi", "-i", "color=size=320x180:rate=25",
+            "-vf", filters, "-frames:v", "1", "-f", "null", "-" }) start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        var errors = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+
+        Assert.True(process.ExitCode == 0, errors);
     }
 }
