@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Infrastructure.Engine;
+using LantaNix.Playout.Infrastructure.Inputs;
 using LantaNix.Playout.Infrastructure.Outputs;
 
 namespace LantaNix.Playout.Infrastructure.Tests;
@@ -46,5 +47,24 @@ public sealed class LiveSourceTests
         {
             sender.Kill();
         }
+    }
+
+    [Fact]
+    public async Task A_live_frame_written_twice_keeps_the_scte_mark_it_carried()
+    {
+        var source = new object();
+        var heard = new List<AdMark>();
+        await using var monitor = new ProgrammeScteMonitor();
+        Assert.True(monitor.SelectBeforeWrite(source, 0));
+        monitor.FeedSelected(source, 0, [new Scte35Mark(7, IsAdStart: true, IsImmediate: false, BreakDurationSeconds: 30)]);
+        // The frame is held and written again before the mark it carried has been delivered.
+        Assert.False(monitor.SelectBeforeWrite(source, 0));
+
+        monitor.Start((mark, _) => { heard.Add(mark); return Task.CompletedTask; }, _ => Task.CompletedTask, _ => { });
+        await monitor.CompleteAsync();
+
+        var delivered = Assert.Single(heard);
+        Assert.True(delivered.IsStart);
+        Assert.Equal(30, delivered.BreakDurationSeconds);
     }
 }
