@@ -75,6 +75,25 @@ public class ConfigurationTests
     }
 
     [Fact]
+    public void Modules_restored_from_a_backup_snapshot_keep_the_current_settings_and_license()
+    {
+        using var dir = new TempDir();
+        var store = new JsonConfigurationStore(dir.Path);
+        store.SaveSettings(new AppSettings { ServerName = "current" });
+        store.SaveLicense(new LicenseSettings { ActivationCode = "CODE", IsActivated = true });
+        var snapshot = Path.Combine(dir.Path, "backups", "backup_2026-01-01_10-00-00");
+        Directory.CreateDirectory(snapshot);
+        File.WriteAllText(Path.Combine(snapshot, "config.json"), """{"settings":{"serverName":"old"},"modules":[{"id":"m1"}]}""");
+
+        var reread = new JsonConfigurationStore(dir.Path);
+
+        Assert.Equal("m1", Assert.Single(reread.LoadModules()).Id);
+        var settings = reread.LoadSettings();
+        Assert.Equal("current", settings.ServerName);
+        Assert.Equal("CODE", settings.License.ActivationCode);
+    }
+
+    [Fact]
     public void A_v2_database_migrates_into_a_config_the_store_reads()
     {
         using var dir = new TempDir();
