@@ -29,7 +29,7 @@ public sealed class TranscoderModule : ModuleBase
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
 
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<TranscoderModel>(data.Value.GetRawText()) ?? new TranscoderModel()
+            ? JsonSerializer.Deserialize<TranscoderModel>(data.Value.GetRawText(), ProfilesJsonOptions) ?? new TranscoderModel()
             : new TranscoderModel();
 
         ApplyExtraConfig();
