@@ -25,7 +25,7 @@ public sealed class WebTranscoderHDModule : ModuleBase
         _appService = services.GetService<IAppService>()!;
         // A null deserialization result falls back to defaults, so the config is never null after
         // this line.
-        _config = data.HasValue ? System.Text.Json.JsonSerializer.Deserialize<WebTranscoderHDModel>(data.Value.GetRawText()) ?? new WebTranscoderHDModel() : new WebTranscoderHDModel();
+        _config = data.HasValue ? System.Text.Json.JsonSerializer.Deserialize<WebTranscoderHDModel>(data.Value.GetRawText(), new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new WebTranscoderHDModel() : new WebTranscoderHDModel();
         if (data.HasValue)
         {
             // Runs after deserialization so older field names only fill values still empty or
