@@ -28,7 +28,8 @@ public sealed class ControlledCustomProcessModule : ModuleBase
         _appService = (IAppService)services.GetService(typeof(IAppService))!;
 
         _config = data.HasValue
-            ? JsonSerializer.Deserialize<ControlledCustomProcessModel>(data.Value.GetRawText()) ?? new ControlledCustomProcessModel()
+            ? JsonSerializer.Deserialize<ControlledCustomProcessModel>(data.Value.GetRawText(),
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new ControlledCustomProcessModel()
             : new ControlledCustomProcessModel();
 
         if (data.HasValue)
