@@ -114,6 +114,46 @@ public class CommandLineTests : IDisposable
         Assert.Null(await _host.LaunchAsync("group", new Dictionary<string, string>()));
     }
 
+    /// <summary>A module rebuilt from the data its Serialize wrote launches what the original launched.</summary>
+    [Fact]
+    public async Task Modules_rebuilt_from_their_saved_data_launch_the_same_command()
+    {
+        var cases = new (string Type, Dictionary<string, string> Config)[]
+        {
+            ("custom process", new() { ["ProcessingAppPath"] = "/bin/sleep", ["ProcessingAppConfig"] = "30" }),
+            ("controlled custom process", new() { ["ProcessingAppPath"] = "/bin/sleep", ["ProcessingAppConfig"] = "30" }),
+            ("transcoder", new() { ["InputStreamLink"] = "/media/in.ts", ["Profiles"] = """[{"id":"a","url":"/media/out.ts","resolution":"1280x720"}]""" }),
+            ("web transcoder hd", new() { ["InputStreamLink"] = "srt://127.0.0.1:9000", ["OutputStreamLink720"] = "/media/720.ts" }),
+            ("webcam transcoder 720p", new() { ["CameraRtspLink"] = "127.0.0.1", ["CameraType"] = "Hikvision", ["CameraChannel"] = "2", ["OutputStreamLink"] = "udp://127.0.0.1:5001" }),
+            ("web radio", new() { ["InputStreamLink"] = "http://127.0.0.1:8000/in", ["OutputStreamLink128"] = "http://127.0.0.1:8001/r128" }),
+            ("stream recorder", new() { ["InputStreamLink"] = "udp://127.0.0.1:5000", ["RecordFolder"] = "/rec", ["SegmentTime"] = "600", ["OutputFormat"] = "mkv" }),
+            ("thumbnail", new() { ["InputStreamLink"] = "/media/in.ts", ["IntervalSeconds"] = "30", ["Width"] = "640", ["OutputFolder"] = "/th" }),
+            ("relay", new() { ["InputStreamLink"] = "rtmp://127.0.0.1/live/in", ["Outputs"] = """[{"url":"rtmp://127.0.0.1/live/a"}]""" }),
+            ("screen capture", new() { ["OutputUrl"] = "rtmp://127.0.0.1/live/screen", ["Framerate"] = "30" }),
+            ("input directshow", new() { ["VideoDevice"] = "/dev/video0", ["StreamOutput"] = "udp://127.0.0.1:5000" }),
+            ("srt gateway", new() { ["InputUrl"] = "srt://:9000", ["OutputUrl"] = "udp://127.0.0.1:9001" }),
+        };
+        foreach (var (type, config) in cases)
+        {
+            var savedModel = ModuleHost.NewModel(type, config);
+            var saved = _host.Registry.CreateModule(type, savedModel);
+            var rebuiltModel = ModuleHost.NewModel(type);
+            rebuiltModel.Id = savedModel.Id;
+            var rebuilt = _host.Registry.CreateModule(type, rebuiltModel, saved.Serialize());
+
+            var launched = new List<string>();
+            foreach (var module in new[] { saved, rebuilt })
+            {
+                await module.StartAsync();
+                var start = _host.Processes.Starts[^1];
+                launched.Add(start.FileName + " " + start.Arguments);
+                await module.StopAsync();
+                (module as IDisposable)?.Dispose();
+            }
+            Assert.True(launched[0] == launched[1], $"{type}: {launched[0]} <> {launched[1]}");
+        }
+    }
+
     /// <summary>The generated command lines run as they are on Debian's ffmpeg.</summary>
     [Fact]
     public async Task Generated_command_lines_run_on_ffmpeg()

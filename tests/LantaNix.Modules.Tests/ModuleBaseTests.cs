@@ -54,6 +54,22 @@ public class ModuleBaseTests : IDisposable
     }
 
     [Fact]
+    public async Task A_start_cancelled_during_its_delay_leaves_the_module_stopped_and_startable()
+    {
+        var (module, model) = Create("30", m => m.ProcessStartDelay = 5000);
+        using (var cancel = new CancellationTokenSource(100))
+            await module.StartAsync(cancel.Token);
+        Assert.Equal("stopped", model.Status);
+        Assert.Empty(_host.Processes.Starts);
+
+        model.ProcessStartDelay = 0;
+        await module.StartAsync();
+        Assert.Equal("active", model.Status);
+        Assert.Single(_host.Processes.Starts);
+        await module.StopAsync();
+    }
+
+    [Fact]
     public async Task A_crash_restarts_on_the_backup_command_and_an_operator_stop_cancels_the_restart()
     {
         var failovers = new List<ProcessFailoverEvent>();
