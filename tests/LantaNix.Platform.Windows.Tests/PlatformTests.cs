@@ -121,6 +121,28 @@ public sealed class PlatformTests : IDisposable
     }
 
     [Fact]
+    public async Task GpuTemperature_AHungNvidiaSmi_IsKilled_AndTheCallReturns()
+    {
+        var pidFile = Path.Combine(_dir, "nvidia-smi.pid");
+        var tool = Path.Combine(_dir, "nvidia-smi");
+        File.WriteAllText(tool, $"#!/bin/sh\necho $$ > '{pidFile}'\nexec sleep 30\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", _dir + Path.PathSeparator + path);
+        try
+        {
+            using var sp = new ServiceCollection().AddWindowsPlatform(_dir).BuildServiceProvider();
+            var monitor = sp.GetRequiredService<ISystemMonitor>();
+
+            var temperature = await Task.Run(monitor.GetGpuTemperatureAsync).WaitAsync(TimeSpan.FromSeconds(15));
+
+            Assert.Equal(-1, temperature);
+            Assert.True(SpinWait.SpinUntil(() => IsGone(int.Parse(File.ReadAllText(pidFile).Trim())), TimeSpan.FromSeconds(5)));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [Fact]
     public async Task AddWindowsPlatform_ResolvesTheDesktopsPlatformServices_AndTheMonitorReportsWhatItCan()
     {
         using var sp = new ServiceCollection().AddWindowsPlatform(_dir).BuildServiceProvider();
