@@ -276,13 +276,13 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
             canvasItem.Anchor = placement.Anchor;
             canvasItem.MarginX = placement.MarginX;
             canvasItem.MarginY = placement.MarginY;
-            // A size change goes to height for logos and crawls and to font size for every other
-            // kind. With no size given, only the position changes.
+            // A size change goes to height for logos, crawls, squeezes and age ratings and to font
+            // size for every other kind. With no size given, only the position changes.
             if (sizePercent is { } size)
             {
                 switch (canvasItem.Kind)
                 {
-                    case "Logo" or "Crawl":
+                    case "Logo" or "Crawl" or "Squeeze" or "AgeRating":
                         canvasItem.HeightPercent = size;
                         break;
                     default:
