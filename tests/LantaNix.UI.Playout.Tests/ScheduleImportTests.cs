@@ -44,6 +44,13 @@ public class ScheduleImportTests
     }
 
     [Fact]
+    public void FdOnAirReaderFindsTheFileWhenTheDurationIsWrittenBeforeIt()
+    {
+        var sheet = FdOnAirScheduleReader.Parse("# FDOnAir\n4\t20:00:00\n1\t00:30:00.00\tD:\\air\\news.mxf\tEvening\n", "day.air");
+        Assert.Equal(["20:00:00", "Evening", "00:30:00.00", "D:\\air\\news.mxf", ""], Assert.Single(sheet.Rows));
+    }
+
+    [Fact]
     public void XmltvReaderGivesStartTitleAndDurationAndMatchesByTitle()
     {
         const string xml = """

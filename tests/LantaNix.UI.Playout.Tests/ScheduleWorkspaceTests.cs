@@ -191,6 +191,26 @@ public class ScheduleWorkspaceTests
     }
 
     [AvaloniaFact]
+    public async Task PreviewingRulesOfAChannelWithoutRulesShowsTheEmptyStateAndNoError()
+    {
+        var workspace = await OpenWithChannelAsync();
+        try
+        {
+            await workspace.CreateScheduleCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+
+            await workspace.PreviewScheduleRulesCommand.ExecuteAsync(null);
+            Assert.True(workspace.SetupErrorText is null, workspace.SetupErrorText);
+            Assert.True(workspace.IsScheduleRulePreviewEmpty);
+            Assert.Empty(workspace.ScheduleRulePreview);
+        }
+        finally
+        {
+            await PlayoutHostFixture.StopHostAsync(workspace);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task RulesAreOrderedTogglesAndLayOutTheDraftFromTheLibrary()
     {
         var workspace = await OpenWithChannelAsync();

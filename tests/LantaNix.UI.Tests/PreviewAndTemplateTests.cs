@@ -160,6 +160,31 @@ public class ConfigEditorWindowTests : IDisposable
         Assert.Equal("second", Assert.Single(new PresetManager(_root).UserPresets).Name);
     }
 
+    [Fact]
+    public void An_unreadable_presets_file_is_kept_aside_before_the_next_save_replaces_it()
+    {
+        var file = Path.Combine(_root, "presets.json");
+        File.WriteAllText(file, "[{\"Id\":\"old\",");
+        var presets = new PresetManager(_root);
+        presets.Save(presets.CreatePreset("new", "custom", "-i a -f null -"));
+
+        Assert.Equal("[{\"Id\":\"old\",", File.ReadAllText(file + ".bak"));
+        Assert.Equal("new", Assert.Single(new PresetManager(_root).UserPresets).Name);
+    }
+
+    [AvaloniaFact]
+    public void The_block_builder_gives_an_emptied_bitrate_box_its_default()
+    {
+        var builder = new VisualBlockBuilder();
+        builder.SyncFromText("-i udp://127.0.0.1:1 -c:v libx264 -b:v 3000k -c:a aac -b:a 96k -f mpegts udp://127.0.0.1:2");
+        builder.VideoBitrate.Text = "";
+        builder.AudioBitrate.Text = " ";
+
+        var args = builder.GenerateArgs();
+        Assert.Contains("-b:v 2500k ", args);
+        Assert.Contains("-b:a 128k ", args);
+    }
+
     [AvaloniaFact]
     public void The_editor_window_shows_the_verdict_follows_the_block_builder_and_saves_the_file()
     {
