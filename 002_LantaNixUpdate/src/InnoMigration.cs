@@ -110,7 +110,7 @@ public static class InnoMigration
             var end = command.IndexOf('"', 1);
             return end < 0 ? (command.Trim('"'), "") : (command[1..end], command[(end + 1)..]);
         }
-        var space = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        return space < 0 ? (command, "") : (command[..(space + 4)], command[(space + 4)..]);
+        var exeIndex = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        return exeIndex < 0 ? (command, "") : (command[..(exeIndex + 4)], command[(exeIndex + 4)..]);
     }
 }

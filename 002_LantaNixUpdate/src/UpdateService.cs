@@ -241,9 +241,9 @@ public sealed class UpdateService : IUpdateService, IDisposable
         // on that path.
         if (_managerFactory is not null)
         {
-            var legacy = _managerFactory();
-            var info = await legacy.CheckForUpdatesAsync();
-            return info is null ? null : (legacy, info);
+            var manager = _managerFactory();
+            var info = await manager.CheckForUpdatesAsync();
+            return info is null ? null : (manager, info);
         }
 
         if (_client is null)
