@@ -16,7 +16,7 @@ public static class Constants
     public const int ModulesCountProLimit = 250;
     public const int ModulesCountEnterpriseLimit = 500;
 
-    // Playout channel caps (SPLIT-006). Playout modules count against the same per-tier module cap
+    // Playout channel caps. Playout modules count against the same per-tier module cap
     // as Transcoder/Receiver/ASI, but have their own hard ceiling even for Enterprise.
     public const int PlayoutChannelsEnterpriseLimit = 16;
     /// <summary>

@@ -1,6 +1,6 @@
 namespace LantaNix.Core.Abstractions.Events;
 
-// BUG-021: strongly typed events, not (string, object) anonymous tuples
+// Strongly typed events, not (string, object) anonymous tuples
 
 public sealed record ProcessStartedEvent(
     string ModuleId,
