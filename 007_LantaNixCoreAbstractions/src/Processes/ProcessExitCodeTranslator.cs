@@ -20,7 +20,7 @@ public static class ProcessExitCodeTranslator
     public static string? Describe(int exitCode)
     {
         // The exit code is reinterpreted as unsigned before formatting, so -1 shows as 0xFFFFFFFF.
-        var hex = $"0x{(uint)unchecked((uint)exitCode):X8}";
+        var hex = $"0x{unchecked((uint)exitCode):X8}";
         return exitCode switch
         {
             0 => null,
