@@ -116,8 +116,7 @@ public sealed class ScheduleApplicationService
         // unfinished edits.
         var source = sourceWorkspace.Published ?? sourceWorkspace.Draft ?? throw new ScheduleNotFoundException(channel.Id, sourceDate);
         var target = await RequireDraftAsync(channel.Id, targetDate, actor, commandId, now, cancellationToken, expectedTarget);
-        var inspections = await InspectSourcesAsync(channel, targetDate, source, cancellationToken);
-        var known = inspections;
+        var known = await InspectSourcesAsync(channel, targetDate, source, cancellationToken);
         var copy = ScheduleDayCopy.Rebase(
             source,
             sourceDate,
@@ -156,8 +155,7 @@ public sealed class ScheduleApplicationService
         ArgumentNullException.ThrowIfNull(expectedTarget);
         var channel = await RequireChannelAsync(channelId, cancellationToken);
         var target = await RequireDraftAsync(channel.Id, broadcastDate, actor, commandId, now, cancellationToken, expectedTarget);
-        var inspections = await InspectSourcesAsync(channel, broadcastDate, template, cancellationToken);
-        var known = inspections;
+        var known = await InspectSourcesAsync(channel, broadcastDate, template, cancellationToken);
         // A template is stored rebased onto the fixed anchor date, so applying it rebases from
         // that anchor to the target day with blocks, decoration and all content copied.
         var applied = ScheduleDayCopy.Rebase(template, TemplateAnchorDate, broadcastDate, channel.Configuration.TimeZoneId, new(true, true, true), NewId, reference => !known.TryGetValue($"{reference.Kind}:{reference.ReferenceId}", out var resolved) || resolved);
