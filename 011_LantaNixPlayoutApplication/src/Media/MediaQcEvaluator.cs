@@ -91,14 +91,14 @@ public static class MediaQcEvaluator
         {
             // Positive delta means the programme is quieter than the -23 LUFS target; a file at
             // -31 LUFS gives +8 and is flagged, one at -27 gives +4 and is not.
-            var deltaToPrep = -23d - loudness.IntegratedLufs;
-            if (Math.Abs(deltaToPrep) > 6)
+            var deltaToTarget = -23d - loudness.IntegratedLufs;
+            if (Math.Abs(deltaToTarget) > 6)
                 Add("Warning", "qc.audio.loudness.far_from_target",
                     new
                     {
                         Lufs = loudness.IntegratedLufs,
                         Target = -23d,
-                        Delta = Math.Round(deltaToPrep, 2)
+                        Delta = Math.Round(deltaToTarget, 2)
                     });
             // Flags files whose gain towards the target would be capped by the -1 dBTP ceiling, so
             // normalisation cannot fully reach -23 LUFS.
