@@ -91,13 +91,13 @@ public static class MediaQcEvaluator
         {
             // Positive delta means the programme is quieter than the -23 LUFS target; a file at
             // -31 LUFS gives +8 and is flagged, one at -27 gives +4 and is not.
-            var deltaToTarget = -23d - loudness.IntegratedLufs;
+            var deltaToTarget = LoudnessNormalisation.TargetLufs - loudness.IntegratedLufs;
             if (Math.Abs(deltaToTarget) > 6)
                 Add("Warning", "qc.audio.loudness.far_from_target",
                     new
                     {
                         Lufs = loudness.IntegratedLufs,
-                        Target = -23d,
+                        Target = LoudnessNormalisation.TargetLufs,
                         Delta = Math.Round(deltaToTarget, 2)
                     });
             // Flags files whose gain towards the target would be capped by the -1 dBTP ceiling, so
@@ -110,7 +110,7 @@ public static class MediaQcEvaluator
                     {
                         Lufs = loudness.IntegratedLufs,
                         TruePeakDbtp = loudness.TruePeakDbtp,
-                        Ceiling = -1d
+                        Ceiling = LoudnessNormalisation.MaximumTruePeakDbtp
                     });
         }
 
