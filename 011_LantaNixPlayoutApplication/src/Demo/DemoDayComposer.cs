@@ -47,13 +47,13 @@ public static class DemoDayComposer
         var blocks = new List<PlayoutBlock>();
         var blockKey = firstBlockKey;
         var eventCount = 0;
-        var immediateAvailable = !string.IsNullOrWhiteSpace(liveInputId);
+        var liveInputAvailable = !string.IsNullOrWhiteSpace(liveInputId);
 
         foreach (var blockSpec in DemoContentCatalog.Day)
         {
             // The advertising block is armed only when a live input is given, so without live the
             // ad break plays as an ordinary automatic block.
-            var armed = immediateAvailable && blockSpec.Slug == "advertising";
+            var armed = liveInputAvailable && blockSpec.Slug == "advertising";
             var blockId = BlockIdPrefix + blockSpec.Slug;
             var events = new List<PlayoutEvent>();
             // Event order keys restart per block, so ordering is only meaningful within a block.
@@ -61,7 +61,7 @@ public static class DemoDayComposer
             var first = true;
 
             // Прямой источник в начале дневного блока.
-            if (immediateAvailable && blockSpec.Slug == "daytime")
+            if (liveInputAvailable && blockSpec.Slug == "daytime")
             {
                 // The live event takes the first order key of the daytime block, so it precedes
                 // that block's clips; its five-minute length is converted to channel frames.
@@ -105,7 +105,7 @@ public static class DemoDayComposer
                     && !armed;
                 // Computed for every clip but used only when anchored; without StartsAfter it is
                 // the default pair, which never reaches an event because anchored is then false.
-                var to = blockSpec.StartsAfter is { } after
+                var anchoredStart = blockSpec.StartsAfter is { } after
                     ? DemoContentCatalog.StartOf(after, configuration.BroadcastDayStart, broadcastDate)
                     : default((DateOnly Date, TimeOnly Time));
 
@@ -118,7 +118,7 @@ public static class DemoDayComposer
                     source: new ScheduleSourceReference(ScheduleSourceKind.MediaItem, item.RevisionId),
                     triggerType: anchored ? EventTriggerType.AnchoredTime : EventTriggerType.Soft,
                     plannedDurationFrames: item.DurationFrames,
-                    plannedStart: anchored ? new ScheduledLocalTime(to.Date, to.Time) : null,
+                    plannedStart: anchored ? new ScheduledLocalTime(anchoredStart.Date, anchoredStart.Time) : null,
                     trim: null,
                     overrunPolicy: EventOverrunPolicy.Abort,
                     missingPolicy: MissingSourcePolicy.SkipToNextException,
@@ -160,7 +160,7 @@ public static class DemoDayComposer
         return new DemoDayComposition(
             blocks,
             layers,
-            immediateAvailable && blocks.Any(block => block.IsArmed),
+            liveInputAvailable && blocks.Any(block => block.IsArmed),
             eventCount);
     }
 
