@@ -10,7 +10,7 @@ public static class IpcFrameCodec
     /// Enforced on both write and read, so any frame this codec writes can be read back: 16 * 1024
     /// * 1024 = 16,777,216 bytes.
     /// </summary>
-    private const int MaxFrameBytes = 16 * 1024 * 1024;
+    private const int MaxFrameBytes = PlayoutProtocol.MaximumFrameBytes;
 
     public static async Task<T?> ReadAsync<T>(
         Stream stream,
