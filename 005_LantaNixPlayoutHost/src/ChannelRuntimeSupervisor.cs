@@ -483,21 +483,21 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
 
             if (!resumeRevocationFailed)
                 _outputReleaseFailures.ThrowIfUnconfirmed(id);
-            var channel_ = await RequireChannelAsync(id, cancellationToken);
+            var storedChannel = await RequireChannelAsync(id, cancellationToken);
             // With no active runtime the channel is not on air, so its checkpoint is deleted and a
             // host restart will not auto-start it.
             await _database.DeleteEngineCheckpointAsync(id, cancellationToken);
-            switch (channel_.State)
+            switch (storedChannel.State)
             {
                 case PlayoutChannelState.Ready or PlayoutChannelState.Running:
-                    await TransitionAsync(channel_, PlayoutChannelState.Stopped, actor, commandId, cancellationToken);
+                    await TransitionAsync(storedChannel, PlayoutChannelState.Stopped, actor, commandId, cancellationToken);
                     break;
                 // These states must pass through Stopping before Stopped; a direct jump is
                 // presumably not an allowed transition.
                 // Interrupted is stored as Failed, so an interrupted channel takes this way too.
                 case PlayoutChannelState.Starting or PlayoutChannelState.Holding or PlayoutChannelState.Faulted:
-                    await TransitionAsync(channel_, PlayoutChannelState.Stopping, actor, commandId, cancellationToken);
-                    await TransitionAsync(channel_, PlayoutChannelState.Stopped, actor, commandId, cancellationToken);
+                    await TransitionAsync(storedChannel, PlayoutChannelState.Stopping, actor, commandId, cancellationToken);
+                    await TransitionAsync(storedChannel, PlayoutChannelState.Stopped, actor, commandId, cancellationToken);
                     break;
             }
             return await SnapshotLockedAsync(id, cancellationToken);
