@@ -21,7 +21,7 @@ public sealed class HubCommandHandler
 
     public void Register(string command, Action<string> handler)
     {
-        _handlers[command] = _ => { handler(_); return Task.CompletedTask; };
+        _handlers[command] = argument => { handler(argument); return Task.CompletedTask; };
     }
 
     public async Task HandleAsync(string command, string argument)
@@ -97,13 +97,13 @@ public sealed class HubCommandHandler
             try
             {
                 using var doc = JsonDocument.Parse(arg);
-                moduleId = doc.RootElement.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? arg : arg;
-                nonce = doc.RootElement.TryGetProperty("nonce", out var nEl) ? nEl.GetString() ?? "" : "";
+                moduleId = doc.RootElement.TryGetProperty("id", out var idElement) ? idElement.GetString() ?? arg : arg;
+                nonce = doc.RootElement.TryGetProperty("nonce", out var nonceElement) ? nonceElement.GetString() ?? "" : "";
             }
             catch { }
             var content = getConfigFile(moduleId);
-            var ackObj = JsonSerializer.Serialize(new { id = moduleId, config = "", content = content ?? "" });
-            var withNonce = !string.IsNullOrWhiteSpace(nonce) ? nonce + "::" + ackObj : ackObj;
+            var ackJson = JsonSerializer.Serialize(new { id = moduleId, config = "", content = content ?? "" });
+            var withNonce = !string.IsNullOrWhiteSpace(nonce) ? nonce + "::" + ackJson : ackJson;
             await sendAck(withNonce);
         });
         handler.Register("SetConfigFile", async arg =>
@@ -114,14 +114,14 @@ public sealed class HubCommandHandler
             try
             {
                 using var doc = JsonDocument.Parse(arg);
-                id = doc.RootElement.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
-                content = doc.RootElement.TryGetProperty("content", out var cEl) ? cEl.GetString() ?? "" : "";
-                nonce = doc.RootElement.TryGetProperty("nonce", out var nEl) ? nEl.GetString() ?? "" : "";
+                id = doc.RootElement.TryGetProperty("id", out var idElement) ? idElement.GetString() ?? "" : "";
+                content = doc.RootElement.TryGetProperty("content", out var contentElement) ? contentElement.GetString() ?? "" : "";
+                nonce = doc.RootElement.TryGetProperty("nonce", out var nonceElement) ? nonceElement.GetString() ?? "" : "";
             }
             catch { }
             var success = !string.IsNullOrWhiteSpace(content) && await setConfigFile(content);
-            var ackObj = JsonSerializer.Serialize(new { id, success });
-            var withNonce = !string.IsNullOrWhiteSpace(nonce) ? nonce + "::" + ackObj : ackObj;
+            var ackJson = JsonSerializer.Serialize(new { id, success });
+            var withNonce = !string.IsNullOrWhiteSpace(nonce) ? nonce + "::" + ackJson : ackJson;
             await sendAck(withNonce);
         });
         handler.Register("MoveModuleToGroup", moveModuleToGroup);
