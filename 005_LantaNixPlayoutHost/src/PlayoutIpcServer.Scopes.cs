@@ -127,12 +127,12 @@ internal sealed partial class PlayoutIpcServer
             {
                 return false;
             }
-            string item = journal.ReadTransferStatus(transfer.operation).State;
+            string journalState = journal.ReadTransferStatus(transfer.operation).State;
             // Roll back when the transfer is still only reserved, or when it was aborted but this
             // host is still putting the channel on air. The delivery check runs only for Aborted,
             // because the || short-circuits. In every other case the source is kept from resuming.
-            bool flag = item == "Reserved" || (item == "Aborted" && await IsLocalChannelDeliveringAsync());
-            if (flag)
+            bool rollBack = journalState == "Reserved" || (journalState == "Aborted" && await IsLocalChannelDeliveringAsync());
+            if (rollBack)
             {
                 journal.RequestTransferCommandRollback(transfer.request);
             }
@@ -176,12 +176,12 @@ internal sealed partial class PlayoutIpcServer
             IDisposable lease = await transfer.server.AcquireTransferLocalGateAsync(transfer.operation, transfer.token);
             try
             {
-                LantaNix.Playout.Contracts.Host.PlayoutOwnershipTransferStatus value = journal.ReadTransferStatus(transfer.operation);
+                LantaNix.Playout.Contracts.Host.PlayoutOwnershipTransferStatus journalStatus = journal.ReadTransferStatus(transfer.operation);
                 // Proceed only when the journal shows one of two states. Either the source still
                 // owns the channel, released, at the expected epoch, or the target owns it,
                 // committed, at exactly one epoch higher. Any other owner or epoch returns without
                 // changing the runtime or the journal.
-                if (!(value.State == "Released" && value.CurrentOwnerHostId == transfer.request.SourceHostId && value.CurrentEpoch == transfer.request.ExpectedEpoch) && (!(value.State == "Committed") || !(value.CurrentOwnerHostId == transfer.request.TargetHostId) || !(value.CurrentEpoch == transfer.request.ExpectedEpoch + 1)))
+                if (!(journalStatus.State == "Released" && journalStatus.CurrentOwnerHostId == transfer.request.SourceHostId && journalStatus.CurrentEpoch == transfer.request.ExpectedEpoch) && (!(journalStatus.State == "Committed") || !(journalStatus.CurrentOwnerHostId == transfer.request.TargetHostId) || !(journalStatus.CurrentEpoch == transfer.request.ExpectedEpoch + 1)))
                 {
                     return;
                 }
@@ -254,16 +254,16 @@ internal sealed partial class PlayoutIpcServer
                 return journal.AcceptBindingIntent(binding.payload.OperationId, binding.payload.ChannelId, binding.payload.InitialOwnerHostId, binding.payload.OtherHostId);
             }
             ChannelBindingIntent[] intents = journal.ReadBindingIntents();
-            System.Func<ChannelBindingIntent, bool> obj = binding.matchesOperation;
+            System.Func<ChannelBindingIntent, bool> matchesOperation = binding.matchesOperation;
             // The predicate is built once and stored on the binding scope. Later calls for the
             // same operation reuse it.
-            if (obj == null)
+            if (matchesOperation == null)
             {
-                obj = (binding.matchesOperation = (ChannelBindingIntent candidate) => candidate.OperationId == binding.payload.OperationId);
+                matchesOperation = (binding.matchesOperation = (ChannelBindingIntent candidate) => candidate.OperationId == binding.payload.OperationId);
             }
             // SingleOrDefault throws if two intents share the operation id. It yields null when
             // none does, and that null goes to RequirePendingBindingContinuation.
-            return PlayoutIpcServer.RequirePendingBindingContinuation(System.Linq.Enumerable.SingleOrDefault<ChannelBindingIntent>((System.Collections.Generic.IEnumerable<ChannelBindingIntent>)intents, (System.Func<ChannelBindingIntent, bool>)obj), binding.payload);
+            return PlayoutIpcServer.RequirePendingBindingContinuation(System.Linq.Enumerable.SingleOrDefault<ChannelBindingIntent>((System.Collections.Generic.IEnumerable<ChannelBindingIntent>)intents, (System.Func<ChannelBindingIntent, bool>)matchesOperation), binding.payload);
         }
 
         public async System.Threading.Tasks.Task PrepareLocalBindingAsync()
