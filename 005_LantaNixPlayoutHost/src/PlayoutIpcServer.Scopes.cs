@@ -64,7 +64,7 @@ internal sealed partial class PlayoutIpcServer
             // The date is taken on the broadcast day, using the channel's time zone and day start,
             // not the calendar day in UTC. The invariant culture keeps the yyyy-MM-dd text stable
             // on any host locale.
-            return LantaNix.Playout.Domain.Schedule.BroadcastClock.GetBroadcastDate(instant, channel.Configuration.TimeZoneId, channel.Configuration.BroadcastDayStart).ToString("yyyy-MM-dd", (System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture);
+            return LantaNix.Playout.Domain.Schedule.BroadcastClock.GetBroadcastDate(instant, channel.Configuration.TimeZoneId, channel.Configuration.BroadcastDayStart).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public System.TimeSpan FramesToDuration(long frames)
@@ -110,7 +110,7 @@ internal sealed partial class PlayoutIpcServer
         {
             // Single throws when no command matches and when more than one does. A match needs the
             // same operation id and a request equal to this transfer's request.
-            return System.Linq.Enumerable.Single<AcceptedTransferCommand>((System.Collections.Generic.IEnumerable<AcceptedTransferCommand>)journal.ReadTransferCommands(), (System.Func<AcceptedTransferCommand, bool>)((AcceptedTransferCommand c) => c.Request.OperationId == transfer.request.OperationId && c.Request == transfer.request));
+            return System.Linq.Enumerable.Single<AcceptedTransferCommand>(journal.ReadTransferCommands(), (AcceptedTransferCommand c) => c.Request.OperationId == transfer.request.OperationId && c.Request == transfer.request);
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ internal sealed partial class PlayoutIpcServer
             }
             // SingleOrDefault throws if two intents share the operation id. It yields null when
             // none does, and that null goes to RequirePendingBindingContinuation.
-            return PlayoutIpcServer.RequirePendingBindingContinuation(System.Linq.Enumerable.SingleOrDefault<ChannelBindingIntent>((System.Collections.Generic.IEnumerable<ChannelBindingIntent>)intents, (System.Func<ChannelBindingIntent, bool>)matchesOperation), binding.payload);
+            return PlayoutIpcServer.RequirePendingBindingContinuation(System.Linq.Enumerable.SingleOrDefault<ChannelBindingIntent>(intents, matchesOperation), binding.payload);
         }
 
         public async System.Threading.Tasks.Task PrepareLocalBindingAsync()
@@ -305,7 +305,7 @@ internal sealed partial class PlayoutIpcServer
         /// </summary>
         public LantaNix.Playout.Infrastructure.Reporting.SupportBundleResult WriteBundle()
         {
-            return LantaNix.Playout.Infrastructure.Reporting.SupportBundle.Write(payload.DestinationPath, (System.Collections.Generic.IReadOnlyList<LantaNix.Playout.Infrastructure.Reporting.SupportBundleText>)texts, (System.Collections.Generic.IReadOnlyList<LantaNix.Playout.Infrastructure.Reporting.SupportBundleFile>)files);
+            return LantaNix.Playout.Infrastructure.Reporting.SupportBundle.Write(payload.DestinationPath, texts, files);
         }
     }
 
