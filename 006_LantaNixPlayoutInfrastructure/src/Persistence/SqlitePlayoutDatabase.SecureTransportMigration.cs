@@ -20,7 +20,7 @@ using Microsoft.Data.Sqlite;
 
 namespace LantaNix.Playout.Infrastructure.Persistence;
 
-/// <summary>SQLite schema and repositories for the playout installation's P0 data foundation.</summary>
+/// <summary>SQLite schema and repositories for the playout installation's data foundation.</summary>
 public sealed partial class SqlitePlayoutDatabase : IPlayoutDatabaseInitializer, IPlayoutChannelRepository, IChannelGroupRepository, IOperatorAuditRepository, IRundownScheduleRepository, IScheduleSourceCatalog, IMediaLibraryRepository, IOutputProfileRepository, ILiveInputRepository, ILiveInputAuthenticationRepository, ILiveInputCertificateAuthorityStore, IAtomicLiveInputRepository, ILiveInputSaveReceiptRepository, IJournalRetentionRepository, IPlayoutInstallationRepository, IPlayoutSecretStore, IAtomicOutputSecretRepository
 {
     /// <summary>Rebuilds the live input table with the certificate-authority columns and their checks.</summary>

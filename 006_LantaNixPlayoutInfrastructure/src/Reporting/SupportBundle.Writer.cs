@@ -6,7 +6,7 @@ using System.Text.Json;
 
 /// <summary>
 /// Writes a support bundle: a caller-chosen selection of texts and diagnostic files
-/// combined into one zip for a support ticket (Phase 13.2.6, `SYS-015`). Redaction is
+/// combined into one zip for a support ticket. Redaction is
 /// applied first, so the bundle is safe to attach.
 /// </summary>
 public static class SupportBundle
@@ -199,7 +199,7 @@ public static class SupportBundle
 public sealed record XmltvChannel(string Id, string DisplayName);
 
 /// <summary>
-/// One EPG entry — 13.3.1.
+/// One EPG entry.
 /// </summary>
 public sealed record XmltvProgramme(
     string ChannelId,
