@@ -45,8 +45,8 @@ internal sealed class SrtOutputOptions : IDisposable
         result.SendBudget = TimeSpan.FromMilliseconds(descriptor.LossTimeoutMilliseconds);
         // timeout is in microseconds and a tick is 100 ns, so µs × 10 gives ticks. The value is
         // capped at the loss timeout: 5000000 µs with a 3000 ms loss timeout gives 3 s.
-        if (query.TryGetValue("timeout", out var timeoutText) && Number(timeoutText, "timeout") is > 0 and var p) result.SendBudget = TimeSpan.FromTicks(Math.Min(p, descriptor.LossTimeoutMilliseconds*1000L)*10L);
-        if (query.TryGetValue("listen_timeout", out var listenText) && result.Mode==SrtConnectionMode.Listener && Number(listenText, "listen_timeout") is > 0 and var _long) result.ConnectionBudget = TimeSpan.FromTicks(Math.Min(_long, descriptor.ConnectTimeoutMilliseconds * 1000L) * 10L);
+        if (query.TryGetValue("timeout", out var timeoutText) && Number(timeoutText, "timeout") is > 0 and var timeoutMicroseconds) result.SendBudget = TimeSpan.FromTicks(Math.Min(timeoutMicroseconds, descriptor.LossTimeoutMilliseconds*1000L)*10L);
+        if (query.TryGetValue("listen_timeout", out var listenText) && result.Mode==SrtConnectionMode.Listener && Number(listenText, "listen_timeout") is > 0 and var listenTimeoutMicroseconds) result.ConnectionBudget = TimeSpan.FromTicks(Math.Min(listenTimeoutMicroseconds, descriptor.ConnectTimeoutMilliseconds * 1000L) * 10L);
         return result;
     }
 
