@@ -139,11 +139,11 @@ WHERE id=$id;
         // lookup of the current row is needed.
         if (edits.ClearSrtPassphrase || current?.Protocol == LiveInputProtocol.SrtListener && !protocolUnchanged)
         {
-            await using var deleteCmd = connection.CreateCommand();
-            deleteCmd.Transaction = transaction;
-            deleteCmd.CommandText = "DELETE FROM playout_secret WHERE reference=$ref;";
-            deleteCmd.Parameters.AddWithValue("$ref", srtPassphraseReference);
-            await deleteCmd.ExecuteNonQueryAsync(token);
+            await using var deleteCommand = connection.CreateCommand();
+            deleteCommand.Transaction = transaction;
+            deleteCommand.CommandText = "DELETE FROM playout_secret WHERE reference=$ref;";
+            deleteCommand.Parameters.AddWithValue("$ref", srtPassphraseReference);
+            await deleteCommand.ExecuteNonQueryAsync(token);
             passphraseReference = null;
         }
         if (edits.SrtPassphrase is { } passphrase)
