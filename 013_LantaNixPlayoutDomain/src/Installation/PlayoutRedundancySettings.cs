@@ -15,8 +15,7 @@ public sealed record PlayoutRedundancySettings
 
     /// <summary>
     /// The listener address must be non-empty, so loopback is used here. The peer address may be
-    /// empty, which leaves IsStandbyConfigured false. The last argument, 900, is the same value as
-    /// DefaultIntervalSeconds.
+    /// empty, which leaves IsStandbyConfigured false.
     /// </summary>
     public static PlayoutRedundancySettings Default { get; } = new(
         PlayoutHostRole.Primary,
@@ -26,7 +25,7 @@ public sealed record PlayoutRedundancySettings
         "",
         DefaultPort,
         false,
-        900);
+        DefaultIntervalSeconds);
 
     private readonly PlayoutHostRole _role;
     private readonly bool _listenerEnabled;
