@@ -463,22 +463,22 @@ public static class ConfigMigrator
             // distinct from a value.
             if (token == null || token.Type == JTokenType.Null) continue;
 
-            string info;
+            string text;
             // Values are flattened to strings because extraConfig is string-to-string. For
             // example, integer 8051 becomes "8051", 1.5 becomes "1.5" in any locale, and true
             // becomes "true". Objects and arrays fall through to ToString and are kept as JSON
             // text.
             switch (token.Type)
             {
-                case JTokenType.String:  info = token.Value<string>()!; break;
-                case JTokenType.Boolean: info = token.Value<bool>() ? "true" : "false"; break;
-                case JTokenType.Integer: info = token.Value<long>().ToString(CultureInfo.InvariantCulture); break;
-                case JTokenType.Float:   info = token.Value<double>().ToString(CultureInfo.InvariantCulture); break;
-                default:                 info = token.ToString(); break;
+                case JTokenType.String:  text = token.Value<string>()!; break;
+                case JTokenType.Boolean: text = token.Value<bool>() ? "true" : "false"; break;
+                case JTokenType.Integer: text = token.Value<long>().ToString(CultureInfo.InvariantCulture); break;
+                case JTokenType.Float:   text = token.Value<double>().ToString(CultureInfo.InvariantCulture); break;
+                default:                 text = token.ToString(); break;
             }
             // An empty string is skipped, so the v3 key stays unset, and a matching top-level key
             // from MigrateExtra can still supply it.
-            if (!string.IsNullOrEmpty(info)) extra[v3Key] = info;
+            if (!string.IsNullOrEmpty(text)) extra[v3Key] = text;
         }
     }
 }

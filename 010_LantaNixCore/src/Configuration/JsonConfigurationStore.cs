@@ -256,21 +256,21 @@ public sealed class JsonConfigurationStore : IConfigurationStore
   // 3. backup_db.json (legacy export)
   private List<ModuleSnapshot> LoadModulesWithFallback()
   {
-    var snapshotRoot = Path.GetDirectoryName(_configPath)!;
-    var backupsRoot = Path.Combine(snapshotRoot, "backups");
+    var dataDir = Path.GetDirectoryName(_configPath)!;
+    var backupsRoot = Path.Combine(dataDir, "backups");
 
     var modules =
       TryRestoreFromSnapshotDirs(backupsRoot) ??
-      TryRestoreFromSnapshotDirs(snapshotRoot);
+      TryRestoreFromSnapshotDirs(dataDir);
     if (modules != null) return modules;
 
     modules =
       TryRestoreFromLegacyBackups(backupsRoot) ??
-      TryRestoreFromLegacyBackups(snapshotRoot);
+      TryRestoreFromLegacyBackups(dataDir);
     if (modules != null) return modules;
 
     // backup_db.json: last-resort fallback.
-    modules = TryLoadModulesFromFile(Path.Combine(snapshotRoot, "backup_db.json"));
+    modules = TryLoadModulesFromFile(Path.Combine(dataDir, "backup_db.json"));
     if (modules != null && modules.Count > 0)
       return modules;
 

@@ -16,11 +16,11 @@ namespace LantaNix.Core.Parsing
         /// Extracts the value after "fps=" and rounds it to the nearest integer.
         /// Uses CultureInfo.InvariantCulture for parsing.
         /// </summary>
-        public static int ParseFps(string cmdLine)
+        public static int ParseFps(string line)
         {
             try
             {
-                var parts = cmdLine.Split("fps=", StringSplitOptions.None);
+                var parts = line.Split("fps=", StringSplitOptions.None);
                 if (parts.Length > 1)
                 {
                     var fpsPart = parts[1].Trim().Split(' ')[0];
@@ -42,11 +42,11 @@ namespace LantaNix.Core.Parsing
         /// Extracts the value after "bitrate=" and returns it as-is (e.g. "2500.0kbits/s").
         /// Returns "0k" if absent, negative or "N/A".
         /// </summary>
-        public static string ParseBitrate(string cmdLine)
+        public static string ParseBitrate(string line)
         {
             try
             {
-                var parts = cmdLine.Split("bitrate=", StringSplitOptions.None);
+                var parts = line.Split("bitrate=", StringSplitOptions.None);
                 if (parts.Length < 2) return "0k";
 
                 var bitratePart = parts[1].Trim().Split(' ')[0];
@@ -67,11 +67,11 @@ namespace LantaNix.Core.Parsing
         /// Extracts the <see langword="int" /> value after "drop=".
         /// Returns 0 if absent or unparseable.
         /// </summary>
-        public static int ParseDrop(string cmdLine)
+        public static int ParseDrop(string line)
         {
             try
             {
-                var parts = cmdLine.Split("drop=", StringSplitOptions.None);
+                var parts = line.Split("drop=", StringSplitOptions.None);
                 if (parts.Length > 1)
                 {
                     var dropPart = parts[1].Trim().Split(' ')[0];
@@ -90,11 +90,11 @@ namespace LantaNix.Core.Parsing
         /// Extracts the value after "speed=" and strips the trailing 'x' (e.g. "1.02x" → 1.02).
         /// Returns 0 if absent or unparseable.
         /// </summary>
-        public static double ParseSpeed(string cmdLine)
+        public static double ParseSpeed(string line)
         {
             try
             {
-                var parts = cmdLine.Split("speed=", StringSplitOptions.None);
+                var parts = line.Split("speed=", StringSplitOptions.None);
                 if (parts.Length > 1)
                 {
                     var speedStr = parts[1].Trim().Split(' ')[0].TrimEnd('x');
@@ -132,11 +132,11 @@ namespace LantaNix.Core.Parsing
         /// Finds the "time=" field and parses the elapsed time before converting to a human-readable string.
         /// Returns "00:00:00" if absent or unparseable.
         /// </summary>
-        public static string ParseUptime(string cmdLine)
+        public static string ParseUptime(string line)
         {
             try
             {
-                var parts = cmdLine.Split("time=", StringSplitOptions.None);
+                var parts = line.Split("time=", StringSplitOptions.None);
                 if (parts.Length < 2) return "00:00:00";
 
                 var timePart = parts[1].Trim().Split(' ')[0];

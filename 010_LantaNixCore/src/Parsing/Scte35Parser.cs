@@ -75,7 +75,7 @@ namespace LantaNix.Core.Parsing
             _ = cwIndex;
 
             // tier: 12 bits, splice_command_length: 12 bits
-            int cmdLoHi = (data[pos + 1] & 0x0F) << 8 | data[pos + 2];
+            int spliceCommandLength = (data[pos + 1] & 0x0F) << 8 | data[pos + 2];
             pos += 3;
 
             if (pos >= offset + available) return null;
@@ -96,7 +96,7 @@ namespace LantaNix.Core.Parsing
                 }
             };
 
-            if (ev.CommandType == Scte35CommandType.SpliceInsert && cmdLoHi >= 5)
+            if (ev.CommandType == Scte35CommandType.SpliceInsert && spliceCommandLength >= 5)
             {
                 if (pos + 5 > offset + available) return ev;
 
