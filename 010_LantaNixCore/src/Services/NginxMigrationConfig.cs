@@ -74,31 +74,31 @@ internal static class NginxMigrationConfig
         }
         // The replacement is quoted, with backslashes turned into '/' and quotes escaped, so
         // spaces in the target stay one token.
-        void Edit(string file, Token token, string replacement) => Edit2(file, token, '"' + replacement.Replace("\\", "/").Replace("\"", "\\\"") + '"');
-        void Edit2(string file, Token token, string value)
+        void Edit(string file, Token token, string replacement) => EditRaw(file, token, '"' + replacement.Replace("\\", "/").Replace("\"", "\\\"") + '"');
+        void EditRaw(string file, Token token, string value)
         {
-            if (!edits.TryGetValue(file, out var edits2)) edits[file] = edits2 = [];
+            if (!edits.TryGetValue(file, out var editsForFile)) edits[file] = editsForFile = [];
             // Edits are keyed by token start. The same include can be reached again through a
             // second match or context, and that is allowed only when it asks for the identical
             // replacement.
-            var existing = edits2.FindIndex(edit => edit.Start == token.Start);
+            var existing = editsForFile.FindIndex(edit => edit.Start == token.Start);
             if (existing >= 0)
             {
-                if (edits2[existing] != (token.Start, token.End, value))
+                if (editsForFile[existing] != (token.Start, token.End, value))
                     throw new IOException("One include has incompatible configuration contexts.");
                 return;
             }
-            edits2.Add((token.Start, token.End, value));
+            editsForFile.Add((token.Start, token.End, value));
         }
-        var hardCoded = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "logs", "html/live", "html/keys" };
+        var privateDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "logs", "html/live", "html/keys" };
         var generated = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var reads = new List<ReadDependency>();
-        var externalLogs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var generatedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var hasVariableReads = false;
         var needsEmptyInclude = false;
         var scanned = new Dictionary<string, List<Directive>>(StringComparer.OrdinalIgnoreCase);
         var parsed = new List<KeyValuePair<string, List<Directive>>>();
-        void Scan1(string file, string[] parentContext, int depth)
+        void ScanFile(string file, string[] parentContext, int depth)
         {
             static bool Glob(string pattern, string value)
             {
@@ -126,9 +126,9 @@ internal static class NginxMigrationConfig
             // Directive contexts become absolute by prefixing the caller's block stack. For
             // example, a "location" directive in a file included from http/server gets [http,
             // server, location].
-            var file2 = directives.Select(row => row with { Context = [.. parentContext, .. row.Context] }).ToList();
-            parsed.Add(new(file, file2));
-            foreach (var row in file2)
+            var absoluteDirectives = directives.Select(row => row with { Context = [.. parentContext, .. row.Context] }).ToList();
+            parsed.Add(new(file, absoluteDirectives));
+            foreach (var row in absoluteDirectives)
             {
                 // Entries inside map/types-style blocks are data rows, not directives, so only
                 // nested includes are still followed there.
@@ -178,12 +178,12 @@ internal static class NginxMigrationConfig
                     needsEmptyInclude = true;
                     Edit(file, token, Path.Combine(targetPrefix, "conf/.lantanix-migration-empty.conf").Replace('\\', '/'));
                 }
-                else Edit2(file, token, string.Join("; include ", matches.Select(match => '"' + Mirror(Path.Combine(sourcePrefix, match)) + '"')));
-                foreach (var included in matches) Scan1(included, row.Context, depth + 1);
+                else EditRaw(file, token, string.Join("; include ", matches.Select(match => '"' + Mirror(Path.Combine(sourcePrefix, match)) + '"')));
+                foreach (var included in matches) ScanFile(included, row.Context, depth + 1);
             }
             visiting.Remove(file);
         }
-        Scan1("conf/nginx.conf", [], 0);
+        ScanFile("conf/nginx.conf", [], 0);
         // A conservative validator-pass catalog of documented writable nginx/RTMP paths.
         foreach (var (file, directives) in parsed)
             foreach (var row in directives)
@@ -213,11 +213,11 @@ internal static class NginxMigrationConfig
                         throw new IOException("External log paths require manual migration.");
                     // Writable log and data paths are reported as generated paths, and their
                     // directories are added to the private folder list.
-                    externalLogs.Add(resolved);
+                    generatedPaths.Add(resolved);
                     var logDirectory = Path.GetDirectoryName(Path.GetRelativePath(sourcePrefix, resolved).Replace('\\', '/'));
                     // A log directly in the prefix gives an empty directory name and adds no
                     // private folder.
-                    if (!string.IsNullOrEmpty(logDirectory)) hardCoded.Add(logDirectory.Replace('\\', '/'));
+                    if (!string.IsNullOrEmpty(logDirectory)) privateDirectories.Add(logDirectory.Replace('\\', '/'));
                     Edit(file, token, Mirror(resolved));
                 }
                 else if (DataPaths.Contains(row.Name))
@@ -230,8 +230,8 @@ internal static class NginxMigrationConfig
                     // This records the mapping so a later read of the same path, such as an
                     // hls_path served by root, is redirected to the same target.
                     generated[resolved] = mapped;
-                    externalLogs.Add(resolved);
-                    hardCoded.Add(Path.GetRelativePath(sourcePrefix, resolved).Replace('\\', '/'));
+                    generatedPaths.Add(resolved);
+                    privateDirectories.Add(Path.GetRelativePath(sourcePrefix, resolved).Replace('\\', '/'));
                     Edit(file, token, mapped);
                 }
             }
@@ -273,8 +273,8 @@ internal static class NginxMigrationConfig
             }
             result[file] = updated;
         }
-        return new(result, [.. edits.Keys.Order(StringComparer.Ordinal)], [.. hardCoded.Order(StringComparer.Ordinal)],
-            [.. reads.Distinct()], [.. externalLogs.Order(StringComparer.Ordinal)], hasVariableReads);
+        return new(result, [.. edits.Keys.Order(StringComparer.Ordinal)], [.. privateDirectories.Order(StringComparer.Ordinal)],
+            [.. reads.Distinct()], [.. generatedPaths.Order(StringComparer.Ordinal)], hasVariableReads);
     }
 
     internal static IReadOnlyList<string> IncludePatterns(string text)

@@ -73,7 +73,7 @@ internal static class NginxRuntimeSelection
             if (!allowUpgrade || choice.Runtime != "nginx-1.30.6-rtmp-6c7719d-hls-io1" ||
                 choice.PreviousRuntime != "nginx-1.30.6-rtmp-6c7719d-hls-crypto1")
                 throw new IOException("Unsupported nginx upgrade history.");
-            string previousData;
+            string previousPrefix;
             if (choice.PreviousSelector != null)
             {
                 // The embedded selection is parsed with allowUpgrade false, so it must be schema 1
@@ -81,7 +81,7 @@ internal static class NginxRuntimeSelection
                 var previous = Parse(data, PreviousBytes(choice), false);
                 if (previous.SchemaVersion != 1 || previous.Runtime != choice.PreviousRuntime)
                     throw new IOException("Unsupported previous nginx selection.");
-                previousData = Prefix(data, previous.MigrationId!);
+                previousPrefix = Prefix(data, previous.MigrationId!);
                 // Upgrading in place would leave the rollback target's configuration overwritten,
                 // so old and new migrations must differ.
                 if (previous.MigrationId == choice.MigrationId)
@@ -89,12 +89,12 @@ internal static class NginxRuntimeSelection
             }
             else
             {
-                previousData = Path.GetFullPath(Path.Combine(data, "nginx"));
+                previousPrefix = Path.GetFullPath(Path.Combine(data, "nginx"));
             }
             // The upgrade's source directory must match the prefix the rollback would restore: the
             // legacy migration prefix when a previous selection is embedded, otherwise the default
             // "nginx" folder under data.
-            if (!Path.GetFullPath(choice.SourceDirectory).Equals(previousData, StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetFullPath(choice.SourceDirectory).Equals(previousPrefix, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Nginx upgrade previous prefix differs from its rollback state.");
         }
         return choice;
@@ -149,13 +149,13 @@ internal static class NginxRuntimeSelection
         ManagedNginxRuntime.Validate(app, choice.Runtime);
         var prefix = Prefix(data, choice.MigrationId!);
         ManagedNginxRuntime.Plain(prefix);
-        var runtime = Path.GetFullPath(app).TrimEnd(Path.DirectorySeparatorChar);
+        var appFolder = Path.GetFullPath(app).TrimEnd(Path.DirectorySeparatorChar);
         // The data prefix and the installation folder must not contain each other in either
         // direction, compared with a trailing separator so sibling names like "app2" don't match
         // "app".
-        if (prefix.Equals(runtime, StringComparison.OrdinalIgnoreCase) ||
-            prefix.StartsWith(runtime + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-            runtime.StartsWith(prefix + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (prefix.Equals(appFolder, StringComparison.OrdinalIgnoreCase) ||
+            prefix.StartsWith(appFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+            appFolder.StartsWith(prefix + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Selected nginx data must be outside the application installation.");
         var config = Path.Combine(prefix, "conf", "nginx.conf");
         ManagedNginxRuntime.Plain(config);

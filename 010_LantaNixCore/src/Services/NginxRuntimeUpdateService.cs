@@ -227,7 +227,7 @@ internal sealed class NginxMigrationSnapshot
         }
 
         var entries = new List<string>();
-        var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string entry in Directory.EnumerateFileSystemEntries(directory))
         {
             if (_exclude(entry))
@@ -243,7 +243,7 @@ internal sealed class NginxMigrationSnapshot
             // Names are compared case-insensitively, so two entries differing only in case, such
             // as "a.conf" and "A.conf", are rejected instead of letting one silently shadow the
             // other.
-            if (!folders.Add(Path.GetFileName(entry)))
+            if (!seenNames.Add(Path.GetFileName(entry)))
             {
                 throw new IOException("Case-aliased migration inputs require manual migration.");
             }

@@ -150,11 +150,11 @@ internal static class NginxSettingsBackup
         }
         if (choice is not null)
         {
-            const string recovered = "state/nginx-runtime-selection.json";
-            Add(NginxRuntimeSelection.PathAt(data), recovered);
+            const string selectionEntry = "state/nginx-runtime-selection.json";
+            Add(NginxRuntimeSelection.PathAt(data), selectionEntry);
             // The selector bytes just read must hash to the fingerprint taken at the start, so the
             // archive holds the same selection the prefix was derived from.
-            if (Convert.ToHexString(SHA256.HashData(files[recovered])) != state.Fingerprint)
+            if (Convert.ToHexString(SHA256.HashData(files[selectionEntry])) != state.Fingerprint)
             {
                 throw new IOException("RTMP runtime selection changed during backup.");
             }
@@ -182,10 +182,10 @@ internal static class NginxSettingsBackup
             generated.AddRange(rollbackRewrite.GeneratedPaths);
             // Both trees' configuration files are checked against the combined list, because the
             // rollback outputs added just above could overlap the current configuration as well.
-            foreach (string relative in config.Keys.Select(value => Path.Combine(prefix, value))
+            foreach (string configPath in config.Keys.Select(value => Path.Combine(prefix, value))
                 .Concat(rollbackConfig.Keys.Select(value => Path.Combine(rollbackPrefix, value))))
             {
-                if (Blocked(relative))
+                if (Blocked(configPath))
                 {
                     throw new IOException("A writable rollback output overlaps a configuration input.");
                 }
