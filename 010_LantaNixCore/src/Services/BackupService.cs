@@ -481,7 +481,7 @@ public sealed class BackupService : IBackupService
 
             foreach (var product in modules.EnumerateArray())
             {
-                var productId = product.TryGetProperty("id", out var pid) ? pid.GetString() ?? "" : "";
+                var productId = product.TryGetProperty("id", out var idElement) ? idElement.GetString() ?? "" : "";
                 if (string.IsNullOrEmpty(productId)) continue;
                 if (!product.TryGetProperty("moduleConfig", out var moduleConfigEl) || moduleConfigEl.ValueKind != System.Text.Json.JsonValueKind.Object) continue;
                 if (!moduleConfigEl.TryGetProperty("extraConfig", out var extraEl) || extraEl.ValueKind != System.Text.Json.JsonValueKind.Object) continue;

@@ -70,7 +70,7 @@ public sealed class EncoderProbe
             return new Dictionary<string, bool>();
         }
 
-        List<string> todo;
+        List<string> pending;
         lock (_sync)
         {
             EnsureLoaded();
@@ -82,10 +82,10 @@ public sealed class EncoderProbe
             }
             // The list is taken under the lock, but the probes run outside it, so two callers at
             // once may probe the same encoder and the last write wins.
-            todo = encoders.Where(e => !_cache.Results.ContainsKey(e)).ToList();
+            pending = encoders.Where(e => !_cache.Results.ContainsKey(e)).ToList();
         }
 
-        foreach (var encoder in todo)
+        foreach (var encoder in pending)
         {
             if (ct.IsCancellationRequested)
             {
@@ -103,13 +103,13 @@ public sealed class EncoderProbe
                 _cache.Results[encoder] = usable;
             }
         }
-        if (todo.Count > 0)
+        if (pending.Count > 0)
         {
             Save();
             lock (_sync)
             {
                 var usable = _cache.Results.Count(r => r.Value);
-                _logger?.Info("EncoderProbe", $"Probed {todo.Count} encoder(s); {usable}/{_cache.Results.Count} usable on this machine");
+                _logger?.Info("EncoderProbe", $"Probed {pending.Count} encoder(s); {usable}/{_cache.Results.Count} usable on this machine");
             }
         }
         lock (_sync)

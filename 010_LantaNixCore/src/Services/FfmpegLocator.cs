@@ -28,12 +28,12 @@ public static class FfmpegLocator
         string? appDir = Path.GetDirectoryName(Environment.ProcessPath!);
         if (appDir is not null)
         {
-            string p = Path.Combine(appDir, "assets", "ffmpeg", ExeName);
-            if (File.Exists(p)) return Path.GetFullPath(p);
+            string bundled = Path.Combine(appDir, "assets", "ffmpeg", ExeName);
+            if (File.Exists(bundled)) return Path.GetFullPath(bundled);
         }
 
-        string q = Path.Combine(dataPath, "ffmpeg", ExeName);
-        if (File.Exists(q)) return Path.GetFullPath(q);
+        string dataCopy = Path.Combine(dataPath, "ffmpeg", ExeName);
+        if (File.Exists(dataCopy)) return Path.GetFullPath(dataCopy);
 
         return FindInPath();
     }
@@ -55,16 +55,16 @@ public static class FfmpegLocator
                 UseShellExecute        = false,
                 CreateNoWindow         = true,
             };
-            using var p = Process.Start(psi);
-            if (p is null) return null;
+            using var process = Process.Start(psi);
+            if (process is null) return null;
             // Read first, bounded wait after: the redirected pipe only closes
             // when the child does, so waiting for exit before reading could
             // hang forever instead of returning null.
-            string first = p.StandardOutput.ReadLine() ?? "";
+            string first = process.StandardOutput.ReadLine() ?? "";
             // The result of the wait is ignored; if the process has not exited, ExitCode throws
             // and the catch falls back to scanning PATH.
-            _ = p.WaitForExit(3_000);
-            if (p.ExitCode == 0 && !string.IsNullOrWhiteSpace(first))
+            _ = process.WaitForExit(3_000);
+            if (process.ExitCode == 0 && !string.IsNullOrWhiteSpace(first))
             {
                 string candidate = first.Trim();
                 // where may list several matches, so only the first line is taken, and it is used

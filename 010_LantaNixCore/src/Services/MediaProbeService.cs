@@ -108,11 +108,11 @@ public sealed class MediaProbeService
             // from exiting.
             var readErr = proc.StandardError.ReadToEndAsync(ct);
             var readOut = proc.StandardOutput.ReadToEndAsync(ct);
-            using var rtCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The linked source fires on either the caller's token or the timeout, and both are
             // reported as timedOut.
-            rtCts.CancelAfter(timeout);
-            try { await proc.WaitForExitAsync(rtCts.Token); }
+            timeoutCts.CancelAfter(timeout);
+            try { await proc.WaitForExitAsync(timeoutCts.Token); }
             catch (OperationCanceledException)
             {
                 KillQuietly(proc);

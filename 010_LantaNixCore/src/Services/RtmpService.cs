@@ -275,8 +275,8 @@ public sealed class RtmpService : IDisposable
     private bool TrackedPidIsStillOurs()
     {
         if (_nginxPid == 0 || _nginxOsStartUtc is null) return false;
-        var now = _processManager.GetProcessStartTimeUtc(_nginxPid);
-        return now is not null && Math.Abs((now.Value - _nginxOsStartUtc.Value).TotalSeconds) < 1;
+        var currentStart = _processManager.GetProcessStartTimeUtc(_nginxPid);
+        return currentStart is not null && Math.Abs((currentStart.Value - _nginxOsStartUtc.Value).TotalSeconds) < 1;
     }
 
     private void CheckProcess()

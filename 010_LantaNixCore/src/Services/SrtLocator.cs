@@ -28,17 +28,17 @@ public static class SrtLocator
 
         // Sidecar lives at <AppDir>/tools/srt/ in self-contained deploy;
         // dev fallback at <repo>/tools/srt/ resolved by walking up.
-        var asmDir = Path.GetDirectoryName(Environment.ProcessPath);
-        if (asmDir is not null)
+        var appDir = Path.GetDirectoryName(Environment.ProcessPath);
+        if (appDir is not null)
         {
             foreach (var assetDir in new[] { Path.Combine("tools", "srt"), "srt" })
             {
-                var candidate = Path.Combine(asmDir, assetDir, ExeName);
+                var candidate = Path.Combine(appDir, assetDir, ExeName);
                 if (File.Exists(candidate))
                     return Path.GetFullPath(candidate);
             }
 
-            var dir = new DirectoryInfo(asmDir);
+            var dir = new DirectoryInfo(appDir);
             // Checks at most 8 levels, starting with the executable directory itself.
             for (int i = 0; i < 8 && dir is not null; i++, dir = dir.Parent)
             {
@@ -66,8 +66,8 @@ public static class SrtLocator
         var path = Environment.GetEnvironmentVariable("PATH");
         if (string.IsNullOrEmpty(path)) return null;
         // PATH entries are separated by ';' on Windows and ':' elsewhere.
-        char needle = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ';' : ':';
-        foreach (var dir in path.Split(needle, StringSplitOptions.RemoveEmptyEntries))
+        char separator = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ';' : ':';
+        foreach (var dir in path.Split(separator, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {

@@ -305,9 +305,9 @@ public sealed class StatisticsService : IStatisticsService, IDisposable
             await DumpModuleHistoryAsync(ct);
 
             // 按保留期清理，采样与模块采样用同一截止线，磁盘占用可预测。
-            var moduleRetentionCutoff = now - _retention;
-            CleanupOldResourceFiles(moduleRetentionCutoff);
-            CleanupOldModuleFiles(moduleRetentionCutoff);
+            var retentionCutoff = now - _retention;
+            CleanupOldResourceFiles(retentionCutoff);
+            CleanupOldModuleFiles(retentionCutoff);
 
             _lastDump = now;
         }
