@@ -22,7 +22,7 @@ public sealed class BackupService : IBackupService
     /// Extension point: a provider-specific database export writer (the
     /// Playout database cannot be read by this class without crossing the
     /// component boundary). When set, the hourly snapshot calls it with the
-    /// snapshot folder to write its export. Null keeps the pre-v3.4 behaviour
+    /// snapshot folder to write its export. Null keeps the file-only behaviour
     /// (copy app files only, hot database left in place).
     /// </summary>
     public Func<string, CancellationToken, Task>? ExternalSnapshotWriter { get; set; }
@@ -66,7 +66,7 @@ public sealed class BackupService : IBackupService
                 Directory.CreateDirectory(backupRoot);
             }
 
-            // v3.2: include a per-instance token in the snapshot name so that two
+            // Include a per-instance token in the snapshot name so that two
             // overlapping runs (or a clock step-back) cannot map onto the same folder
             // and silently overwrite a peer's backup.
             var snapshotName = $"backup_{DateTime.UtcNow.ToString(SnapshotFormat, System.Globalization.CultureInfo.InvariantCulture)}_{Guid.NewGuid():N}";
@@ -94,7 +94,7 @@ public sealed class BackupService : IBackupService
                     File.Copy(ffcFile, dest, overwrite: true);
                 }
 
-                // v3.3.46 — module extraConfig attachments
+                // Module extraConfig attachments
                 CopyModuleAttachments(snapshotDir);
 
                 // Include Nginx/RTMP settings (kept alongside the Layout3
@@ -125,7 +125,7 @@ public sealed class BackupService : IBackupService
                 }
             }
 
-            // v3.4.12: database portion of the hourly snapshot — the provider
+            // Database portion of the hourly snapshot — the provider
             // contributes its export file(s) (e.g. a rowset-level pg_dump for Postgres).
             if (scope is "all" or "db" && ExternalSnapshotWriter != null)
             {
@@ -184,13 +184,13 @@ public sealed class BackupService : IBackupService
         }
     }
 
-    // === v3.4 restore (BACKUP-RESTORE) ===
+    // === Restore ===
 
     /// <summary>
     /// Enumerate the local snapshots (the same layout the hourly backup and pull-import use:
     /// backup_{time}_{instance} folders under the configured backup root), newest first.
     /// The instance name Settings → Backups shows is the pull-mode source label, not a
-    /// production environment — no environment class/prefix/state is derived from it (SRV-24).
+    /// production environment — no environment class/prefix/state is derived from it.
     /// </summary>
     public IReadOnlyList<BackupInfo> ListBackups()
     {
@@ -233,7 +233,7 @@ public sealed class BackupService : IBackupService
     {
         try
         {
-            // SRV-03: only a bare snapshot folder name is accepted — never a path, never a
+            // Only a bare snapshot folder name is accepted — never a path, never a
             // traversal. The endpoint sanitises too; this is the core-side backstop.
             if (string.IsNullOrWhiteSpace(snapshotName)
                 || Path.GetFileName(snapshotName) != snapshotName
@@ -257,7 +257,7 @@ public sealed class BackupService : IBackupService
             if (File.Exists(configSrc))
             {
                 var configDst = Path.Combine(_dataPath, "config.json");
-                // v3.3 ROLLBACK — preserve the prior config as .prerestore so an operator can roll back a bad restore
+                // Preserve the prior config as .prerestore so an operator can roll back a bad restore
                 if (File.Exists(configDst))
                 {
                     // A failed .prerestore copy does not stop the restore, so the rollback copy
@@ -356,7 +356,7 @@ public sealed class BackupService : IBackupService
 
     private static void RotateBackups(string backupRoot, int keepDays)
     {
-        // v3.3 HARDENING — never reduce retention below 3 days even if misconfigured.
+        // Never reduce retention below 3 days even if misconfigured.
         var cutoff = DateTime.UtcNow.AddDays(-Math.Max(keepDays, 3));
         var dirs = Directory.GetDirectories(backupRoot, "backup_*");
         foreach (var dir in dirs)
@@ -364,7 +364,7 @@ public sealed class BackupService : IBackupService
             try
             {
                 var info = new DirectoryInfo(dir);
-                // v3.4: age by the timestamp in the snapshot name (authoritative when the name
+                // Age by the timestamp in the snapshot name (authoritative when the name
                 // carries one). The creation time is the COPY time on most filesystems, so a
                 // restored backup would look brand new and be retained forever.
                 var taken = ParseSnapshotTimestamp(info.Name);
@@ -444,7 +444,7 @@ public sealed class BackupService : IBackupService
         await Task.CompletedTask;
     }
 
-    // === v3.3.46 — module-config attachments ===
+    // === Module-config attachments ===
 
     private static string NormalizeScope(string? scope) => (scope ?? "").Trim().ToLowerInvariant() switch
     {

@@ -5,7 +5,7 @@ using LantaNix.Core.Abstractions.Services;
 namespace LantaNix.Core.Services;
 
 /// <summary>
-/// Capability probe for ffmpeg encoders (v3.4 hardware transcoding, FFMPEG-20).
+/// Capability probe for ffmpeg encoders used for hardware transcoding.
 ///
 /// Hardware encoders are DISCOVERED, not assumed: "this ffmpeg binary advertises the encoder"
 /// is not a reliable signal — an Intel iGPU without an exposed render node, a GPU driver that
