@@ -49,10 +49,9 @@ namespace LantaNix.Core.Parsing
             if (tableId != Scte35TableId) return null;
 
             // section_syntax_indicator = 1, private_indicator = 0, reserved = 11
-            int lenHi = (data[pos] & 0x0F) << 8 | data[pos + 1];
+            int sectionLength = (data[pos] & 0x0F) << 8 | data[pos + 1];
             pos += 2;
 
-            int sectionLength = lenHi;
             // Total bytes = 3 + sectionLength
             if (sectionLength < 11 || pos + sectionLength > offset + available) return null;
 
@@ -68,7 +67,7 @@ namespace LantaNix.Core.Parsing
                        (long)data[pos + 1] << 24 |
                        (long)data[pos + 2] << 16 |
                        (long)data[pos + 3] << 8 |
-                       (long)data[pos + 4];
+                       data[pos + 4];
             pos += 5;
 
             byte cwIndex = data[pos++];

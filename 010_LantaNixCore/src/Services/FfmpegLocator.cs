@@ -43,13 +43,10 @@ public static class FfmpegLocator
         try
         {
             string which = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "where" : "which";
-            string ffmpeg = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                                ? "ffmpeg"
-                                : "ffmpeg";
             var psi = new ProcessStartInfo
             {
                 FileName               = which,
-                Arguments              = ffmpeg,
+                Arguments              = "ffmpeg",
                 RedirectStandardOutput = true,
                 RedirectStandardError  = true,
                 UseShellExecute        = false,
