@@ -98,7 +98,7 @@ public sealed class StreamRecorderModule : ModuleBase
         if (string.IsNullOrEmpty(_config.RecordFolder))
             _config.RecordFolder = model.GetConfig("RecordFolder", "");
 
-        string num;
+        string configValue;
         // Module config for ArchiveDays and SegmentTime applies only while they still hold their
         // defaults, so data values win.
         if (_config.ArchiveDays == 7
@@ -112,19 +112,19 @@ public sealed class StreamRecorderModule : ModuleBase
         // Only apply the manifest default when no value from data.
         if (_config.OutputFormat == "ts")
         {
-            string varName = model.GetConfig("OutputFormat", "");
-            if (!string.IsNullOrEmpty(varName))
-                _config.OutputFormat = varName == "mpegts" ? "ts" : varName;
+            string configuredFormat = model.GetConfig("OutputFormat", "");
+            if (!string.IsNullOrEmpty(configuredFormat))
+                _config.OutputFormat = configuredFormat == "mpegts" ? "ts" : configuredFormat;
         }
 
         // New stream fields
-        num = model.GetConfig("InputStreamType", "");
-        if (_config.InputStreamType == "Auto" && !string.IsNullOrEmpty(num)) _config.InputStreamType = num;
-        num = model.GetConfig("InputInterfaceAddress", "");
-        if (string.IsNullOrEmpty(_config.InputInterfaceAddress) && !string.IsNullOrEmpty(num)) _config.InputInterfaceAddress = num;
-        num = model.GetConfig("StreamLatency", "");
+        configValue = model.GetConfig("InputStreamType", "");
+        if (_config.InputStreamType == "Auto" && !string.IsNullOrEmpty(configValue)) _config.InputStreamType = configValue;
+        configValue = model.GetConfig("InputInterfaceAddress", "");
+        if (string.IsNullOrEmpty(_config.InputInterfaceAddress) && !string.IsNullOrEmpty(configValue)) _config.InputInterfaceAddress = configValue;
+        configValue = model.GetConfig("StreamLatency", "");
         if (_config.StreamLatency == 1000
-            && ConfigurationValueParser.TryFiniteDouble(num, 0, 3_600_000, out double latency))
+            && ConfigurationValueParser.TryFiniteDouble(configValue, 0, 3_600_000, out double latency))
             _config.StreamLatency = latency;
 
         if (string.IsNullOrEmpty(_config.CustomArgs))
