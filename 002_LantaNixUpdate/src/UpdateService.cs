@@ -30,8 +30,8 @@ public sealed class UpdateService : IUpdateService, IDisposable
 
     public UpdateService(
         ILoggerService logger,
-        string currentVersion = "",
-        string? clientId = null,
+        string updateUrl = "",
+        string? channel = null,
         string? dataPath = null,
         Func<string>? cultureInfo = null,
         Func<string?>? tierTag = null,
@@ -40,12 +40,12 @@ public sealed class UpdateService : IUpdateService, IDisposable
         _logger = logger;
         // A blank or whitespace channel falls back to the channel detected from this build's own
         // layout; an explicit one is trimmed.
-        _channel = string.IsNullOrWhiteSpace(clientId) ? VelopackChannel.Current : clientId.Trim();
+        _channel = string.IsNullOrWhiteSpace(channel) ? VelopackChannel.Current : channel.Trim();
         // An explicit feed URL wins; otherwise the environment override or the channel's default
         // feed is used.
-        _updateUrl = string.IsNullOrWhiteSpace(currentVersion)
+        _updateUrl = string.IsNullOrWhiteSpace(updateUrl)
             ? VelopackChannel.ResolveFeedUrl(_channel)
-            : currentVersion.Trim();
+            : updateUrl.Trim();
         CurrentVersion = typeof(UpdateService).Assembly.GetName().Version?.ToString()
             ?? Constants.AppVersion;
 

@@ -498,8 +498,8 @@ static class Program
         services.AddSingleton<IUpdateService>(sp =>
             new UpdateService(
                 sp.GetRequiredService<ILoggerService>(),
-                currentVersion: "",
-                clientId: null,
+                updateUrl: "",
+                channel: null,
                 dataPath: dataPath,
                 cultureInfo: () => Localization.CurrentCulture,
                 tierTag: () => sp.GetService<IAuthService>()?.Tier.ToString().ToLowerInvariant(),

@@ -37,7 +37,7 @@ public sealed class LoopbackFeedTests : IDisposable
         // Program.cs runs VelopackApp first; the test's locator stands for an installed 1.0.0.
         VelopackApp.Build().SetLocator(new TestVelopackLocator("LantaNix", "1.0.0", _packages, null)).SetAutoApplyOnStartup(false).Run();
         Environment.SetEnvironmentVariable("LANTANIX_TELEMETRY_URL", feed + "telemetry");
-        using var service = new UpdateService(new UpdateServiceTests.Logger(), currentVersion: feed, clientId: "win-x64", dataPath: _data);
+        using var service = new UpdateService(new UpdateServiceTests.Logger(), updateUrl: feed, channel: "win-x64", dataPath: _data);
         var checkedOnce = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         service.Checked += (_, _) => checkedOnce.TrySetResult();
 
