@@ -157,10 +157,10 @@ public sealed class WebTranscoderHDModule : ModuleBase
         var inIface = m.GetConfig<string>("InputInterfaceAddress", "");
         if (!string.IsNullOrEmpty(inIface)) _config.InputInterfaceAddress = inIface;
         
-        string sl = m.GetConfig<string>("StreamLatency", "");
+        string latencyText = m.GetConfig<string>("StreamLatency", "");
         // Values outside 0 to 3600000 or not finite are ignored and the current latency is kept.
-        if (ConfigurationValueParser.TryFiniteDouble(sl, 0, 3600000, out double sld))
-            _config.StreamLatency = sld;
+        if (ConfigurationValueParser.TryFiniteDouble(latencyText, 0, 3600000, out double latency))
+            _config.StreamLatency = latency;
         
         var outType = m.GetConfig<string>("OutputStreamType", "");
         if (!string.IsNullOrEmpty(outType)) _config.OutputStreamType = outType;
@@ -171,8 +171,8 @@ public sealed class WebTranscoderHDModule : ModuleBase
         var deint = m.GetConfig<string>("Deinterlacing", "");
         if (!string.IsNullOrEmpty(deint)) _config.Deinterlacing = deint;
         
-        var stdt = m.GetConfig<string>("TranscoderStandart", "");
-        if (!string.IsNullOrEmpty(stdt)) _config.TranscoderStandart = stdt;
+        var standard = m.GetConfig<string>("TranscoderStandart", "");
+        if (!string.IsNullOrEmpty(standard)) _config.TranscoderStandart = standard;
         
         var vCodec = m.GetConfig<string>("VideoCodec", "");
         if (!string.IsNullOrEmpty(vCodec)) _config.VideoCodec = vCodec;
@@ -206,7 +206,7 @@ public sealed class WebTranscoderHDModule : ModuleBase
         string acodec = _config.AudioCodec.ToLowerInvariant() == "aac" ? "-c:a aac" : "-c:a " + _config.AudioCodec.ToLowerInvariant();
         // NTSC gets a 60-frame keyframe interval, anything else 50.
         var (gopFrames, keyintMin) = _config.TranscoderStandart == "NTSC" ? (60, 60) : (50, 50);
-        string standartArgs = "-g " + gopFrames + " -keyint_min " + keyintMin;
+        string standardArgs = "-g " + gopFrames + " -keyint_min " + keyintMin;
         
         bool outEn1 = !string.IsNullOrWhiteSpace(_config.OutputStreamLink720);
         bool outEn2 = !string.IsNullOrWhiteSpace(_config.OutputStreamLink480);
@@ -319,17 +319,17 @@ public sealed class WebTranscoderHDModule : ModuleBase
         if (outEn1)
         {
             // Bitrates step down by half per rendition: 3000k, 1500k, 750k.
-            AppendOutput(sb, "[out1]", _config.OutputStreamLink720, _config.VideoCodec, acodec, standartArgs, "3000k");
+            AppendOutput(sb, "[out1]", _config.OutputStreamLink720, _config.VideoCodec, acodec, standardArgs, "3000k");
         }
 
         if (outEn2)
         {
-            AppendOutput(sb, "[out2]", _config.OutputStreamLink480, _config.VideoCodec, acodec, standartArgs, "1500k");
+            AppendOutput(sb, "[out2]", _config.OutputStreamLink480, _config.VideoCodec, acodec, standardArgs, "1500k");
         }
 
         if (outEn3)
         {
-            AppendOutput(sb, "[out3]", _config.OutputStreamLink360, _config.VideoCodec, acodec, standartArgs, "750k");
+            AppendOutput(sb, "[out3]", _config.OutputStreamLink360, _config.VideoCodec, acodec, standardArgs, "750k");
         }
 
         return sb.ToString();
@@ -404,7 +404,7 @@ public sealed class WebTranscoderHDModule : ModuleBase
         };
     }
 
-    private void AppendOutput(StringBuilder sb, string mapLabel, string link, string videoCodec, string acodec, string standartArgs, string bitrate)
+    private void AppendOutput(StringBuilder sb, string mapLabel, string link, string videoCodec, string acodec, string standardArgs, string bitrate)
     {
         string fmt = OutputFormatHelper.DetectFormat(link);
         string outFlag = GetOutputFormatFlag(fmt);
@@ -427,7 +427,7 @@ public sealed class WebTranscoderHDModule : ModuleBase
             string outputDeviceSuffix = outputDeviceArgs.Length > 0 ? " " + outputDeviceArgs : "";
             // The trailing '?' makes the audio map optional, so inputs without audio still produce
             // output.
-            sb.Append($" -map {mapLabel} -map 0:a:0? {outVideoArgs}{outputDeviceSuffix} {standartArgs} {acodec} {outFlag}{flvFlags} \"{outUrl}\"");
+            sb.Append($" -map {mapLabel} -map 0:a:0? {outVideoArgs}{outputDeviceSuffix} {standardArgs} {acodec} {outFlag}{flvFlags} \"{outUrl}\"");
         }
     }
 
