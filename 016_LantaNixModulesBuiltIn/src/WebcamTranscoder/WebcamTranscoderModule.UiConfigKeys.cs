@@ -86,25 +86,25 @@ public sealed class WebcamTranscoderModule : ModuleBase
 
         // Unlike the fields above, these extra-config values override whatever the saved data held
         // whenever they are non-empty.
-        var s = m.GetConfig("CameraType");
-        if (!string.IsNullOrEmpty(s)) _config.CameraType = s;
-        s = m.GetConfig("CameraUsername");
-        if (!string.IsNullOrEmpty(s)) _config.CameraUsername = s;
-        s = m.GetConfig("CameraPassword");
-        if (!string.IsNullOrEmpty(s)) _config.CameraPassword = s;
-        s = m.GetConfig("CameraChannel");
+        var configValue = m.GetConfig("CameraType");
+        if (!string.IsNullOrEmpty(configValue)) _config.CameraType = configValue;
+        configValue = m.GetConfig("CameraUsername");
+        if (!string.IsNullOrEmpty(configValue)) _config.CameraUsername = configValue;
+        configValue = m.GetConfig("CameraPassword");
+        if (!string.IsNullOrEmpty(configValue)) _config.CameraPassword = configValue;
+        configValue = m.GetConfig("CameraChannel");
         // Only whole numbers from 1 to 9999 are accepted; anything else leaves the saved channel
         // unchanged.
-        if (ConfigurationValueParser.TryInt(s, 1, 9999, out var ch))
-            _config.CameraChannel = ch.ToString(CultureInfo.InvariantCulture);
-        s = m.GetConfig("OverlayPosition");
-        if (!string.IsNullOrEmpty(s)) _config.OverlayPosition = s;
-        s = m.GetConfig("VideoCodec");
-        if (!string.IsNullOrEmpty(s)) _config.VideoCodec = s;
-        s = m.GetConfig("EncoderDevice");
-        if (!string.IsNullOrEmpty(s)) _config.EncoderDevice = s.Trim();
-        s = m.GetConfig("AudioCodec");
-        if (!string.IsNullOrEmpty(s)) _config.AudioCodec = s;
+        if (ConfigurationValueParser.TryInt(configValue, 1, 9999, out var channelNumber))
+            _config.CameraChannel = channelNumber.ToString(CultureInfo.InvariantCulture);
+        configValue = m.GetConfig("OverlayPosition");
+        if (!string.IsNullOrEmpty(configValue)) _config.OverlayPosition = configValue;
+        configValue = m.GetConfig("VideoCodec");
+        if (!string.IsNullOrEmpty(configValue)) _config.VideoCodec = configValue;
+        configValue = m.GetConfig("EncoderDevice");
+        if (!string.IsNullOrEmpty(configValue)) _config.EncoderDevice = configValue.Trim();
+        configValue = m.GetConfig("AudioCodec");
+        if (!string.IsNullOrEmpty(configValue)) _config.AudioCodec = configValue;
         if (string.IsNullOrEmpty(_config.CustomArgs))
             _config.CustomArgs = m.GetConfig("CustomArgs");
     }
@@ -188,9 +188,9 @@ public sealed class WebcamTranscoderModule : ModuleBase
                 _ => "x=0:y=0" // top-left default
             };
 
-            var uploadProbe = HardwareVideoPipeline.HardwareUploadFilter(outputVideoCodec, _config.EncoderDevice);
+            var uploadFilter = HardwareVideoPipeline.HardwareUploadFilter(outputVideoCodec, _config.EncoderDevice);
             var overlayFilter = $"overlay={overlayPosition}";
-            overlayFilter = HardwareVideoPipeline.AppendFilter(overlayFilter, uploadProbe);
+            overlayFilter = HardwareVideoPipeline.AppendFilter(overlayFilter, uploadFilter);
             // The camera is scaled first, so W and H in the overlay position refer to the scaled
             // size; "1280x720" becomes "scale=1280:720".
             args.Append($" -filter_complex \"[0:v]scale={_config.Resolution.Replace('x', ':')}[scaled];[scaled][{overlayInputIndex}:v]{overlayFilter}[vout]\"");
@@ -203,10 +203,10 @@ public sealed class WebcamTranscoderModule : ModuleBase
             // With stream copy no -vf is added, since filters would need decoding.
             if (!videoCopy)
             {
-                var uploadProbe = HardwareVideoPipeline.HardwareUploadFilter(outputVideoCodec, _config.EncoderDevice);
+                var uploadFilter = HardwareVideoPipeline.HardwareUploadFilter(outputVideoCodec, _config.EncoderDevice);
                 var scaleVf = HardwareVideoPipeline.AppendFilter(
                     $"scale={_config.Resolution.Replace('x', ':')}",
-                    uploadProbe);
+                    uploadFilter);
                 args.Append($" -vf \"{scaleVf}\"");
             }
         }
