@@ -213,8 +213,8 @@ public sealed class TranscoderModule : ModuleBase
             var container = ResolveContainer(p);
             // The FLV duration and file size fields are left out for FLV outputs, since a live
             // push has no final duration or size to write.
-            var q = container.Contains("-f flv") ? " -flvflags no_duration_filesize" : "";
-            sb.Append($" {container}{q} \"{p.Url}\"");
+            var flvFlags = container.Contains("-f flv") ? " -flvflags no_duration_filesize" : "";
+            sb.Append($" {container}{flvFlags} \"{p.Url}\"");
         }
 
         return sb.ToString();
