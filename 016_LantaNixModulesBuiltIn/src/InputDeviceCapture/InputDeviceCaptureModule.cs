@@ -248,8 +248,8 @@ public sealed class InputDeviceCaptureModule : ModuleBase
             var v = extra.GetConfig("AudioTrack", "");
             if (v.Equals("Auto", StringComparison.OrdinalIgnoreCase))
                 _config.AudioTrack = "Auto";
-            else if (ConfigurationValueParser.TryInt(v, 0, int.MaxValue, out var tr))
-                _config.AudioTrack = tr.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            else if (ConfigurationValueParser.TryInt(v, 0, int.MaxValue, out var audioTrack))
+                _config.AudioTrack = audioTrack.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // Unlike the fields above, codec, encoder device and bitrate from extra config always
@@ -264,17 +264,17 @@ public sealed class InputDeviceCaptureModule : ModuleBase
         if (!string.IsNullOrEmpty(bitrate))
             _config.VideoBitrate = ConfigurationValueParser.BitrateOrDefault(bitrate, "4000k");
         // Buffer must be at least 1 and port within 1 to 65535, otherwise the default stays.
-        if (_config.InputBuffer == 10000 && ConfigurationValueParser.TryLong(extra.GetConfig("InputBuffer", ""), 1L, long.MaxValue, out var ib))
-            _config.InputBuffer = ib;
+        if (_config.InputBuffer == 10000 && ConfigurationValueParser.TryLong(extra.GetConfig("InputBuffer", ""), 1L, long.MaxValue, out var inputBuffer))
+            _config.InputBuffer = inputBuffer;
         if (!_config.InterlaceInput)
         {
-            var il = extra.GetConfig("InterlaceInput", "");
-            if (!string.IsNullOrEmpty(il) && bool.TryParse(il, out var ib2))
-                _config.InterlaceInput = ib2;
+            var interlaceText = extra.GetConfig("InterlaceInput", "");
+            if (!string.IsNullOrEmpty(interlaceText) && bool.TryParse(interlaceText, out var interlaceInput))
+                _config.InterlaceInput = interlaceInput;
         }
 
-        if (_config.ZmqPort == 5000 && ConfigurationValueParser.TryInt(extra.GetConfig("ZmqPort", ""), 1, 65535, out var zp))
-            _config.ZmqPort = zp;
+        if (_config.ZmqPort == 5000 && ConfigurationValueParser.TryInt(extra.GetConfig("ZmqPort", ""), 1, 65535, out var zmqPort))
+            _config.ZmqPort = zmqPort;
         // "StreamOutput" wins over "StreamOutputLink" when both are set.
         if (string.IsNullOrEmpty(_config.StreamOutputLink))
         {
