@@ -117,9 +117,9 @@ public sealed class WebRadioModule : ModuleBase
         var inIface = m.GetConfig<string>("InputInterfaceAddress", "");
         if (!string.IsNullOrEmpty(inIface)) _config.InputInterfaceAddress = inIface;
         
-        string sl = m.GetConfig<string>("StreamLatency", "");
-        if (ConfigurationValueParser.TryFiniteDouble(sl, 0, 3600000, out double sld))
-            _config.StreamLatency = sld;
+        string latencyText = m.GetConfig<string>("StreamLatency", "");
+        if (ConfigurationValueParser.TryFiniteDouble(latencyText, 0, 3600000, out double latency))
+            _config.StreamLatency = latency;
         
         var outType = m.GetConfig<string>("OutputStreamType", "");
         if (!string.IsNullOrEmpty(outType)) _config.OutputStreamType = outType;
