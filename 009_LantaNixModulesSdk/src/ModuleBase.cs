@@ -1133,7 +1133,7 @@ public abstract class ModuleBase : IModule, IDisposable
         var elapsed = DateTime.UtcNow - _patternWindowStart;
         // The window is fixed, not sliding. Every 120 s the count restarts from 0, so matches
         // spread across a window boundary may never add up to MaxNumberOfErrors.
-        if (elapsed.TotalSeconds > 120)
+        if (elapsed.TotalSeconds > Constants.ErrorWindowSeconds)
         {
             _errorPatternCounter = 0;
             _patternWindowStart = DateTime.UtcNow;
@@ -1388,12 +1388,12 @@ public abstract class ModuleBase : IModule, IDisposable
     /// </returns>
     internal static int ComputeRestartDelayMs(bool enableBackoff, int restartCounter)
     {
-        if (!enableBackoff) return 2000;
-        var power = Math.Min(restartCounter, 5);
+        if (!enableBackoff) return Constants.BackoffBaseMs;
+        var power = Math.Min(restartCounter, Constants.BackoffMaxShift);
         // Example: restartCounter 3 gives 2000 · 8 = 16000 ms. Counter 5 gives 2000 · 32 = 64000,
         // which the outer Min caps to 60000. Capping the shift at 5 keeps 1 << power from growing
         // without bound on long restart runs.
-        return Math.Min(2000 * (1 << power), 60000);
+        return Math.Min(Constants.BackoffBaseMs * (1 << power), Constants.BackoffCapMs);
     }
 
     /// <summary>
