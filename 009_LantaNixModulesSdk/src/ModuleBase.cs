@@ -595,8 +595,7 @@ public abstract class ModuleBase : IModule, IDisposable
     /// </summary>
     public virtual JsonElement Serialize()
     {
-        var data = new { };
-        return JsonSerializer.SerializeToElement(data);
+        return JsonSerializer.SerializeToElement(new { });
     }
 
     // -- Stderr reader (runs in background task) --
