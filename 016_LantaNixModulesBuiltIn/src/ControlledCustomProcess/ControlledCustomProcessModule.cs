@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Core.Crypto;
 using LantaNix.Modules.Sdk;
@@ -128,7 +129,7 @@ public sealed class ControlledCustomProcessModule : ModuleBase
         // also select the test pattern.
         if (string.IsNullOrEmpty(config) || config == "Default config")
         {
-            return "-re -f lavfi -i testsrc -r 20 -f mpegts udp://127.0.0.1:1111?pkt_size=1316";
+            return Constants.DefaultTranscodingAppConfig;
         }
 
         if (File.Exists(config))

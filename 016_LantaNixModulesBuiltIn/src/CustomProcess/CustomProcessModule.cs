@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using LantaNix.Core.Abstractions;
 using LantaNix.Core.Abstractions.Services;
 using LantaNix.Core.Crypto;
 using LantaNix.Modules.Sdk;
@@ -85,7 +86,7 @@ public sealed class CustomProcessModule : ModuleBase
 
         if (config == "Default config")
         {
-            return "-re -f lavfi -i testsrc -r 20 -f mpegts udp://127.0.0.1:1111?pkt_size=1316";
+            return Constants.DefaultTranscodingAppConfig;
         }
 
         // An existing file holds encrypted arguments. A null result from the decryptor is a hard
