@@ -250,7 +250,7 @@ public partial class PlayoutWorkspaceView : UserControl
             : new GridLength(0, GridUnitType.Auto);
     }
 
-    private async void OnLibaryFileCardPointerMoved(object? sender, PointerEventArgs e)
+    private async void OnLibraryFileCardPointerMoved(object? sender, PointerEventArgs e)
     {
         var origin = _graphicsDragOrigin;
         var layerId = _graphicsDragLayerId;
@@ -282,7 +282,7 @@ public partial class PlayoutWorkspaceView : UserControl
         }
     }
 
-    private void OnLibaryFileCardPointerReleased(object? sender, PointerReleasedEventArgs e)
+    private void OnLibraryFileCardPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
         _graphicsDragOrigin = null;
         _graphicsDragLayerId = null;

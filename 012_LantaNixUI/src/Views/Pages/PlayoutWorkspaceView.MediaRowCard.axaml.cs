@@ -17,7 +17,7 @@ public partial class PlayoutWorkspaceView : UserControl
         /// <summary>
         /// Builds one media row as a card; the caller takes the returned border as the row's root.
         /// </summary>
-        public static object Build_21(IServiceProvider serviceProvider)
+        public static object BuildMediaRowCard(IServiceProvider serviceProvider)
         {
             // The name scope can be absent, so later registration and the command binding's scope
             // both tolerate null.

@@ -15,7 +15,7 @@ public partial class PlayoutWorkspaceView : UserControl
 {
 	private partial class XamlClosure_11
 	{
-		public static object Build_26(IServiceProvider serviceProvider)
+		public static object BuildOutputEndpointRow(IServiceProvider serviceProvider)
 		{
 			// There are five columns: protocol, name and requirement, destination, state, and
 			// edit. The Auto columns take their content's width. The two star columns split the
@@ -85,7 +85,7 @@ public partial class PlayoutWorkspaceView : UserControl
 			return grid;
 		}
 
-		public static object Build_27(IServiceProvider serviceProvider)
+		public static object BuildContextTextRow(IServiceProvider serviceProvider)
 		{
 			var panel = new StackPanel
 			{
@@ -109,7 +109,7 @@ public partial class PlayoutWorkspaceView : UserControl
 			return panel;
 		}
 
-		public static object Build_28(IServiceProvider serviceProvider)
+		public static object BuildMediaThumbnailRow(IServiceProvider serviceProvider)
 		{
 			var grid = new Grid
 			{
@@ -145,7 +145,7 @@ public partial class PlayoutWorkspaceView : UserControl
 			return grid;
 		}
 
-		public static object Build_29(IServiceProvider serviceProvider)
+		public static object BuildHorizontalItemsPanel(IServiceProvider serviceProvider)
 		{
 			var panel = new StackPanel();
 			// Template priority lets local values set on the panel override these defaults.

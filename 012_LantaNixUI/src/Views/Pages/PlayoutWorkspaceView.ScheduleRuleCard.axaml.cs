@@ -14,7 +14,7 @@ public partial class PlayoutWorkspaceView : UserControl
     /// row's DataContext, so the item must expose Name, SummaryText, StateText, StateTone,
     /// CanMoveEarlier and CanMoveLater.
     /// </summary>
-    private static Border Build_ScheduleRulesView()
+    private static Border BuildScheduleRuleCard()
     {
         // Colours come from dynamic resources so the card follows a theme switch at runtime
         // instead of keeping the brushes present when it was built.

@@ -14,7 +14,7 @@ namespace LantaNix.UI.Views.Pages
     {
         private partial class XamlClosure_11
         {
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static object BuildEndpointStatusRow(IServiceProvider serviceProvider)
             {
                 // The name takes the remaining width and trims with an ellipsis, so a long
                 // endpoint name never pushes the badge out of view.
@@ -41,7 +41,7 @@ namespace LantaNix.UI.Views.Pages
                 return grid;
             }
 
-            public static object Build_7(IServiceProvider serviceProvider)
+            public static object BuildSeverityMessageRow(IServiceProvider serviceProvider)
             {
                 // The badge comes first and sizes to its content; the message fills the rest and
                 // trims.
@@ -68,7 +68,7 @@ namespace LantaNix.UI.Views.Pages
                 return grid;
             }
 
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildLogEntryNoteRow(IServiceProvider serviceProvider)
             {
                 // Columns are time (fixed 90), details (fills), result badge, note button; the
                 // fixed first column keeps start times aligned across rows.
