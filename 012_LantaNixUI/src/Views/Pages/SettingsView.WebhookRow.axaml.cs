@@ -17,7 +17,7 @@ namespace LantaNix.UI.Views.Pages
             /// Builds one webhook row; its DataContext is the webhook item itself, so plain paths
             /// like "Url" and "IsEnabled" resolve against that item.
             /// </summary>
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object BuildWebhookRow(IServiceProvider serviceProvider)
             {
                 var root = new Border
                 {
