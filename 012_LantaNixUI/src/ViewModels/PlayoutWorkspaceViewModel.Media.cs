@@ -93,7 +93,7 @@ public sealed partial class PlayoutWorkspaceViewModel
             SelectedSetupRuleOption = SelectedNavigationRuleOption;
             SelectedNavigationVideoFormat = PickFallbackVideoFormat();
             SelectedNavigationCompatability =
-                PickFallbackCompatability(SelectedNavigationFiles.FirstOrDefault());
+                PickFallbackCompatibility(SelectedNavigationFiles.FirstOrDefault());
             SelectedNavigationSource = PickFallbackSource(SelectedNavigationFiles.FirstOrDefault());
             SelectedNavigationImportTarget = PickFallbackSource(SelectedNavigationFiles.FirstOrDefault());
             SourceTypeOptions.Clear();
@@ -138,7 +138,7 @@ public sealed partial class PlayoutWorkspaceViewModel
         // Mirror the retained route and type fields; fall back to the first legal option until the user saves a selection.
         SelectedNavigationTransport = PickSelectedTransport();
         SelectedNavigationVideoFormat = PickSelectedVideoFormat();
-        SelectedNavigationCompatability = PickSelectedCompatability();
+        SelectedNavigationCompatability = PickSelectedCompatibility();
         SelectedNavigationRuleOption = PickSelectedRoutingRule();
         SelectedSetupRuleOption = SelectedNavigationRuleOption;
         SelectedNavigationSource = PickSelectedSource();
@@ -203,7 +203,7 @@ public sealed partial class PlayoutWorkspaceViewModel
         return VideoFormatOptions.FirstOrDefault(entry => entry.IsSelected) ?? VideoFormatOptions.FirstOrDefault();
     }
 
-    private PlayoutNamedOption? PickFallbackCompatability(PlayoutMediaItemViewModel? item)
+    private PlayoutNamedOption? PickFallbackCompatibility(PlayoutMediaItemViewModel? item)
     {
         return CompatabilityOptions.FirstOrDefault(entry => entry.IsSelected)
                ?? CompatabilityOptions.FirstOrDefault(entry =>
@@ -223,10 +223,10 @@ public sealed partial class PlayoutWorkspaceViewModel
                ?? PickFallbackVideoFormat();
     }
 
-    private PlayoutNamedOption? PickSelectedCompatability()
+    private PlayoutNamedOption? PickSelectedCompatibility()
     {
         return CompatabilityOptions.FirstOrDefault(entry => entry.IsSelected)
-               ?? PickFallbackCompatability(SelectedMediaItem);
+               ?? PickFallbackCompatibility(SelectedMediaItem);
     }
 
     private PlayoutNamedOption? PickSelectedSource()
