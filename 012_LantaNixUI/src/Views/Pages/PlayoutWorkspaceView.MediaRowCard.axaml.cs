@@ -12,7 +12,7 @@ namespace LantaNix.UI.Views.Pages;
 
 public partial class PlayoutWorkspaceView : UserControl
 {
-    private partial class XamlClosure_11
+    private partial class RowBuilders
     {
         /// <summary>
         /// Builds one media row as a card; the caller takes the returned border as the row's root.

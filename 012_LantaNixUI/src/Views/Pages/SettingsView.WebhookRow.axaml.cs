@@ -11,7 +11,7 @@ namespace LantaNix.UI.Views.Pages
 {
     public partial class SettingsView : UserControl
     {
-        private partial class XamlClosure_12
+        private partial class WebhookRowBuilder
         {
             /// <summary>
             /// Builds one webhook row; its DataContext is the webhook item itself, so plain paths

@@ -51,7 +51,7 @@ public partial class SettingsView : UserControl
 
         // The list rows are built in code.
         this.FindControl<ItemsControl>("WebhooksList")!.ItemTemplate =
-            new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => (Control)XamlClosure_12.BuildWebhookRow(null!));
+            new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => (Control)WebhookRowBuilder.BuildWebhookRow(null!));
         this.FindControl<ItemsControl>("ErrorPatternsList")!.ItemTemplate = ErrorPatternTemplate;
         this.FindControl<ItemsControl>("WarningPatternsList")!.ItemTemplate = WarningPatternTemplate;
         this.FindControl<ListBox>("BackupsList")!.ItemTemplate = DisplayNameTemplate;

@@ -12,7 +12,7 @@ namespace LantaNix.UI.Views.Pages
 
     public partial class PlayoutWorkspaceView : UserControl
     {
-        private partial class XamlClosure_11
+        private partial class RowBuilders
         {
             public static object BuildEndpointStatusRow(IServiceProvider serviceProvider)
             {
