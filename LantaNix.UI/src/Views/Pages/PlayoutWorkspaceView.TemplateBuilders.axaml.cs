@@ -1,11 +1,9 @@
 #pragma warning disable AVLN3001
 
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
-using Avalonia.VisualTree;
 
 namespace LantaNix.UI.Views.Pages
 {
@@ -129,23 +127,13 @@ namespace LantaNix.UI.Views.Pages
                 grid.Children.Add(removeButton);
                 Grid.SetColumn(removeButton, 1);
                 removeButton.Content = "×";
-                // The binding path starts at the named element PlayoutWorkspaceRoot, so the
-                // command is taken from the workspace's DataContext rather than from the row's
-                // file item, which carries no such command.
-                removeButton.AttachedToVisualTree += (_, _) =>
+                // The binding looks up the workspace view, so the command is taken from the
+                // workspace's DataContext rather than from the row's file item, which carries no
+                // such command.
+                removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemovePendingMediaFileCommand")
                 {
-                    var view = removeButton.FindAncestorOfType<PlayoutWorkspaceView>();
-                    var scope = view is null ? null : NameScope.GetNameScope(view);
-                    if (scope is null)
-                    {
-                        return;
-                    }
-
-                    removeButton.Bind(Button.CommandProperty, new Binding("#PlayoutWorkspaceRoot.DataContext.RemovePendingMediaFileCommand")
-                    {
-                        NameScope = new WeakReference<INameScope?>(scope)
-                    });
-                };
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PlayoutWorkspaceView) }
+                });
                 // An empty Binding passes the row's own DataContext, so the command receives the
                 // pending file item that this row displays.
                 removeButton.Bind(Button.CommandParameterProperty, new Binding());
