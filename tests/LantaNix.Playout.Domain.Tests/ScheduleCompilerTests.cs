@@ -131,4 +131,15 @@ public class ScheduleCompilerTests
         Assert.Contains(ScheduleValidator.Validate(Trimmed(30), validation).Issues,
             issue => issue is { Code: "event.trim.out_of_range", Severity: ScheduleIssueSeverity.Blocking });
     }
+
+    [Fact]
+    public void A_block_update_refused_for_an_over_long_category_changes_nothing()
+    {
+        var block = new PlayoutBlock("block-1", "Morning", ScheduleOrderKey.First, category: "News");
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => block.Update("Evening", new string('c', 81), ScheduleOrderKey.First,
+            null, null, BlockHardEndPolicy.None, null, 0));
+
+        Assert.Equal(("Morning", "News", 0L), (block.Name, block.Category, block.Revision));
+    }
 }

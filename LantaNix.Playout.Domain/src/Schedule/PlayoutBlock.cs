@@ -164,9 +164,8 @@ public sealed class PlayoutBlock
         BlockStartTrigger startTrigger = BlockStartTrigger.Scheduled,
         string? triggerName = null)
     {
-        // Nothing is assigned until the revision and all enum and range checks pass, but Required
-        // and Optional run during assignment, so a bad name or category can leave earlier fields
-        // already changed.
+        // Nothing is assigned until the revision, all enum and range checks and every text value
+        // pass, so a refused update leaves the block unchanged.
         EnsureRevision(expectedRevision);
         if (!orderKey.IsValid)
         {
@@ -184,17 +183,21 @@ public sealed class PlayoutBlock
         {
             throw new ArgumentOutOfRangeException(nameof(startTrigger));
         }
-        Name = Required(name, nameof(name), 160);
-        Category = Optional(category, nameof(category), 80);
+        var validName = Required(name, nameof(name), 160);
+        var validCategory = Optional(category, nameof(category), 80);
+        var validFiller = Optional(fillerPolicyOverride, nameof(fillerPolicyOverride), 128);
+        var validTriggerName = startTrigger == BlockStartTrigger.ExternalMark
+            ? Optional(triggerName, nameof(triggerName), 64)
+            : null;
+        Name = validName;
+        Category = validCategory;
         OrderKey = orderKey;
         TargetStart = targetStart;
         TargetDurationFrames = targetDurationFrames;
         HardEndPolicy = hardEndPolicy;
-        FillerPolicyOverride = Optional(fillerPolicyOverride, nameof(fillerPolicyOverride), 128);
+        FillerPolicyOverride = validFiller;
         StartTrigger = startTrigger;
-        TriggerName = startTrigger == BlockStartTrigger.ExternalMark
-            ? Optional(triggerName, nameof(triggerName), 64)
-            : null;
+        TriggerName = validTriggerName;
         Revision++;
     }
 
