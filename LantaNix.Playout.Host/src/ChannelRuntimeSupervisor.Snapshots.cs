@@ -527,8 +527,8 @@ internal sealed partial class ChannelRuntimeSupervisor : IAsyncDisposable
         {
             return context;
         }
-        // The gap starts at the context's own starting frame, not at the checkpoint frame.
-        var recoveryStart = context.StartingPlanFrame;
+        // The gap starts at the checkpoint frame, the persisted outage boundary.
+        var recoveryStart = checkpoint.PlanFrame;
         var recoveryEnd = context.Plan.Actions[^1].EndFrameExclusive;
         if (recoveryStart >= recoveryEnd)
         {
