@@ -333,6 +333,20 @@ internal sealed partial class PlayoutIpcServer
                 {
                     _logger.Warning("The primary refused to start {ChannelId}: {Code}", channelId, exception.Code);
                     failed.Add(channelId);
+                    // A channel already stopped here is started here again, so a refused start on
+                    // the primary never leaves it off air.
+                    if (stopped.Contains(channelId))
+                    {
+                        try
+                        {
+                            await supervisor.StartAsync(channelId, actor, request.RequestId, cancellationToken).ConfigureAwait(false);
+                            stopped.Remove(channelId);
+                        }
+                        catch (Exception restart) when (IsRuntimeRequestError(restart))
+                        {
+                            _logger.Warning(restart, "The standby could not start {ChannelId} again", channelId);
+                        }
+                    }
                 }
             }
         }
