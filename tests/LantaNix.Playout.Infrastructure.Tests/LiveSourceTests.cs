@@ -1,6 +1,10 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Infrastructure.Engine;
@@ -15,6 +19,60 @@ public sealed class LiveSourceTests
     {
         using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>A private root authority and a loopback server certificate it signed.</summary>
+    internal static (X509Certificate2 Authority, X509Certificate2 Server) PrivateAuthority()
+    {
+        using var rootKey = RSA.Create(2048);
+        var rootRequest = new CertificateRequest("CN=Private Test Root", rootKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        rootRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        rootRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        var authority = rootRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1));
+        using var serverKey = RSA.Create(2048);
+        var serverRequest = new CertificateRequest("CN=127.0.0.1", serverKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        serverRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+        serverRequest.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        serverRequest.CertificateExtensions.Add(names.Build());
+        using var signed = serverRequest.Create(authority, DateTimeOffset.UtcNow.AddMinutes(-30), DateTimeOffset.UtcNow.AddMinutes(30), [1, 2, 3, 4]);
+        using var withKey = signed.CopyWithPrivateKey(serverKey);
+        return (authority, X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pfx), null));
+    }
+
+    [Fact]
+    public async Task A_secure_source_signed_by_its_stored_private_authority_is_verified()
+    {
+        var certificates = PrivateAuthority();
+        using var authority = certificates.Authority;
+        using var server = certificates.Server;
+        using var origin = new TcpListener(IPAddress.Loopback, 0);
+        origin.Start();
+        var port = ((IPEndPoint)origin.LocalEndpoint).Port;
+        var serving = Task.Run(async () =>
+        {
+            using var accepted = await origin.AcceptTcpClientAsync();
+            await using var tls = new SslStream(accepted.GetStream());
+            await tls.AuthenticateAsServerAsync(server);
+            await tls.ReadAsync(new byte[1]);
+        });
+        var input = new LiveInput("live-1", "channel-1", "Studio", true, LiveInputProtocol.Rtsp, $"rtsps://127.0.0.1:{port}/live",
+            LiveInputAudioMode.Source, 10000, 10000, 0, LiveInputReturnPolicy.Manual, rtspTransport: LiveInputRtspTransport.Tcp);
+        await using var transport = new ManagedLiveInputTlsTransport(LiveInputExecutionDescriptor.From(input),
+            new LiveInputCertificateAuthorities(authority.ExportCertificatePem()));
+
+        using var decoder = new TcpClient();
+        await decoder.ConnectAsync(IPAddress.Loopback, transport.ProxyUri.Port);
+        var stream = decoder.GetStream();
+        await stream.WriteAsync(Encoding.ASCII.GetBytes($"CONNECT 127.0.0.1:{port} HTTP/1.1\r\n\r\n"));
+        var reply = new byte[64];
+        var read = await stream.ReadAsync(reply);
+
+        Assert.StartsWith("HTTP/1.1 200", Encoding.ASCII.GetString(reply, 0, read));
+        Assert.Equal((1, null), (transport.VerifiedRemoteConnections, transport.Failure?.Code));
+        decoder.Dispose();
+        await serving.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -374,12 +374,13 @@ internal sealed class ManagedLiveInputTlsTransport : IAsyncDisposable
                 using TcpClient remote = new();
                 await remote.ConnectAsync(target.IdnHost, Port(target), connection.Token).ConfigureAwait(false);
                 await using SslStream trusted = new(remote.GetStream(), false);
-                // The remote certificate is checked against the platform trust, and the host name
-                // is taken from the target.
+                // The remote certificate is checked against the platform trust or, when the source
+                // has stored custom authorities, against those; the host name is taken from the target.
                 await trusted.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
                 {
                     TargetHost = target.IdnHost,
-                    EnabledSslProtocols = _remoteProtocols
+                    EnabledSslProtocols = _remoteProtocols,
+                    RemoteCertificateValidationCallback = _authorities is null ? null : LiveInputTlsPolicy.CreateValidator(_authorities)
                 }, connection.Token).ConfigureAwait(false);
                 // Counts a connection only after remote TLS authentication succeeds.
                 Interlocked.Increment(ref _verified);
