@@ -32,4 +32,30 @@ public sealed class GraphicsRasteriserTests
         await Assert.ThrowsAsync<GraphicsLayerException>(() => rasteriser.RasteriseAsync(
             Layer(new TextLayerData("x", BackgroundColour: "red")), Format, DateTimeOffset.UtcNow, "UTC", CancellationToken.None));
     }
+
+    [Fact]
+    public async Task A_permission_read_that_times_out_on_its_own_fails_only_its_layer()
+    {
+        var source = new ResolvedScheduleSource(new ScheduleSourceReference(ScheduleSourceKind.MediaAssetRevision, "rev-1"),
+            "rev-1", new string('a', 64), "file:///media/rev-1.mxf");
+        ExecutionPlanGraphicsLayer Sourced(string id, int layer) =>
+            new(id, "event", SecondaryEventKind.Text, layer, 0, 250, new TextLayerData(id), SecondaryFailurePolicy.ContinueWithoutLayer, source);
+        await using var compositor = new ProgramGraphicsCompositor(Format, [Sourced("slow", 1), Sourced("denied", 2)],
+            new GraphicsLayerRasteriser("/usr/bin/ffmpeg"));
+
+        var reads = 0;
+        // The first layer's source read gives up on its own timeout while the shared token stays live.
+        await compositor.CheckPermissionsAsync(0, async (_, _) =>
+        {
+            if (reads++ == 0)
+            {
+                using var read = new CancellationTokenSource(TimeSpan.FromMilliseconds(1));
+                await Task.Delay(Timeout.Infinite, read.Token);
+            }
+            return "graphics.permission_denied";
+        }, CancellationToken.None);
+
+        Assert.Equal(["graphics.permission_check_failed", "graphics.permission_denied"],
+            compositor.GetSnapshot(0).Select(layer => layer.ErrorCode));
+    }
 }
