@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using LantaNix.Playout.Domain.Inputs;
 using LantaNix.Playout.Domain.Media;
 using LantaNix.Playout.Domain.Outputs;
 using LantaNix.Playout.Infrastructure.Outputs;
@@ -79,5 +83,45 @@ public sealed class OutputCapabilityProbeTests
         process.WaitForExit();
 
         Assert.True(process.ExitCode == 0, errors);
+    }
+
+    [Fact]
+    public async Task An_rtmps_endpoint_is_relayed_to_an_upstream_signed_by_its_private_authority()
+    {
+        var certificates = LiveSourceTests.PrivateAuthority();
+        using var authority = certificates.Authority;
+        using var server = certificates.Server;
+        using var origin = new TcpListener(IPAddress.Loopback, 0);
+        origin.Start();
+        var port = ((IPEndPoint)origin.LocalEndpoint).Port;
+        var received = Task.Run(async () =>
+        {
+            using var accepted = await origin.AcceptTcpClientAsync();
+            await using var tls = new SslStream(accepted.GetStream());
+            await tls.AuthenticateAsServerAsync(server);
+            using var bytes = new MemoryStream();
+            await tls.CopyToAsync(bytes);
+            return bytes.ToArray();
+        });
+        // An RTMP endpoint with an rtmps destination is the secure output the relay hands to this transport.
+        var endpoint = new OutputEndpoint("rtmps", "main", "rtmps", true, true, OutputProtocol.Rtmp,
+            $"rtmps://127.0.0.1:{port}/live/key", 500, 5000, OutputFailurePolicy.Continue);
+        await using var transport = new RtmpsOutputTransport(endpoint, CancellationToken.None,
+            new LiveInputCertificateAuthorities(authority.ExportCertificatePem()));
+
+        using (var encoder = new TcpClient())
+        {
+            await encoder.ConnectAsync(IPAddress.Loopback, transport.LocalUri.Port);
+            await using var local = new SslStream(encoder.GetStream(), false,
+                (_, certificate, _, _) => certificate?.GetCertHashString() == transport.LocalCertificateFingerprint);
+            await local.AuthenticateAsClientAsync("127.0.0.1");
+            transport.ConfirmPublicationReady();
+            await local.WriteAsync("publish"u8.ToArray());
+            await local.ShutdownAsync();
+        }
+        await transport.ConfirmTransmissionAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(1, transport.VerifiedRemoteConnections);
+        Assert.Equal("publish"u8.ToArray(), await received.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

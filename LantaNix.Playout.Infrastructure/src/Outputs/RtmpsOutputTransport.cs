@@ -64,7 +64,7 @@ internal sealed class RtmpsOutputTransport : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(endpoint);
         _identity = RtmpEndpointIdentity.Parse(endpoint.Destination);
         _target = new Uri(endpoint.Destination);
-        if (endpoint.Protocol != OutputProtocol.Rtmps
+        if (endpoint.Protocol != OutputProtocol.Rtmp
             || !string.Equals(_target.Scheme, "rtmps", StringComparison.Ordinal))
         {
             throw new ArgumentException(
@@ -201,7 +201,7 @@ internal sealed class RtmpsOutputTransport : IAsyncDisposable
     {
         ObjectDisposedException.ThrowIf(_disposal is not null, this);
         if (!string.Equals(endpoint.Destination, _destination, StringComparison.Ordinal)
-            || endpoint.Protocol != OutputProtocol.Rtmps)
+            || endpoint.Protocol != OutputProtocol.Rtmp)
         {
             throw new ArgumentException(
                 "The TLS transport belongs to a different output.",
