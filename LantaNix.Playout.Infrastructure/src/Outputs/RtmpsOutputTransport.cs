@@ -18,7 +18,7 @@ internal sealed class RtmpsOutputTransport : IAsyncDisposable
     private readonly string _destination;
     private readonly Uri _target;
     private readonly RtmpEndpointIdentity _identity;
-    private readonly LiveInputCertificateAuthorities _authorities;
+    private readonly LiveInputCertificateAuthorities? _authorities;
     private readonly SslProtocols _remoteProtocols;
     private readonly TimeSpan _budget;
     private readonly TimeSpan _writeBudget;
@@ -280,7 +280,7 @@ internal sealed class RtmpsOutputTransport : IAsyncDisposable
                 EnabledSslProtocols = _remoteProtocols,
                 CertificateRevocationCheckMode =
                     X509RevocationMode.NoCheck,
-                RemoteCertificateValidationCallback = Inputs.LiveInputTlsPolicy.CreateValidator(_authorities)
+                RemoteCertificateValidationCallback = _authorities is null ? null : Inputs.LiveInputTlsPolicy.CreateValidator(_authorities)
             }, _lifetime.Token).WaitAsync(
                 _budget, _lifetime.Token);
             // Counted only after the upstream certificate has been accepted.
