@@ -85,13 +85,16 @@ public sealed class OutputCapabilityProbeTests
         Assert.True(process.ExitCode == 0, errors);
     }
 
-    [Fact]
-    public async Task An_rtmps_endpoint_is_relayed_to_an_upstream_signed_by_its_private_authority()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task An_rtmps_endpoint_is_relayed_to_an_upstream_signed_by_its_private_authority(bool defaultPort)
     {
         var certificates = LiveSourceTests.PrivateAuthority();
         using var authority = certificates.Authority;
         using var server = certificates.Server;
-        using var origin = new TcpListener(IPAddress.Loopback, 0);
+        // Without a port in the destination the upstream is reached on the rtmps default, 443.
+        using var origin = new TcpListener(IPAddress.Loopback, defaultPort ? 443 : 0);
         origin.Start();
         var port = ((IPEndPoint)origin.LocalEndpoint).Port;
         var received = Task.Run(async () =>
@@ -105,7 +108,7 @@ public sealed class OutputCapabilityProbeTests
         });
         // An RTMP endpoint with an rtmps destination is the secure output the relay hands to this transport.
         var endpoint = new OutputEndpoint("rtmps", "main", "rtmps", true, true, OutputProtocol.Rtmp,
-            $"rtmps://127.0.0.1:{port}/live/key", 500, 5000, OutputFailurePolicy.Continue);
+            defaultPort ? "rtmps://127.0.0.1/live/key" : $"rtmps://127.0.0.1:{port}/live/key", 500, 5000, OutputFailurePolicy.Continue);
         await using var transport = new RtmpsOutputTransport(endpoint, CancellationToken.None,
             new LiveInputCertificateAuthorities(authority.ExportCertificatePem()));
 

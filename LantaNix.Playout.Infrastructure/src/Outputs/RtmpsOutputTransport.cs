@@ -265,11 +265,11 @@ internal sealed class RtmpsOutputTransport : IAsyncDisposable
             }, _lifetime.Token).WaitAsync(_budget, _lifetime.Token);
 
             // The upstream connection is not opened until publication is confirmed, bounded by the
-            // same budget.
+            // same budget. A destination without a port uses the rtmps default, 443.
             await _publicationReady.Task.WaitAsync(_budget, _lifetime.Token);
             using var remote = new TcpClient();
             await remote.ConnectAsync(
-                _target.IdnHost, _target.Port,
+                _target.IdnHost, _target.Port > 0 ? _target.Port : 443,
                 _lifetime.Token).AsTask().WaitAsync(
                 _budget, _lifetime.Token);
             remote.NoDelay = true;
