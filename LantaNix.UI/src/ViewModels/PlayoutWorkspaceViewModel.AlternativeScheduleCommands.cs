@@ -875,11 +875,13 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
                 return;
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Any failure while reading or deleting lands here with no prior state. The local list
-            // is still updated below, so the row disappears even if the server call failed.
-            originalState = null;
+            // Any failure while reading or deleting lands here. The rule may still exist on the
+            // server, so the local list is left as it is and the failure is reported.
+            SetScheduleSpotStatus($"Unable to delete {DeleteScheduleRuleTargetLabel}. {ex.Message}");
+            CloseDeleteScheduleRuleConfirmation();
+            return;
         }
 
         var currentIndex = FindScheduleRuleDocumentIndex(id);
