@@ -950,10 +950,12 @@ public sealed partial class PlayoutWorkspaceViewModel : ObservableObject, IAsync
                 await RefreshActiveRuleScheduleStateAsync(stateAccess);
             }
         }
-        catch
+        catch (Exception ex)
         {
             // On failure, the list is rebuilt from the state read before the call when one was
-            // read. Otherwise the local flip is undone so the row matches its previous value.
+            // read. Otherwise the local flip is undone so the row matches its previous value. The
+            // status set before the call is replaced by the failure.
+            SetScheduleSpotStatus($"Unable to {(isEnabled ? "enable" : "disable")} schedule rule. {ex.Message}");
             if (originalState is not null)
             {
                 RebuildScheduleRuleDocuments(originalState.Rules ?? [], loadFirstRule: false, keepEditorClosed: true);
